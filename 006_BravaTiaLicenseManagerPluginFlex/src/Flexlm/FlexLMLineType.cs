@@ -1,0 +1,32 @@
+namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
+{
+    /// <summary>
+    /// Kinds of lines recognized in license server status output. "Licnesed" is spelled as the
+    /// value is named.
+    /// </summary>
+    public enum FlexLMLineType
+    {
+        ServerPort,
+        LicenseFiles,
+        LicenseServerStatus,
+        VendorDaemonUp,
+        VendorDaemonDown,
+        VendorError,
+        LicnesedProduct,
+        VersionInUse,
+        LicenseInUse,
+        NodeLockedInUse,
+        FloatingInUse,
+        StatusDate,
+        VendorDaemonStatus,
+        HeaderEnd,
+        LMgrdStopped,
+        Reservation,
+        VendorEnd,
+        ExpirationWarning,
+        ExpirationTitle,
+        ExpirationUnderLine,
+        VendorString,
+        Other
+    }
+}

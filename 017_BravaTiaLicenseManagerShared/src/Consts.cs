@@ -1,0 +1,7 @@
+namespace BravaTia.LicenseManager.Shared
+{
+    public class Consts
+    {
+        public const string PERMANENT_DESCRIPTION = "permanent"; 
+    }
+}

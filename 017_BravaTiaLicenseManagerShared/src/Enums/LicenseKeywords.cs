@@ -1,0 +1,27 @@
+using BravaTia.LicenseManager.Shared.Domain;
+
+namespace BravaTia.LicenseManager.Shared.Enums
+{
+    /// <summary>
+    /// Represents available license file keywords
+    /// </summary>
+    public enum LicenseKeywords
+    {
+        /// <summary>
+        /// Server section
+        /// </summary>
+        LM_SERVER,
+
+        /// <summary>
+        /// Represent single Feature within <b>LicenseFile</b> with it's corresponding parameters
+        /// </summary>
+        FEATURE,
+
+        /// <summary>
+        /// Represent vendor defined parameters within <b>LicenseFile</b> with it's corresponding parameters
+        /// </summary>
+        VENDOR_DEFINED,
+
+        LM_OPTIONS_FILE
+    }
+}

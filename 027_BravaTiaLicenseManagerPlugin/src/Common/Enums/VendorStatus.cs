@@ -1,0 +1,8 @@
+namespace BravaTia.LicenseManager.Plugin.Common.Enums
+{
+    public enum VendorStatus
+    {
+        UP,
+        Down
+    }
+}

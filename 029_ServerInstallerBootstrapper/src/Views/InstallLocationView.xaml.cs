@@ -1,0 +1,20 @@
+using System.Windows.Controls;
+using Server.Installer.Bootstrapper.Util;
+using Server.ViewModel.Interfaces;
+
+namespace Server.Installer.Bootstrapper.Views
+{
+    /// <summary>
+    ///     Interaction logic for InstallLocationView.xaml
+    /// </summary>
+    public partial class InstallLocationView : UserControl
+    {
+        /// <summary>
+        /// Holds no logic; the install folder page is built entirely from its markup.
+        /// </summary>
+        public InstallLocationView ()
+        {
+            InitializeComponent(); // Creates the view
+        }
+    }
+}

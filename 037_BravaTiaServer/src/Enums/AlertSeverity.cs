@@ -1,0 +1,10 @@
+namespace BravaTia.Server.Enums
+{
+    public enum AlertSeverity
+    {
+        Alert,
+        Warning,
+        Notice,
+        System
+    }
+}

@@ -1,0 +1,9 @@
+namespace BravaTia.Server.Enums
+{
+    public enum BrokerQueueTypes
+    {
+        PortStatusQueue,
+        LogsUploaderQueue,
+        OtherBrokerMessagesQueue
+    }
+}

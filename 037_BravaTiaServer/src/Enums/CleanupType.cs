@@ -1,0 +1,19 @@
+using System;
+using log4net;
+using NHibernate;
+using BravaTia.Server.ModelUtils;
+using BravaTia.Server.Session;
+using BravaTia.Shared.Utils;
+
+namespace BravaTia.Server.Enums
+{
+	/// <summary>
+	/// Type of Cleanup, a Cleanup could be of some type or for all
+	/// </summary>
+	public enum CleanupType
+	{
+		History,
+		Groups,
+		Users
+	};
+}

@@ -1,0 +1,11 @@
+namespace BravaTia.Server.Enums
+{
+	public enum DenialStatus
+	{
+		Unknown,
+		TrueDenial,
+		FalseDenial,
+		Duplicate,
+		ServerJumpFalse
+	};
+}

@@ -1,0 +1,7 @@
+namespace BravaTia.Server.Enums
+{
+    public enum ExportContentType
+    {
+        Text, Link
+    }
+}

@@ -1,0 +1,8 @@
+namespace BravaTia.Server.Enums
+{
+    public enum FileFetchCommand       
+    {
+        Download ,
+        Upload
+    }
+}

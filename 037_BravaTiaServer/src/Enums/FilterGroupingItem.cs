@@ -1,0 +1,9 @@
+namespace BravaTia.Server.Enums
+{
+    public enum FilterGroupingItem
+    {
+        Feature,
+        User,
+        Group
+    }
+}

@@ -1,0 +1,9 @@
+namespace BravaTia.Server.Logic.Router
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class RoutersManagement
+    {
+    }
+}

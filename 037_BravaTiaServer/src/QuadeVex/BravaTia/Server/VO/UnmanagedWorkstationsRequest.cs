@@ -1,0 +1,8 @@
+namespace QuadeVex.BravaTia.Server.VO
+{
+    public class UnmanagedWorkstationsRequest
+    {
+        public UnmanagedWorkstationsRequest()
+        { }
+    }
+}

@@ -1,0 +1,9 @@
+namespace BravaTia.Server.Services.DataContracts
+{
+    /// <summary>
+    /// Marks the end of an upload begun by the matching start request.
+    /// </summary>
+    public class LogsUploadingEndRequest : LogsUploadingBaseRequest
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace BravaTia.LicenseManager.Enums {
+    
+    public enum FeaturePolicies {
+        overwrite,
+        increment,
+    }
+}

@@ -22,7 +22,7 @@ namespace CalnoTo
         {
             try
             {
-                ShowWindow(GetConsoleWindow(), SW_HIDE);
+                try { ShowWindow(GetConsoleWindow(), SW_HIDE); } catch (Exception) { } // no kernel32/user32 under Mono
                 // Missing arguments throw here, and the empty catch ends the run silently.
                 string LicenseFiles = args[0];
                 string installPath = args[1];
@@ -50,7 +50,7 @@ namespace CalnoTo
                         // reaches File.Copy.
                         if (!Path.GetFullPath(sourcePath).Equals(Path.GetFullPath(destinationPath)))
                         {
-                            File.Copy(file, installPath + "\\" + filename, true);
+                            File.Copy(file, destinationPath, true);
                         }
                     }
                 }

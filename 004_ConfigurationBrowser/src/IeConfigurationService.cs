@@ -5,7 +5,7 @@ using Microsoft.Win32;
 
 namespace Configuration.Browser
 {
-    class IeConfigurationService
+    public class IeConfigurationService
     {
         private readonly UrlParser _urlParser;
         private readonly RegistryService _registryService;

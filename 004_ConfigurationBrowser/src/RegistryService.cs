@@ -105,11 +105,12 @@ namespace Configuration.Browser
             => $@"{GetIntranetRangesKey()}\Range{number}";
 
         /// <summary>
-        /// SID string of the process's Windows identity; throws when it has none.
+        /// SID string of the process's Windows identity (its name under Mono); throws when it has none.
         /// </summary>
         private static string GetCurrentUserUid()
         {
             var user = WindowsIdentity.GetCurrent();
+            try { _ = user.User; } catch (NotImplementedException) { return user.Name; } // Mono has no SIDs: key HKU by user name
             if (user.User == null)
             {
                 throw new InvalidOperationException("failed to find current user");

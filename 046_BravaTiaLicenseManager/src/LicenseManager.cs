@@ -3,7 +3,6 @@ using BravaTia.LicenseManager.Domain;
 using BravaTia.LicenseManager.Shared;
 using BravaTia.LicenseManager.Shared.Domain;
 using BravaTia.LicenseManager.Shared.Enums;
-using BravaTia.LicenseManager.Shared.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -150,8 +149,9 @@ namespace BravaTia.LicenseManager
 
             _logger.InfoFormat("Processing line: {0}", line);
 
-            if (line.Trim().ToUpper().IndexOf(LicenseKeywords.SERVER.ToString()) >= 0
+            if ((line.Trim().ToUpper().IndexOf(LicenseKeywords.SERVER.ToString()) >= 0
                 || line.Trim().ToUpper().IndexOf(LicenseKeywords.PORT_HOST.ToString()) >= 0)
+                && !line.Trim().StartsWith(LicenseKeywords.FEATURE.ToString()) && !line.Trim().StartsWith(LicenseKeywords.VENDOR_DEFINED.ToString()))
             {
                 if (!LicenseFilesManager.IsSAASMode
                     || _customerName == LicenseFilesManager.NoneCustomerId)

@@ -8,7 +8,6 @@ using System.Linq;
 using log4net;
 using BravaTia.LicenseManager.Domain;
 using BravaTia.LicenseManager.VO;
-using BravaTia_LicensingShared;
 
 namespace BravaTia.LicenseManager
 {

@@ -15,6 +15,11 @@ namespace BravaTia.LicenseManager.Shared.Enums
         /// <summary>
         /// Increments existing amount with the new one of the particular <see cref="LicenseFeature"/>        
         /// </summary>
-        increment
+        increment,
+
+        /// <summary>
+        /// Denies the particular <see cref="LicenseFeature"/> (installer's policy name)
+        /// </summary>
+        Deny
     }
 }

@@ -22,6 +22,12 @@ namespace BravaTia.LicenseManager.Shared.Enums
         /// </summary>
         VENDOR_DEFINED,
 
-        LM_OPTIONS_FILE
+        LM_OPTIONS_FILE,
+
+        /// <summary>
+        /// Server line keywords read by the licence engine: <c>SERVER|PORT_HOST host mac</c>
+        /// </summary>
+        SERVER,
+        PORT_HOST
     }
 }

@@ -6,6 +6,10 @@ namespace BravaTia.LicenseManager.MitaRex.Enums
     public enum BravaTiaLicensingProduct
     {
         SeltaNo,
-        BravaTiaOptionsFile
+        BravaTiaOptionsFile,
+        // The server's (037) names for the same two products.
+        License_Usage_Monitoring = SeltaNo,
+        Options_File = BravaTiaOptionsFile,
+        BravaTia_OPTIONS_FILE = BravaTiaOptionsFile
     }
 }

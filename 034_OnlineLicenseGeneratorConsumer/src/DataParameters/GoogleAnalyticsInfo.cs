@@ -6,7 +6,19 @@ namespace OnlineLicenseGeneratorConsumer.DataParameters
     public enum CategoryTypeEnum
     {
         Installer,
-        Server
+        Server,
+        Free,
+        GA_Pixel,
+        InstallerAppBootstrapperRegistration,
+        Server_Events
+    }
+
+    /// <summary>
+    /// Analytics action, sent as its name.
+    /// </summary>
+    public enum ActionTypeEnum
+    {
+        Click
     }
 
     /// <summary>
@@ -31,6 +43,13 @@ namespace OnlineLicenseGeneratorConsumer.DataParameters
         {
             UserAgent = userAgent;
             AcceptLanguage = acceptLanguage;
+        }
+
+        /// <summary>
+        /// The server's form: label before a typed action.
+        /// </summary>
+        public GoogleAnalyticsInfo(CategoryTypeEnum category, bool gaPixel, string label, ActionTypeEnum action, string userAgent, string acceptLanguage) : this(category, gaPixel, action.ToString(), label, userAgent, acceptLanguage)
+        {
         }
 
         public CategoryTypeEnum Category { get; }

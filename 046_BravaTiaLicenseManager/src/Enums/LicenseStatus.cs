@@ -12,8 +12,43 @@ namespace BravaTia.LicenseManager.Enums
         LicenseVersionNotSupported,
         LicenseFileIsInvalid,
         LiveMonitoring,
-        LiveMonitoringAllExpired
-
-
+        LiveMonitoringAllExpired,
+        // GetLicenseInfo (046)
+        Trial,
+        TrialExpired,
+        BravaTiaTerm,
+        BravaTiaTermExpired,
+        Permanent,
+        PermanentExpired,
+        Subscription,
+        SubscriptionExpired,
+        // installer (029)
+        Valid,
+        Expired,
+        NotYetValid,
+        InvalidFileFormat,
+        CloudValid,
+        CloudNotValid,
+        MeteringValid,
+        MeteringNotValid,
+        AddOnValid,
+        AddOnNotValid,
+        NotStarted,
+        ValidExpired,
+        ExpiresOnFirstUse,
+        Expiring,
+        Undefined,
+        ValidTrial,
+        ValidLight,
+        ValidEnterprise,
+        ValidCompliance,
+        ACTIVE,
+        INITIAL,
+        EXPIRED,
+        EXPIRED_GRACE_PERIOD,
+        // other spellings of one status (014, 029)
+        Unlicensed = LicenseFileNotFound,
+        MissingLicenseFiles = LicenseFileNotFound,
+        InvalidLicenseFileVersion = LicenseVersionNotSupported
     }
 }

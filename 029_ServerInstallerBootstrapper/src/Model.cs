@@ -851,7 +851,7 @@ namespace Server.Installer.Bootstrapper
 
         protected Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result GetDefaultResult(CustomMessage message)
         {
-            return message.DefaultResult;
+            return (Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Result)message.DefaultResult;
         }
 
         private void OnDetectRelatedBundle(object sender, Microsoft.Tools.WindowsInstallerXml.Bootstrapper.DetectRelatedBundleEventArgs e)

@@ -1,6 +1,7 @@
 namespace Server.Installer.Bootstrapper.LicenseManagement
 {
     using log4net;
+    using BravaTia.LicenseManager;
     using BravaTia.LicenseManager.MitaRex;
     using BravaTia.LicenseManager.MitaRex.Enums;
     using BravaTia.LicenseManager.Shared;

@@ -9,7 +9,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Server.Installer.Bootstrapper.Core.Fundamentals;
 using Server.Installer.Bootstrapper.Utilities;
-using Server.Installer.Common.Helpers;
+using BravaTiaWizardSteps = Server.Installer.Bootstrapper.ViewModels.WizardStepsEnum;
 using OnlineLicenseGeneratorConsumer.Utilities;
 using System.Windows.Threading;
 using Newtonsoft.Json;

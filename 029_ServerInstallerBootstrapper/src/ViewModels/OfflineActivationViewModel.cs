@@ -8,11 +8,10 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using OnlineLicenseGeneratorConsumer.Utilities;
-using BravaTia.Licensing.Shared;
 using Server.Installer.Bootstrapper.Core;
 using Server.Installer.Bootstrapper.Core.Fundamentals;
 using Server.Installer.Bootstrapper.Utilities;
-using Server.Installer.Common.Helpers;
+using BravaTiaWizardSteps = Server.Installer.Bootstrapper.ViewModels.WizardStepsEnum;
 
 namespace Server.Installer.Bootstrapper.ViewModels
 {

@@ -389,8 +389,8 @@ namespace Server.Installer.Bootstrapper.ViewModels
                             new Uri(responseContext.DownloadPath), 
                             new DirectoryInfo(Path.Combine(Model.InstallDirectory, "License"))));
 
-            // The same errorMessage variable is passed by ref, so it enters this call empty.
-            Model.LicenseConsumer.DownloadLicenseFile(requestContext, ref errorMessage);
+            // The same errorMessage variable is passed as out and set again by this call.
+            Model.LicenseConsumer.DownloadLicenseFile(requestContext, out errorMessage);
 
             if (!string.IsNullOrEmpty(errorMessage))
             {

@@ -12,7 +12,6 @@ using Server.Installer.Bootstrapper.Core.Fundamentals;
 using Server.Installer.Bootstrapper.Views.Controls;
 using Server.Installer.Bootstrapper.LicenseManagement;
 using Server.Installer.Bootstrapper.ViewModels;
-using Server.Installer.Bootstrapper.Core.Processors;
 
 namespace Server.Installer.Bootstrapper.ViewModels
 {

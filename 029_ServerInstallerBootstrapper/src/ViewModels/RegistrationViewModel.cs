@@ -428,7 +428,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                         if (!string.IsNullOrEmpty(downloadPath))
                         {
                             DownloadLicenseFileRequestDataContext downloadLicenseFileRequestDataContext = new DownloadLicenseFileRequestDataContext(new DownloadLicenseFileInfo(new Uri(downloadPath), new DirectoryInfo(System.IO.Path.Combine(Model.InstallDirectory, "License"))));
-                            Model.LicenseConsumer.DownloadLicenseFile(downloadLicenseFileRequestDataContext, ref errorMessage);
+                            Model.LicenseConsumer.DownloadLicenseFile(downloadLicenseFileRequestDataContext, out errorMessage);
                             if (!string.IsNullOrEmpty(errorMessage))
                             {
                                 this.Model.Engine.Log(LogLevel.Error, "RegistrationViewModel.ExecuteNextCommand: failed to download and save license file. Error: " + errorMessage);
@@ -818,7 +818,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
 
                     EmailValidationRequestDataContext emailValidationRequestDataContext = new EmailValidationRequestDataContext(plan);
                     LicenseLicGenResponseDataContext emailValidationResponseDataContext =
-                        this.Model.LicenseConsumer.SendEmailValidationData(emailValidationRequestDataContext, ref errorMessage);
+                        this.Model.LicenseConsumer.SendEmailValidationData(emailValidationRequestDataContext, out errorMessage);
                     // A failed validation request is not fatal: the server may simply not have
                     // seen the confirmation yet, so the loop waits another 5 s and asks again.
                     if (!string.IsNullOrEmpty(errorMessage))
@@ -847,7 +847,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                     // Reached only when errorMessage is empty. DownloadPath is used directly here,
                     // so a successful response is expected to carry a download URL.
                     DownloadLicenseFileRequestDataContext downloadLicenseFileRequestDataContext = new DownloadLicenseFileRequestDataContext(new DownloadLicenseFileInfo(new Uri(emailValidationResponseDataContext.DownloadPath), new DirectoryInfo(System.IO.Path.Combine(Model.InstallDirectory, "License"))));
-                    Model.LicenseConsumer.DownloadLicenseFile(downloadLicenseFileRequestDataContext, ref errorMessage);
+                    Model.LicenseConsumer.DownloadLicenseFile(downloadLicenseFileRequestDataContext, out errorMessage);
                     if (!string.IsNullOrEmpty(errorMessage))
                     {
                         this.Model.Engine.Log(LogLevel.Error, "RegistrationViewModel.ValidationTask: failed to download and save license file. Error: " + errorMessage);

@@ -23,6 +23,13 @@ namespace Server.Installer.Bootstrapper.ViewModels
         LicenseRedeemed,
         Broker,
         Finish,
-        InstallationError
+        InstallationError,
+        // Other names the pages use for the same steps
+        InstallationWelcome = Progress,
+        RegistrationRequest = Registration,
+        Validation = OnlineActivation,
+        LicenceRedeemed = LicenseRedeemed,
+        ThankYou = Broker,
+        Completion = Broker
     }
 }

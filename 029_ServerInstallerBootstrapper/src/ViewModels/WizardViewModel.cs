@@ -5,7 +5,6 @@ using System.Windows.Input;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Server.Installer.Bootstrapper.Core;
 using Server.Installer.Bootstrapper.Core.Fundamentals;
-using Server.Installer.Bootstrapper.Core.State;
 using Server.Installer.Bootstrapper.Views;
 
 namespace Server.Installer.Bootstrapper.ViewModels

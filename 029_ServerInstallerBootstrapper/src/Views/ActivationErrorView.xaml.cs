@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Server.Installer.Bootstrapper.Util;
 using Server.Installer.Bootstrapper.ViewModels;
 
 namespace Server.Installer.Bootstrapper.Views

@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Server.ViewModel.Interfaces;
-using InstallState = Server.Installer.Bootstrapper.Util.InstallState;
 
 namespace Server.Installer.Bootstrapper.Views
 {

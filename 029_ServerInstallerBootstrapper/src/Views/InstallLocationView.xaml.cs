@@ -1,6 +1,4 @@
 using System.Windows.Controls;
-using Server.Installer.Bootstrapper.Util;
-using Server.ViewModel.Interfaces;
 
 namespace Server.Installer.Bootstrapper.Views
 {

@@ -16,11 +16,17 @@ namespace BravaTia.LicenseManager.Plugin
         private bool _isSupported;
         private FeatureLevelKeyType _type = FeatureLevelKeyType.SpecificPool;
 
-        public FeatureStatisticSupport(FeatureLevelKeyType type, bool isSupported)
+        public FeatureStatisticSupport(FeatureLevelKeyType type, bool isSupported = true, bool featureResourceCountSupport = false)
         {
             _isSupported = isSupported;
             _type = type;
+            FeatureResourceCountSupport = featureResourceCountSupport;
         }
+
+        /// <summary>
+        /// The plug-in reports resource counts per feature.
+        /// </summary>
+        public bool FeatureResourceCountSupport { get; }
 
         public bool IsFeatureUsageStatisticsSupported
         {
@@ -58,6 +64,7 @@ namespace BravaTia.LicenseManager.Plugin
         public LicenseManagerPlugin(LicenseServerType _type)
         {
             _config = CreateLicenseManagerConfig();
+            ((LicenseManagerConfig)_config).TypeName = _type.TypeName;
             // The config is seeded with the type's config items first; Init later layers the
             // server's own settings on top.
             _config.Init(_type.ConfigItems);
@@ -101,13 +108,13 @@ namespace BravaTia.LicenseManager.Plugin
                 }
                 catch (Exception e)
                 {
-                    // Uses _logger, which is null unless SetLogger ran before Init.
-                    _logger.Error(string.Format("Failed to init plugin for server: {0}", serverBase.Description), e);
+                    // Without SetLogger (e.g. the configuration tool's test run) the plug-in logger is used.
+                    (_logger ?? PluginLogger.Instance()).Error(string.Format("Failed to init plugin for server: {0}", serverBase.Description), e);
                 }
             }
             else
             {
-                _logger.Error("Can't init plugin with NULL server");
+                (_logger ?? PluginLogger.Instance()).Error("Can't init plugin with NULL server");
             }
         }
 

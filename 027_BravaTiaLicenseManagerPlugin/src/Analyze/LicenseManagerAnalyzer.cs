@@ -15,7 +15,8 @@ using System.Threading.Tasks;
 namespace BravaTia.LicenseManager.Plugin.Analyze
 {
     /// <summary>
-    /// Base for analyzers of one licence server type. The AnalyzeX methods are the parsers;
+    /// Base for analyzers of one licence server type. The AnalyzeX methods are the parsers (those a
+    /// type does not support return UNKNOWN or an empty list);
     /// ParseStatus, ParseNodeStatus and Analyze wrap their failures in AnalyzeException, while the
     /// other ParseX methods only log failures and return null.
     /// </summary>
@@ -33,15 +34,15 @@ namespace BravaTia.LicenseManager.Plugin.Analyze
         /// </summary>
         protected ILicenseManagerHeader _lastHeader;
 
-        protected abstract LicenseManagerStatus AnalyzeNodeStatus(StatusCommandOutput statusOutput, LicenseManagerNode lmNode, List<string> hostSynonyms);
+        protected virtual LicenseManagerStatus AnalyzeNodeStatus(StatusCommandOutput statusOutput, LicenseManagerNode lmNode, List<string> hostSynonyms) => LicenseManagerStatus.UNKNOWN;
         protected abstract ILicenseManagerAnalysis AnalyzeOutput(LicenseOutput licenseOutput, bool readingLicenseFile);
-        protected abstract LicenseManagerStatus AnalyzeStatus(StatusCommandOutput statusOutput);
-        public abstract IList<ILogAction> AnalyzeDenials(DateTime queryDateTime, TimeZoneInfo licSrvTimezone, string denialsData);
-        public abstract IList<ILogAction> AnalyzeLogActions(DateTime lmServerTimestamp, string[] logActionData, string vendor);
-        public abstract IList<IAuditLogAction> AnalyzeAuditLogActions(string[] auditLogActionData);
+        protected virtual LicenseManagerStatus AnalyzeStatus(StatusCommandOutput statusOutput) => LicenseManagerStatus.UNKNOWN;
+        public virtual IList<ILogAction> AnalyzeDenials(DateTime queryDateTime, TimeZoneInfo licSrvTimezone, string denialsData) => new List<ILogAction>();
+        public virtual IList<ILogAction> AnalyzeLogActions(DateTime lmServerTimestamp, string[] logActionData, string vendor) => new List<ILogAction>();
+        public virtual IList<IAuditLogAction> AnalyzeAuditLogActions(string[] auditLogActionData) => new List<IAuditLogAction>();
 
-        protected abstract IList<ILicense> AnalyzeLicenseFiles(List<string> fileContents);
-        protected abstract IList<IFeature> AnalyzeLicenseFiles2Pools(List<string> fileContents);
+        protected virtual IList<ILicense> AnalyzeLicenseFiles(List<string> fileContents) => new List<ILicense>();
+        protected virtual IList<IFeature> AnalyzeLicenseFiles2Pools(List<string> fileContents) => new List<IFeature>();
         protected abstract bool PreAnalyzeGetUsagePosition(LicenseOutput licenseOutput, ref ILicenseManagerHeader header, ref long usageBytePosition);
 
         void ILicenseManagerAnalyzer.Init(ILicenseManagerConfig licenseManagerConfig, AdditionalParams additionalParams)
@@ -308,7 +309,7 @@ namespace BravaTia.LicenseManager.Plugin.Analyze
         }
 
 
-        public abstract IList<ILicenseDenial> AnalyzeDebugLog(DateTime dateTime, IList<string> logLines);
+        public virtual IList<ILicenseDenial> AnalyzeDebugLog(DateTime dateTime, IList<string> logLines) => new List<ILicenseDenial>();
         
         /// <summary>
         /// Procurements with no expiry date, or one not strictly before utcTime, are left

@@ -5,11 +5,19 @@ using System.Collections.Generic;
 
 namespace BravaTia.LicenseManager.Plugin.Common
 {
+    /// <summary>
+    /// Regular, Simple and Floating (plain feature) and PackageComponent are other plug-ins' names.
+    /// </summary>
     public enum FeatureKind
     {
-        Feature,
+        Regular = Feature,
+        Simple = Feature,
+        Floating = Feature,
+        Feature = 0,
         Package,
-        Component
+        Component,
+        PackageComponent = Component,
+        PackageComponenet = Component
     }
     public interface IAuditLogAction
     {

@@ -13,51 +13,50 @@ namespace BravaTia.LicenseManager.Plugin.Common
     public class LicenseUsage : ILicenseInUse, IEquatable<ILicenseInUse>
     {
         /// <summary>
-        /// All interface members are implemented explicitly, so they are reachable only through an
-        /// ILicenseInUse reference; that is why every access below casts this.
+        /// The ILicenseInUse members are public, so plug-ins set them on a LicenseUsage too.
         /// </summary>
-        LicenseTypes ILicenseInUse.LicenseType { get; set; }
+        public LicenseTypes LicenseType { get; set; }
 
-        int ILicenseInUse.Borrowed { get; set; }
+        public int Borrowed { get; set; }
 
-        int ILicenseInUse.Handle { get; set; }
+        public int Handle { get; set; }
 
-        string ILicenseInUse.HostID { get; set; }
+        public string HostID { get; set; }
 
-        string ILicenseInUse.IP { get; set; }
+        public string IP { get; set; }
 
         /// <summary>
         /// license in use feature 
         /// </summary>
         public ILicenseManagerFeature ParentFeature { get; set; }
 
-        IUser ILicenseInUse.LicenseUser { get; set; }
+        public IUser LicenseUser { get; set; }
 
-        string ILicenseInUse.LicenseVersion { get; set; }
+        public string LicenseVersion { get; set; }
 
-        string ILicenseInUse.LicenseVendor { get; set; }
+        public string LicenseVendor { get; set; }
 
-        int ILicenseInUse.LingerTime { get; set; }
+        public int LingerTime { get; set; }
 
-        DateTime ILicenseInUse.LmStartTime { get; set; }
+        public DateTime LmStartTime { get; set; }
 
-        int ILicenseInUse.NumOfLicenses { get; set; }
+        public int NumOfLicenses { get; set; }
 
-        string ILicenseInUse.Password { get; set; }
+        public string Password { get; set; }
 
-        string ILicenseInUse.ServerName { get; set; }
+        public string ServerName { get; set; }
 
-        int? ILicenseInUse.ServerPort { get; set; }
+        public int? ServerPort { get; set; }
 
-        string ILicenseInUse.VendorString { get; set; }
+        public string VendorString { get; set; }
 
-        bool ILicenseInUse.StartTimeNotAccurate { get; set; }
+        public bool StartTimeNotAccurate { get; set; }
 
-        string ILicenseInUse.WorkstationName { get; set; }
+        public string WorkstationName { get; set; }
 
-        string ILicenseInUse.GroupByValue { get; set; }
+        public string GroupByValue { get; set; }
 
-        bool ILicenseInUse.IsHeld { get; set; }
+        public bool IsHeld { get; set; }
 
         /// <summary>
         /// Start time defaults to the SQL minimum (year 1753) rather than DateTime.MinValue, which

@@ -4,8 +4,7 @@ using BravaTia.LicenseManager.Plugin.Common.Enums;
 namespace BravaTia.LicenseManager.Plugin.Common
 {
     /// <summary>
-    /// Status of one vendor. The members are implemented explicitly, so they are reachable only
-    /// through IVendorDetails.
+    /// Status of one vendor.
     /// </summary>
     public class VendorDetails : IVendorDetails
     {
@@ -15,12 +14,12 @@ namespace BravaTia.LicenseManager.Plugin.Common
         public static readonly string STATUS_DESCRIPTION_SOME_VENDORS_DOWN = "Some vendors down";
         public static readonly string STATUS_DESCRIPTION_ALL_VENDORS_DOWN = "All vendors down";
 
-        string IVendorDetails.Error { get; set; }
+        public string Error { get; set; }
 
-        string IVendorDetails.Name { get; set; }
+        public string Name { get; set; }
 
-        VendorStatus IVendorDetails.Status { get; set; }
+        public VendorStatus Status { get; set; }
 
-        string IVendorDetails.Version { get; set; }
+        public string Version { get; set; }
     }
 }

@@ -11,6 +11,7 @@ namespace BravaTia.LicenseManager.Plugin.Config
     {
         TimeZoneInfo Timezone { get; set; }
         ILicenseServerBase BaseServer { get; } 
+        string TypeName { get; }
 
         LicenseManagerCommands StatusCommandLine { get; set; }
         LicenseManagerCommands FeaturesCommandLines { get; set; }

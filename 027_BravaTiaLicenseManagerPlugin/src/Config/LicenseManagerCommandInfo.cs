@@ -35,7 +35,7 @@ namespace BravaTia.LicenseManager.Plugin.Config
         /// The logger is not used here; the process run and console output are handled inside
         /// CommandLineExec.
         /// </summary>
-        public override System.IO.StreamReader Execute(ILog logger, IInteractiveControl interactiveExecutionControl)
+        public override System.IO.StreamReader Execute(ILog logger, IInteractiveControl interactiveExecutionControl = null)
         {
             var commandLineExec = new CommandLineExec(this, interactiveExecutionControl);
             return commandLineExec.ExecuteCommand();

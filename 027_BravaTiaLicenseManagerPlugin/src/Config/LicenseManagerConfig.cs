@@ -8,20 +8,6 @@ using System.Windows.Forms;
 
 namespace BravaTia.LicenseManager.Plugin.Config
 {
-    public interface ILicenseManagerConfig
-    {
-        TimeZoneInfo Timezone { get; set; }
-        void Init(Dictionary<string, string> configItems);
-        void Init(ILicenseServerBase baseServer);
-
-        LicenseManagerCommands StatusCommandLine { get; set; }
-
-        LicenseManagerCommands FeaturesCommandLines { get; set; }
-
-        LicenseManagerCommands StopCommandLine { get; set; }
-        LicenseManagerCommands StartCommandLine { get; set; }
-    }
-
     /// <summary>
     /// Base for a server type's configuration. Subclasses fill the three command sets in
     /// BuildCommands; the interface members are implemented explicitly, so callers must go through
@@ -68,6 +54,11 @@ namespace BravaTia.LicenseManager.Plugin.Config
         public ILicenseServerBase BaseServer => _baseServer;
 
         /// <summary>
+        /// The type (descriptor) of the plug-in this config belongs to; set by LicenseManagerPlugin.
+        /// </summary>
+        public string TypeName { get; set; }
+
+        /// <summary>
         /// These properties are read-only in practice: every setter throws, and reading
         /// StartCommandLine throws too.
         /// </summary>
@@ -80,7 +71,7 @@ namespace BravaTia.LicenseManager.Plugin.Config
 
         public abstract bool SupportsLicenseRemoval { get; }
 
-        protected abstract string BuildRemoveLicenseCommand(ILicenseInUse licenseInUse, string featureName);
+        protected virtual string BuildRemoveLicenseCommand(ILicenseInUse licenseInUse, string featureName) => null;
 
         /// <summary>
         /// Fresh command sets are created before BuildCommands, so a second Init never keeps

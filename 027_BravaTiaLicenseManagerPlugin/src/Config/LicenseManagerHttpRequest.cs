@@ -15,7 +15,7 @@ namespace BravaTia.LicenseManager.Plugin.Config
     {
         public string Url { get; set; }
 
-        public override StreamReader Execute(ILog logger, IInteractiveControl interactiveExecutionControl)
+        public override StreamReader Execute(ILog logger, IInteractiveControl interactiveExecutionControl = null)
         {
             var stream = HttpRequestExec.PostRequest(this);
 
@@ -27,7 +27,7 @@ namespace BravaTia.LicenseManager.Plugin.Config
         {
             // 30 is passed to GetRequestAsync as a timeout-style limit. The stream is only passed
             // to the console when the request succeeded.
-            var taskResult = await HttpRequestExec.GetRequestAsync(logger, this, 30);
+            (bool isSuccess, StreamReader stream, string message) taskResult = await HttpRequestExec.GetRequestAsync(logger, this, 30);
             if (taskResult.isSuccess)
             {
                 taskResult.stream = HandleInteractiveControl(interactiveExecutionControl, taskResult.stream);

@@ -234,7 +234,10 @@ namespace BravaTia.LicenseManager.Plugin.Execute
             return retVal;
         }
 
-        protected abstract LicenseRemovalResponse RemoveLicense(ILicenseInUse licenseInUse, string featureName, CheckoutPolicy checkoutPolicy, string additionalKey);
+        protected virtual LicenseRemovalResponse RemoveLicense(ILicenseInUse licenseInUse, string featureName, CheckoutPolicy checkoutPolicy, string additionalKey)
+        {
+            return new LicenseRemovalResponse(false, "License Removal is not supported by this plugin");
+        }
 
         /// <summary>
         /// Later commands will stream output to the control instead of returning a reader.

@@ -5,10 +5,17 @@ namespace BravaTia.LicenseManager.Plugin.Common.Enums
     /// </summary>
     public enum ProcurementStatus
     {
-        Valid,
-        Superseded,
-        Expired,
-        SupersededAndExpired,
-        Future
+        Active = Valid,
+        active = Valid,
+        Valid = 0,
+        Superseded = 1,
+        Expire = Expired,
+        Expired = 2,
+        expired = Expired,
+        SupersededAndExpired = 3,
+        Future = 4,
+        PendingActive = Future,
+        NotYetStarted = Future,
+        postUsage = 5,
     }
 }

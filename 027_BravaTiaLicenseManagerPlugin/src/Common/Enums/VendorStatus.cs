@@ -1,8 +1,15 @@
 namespace BravaTia.LicenseManager.Plugin.Common.Enums
 {
+    /// <summary>
+    /// State of a vendor daemon.
+    /// </summary>
     public enum VendorStatus
     {
-        UP,
-        Down
+        Up = UP,
+        Start = UP,
+        UP = 0,
+        DOWN = Down,
+        Down = 1,
+        Error = Down,
     }
 }

@@ -45,6 +45,13 @@ namespace BravaTia.LicenseManager.Plugin.LMX
                     Arguments = commandArguments,
                     FileName = licmgrUtil.Name
                 });
+                // Status: the text report of the same server, whose "Uptime" AnalyzeNodeStatus looks for.
+                _statusCommands.Commands.Add(new LicenseManagerCommandInfo
+                {
+                    FilePath = licmgrUtil.DirectoryName,
+                    Arguments = string.Format("-licstat -host {0} -port {1}", host, port),
+                    FileName = licmgrUtil.Name
+                });
             }
             else
             {

@@ -5,7 +5,6 @@ using BravaTia.LicenseManager.Plugin.Config;
 using BravaTia.LicenseManager.Plugin.Execute;
 using BravaTia.Shared.Public.Enums;
 using BravaTia.LicenseManager.Plugin.Common;
-using BravaTia.LicenseManager.Plugin.Common.Exceptions;
 using BravaTia.LicenseManager.Plugin.Common.Enums;
 using BravaTia.Shared.Public;
 

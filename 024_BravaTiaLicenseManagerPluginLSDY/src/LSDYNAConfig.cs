@@ -4,7 +4,6 @@ using BravaTia.Shared.Public;
 using BravaTia.LicenseManager.Plugin.Common;
 using System.Text;
 using System.Text.RegularExpressions;
-using BravaTia.Shared.Public.Interfaces;
 
 namespace BravaTia.LicenseManager.Plugin.LSDYNA
 {

@@ -407,7 +407,7 @@ namespace BravaTia.LicenseManager.Plugin.LSDYNA
                 // New Year still gets the year its weekday matches.
                 for (int i = 0; i < 3; i++)
                 {
-                    success = dateParser.TryParse(startDateStr + (yearOfExecutionLicenseManagerLocalTime - i), ref started);
+                    success = dateParser.TryParse(startDateStr + (yearOfExecutionLicenseManagerLocalTime - i), out started);
 
                     if (success)
                         break;

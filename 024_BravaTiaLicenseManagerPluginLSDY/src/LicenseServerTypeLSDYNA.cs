@@ -1,6 +1,5 @@
 using System.Runtime.Serialization;
 using BravaTia.Shared.Public;
-using BravaTia.Shared.Public.Interfaces;
 
 namespace BravaTia.LicenseManager.Plugin.LSDYNA
 {

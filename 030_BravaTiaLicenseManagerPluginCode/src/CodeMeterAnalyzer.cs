@@ -120,8 +120,9 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter
         }
 
         /// <summary>
-        /// Reads forward to the first line that contains "Version" and consumes everything before
-        /// it. If that line does not match, or no such line exists, the result is 6.80.
+        /// Reads forward to the first line of the form "Version X.YY of" and consumes everything
+        /// before it (other lines with "Version", e.g. the cmd.exe banner, are passed). If no such
+        /// line exists, the result is 6.80.
         /// </summary>
         private Version GetCodeMeterVersion(StreamReader sr)
         {
@@ -135,7 +136,7 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter
                     var vMatch = versionRegex.Match(currLine);
                     if (!vMatch.Success)
                     {
-                        break;
+                        continue;
                     }
                     // Group 2 is the dotted number. For example, "Version 7.10a of ..." gives
                     // 7.10.

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using BravaTia.LicenseManager.Plugin.Common.Exceptions;
 using BravaTia.LicenseManager.Plugin.Config;
 using BravaTia.LicenseManager.Plugin.Execute;
 using BravaTia.LicenseManager.Plugin.Common;

@@ -55,6 +55,10 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter
             info.FilePath = file.DirectoryName;
             info.FileName = file.Name;
             _outputCommands.Commands.Add(info);
+
+            // Status: the network servers list (/k), with "Own Computer:" and "Available network
+            // server:" that AnalyzeNodeStatus reads.
+            _statusCommands.Commands.Add(new LicenseManagerCommandInfo { Arguments = "/k", FilePath = file.DirectoryName, FileName = file.Name });
         }
         /// <summary>
         /// Must agree with CodeMeterCommander.RemoveLicense, which always refuses.

@@ -3,7 +3,6 @@ using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.LicenseManager.Plugin.Common.Enums;
 using BravaTia.LicenseManager.Plugin.Execute;
 using BravaTia.LicenseManager.Plugin.Config.UI;
-using BravaTia.LicenseManager.Plugin.Common.Exceptions;
 using BravaTia.LicenseManager.Plugin.Analyze;
 using BravaTia.Shared.Public;
 

@@ -91,9 +91,9 @@ namespace BravaTia.LicenseManager.Plugin.LUM
                 {
                     StreamReader clusterStatus = _config.FeaturesCommandLines.Commands[0].Execute(PluginLogger.Instance());
                     string hostServers = GetHostNamesFromClusterStatus(clusterStatus);
-                    // Skip(1) copies the list, so the placeholder is filled in per run without
-                    // changing the stored commands.
-                    statusCommands = _config.FeaturesCommandLines.Commands.Skip(1).ToList();
+                    // The commands after the first are copied, so the placeholder is filled in per
+                    // run without changing the stored commands.
+                    statusCommands = _config.FeaturesCommandLines.Commands.Skip(1).Select(c => (LicenseManagerCommand)new LicenseManagerCommandInfo((LicenseManagerCommandInfo)c)).ToList();
                     FixPostCommands(hostServers, statusCommands);
                     selectedHost = _config.BaseServer.LMHosts[0];
                 }

@@ -42,6 +42,7 @@ namespace BravaTia.LicenseManager.Plugin.SlickEdit
                 };
 
                 _outputCommands.Commands.Add(lmCommandInfo);
+                _statusCommands.Commands.Add(lmCommandInfo);
             }
         }
 

@@ -1,9 +1,7 @@
 using System;
 using BravaTia.LicenseManager.Plugin.Analyze;
 using BravaTia.LicenseManager.Plugin.Common;
-using BravaTia.LicenseManager.Plugin.Common.Util;
 using BravaTia.LicenseManager.Plugin.Execute;
-using BravaTia.Shared.Public.Analyze;
 using BravaTia.Shared.Public.Enums;
 using System.Collections.Generic;
 

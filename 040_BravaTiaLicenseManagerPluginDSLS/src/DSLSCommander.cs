@@ -3,15 +3,8 @@ using System.IO;
 using System.Diagnostics;
 using BravaTia.LicenseManager.Plugin.Execute;
 using BravaTia.LicenseManager.Plugin;
-using BravaTia.LicenseManager.Plugin.Common.License;
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.LicenseManager.Plugin.Common.Enums;
-using BravaTia.LicenseManager.Plugin.FNP.FNPCommands;
-using BravaTia.Shared.Public.Execute;
-using BravaTia.Shared.Public.Util;
-using BravaTia.Shared.Public.Util.Network;
-using ProcessHelper = BravaTia.Shared.Public.Util.ProcessHelper;
-using BravaTia.Shared.Public.Models.LicenseServerConfigs;
 using BravaTia.Shared.Public.Enums;
 using BravaTia.Shared.Public;
 

@@ -1,12 +1,8 @@
 using System;
-using BravaTia.Shared.Public.Models.LicenseServerConfigs;
 using BravaTia.LicenseManager.Plugin;
-using BravaTia.LicenseManager.Plugin.FNP;
-using BravaTia.LicenseManager.Plugin.Common.Util;
-using BravaTia.LicenseManager.Plugin.Common.Util.WebApi;
+using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.LicenseManager.Plugin.Config;
 using BravaTia.Shared.Public;
-using BravaTia.Shared.Public.Util;
 
 namespace BravaTia.LicenseManager.Plugin.DSLS
 {
@@ -51,7 +47,8 @@ namespace BravaTia.LicenseManager.Plugin.DSLS
 		{
 			var info = new LicenseManagerCommandInfo
 					   {
-                           FilePath = _config["DSLS_DSLicSrv_path"],
+                           FilePath = System.IO.Path.GetDirectoryName(_config["DSLS_DSLicSrv_path"]),
+                           FileName = System.IO.Path.GetFileName(_config["DSLS_DSLicSrv_path"]),
 						   Arguments = "-admin"
                        };
 			return info;
@@ -61,7 +58,8 @@ namespace BravaTia.LicenseManager.Plugin.DSLS
             
             var info = new LicenseManagerCommandInfo
             {
-                FilePath = _config["DSLS_DSLicSrv_path"],
+                FilePath = System.IO.Path.GetDirectoryName(_config["DSLS_DSLicSrv_path"]),
+                FileName = System.IO.Path.GetFileName(_config["DSLS_DSLicSrv_path"]),
                 Arguments = "-admin"
             };
             return info;

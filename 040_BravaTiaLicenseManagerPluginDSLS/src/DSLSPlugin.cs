@@ -1,16 +1,10 @@
 using System.Windows.Forms;
 using BravaTia.LicenseManager.Plugin.Execute;
 using BravaTia.LicenseManager.Plugin.Config;
-using BravaTia.LicenseManager.Plugin.FNP;
 using BravaTia.LicenseManager.Plugin.Analyze;
 using BravaTia.Shared.Public;
-using BravaTia.Shared.Public.Analyze;
 using BravaTia.LicenseManager.Plugin.Config.UI;
-using ProcessHelper = BravaTia.Shared.Public.Util.ProcessHelper;
 using BravaTia.LicenseManager.Plugin.Common;
-using BravaTia.Shared.Public.Execute;
-using BravaTia.Shared.Public.Util.Network;
-using BravaTia.Shared.Public.Util;
 using BravaTia.LicenseManager.Plugin.Common.Enums;
 
 namespace BravaTia.LicenseManager.Plugin.DSLS
@@ -21,7 +15,7 @@ namespace BravaTia.LicenseManager.Plugin.DSLS
     /// </summary>
     class DSLSPluginInitiator : PluginInitiator
     {
-        protected override UI.LicenseServerTypeConfigControl CreateTypeConfigControlImpl()
+        protected override Config.UI.LicenseServerTypeConfigControl CreateTypeConfigControlImpl()
         {
             return new DSLSTypeConfigControl(_type);
         }

@@ -2,6 +2,7 @@ namespace BravaTia.LicenseManager.Plugin.MathLM
 {
     using BravaTia.LicenseManager.Plugin;
     using BravaTia.LicenseManager.Plugin.Config;
+    using BravaTia.LicenseManager.Plugin.Common;
     using BravaTia.LicenseManager.Plugin.Execute;
     using BravaTia.Shared.Public;
     using BravaTia.Shared.Public.Enums;

@@ -2,6 +2,7 @@ namespace BravaTia.LicenseManager.Plugin.MathLM
 {
     using System;
     using System.IO;
+    using BravaTia.LicenseManager.Plugin.Common;
     using BravaTia.LicenseManager.Plugin.Config;
     using BravaTia.Shared.Public;
 

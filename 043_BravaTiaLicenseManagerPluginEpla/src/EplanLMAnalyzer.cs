@@ -82,7 +82,7 @@ namespace BravaTia.LicenseManager.Plugin.EplanLM
                         foundVaid = true;
                     }
                 }
-                else if (line.Contains("State of used license"))
+                else if (line.Contains("State of used License"))
                 {
                     // The request time comes from the first non-empty line of the report, not from
                     // the marker line.

@@ -355,7 +355,7 @@ namespace BravaTia.LicenseManager.Plugin.EplanLM
         public void FetchExpirationDate(string line, int idx)
         {
             //"Valid until: 16.09.2018
-            var dateStr = line.Substring(idx + _validStr.Length);
+            var dateStr = line.Substring(idx + _validStr.Length).Trim();
             _expDate = GetDateFromStr(dateStr);
         }
     }

@@ -6,6 +6,7 @@ using System;
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.LicenseManager.Plugin;
 using BravaTia.Shared.Public.Enums;
+using BravaTia.LicenseManager.Plugin.Common.Enums;
 using System.Text;
 
 namespace BravaTia.LicenseManager.Plugin.BetaLM

@@ -1,6 +1,5 @@
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.LicenseManager.Plugin.Execute;
-using BravaTia.Shared.Common.Util;
 using BravaTia.Shared.Public;
 using BravaTia.Shared.Public.Enums;
 using System;
@@ -650,9 +649,13 @@ daemon.  Please contact your LAG Administrator for details.
 
             {
                 string headerLine = "";
+                // Output with neither marker (the tool's own error, e.g. no connection) means the
+                // server is down; the last line read is kept as the reason.
+                retval.Header.Status = LicenseManagerStatus.Down;
                 while (!sr.EndOfStream)
                 {
                     string responseLine = sr.ReadLine();
+                    retval.Header.StatusDescription = new OutputState() { Message = responseLine };
 
 
                     if (responseLine.Contains("Not a Master instance of License daemon"))
@@ -668,10 +671,10 @@ daemon.  Please contact your LAG Administrator for details.
                     {
 
                         headerLine = responseLine; // Take the header line of the users section.
-                        // The report carries no request time, so it is cleared, and the status
-                        // stays Unknown even when the header is found.
+                        // The report carries no request time, so it is cleared; the master's
+                        // report means the server is up.
                         retval.Header.RequestTimeUtc = null;
-                        retval.Header.Status = LicenseManagerStatus.Unknown;                        
+                        retval.Header.Status = LicenseManagerStatus.Up;
                         retval.Header.IsFromMaster = true;
                         retval.Header.StatusDescription = new OutputState() { Message = "ok" };
                         break;
@@ -714,12 +717,16 @@ CROSSGROUPDENY#<LICENSE>#<user>@<host>#<date and time>#:NOT AVAILABLE IN THIS PR
                 }
                 string[] lineParts = logaction.Split("|".ToCharArray());
 
-                // Only lines with exactly four "|" parts are read, as denial lines; in/out lines
-                // are not handled here.
+                // Four "|" parts are a denial line, five an in/out line (feature, user@host,
+                // version, out time, in time).
                 if (lineParts.Count() == 4)
                 {
                     //Analyze Denial Log Action
                     analyzeDenyLine(lmServerTimestamp, lineParts, logActions);
+                }
+                else if (lineParts.Count() == 5)
+                {
+                    analyzeInOutLogLine(lmServerTimestamp, lineParts, logActions);
                 }
 
             }

@@ -2,7 +2,7 @@ using BravaTia.LicenseManager.Plugin.Config.UI;
 using BravaTia.Shared.Public;
 
 namespace BravaTia.LicenseManager.Plugin.RLM {
-    public class RLMTypeConfigControl : LicenseServerTypeConfigControl {
+    public partial class RLMTypeConfigControl : LicenseServerTypeConfigControl {
         public RLMTypeConfigControl(LicenseServerType typeConfig) : base(typeConfig) {
             InitializeComponent();
         }

@@ -3,12 +3,10 @@
 using log4net;
 using BravaTia.LicenseManager.Plugin.Analyze;
 using BravaTia.LicenseManager.Plugin.Common;
-using BravaTia.LicenseManager.Plugin.Common.Legacy;
 using BravaTia.LicenseManager.Plugin.Config;
 using BravaTia.LicenseManager.Plugin.Execute;
 using BravaTia.LicenseManager.Plugin.Flexlm.Flexlm;
 using BravaTia.LicenseManager.Plugin.Flexlm.Flexlm.MSC;
-using BravaTia.LicenseManager.Plugin.LicenseFiles;
 using BravaTia.Shared.Public;
 using BravaTia.Shared.Public.Enums;
 using System;
@@ -427,7 +425,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm
                 //Tue Sep  9 07:59:51 2014
                 var formats = new[] { "dd-MMM-yyyy", "d-MMM-yyyy" };
                 DateTime expirationDate = DateTime.ParseExact(tokens[12], formats,
-                    CultureInfo.InvariantCulture);
+                    CultureInfo.InvariantCulture, DateTimeStyles.None);
                 // Adding 23:59:59 makes the borrow valid through the last second of its expiration
                 // day.
                 expirationDate = expirationDate.Add(new TimeSpan(23, 59, 59)); //each license expires at the end of the day provided

@@ -48,7 +48,7 @@ namespace BravaTia.LicenseManager.Plugin.AutodeskCloud
         /// Every assigned user is one seat. The full name doubles as the workstation name since no
         /// host is known.
         /// </summary>
-        public static ILicenseInUse ConvertLicenseAllocation(User user, EntitlementPool entitlementPool)
+        public static ILicenseInUse ConvertLicenseAllocation(JSON.Entities.User user, EntitlementPool entitlementPool)
         {
             ILicenseInUse licUsage = new LicenseUsage();
             try

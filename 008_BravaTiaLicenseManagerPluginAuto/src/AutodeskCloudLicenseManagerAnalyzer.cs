@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using BravaTia.LicenseManager.Plugin.Analyze;
 using BravaTia.LicenseManager.Plugin.Common;
-using BravaTia.LicenseManager.Plugin.Common.Interfaces;
 using BravaTia.LicenseManager.Plugin.Config;
 using BravaTia.LicenseManager.Plugin.Execute;
 using BravaTia.Shared.Public;
+using Enums = BravaTia.Shared.Public.Enums;
 
 namespace BravaTia.LicenseManager.Plugin.AutodeskCloud
 {

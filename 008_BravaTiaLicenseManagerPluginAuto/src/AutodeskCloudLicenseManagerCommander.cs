@@ -5,6 +5,7 @@ using BravaTia.LicenseManager.Plugin.AutodeskCloud.Utils;
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.LicenseManager.Plugin.Execute;
 using BravaTia.Shared.Public;
+using Enums = BravaTia.Shared.Public.Enums;
 using LicenseRemovalResponse = BravaTia.Shared.Public.LicenseRemovalResponse;
 
 namespace BravaTia.LicenseManager.Plugin.AutodeskCloud

@@ -1,6 +1,5 @@
 using System;
 using BravaTia.LicenseManager.Plugin.Common;
-using BravaTia.LicenseManager.Plugin.Common.Interfaces;
 using BravaTia.LicenseManager.Plugin.Config;
 using BravaTia.Shared.Public;
 

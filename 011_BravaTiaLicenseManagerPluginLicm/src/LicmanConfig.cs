@@ -78,8 +78,8 @@ namespace BravaTia.LicenseManager.Plugin.Licman
             FileInfo fi = new FileInfo(_config["licman_appl_path"]);
             commandInfo[0].FileName = fi.Name;
             commandInfo[0].FilePath = fi.DirectoryName;
-            // The argument is a "<" redirect, so it only works if the command runs through a shell
-            // that handles redirection.
+            // The argument names the menu input as "<file"; LicmanCommander writes that file to the
+            // tool's standard input (no shell reads the redirection).
             commandInfo[0].Arguments += string.Format("<" + _optLicenseFullName);
 
             commandInfo[1].FileName = fi.Name;
@@ -109,7 +109,8 @@ namespace BravaTia.LicenseManager.Plugin.Licman
         {
             var codeBase = Assembly.GetExecutingAssembly().CodeBase;
             var last = codeBase.LastIndexOf("/");
-            var pathToPlugin = codeBase.Substring(8, last - 7);
+            // The folder of the plug-in DLL as a local path (file:///C:/x/ on Windows, file:///x/ on Linux).
+            var pathToPlugin = new Uri(codeBase.Substring(0, last + 1)).LocalPath;
             _optLicenseFullName = pathToPlugin + _optLicense_file_name;
             _optUsageFullName = pathToPlugin + _optUsage_file_name; ;
             StreamWriter swUsage = new StreamWriter(_optUsageFullName, false);

@@ -7,8 +7,6 @@ using Microsoft.Win32;
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.LicenseManager.Plugin.Common.Enums;
 using BravaTia.Shared.Public.Enums;
-using BravaTia.LicenseManager.Plugin.Common.Deployment.Entities;
-using BravaTia.LicenseManager.Plugin.Common.Deployment;
 
 namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
 {
@@ -227,7 +225,8 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
             {
                 lineType = FlexLMLineType.StatusDate;
             }
-            else if (outputLine.IndexOf("Cannot connect to license server") > -1)
+            // The "lmgrd is not running:"/"Error getting status:" lines below also hold this text; they are not vendors.
+            else if (outputLine.IndexOf("Cannot connect to license server") > -1 && outputLine.IndexOf("lmgrd is not running:") < 0 && outputLine.IndexOf("Error getting status:") < 0)
             {
                 // A connection error during server mode is left as Other, so it is not recorded as
                 // a vendor.

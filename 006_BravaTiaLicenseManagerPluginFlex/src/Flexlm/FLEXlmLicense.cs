@@ -5,8 +5,6 @@ using BravaTia.LicenseManager.Plugin.Common.Enums;
 using BravaTia.Shared.Public.Enums;
 using FlexLmNS = BravaTia.LicenseManager.Plugin.Flexlm.Flexlm;
 using System.Collections;
-using BravaTia.LicenseManager.Plugin.Common.Deployment;
-using BravaTia.LicenseManager.Plugin.Common.Deployment.Entities;
 
 namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
 {

@@ -2,7 +2,6 @@ using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.LicenseManager.Plugin.Flexlm.Flexlm.MSC;
 using BravaTia.LicenseManager.Plugin.Flexlm.Helpers;
 using BravaTia.Shared.Public.Enums;
-using BravaTia.Shared.Public.Utils;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;

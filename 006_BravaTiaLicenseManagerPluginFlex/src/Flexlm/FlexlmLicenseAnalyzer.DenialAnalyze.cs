@@ -1,7 +1,5 @@
 using System;
 using BravaTia.LicenseManager.Plugin.Common;
-using BravaTia.Common;
-using BravaTia.LicenseManager.Plugin.Common.Extentions;
 
 namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
 {

@@ -10,7 +10,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Helpers
 
         private Dictionary<string, object> dict;
         private HashSet<string> keys;
-        public object Value { get; private set; }
+        public dynamic Value { get; private set; }
 
         private int? _hashCode;
 

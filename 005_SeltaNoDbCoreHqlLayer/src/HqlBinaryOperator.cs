@@ -35,6 +35,8 @@ namespace SeltaNo.DbCore.HqlLayer
             return new HqlBinaryOperator(left, right, EHqlOperator.And);
         }
 
+        public static HqlBinaryOperator operator &(HqlBinaryOperator left, HqlBinaryOperator right) => And(left, right);
+
         public static HqlBinaryOperator Or(IHqlItem left, IHqlItem right)
         {
             return new HqlBinaryOperator(left, right, EHqlOperator.Or);

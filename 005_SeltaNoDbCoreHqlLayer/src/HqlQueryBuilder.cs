@@ -289,7 +289,7 @@ namespace SeltaNo.DbCore.HqlLayer
         throw new ArgumentNullException(nameof(orderBy));
       }
 
-      var directionString = orderBy.Direction == EHqlOrderByDirection.Asc ? "ASC" : "DESC";
+      var directionString = orderBy.Direction == EHqlOrderBy.Asc ? "ASC" : "DESC";
       var result = Format(orderBy.Item, null, directionString);
       this.State.Push(result);
     }

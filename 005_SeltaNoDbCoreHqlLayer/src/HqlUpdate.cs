@@ -121,7 +121,7 @@ namespace SeltaNo.DbCore.HqlLayer
 		{
 			// A null value becomes the null literal instead of a parameter, since a parameter
 			// cannot carry null.
-			var valueItem = value != null ? Hql.Value(value) : Hql.Null;
+			var valueItem = value != null ? (IHqlItem)Hql.Value(value) : Hql.Null;
 			return Set(property, valueItem);
 		}
 

@@ -9,6 +9,8 @@ namespace SeltaNo.DbCore
 		MySql,
 		Oracle,
 		Firebird,
-		SQLite
+		SQLite,
+		Unknown,
+		SqlServer = MSSQL
 	}
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Web.Caching;
-using BravaTia.Server.Session;
 
 
 namespace BravaTia.Server.DAL.Cache

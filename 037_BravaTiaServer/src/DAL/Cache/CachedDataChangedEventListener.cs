@@ -20,7 +20,7 @@ namespace BravaTia.Server.DAL.Cache
         /// One UserHeaderCache per customer name, memoized and shared by all listener instances; it
         /// has no loader, so it only reads and removes entries.
         /// </summary>
-        private static Func<string, UserHeaderCache> UserHeaderCache { get; } = Extensions.ConcurrentMemoize(customerName =>
+        private static Func<string, UserHeaderCache> UserHeaderCache { get; } = Extensions.ConcurrentMemoize((string customerName) =>
             new UserHeaderCache(CustomerMapper.Map[customerName].Cache, null, null));
 
         public CachedDataChangedEventListener(string customerName)

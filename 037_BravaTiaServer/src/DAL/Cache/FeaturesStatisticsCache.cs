@@ -13,7 +13,6 @@ using log4net;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
 using BravaTia.Shared;
-using BravaTia.Shared.HelperClasses;
 using BravaTia.Shared.Public;
 using BravaTia.Shared.Public.Enums;
 using SeltaNo.Shared;

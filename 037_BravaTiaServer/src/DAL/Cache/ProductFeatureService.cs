@@ -8,6 +8,7 @@ using BravaTia.Shared.Public;
 
 namespace BravaTia.Server.DAL.Cache
 {
+    using Enums = BravaTia.Shared.Public.Enums;
     /// <summary>
     /// Caches product features per customer; a feature once loaded stays cached for the life of
     /// this instance, and a null lookup is not cached, so it is retried on the next call.

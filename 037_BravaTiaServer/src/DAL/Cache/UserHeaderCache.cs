@@ -4,7 +4,7 @@ using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Logic;
 using BravaTia.Shared.Public;
-using Tables = SeltaNo.Shared.Tables;
+using Tables = BravaTia.Server.DAL.Tables;
 
 namespace BravaTia.Server.DAL.Cache
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BravaTia.Server.Configuration;
 using BravaTia.Shared.VO.LDAP;
 
 namespace BravaTia.Server.DAL.Domain

@@ -3,7 +3,7 @@ namespace BravaTia.Server.DAL.Domain
     /// <summary>
     /// Entry holding only a name.
     /// </summary>
-    public class ConfigUnreported
+    public partial class ConfigUnreported
     {
         protected int? _id;
         protected string _name;

@@ -5,13 +5,12 @@ namespace BravaTia.Server.DAL.Domain
 	/// <summary>
 	/// A configuration change held until it has been reported, stored per customer database.
 	/// </summary>
-	public class ConfigUnreported
+	public partial class ConfigUnreported
 	{
 		public ConfigUnreported()
 		{
 		}
 
-		public virtual int ID { get; set; }
 		public virtual string ConfigKey { get; set; }
 		public virtual byte[] ConfigValue { get; set; }
 		public virtual DateTime TimeChangedUTC { get; set; }

@@ -1,14 +1,13 @@
 using System;
 
 using BravaTia.Server.Enums;
-using BravaTia.Server.DAL.DatabaseProperties;
 
 namespace BravaTia.Server.DAL.Domain
 {
     /// <summary>
     /// One administrator console alert; members are virtual so NHibernate can proxy them.
     /// </summary>
-    public class ConsoleAlert
+    public partial class ConsoleAlert
     {
         public ConsoleAlert() 
         {

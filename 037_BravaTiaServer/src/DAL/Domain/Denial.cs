@@ -1,6 +1,7 @@
 using System;
 using BravaTia.Server.Enums;
 using BravaTia.Server.Logic;
+using LicenseUsageLogic = BravaTia.Server.Logic.LicenseUsageLogic;
 using BravaTia.Shared.Public;
 using BravaTia.Shared.Public.Enums;
 using BravaTia.LicenseManager.Plugin.Common;

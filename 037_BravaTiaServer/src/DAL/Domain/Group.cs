@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using log4net;
 using NHibernate;
-using BravaTia.Server.BLL;
-using BravaTia.Server.BLL.LicenseServers;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Resources;
 using BravaTia.Shared.Public;
 
 namespace BravaTia.Server.DAL.Domain

@@ -1,6 +1,5 @@
 using NHibernate;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.ModelUtils;
 using BravaTia.Server.Utils;
 
 namespace BravaTia.Server.DAL.Domain

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using BravaTia.Server.VO.LicenseServerRequest;
+using static BravaTia.Server.VO.LicenseServerRequest;
 using BravaTia.Shared.Public;
 
 namespace BravaTia.Server.DAL.Domain

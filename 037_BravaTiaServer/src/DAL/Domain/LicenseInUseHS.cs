@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BravaTia.Server.DAL.Proxies;
 using BravaTia.Server.Enums;
 using BravaTia.Server.Logic;
+using LicenseUsageLogic = BravaTia.Server.Logic.LicenseUsageLogic;
 using BravaTia.Server.Properties;
 using BravaTia.Shared.Public;
 using NHibernate;

@@ -1,4 +1,3 @@
-using BravaTia.AdminConsole;
 using BravaTia.Shared.Enums;
 
 namespace BravaTia.Server.DAL.Domain

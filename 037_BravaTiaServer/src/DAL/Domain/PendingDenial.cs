@@ -1,7 +1,6 @@
 using System;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Shared;
-using BravaTia.Server.Configuration;
 using NHibernate;
 
 namespace BravaTia.Server.DAL.Domain

@@ -11,7 +11,6 @@ using NHibernate.Criterion;
 
 using BravaTia.LicenseManager;
 using BravaTia.Server.DAL.ACL.Domain;
-using BravaTia.Server.DAL.Options;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.DAL.Repositories.LDAP;
 using BravaTia.Server.Enums;

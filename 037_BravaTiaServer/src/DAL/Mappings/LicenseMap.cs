@@ -4,7 +4,6 @@ using BravaTia.Shared.Public.Enums;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.Properties;
 using BravaTia.Server.VO;
-using BravaTia.Server.WebService;
 
 namespace BravaTia.Server.DAL.Mappings
 {

@@ -2,7 +2,6 @@ using FluentNHibernate.Mapping;
 using BravaTia.LicenseManager.Plugin.Common.Enums;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.Properties;
-using BravaTia.Server.WebService;
 
 namespace BravaTia.Server.DAL.Mappings
 {

@@ -4,7 +4,6 @@ using NHibernate;
 using NHibernate.Criterion;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.Logic;
-using BravaTia.Server.Logic.Common;
 
 namespace BravaTia.Server.DAL.Repositories
 {

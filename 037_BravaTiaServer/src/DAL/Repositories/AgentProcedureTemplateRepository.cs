@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using log4net;
 using NHibernate.Criterion;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.Logic.Common;
 
 namespace BravaTia.Server.DAL.Repositories
 {

@@ -112,8 +112,8 @@ namespace BravaTia.Server.DAL.Repositories
         // easier and faster to update the fields directly and not perform a "load from db->edit->update" iterations for each process
         public void UpdateIdleTimes(int id, double idleTime, DateTime? idleStartTimeUTC, DateTime? lastHeartbeatUTC)
         {
-            var agentProcess = SeltaNo.DbCore.HqlLayer.Hql.Table<AgentProcess>();
-            var hqlUpdate = SeltaNo.DbCore.HqlLayer.Hql.Update(agentProcess, SeltaNo.DbCore.HqlLayer.Hql.Equal(agentProcess.Column(item => item.ID), (int?)id)).Set(item => item.IdleTime, idleTime).Set(item => item.IdleStartTimeUTC, idleStartTimeUTC).Set(item => item.LastHeartbeatUTC, lastHeartbeatUTC);
+            var agentProcess = global::SeltaNo.DbCore.HqlLayer.Hql.Table<AgentProcess>();
+            var hqlUpdate = global::SeltaNo.DbCore.HqlLayer.Hql.Update(agentProcess, global::SeltaNo.DbCore.HqlLayer.Hql.Equal(agentProcess.Column(item => item.ID), (int?)id)).Set(item => item.IdleTime, idleTime).Set(item => item.IdleStartTimeUTC, idleStartTimeUTC).Set(item => item.LastHeartbeatUTC, lastHeartbeatUTC);
 
             // Perform update
             PerformOperation(session => session.ExecuteUpdate(hqlUpdate));

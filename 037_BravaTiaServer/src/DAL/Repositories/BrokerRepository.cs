@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using NHibernate;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.Core.Log;
 using System.Collections.Generic;
 using NHibernate.Criterion;
 using BravaTia.Server.Enums;

@@ -34,7 +34,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// process. Writes to the same host are serialized, while writes to different hosts can run
         /// in parallel.
         /// </summary>
-        public static SeltaNo.Shared.NamedLocker Locker { get; } = new SeltaNo.Shared.NamedLocker(false);
+        public static global::SeltaNo.Shared.NamedLocker Locker { get; } = new global::SeltaNo.Shared.NamedLocker(false);
         public ComputerRepository(string custName)
             : this(custName, null)
         { }

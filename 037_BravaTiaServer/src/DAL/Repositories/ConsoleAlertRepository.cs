@@ -6,7 +6,6 @@ using NHibernate.Criterion;
 
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.Enums;
-using BravaTia.Server.DAL.DatabaseProperties;
 
 namespace BravaTia.Server.DAL.Repositories
 {
@@ -314,14 +313,14 @@ namespace BravaTia.Server.DAL.Repositories
 				}
 
                 //only return alerts that do not belong to a Disabled Server or are not facades
-                result.Where(() => alertAlias.ParentServer == null || !(serverAlias.Enabled == BravaTia.Server.DAL.DatabaseProperties.LicenseServerProperties.EnabledDeprecated));
+                result.Where(() => alertAlias.ParentServer == null || !(serverAlias.Enabled == (char)SwitchState.DELETED));
 
                 result.Where(() => alertAlias.Severity != AlertSeverity.System.ToString());
 
                 if (deniedServersIds != null && deniedServersIds.Count > 0)
                 {
                     // An empty list adds no filter; a null parent server always passes.
-                    result.Where(() => alertAlias.ParentServer == null || !(deniedServersIds.IsIn(serverAlias.ID)));
+                    result.Where(() => alertAlias.ParentServer == null || !(serverAlias.ID.IsIn(deniedServersIds)));
                 }
 
                 if (!includeSystemLoginMessages)

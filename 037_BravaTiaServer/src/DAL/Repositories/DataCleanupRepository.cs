@@ -1,11 +1,11 @@
 using log4net;
 using NHibernate;
+using NHibernate.Criterion;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.DAL.Enums;
 using BravaTia.Server.DAL.Repositories.LDAP;
 using BravaTia.Server.Enums;
 using BravaTia.Server.Logic;
-using BravaTia.Server.Shared.AppConfig;
+using SeltaNo.Shared.AppConfig;
 using BravaTia.Shared.Enums;
 using System;
 using System.Collections;

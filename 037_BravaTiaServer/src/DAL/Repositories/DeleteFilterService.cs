@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace BravaTia.Server.DAL.Repositories
 {
-    using DbCore = SeltaNo.DbCore;
+    using DbCore = global::SeltaNo.DbCore;
 
     /// <summary>
     /// Builds rows for the TMP_NO_DELETE table, where each row pairs a process name with a record

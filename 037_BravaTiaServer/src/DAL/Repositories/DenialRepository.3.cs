@@ -9,7 +9,6 @@ using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.Enums;
 using BravaTia.Server.VO;
 using BravaTia.Shared.Public.Enums;
-using SeltaNo.DAL;
 using SeltaNo.DbCore;
 using SeltaNo.Shared;
 using LicenseServer = BravaTia.Server.DAL.Domain.LicenseServer;

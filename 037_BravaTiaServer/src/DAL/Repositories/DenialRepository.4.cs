@@ -9,13 +9,10 @@ using NHibernate.Cfg;
 using NHibernate.Criterion;
 using NHibernate.Linq;
 using BravaTia.Server.DAL.Domain;
-using NCrontab;
-using BravaTia.Common;
 using BravaTia.Server.VO;
 using System.Linq.Expressions;
 using System.Web.UI.WebControls;
 using BravaTia.Server;
-using BravaTia.Server.VO.UI;
 
 namespace BravaTia.Server.DAL.Repositories
 {

@@ -5,18 +5,12 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.Diagnostic;
-using BravaTia.Server.Shared;
-using BravaTia.Server.Utility.Licensing;
 using BravaTia.Server.VO;
 using System.Data;
 using BravaTia.Shared.Public.Enums;
 using NHibernate;
 using NHibernate.Linq;
-using SeltaNo.DAL.DAO;
 using SeltaNo.DbCore.HqlLayer;
-using SeltaNo.Properties;
-using SeltaNo.Rest.HqlLayerEx;
 using SeltaNo.Shared;
 
 namespace BravaTia.Server.DAL.Repositories

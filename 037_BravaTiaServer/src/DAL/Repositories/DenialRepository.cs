@@ -598,7 +598,7 @@ namespace BravaTia.Server.DAL.Repositories
             IList<Denial> iRes = null;
 
             // A read-only session fits here because the query only reads rows.
-            using (ISession session = SessionProducer.Instance.OpenSession(_customerName,isReadOnlySession:true))
+            using (ISession session = SessionProducer.Instance.OpenSession(_customerName,readOnly:true))
             {
                 using (ITransaction trans = session.BeginTransaction())
                 {

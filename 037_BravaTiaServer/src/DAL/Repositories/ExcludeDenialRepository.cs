@@ -25,6 +25,16 @@ namespace BravaTia.Server.DAL.Repositories
             return res;
         }
 
+        public IList<ExcludeDenial> GetFromEnabledServers()
+        {
+            using (var session = SessionProducer.Instance.OpenSession(CustomerName))
+            {
+                return session.CreateQuery("select ed from ExcludeDenial ed, LicenseServer ls where ls.ID = ed.LicenseServerID and ls.Enabled = :on")
+                    .SetParameter("on", (char)SwitchState.ON)
+                    .List<ExcludeDenial>();
+            }
+        }
+
         /// <summary>
         /// Replaces the whole rule set in one transaction: every existing row is deleted, then the
         /// given list is saved. The flush makes the delete reach the database before the inserts. A

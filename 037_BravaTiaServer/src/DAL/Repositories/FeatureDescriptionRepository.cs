@@ -144,7 +144,7 @@ namespace BravaTia.Server.DAL.Repositories
 
         internal void Add(BravaTia.Server.DAL.Domain.FeatureDescription featureDes)
         {
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (System.Data.Common.DbConnection)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
             {
                 using (NHibernate.ITransaction transaction = session.BeginTransaction())
                 {
@@ -166,7 +166,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// </summary>
         internal void Update(BravaTia.Server.DAL.Domain.FeatureDescription featToUpdate)
         {
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (System.Data.Common.DbConnection)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
                 this.Update(session, featToUpdate);
         }
 
@@ -177,7 +177,7 @@ namespace BravaTia.Server.DAL.Repositories
 
         public void Remove(BravaTia.Server.DAL.Domain.FeatureDescription feature)
         {
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (System.Data.Common.DbConnection)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
             {
                 using (NHibernate.ITransaction transaction = session.BeginTransaction())
                 {
@@ -190,7 +190,7 @@ namespace BravaTia.Server.DAL.Repositories
         public BravaTia.Server.DAL.Domain.FeatureDescription GetByID(int featID)
         {
             BravaTia.Server.DAL.Domain.FeatureDescription featureDescription = (BravaTia.Server.DAL.Domain.FeatureDescription)null;
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (System.Data.Common.DbConnection)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
                 featureDescription = session.Get<BravaTia.Server.DAL.Domain.FeatureDescription>((object)featID);
             return featureDescription;
         }
@@ -201,7 +201,7 @@ namespace BravaTia.Server.DAL.Repositories
         public bool PackageHasChildren(int featDescID)
         {
             long num = 0;
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (System.Data.Common.DbConnection)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
             {
                 IQuery query = session.CreateQuery("select count(Package) from FeatureDescription where Package = :featPackageNum");
                 query.SetInt32("featPackageNum", featDescID);
@@ -213,7 +213,7 @@ namespace BravaTia.Server.DAL.Repositories
         public IList<BravaTia.Server.DAL.Domain.FeatureDescription> GetPackagesList()
         {
             IList<BravaTia.Server.DAL.Domain.FeatureDescription> featureDescriptionList = (IList<BravaTia.Server.DAL.Domain.FeatureDescription>)null;
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (System.Data.Common.DbConnection)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
                 featureDescriptionList = session.CreateQuery("from FeatureDescription where IsPackage = 1").List<BravaTia.Server.DAL.Domain.FeatureDescription>();
             return featureDescriptionList;
         }
@@ -221,7 +221,7 @@ namespace BravaTia.Server.DAL.Repositories
         public IList<BravaTia.Server.DAL.Domain.FeatureDescription> GetFeaturesPerPackage(int packageID)
         {
             IList<BravaTia.Server.DAL.Domain.FeatureDescription> featureDescriptionList = (IList<BravaTia.Server.DAL.Domain.FeatureDescription>)null;
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (System.Data.Common.DbConnection)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
             {
                 IQuery query = session.CreateQuery("from FeatureDescription where Package.ID = :packID");
                 query.SetInt32("packID", packageID);
@@ -240,7 +240,7 @@ namespace BravaTia.Server.DAL.Repositories
             errorMessage = (string)null;
             try
             {
-                using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (System.Data.Common.DbConnection)null))
+                using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
                 {
                     using (ITransaction transaction = session.BeginTransaction())
                     {
@@ -344,7 +344,7 @@ namespace BravaTia.Server.DAL.Repositories
             {
                 // No transaction is opened, so each bulk update takes effect on its own. Errors
                 // are logged and not rethrown, so callers cannot tell that the update failed.
-                using (session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (System.Data.Common.DbConnection)null))
+                using (session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
                 {
                     // All current members are unlinked first, so the package ends up holding
                     // exactly the IDs in featToPackageList.
@@ -379,7 +379,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// </summary>
         public void UpdateFeaturesPackages(List<FeaturesPackagesRequest> request)
         {
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (System.Data.Common.DbConnection)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
             {
                 using (ITransaction transaction = session.BeginTransaction())
                 {
@@ -445,7 +445,7 @@ namespace BravaTia.Server.DAL.Repositories
             PagingData pagingData)
         {
             IList<BravaTia.Server.DAL.Domain.FeatureDescription> featureDescriptionList = (IList<BravaTia.Server.DAL.Domain.FeatureDescription>)null;
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (System.Data.Common.DbConnection)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
             {
                 IQueryOver<BravaTia.Server.DAL.Domain.FeatureDescription, BravaTia.Server.DAL.Domain.FeatureDescription> query = this.BuildFeatureDescriptionsQuery(session, pagingData);
                 // BuildFeatureDescriptionsQuery reads pagingData.Search before this null check, so
@@ -609,7 +609,7 @@ namespace BravaTia.Server.DAL.Repositories
         internal long GetTotalFeatureDescriptions(PagingData pagingData)
         {
             long num = 0;
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (System.Data.Common.DbConnection)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
                 num = this.BuildFeatureDescriptionsQuery(session, pagingData).RowCountInt64();
             return num;
         }
@@ -635,7 +635,7 @@ namespace BravaTia.Server.DAL.Repositories
                 try
                 {
                     BravaTia.Server.DAL.Domain.FeatureDescription descriptionForFeature = this.CreateDescriptionForFeature(license, description);
-                    using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (System.Data.Common.DbConnection)null))
+                    using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
                     {
                         using (ITransaction transaction = session.BeginTransaction())
                         {

@@ -23,7 +23,7 @@ using FetchMode = NHibernate.FetchMode;
 
 namespace BravaTia.Server.DAL.Repositories
 {
-	public class GroupRepository
+	public class GroupRepository : IGroupRepository
 	{
 		private const int MAX_GROUPS_IN_GROUPS_FILTER = 100;
 		public const string BRAVATIA_EVERYONE_GROUP_NAME = "BravaTia_Everyone";
@@ -718,7 +718,7 @@ namespace BravaTia.Server.DAL.Repositories
 							int bravaTiaEveryoneGroupID = BravaTiaEveryoneGroup.ID.Value;
 
 							// Delete from the groups relationship table
-							const string deleteRelationshipGroupsSQL = "Delete FROM " + Tables.JALDEREN_GROUPS_RELATIONS + " " +
+							string deleteRelationshipGroupsSQL = "Delete FROM " + Tables.JALDEREN_GROUPS_RELATIONS + " " +
 								"Where PARENT_ID IN (:groups) " +
 								"OR CHILD_ID IN (:groups) ";
 							var T = session.CreateSQLQuery(deleteRelationshipGroupsSQL);
@@ -1095,7 +1095,7 @@ namespace BravaTia.Server.DAL.Repositories
 		{
 			var CmdDeleteGroup = session.CreateSQLQuery("delete from " + Tables.ACL_ENTITIES_TO_RESOURCES + " where ENTITY_ID = :id and ENTITY_TYPE = :entity_type_group");
 			CmdDeleteGroup.SetInt32("id", groupID);
-			CmdDeleteGroup.SetInt32("entity_type_group", (int)AccessManagementEntityTypes.Group);
+			CmdDeleteGroup.SetInt32("entity_type_group", (int)ACLEntityType.GROUP);
 			CmdDeleteGroup.ExecuteUpdate();
 		}
 

@@ -3,8 +3,6 @@ using log4net;
 using NHibernate;
 using NHibernate.Transform;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.ModelUtils;
-using BravaTia.Server.Session;
 
 namespace BravaTia.Server.DAL.Repositories
 {

@@ -2,7 +2,6 @@ using NHibernate;
 using NHibernate.Linq;
 using NHibernate.Transform;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.DAL.DbCore;
 using BravaTia.Server.Enums;
 using BravaTia.Server.Logic;
 using System;

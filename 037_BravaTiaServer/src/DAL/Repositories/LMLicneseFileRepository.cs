@@ -90,7 +90,7 @@ namespace BravaTia.Server.DAL.Repositories
                 licFiles = session
                     .QueryOver<LMLicenseFile>()
                     .Where(lf => lf.ParentServer == server)
-                    .AndRestrictionOn(lf => lf.ObsoletionDate).IsNull()
+                    .AndRestrictionOn(lf => lf.ObsoletionDate).IsNull
                     .List();                
             }
             return licFiles;
@@ -176,7 +176,7 @@ namespace BravaTia.Server.DAL.Repositories
                 hasValidLicenseFile = session
                     .QueryOver(() => lmLicFileAlias)
                     .Where(() => lmLicFileAlias.ParentServer == configServer)
-                    .AndRestrictionOn(() => lmLicFileAlias.ObsoletionDate).IsNull()
+                    .AndRestrictionOn(() => lmLicFileAlias.ObsoletionDate).IsNull
                     .RowCount() > 0;
             }
             return hasValidLicenseFile;
@@ -188,7 +188,7 @@ namespace BravaTia.Server.DAL.Repositories
             return session
                 .QueryOver(() => lmLicFileAlias)
                 .Where(() => lmLicFileAlias.ParentServer == configServer)
-                .AndRestrictionOn(() => lmLicFileAlias.ObsoletionDate).IsNull()
+                .AndRestrictionOn(() => lmLicFileAlias.ObsoletionDate).IsNull
                 .List();
         }
 

@@ -6,19 +6,15 @@ using NHibernate.Criterion;
 using NHibernate.Loader.Criteria;
 using NHibernate.Transform;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.Helpers;
 using BravaTia.Server.VO;
-using BravaTia.Shared.Misc;
 using BravaTia.Shared.Public.Enums;
 using System.Text;
 using System.Data;
-using BravaTia.Shared.Extensions;
 using NHibernate;
 using System.Collections;
 using NHibernate.Util;
 using NHibernate.SqlCommand;
 using NHibernate.SqlTypes;
-using BravaTia.Server.Reports;
 
 namespace BravaTia.Server.DAL.Repositories
 {

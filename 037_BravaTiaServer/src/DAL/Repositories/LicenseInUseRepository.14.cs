@@ -5,7 +5,6 @@ using System.Linq.Expressions;
 using NHibernate;
 using BravaTia.Server.DAL.Domain;
 using NHibernate.Criterion;
-using BravaTia.Server.DAL.QueryVOs;
 using NHibernate.Transform;
 using BravaTia.Server.VO;
 using FluentNHibernate.Utils;

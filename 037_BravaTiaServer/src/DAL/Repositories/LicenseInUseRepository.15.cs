@@ -16,9 +16,8 @@ using BravaTia.Server.DAL.Domain.TokenFlex;
 
 namespace BravaTia.Server.DAL.Repositories
 {
-    public class LicenseInUseRepository : RepositoryBase<LicenseInUseHS, int?>
+    public partial class LicenseInUseRepository : RepositoryBase<LicenseInUseHS, int?>
     {
-        private static readonly ILog _logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
         /// <summary>
         /// All five tables are emptied in one transaction and committed only after the last delete,

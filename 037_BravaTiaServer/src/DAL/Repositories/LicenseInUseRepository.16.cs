@@ -1,6 +1,5 @@
 using System;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.Triggers;
 using BravaTia.Shared.Public.Enums;
 using NHibernate;
 using NHibernate.Criterion;
@@ -9,13 +8,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using NHibernate.Transform;
-using BravaTia.Server.DAL.DTO;
 using BravaTia.Server.VO;
 using BravaTia.Server.Logic;
 using BravaTia.Server.DAL.Domain.TokenFlex;
 using log4net;
 using SeltaNo.Shared;
-using SeltaNo.Shared.Managers;
 using BravaTia.Server.Services.DataContracts.NNU;
 
 namespace BravaTia.Server.DAL.Repositories

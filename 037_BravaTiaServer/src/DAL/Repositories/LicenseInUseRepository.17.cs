@@ -33,6 +33,11 @@ namespace BravaTia.Server.DAL.Repositories
             return await sql;
         }
 
+        public Task<LicenseInUseHS> FindSessionsForSuspectedDoubleChargeUser(ISession session, int userID, TFlexFamily family, DateTime sessionTimeUTC, DateTime utcEndOfDay, int minSessionDurationSeconds)
+        {
+            return GetOne(userID, sessionTimeUTC, utcEndOfDay, family, session, minSessionDurationSeconds);
+        }
+
         private enum LicenseActivityRequestType
         {
             Count = 0,

@@ -4,11 +4,8 @@ using Newtonsoft.Json.Linq;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Criterion.Lambda;
-using BravaTia.Common;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.DAL.Enum;
 using BravaTia.Server.Logic;
-using BravaTia.Server.Logic.ServerResponsesCaching;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
 using SeltaNo.Shared;
@@ -329,7 +326,7 @@ namespace BravaTia.Server.DAL.Repositories
                         (from usage in session.Query<LicenseInUseHS>()
                          where usage.EndTime == null
                          && usage.EndTimeCandidate == null
-                         && usage.ParentLicense.ParentServer.Enabled == (int)LmServerStatus.Enabled
+                         && usage.ParentLicense.ParentServer.Enabled == (char)SwitchState.ON
                          join comp in session.Query<Computer>() on usage.Workstation equals comp.Hostname
                          select new OpenSession()
                          {

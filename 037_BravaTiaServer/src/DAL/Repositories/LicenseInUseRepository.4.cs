@@ -4,7 +4,6 @@ using NHibernate.Linq;
 using NHibernate.Transform;
 using BravaTia.Server.DAL.Cache;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.DAL.Repositories.Criterions;
 using BravaTia.Server.VO;
 using System;
 using System.Collections.Generic;

@@ -9,10 +9,7 @@ using BravaTia.Server.VO;
 using BravaTia.Shared.Public;
 using BravaTia.Shared.Public.Enums;
 using SeltaNo;
-using SeltaNo.Properties;
-using SeltaNo.Shared.DBCore;
-using SeltaNo.Shared.Domain;
-using SeltaNo.Shared.LicenseServerPlugin.LMPluginsManager;
+using static SeltaNo.Shared.LicenseServerPlugin.LMPluginsManager;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -104,7 +101,7 @@ namespace BravaTia.Server.DAL.Repositories
             LicenseHS licenseAlias = null;
             LicenseInUseHS licenseInUseAlias = null;
             MonitoredProcFeature monitoredProcFeatureAlias = null;
-            using (ISession session = SessionProducer.Instance.OpenSession(CustomerName, optimized: true))
+            using (ISession session = SessionProducer.Instance.OpenSession(CustomerName, readOnly: true))
             {
                 // proc.featureList
                 QueryOver<MonitoredProcFeature, MonitoredProcFeature> subquery = QueryOver.Of(() => monitoredProcFeatureAlias)
@@ -151,7 +148,7 @@ namespace BravaTia.Server.DAL.Repositories
             LicenseHS licenseAlias = null;
             LicenseInUseHS licenseInUseHSAlias = null;
             MonitoredProcFeature monitoredProcFeatureAlias = null;
-            using (ISession session = SessionProducer.Instance.OpenSession(CustomerName, optimized: true))
+            using (ISession session = SessionProducer.Instance.OpenSession(CustomerName, readOnly: true))
             {
                 // proc.featureList
                 QueryOver<MonitoredProcFeature, MonitoredProcFeature> subquery = QueryOver.Of(() => monitoredProcFeatureAlias)
@@ -200,7 +197,7 @@ namespace BravaTia.Server.DAL.Repositories
         {
             LicenseInUseHS result = null;
 
-            using (ISession session = SessionProducer.Instance.OpenSession(CustomerName, optimized: false))
+            using (ISession session = SessionProducer.Instance.OpenSession(CustomerName, readOnly: false))
             {
                 IList<LicenseInUseHS> listResult = session.QueryOver<LicenseInUseHS>()
                     .Where(l => l.ParentLicense.ID == license.ID)

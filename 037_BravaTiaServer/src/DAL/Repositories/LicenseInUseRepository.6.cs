@@ -4,7 +4,6 @@ using System.Linq;
 using log4net;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Interceptions;
-using BravaTia.Server.DAL.NHibernate;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
 using BravaTia.Shared.Public.Enums;
@@ -12,7 +11,6 @@ using SeltaNo.Shared;
 using System.Text.RegularExpressions;
 using System.Text;
 using NHibernate;
-using BravaTia.Server.DAL.Hql;
 
 namespace BravaTia.Server.DAL.Repositories
 {

@@ -343,7 +343,7 @@ namespace BravaTia.Server.DAL.Repositories
 				// Only records that started more than the configured number of minutes ago are
 				// kept. With the default of -1 the cutoff lies one minute in the future, so in
 				// practice every open record passes.
-				Config config = CustomerMapper.Map[CustomerName].Config;
+				var config = CustomerMapper.Map[CustomerName].Config;
 				int timeInMinutes = config.GetInt("minimum_project_lifetime_in_minutes", -1);
 				var latestTime = DateTime.UtcNow.AddMinutes(-timeInMinutes);
 				query.Where(() => licenseInUseAlias.StartTime < latestTime);

@@ -4,7 +4,7 @@ namespace BravaTia.Server.DAL.Repositories
     using log4net;
     using NHibernate.Criterion;
     using NHibernate.Linq;
-    using SeltaNo.DbCore.HqlLayer;
+    using global::SeltaNo.DbCore.HqlLayer;
     using BravaTia.Server.Logic;
     using BravaTia.Server.Logic.Licensing;
     using System;

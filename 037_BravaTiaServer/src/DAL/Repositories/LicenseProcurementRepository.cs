@@ -124,8 +124,8 @@ namespace BravaTia.Server.DAL.Repositories
                 }
                 else
                 {
-                    qo.AndRestrictionOn(() => licenseProcAlias.ExpirationDate)
-                        .IsNull();
+                    _ = qo.AndRestrictionOn(() => licenseProcAlias.ExpirationDate)
+                        .IsNull;
                 }
 
                 if (issuingDate.HasValue)
@@ -134,8 +134,8 @@ namespace BravaTia.Server.DAL.Repositories
                 }
                 else
                 {
-                    qo.AndRestrictionOn(() => licenseProcAlias.Issued)
-                        .IsNull();
+                    _ = qo.AndRestrictionOn(() => licenseProcAlias.Issued)
+                        .IsNull;
                 }
 
                 if(version != null)
@@ -144,8 +144,8 @@ namespace BravaTia.Server.DAL.Repositories
                 }
                 else
                 {
-                    qo.AndRestrictionOn(() => licenseAlias.Version)
-                        .IsNull();
+                    _ = qo.AndRestrictionOn(() => licenseAlias.Version)
+                        .IsNull;
                 }
 
                 qo.And(() => licenseAlias.LicenseType == licenseType);
@@ -156,8 +156,8 @@ namespace BravaTia.Server.DAL.Repositories
                 }
                 else
                 {
-                    qo.AndRestrictionOn(() => licenseAlias.HostIDs)
-                        .IsNull();
+                    _ = qo.AndRestrictionOn(() => licenseAlias.HostIDs)
+                        .IsNull;
                 }
 
                 if (assetInfo != null)
@@ -166,8 +166,8 @@ namespace BravaTia.Server.DAL.Repositories
                 }
                 else
                 {
-                    qo.AndRestrictionOn(() => licenseProcAlias.AssetInfo)
-                        .IsNull();
+                    _ = qo.AndRestrictionOn(() => licenseProcAlias.AssetInfo)
+                        .IsNull;
                 }
 
                 qo.OrderBy(l => l.DateToUTC).Desc.Take(1);

@@ -21,7 +21,7 @@ namespace BravaTia.Server.DAL.Repositories
             LicenseQuantity quantityAlias = null;
             License licenseAlias = null;
             LicenseServer serverAlias = null;
-            using (var session = SessionProducer.Instance.OpenSession(CustomerName, true, commandTimeout: 120))
+            using (var session = SessionProducer.Instance.OpenSession(CustomerName, true, defaultTimeout: 120))
             {
                 using (session.BeginTransaction())
                 {
@@ -133,7 +133,7 @@ namespace BravaTia.Server.DAL.Repositories
             LicenseServer serverAlias = null;
             // Unlike the list overload, this opens no transaction and does not exclude servers by
             // Enabled.
-            using (var session = SessionProducer.Instance.OpenSession(CustomerName, commandTimeout: 120))
+            using (var session = SessionProducer.Instance.OpenSession(CustomerName, defaultTimeout: 120))
             {
                 try
                 {
@@ -208,7 +208,7 @@ namespace BravaTia.Server.DAL.Repositories
                     retVal = session.QueryOver<License>()
                         .Where(l => l.ParentServer == server)
                         .Where(l => l.DupGroup != null)
-                        .AndRestrictionOn(l => l.DateToUTC).IsNull()
+                        .AndRestrictionOn(l => l.DateToUTC).IsNull
                         .List();
                 }
             }

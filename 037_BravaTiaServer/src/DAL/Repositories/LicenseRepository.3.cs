@@ -34,7 +34,7 @@ namespace BravaTia.Server.DAL.Repositories
                             .SelectList(l=> l.Select(Projections.Distinct(Projections.Property<License>(lic=>lic.ParentServer.ID))))
                             .Where(l => l.Quantity == -99 
                                         && l.ShowInStatistics == 'T')
-                            .AndRestrictionOn(l => l.DateToUTC).IsNull()
+                            .AndRestrictionOn(l => l.DateToUTC).IsNull
                             .List<int>();
             }
             return serverIDs;

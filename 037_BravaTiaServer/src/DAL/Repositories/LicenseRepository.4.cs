@@ -4,11 +4,11 @@ using System.Linq;
 using NHibernate.Criterion;
 using System.ComponentModel;
 using BravaTia.Server.DAL.Domain;
+using License = BravaTia.Server.DAL.Domain.License;
 using System.Data;
 using System.Xml.Serialization;
 using System.Windows.Forms;
 using log4net;
-using BravaTia.Server.DAL.Domain.Helpers;
 using NHibernate;
 using BravaTia.Shared.Public.Enums;
  

@@ -1,7 +1,6 @@
 using NHibernate;
 using NHibernate.Linq;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.Extensions;
 using BravaTia.Server.VO;
 using BravaTia.Shared.Public.Enums;
 using System;
@@ -9,7 +8,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
-using Tables = BravaTia.Server.Model.Tables;
+using Tables = BravaTia.Server.DAL.Tables;
 
 namespace BravaTia.Server.DAL.Repositories
 {
@@ -100,7 +99,7 @@ namespace BravaTia.Server.DAL.Repositories
 
         public void UpdateLicenseWithQuantity(License license, DateTime obsoletionTime)
         {
-            using (var session = SessionProducer.Instance.OpenSession(CustomerName, isStateless: false))
+            using (var session = SessionProducer.Instance.OpenSession(CustomerName, false))
             {
                 using (var tran = session.BeginTransaction())
                 {

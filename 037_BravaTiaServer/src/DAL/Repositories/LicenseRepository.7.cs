@@ -5,6 +5,7 @@ using NHibernate.SqlCommand;
 using NHibernate.Transform;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.VO;
+using BravaTia.Shared.Public.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -166,7 +167,7 @@ namespace BravaTia.Server.DAL.Repositories
             return session.QueryOver<License>().Where(l => l.Vendor == vendor)
                                                                        .And(l => l.Name == featureName)
                                                                        .And(l => l.LicenseType == LicenseTypes.Unmanaged)
-                                                                       .AndRestrictionOn(l => l.DateToUTC).IsNull()
+                                                                       .AndRestrictionOn(l => l.DateToUTC).IsNull
                                                                        .SingleOrDefault();
         }
         
@@ -175,7 +176,7 @@ namespace BravaTia.Server.DAL.Repositories
             // The vendor list is passed as an IN restriction, so a very long list becomes a long
             // SQL parameter list.
             return session.QueryOver<License>().Where(Restrictions.IsIn(Projections.Property<License>(l => l.Vendor), vendors.ToArray()))
-                                               .AndRestrictionOn(l => l.DateToUTC).IsNull()
+                                               .AndRestrictionOn(l => l.DateToUTC).IsNull
                                                .List();
         }
 
@@ -206,7 +207,7 @@ namespace BravaTia.Server.DAL.Repositories
             // Only licences whose JALDERENLicensed value is 48 are returned, and only those still open
             // (no DateToUTC).
             return session.QueryOver<License>().Where(l => l.Vendor == vendor)
-                                               .AndRestrictionOn(l => l.DateToUTC).IsNull()
+                                               .AndRestrictionOn(l => l.DateToUTC).IsNull
                                                .And(l => l.JALDERENLicensed == 48)
                                                .List();
         }
@@ -220,7 +221,7 @@ namespace BravaTia.Server.DAL.Repositories
                 // SingleOrDefault assumes one open main token feature per server: package 0 and
                 // IsTokenBased '1'. No transaction is opened here, unlike the other readers.
                 license = session.QueryOver<License>().Where(l => l.ParentServer == server && l.PackageID == 0 && l.IsTokenBased == '1')
-                                                                                            .AndRestrictionOn(l => l.DateToUTC).IsNull()
+                                                                                            .AndRestrictionOn(l => l.DateToUTC).IsNull
                                                                                             .SingleOrDefault();
             }
             return license;
@@ -229,7 +230,7 @@ namespace BravaTia.Server.DAL.Repositories
         internal IList<License> GetActivePerServer(LicenseServer server, ISession session, bool fetchActiveProcurements = false)
         {
             var query = session.QueryOver<License>().Where(l => l.ParentServer == server)
-                                                    .AndRestrictionOn(l => l.DateToUTC).IsNull();
+                                                    .AndRestrictionOn(l => l.DateToUTC).IsNull;
 
             //to optimize inventory time use fetch and join tables
             if (fetchActiveProcurements)

@@ -12,10 +12,6 @@ using System.Collections;
 using NHibernate.Criterion;
 using log4net;
 using BravaTia.Server.Services.DataContracts;
-using BravaTia.Server.Logic.Features;
-using BravaTia.Server.Logic.CheckInOut;
-using BravaTia.Server.Logic.Cache.Model;
-using BravaTia.Server.Core;
 
 namespace BravaTia.Server.DAL.Repositories
 {

@@ -9,7 +9,6 @@ using NHibernate.SqlCommand;
 using NHibernate.Transform;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.VO;
-using BravaTia.Server.DAL.DbCore;
 using NHibernate.Engine;
 using NHibernate.SqlTypes;
 using NHibernate.Type;

@@ -214,8 +214,8 @@ namespace BravaTia.Server.DAL.Repositories
             IQueryOver<License, License> query = session.QueryOver<License>(() => license);
                 query.Where(() => license.DateToUTC == null)
                     .JoinAlias(() => license.ParentServer, () => licServer)
-                    .Where(() => licServer.Enabled == (int)BravaTia.Server.DAL.Domain.ServerEnable.enabled)
-                    .Where(() => licServer.LmType != SeltaNo.Shared.LicenseServerPlugin.LMPluginsManager.LicenseServerTypeUnmanaged.Type);
+                    .Where(() => licServer.Enabled == (char)SwitchState.ON)
+                    .Where(() => licServer.LmType != global::SeltaNo.Shared.LicenseServerPlugin.LMPluginsManager.LicenseServerTypeUnmanaged.Type);
             return query;
         }
 
@@ -486,12 +486,12 @@ namespace BravaTia.Server.DAL.Repositories
                 if (version != null)
                     query.And(l => l.Version == version);
                 else
-                    query.AndRestrictionOn(l => l.Version).IsNull();
+                    _ = query.AndRestrictionOn(l => l.Version).IsNull;
 
                 if (key != null)
                     query.And(l => l.AdditionalKey == key);
                 else
-                    query.AndRestrictionOn(l => l.AdditionalKey).IsNull();
+                    _ = query.AndRestrictionOn(l => l.AdditionalKey).IsNull;
 
                 // Sorting by DateToUTC descending and taking one row gives the latest closed
                 // license. Null is returned if no license matches.

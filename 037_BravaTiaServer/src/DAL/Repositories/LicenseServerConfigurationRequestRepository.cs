@@ -93,7 +93,7 @@ namespace BravaTia.Server.DAL.Repositories
         {
             IList<LicenseServerConfigurationRequest> serverRequests = new List<LicenseServerConfigurationRequest>();
 
-            using (ISession session = SessionProducer.Instance.OpenSession(_customerName, bReadonly: true))
+            using (ISession session = SessionProducer.Instance.OpenSession(_customerName, readOnly: true))
             using (ITransaction transaction = session.BeginTransaction())
             {
                 serverRequests = session.QueryOver<LicenseServerConfigurationRequest>().List();

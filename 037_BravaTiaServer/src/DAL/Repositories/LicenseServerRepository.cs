@@ -14,7 +14,6 @@ using BravaTia.Server.DAL.ACL.Repositories;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.Enums;
 using BravaTia.Server.Logic;
-using BravaTia.Server.Logic.Core;
 using BravaTia.Server.Logic.Licensing;
 using BravaTia.Server.VO;
 using BravaTia.Server.VO.TokenFlex;

@@ -6,7 +6,6 @@ using NHibernate;
 using System.Collections.Generic;
 using System.Linq;
 using NHibernate.Type;
-using BravaTia.Server.Shared.Consts;
 
 namespace BravaTia.Server.DAL.Repositories
 {

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using log4net;
 using System.Reflection;
 using NHibernate.Type;
-using BravaTia.Server.Shared.Consts;
 using NHibernate.Transform;
 using System.Text;
 

@@ -171,8 +171,8 @@ namespace BravaTia.Server.DAL.Repositories
                     query = session.CreateSQLQuery("DELETE FROM " + Tables.BROKER_LM_COMMANDS + " WHERE HOST_ID IN (SELECT ID FROM " + Tables.JALDEREN_LM_HOSTS + " WHERE SERVER_ID = :serverid) AND VENDOR = :vendor AND COMMAND = :command AND EXECUTION_RESULT = :result");
                     query.SetInt32("serverid", of.ParentServer.ID);
                     query.SetString("vendor", of.Vendor);
-                    query.SetInt32("command", (int)LMCmd.LMCMD_OPTIONS_FILE);
-                    query.SetInt32("result", (int)JALDERENCmdRes.READY_FOR_EXECUTION);
+                    query.SetInt32("command", (int)BrokerCommands.save_option_file);
+                    query.SetInt32("result", (int)BrokerCommandExecutionStatus.NEW);
                     query.ExecuteUpdate();
                 }
 

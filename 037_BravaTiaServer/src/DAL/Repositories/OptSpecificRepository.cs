@@ -2,7 +2,6 @@ using log4net;
 using NHibernate;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Log;
 using System;
 using System.Collections.Generic;
 using System.Linq;

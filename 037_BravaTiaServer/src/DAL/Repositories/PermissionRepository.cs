@@ -7,7 +7,6 @@ using NHibernate.Criterion;
 using BravaTia.Server.VO;
 using BravaTia.Server.Enums;
 using NHibernate.Transform;
-using BravaTia.Server.VO.DataGrid;
 using NHibernate.Type;
 
 namespace BravaTia.Server.DAL.Repositories

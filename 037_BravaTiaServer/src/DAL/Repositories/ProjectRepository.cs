@@ -3,17 +3,14 @@ using System.Linq;
 using System.Collections.Generic;
 using NHibernate;
 using NHibernate.Criterion;
-using SeltaNo.DAL;
 using SeltaNo.Shared;
 using SeltaNo.DbCore.HqlLayer;
-using SeltaNo.DbCore.HqlLayer.QueryCriteria;
 using System.Linq.Expressions;
 using log4net;
 using BravaTia.Server.VO;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Entities;
 using BravaTia.Server.Utils;
 
 namespace BravaTia.Server.DAL.Repositories

@@ -69,7 +69,7 @@ namespace BravaTia.Server.DAL.Repositories
             var where = WorkstationFilter(items, false);
             var select = Hql.Select(
                 items,
-                Hql.Count(),
+                new IHqlItem[] { Hql.Count() },
                 where: where);
 
             // HQL count returns a long, not an int.
@@ -155,7 +155,7 @@ namespace BravaTia.Server.DAL.Repositories
             // The default lifetime check applies, so usages younger than the minimum lifetime are
             // ignored. The result is null when no usage qualifies.
             var where = WorkstationFilter(usages);
-            var select = Hql.Select(usages, Hql.Max(usages.Column(item => item.RecentProjectSelectTime)), where: where);
+            var select = Hql.Select(usages, new IHqlItem[] { Hql.Max(usages.Column(item => item.RecentProjectSelectTime)) }, where: where);
             var result = ExecuteSelect<DateTime?>(select);
 
             Logger.DebugFormatEx(
@@ -212,7 +212,7 @@ namespace BravaTia.Server.DAL.Repositories
             var setProjectUsages = Hql.Table<ProjectUsage>();
             var projects = Hql.Table<Project>();
             var projectId = projects.Column(item => item.ID);
-            var insertColumns = new[]
+            var insertColumns = new HqlColumn<ProjectUsage>[]
             {
                 setProjectUsages.Column(p => p.UsageSession),
                 setProjectUsages.Column(p => p.Project),
@@ -228,7 +228,7 @@ namespace BravaTia.Server.DAL.Repositories
                 // same closeTime used for closing.
                 var selectToInsert = Hql.Select(
                     usages,
-                    new[]
+                    new IHqlItem[]
                     {
                         usages.Alias(),
                         projects.Alias(),
@@ -268,7 +268,7 @@ namespace BravaTia.Server.DAL.Repositories
             // With no project to exclude, only usages that already have a project count.
             // Otherwise, usages on a different project or on no project count.
             var isNotMatchingCheck = excludeProjectId == null
-                ? Hql.IsNotNull(usageProjectId)
+                ? (IHqlItem)Hql.IsNotNull(usageProjectId)
                 : Hql.Or(
                     Hql.NotEqual(usageProjectId, Hql.Value(excludeProjectId)),
                     Hql.IsNull(usageProjectId));

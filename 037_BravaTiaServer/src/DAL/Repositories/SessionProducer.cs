@@ -14,11 +14,12 @@ using BravaTia.Server.DAL.Mappings;
 using BravaTia.Server.Logic;
 using BravaTia.Server.Properties;
 using BravaTia.Server.Utils;
-using static BravaTia_Services;
+using static BravaTia.Server.BravaTia_Services;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
+using Settings = BravaTia.Server.Properties.Settings;
 
 namespace BravaTia.Server.DAL.Repositories
 {

@@ -9,7 +9,6 @@ using NHibernate.Linq;
 using NHibernate.Criterion;
 using BravaTia.Server.DAL.Domain.TokenFlex;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.BLL.Utils;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using SeltaNo.DbCore.HqlLayer;

@@ -21,7 +21,7 @@ using SeltaNo.Shared.LicenseServerPlugin;
 
 namespace BravaTia.Server.DAL.Repositories
 {
-    public class UserRepository
+    public class UserRepository : IUserRepository
     {
         private static readonly ILog _logger = LogManager.GetLogger(typeof(UserRepository));
         public const string BRAVATIA_GENERAL_USER_NAME = "GeneralUser";

@@ -1,5 +1,4 @@
 using NHibernate;
-using BravaTia.Server.Core.Log;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.Logic;
 using System;

@@ -11,7 +11,6 @@ using NHibernate.SqlCommand;
 using BravaTia.Server.VO.ACL;
 using BravaTia.Server.DAL.Repositories;
 using System.Linq;
-using BravaTia.Server.VO.Info;
 
 namespace BravaTia.Server.DAL.ACL.Repositories
 {

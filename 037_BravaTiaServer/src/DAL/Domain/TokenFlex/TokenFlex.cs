@@ -1,5 +1,4 @@
 using System; 
-using BravaTia.Server.Controller;
 using BravaTia.Shared.Public;
 using NHibernate;
 using NHibernate.Criterion;

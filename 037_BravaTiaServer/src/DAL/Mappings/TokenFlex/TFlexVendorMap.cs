@@ -1,6 +1,5 @@
 using FluentNHibernate.Mapping;
 using BravaTia.Server.DAL.Domain.TokenFlex;
-using BravaTia.Shared.Public.VO.FlexTokens;
 
 namespace BravaTia.Server.DAL.Mappings.TokenFlex
 {

@@ -1,7 +1,5 @@
 using NHibernate.Criterion;
-using BravaTia.Server.BLL;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.ServiceContract;
 using SeltaNo.Shared;
 using System;
 using System.Collections.Generic;

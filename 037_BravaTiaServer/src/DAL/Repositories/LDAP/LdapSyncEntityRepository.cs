@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LdapSyncEntity = BravaTia.Server.DAL.Domain.LdapSyncEntity;
+using LdapEntity = BravaTia.Server.DAL.Domain.LdapEntity;
 
 namespace BravaTia.Server.DAL.Repositories.LDAP
 {
@@ -59,7 +60,7 @@ namespace BravaTia.Server.DAL.Repositories.LDAP
 
         internal IList<LdapSyncEntity> GetAll(ConfigLdapSyncDef ldapSyncDef)
         {
-            using(ISession session = SessionProducer.Instance.OpenSession())
+            using(ISession session = SessionProducer.Instance.OpenSession("none"))
             {
                 return GetAll(ldapSyncDef, session);
             }
@@ -113,7 +114,7 @@ namespace BravaTia.Server.DAL.Repositories.LDAP
                 bool shouldCloseSession = false;
                 if(session == null)
                 {
-                    session = SessionProducer.Instance.OpenSession();
+                    session = SessionProducer.Instance.OpenSession("none");
                     shouldCloseSession = true;
                 }
 
@@ -159,7 +160,7 @@ namespace BravaTia.Server.DAL.Repositories.LDAP
         {
             IList<LdapRelation> roots = null;
 
-            using(ISession session = SessionProducer.Instance.OpenSession())
+            using(ISession session = SessionProducer.Instance.OpenSession("none"))
             {
                 ConfigLdapDomain domainAlias = null;
                 ConfigLdapSyncDef syncDefAlias = null;
@@ -355,7 +356,7 @@ namespace BravaTia.Server.DAL.Repositories.LDAP
             LdapSyncEntity ldapSyncEntityAlias = null;
             LdapSyncEntityRepository ldapSyncEntityRepository = new LdapSyncEntityRepository();
 
-            using (ISession session = SessionProducer.Instance.OpenSession())
+            using (ISession session = SessionProducer.Instance.OpenSession("none"))
             using(ITransaction transaction = session.BeginTransaction())
             {
                 // List returns an empty list rather than null, so the commit runs even when
@@ -373,7 +374,7 @@ namespace BravaTia.Server.DAL.Repositories.LDAP
         {
             LdapSyncEntity directorySyncEntity = null;
 
-            using (ISession session = SessionProducer.Instance.OpenSession())
+            using (ISession session = SessionProducer.Instance.OpenSession("none"))
             using(ITransaction transaction = session.BeginTransaction())
             {
                 // Eager fetches load the sync definition, domain, entity and parent entity, so

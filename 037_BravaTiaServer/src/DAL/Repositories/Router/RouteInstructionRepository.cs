@@ -1,4 +1,3 @@
-using Licensing_Shared;
 using NHibernate;
 using BravaTia.Server.DAL.Domain.Router;
 using BravaTia.Server.Logic.Router;

@@ -9,6 +9,7 @@ using BravaTia.Shared.Public.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RouterStatus = BravaTia.Server.DAL.Domain.Router.RouterStatus;
 
 namespace BravaTia.Server.DAL.Repositories.Router
 {

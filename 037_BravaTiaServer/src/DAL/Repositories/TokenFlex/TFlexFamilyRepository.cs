@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using BravaTia.Server.DAL.Domain.TokenFlex.Event;
 
 namespace BravaTia.Server.DAL.Repositories.TokenFlex
 {

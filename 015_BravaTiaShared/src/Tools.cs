@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using log4net;
 using BravaTia.Shared.Enums;
-using BravaTia.Shared.Public.Servers;
 using System.Drawing;
 using System.Security.Principal;
 using System.Diagnostics;
@@ -176,6 +175,14 @@ namespace BravaTia.Shared
             sb.Replace("&gt;", ">");
             sb.Replace("&quot;", @"""");
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// The XML text indented, one element per line (for logging).
+        /// </summary>
+        public static string IndentXML(string xml)
+        {
+            return System.Xml.Linq.XDocument.Parse(xml).ToString();
         }
 
         public static string DoubleQuate(string inText)

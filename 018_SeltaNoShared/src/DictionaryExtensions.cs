@@ -63,6 +63,31 @@ public static class DictionaryExtensions
         return source != null ? new ReadOnlyDictionary<TKey, TValue>(source) : EmptySequence.Dictionary<TKey, TValue>();
     }
 
+    /// <summary>
+    /// Adds every key with the same value; a key already present throws, as Dictionary.Add does.
+    /// </summary>
+    public static void AddRangeOfKeysWithSameValue<TKey, TValue>(
+        this IDictionary<TKey, TValue> source, IEnumerable<TKey> keys, TValue value)
+    {
+        foreach (var key in keys)
+        {
+            source.Add(key, value);
+        }
+    }
+
+    /// <summary>
+    /// True when any of the keys is present.
+    /// </summary>
+    public static bool ContainsKeyRange<TKey, TValue>(this IDictionary<TKey, TValue> source, IEnumerable<TKey> keys)
+    {
+        foreach (var key in keys)
+        {
+            if (source.ContainsKey(key)) return true;
+        }
+
+        return false;
+    }
+
     #endregion
 }
 }

@@ -96,6 +96,10 @@ namespace BravaTia.Shared.VO
             }
         }
 
+        public SlimDateTime(string dtString) : this(dtString, null)
+        {
+        }
+
         public SlimDateTime(string dtString, string timeFormat)
         {
             if (dtString != null)

@@ -236,6 +236,17 @@ namespace BravaTia.Shared.XML {
                 return !string.IsNullOrEmpty(Element.InnerText) ? Element.InnerText : defaultValue;
             }
 
+            public XmlElement AddScript(string script) {
+                if (script == null) throw new ArgumentNullException("script");
+
+                var scriptChild = AddElement("SCRIPT");
+                // A CDATA section keeps the script text as written, without entity escaping.
+                var scriptCdata = Document.CreateCDataSection(script);
+                scriptChild.AppendChild(scriptCdata);
+
+                return scriptChild;
+            }
+
             /// <summary>
             /// The new child is appended after any existing children.
             /// </summary>
@@ -360,17 +371,6 @@ namespace BravaTia.Shared.XML {
                 // A missing or unrecognised type attribute makes Enum.Parse throw
                 // ArgumentException; matching is case-sensitive.
                 get { return (MessageTypes)Enum.Parse(typeof(MessageTypes), Element.GetAttribute(AttributeType)); }
-            }
-
-            public XmlElement AddScript(string script) {
-                if (script == null) throw new ArgumentNullException("script");
-
-                var scriptChild = AddElement("SCRIPT");
-                // A CDATA section keeps the script text as written, without entity escaping.
-                var scriptCdata = Document.CreateCDataSection(script);
-                scriptChild.AppendChild(scriptCdata);
-
-                return scriptChild;
             }
         }
 

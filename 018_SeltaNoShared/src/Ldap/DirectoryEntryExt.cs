@@ -6,6 +6,22 @@ namespace SeltaNo.Shared.Ldap
 {
     public static class DirectoryEntryExt
     {
+        /// <summary>
+        /// Forces the bind by reading NativeObject. Mono has no NativeObject (NotImplementedException);
+        /// there reading the properties binds instead.
+        /// </summary>
+        public static void Bind(this DirectoryEntry directoryEntry)
+        {
+            try
+            {
+                _ = directoryEntry.NativeObject;
+            }
+            catch (System.NotImplementedException)
+            {
+                _ = directoryEntry.Properties.Count;
+            }
+        }
+
         public static string GetRid(this DirectoryEntry directoryEntry)
         {
             var ridAtt = directoryEntry.Properties["objectSid"];

@@ -58,7 +58,7 @@ namespace SeltaNo.Shared.Ldap
                     // DirectoryEntry binds lazily, so reading NativeObject forces the bind.
                     // Without it a wrong path or bad credentials would not throw here and the
                     // check would always return true.
-                    _ = entry.NativeObject;
+                    entry.Bind();
                     return true;
                 }
             }
@@ -115,7 +115,7 @@ namespace SeltaNo.Shared.Ldap
             var directoryEntry = BuildDirectoryEntry(fullPath);
             // Forces the bind now, so an unreachable path throws here rather than later at first
             // use.
-            _ = directoryEntry.NativeObject; //to check if directory entry can be found
+            directoryEntry.Bind(); //to check if directory entry can be found
 
             return directoryEntry;
         }
@@ -133,7 +133,7 @@ namespace SeltaNo.Shared.Ldap
                     path = LdapSyncDefinition.BuildPath(_domain, path);
                     using (var entry = BuildDirectoryEntry(path))
                     {
-                        _ = entry.NativeObject; //to check if directory entry can be found
+                        entry.Bind(); //to check if directory entry can be found
 
                         return new LdapElement
                         {
@@ -196,7 +196,7 @@ namespace SeltaNo.Shared.Ldap
         {
             // A non-zero PageSize turns on paged searching, so results beyond the server's
             // per-query size limit are still returned, 1000 per page.
-            using (var searcher = new DirectorySearcher(GetDirectoryEntry(startNode), filter) { PageSize = 1000, Asynchronous = true })
+            using (var searcher = new DirectorySearcher(GetDirectoryEntry(startNode), filter) { PageSize = 1000 })
                 return searcher.FindAll()
                     .Cast<SearchResult>()
                     .Select(e =>
@@ -453,7 +453,7 @@ namespace SeltaNo.Shared.Ldap
                 var searchScope = isGroup ? SearchScope.Subtree : SearchScope.OneLevel;
                 // Only existence matters, so no properties are loaded and one result per page is
                 // enough.
-                var directorySearch = new DirectorySearcher(directoryEntry, filterExpression, new string[0], searchScope) { Asynchronous = true, PageSize = 1 };
+                var directorySearch = new DirectorySearcher(directoryEntry, filterExpression, new string[0], searchScope) { PageSize = 1 };
 
                 var searchResult = directorySearch.FindOne();
                 return searchResult != null;
@@ -469,7 +469,7 @@ namespace SeltaNo.Shared.Ldap
                     ? LdapFilters.OnlyContainersInGroup(dn)
                     : "(&(!(objectClass=user))(!(objectClass=computer))(!(objectClass=organizationalPerson))(!(objectClass=person))(!(objectClass=inetOrgPerson)))";
                 var searchScope = isGroup ? SearchScope.Subtree : SearchScope.OneLevel;
-                var directorySearch = new DirectorySearcher(directoryEntry, filterExpression, propertiesToLoad, searchScope) { Asynchronous = true, PageSize = 1000 };
+                var directorySearch = new DirectorySearcher(directoryEntry, filterExpression, propertiesToLoad, searchScope) { PageSize = 1000 };
 
 
                 using (var searchResult = directorySearch.FindAll())
@@ -496,7 +496,7 @@ namespace SeltaNo.Shared.Ldap
                 // For groups the filter selects members by rid and dn.
                 var filterExpression = isGroup ? LdapFilters.ChildrenOfGroup(rid, dn) : null;
                 var searchScope = isGroup ? SearchScope.Subtree : SearchScope.OneLevel;
-                var directorySearch = new DirectorySearcher(directoryEntry, filterExpression, null, searchScope) { Asynchronous = true, PageSize = 1000 };
+                var directorySearch = new DirectorySearcher(directoryEntry, filterExpression, new string[0], searchScope) { PageSize = 1000 };
 
                 using (var searchResult = directorySearch.FindAll())
                     return searchResult

@@ -1,6 +1,4 @@
-using BravaTia.LicenseManager.Plugin.Sync;
 using BravaTia.Shared.VO.LDAP;
-using SeltaNo.Shared.Ldap.Linq2Ldap;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -9,9 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using log4net.Util;
-using MoreLinq;
 using BravaTia.Shared.Enums;
-using DictionaryExtensions = BravaTia.LicenseManager.Plugin.Sync.DictionaryExtensions;
 
 namespace SeltaNo.Shared.Ldap
 {

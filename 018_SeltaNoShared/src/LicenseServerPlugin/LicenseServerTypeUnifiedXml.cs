@@ -1,7 +1,6 @@
 using System;
 using log4net;
 using BravaTia.Shared.Public;
-using SeltaNo.Shared.Common.Common.Models;
 
 
 namespace SeltaNo.Shared.LicenseServerPlugin

@@ -8,15 +8,30 @@ namespace BravaTia.Shared.VO.LDAP
     /// </summary>
     public enum LdapSyncUserMembership
     {
-        AllUsers,
+        // Other spellings set before the first member only so that ToString() (Mono) keeps writing the names below.
+        AllLdapUsers = AllUsers,
+        OnlyInGroup = UsersFromSecurityGroup,
+        AllUsersInSubtree = AllUsers,
+        GroupMemberOnly = UsersFromSecurityGroup,
+        ActiveUsersOnly = UsersFromOUs,
+        AllUsers = 0,
         UsersFromOUs,
-        UsersFromSecurityGroup
+        UsersFromSecurityGroup,
+        NotInGroup,
+        UsersAllMembership,
+        UsersDirectMembership,
+
+        // Other spellings (018, 037)
+        All = AllUsers,
     }
 
     public enum LdapObjectsTypeToSync
     {
         Users,
-        Computers
+        Computers,
+        Organizational,
+        UsersOnly = Users,
+        HostsOnly = Computers
     }
 
     /// <summary>
@@ -26,13 +41,32 @@ namespace BravaTia.Shared.VO.LDAP
     [Flags]
     public enum LdapSyncType
     {
+        // Other spellings (026, 018, 037) stand just before their member and all values ascend, so Mono keeps
+        // the declared order and ToString() writes the member's own name.
         Default = 0,
+        NoGroups = NoGroup,
+        NoNesting = NoGroup,
         NoGroup = 2,
+        Flat = FlatFixGroup,
         FlatFixGroup = 4,
+        HierarchicalOU = OuGroup,
+        AtOrganizationUnits = OuGroup,
+        OrganizationalUnit = OuGroup,
         OuGroup = 8,
+        HierarchicalSecurity = SecurityGroup,
+        AtAdGroups = SecurityGroup,
         SecurityGroup = 16,
+        AtBoth = OuGroup | SecurityGroup,
+        HierarchicalDistribution = DistributionGroup,
         DistributionGroup = 32,
+        UserAttribute = AttributeGroup,
+        ByAttribute = AttributeGroup,
         AttributeGroup = 64,
-        CustomSchemaGroup = 128
+        IncludeSchemaCustomObjects = CustomSchemaGroup,
+        All = CustomSchemaGroup,
+        CustomSchemaGroup = 128,
+        AtDomainComponent = 256,
+        SyncBravaTiaUsers = 512,
+        User = 1024
     }
 }

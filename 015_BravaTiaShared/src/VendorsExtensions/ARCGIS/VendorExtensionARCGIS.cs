@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.ComponentModel;
 using Microsoft.Win32;
 using BravaTia.Shared.VO.ArcGis;
 using BravaTia.Shared.Enums;

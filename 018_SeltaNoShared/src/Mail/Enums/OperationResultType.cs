@@ -7,6 +7,8 @@ namespace SeltaNo.Shared.Mail.Enums
     {
         ClientError,
         Unauthorized,
-        ServerError
+        ServerError,
+        ValidationError = ClientError,
+        AuthorizationError = Unauthorized
     }
 }

@@ -4,7 +4,6 @@ using System.Net.Mail;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using SeltaNo.Shared.AppConfig;
-using SeltaNo.Shared.Mail.Exceptions;
 using SeltaNo.Shared.Mail.Models;
 
 namespace SeltaNo.Shared.Mail.Workers

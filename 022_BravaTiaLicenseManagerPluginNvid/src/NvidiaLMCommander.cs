@@ -10,7 +10,6 @@ using BravaTia.LicenseManager.Plugin.Config;
 using BravaTia.LicenseManager.Plugin.Execute;
 using BravaTia.Shared.Public;
 using BravaTia.Shared.Public.Enums;
-using BravaTia.Shared.Public.Exceptions;
 using System.Text;
 using BravaTia.LicenseManager.Plugin.Nvidia.HTMLResponse;
 

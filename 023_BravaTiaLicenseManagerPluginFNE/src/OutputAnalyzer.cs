@@ -7,6 +7,8 @@ using System.Collections.Generic;
 using System.Data.SqlTypes;
 using System.Globalization;
 using System.Linq;
+using Enums = BravaTia.Shared.Public.Enums;
+using Feature = BravaTia.LicenseManager.Plugin.FNE.XML.Feature;
 
 namespace BravaTia.LicenseManager.Plugin.FNE
 {

@@ -1,7 +1,6 @@
 using BravaTia.LicenseManager.Plugin.Analyze;
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.LicenseManager.Plugin.Execute;
-using BravaTia.LicenseManager.Plugin.Proxies;
 using BravaTia.LicenseManager.Plugin.UnifiedXml.UnifiedXml;
 using BravaTia.Shared.Public;
 using BravaTia.Shared.Public.Enums;

@@ -1,6 +1,5 @@
 using BravaTia.LicenseManager.Plugin.Execute;
 using BravaTia.LicenseManager.Plugin.Common;
-using BravaTia.LicenseManager.Plugin.Proxies;
 using BravaTia.Shared.Public;
 using BravaTia.Shared.Public.Enums;
 

@@ -14,10 +14,7 @@ namespace BravaTia.LicenseManager.Plugin.Altium
             return;
         }
 
-        /// <summary>
-        /// Reported as unsupported even though the commander implements RemoveLicense.
-        /// </summary>
-        public override bool SupportsLicenseRemoval => false;
+        public override bool SupportsLicenseRemoval => true;
 
         public override bool SupportInsertNewSessionInCompletion(string vendor)
         {

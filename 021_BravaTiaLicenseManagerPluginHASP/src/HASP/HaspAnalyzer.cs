@@ -14,6 +14,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Feature = BravaTia.LicenseManager.Plugin.HASP.HASP.JSON.Entities.Feature;
 
 namespace BravaTia.LicenseManager.Plugin.HASP.HASP
 {

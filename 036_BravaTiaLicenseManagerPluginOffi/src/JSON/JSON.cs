@@ -423,4 +423,41 @@ namespace BravaTia.LicenseManager.Plugin.Office365Cloud.JSON
             set;
         }
     }
+    /// <summary>
+    /// Users response (Graph /users): only the principal name is read.
+    /// </summary>
+    public class UserJSON
+    {
+        public List<Value> value { get; set; }
+        public class Value
+        {
+            public string userPrincipalName { get; set; }
+        }
+    }
+    /// <summary>
+    /// Subscribed SKUs response (Graph /subscribedSkus): one value per SKU with its units and
+    /// service plans.
+    /// </summary>
+    public class SubscribedSkusJSON
+    {
+        public List<Value> value { get; set; }
+        public class Value
+        {
+            public string skuId { get; set; }
+            public string skuPartNumber { get; set; }
+            public int consumedUnits { get; set; }
+            public PrepaidUnits prepaidUnits { get; set; }
+            public List<ServicePlan> servicePlans { get; set; }
+
+            public class PrepaidUnits
+            {
+                public int enabled { get; set; }
+            }
+            public class ServicePlan
+            {
+                public string servicePlanId { get; set; }
+                public string servicePlanName { get; set; }
+            }
+        }
+    }
 }

@@ -180,9 +180,12 @@ namespace BravaTia.LicenseManager.Plugin.Execute.Tools
                     }
                 }
 
-                HttpWebResponse webResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                byte[] resultBytes = ReadFully(webResponse.GetResponseStream());
-                responseCookies = webResponse.Cookies;
+                byte[] resultBytes;
+                using (HttpWebResponse webResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+                {
+                    resultBytes = ReadFully(webResponse.GetResponseStream());
+                    responseCookies = webResponse.Cookies;
+                }
 
                 // The body is always decoded as UTF-8, whatever charset the response declares.
                 string responseString = System.Text.Encoding.UTF8.GetString(resultBytes, 0, resultBytes.Length);

@@ -6,7 +6,6 @@ using log4net;
 
 using QuadeVex.BravaTia.Server.Data;
 using QuadeVex.BravaTia.Shared;
-using QuadeVex.BravaTia.Shared.Logic;
 using QuadeVex.BravaTia.Server.VO;
 using QuadeVex.BravaTia.Server.Logic;
 using QuadeVex.BravaTia.Server.Utils;
@@ -557,9 +556,8 @@ namespace QuadeVex.BravaTia.Server
                 object otemp = da.SelectScalarParameters(sb.ToString(), parameterNames, parameterValues);
                 if (otemp != null)
                 {
-                    // Direct cast to int; the boxed type of the count depends on the provider, and
-                    // a different one would throw here.
-                    processesCount = (int)otemp;
+                    // COUNT is BIGINT in Firebird 3, so it is converted rather than cast.
+                    processesCount = Convert.ToInt32(otemp);
                 }
 
                 if (processesCount > 0)

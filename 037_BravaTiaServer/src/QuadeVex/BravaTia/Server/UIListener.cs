@@ -1,14 +1,10 @@
 using System;
 using QuadeVex.BravaTia.Server.Data;
 using QuadeVex.BravaTia.Server.VO;
-using QuadeVex.BravaTia.Licensing.Client;
 using QuadeVex.BravaTia.Shared.Enums;
 using log4net;
-using QuadeVex.BravaTia.Licensing.Client.VO;
-using Monitor;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using QuadeVex.BravaTia.Server.Alerts;
 
 namespace QuadeVex.BravaTia.Server
 {

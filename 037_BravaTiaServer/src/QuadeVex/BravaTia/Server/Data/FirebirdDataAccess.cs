@@ -436,7 +436,8 @@ namespace QuadeVex.BravaTia.Server.Data
             builder.Password = "masterkey";
             builder.Dialect = 3;
             builder.Database = dbLocation;
-            builder.ServerType = FbServerType.Embedded;
+            builder.DataSource = "127.0.0.1";
+            builder.ServerType = FbServerType.Default;
 
             return builder.ToString();
         }

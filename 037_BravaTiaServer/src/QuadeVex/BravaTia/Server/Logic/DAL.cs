@@ -6,7 +6,6 @@ using QuadeVex.BravaTia.Server.VO;
 using System.Data;
 using QuadeVex.BravaTia.Shared;
 using QuadeVex.BravaTia.Server.Enums;
-using QuadeVex.BravaTia.Server.WAN_Communication;
 using QuadeVex.BravaTia.Server.Logic;
 
 namespace QuadeVex.BravaTia.Server.Logic
@@ -92,7 +91,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                     {
                         licenseId = (int)processesData.Rows[i]["LICENSE_ID"];
                         quantity = (int)processesData.Rows[i]["QUANTITY"];
-                        inUse = (int)processesData.Rows[i]["IN_USE"];
+                        inUse = Convert.ToInt32(processesData.Rows[i]["IN_USE"]);
                         name = (string)processesData.Rows[i]["NAME"];
                         vendor = (string)processesData.Rows[i]["VENDOR"];
                         lustyName = (string)processesData.Rows[i]["LM_NAME"];
@@ -146,7 +145,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                 object object2record = da.SelectScalarParameters(query.ToString(), param, values);
                 if (object2record != null)
                 {
-                    result = (int)object2record;
+                    result = Convert.ToInt32(object2record);
                 }
 
                 // Take into account those still running
@@ -161,7 +160,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                 object2record = da.SelectScalarParameters(query.ToString(), param2, values2);
                 if (object2record != null)
                 {
-                    result += (int)object2record;
+                    result += Convert.ToInt32(object2record);
                 }
             }
 
@@ -595,7 +594,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                         string vendor = (string)licenceServerStatus.Rows[i]["VENDOR"];
                         string lustyName = (string)licenceServerStatus.Rows[i]["NAME"];
                         int quantity = (int)licenceServerStatus.Rows[i]["QUANTITY"];
-                        int inUse = (int)licenceServerStatus.Rows[i]["USED"];
+                        int inUse = Convert.ToInt32(licenceServerStatus.Rows[i]["USED"]);
 
                         // Convert row to VO
                         ProductData pd = new ProductData(licenseId, String.Empty, server, vendor, lustyName, quantity, inUse);
@@ -667,9 +666,9 @@ namespace QuadeVex.BravaTia.Server.Logic
             // the server's settings.
             query.Append(Convert.ToString(interval / (24 * 60)));
 
-            // The cast assumes that COUNT always returns one int value. It is never null, so no
+            // COUNT always returns one value (a BIGINT in Firebird 3). It is never null, so no
             // null check is made here.
-            int numOfMessages = (int)da.SelectScalar(query.ToString());
+            int numOfMessages = Convert.ToInt32(da.SelectScalar(query.ToString()));
             result = (numOfMessages > 0);
 
             return result;
@@ -957,7 +956,7 @@ namespace QuadeVex.BravaTia.Server.Logic
             object object2record = da.SelectScalarParameters(query, parameters, idsToBeDeleted);
             if (object2record != null)
             {
-                hostNamesCount = (int)object2record;
+                hostNamesCount = Convert.ToInt32(object2record);
             }
 
             // Any count above zero means the host is present. Duplicates still give true.
@@ -989,7 +988,7 @@ namespace QuadeVex.BravaTia.Server.Logic
             object object2record = da.SelectScalarParameters(query, parameters, idsToBeDeleted);
             if (object2record != null)
             {
-                hostNamesCount = (int)object2record;
+                hostNamesCount = Convert.ToInt32(object2record);
             }
 
             result = !(hostNamesCount == 0);
@@ -1007,7 +1006,7 @@ namespace QuadeVex.BravaTia.Server.Logic
             object object2record = da.SelectScalarParameters(query, parameters, idsToBeDeleted);
             if (object2record != null)
             {
-                productNamesCount = (int)object2record;
+                productNamesCount = Convert.ToInt32(object2record);
             }
 
             result = !(productNamesCount == 0);

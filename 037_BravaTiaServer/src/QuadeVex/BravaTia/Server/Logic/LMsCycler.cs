@@ -543,9 +543,9 @@ namespace QuadeVex.BravaTia.Server.Logic
             query.Append("' AND SUCCESSFUL='T' AND (CURRENT_TIMESTAMP-KILL_TIME)*24*60<");
             query.Append(30.ToString());
 
-            // COUNT always returns a single row, so the scalar is never empty; the cast assumes
-            // the provider returns it as an int.
-            int result = (int)da.SelectScalar(query.ToString());
+            // COUNT always returns a single row, so the scalar is never empty; it is a BIGINT in
+            // Firebird 3, so it is converted rather than cast.
+            int result = Convert.ToInt32(da.SelectScalar(query.ToString()));
             hadRecentKill = (result > 0);
 
             return hadRecentKill;

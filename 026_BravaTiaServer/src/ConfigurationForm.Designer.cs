@@ -97,6 +97,8 @@ namespace BravaTia.Server
             // 
             this.imageList1.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("imageList1.ImageStream")));
             this.imageList1.TransparentColor = System.Drawing.Color.Transparent;
+            // The resx images are not in the repository: blank placeholders, one per key below.
+            this.imageList1.Images.AddRange(new System.Drawing.Image[] { new System.Drawing.Bitmap(16, 16), new System.Drawing.Bitmap(16, 16) });
             this.imageList1.Images.SetKeyName(0, "del.gif");
             this.imageList1.Images.SetKeyName(1, "check.gif");
             // 

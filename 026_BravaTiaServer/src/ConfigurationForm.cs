@@ -399,7 +399,7 @@ namespace BravaTia.Server
             _isLiveMonitoringVersion = analyzer.IsLiveMonitoringVersion;
             _masterID = analyzer.MasterID;
            
-            _configServerList = analyzer.GetConfigServerElements();
+            _configServerList = analyzer.GetConfigServerElements(false);
             _configLdapDomainList = analyzer.GetConfigLdapDomainsElements();
 
             _startService = startService;
@@ -1237,7 +1237,7 @@ namespace BravaTia.Server
                                 if (attributeCollection[0].Value == "ConfigList")
                                 {
                                     XmlAnalyzer analyzer = new XmlAnalyzer(xmlNode);
-                                    IList<LicenseServerConfiguration> configServerList = analyzer.GetConfigServerElements();
+                                    IList<LicenseServerConfiguration> configServerList = analyzer.GetConfigServerElements(true);
                                     IList<LdapDomain> configActiveDirectoryList = analyzer.GetConfigLdapDomainsElements();
                                     Dictionary<string, Config> configList = analyzer.GetConfigElements();
                                     IList<ConfigDontSave> configDontSaveList = analyzer.GetConfigDontSaveElements();

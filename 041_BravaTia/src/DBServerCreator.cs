@@ -148,14 +148,14 @@ namespace BravaTia
         {
             AbstConnectionCredentials connCred = new MySqlConnectionCredentials();
             //load mysql DB name 
-            SettingElement sett = _section.Settings.Get("mysql_database");
+            SettingElement sett = _section.Settings.Get("mysql_datasource");
             if (sett != null)
             {
                 ((MySqlConnectionCredentials)connCred).DBName = sett.Value.ValueXml.InnerText.Trim();
             }
 
             //load mysql datasource 
-            sett = _section.Settings.Get("mysql_datasource");
+            sett = _section.Settings.Get("mysql_database");
             if (sett != null)
             {
                 ((MySqlConnectionCredentials)connCred).Server = sett.Value.ValueXml.InnerText.Trim();

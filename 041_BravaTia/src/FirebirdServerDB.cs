@@ -281,7 +281,7 @@ namespace BravaTia
 
                     // SET statements and SET AUTODDL ON are isql client directives and would fail
                     // if sent to the server, so they are skipped.
-                    if (!item.Text.Contains("SET AUTODDL ON") && item.StatementType != SqlStatementType.Set)
+                    if (!item.Text.Contains("SET AUTODDL ON") && !item.StatementType.ToString().StartsWith("Set"))
                     {
 
                         FbCommand command = new FbCommand(item.Text);

@@ -5,9 +5,10 @@ using SeltaNo.Shared;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using Actor = BravaTia;
 
 namespace BravaTia
 {
@@ -38,6 +39,11 @@ namespace BravaTia
         }
 
         #endregion
+
+        public override bool ExecuteScript(string scriptContent)
+        {
+            throw new NotImplementedException();
+        }
 
         /// <summary>
         /// Runs scripts from startIndex in order; each one gets its own transaction covering the

@@ -35,7 +35,7 @@ namespace BravaTia
         {
             // Scripts live under scripts\<dbType> beside the executable, for example
             // scripts\SqlServer.
-            string scriptsPath = Path.Combine(AssemblyDirectory, string.Format("scripts\\{0}", dbType));
+            string scriptsPath = Path.Combine(AssemblyDirectory, "scripts", dbType);
             return scriptsPath;
         }
 
@@ -67,7 +67,9 @@ namespace BravaTia
         public static void OpenLogWindow()
         {
             // Opens the first log4net file appender's file with its default shell handler.
-            Process.Start(GetLogFileLocation());
+            // Mono starts no handler for a file that is no program: the log then stays unopened.
+            try { Process.Start(GetLogFileLocation()); }
+            catch (System.ComponentModel.Win32Exception ex) { _logger.Warn("Could not open the log file", ex); }
         }
 
         public static Version GetSeltaNoVersion(string path)

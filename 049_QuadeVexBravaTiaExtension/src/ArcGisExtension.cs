@@ -58,6 +58,7 @@ namespace QuadeVex.BravaTia.Extension {
         }
 
         public void Shutdown() {
+            ((System.IDisposable)_base).Dispose();
         }
 
         /// <summary>

@@ -1777,6 +1777,8 @@ namespace BravaTia.Shared.Enums
         WorkingHoursMessage = 1454,
         XMLAuditReport = 1455,
         XMLUserDetailsAudit = 1456,
+        // Adds an ACL resource by name (XmlAnalyzer.GetACLResourceName); no UI handler answers it yet.
+        CS_ADD_ACL_RESOURCE = 1457,
 
         // Other spellings of the messages above (same number, so both sides parse them alike).
         Authentication = UserAuthenticationCheckResponse,

@@ -1,9 +1,6 @@
 using log4net;
 using BravaTia.LicenseManager.Plugin.Config;
-using BravaTia.LicenseManager.Plugin.Utilities;
-using BravaTia.Server.Communication;
 using BravaTia.Server.DAL;
-using BravaTia.Server.InterProcessAPI;
 using BravaTia.Server.ProcessOutput;
 using BravaTia.Server.VO;
 using BravaTia.Shared;
@@ -23,7 +20,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using SeltaNo.Shared.LicenseServerPlugin;
-using NorviTro.Controls;
 
 namespace BravaTia.Server.Controls
 {

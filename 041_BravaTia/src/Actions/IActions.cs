@@ -6,6 +6,10 @@ namespace BravaTia.Actions
 {
     public class ActionParams
     {
+        public ActionParams(string connectionString) : this(connectionString, null)
+        {
+        }
+
         public ActionParams(string connectionString, DbConnection connection)
         {
             ConnectionString = connectionString;

@@ -37,6 +37,8 @@ namespace Devart.Data.MySql
         public override void ChangeDatabase(string databaseName) => Inner.ChangeDatabase(databaseName);
         public override void Close() => Inner.Close();
         public override void Open() => MySqlException.Run(() => { Inner.Open(); return 0; });
+        // NHibernate asks every connection it opens to join the ambient System.Transactions transaction (none here).
+        public override void EnlistTransaction(System.Transactions.Transaction transaction) => Inner.EnlistTransaction(transaction);
         public new MySqlTransaction BeginTransaction() => (MySqlTransaction)BeginDbTransaction(IsolationLevel.Unspecified);
         public new MySqlCommand CreateCommand() => new MySqlCommand(null, this);
 
@@ -195,16 +197,23 @@ namespace Devart.Data.MySql
         public string Text { get; }
     }
 
-    /// <summary>Runs a script statement by statement (DELIMITER understood) on an open connection.</summary>
+    /// <summary>
+    /// Runs a script statement by statement (DELIMITER understood, split by MySql.Data's own script parser) on an open
+    /// connection. As in Devart, MySqlStatementExecute fires before each statement runs, so a handler that logs it has
+    /// named the failing statement when Execute throws.
+    /// </summary>
     public class MySqlScript : IDisposable
     {
-        private readonly M.MySqlScript _inner;
+        private static readonly System.Reflection.MethodInfo BreakIntoStatements = typeof(M.MySqlScript).GetMethod(
+            "BreakIntoStatements", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+
+        private readonly string _text;
+        private readonly MySqlConnection _connection;
 
         public MySqlScript(TextReader reader, MySqlConnection connection)
         {
-            _inner = new M.MySqlScript(connection.Inner, reader.ReadToEnd());
-            _inner.StatementExecuted += (sender, e) =>
-                MySqlStatementExecute?.Invoke(this, new MySqlStatementExecuteEventArgs(e.Line, e.Position, e.StatementText));
+            _text = reader.ReadToEnd();
+            _connection = connection;
         }
 
         public event EventHandler<MySqlStatementExecuteEventArgs> MySqlStatementExecute;
@@ -212,7 +221,34 @@ namespace Devart.Data.MySql
         /// <summary>Kept for callers; MySql.Data's script runs with the connection's Default Command Timeout.</summary>
         public int CommandTimeout { get; set; }
 
-        public int Execute() => MySqlException.Run(_inner.Execute);
+        public int Execute()
+        {
+            string mode;
+            using (var command = new MySqlCommand("SELECT @@SESSION.sql_mode", _connection))
+                mode = Convert.ToString(command.ExecuteScalar()).ToUpperInvariant();
+            var statements = (IEnumerable)BreakIntoStatements.Invoke(new M.MySqlScript(_connection.Inner, _text),
+                new object[] { mode.Contains("ANSI_QUOTES"), mode.Contains("NO_BACKSLASH_ESCAPES") });
+            int count = 0, offset = 0;
+            foreach (object statement in statements)
+            {
+                string text = (string)statement.GetType().GetField("text").GetValue(statement);
+                if (string.IsNullOrEmpty(text))
+                    continue;
+                int at = _text.IndexOf(text, offset, StringComparison.Ordinal);
+                if (at >= 0)
+                    offset = at;
+                int lineStart = _text.LastIndexOf('\n', Math.Max(offset - 1, 0)) + 1;
+                int line = 1;
+                for (int i = 0; i < offset; i++)
+                    if (_text[i] == '\n') line++;
+                MySqlStatementExecute?.Invoke(this, new MySqlStatementExecuteEventArgs(line, offset - lineStart + 1, text));
+                // One statement a script (a delimiter that never occurs), which lets it use @variables as before.
+                var single = new M.MySqlScript(_connection.Inner, text) { Delimiter = "\u0001" };
+                MySqlException.Run(single.Execute);
+                count++;
+            }
+            return count;
+        }
 
         public void Dispose() { }
     }

@@ -116,6 +116,8 @@ namespace BravaTia.Server.Controls.LDAP
             // 
             this.imageListDomainTree.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("imageListDomainTree.ImageStream")));
             this.imageListDomainTree.TransparentColor = System.Drawing.Color.Transparent;
+            // The resx images are not in the repository: blank placeholders, one per key below.
+            this.imageListDomainTree.Images.AddRange(new System.Drawing.Image[] { new System.Drawing.Bitmap(16, 16), new System.Drawing.Bitmap(16, 16), new System.Drawing.Bitmap(16, 16) });
             this.imageListDomainTree.Images.SetKeyName(0, "domain.PNG");
             this.imageListDomainTree.Images.SetKeyName(1, "adSync.PNG");
             this.imageListDomainTree.Images.SetKeyName(2, "adRoot.png");

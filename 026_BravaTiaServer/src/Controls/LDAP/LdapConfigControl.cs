@@ -1,4 +1,3 @@
-using BravaTia.Server.Controls.Settings;
 using SeltaNo.Shared;
 using BravaTia.Shared.VO.LDAP;
 using System;

@@ -1,11 +1,8 @@
-using BravaTia.Server.Controls.LDAP._preview;
-using BravaTia.Server.Operations.Token;
 using BravaTia.Shared;
 using BravaTia.Shared.Enums;
 using BravaTia.Shared.VO.LDAP;
 using SeltaNo.Shared;
 using SeltaNo.Shared.Ldap;
-using SeltaNo.Shared.Scheduler;
 using log4net;
 using log4net.Util;
 using System;
@@ -17,8 +14,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using BravaTia.Server.Extensions;
-using BravaTia.Server.Controls.CustomGrid;
 using TreeNode = System.Windows.Forms.TreeNode; //to help resolve build server
 
 namespace BravaTia.Server.Controls.LDAP
@@ -455,7 +450,7 @@ namespace BravaTia.Server.Controls.LDAP
 
         private void ClearSyncTypeFlags(LdapSyncDefinition syncDef)
         {
-            syncDef.SyncType = LdapSyncType.None;
+            syncDef.SyncType = LdapSyncType.Default;
         }
 
         /// <summary>

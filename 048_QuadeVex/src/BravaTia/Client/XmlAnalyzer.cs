@@ -59,15 +59,15 @@ namespace QuadeVex.BravaTia.Client
         }
 
         /// <summary>
-        /// for SHUTDOWN messages, get a ClosedProcess object to be entered to the database
+        /// for Shutting messages, get a ClosedProcess object to be entered to the database
         /// </summary>
         public ClosedProcess GetClosedProcess()
         {
             ClosedProcess cp = null;
 
-            // Only SHUTDOWN messages yield an object; every other type, including UNKNOWN from
+            // Only Shutting messages yield an object; every other type, including UNKNOWN from
             // unparsable XML, returns null, so _xmlDoc is never touched when it is null.
-            if (_typeOfMessage == MessageTypes.SHUTDOWN)
+            if (_typeOfMessage == MessageTypes.Shutting)
             {
                 XmlNodeList messageNodes = _xmlDoc.GetElementsByTagName("MESSAGE");
                 string executablePath = "";

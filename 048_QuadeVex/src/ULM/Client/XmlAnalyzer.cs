@@ -2,6 +2,7 @@ using System;
 
 using System.Xml;
 
+using QuadeVex.ULM.Shared;
 using QuadeVex.ULM.Shared.Enums;
 using QuadeVex.ULM.Client.VO;
 
@@ -107,7 +108,7 @@ namespace QuadeVex.ULM.Client
                 XmlNode closedtimeNode = messageNodes[0].SelectSingleNode("//ULM/MESSAGE/PARAM[@type='closingtime']");
                 if (closedtimeNode != null)
                 {
-                    closedtime = DateTime.Parse(closedtimeNode.InnerText);
+                    closedtime = Tools.Num2Date(Convert.ToDouble(closedtimeNode.InnerText));
                 }
 
                 p = new ClosedProcess(executablePath, documentPath, closedtime, closeReason);

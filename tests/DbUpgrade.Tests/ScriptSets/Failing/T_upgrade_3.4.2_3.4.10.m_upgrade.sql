@@ -1,0 +1,1 @@
+INSERT INTO script_log VALUES ('upgrade 3.4.10');

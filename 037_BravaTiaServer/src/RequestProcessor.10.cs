@@ -15,6 +15,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using User = BravaTia.Server.DAL.Domain.User;
 
 namespace BravaTia.Server
 {

@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 using Group = BravaTia.Server.DAL.Domain.Group;
 using Project = BravaTia.Server.DAL.Domain.Project;
 using User = BravaTia.Server.DAL.Domain.User;
+using SlimLicenseServer = BravaTia.Server.Services.DataContracts.SlimLicenseServer;
 
 namespace BravaTia.Server
 {

@@ -10,41 +10,24 @@ using log4net;
 using NHibernate;
 using NHibernate.Linq;
 using NHibernate.Transform;
-using BravaTia.Licensing.Shared.Models;
-using BravaTia.Server.BL.ProductMaintProvider;
-using BravaTia.Server.BL.Utils;
-using BravaTia.Server.Business;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.DAL.VO;
 using BravaTia.Server.Logic;
 using BravaTia.Server.Logic.Alerts;
-using BravaTia.Server.Logic.Email;
-using BravaTia.Server.Logic.Helpers;
-using BravaTia.Server.Logic.Queries;
-using BravaTia.Server.Logic.Services;
 using BravaTia.Server.Resources;
-using BravaTia.Server.Servers;
 using BravaTia.Server.Services.DataContracts;
-using BravaTia.Server.Services.DataContracts.Wcf;
 using BravaTia.Server.Utils;
-using BravaTia.Licensing.Shared.Utils;
-using BravaTia.Server.Data;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Filters;
-using BravaTia.Server.Logic.User;
-using BravaTia.Server.Migrations;
 using SeltaNo.Shared.Mail.Models;
 using SeltaNo.Shared.Mail.Workers;
 using BravaTia.Shared;
 using BravaTia.Shared.Enums;
-using BravaTia.Shared.ReportDomain;
 
 namespace BravaTia.Server
 {
     public static partial class RequestProcessor
     {
-        private static object GenerateUserAuthenticationErrorResponse(IAnalyzer analyzer, UserHeader user, MessageErrorCodes errorCode, bool showGenericMessage, string authenticationID = null)
+        private static object GenerateUserAuthenticationErrorResponse(IAnalyzer analyzer, UserHeader user, MessageErrorCodes errorCode, bool showGenericMessage = false, string authenticationID = null)
         {
             string message;
             bool sleepIsNeeded;

@@ -9,28 +9,22 @@ using BravaTia.Server.VO;
 using BravaTia.Server.Enums;
 using BravaTia.Shared;
 using BravaTia.Shared.Enums;
-using VersionControlTools;
-using BravaTia.Licensing.Shared;
-using BravaTia.Common;
 using BravaTia.Server.Logic;
 using BravaTia.Server.Utils;
-using BravaTia.VO.Packing;
 using BravaTia.LicenseManager.Plugin;
 using System.IO;
 using BravaTia.Shared.VO;
-using BravaTia.Shared.Enums.Extensions;
 using BravaTia.Shared.Public;
-using BravaTia.LicenseManager.Plugin.VO;
-using static BravaTia.Shared.Public.Enums;
+using BravaTia.Shared.Public.Enums;
 using System.Runtime.Serialization.Json;
 using Newtonsoft.Json;
-using BravaTia.Server.ConfigPortal;
 using NHibernate;
 using System.Net.NetworkInformation;
 using System.Data;
 using SeltaNo.Shared;
 using System.Collections.Concurrent;
 using BravaTia.Server.Services.DataContracts;
+using ServerTools = BravaTia.Server.Utils.ServerTools;
 
 namespace BravaTia.Server
 {

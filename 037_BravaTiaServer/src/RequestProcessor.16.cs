@@ -28,8 +28,6 @@ using BravaTia.Shared.Public;
 
 using SeltaNo.Shared;
 
-using ServerNET;
-using ServerNET.LicenseServer;
 
 namespace BravaTia.Server
 {
@@ -530,7 +528,7 @@ namespace BravaTia.Server
 
                                 // broker is not null on this path, because an unknown host already
                                 // set an error message.
-                                res = XMLBuilder.BuildSuccessMessage(string.Format(Resources.request_received_msg_host_port, req.Action, broker.Hostname, broker.Port));
+                                res = XMLBuilder.BuildSuccessMessage(string.Format(Properties.Resources.request_received_msg_host_port, req.Action, broker.Hostname, broker.Port));
                             }
                             catch (Exception ex)
                             {

@@ -4,30 +4,17 @@ using log4net.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using BravaTia.LicenseManager.MitaRex.Enums;
-using BravaTia.LicenseManager.Service.MitaRex.HashLogs;
-using BravaTia.LicenseManager.Service.MitaRex.RemoteDesktop;
-using BravaTia.LicenseManager.Utils;
-using BravaTia.SaasData;
-using BravaTia.Server.ChartHelpers;
 using BravaTia.Server.DAL.ACL.Domain;
 using BravaTia.Server.DAL.ACL.Repositories;
+using BravaTia.Server.DAL.Cache;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.DAL.SingleSignOn;
-using BravaTia.Server.Dto;
 using BravaTia.Server.Enums;
-using BravaTia.Server.License;
 using BravaTia.Server.Logic;
-using BravaTia.Server.Logic.Alerting;
-using BravaTia.Server.Logic.Email;
 using BravaTia.Server.Logic.Licensing;
-using BravaTia.Server.QueryResults;
-using BravaTia.Server.ResourceProcessor;
 using BravaTia.Server.VO;
 using BravaTia.Shared;
 using BravaTia.Shared.Enums;
-using SeltaNo.Entities;
-using SeltaNo.Pages;
 using SeltaNo.Shared;
 using SeltaNo.Shared.LicenseServerPlugin;
 using System;
@@ -493,7 +480,7 @@ namespace BravaTia.Server
                     else
                     {
                         string username = analyzer.GetUpdateUserDetailsUsername();
-                        existingUser = repository.GetByUserName(username, true, forUpdate: false, session: session, logger: _logger);
+                        existingUser = repository.GetByUserName(username, true, false, session, _logger);
                     }
 
                     if (existingUser != null)
@@ -553,7 +540,7 @@ namespace BravaTia.Server
         }
 
         //added for Remote Desktop Enforcement, maybe there's a better way
-        private static void CheckIfUserGroupsWereChangedHaveRoles(string custName, IList<int> oldGroups, IList<int> newGroups)
+        private static void CheckIfUserGroupsWereChangedHaveRoles(string custName, IList<int> oldGroups, IList<int> newGroups = null)
         {
             oldGroups = oldGroups ?? new List<int>();
             newGroups = newGroups ?? new List<int>();
@@ -599,7 +586,7 @@ namespace BravaTia.Server
                     }
                     else
                     {
-                        repository.Add(group);
+                        repository.Add(group, false, false);
                         retXml = XMLBuilder.BuildSuccessMessage();
                     }
                 }

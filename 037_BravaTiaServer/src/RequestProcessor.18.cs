@@ -7,21 +7,15 @@ using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.VO;
 using NHibernate;
 using BravaTia.Server.Enums;
-using BravaTia.Server.DAL.Criteria.Generic;
-using BravaTia.Server.DAL.Criteria;
 using SeltaNo.DbCore;
 using BravaTia.Server.DAL.ACL.Repositories;
 using BravaTia.Server.DAL.ACL.Domain;
-using BravaTia.Server.DAL.ACL.Enums;
 using BravaTia.Server.DAL.ACL.Repositories;
 using SeltaNo.Shared;
 using BravaTia.Shared.Enums;
-using BravaTia.Server.Scheduler.Tasks;
 using BravaTia.Server.Utils;
 using System.Configuration;
 using BravaTia.Server.Logic;
-using BravaTia.Server.ConfigSecurity;
-using SeltaNo.Core.SingleSignOn.Data;
 
 namespace BravaTia.Server
 {
@@ -393,7 +387,7 @@ namespace BravaTia.Server
                         {
                             if (!groupRepository.GetGroupDescendantIDS(uniqueID).Contains(0))
                             {
-                                if (!groupRepository.Delete(uniqueID, true))
+                                if (!groupRepository.Delete(uniqueID, true, false))
                                 {
                                     respXml = XMLBuilder.BuildErrorMessage("This group cannot be deleted due to registered usage data.");
                                 }

@@ -1,26 +1,21 @@
-using Experts;
 using FluentNHibernate.Conventions.Helpers;
-using Licensing_Shared.Enums;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NHibernate;
 using OnlineLicenseGeneratorConsumer;
+using OnlineLicenseGeneratorConsumer.DataParameters;
 using OnlineLicenseGeneratorConsumer.LicGenApi;
 using OnlineLicenseGeneratorConsumer.RequestController;
 using OnlineLicenseGeneratorConsumer.RequestDataContexts;
 using OnlineLicenseGeneratorConsumer.ResponseDataContexts;
 using BravaTia.LicenseManager.MitaRex.Enums;
-using BravaTia.Server.Analytics;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
 using BravaTia.Server.Logic;
-using BravaTia.Server.Logic.CommandExecution;
-using BravaTia.Server.Logic.ComponentsAdapter;
 using BravaTia.Server.Logic.Licensing;
 using BravaTia.Server.Services.DataContracts;
-using BravaTia.Services.DataContracts;
 using BravaTia.Shared.Enums;
 using SeltaNo.Shared;
 using System;
@@ -30,6 +25,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Web.Script.Serialization;
+using AlertRule = BravaTia.Server.DAL.Domain.AlertRule;
+using AlertRuleCondition = BravaTia.Server.DAL.Domain.AlertRuleCondition;
 
 namespace BravaTia.Server
 {
@@ -364,7 +361,7 @@ namespace BravaTia.Server
                         // because this method has no try/catch.
                         if (templ.Processes != null && templ.Processes.Count > 0)
                         {
-                            response.Error = new Error() { Code = Shared.Enums.MessageErrorCodes.AgentProcedureIsNotEmpty, Message = "Agent procedure is connected to process and can not be deleted" };
+                            response.Error = new Error() { Code = (int)Shared.Enums.MessageErrorCodes.AgentProcedureIsNotEmpty, Message = "Agent procedure is connected to process and can not be deleted" };
                         }
                         else
                         {

@@ -9,25 +9,17 @@ using System.Threading;
 using System.Xml.Linq;
 using log4net;
 using NHibernate;
-using BravaTia.LicenseManager.Data.Types;
-using BravaTia.SealID;
 using BravaTia.Server.DAL.ACL.Domain;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.DAL.Repositories.ACL;
 using BravaTia.Server.DAL.Repositories.LDAP;
 using BravaTia.Server.Enums;
 using BravaTia.Server.Logic;
-using BravaTia.Server.Logic.Configs;
-using BravaTia.Server.Logic.Helpers;
 using BravaTia.Server.Logic.LDAP;
 using BravaTia.Server.Utils;
-using BravaTia.Server_Supervisor;
 using SeltaNo.Shared;
-using SeltaNo.Shared.Helpers.XMLParsing;
 using SeltaNo.Shared.LicenseServerPlugin;
 using BravaTia.Shared;
-using BravaTia.Shared.Consts;
 using BravaTia.Shared.Enums;
 using BravaTia.Shared.Public;
 using Config = BravaTia.Server.DAL.Domain.Config;
@@ -63,7 +55,7 @@ namespace BravaTia.Server {
             if (!useACL || (useACL && hasPermission == ACLPermissionType.Allow))
             {
                 var configService = GetConfigService(analyzer);
-                IList<Config> configs = configService.GetConfigByCategory(ConfigurationCategory.AgentSettings);
+                var configs = configService.GetConfigByCategory(ConfigurationCategory.AgentSettings);
 
             response = XMLBuilder.BuildAgentSettingsMessage(configs);
             }
@@ -287,7 +279,7 @@ namespace BravaTia.Server {
             var configUnreportedRepo = new ConfigUnreportedRepository(analyzer.CustomerName);
             IList<ConfigUnreported> configUnreportedResponseList = configUnreportedRepo.GetAll();
             var monitoredProcessesRepo = new MonitoredProcessRepository(analyzer.CustomerName);
-            IList<MonitoredProcess> configMonitoredProcesses = monitoredProcessesRepo.GetAll(deep: true, includeInstalledOnMachineProcesses: true);
+            IList<MonitoredProcess> configMonitoredProcesses = monitoredProcessesRepo.GetAll(initProxies: true, includeDeleted: false, includeUnmanaged: true);
             return ProcessGetBasicConfig(analyzer, useACL, session, true, configDontSaveResponseList, configUnreportedResponseList, configMonitoredProcesses, false);
         }
 
@@ -295,7 +287,7 @@ namespace BravaTia.Server {
         /// Builds the configuration reply. getAll selects every config; otherwise only the General,
         /// Plugin and Demo categories are included.
         /// </summary>
-        public static string ProcessGetBasicConfig(XmlAnalyzer analyzer, bool useACL, LoginSession aclSession, bool getAll, IList<ConfigDontSave> configDontSaveResponses, IList<ConfigUnreported> configUnreported, IList<MonitoredProcess> configMonitoredProcesses, bool includeUnmanagedServers = true)
+        public static string ProcessGetBasicConfig(XmlAnalyzer analyzer, bool useACL, LoginSession aclSession, bool getAll = false, IList<ConfigDontSave> configDontSaveResponses = null, IList<ConfigUnreported> configUnreported = null, IList<MonitoredProcess> configMonitoredProcesses = null, bool includeUnmanagedServers = true)
         {
             // If there are dependencies between LMs (for example, a service is utilizing some other license), if the InitLicencesManagers
             // will be done before the dependencies are resolved, the LMs will be stuck in dead lock, waiting for dependencies
@@ -370,7 +362,7 @@ namespace BravaTia.Server {
 		                // Servers whose plugin type is not registered are dropped from the reply
 		                // with only a warning, so the client never receives a server it cannot
 		                // render.
-		                if (SeltaNo.Shared.LicenseServerPlugin.LMPluginsManager.LicenseManagersTypes.GetValueOrDefault(item.LicenseManagerType) == null)
+		                if (global::SeltaNo.Shared.LicenseServerPlugin.LMPluginsManager.LicenseManagersTypes.GetValueOrDefault(item.LicenseManagerType) == null)
 		                {
 		            _logger.WarnFormat("The plugin for license server: '{0}' is missing.", item.Description);
 		                }
@@ -680,7 +672,7 @@ namespace BravaTia.Server {
         {
             if (changedConfigItems.Any())
             {
-                foreach (var pluginTypePair in SeltaNo.Shared.LicenseServerPlugin.LMPluginsManager.LicenseManagersTypes)
+                foreach (var pluginTypePair in global::SeltaNo.Shared.LicenseServerPlugin.LMPluginsManager.LicenseManagersTypes)
                 {
                     var pluginType = pluginTypePair.Value as LicenseServerType;
                     if (pluginType == null) continue;
@@ -725,7 +717,7 @@ namespace BravaTia.Server {
             LicenseServerRepository configRepo = new LicenseServerRepository(analyzer.CustomerName);
             // The false argument is passed to the repository unchanged; the returned servers are
             // not filtered by plugin here, unlike the config replies.
-            IList<LicenseServerBase> configs = configRepo.GetConfigServers(false);
+            var configs = configRepo.GetConfigServers(false);
 
             return XMLBuilder.BuildConfiguredServersMessage(configs);
         }

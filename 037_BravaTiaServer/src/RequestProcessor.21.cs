@@ -1,21 +1,16 @@
 using log4net;
 using BravaTia.LicenseManager.Plugin;
-using BravaTia.Server.Core;
 using BravaTia.Server.DAL;
 using BravaTia.Server.DAL.ACL.Domain;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Logic;
-using BravaTia.Server.Logic.Computers.Infastructure;
-using BravaTia.Server.Logic.Utils;
 using BravaTia.Server.VO;
 using BravaTia.Server.VO.ResponseObjects;
 using BravaTia.Shared;
 using BravaTia.Shared.Enums;
-using BravaTia.Shared.Helpers;
 using BravaTia.Shared.VO;
 using SeltaNo.Shared;
-using MitaRex;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -26,7 +21,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using System.Diagnostics;
 using BravaTia.Shared.XML;
-using BravaTia.Server.Logic.Web_Monitoring;
+using Action = System.Action;
 
 namespace BravaTia.Server
 {

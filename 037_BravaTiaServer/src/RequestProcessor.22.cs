@@ -394,7 +394,7 @@ namespace BravaTia.Server
         /// <returns>success message or error message</returns>
         public static string ProcessWriteToServer(XmlAnalyzer analyzer)
         {
-            string returnMessage = XMLBuilder.BuildSuccessMessage(string.Format(Resources.request_received_msg, "Save Option File Back To Server "));
+            string returnMessage = XMLBuilder.BuildSuccessMessage(string.Format(Properties.Resources.request_received_msg, "Save Option File Back To Server "));
 
             try
             {

@@ -15,26 +15,16 @@ using CsvHelper;
 using log4net;
 using NCrontab;
 using Newtonsoft.Json;
-using BravaTia.Common;
-using BravaTia.Common.Attributes;
 using BravaTia.LicenseManager;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.DbCore.Customer;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Reporting;
-using BravaTia.Server.Reporting.Domain;
 using BravaTia.Server.Resources;
 using BravaTia.Server.Services.DataContracts;
-using BravaTia.Server.Shared.Mail;
-using BravaTia.Server.Shared.Utils;
 using BravaTia.Shared;
-using BravaTia.Shared.Biz;
 using BravaTia.Shared.Enums;
-using BravaTia.Shared.Messages;
-using BravaTia.Shared.Mail;
-using BravaTia.Shared.Utils;
 using SeltaNo.Shared.Mail.Workers;
+using SlimLicenseServer = BravaTia.Server.Services.DataContracts.SlimLicenseServer;
 #endregion
 
 

@@ -3,27 +3,17 @@ using CsvHelper.Configuration;
 using CsvHelper.Configuration.Attributes;
 using log4net;
 using NCrontab;
-using BravaTia.LicenesingUtilities;
 using BravaTia.LicenseManager.Plugin;
 using BravaTia.Server;
-using BravaTia.Server.Config;
 using BravaTia.Server.DAL;
-using BravaTia.Server.DAL.DbCore;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.DAL.Domain.Auxiliary;
-using BravaTia.Server.DAL.Licensing;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.MaintenanceJob;
-using BravaTia.Server.Mapping;
-using BravaTia.Server.Reports;
-using BravaTia.Server.Sources.S2E;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
+using BravaTia.Server.Enums;
 using BravaTia.Server.VO.ACL;
 using BravaTia.Shared;
-using BravaTia.Shared.Config;
 using BravaTia.Shared.Enums;
-using BravaTia.Shared.Log;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -32,6 +22,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.ServiceModel;
+using Entity = BravaTia.Server.VO.ACL.Entity;
 
 namespace BravaTia.Server
 {
@@ -319,7 +310,7 @@ namespace BravaTia.Server
                     //Check is all entities(users\roles) exist
                     foreach (var entitie in entities)
                     {
-                        if (entitie.Type == (int)Entity.RoleType.USER)
+                        if (entitie.Type == (int)ACLEntityType.USER)
                         {
                             BravaTia.Server.DAL.Repositories.UserRepository userRepository = new BravaTia.Server.DAL.Repositories.UserRepository(analyzer.CustomerName);
                             //Check if user exsit in db
@@ -391,7 +382,7 @@ namespace BravaTia.Server
                 {
                     bool validate = true;
                     //Check if entity(user) exist in db
-                    if (entity.Type == (int)Entity.RoleType.USER)
+                    if (entity.Type == (int)ACLEntityType.USER)
                     {
                         BravaTia.Server.DAL.Repositories.UserRepository userRepository = new BravaTia.Server.DAL.Repositories.UserRepository(analyzer.CustomerName);
                         if (userRepository.GetById(entity.ID) == null)
@@ -542,7 +533,7 @@ namespace BravaTia.Server
                     if (validate)
                     {
                         //check if the entity type is user
-                        if (entity.Type == (int)Entity.RoleType.USER)
+                        if (entity.Type == (int)ACLEntityType.USER)
                         {
                             BravaTia.Server.DAL.Repositories.UserRepository userRepository = new BravaTia.Server.DAL.Repositories.UserRepository(analyzer.CustomerName);
                             //Check if User(user) exist in DB
@@ -566,7 +557,7 @@ namespace BravaTia.Server
                             }
                         }
                         //check if the entity type is Role
-                        else if (entity.Type == (int)Entity.RoleType.ROLE)
+                        else if (entity.Type == (int)ACLEntityType.ROLE)
                         {
                             DAL.ACL.Repositories.RoleRepository roleRepository = new DAL.ACL.Repositories.RoleRepository(analyzer.CustomerName);
                             //Check if Role(group) exist in db

@@ -10,14 +10,11 @@ using BravaTia.Server.DAL.ACL.Domain;
 using BravaTia.Server.DAL.ACL.Repositories;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.DmnsIntegration;
 using BravaTia.Server.Enums;
 using BravaTia.Server.Logic;
 using BravaTia.Server.Logic.Licensing;
-using BravaTia.Server.Logic.LicenseUsage;
 using BravaTia.Server.Logic.Permissions;
 using BravaTia.Shared;
-using BravaTia.Shared.Public.Logger;
 
 namespace BravaTia.Server
 {

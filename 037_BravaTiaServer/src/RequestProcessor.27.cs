@@ -8,29 +8,22 @@ using BravaTia.Server.DAL.ACL.Repositories;
 using BravaTia.Server.DAL.ACL.Domain;
 using BravaTia.Server.VO;
 using BravaTia.Server.Logic.Licensing;
-using BravaTia.Server.DAL.Interfaces;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.MessageHandling;
 using System.Data;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.Permissions;
 using NHibernate;
 using BravaTia.Shared;
 using NHibernate.Criterion;
 using System.Threading.Tasks;
-using BravaTia.Licensing;
 using System.Xml.Linq;
 using System.Data.OleDb;
-using BravaTia.Licensing.Model;
 using CsvHelper;
 using log4net;
 using BravaTia.Server.Enums;
 using System.Security.Cryptography;
 using FluentNHibernate.Conventions;
-using BravaTia.Server.SaaS;
 using NCrontab;
 using Newtonsoft.Json.Linq;
-using BravaTia.Licensing.Model.Enterprise;
 using SeltaNo.Shared;
 
 namespace BravaTia.Server
@@ -523,7 +516,7 @@ namespace BravaTia.Server
             try
             {
                 var processesRopo = new MonitoredProcessRepository(analyzer.CustomerName);
-                var monitoredProcesses = processesRopo.GetAll();
+                var monitoredProcesses = processesRopo.GetAll(true, false);
 
                 Parallel.ForEach(
                     monitoredProcesses,

@@ -1,14 +1,10 @@
 using CsvHelper;
 using BravaTia.LicenseManager.Plugin;
-using BravaTia.LicenseManager.Plugin.Licensing;
 using BravaTia.Server.DAL.ACL.Domain;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Errors;
 using BravaTia.Server.Logic;
-using BravaTia.Server.NHibernate;
-using BravaTia.Server.Shared;
 using BravaTia.Server.VO;
 using BravaTia.Shared;
 using BravaTia.Shared.Enums;
@@ -75,7 +71,7 @@ namespace BravaTia.Server
                     if (procId != -1)
                     {
                         MonitoredProcessRepository procRepo = new MonitoredProcessRepository(analyzer.CustomerName);
-                        MonitoredProcess proc = procRepo.GetByID(procId, true);
+                        MonitoredProcess proc = procRepo.GetByID(procId, true, false);
                         if (proc != null)
                         {
                             UpdateDeletedProcess(procRepo, proc);
@@ -126,7 +122,7 @@ namespace BravaTia.Server
                 if (procId != -1)
                 {
                     MonitoredProcessRepository procRepo = new MonitoredProcessRepository(analyzer.CustomerName);
-                    MonitoredProcess proc = procRepo.GetByID(procId, true);
+                    MonitoredProcess proc = procRepo.GetByID(procId, true, false);
                     if (proc != null)
                     {
                         response = XMLBuilder.BuildProcessesFeaturesResponse(proc.ProcFeatures);

@@ -62,7 +62,7 @@ namespace BravaTia.Server
             int hostCounter = 1;
             foreach (var server in servers)
             {
-                var vendorsList = license.GetVendorsList(server.Description);
+                var vendorsList = license.GetVendorsList(server.Description, null, true);
                 serversVendors.Add(new LicenseServerVendors { Server = server, VendorsList = vendorsList});
                 if (server.LMHosts != null && server.LMHosts.Count > 0)
                 {

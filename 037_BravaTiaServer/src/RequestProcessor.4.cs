@@ -13,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RouterGroup = BravaTia.Server.Services.DataContracts.Router.RouterGroup;
+using User = BravaTia.Server.DAL.Domain.User;
 
 namespace BravaTia.Server
 {
@@ -260,7 +261,7 @@ namespace BravaTia.Server
                             else
                             {
                                 MonitoredProcessRepository processRepository = new MonitoredProcessRepository(analyzer.CustomerName);
-                                DAL.Domain.MonitoredProcess process = processRepository.GetByName(processRequest.ProcessName);
+                                DAL.Domain.MonitoredProcess process = processRepository.GetByName(processRequest.ProcessName, false);
                                 if (process == null)
                                 {
                                     _logger.ErrorFormat("Failed to process Set Project To Usage Session request: Invalid Process Name: {0}", processRequest.ProcessName);
@@ -287,7 +288,7 @@ namespace BravaTia.Server
                             else
                             {
                                 LicenseRepository licenseRepository = new LicenseRepository(analyzer.CustomerName);
-                                IList<License> licenses = licenseRepository.GetByAttributes(featureRequest.FeatureName);
+                                IList<License> licenses = licenseRepository.GetByAttributes(featureRequest.FeatureName, "AllVersions", null, null, null);
                                 if (licenses == null || licenses.Count == 0)
                                 {
                                     _logger.ErrorFormat("Failed to process Set Project To Usage Session request: Invalid Feature Name: {0}", featureRequest.FeatureName);
@@ -431,7 +432,7 @@ namespace BravaTia.Server
                     }
                     else
                     {
-                        dbRouterGroups = repo.GetByIds(session, request.GroupIDs, includeMachineGroups: true, includeProducts: true);
+                        dbRouterGroups = repo.GetByIds(session, request.GroupIDs, includeRouters: true, includeInstructions: true);
                     }
 
                     // A null result from the repository is passed on as a null list, not an empty

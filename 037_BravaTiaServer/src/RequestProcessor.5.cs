@@ -20,6 +20,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RouterGroup = BravaTia.Server.DAL.Domain.Router.RouterGroup;
+using RouteInstruction = BravaTia.Server.DAL.Domain.Router.RouteInstruction;
+using RouterStatus = BravaTia.Shared.Public.Enums.RouterStatus;
 
 namespace BravaTia.Server
 {

@@ -1,22 +1,15 @@
 using log4net;
 using Newtonsoft.Json;
 using NHibernate;
-using BravaTia.LicenseManager.DAL.Services;
 using BravaTia.LicenseManager.MitaRex;
 using BravaTia.Server.DAL;
-using BravaTia.Server.DAL.Base;
 using BravaTia.Server.DAL.Cache;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Domain.TokenFlex;
-using BravaTia.Server.DAL.Linq;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.DAL.Repositories.Broadcast;
 using BravaTia.Server.DAL.Repositories.TokenFlex;
-using BravaTia.Server.JALDERENToLMAdpterClient.CSClasses.POCOs;
-using BravaTia.Server.Security;
 using BravaTia.Server.Services.DataContracts.TokenFlex;
 using BravaTia.Server.VO;
-using BravaTia.Server.VO.ProductManager;
 using BravaTia.Server.VO.TokenFlex;
 using SeltaNo.Shared;
 using System;
@@ -28,73 +21,27 @@ using BravaTia.Server.Enums;
 using BravaTia.Server.Logic.Export.Csv.Mapping;
 using BravaTia.Server.Logic.Export;
 using BravaTia.Server.Utils;
-using BravaTia.Server.Logic.Licensing.Ext;
 using BravaTia.Shared.Enums;
-using BravaTia.Server.Services.DataContracts.Broadcast;
-using BravaTia.Server.Enum;
-using BravaTia.Server.ObjectLock;
-using BravaTia.Server.Logic.UIObjectServices;
-using BravaTia.Shared.ExtendedPropertyManagement;
-using BravaTia.Server.Logic.UIObjectServices.Parsers;
 using BravaTia.Shared;
 using System.Drawing.Text;
 using BravaTia.Server.Logic.Licensing;
-using BravaTia.Server.Logic.EventLog;
 using Newtonsoft.Json.Linq;
 using BravaTia.Server.Logic.TokenFlex;
-using BravaTia.Server.Logic.Licensing.Rcs;
 using BravaTia.Server.Logic.LDAP;
 using BravaTia.Server.DAL.Repositories.LDAP;
-using BravaTia.Server.Services.DataContracts.LDAP;
-using BravaTia.Server.Utils.Extensions;
-using BravaTia.Server.Logic.LicenseGenerator;
-using DbCore.Linq.Extensions;
-using BravaTia.Server.DAL.Repositories.WebAdmin;
-using BravaTia.Server.DAL.Domain.WebAdmin;
-using BravaTia.Server.Shared;
-using BravaTia.Server.NamedUsers;
-using BravaTia.Server.Logic.ActionGoal;
-using BravaTia.Server.Logic.Dashboard;
 using CsvHelper.Configuration.Attributes;
 using System.Data;
-using BravaTia.Common;
-using BravaTia.Server.ComponentsMonitoring;
-using BravaTia.Server.Enums.WebAdmin;
 using System.IO.Compression;
 using System.ComponentModel;
 using System.Data.Common;
-using BravaTia.Server.Logic.LastLogin;
-using BravaTia.Server.Logic.ComponentsMonitoring;
 using FluentNHibernate.Testing.Values;
-using BravaTia.Server.Services.DataContracts.WebAdmin;
 using FirebirdSql.Data.FirebirdClient;
 using System.IO;
-using BravaTia.Server.Logic.Queries;
-using BravaTia.Server.Logic.Grid.JALDERENProject;
-using BravaTia.Server.Logic.Grid.JALDERENProject.Interfaces;
-using BravaTia.Server.Logic.Utilize;
-using BravaTia.Server.Logic.HistoryManager;
-using BravaTia.Server.NamedUsers.DAL.Domain;
-using BravaTia.Server.VO.WANAccess;
 using Microsoft.VisualBasic.FileIO;
-using BravaTia.Server.Logic.WANAccess;
-using BravaTia.Server.Logic.Controllers;
-using BravaTia.Server.Logic.Groups;
-using BravaTia.Server.Logic.Notification;
-using BravaTia.Server.Logic.ACL.KeyeCounter;
-using BravaTia.Server.Logic.EventTracker;
-using BravaTia.Server.Logic.HairpinMonitor;
-using BravaTia.Server.Logic.Grid.Interfaces;
 using BravaTia.Server.Logic.Export.Csv;
-using BravaTia.Server.Logic.IntegrationDallas;
 using NHibernate.Linq;
-using DbCore.Linq;
 using System.ServiceModel.Channels;
-using BravaTia.Shared.Services;
 using BravaTia.Server.Services;
-using BravaTia.Server.Logic.JALDERENLicense;
-using BravaTia.Server.Logic.HardwareKeyMonitoring;
-using BravaTia.Common.AlertingManagmnet.Logic;
 
 namespace BravaTia.Server
 {
@@ -351,7 +298,7 @@ namespace BravaTia.Server
 
             try
             {
-                using (var session = SessionProducer.Instance.OpenSession(analyzer.CustomerName, calcSQLVolume: false, timeout: 120, loggingApi: null))
+                using (var session = SessionProducer.Instance.OpenSession(analyzer.CustomerName, defaultTimeout: 120))
                 using (var tr = session.BeginTransaction())
                 {
                     var id = Guid.NewGuid().ToString("N", System.Globalization.CultureInfo.InvariantCulture);

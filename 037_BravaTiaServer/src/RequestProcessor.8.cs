@@ -13,6 +13,7 @@ using SeltaNo.Shared.LicenseServerPlugin;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using LicenseProcurement = BravaTia.Server.DAL.Domain.LicenseProcurement;
 
 
 namespace BravaTia.Server
@@ -137,7 +138,7 @@ namespace BravaTia.Server
 						res.features.vendorId = models.vendorId;
 						res.features.ProcessFeatures = new List<UnmanagedProcessFeature>();
 
-						var processes = monitoredProcessRepository.GetUnmanagedByVendors(new List<string> { addOrEditVendorName }, enabledLicenseOnly: true);
+						var processes = monitoredProcessRepository.GetUnmanagedByVendors(new List<string> { addOrEditVendorName }, initFeatures: true, includeDeleted: false);
 						if (processes.Count == 0)
 						{
 							_logger.Error($"Can't find monitored process connected to Vendor name {models.VendorName}");
@@ -308,7 +309,7 @@ namespace BravaTia.Server
 
 						if (models.vendorId != 0 && models.ProcessFeatures != null && models.ProcessFeatures.Count > 0 && models.ProcessFeatures[0].ID != 0)
 						{
-							MonitoredProcess processWithSameName = monitoredProcessRepository.GetByName(models.ProcessFeatures[0].ProcName?.Trim());
+							MonitoredProcess processWithSameName = monitoredProcessRepository.GetByName(models.ProcessFeatures[0].ProcName?.Trim(), false);
 							if (processWithSameName != null && processWithSameName.ID != models.ProcessFeatures[0].ID)
 							{
 								res.Error = SoapBuilder.BuildErrorMessage(MessageErrorCodes.LicenseServerWithSameNameExist, $"Process named {models.ProcessFeatures[0].ProcName} already exists. Please rename.").Error;
@@ -327,7 +328,7 @@ namespace BravaTia.Server
 							else
 							{
 								var editQuantity = models.ProcessFeatures[0].Quantity;
-								MonitoredProcess editProcess = monitoredProcessRepository.GetByID(models.ProcessFeatures[0].ID);
+								MonitoredProcess editProcess = monitoredProcessRepository.GetByID(models.ProcessFeatures[0].ID, true, false);
 
 								EditExistingProcess(models, editProcess);
 
@@ -424,7 +425,7 @@ namespace BravaTia.Server
 			var licenseRepo = new LicenseRepository(mpRepository.CustomerName);
 			foreach (UnmanagedProcessFeature featProcess in proc.ProcessFeatures)
 			{
-				var mp = mpRepository.GetByID(featProcess.ID);
+				var mp = mpRepository.GetByID(featProcess.ID, true, false);
 				UpdateDeletedProcess(mpRepository, mp);
 
 				using (var session = SessionProducer.Instance.OpenSession(analyzer.CustomerName))

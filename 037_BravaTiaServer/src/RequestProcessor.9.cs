@@ -5,8 +5,6 @@ using BravaTia.Server.Logic;
 using BravaTia.Server.Logic.Licensing;
 using BravaTia.Shared.Enums;
 using BravaTia.Server.VO;
-using BravaTia.Server.BL;
-using BravaTia.Server.Interfaces;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Services.DataContracts;
 using BravaTia.Server.Enums;
@@ -14,9 +12,8 @@ using BravaTia.Server.VO.BrokerMessages;
 
 namespace BravaTia.Server
 {
-    public static class RequestProcessor
+    public static partial class RequestProcessor
     {
-        private static readonly log4net.ILog _logger = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
         #region Logs Uploader
 
@@ -413,7 +410,7 @@ namespace BravaTia.Server
                 {
                     foreach (DAL.Domain.LicenseInUseHS historicSession in historicSessions)
                     {
-                        var sessionHandled = Logic.LicenseUsageLogic.UsagePersistenceHandler.Create(historicSession.CreationSource, historicSession, request.BaseInfo.CustomerId, _logger);
+                        var sessionHandled = Logic.UsagePersistenceHandler.Create(historicSession.CreationSource, historicSession, request.BaseInfo.CustomerId, _logger);
                         sessionHandled.HandleStart(historicSession, session);
 
                         liuRepo.Add(session, historicSession);

@@ -14,17 +14,13 @@ using BravaTia.Server.VO;
 using BravaTia.Server.Resources;
 using BravaTia.Server.Logic;
 using BravaTia.Server.Logic.Alerts;
-using BravaTia.Server.Logic.StaticLiveModel;
-using BravaTia.Server.OfflineLicense.Generation;
-using BravaTia.Server.OfflineLicense.VO.Request;
 using BravaTia.Shared;
 using BravaTia.Shared.Enums;
-using SeltaNo.Shared.FileSystem;
 using SeltaNo.Shared;
 using SeltaNo.Shared.Mail.Models;
 using SeltaNo.Shared.Mail.Workers;
-using static SeltaNo.Shared.Settings;
-using Strings = BravaTia.Shared.Strings;
+using User = BravaTia.Server.DAL.Domain.User;
+using ServerTools = BravaTia.Server.Utils.ServerTools;
 
 namespace BravaTia.Server
 {

@@ -1,6 +1,5 @@
 using log4net;
 using BravaTia.LicenseManager.Shared.Domain;
-using BravaTia.Server.Logger;
 using BravaTia.Server.Services.DataContracts;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
@@ -8,7 +7,6 @@ using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Logic;
 using BravaTia.Server.Logic.Licensing;
-using BravaTia.Server.Rules;
 using BravaTia.Shared.Public;
 using BravaTia.Server.Properties;
 using BravaTia.Shared;
@@ -21,19 +19,16 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
-using static BravaTia.Server.RuleEngine;
 using System.Runtime.CompilerServices;
 using NHibernate;
 using BravaTia.Shared.Enums;
 using CsvHelper.Configuration;
-using BravaTia.Common;
-using BravaTia.Server.Logic.LicenseManager;
 using System.Runtime.Caching;
 using FirebirdSql.Data.FirebirdClient;
 
 
 using System.Web.UI.WebControls;
-using BravaTia.Server.Events;
+using Tools = BravaTia.Shared.Public.Tools;
 
 namespace BravaTia.Server
 {

@@ -11,7 +11,6 @@ using BravaTia.Server.Logic.Licensing;
 using BravaTia.Server.Logic.TokenFlex;
 using BravaTia.Server.Services.DataContracts;
 using BravaTia.Server.Services.DataContracts.TokenFlex;
-using BravaTia.Server.Shared;
 using BravaTia.Server.VO;
 using BravaTia.Server.VO.TokenFlex;
 using BravaTia.Shared.Enums;
@@ -109,7 +108,7 @@ namespace BravaTia.Server
                     // ExcludeFamiliesFeatures lets the caller skip loading the feature lists for
                     // each family.
                     response.ProductFamilies = tFlexFamilyRepo.GetOpenVendorFamilies(
-                            request.Vendor, includeFeaturesData: !request.ExcludeFamiliesFeatures)
+                            request.Vendor, includeFeatures: !request.ExcludeFamiliesFeatures)
                         ?.Select(f => new TokenFlexProductFamily().FromDomain(f))
                         .ToList();
                 }
@@ -203,7 +202,7 @@ namespace BravaTia.Server
                             // Only open families of this vendor are loaded, so an ID that is
                             // closed or belongs to another vendor is missing from the dictionary
                             // and is reported as nonexistent below.
-                            existingFamilies = familyRepo.GetOpenVendorFamilies(session, request.Vendor, loadDependencies: true, famIds: existingReqFamiliesIds)
+                            existingFamilies = familyRepo.GetOpenVendorFamilies(session, request.Vendor, includeFeatures: true, familiesIds: existingReqFamiliesIds)
                                 .ToDictionary(f => f.ID.Value, f => f);
                         }
                         else

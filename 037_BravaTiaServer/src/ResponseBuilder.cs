@@ -1,16 +1,15 @@
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.Logic.Requests;
 using BravaTia.Server.VO;
 using BravaTia.Server.Logic;
-using BravaTia.Server.Logic.DataSerializer;
 using BravaTia.Shared;
 using BravaTia.Shared.Enums;
 using BravaTia.Shared.VO;
 using System;
 using System.Collections.Generic;
 using BravaTia.Server.Services.DataContracts;
-using BravaTia.Common;
 using BravaTia.Server.DAL.ACL.Domain;
+using LicenseProcurement = BravaTia.Server.DAL.Domain.LicenseProcurement;
+using User = BravaTia.Server.DAL.Domain.User;
 
 namespace BravaTia.Server
 {
@@ -102,7 +101,7 @@ namespace BravaTia.Server
         /// <summary>
         /// The analyzer parameter is ignored and the reply is always SOAP.
         /// </summary>
-        internal static object BuildResetPasswordMessage(IAnalyzer analyzer, UserHeader userHeader, string message, bool status)
+        internal static object BuildResetPasswordMessage(IAnalyzer analyzer, UserHeader userHeader, string message, bool status = true)
         {
             return SoapBuilder.BuildResetPasswordMessage(userHeader, message, status);
         }

@@ -8,7 +8,7 @@ using BravaTia.Server.Properties;
 using BravaTia.Server.Services;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
-using static BravaTia_Services;
+using static BravaTia.Server.BravaTia_Services;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -13,7 +13,7 @@ namespace BravaTia.Server
     using BravaTia.Server.VO;
     using BravaTia.Shared.VO;
 
-    using Enums = BravaTia.Shared.Enums;
+    using SharedEnums = BravaTia.Shared.Enums;
 
     public class SoapAnalyzer : IAnalyzer
     {
@@ -131,7 +131,7 @@ namespace BravaTia.Server
         }
         public RequestHeader ReqHeader { get { return _requestHeader; } }
         public string CustomerName { get; set; }
-        public Enums.MessageTypes TypeOfMessage { get { return _request.MessageType; } }
+        public SharedEnums.MessageTypes TypeOfMessage { get { return _request.MessageType; } }
 
         public AuthenticationDto Authentication { get; private set; }
 

@@ -10,7 +10,6 @@ using System.Collections.Concurrent;
 using BravaTia.Server.Logic.Licensing;
 using System.Threading;
 using System.Data.Common;
-using BravaTia.Shared.Utils;
 using NHibernate;
 
 namespace BravaTia.Server

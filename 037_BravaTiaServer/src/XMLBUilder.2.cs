@@ -1,11 +1,9 @@
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.DbCore;
 using BravaTia.Server.Services.DataContracts;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
 using BravaTia.Shared;
 using BravaTia.Shared.Enums;
-using BravaTia.Shared.Utils;
 using BravaTia.Shared.VO;
 using System;
 using System.Collections.Generic;

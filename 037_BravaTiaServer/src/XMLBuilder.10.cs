@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using BravaTia.LicenseManager.ReportServerData;
 using BravaTia.Server.VO;
 using System.IO;
 using System.Collections;
@@ -10,14 +9,13 @@ using System.Xml.Serialization;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL;
 using BravaTia.Shared.Enums;
-using BravaTia.Shared.IO;
 using BravaTia.Shared.VO;
-using BravaTia.Server.Shared;
 using BravaTia.Shared.XML;
 using BravaTia.Shared.VO.LDAP;
 using BravaTia.Shared.VO.LDAP.Response;
 using BravaTia.Server.Logic;
 using SeltaNo.Shared;
+using LdapEntity = BravaTia.Shared.VO.LDAP.Response.LdapEntity;
 
 
 namespace BravaTia.Server

@@ -5,21 +5,17 @@ using System.Linq;
 using System.Xml;
 using BravaTia.LicenseManager;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.DAL.Queries.Lists.Hosts;
-using BravaTia.Server.DAL.Queries.Lists.Workstations;
-using BravaTia.Server.Entities;
 using BravaTia.Server.Logic.Licensing;
-using BravaTia.Server.SharedModels.IO.Out.Classes;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
 using BravaTia.Shared.Enums;
 using BravaTia.Shared.VO;
 using Group = BravaTia.Server.DAL.Domain.Group;
-using Server = BravaTia.Server.DAL.Domain.Server;
 using User = BravaTia.Server.DAL.Domain.User;
 using BravaTia.Shared.XML;
 using SeltaNo.Shared;
 using BravaTia.Server.DAL.ACL.Domain;
+using ServerTools = BravaTia.Server.Utils.ServerTools;
 
 namespace BravaTia.Server
 {

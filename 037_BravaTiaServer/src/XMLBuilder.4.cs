@@ -1,11 +1,8 @@
-using BravaTia.Server.Core;
 using BravaTia.Server.DAL;
 using BravaTia.Server.DAL.ACL.Domain;
-using BravaTia.Server.DAL.Core;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Exceptions;
 using BravaTia.Server.VO;
 using BravaTia.Server.VO.TokenFlex;
 using BravaTia.Shared;
@@ -21,6 +18,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Xml;
+using Tools = BravaTia.Shared.Public.Tools;
 
 
 namespace BravaTia.Server

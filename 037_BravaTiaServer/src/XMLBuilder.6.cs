@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using BravaTia.Common.Logging;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.VO;
 using BravaTia.Shared.Enums;
 using BravaTia.Shared.VO;
 using BravaTia.Shared.XML;
-using SeltaNo.BLL;
-using SeltaNo.DAL.Domain;
 
 namespace BravaTia.Server
 {

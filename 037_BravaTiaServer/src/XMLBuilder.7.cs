@@ -11,7 +11,7 @@ namespace BravaTia.Server
     /// <summary>
     /// Allows to build specific XML messages
     /// </summary>
-    public sealed class XMLBuilder : BaseBuilder
+    public sealed partial class XMLBuilder : BaseBuilder
     {   
         /// <summary>
         /// Builds the full options files list message.

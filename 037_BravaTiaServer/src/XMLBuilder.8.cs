@@ -10,16 +10,11 @@ using BravaTia.Server.Logic;
 using BravaTia.Server.Logic.Licensing;
 using BravaTia.Shared.VO;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.DAL.Domain.Settings;
 using BravaTia.Shared.Enums;
 using BravaTia.Server.VO;
-using BravaTia.Server.Components.CustomersSupport;
 using System.Security.Cryptography;
 using BravaTia.Server.Utils;
 using BravaTia.LicenseManager.MitaRex.Enums;
-using BravaTia.LicenseManager.MitaRex.VO;
-using BravaTia.LicenseManager.MitaRex.DTO;
-using static BravaTia.Server.APIs.AttributesFilter;
 
 namespace BravaTia.Server
 {

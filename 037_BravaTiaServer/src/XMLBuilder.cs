@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Xml;
 using log4net;
 using NHibernate.Util;
-using BravaTia.Server.BL;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.VO;
 using BravaTia.Shared;

@@ -16,10 +16,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
-using BravaTia.Shared.DAL.Dtos;
-using BravaTia.Shared.BL.Requests;
 using System.Globalization;
-using BravaTia.Server.Data.Saas.Repositories;
 using Newtonsoft.Json;
 using log4net.Repository.Hierarchy;
 
@@ -230,8 +227,8 @@ namespace BravaTia.Server
 					new XAttribute("id", command.ID),
 					new XAttribute("target_port", command.ParentHost.Port),
 					new XAttribute("vendor", command.Vendor ?? ""),
-					new XAttribute("name", command.Command != LmCommand.Unknown ? command.Command.ToString() : ""),
-					new XAttribute("key", command.Command != LmCommand.Unknown ? ((int)command.Command).ToString() : ""),
+					new XAttribute("name", command.Command != BrokerCommands.unknown ? command.Command.ToString() : ""),
+					new XAttribute("key", command.Command != BrokerCommands.unknown ? ((int)command.Command).ToString() : ""),
 					new XAttribute("requestTimeUTC", command.RequestTime.ToString("G", CultureInfo.InvariantCulture) ?? ""),
 					new XAttribute("requestTime", requestTimeLocal.ToString("G", CultureInfo.InvariantCulture) ?? ""),
 					command.GetCommandDataNodes());

@@ -158,13 +158,6 @@ namespace BravaTia.Server
             return s;
         }
 
-        public class ServersListRequest
-        {
-            public bool BrokerSamplingOnly { get; set; }
-
-            public bool SupportDenialsOnly { get; set; }
-        }
-
         /// <summary>
         /// Get port data completion status from the agent
         /// </summary>

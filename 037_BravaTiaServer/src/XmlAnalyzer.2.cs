@@ -5,13 +5,7 @@ using System.Xml;
 using BravaTia.Server.VO;
 using BravaTia.Shared;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.Core.Shared.TransferObjects;
-using BravaTia.Server.Core.Xml.Serializers;
-using BravaTia.Server.Core.Repository.Core;
-using BravaTia.Shared.Extensions;
-using BravaTia.Shared.Dto;
 using Newtonsoft.Json;
-using BravaTia.Server.Core.Entities;
 
 namespace BravaTia.Server
 {

@@ -12,23 +12,17 @@ using log4net;
 using BravaTia.Server.DAL;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Cache;
-using BravaTia.Server.DAL.Helpers.NHibernate;
 using BravaTia.Server.Enums;
-using BravaTia.Server.LicenseHelper.FilterUtilities;
 using NHibernate.Criterion;
 using BravaTia.Shared.VO;
 using BravaTia.Server.VO;
 using BravaTia.Server.Services.DataContracts;
 using BravaTia.Shared.Enums;
-using BravaTia.Server.Services.Common;
 using BravaTia.Shared.Public;
 using Newtonsoft.Json;
 using BravaTia.Server.Services;
 using BravaTia.Shared.Public.Enums;
-using BravaTia.Server.LicenseHelper.Services.Adapters;
-using BravaTia.LicenseManager.Services.DataContracts;
-using BravaTia.Shared.Public.Services.LicenseManagerPlugin;
-using BravaTia.Server.VO.Extensions;
+using User = BravaTia.Server.DAL.Domain.User;
 
 namespace BravaTia.Server
 {

@@ -4,21 +4,16 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Xml;
-using Licensing_Shared.Shared;
 using log4net;
-using BravaTia.LicenseManager.Interface;
-using BravaTia.Server.BLL;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.DAL.Repositories.Interfaces;
-using BravaTia.Server.InternalDataLayer;
-using BravaTia.Server.Logic.HierarchicalInformation;
 using BravaTia.Server.Logic.LDAP;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
 using SeltaNo.Shared;
 using BravaTia.Shared.Public;
 using BravaTia.Shared.Enums;
+using ServerTools = BravaTia.Server.Utils.ServerTools;
 
 namespace BravaTia.Server
 {

@@ -1,21 +1,16 @@
 using log4net;
-using BravaTia.Server.Communications;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Models;
-using BravaTia.Server.Repositories;
-using BravaTia.Server.Repositories.NHibernate;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
 using BravaTia.Shared;
-using BravaTia.Shared.Public.Entities;
 using BravaTia.Shared.Public.Enums;
-using BravaTia.Shared.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
+using MessageType = BravaTia.Shared.Enums.MessageTypes;
 
 namespace BravaTia.Server
 {
@@ -29,7 +24,7 @@ namespace BravaTia.Server
         public List<MonitoredProcess> UpdateConfigMonitoredProcessesRequest()
         {
             List<MonitoredProcess> monitoredProcessToUpdate = new List<MonitoredProcess>();
-            if (_typeOfMessage == MessageType.CS_UPDATE_CONFIG_MONITORED_PROCESSES)
+            if (_typeOfMessage == MessageType.UPDATE_BRAVATIA_CONFIG_REQUEST)
             {
 
                 XmlNodeList monitoredProcessNodeList = _xmlDoc.SelectNodes("//ULM/MONITORED_PROCESSES");
@@ -214,13 +209,13 @@ namespace BravaTia.Server
         /// <summary>
         /// Collects PARAM elements whose attribute value names the field, and takes the field's
         /// value from the element's inner XML. Returns null if any required field is missing. Any
-        /// message type other than CS_ADD_FEATURE_DESCRIPTION returns an empty instance, not null.
+        /// message type other than ADD_FEATURE_DESCRIPTION_REQUEST returns an empty instance, not null.
         /// </summary>
         public FeatureDescription AddFeatureDescription()
         {
             FeatureDescription featDescription = new FeatureDescription();
             XmlNodeList nodeList = _xmlDoc.SelectNodes("ULM/PARAM");
-            if (_typeOfMessage == MessageType.CS_ADD_FEATURE_DESCRIPTION)
+            if (_typeOfMessage == MessageType.ADD_FEATURE_DESCRIPTION_REQUEST)
             {
                 foreach (XmlNode node in nodeList)
                 {
@@ -317,7 +312,7 @@ namespace BravaTia.Server
         {
             FeatureDescription featDescription = new FeatureDescription();
             XmlNodeList nodeList = _xmlDoc.SelectNodes("ULM/PARAM");
-            if (_typeOfMessage == MessageType.CS_UPDATE_FEATURE_DESCRIPTION)
+            if (_typeOfMessage == MessageType.UPDATE_FEATURE_DESCRIPTION_REQUEST)
             {
                 foreach (XmlNode node in nodeList)
                 {
@@ -418,7 +413,7 @@ namespace BravaTia.Server
             int res;
             // AttCollection[0] returns null when PARAM has no attributes, so .Value throws in that
             // case.
-            if (_typeOfMessage == MessageType.CS_DELETE_FEATURES_PACKAGE && AttCollection != null && AttCollection[0].Value.Trim() == "packageid" && int.TryParse(node.InnerXml.Trim(), out res))
+            if (_typeOfMessage == MessageType.GET_FEATURES_PER_PACKAGE_REQUEST && AttCollection != null && AttCollection[0].Value.Trim() == "packageid" && int.TryParse(node.InnerXml.Trim(), out res))
             {
                 // The parsed value is turned back into text, which normalizes input such as " 007"
                 // to "7".
@@ -498,8 +493,8 @@ namespace BravaTia.Server
         public int GetQueryID()
         {
             int queryID = -1;
-            if (_typeOfMessage == MessageType.CS_USE_USER_SAVED_QUERY ||
-                 _typeOfMessage == MessageType.CS_DELETE_USER_SAVED_QUERY)
+            if (_typeOfMessage == MessageType.GET_QUERY_DATA_REQUEST ||
+                 _typeOfMessage == MessageType.DELETE_QUERY_REQUEST)
             {
                 XmlNode node = _xmlDoc.SelectSingleNode("ULM/ID");
                 try
@@ -529,7 +524,7 @@ namespace BravaTia.Server
         public UserSaveQuery AddQuery()
         {
             UserSaveQuery query = null;
-            if (_typeOfMessage == MessageType.CS_ADD_USER_SAVED_QUERY)
+            if (_typeOfMessage == MessageType.ADD_QUERY_REQUEST)
             {
                 XmlNode nodeQueryName = _xmlDoc.SelectSingleNode("ULM/QUERYNAME");
                 XmlNode nodeTabName = _xmlDoc.SelectSingleNode("ULM/TABNAME");
@@ -554,7 +549,7 @@ namespace BravaTia.Server
             string tabName = "";
             XmlNode nodeTabName = _xmlDoc.SelectSingleNode("ULM/TABNAME");
 
-            if (_typeOfMessage == MessageType.CS_GET_USER_SAVED_QUERIES && nodeTabName != null)
+            if (_typeOfMessage == MessageType.GET_QUERY_NAMES_REQUEST && nodeTabName != null)
             {
                 if (nodeTabName.InnerXml.Trim() != "")
                 {
@@ -566,13 +561,13 @@ namespace BravaTia.Server
 
         /// <summary>
         /// Paging is attached for every message type. Filters are filled only for
-        /// CS_GET_DENIALS_CHART, and a list stays null when its filter is absent, not empty.
+        /// GET_USER_DENIALS_CHART_REQUEST, and a list stays null when its filter is absent, not empty.
         /// </summary>
         public DenialChartRequest GetDenialsChartRequest()
         {
             DenialChartRequest request = new DenialChartRequest();
             request.BaseInfo.PagingData = Paging;
-            if (_typeOfMessage == MessageType.CS_GET_DENIALS_CHART)
+            if (_typeOfMessage == MessageType.GET_USER_DENIALS_CHART_REQUEST)
             {
                 // The text() step skips PARAM elements with no text, so empty filters never reach
                 // the list. Usernames are kept untrimmed.
@@ -730,7 +725,7 @@ namespace BravaTia.Server
         {
             var request = new AppShutRequest();
 
-            if (_typeOfMessage == MessageType.CS_SHUTDOWN_APPLICATION_REQUEST)
+            if (_typeOfMessage == MessageType.CLOSE_APPLICATION_REQUEST)
             {
                 XmlNode node = _xmlDoc.SelectSingleNode("/ULM/PARAMETERS/PARAM[@name='username']/text()");
                 if (node != null)
@@ -770,7 +765,7 @@ namespace BravaTia.Server
         public string GetUserName()
         {
             string userName = "";
-            if (_typeOfMessage == MessageType.CS_CHANGE_ADMIN_LOGIN_PSWD)
+            if (_typeOfMessage == MessageType.GET_USER_DESCRIPTION_REQUEST)
             {
                 // The path has no text() step, so a blank check is done on InnerXml.
                 // Whitespace-only content passes the check and trims to an empty string.
@@ -786,7 +781,7 @@ namespace BravaTia.Server
         public List<string> GetWorkstationsList()
         {
             List<string> wList = new List<string>();
-            if (_typeOfMessage == MessageType.CS_GET_WORKSTATIONS_REQUEST)
+            if (_typeOfMessage == MessageType.DELETE_WORKSTATIONS_REQUEST)
             {
                 XmlNodeList wNodes = _xmlDoc.SelectNodes("/ULM/WORKSTATIONS/WORKSTATION");
                 if (wNodes != null && wNodes.Count > 0)
@@ -810,7 +805,7 @@ namespace BravaTia.Server
         public List<int> GetAlertsIdList()
         {
             List<int> alertsIDs = new List<int>();
-            if (_typeOfMessage == MessageType.CS_DELETE_ALERT_REQUEST)
+            if (_typeOfMessage == MessageType.CLEAR_EASYADMIN_ALERTS_REQUEST)
             {
                 XmlNodeList idNodes = _xmlDoc.SelectNodes("/ULM/ID");
                 foreach (XmlNode node in idNodes)
@@ -839,7 +834,7 @@ namespace BravaTia.Server
         public UsersForPageRequest GetUsersForPage()
         {
             UsersForPageRequest request = new UsersForPageRequest();
-            if (_typeOfMessage == MessageType.CS_USERS_FOR_PAGE_REQUEST || _typeOfMessage == MessageType.CS_GET_USERS_BY_PARTIAL_NAME)
+            if (_typeOfMessage == MessageType.GET_USERS_FOR_PAGE_REQUEST || _typeOfMessage == MessageType.COUNT_USERS_FOR_PAGE_REQUEST)
             {
                 request.BaseInfo.PagingData = Paging;
 
@@ -889,7 +884,7 @@ namespace BravaTia.Server
             // is "true" or "false", ignoring case.
             ChildGroupsRequest getChildGroupsRequest = null;
 
-            if (this._typeOfMessage == MessageType.CS_GET_CHILD_GROUPS_REQUEST)
+            if (this._typeOfMessage == MessageType.GET_CHILD_GROUPS_REQUEST)
             {
                 // parent ID
                 XmlNode showDisabled = _xmlDoc.SelectSingleNode("//ULM/SHOW_DISABLED");
@@ -934,8 +929,8 @@ namespace BravaTia.Server
         public int GetGroupID()
         {
             int groupID = -1;
-            if (_typeOfMessage == MessageType.CS_DELETE_USERS_FROM_GROUP_REQUEST
-                || _typeOfMessage == MessageType.CS_ADD_USERS_TO_GROUP_REQUEST)
+            if (_typeOfMessage == MessageType.DELETE_USERS_FROM_GROUP_REQUEST
+                || _typeOfMessage == MessageType.ADD_USERS_TO_GROUP_REQUEST)
             {
                 // A missing GROUPID throws NullReferenceException and non-numeric text throws
                 // FormatException. -1 is returned only for other message types.
@@ -947,8 +942,8 @@ namespace BravaTia.Server
         public List<int> GetUsersID()
         {
             List<int> usersID = new List<int>();
-            if (_typeOfMessage == MessageType.CS_DELETE_USERS_FROM_GROUP_REQUEST
-                || _typeOfMessage == MessageType.CS_ADD_USERS_TO_GROUP_REQUEST)
+            if (_typeOfMessage == MessageType.DELETE_USERS_FROM_GROUP_REQUEST
+                || _typeOfMessage == MessageType.ADD_USERS_TO_GROUP_REQUEST)
             {
                 foreach (XmlNode userIDNode in _xmlDoc.SelectNodes("/ULM/USERS/USERID"))
                 {
@@ -964,7 +959,7 @@ namespace BravaTia.Server
         public string GetACLRoleName()
         {
             string roleName = "";
-            if (_typeOfMessage == MessageType.CS_ADD_ACL_ROLE)
+            if (_typeOfMessage == MessageType.ADD_ROLE_REQUEST)
             {
                 XmlNode node = _xmlDoc.SelectSingleNode("/ULM/NAME");
                 if (node != null)
@@ -978,7 +973,7 @@ namespace BravaTia.Server
         public string GetACLRoleDescription()
         {
             string roleDescrip = "";
-            if (_typeOfMessage == MessageType.CS_ADD_ACL_ROLE)
+            if (_typeOfMessage == MessageType.ADD_ROLE_REQUEST)
             {
                 XmlNode node = _xmlDoc.SelectSingleNode("/ULM/DESCRIPTION");
                 if (node != null)
@@ -992,7 +987,7 @@ namespace BravaTia.Server
         public int GetACLEditRoleID()
         {
             int roleID = -1;
-            if (_typeOfMessage == MessageType.CS_EDIT_ACL_ROLE)
+            if (_typeOfMessage == MessageType.GET_EDIT_ROLE_PAGE_REQUEST)
             {
                 XmlNode node = _xmlDoc.SelectSingleNode("/ULM/ID");
                 if (node != null)
@@ -1008,7 +1003,7 @@ namespace BravaTia.Server
         public string GetACLEditRoleName()
         {
             string roleName = "";
-            if (_typeOfMessage == MessageType.CS_EDIT_ACL_ROLE)
+            if (_typeOfMessage == MessageType.GET_EDIT_ROLE_PAGE_REQUEST)
             {
                 XmlNode node = _xmlDoc.SelectSingleNode("/ULM/NAME");
                 if (node != null)
@@ -1022,7 +1017,7 @@ namespace BravaTia.Server
         public string GetACLEditRoleDescription()
         {
             string roleDescrip = "";
-            if (_typeOfMessage == MessageType.CS_EDIT_ACL_ROLE)
+            if (_typeOfMessage == MessageType.GET_EDIT_ROLE_PAGE_REQUEST)
             {
                 XmlNode node = _xmlDoc.SelectSingleNode("/ULM/DESCRIPTION");
                 if (node != null)
@@ -1066,7 +1061,7 @@ namespace BravaTia.Server
         public string GetAdminLoginName()
         {
             string adminLoginName = "";
-            if (_typeOfMessage == MessageType.CS_CREATE_ADMIN_USER_REQUEST)
+            if (_typeOfMessage == MessageType.EDIT_ADMIN_LOGIN_REQUEST)
             {
                 XmlNode node = _xmlDoc.SelectSingleNode("/ULM/NAME");
                 if (node != null)
@@ -1079,7 +1074,7 @@ namespace BravaTia.Server
         public string GetAdminLoginPWD()
         {
             string pwdAdminLogin = "";
-            if (_typeOfMessage == MessageType.CS_CREATE_ADMIN_USER_REQUEST)
+            if (_typeOfMessage == MessageType.EDIT_ADMIN_LOGIN_REQUEST)
             {
                 XmlNode node = _xmlDoc.SelectSingleNode("/ULM/PWD");
                 if (node != null)
@@ -1094,7 +1089,7 @@ namespace BravaTia.Server
         public string GetAdminLoginRePWD()
         {
             string rePwdAdminLogin = "";
-            if (_typeOfMessage == MessageType.CS_CREATE_ADMIN_USER_REQUEST)
+            if (_typeOfMessage == MessageType.EDIT_ADMIN_LOGIN_REQUEST)
             {
                 XmlNode node = _xmlDoc.SelectSingleNode("/ULM/REPWD");
                 if (node != null)
@@ -1108,7 +1103,7 @@ namespace BravaTia.Server
         public string GetRegularUserNode(string nodeName)
         {
             string nodeValue = "";
-            if (_typeOfMessage == MessageType.CS_CONNECT_USER_TO_ADMIN_REQUEST)
+            if (_typeOfMessage == MessageType.CHANGE_REGULARUSER_PASSWORD_REQUEST)
             {
                 // nodeName is put straight into the XPath, so it must be a valid element path
                 // under ULM. An invalid one throws XPathException.
@@ -1124,7 +1119,7 @@ namespace BravaTia.Server
         public List<int> GetACLRolesID()
         {
             List<int> rolesID = new List<int>();
-            if (_typeOfMessage == MessageType.CS_SET_ACL_ROLE)
+            if (_typeOfMessage == MessageType.ADD_ROLES_TO_USER_REQUEST)
             {
                 XmlNodeList idNodes = _xmlDoc.SelectNodes("/ULM/ROLES/ROLE");
                 if (idNodes != null)
@@ -1147,7 +1142,7 @@ namespace BravaTia.Server
         public int GetACLUserID()
         {
             int userID = -1;
-            if (_typeOfMessage == MessageType.CS_SET_ACL_ROLE)
+            if (_typeOfMessage == MessageType.ADD_ROLES_TO_USER_REQUEST)
             {
                 XmlNode node = _xmlDoc.SelectSingleNode("/ULM/USERID");
                 if (node != null)
@@ -1161,7 +1156,7 @@ namespace BravaTia.Server
         public int GetACLRoleID()
         {
             int roleID = -1;
-            if (_typeOfMessage == MessageType.CS_SET_ACL_ROLE_RESOURCE)
+            if (_typeOfMessage == MessageType.ADD_ROLE_TO_USERS_REQUEST)
             {
                 XmlNode node = _xmlDoc.SelectSingleNode("/ULM/ROLEID");
                 if (node != null)
@@ -1175,7 +1170,7 @@ namespace BravaTia.Server
         public List<int> GetACLUsersID()
         {
             List<int> usersID = new List<int>();
-            if (_typeOfMessage == MessageType.CS_SET_ACL_ROLE_RESOURCE)
+            if (_typeOfMessage == MessageType.ADD_ROLE_TO_USERS_REQUEST)
             {
                 XmlNodeList idNodes = _xmlDoc.SelectNodes("/ULM/USERS/USER");
                 if (idNodes != null)

@@ -7,13 +7,11 @@ using log4net;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
-using BravaTia.Server.VO.FeaturesUsage;
-using BravaTia.Server.XML.ActivationIR;
 using BravaTia.Shared;
 using BravaTia.Shared.Public;
 using BravaTia.Shared.Public.Enums;
-using BravaTia.Shared.XML.XmlUlmContext;
-using VendorDaemonDetails = BravaTia.Server.VO.VendorDaemonDetails;
+using BravaTia.Shared.XML;
+using Tools = BravaTia.Shared.Tools;
 
 namespace BravaTia.Server
 {

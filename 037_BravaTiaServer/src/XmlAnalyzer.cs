@@ -15,6 +15,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Xml;
+using Tools = BravaTia.Shared.Public.Tools;
 
 namespace BravaTia.Server
 {
@@ -164,7 +165,7 @@ namespace BravaTia.Server
         /// Null if called for messages with other types.
         /// Null if was not possible to get valid process information.
         /// </returns>
-        public (DateTime requestSentTimeUtc, List<ProcessCycleInfo> processCycles) GetProcessCycleInfo(log4net.ILog logger = null)
+        public (DateTime utc, List<ProcessCycleInfo> info) GetProcessCycleInfo(log4net.ILog logger = null)
         {
             logger = logger ?? _logger;
             // DateTime.MinValue is returned when the sender has no agentutc attribute, or when the
@@ -581,7 +582,7 @@ namespace BravaTia.Server
                         }
                         // Each feature may carry its own license type, separate from the
                         // LICENSE_TYPE list read below.
-                        feature.LicenseType = ParseLicenseTypeAttribute(node, name: "license_type");
+                        feature.LicenseType = ParseLicenseTypeAttribute(node, "license_type");
 
                         request.Features.Add(feature);
                     }

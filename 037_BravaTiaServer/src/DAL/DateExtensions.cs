@@ -5,7 +5,7 @@ namespace BravaTia.Server.DAL
 {
     public static class DateExtensions
     {
-        public static DateTime MinOf(DateTime first, DateTime second)
+        public static DateTime MinOf(this DateTime first, DateTime second)
         {
             return first < second ? first : second;
         }

@@ -2,9 +2,6 @@ using System.ComponentModel;
 using System.Linq;
 using log4net;
 using NHibernate;
-using BravaTia.Server.ModelUtils;
-using BravaTia.Server.Session;
-using BravaTia.Shared.Utils;
 
 namespace BravaTia.Server.Enums
 {

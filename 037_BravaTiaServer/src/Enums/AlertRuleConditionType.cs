@@ -2,6 +2,7 @@ namespace BravaTia.Server.Enums
 {
     public enum AlertRuleConditionType
     {
+        Undefined = Unknown,
         /// <summary>
         /// Zero means an unknown type, so unset values are not read as a real condition.
         /// </summary>

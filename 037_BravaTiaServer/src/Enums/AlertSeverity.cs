@@ -5,6 +5,7 @@ namespace BravaTia.Server.Enums
         Alert,
         Warning,
         Notice,
-        System
+        System,
+        Error = Alert
     }
 }

@@ -2,13 +2,9 @@ using log4net;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Web;
-using BravaTia.Server.Session;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Shared.Logic;
 using BravaTia.Shared.VO;
 using BravaTia.Server.Utils;
-using BravaTia.Server.ModelUtils;
-using BravaTia.Licensing.Shared;
 using BravaTia.Server.DAL;
 using BravaTia.Shared;
 

@@ -1,9 +1,6 @@
 using System;
 using log4net;
 using NHibernate;
-using BravaTia.Server.ModelUtils;
-using BravaTia.Server.Session;
-using BravaTia.Shared.Utils;
 
 namespace BravaTia.Server.Enums
 {

@@ -1,4 +1,3 @@
-using BravaTia.Server.Presentation.Shared;
 
 namespace BravaTia.Server.Enums
 {

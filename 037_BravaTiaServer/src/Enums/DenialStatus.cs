@@ -6,6 +6,8 @@ namespace BravaTia.Server.Enums
 		TrueDenial,
 		FalseDenial,
 		Duplicate,
-		ServerJumpFalse
+		ServerJumpFalse,
+		FalseDeny = FalseDenial,
+		Creation = TrueDenial
 	};
 }

@@ -4,6 +4,8 @@ namespace BravaTia.Server.Enums
     {
         Feature,
         User,
-        Group
+        Group,
+        Features = Feature,
+        Groups = Group
     }
 }

@@ -1,4 +1,3 @@
-using BravaTia.Shared.Utils;
 
 namespace BravaTia.Server.Enums
 {

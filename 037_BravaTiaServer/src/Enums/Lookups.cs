@@ -9,8 +9,8 @@ namespace BravaTia.Server.Enums
     public enum RoleEnabled { Denied = '0', Enabled = '1', Disabled = '2' }
     public enum PortDataCompletionStatus { Busy, Free, Unknown }
     public enum VendorStatus { UP, Down }
-    public enum UsageResolveStatus { NeedsToBeResolved, Resolved, ResolvingFailed };
-    public enum PermissibleEntityType { None, User, Group, Role, Project, Workstation, Other, ParentGroup, Filter }
+    public enum UsageResolveStatus { NeedsToBeResolved, Resolved, ResolvingFailed, Unknown };
+    public enum PermissibleEntityType { None, User, Group, Role, Project, Workstation, Other, ParentGroup, Filter, EveryUser, AdministrativeRole = Role }
     public enum UpdateAction { None, Add, Update, Delete }
     public enum PermissionRestrictionReason { NotPermitted, NotLicensed, NotConfigured }
     /// <summary>
@@ -90,7 +90,7 @@ namespace BravaTia.Server.Enums
 
     public enum TokenFlexUsageChartType { MostExpensive, MostUsed}
     public enum TokenFlexGroupByPeriod { Off, Day, Week, Month, Year}
-    public enum TokenFlexGroupByType { Family, User}
+    public enum TokenFlexGroupByType { Family, User, ManageableUsageItems }
 
     /// <summary>
     /// Names the kinds of arguments a request processing function can take.

@@ -13,6 +13,7 @@ using BravaTia.Shared.XML;
 using log4net;
 using BravaTia.Server.DAL;
 using SeltaNo.Shared;
+using ServerTools = BravaTia.Server.Utils.ServerTools;
 
 namespace BravaTia.Server.Listeners
 {

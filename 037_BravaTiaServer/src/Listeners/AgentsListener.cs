@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using BravaTia.Server.Enums;
 using BravaTia.Server.Logic;
-using BravaTia.Server.Logic.Agent;
 using BravaTia.Server.Logic.Licensing;
 using BravaTia.Server.DAL.ACL.Domain;
 using BravaTia.Server.DAL.Domain;
@@ -16,12 +15,13 @@ using BravaTia.Server.VO;
 using BravaTia.Shared.Enums;
 using BravaTia.Shared.Public.Enums;
 using BravaTia.Shared.VO;
-using BravaTia.Shared.Software;
 using BravaTia.Shared.XML;
 using BravaTia.Shared.AgentScripts;
 using SeltaNo.DbCore;
 using SeltaNo.Shared;
 using NHibernate;
+using ServerTools = BravaTia.Server.Utils.ServerTools;
+using User = BravaTia.Server.DAL.Domain.User;
 
 namespace BravaTia.Server.Listeners
 {
@@ -565,10 +565,10 @@ namespace BravaTia.Server.Listeners
                         _logger.DebugFormat("Handle next step logic");
                         var next = Procedure.Template.Steps[Procedure.CurrentStep + 1];
                         _logger.DebugFormat("nextStep:{0}", next.Ordinal);
-                        // WaitAny and WaitComplete move on whatever the result was. WaitSuccess
+                        // NoWait and WaitComplete move on whatever the result was. WaitSuccess
                         // moves on only when the finished step succeeded. Any other prerequisite
                         // fails the whole procedure and raises a console alert.
-                        if (next.Prereq == AgentStepPrereq.WaitAny ||
+                        if (next.Prereq == AgentStepPrereq.NoWait ||
                             next.Prereq == AgentStepPrereq.WaitComplete ||
                             (next.Prereq == AgentStepPrereq.WaitSuccess && Procedure.CurrentStepState == AgentStepState.Success))
                         {
@@ -699,7 +699,7 @@ namespace BravaTia.Server.Listeners
                     throw new ArgumentOutOfRangeException("Kind", step.Kind, "Unprocessed kind of step");
             }
 
-            XmlUlmContext.XmlMessage AddAgentCommandStep(string command, bool isShellScript)
+            XmlUlmContext.XmlItem AddAgentCommandStep(string command, bool isShellScript)
             {
                 string content;
                 if (isShellScript)
@@ -722,7 +722,7 @@ namespace BravaTia.Server.Listeners
                 return message1;
             }
 
-            void AddTargetProcess(XmlUlmContext.XmlMessage message1, AgentProcess agentProcess)
+            void AddTargetProcess(XmlUlmContext.XmlItem message1, AgentProcess agentProcess)
             {
                 // First() throws if the process has no products. Only the first product's license
                 // describes the target.

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using BravaTia.Licensing.SharedObjects;
 using BravaTia.Server.Logic;
 using BravaTia.Shared;
 using BravaTia.Shared.VO;

@@ -2,7 +2,7 @@ using BravaTia.Server.DAL.Domain;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static BravaTia.Shared.Public.Enums;
+using BravaTia.Shared.Public.Enums;
 
 namespace BravaTia.Server.Listeners
 {

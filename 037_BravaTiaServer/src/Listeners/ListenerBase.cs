@@ -1,5 +1,4 @@
 using log4net;
-using BravaTia.Licensing.SharedObjects.GeneratorConsumer;
 using BravaTia.Server.Listeners.Http;
 using BravaTia.Server.Logic;
 using BravaTia.Server.Utils;
@@ -393,7 +392,7 @@ namespace BravaTia.Server.Listeners
                 string logmessage = message;
                 if (_logger.IsInfoEnabled)
                 {
-                    logmessage = SeltaNo.Shared.ServerTools.EncapsulatePasswords(logmessage);
+                    logmessage = global::SeltaNo.Shared.ServerTools.EncapsulatePasswords(logmessage);
                     _logger.InfoFormatEx($"Http request from {this.GetType().Name} (IP {senderIP}): {logmessage}. remote windows user is \"{authentication.Identity?.Name ?? "no user"}\", authenticated: {authentication.Identity?.IsAuthenticated}", null);
                 }
 
@@ -437,12 +436,12 @@ namespace BravaTia.Server.Listeners
             catch (Exception e)
             {
                 response.ResponseString = XMLBuilder.BuildErrorMessage("Error receiving message");
-                _logger.Error("Httpserver_OnDataReceived: Error receiving message: " + SeltaNo.Shared.ServerTools.EncapsulatePasswords(message), e);
+                _logger.Error("Httpserver_OnDataReceived: Error receiving message: " + global::SeltaNo.Shared.ServerTools.EncapsulatePasswords(message), e);
             }
 
             if (_logger.IsInfoEnabled)
             {
-                _logger.InfoFormat("Http reply: {0}", SeltaNo.Shared.ServerTools.EncapsulatePasswords(response.ResponseString));
+                _logger.InfoFormat("Http reply: {0}", global::SeltaNo.Shared.ServerTools.EncapsulatePasswords(response.ResponseString));
             }
             return response;
         }

@@ -13,8 +13,8 @@ namespace BravaTia.Server.Listeners
     using System.Web;
     using DAL.Domain;
     using log4net;
-    using SeltaNo.Shared;
-    using SeltaNo.Shared.LicenseServerPlugin;
+    using global::SeltaNo.Shared;
+    using global::SeltaNo.Shared.LicenseServerPlugin;
     using Logic;
     using BravaTia.Server.DAL.Repositories;
     using BravaTia.Server.Enums;

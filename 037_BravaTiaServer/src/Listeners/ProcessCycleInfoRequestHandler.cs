@@ -16,14 +16,10 @@ using BravaTia.Server.DAL.Cache;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Handlers.ServerMessageHandlers.Utils;
 using BravaTia.Server.Logic;
-using BravaTia.Server.Logic.Agent;
 using BravaTia.Server.Logic.Licensing;
-using BravaTia.Server.Manager;
-using BravaTia.Server.Shared;
-using BravaTia.Server.Shared.Mail.Models;
-using BravaTia.Server.Shared.Mail.Workers;
+using SeltaNo.Shared.Mail.Models;
+using SeltaNo.Shared.Mail.Workers;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
 using BravaTia.Shared;
@@ -34,6 +30,8 @@ using BravaTia.Shared.Public.Enums;
 using BravaTia.Shared.XML;
 using SeltaNo.Shared;
 using SeltaNo.Shared.LicenseServerPlugin;
+using ServerTools = BravaTia.Server.Utils.ServerTools;
+using Tools = BravaTia.Shared.Tools;
 
 namespace BravaTia.Server.Listeners
 {
@@ -484,7 +482,7 @@ namespace BravaTia.Server.Listeners
                                                     product.ParentLicense.Name,
                                                     product.ParentLicense.Version,
                                                     product.ParentLicense.ParentServerHeader.ParentServerDescription,
-                                                    extInfo: null);
+                                                    extensionInfo: null);
         }
 
         private void HandleExtensionRelease(ShutdownReasons reason, AgentProcess agentProcess, ProcessCycleInfo info, XmlUlmContext messageContext)
@@ -1730,7 +1728,7 @@ namespace BravaTia.Server.Listeners
                                                         product.ParentLicense.Name,
                                                         product.ParentLicense.Version,
                                                         product.ParentLicense.ParentServerHeader.ParentServerDescription,
-                                                        extInfo: null);
+                                                        extensionInfo: null);
             }
         }
 
@@ -1843,7 +1841,7 @@ namespace BravaTia.Server.Listeners
                 // Step indexes are assumed to follow Ordinal. The loop advances to the first
                 // active step with no wait prerequisite.
                 var aStep = agProcedure.Template.Steps[agProcedure.CurrentStep];
-                while (aStep.Active != '1' || aStep.Prereq != AgentStepPrereq.Nowait)
+                while (aStep.Active != '1' || aStep.Prereq != AgentStepPrereq.NoWait)
                 {
                     // When no such step exists, an alert is raised and the procedure stays in the
                     // list without sending a message.
@@ -1869,7 +1867,7 @@ namespace BravaTia.Server.Listeners
                     }
                 }
 
-                if (aStep.Active == '1' && aStep.Prereq == AgentStepPrereq.Nowait)
+                if (aStep.Active == '1' && aStep.Prereq == AgentStepPrereq.NoWait)
                 {
                     BuildStepMessage(aProcess, agProcedure, aStep, messageContext);
                     agProcedure.CurrentStepState = AgentStepState.Waiting;
@@ -2075,8 +2073,8 @@ namespace BravaTia.Server.Listeners
                         var nextStep = procedure.Template.Steps[procedure.CurrentStep + 1];
                         Logger.DebugFormat("nextStep:{0}", nextStep.Ordinal);
                         // && binds tighter than ||. WaitSuccess needs the previous step to
-                        // succeed, while Nowait and WaitComplete always continue.
-                        if (nextStep.Prereq == AgentStepPrereq.Nowait || nextStep.Prereq == AgentStepPrereq.WaitComplete || nextStep.Prereq == AgentStepPrereq.WaitSuccess && procedure.CurrentStepState == AgentStepState.Success)
+                        // succeed, while NoWait and WaitComplete always continue.
+                        if (nextStep.Prereq == AgentStepPrereq.NoWait || nextStep.Prereq == AgentStepPrereq.WaitComplete || nextStep.Prereq == AgentStepPrereq.WaitSuccess && procedure.CurrentStepState == AgentStepState.Success)
                         {
                             procedure.CurrentStep++;
                             curStep = nextStep;

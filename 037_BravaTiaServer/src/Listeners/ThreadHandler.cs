@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BravaTia.Common;
-using BravaTia.Server.Logic.Interfaces;
 using BravaTia.Shared.Enums;
 using log4net;
 

@@ -133,7 +133,7 @@ namespace BravaTia.Server.Listeners
         /// </summary>
         public string PerformRequest(XmlAnalyzer analyzer, string senderIP, string custName, LoginSession session)
         {
-            string responseString;
+            object responseString;
 
             // The licence type is read for analyzer.CustomerName, while the UI operations below
             // are read for custName. The caller supplies both names.
@@ -191,7 +191,7 @@ namespace BravaTia.Server.Listeners
                 // Only the message type and text are logged. The extra fields go to the client
                 // alone.
                 _logger.Error(analyzer.TypeOfMessage + ": " + errMsg);
-                return responseString;
+                return (string)responseString;
             }
 
             // ConfigurationOnly is not blocked by the gate above. Instead, only the six listed
@@ -216,7 +216,7 @@ namespace BravaTia.Server.Listeners
                 // List.Contains compares enum values, so adding a message type to the list is
                 // enough to let it through in ConfigurationOnly mode.
                 if (!allowedMessages.Contains(analyzer.TypeOfMessage))
-                    return responseString;
+                    return (string)responseString;
             }
 
             switch (analyzer.TypeOfMessage)
@@ -1035,7 +1035,7 @@ namespace BravaTia.Server.Listeners
                     responseString = XMLBuilder.BuildErrorMessage("Unknown Request Error");
                     break;
             }
-            return responseString;
+            return (string)responseString;
         }
 
         /// <summary>

@@ -11,7 +11,6 @@ using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
 using BravaTia.Server.Services.DataContracts.Router;
-using BravaTia.Server.Services.Legacy.v4_3.DataContracts;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
 using SeltaNo.DbCore.HqlLayer;

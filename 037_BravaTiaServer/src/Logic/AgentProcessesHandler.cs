@@ -1,6 +1,4 @@
-using BravaTia.Server.DAL.CustomEntities;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.DAL.Domain.Specifications;
 using BravaTia.Server.Enums;
 using BravaTia.Server.VO;
 using BravaTia.Shared.Enums;

@@ -1,41 +1,20 @@
 using log4net;
 using Newtonsoft.Json;
-using BravaTia.LicenseManager.CommonLibrary;
-using BravaTia.LicenseManager.CommonLibrary.Utils;
 using BravaTia.LicenseManager.Plugin;
-using BravaTia.Licensing.Shared;
 using BravaTia.Server.DAL.Cache;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.Data;
-using BravaTia.Server.Logic.Agent.Service;
 using BravaTia.Server.Logic.Alerts;
 using BravaTia.Server.Logic.Broker;
 using BravaTia.Server.Logic.Cleanup;
-using BravaTia.Server.Logic.Communication;
-using BravaTia.Server.Logic.Communicator.Handlers;
 using BravaTia.Server.Logic.Licensing;
-using BravaTia.Server.Logic.LM;
-using BravaTia.Server.Logic.Online;
 using BravaTia.Server.Logic.Projects;
-using BravaTia.Server.Logic.Users;
-using BravaTia.Server.Logic.Utils;
-using BravaTia.Server.Logic.WebService;
-using BravaTia.Server.Logic.Serialization;
-using BravaTia.Server.Shared;
-using BravaTia.Server.UpdateProcess;
 using BravaTia.Server.Utils;
-using BravaTia.Server.Utils.Compression;
 using BravaTia.Server.Utils.Rijndael;
-using BravaTia.Server.Utils.RijndaelUtils;
 using BravaTia.Server.VO;
 using BravaTia.Shared;
 using BravaTia.Shared.Public;
-using BravaTia.Shared.Public.Dataset;
-using BravaTia.Shared.UpdateProcess;
-using BravaTia.Shared.Utils;
-using BravaTia_Services;
-using PluginsDLL;
+using static BravaTia.Server.BravaTia_Services;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -51,8 +30,6 @@ using System.Text;
 using System.ServiceModel;
 using System.Threading;
 using System.Xml;
-using BravaTia.Server.Logic.Communicator.Utils;
-using BravaTia.Server.DAL.Cache.KPI;
 using System.ServiceProcess;
 
 namespace BravaTia.Server.Logic
@@ -360,7 +337,7 @@ namespace BravaTia.Server.Logic
             _monitoredProcesses = new BravaTia.Server.DAL.Cache.MonitoredProcessService(_customerName, SessionProducer.Instance, _logger);
             _featuresStatisticsCache = new BravaTia.Server.DAL.Cache.FeaturesStatisticsCache(_customerName);
             _customerServerResources = new BravaTia.Server.DAL.Cache.CustomerServerResources(_customerName);
-            var uhCache = UserHeaderCache.Create(this.Cache, new UserHeaderRepository(_customerName, (uint?)null));
+            var uhCache = UserHeaderCache.Create(this.Cache, new UserHeaderRepository(_customerName, null));
             ComputerRepository computerRepository = new ComputerRepository(_customerName);
             this.ActiveAgentUserService = new ActiveAgentUserService(_customerName,
                                                                      SessionProducer.Instance,

@@ -2,7 +2,6 @@ using log4net;
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.Servers.Providers.LicenseManager.Logic;
 using BravaTia.Server.Utils;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using BravaTia.Server.GenericTypes;
 using BravaTia.Server.Utils;
 using log4net;
 

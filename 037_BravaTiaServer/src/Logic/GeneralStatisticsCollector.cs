@@ -1,6 +1,5 @@
 using log4net;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.Shared.Utils;
 using System;
 using System.Threading;
 using System.Timers;

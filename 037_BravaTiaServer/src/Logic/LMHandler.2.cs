@@ -6,9 +6,7 @@ using BravaTia.LicenseManager.Plugin;
 using BravaTia.LicenseManager.Plugin.Analyze;
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.LicenseManager.Plugin.Common.Enums;
-using BravaTia.LicenseManager.Plugin.Expiration;
 using BravaTia.LicenseManager.Plugin.Execute;
-using BravaTia.LicenseManager.Plugin.Reservations;
 using BravaTia.Server.Logic.Broker;
 using BravaTia.Server.Logic.Licenses;
 using BravaTia.Server.Logic.Licensing;
@@ -21,7 +19,6 @@ using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.VO.BrokerMessages;
 using StringBuilder = System.Text.StringBuilder;
-using BravaTia.Server.VO.ErrorReport;
 using log4net;
 
 namespace BravaTia.Server.Logic
@@ -131,7 +128,7 @@ namespace BravaTia.Server.Logic
                 // has lapsed. This happens before this cycle's analysis.
                 if (_configServer.HasLicenseFile == '1' && LicensesCalculationRequired(lmOutput.ExecutionTime))
                 {
-                    _licenseHandler?.ReCalculateLicenses(isEditMode: false);
+                    _licenseHandler?.ReCalculateLicenses(isLogsOnlyMode: false);
                 }
 
                 ILicenseManagerAnalysis serverAnalysis = null;
@@ -184,7 +181,7 @@ namespace BravaTia.Server.Logic
                     {
                         LicensesHandler
                             .Create(this, _customerName, serverAnalysis)
-                            .ReCalculateLicenses(isEditMode: false);
+                            .ReCalculateLicenses(isLogsOnlyMode: false);
                     }
                     else
                         _lmLogger.DebugFormatEx($"serverAnalysis.IsDeafult (null or empty). Will not calculate licenses for execution time:{lmOutput.ExecutionTime}");
@@ -270,7 +267,7 @@ namespace BravaTia.Server.Logic
         {
             try
             {
-                CurrentRequest.OnNewRequest(new ReportHandler(_lmLogFolder, _customerName, _configServer.Description, _lmLogger), lmOutput.ExecutionTime, isOffline: false);
+                CurrentRequest.OnNewRequest(new ReportHandler(_lmLogFolder, _customerName, _configServer.Description, _lmLogger), lmOutput.ExecutionTime, isLogsOnly: false);
                 if (CurrentRequest.ReportHandler.CanReportError)
                     CurrentRequest.ErrorDataCollector.AddRequestElement("LicenseOutput", lmOutput);
             }
@@ -287,7 +284,7 @@ namespace BravaTia.Server.Logic
                 // Logs-only data carries server-local time, which is converted to UTC using the
                 // server's time zone.
                 var executionTimeUtc = TimeZoneInfo.ConvertTimeToUtc(logsOnlyData.RequestTimeServerLocal, _timeZone);
-                CurrentRequest.OnNewRequest(new ReportHandler(_lmLogFolder, _customerName, _configServer.Description, _lmLogger), executionTimeUtc, isOffline: true);
+                CurrentRequest.OnNewRequest(new ReportHandler(_lmLogFolder, _customerName, _configServer.Description, _lmLogger), executionTimeUtc, isLogsOnly: true);
                 if (CurrentRequest.ReportHandler.CanReportError)
                     CurrentRequest.ErrorDataCollector.AddRequestElement("LogsData", logsOnlyData);
             }

@@ -6,30 +6,24 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using log4net;
-using Licensingmanager;
 using BravaTia.LicenseManager.Plugin;
 using BravaTia.LicenseManager.Plugin.Analyze;
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.LicenseManager.Plugin.Common.Enums;
 using BravaTia.LicenseManager.Plugin.Execute;
-using BravaTia.Server.BL;
-using BravaTia.Server.BL.LicenseManagerIntegration;
 using BravaTia.Server.DAL;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.Entity;
 using BravaTia.Server.Logic.Broker;
-using BravaTia.Server.Logic.Distribution;
-using BravaTia.Server.Logic.Distribution.RequestsSentry;
 using BravaTia.Server.Logic.Licensing;
 using BravaTia.Server.Logic.LicenseUsageLogic;
-using BravaTia.Server.Logic.ProcessDB;
 using BravaTia.Server.Utils;
 using BravaTia.Server.Utils.ErrorReport;
 using BravaTia.Server.VO;
 using BravaTia.Shared.Public.Enums;
 using SeltaNo.Shared.LicenseServerPlugin;
 using IsolationLevel = System.Data.IsolationLevel;
+using User = BravaTia.Server.DAL.Domain.User;
 
 namespace BravaTia.Server.Logic
 {
@@ -242,7 +236,7 @@ namespace BravaTia.Server.Logic
                             BravaTiaLicensingManager.Instance(_customerName).LicensedMultiplePoolVendors, _lmLogger);
                     // The denials handler splits the actions into use-type actions and comma-split
                     // checkouts and denials, and may replace the action list itself through ref.
-                    denialsHandler.RouteDenials(ref actions, out actionsOfTypeUse, out commaSplitedCheckoutsDenials);
+                    denialsHandler.RouteDenials(ref actions, out commaSplitedCheckoutsDenials, out actionsOfTypeUse);
 
                     GetOrAddPortHandler(lmHost.Hostname, lmHost.Port);
                 }
@@ -424,7 +418,7 @@ namespace BravaTia.Server.Logic
             return new List<LicenseOutput>(){result};
         }
 
-        private void UpdateDataBase(ILicenseManagerAnalysis serverAnalysis, DateTime outputExecutionTime, Dictionary<LogActionType, IList<ILogAction>> allActions, IList<IAuditLogAction> auditActions)
+        private void UpdateDataBase(ILicenseManagerAnalysis serverAnalysis, DateTime outputExecutionTime, Dictionary<LogActionType, IList<ILogAction>> allActions, IList<IAuditLogAction> auditActions = null)
         {
             _lmLogger.DebugFormat("Update database {0}", outputExecutionTime);
 

@@ -11,19 +11,13 @@ using NHibernate.Transform;
 using NHibernate.Util;
 using BravaTia.LicenseManager.Plugin;
 using BravaTia.LicenseManager.Plugin.Common;
-using BravaTia.LicenseManager.Plugin.Generic;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.DAL.NHibernate;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
-using BravaTia.Server.ErrorReport;
-using BravaTia.Server.License;
-using BravaTia.Server.Logic.LicenseServer;
 using BravaTia.Server.Logic.LicenseUsageLogic;
 using BravaTia.Server.Utils;
 using BravaTia.Server.Utils.ErrorReport;
 using BravaTia.Shared.Public;
-using SeltaNo.Logic.DataCleanup;
 
 namespace BravaTia.Server.Logic
 {

@@ -3,8 +3,6 @@ using log4net.Appender;
 using log4net.Layout;
 using Newtonsoft.Json;
 using BravaTia.LicenseManager.MitaRex.Enums;
-using BravaTia.LicenseManager.MitaRex.Licensing;
-using BravaTia.LicenseManager.MitaRex.Serialization;
 using BravaTia.LicenseManager.Plugin;
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.Server.DAL;
@@ -12,13 +10,10 @@ using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Logic.Broker;
 using BravaTia.Server.Logic.Licensing;
-using BravaTia.Server.Logic.MultiCustomer;
-using BravaTia.Server.PluginWrapper;
 using BravaTia.Shared.Public;
 using BravaTia.Shared.Public.Enums;
-using BravaTia.Shared.Public.Serialization;
 using SeltaNo.Shared;
-using BravaTia_Services;
+using static BravaTia.Server.BravaTia_Services;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -27,6 +22,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BravaTia.Server;
+using User = BravaTia.LicenseManager.Plugin.Common.User;
 
 namespace BravaTia.Server.Logic
 {

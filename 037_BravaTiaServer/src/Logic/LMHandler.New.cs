@@ -19,7 +19,7 @@ namespace BravaTia.Server.Logic
     using BravaTia.Server.VO.BrokerMessages;
     using BravaTia.Shared.Public;
     using BravaTia.Shared.Public.Enums;
-    using SeltaNo.Shared;
+    using global::SeltaNo.Shared;
 
     public partial class LMHandler
     {

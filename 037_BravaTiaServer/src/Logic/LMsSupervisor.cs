@@ -6,7 +6,6 @@ using BravaTia.LicenseManager.Plugin.Config;
 using BravaTia.Server.Logic.Licensing;
 using BravaTia.Server.Logic.LicenseServers;
 using BravaTia.Shared.Enums;
-using BravaTia.Server.Logic.Managers;
 using System.Timers;
 using BravaTia.Server.DAL.ACL.Repositories;
 using BravaTia.Server.DAL.Domain;
@@ -14,8 +13,7 @@ using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
-using BravaTia_Services;
-using SeltaNo.Customer;
+using static BravaTia.Server.BravaTia_Services;
 using SeltaNo.Shared.LicenseServerPlugin;
 using System;
 using System.Collections.Concurrent;
@@ -24,18 +22,12 @@ using System.Linq;
 using System.Runtime.Caching;
 using System.Threading;
 using System.Threading.Tasks;
-using BravaTia.Server.Logic.HealthCheck;
-using BravaTia.Server.Logic.Notifications;
-using BravaTia.Server.Logic.SSO;
 using BravaTia.Shared.Public;
 using BravaTia.Server.DAL;
-using BravaTia.Server.Notifications;
 using SeltaNo;
-using SeltaNo.Notifications;
 using SeltaNo.Shared;
-using SeltaNo.Shared.LicenseServerPlugin.TimerBrokers;
-using SeltaNo.Shared.Notifications;
 using LicenseServer = BravaTia.Server.DAL.Domain.LicenseServer;
+using ServerTools = BravaTia.Server.Utils.ServerTools;
 
 namespace BravaTia.Server.Logic
 {
@@ -399,7 +391,7 @@ namespace BravaTia.Server.Logic
                 var licenseServerRepository = new LicenseServerRepository(_customerName);
                 // When GetConfigServers returns null, configServers is null, and InitLMHandlers
                 // throws inside its own catch.
-                var configServers = licenseServerRepository.GetConfigServers()?.ToList();
+                var configServers = licenseServerRepository.GetConfigServers(false)?.ToList();
                 if (isLicense)
                 {
                     LMHandler.InitLoggerDefaultParams();

@@ -1,6 +1,5 @@
 using log4net;
 using NHibernate;
-using BravaTia.Server.Broker;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;

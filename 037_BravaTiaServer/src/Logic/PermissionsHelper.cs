@@ -248,7 +248,7 @@ namespace BravaTia.Server.Logic
         #endregion
 
         #region Public Methods
-        public Dictionary<string, string> GetLicenseActivityPanelPermissions(bool useACL, int userID, bool useUIColumnNames)
+        public Dictionary<string, string> GetLicenseActivityPanelPermissions(bool useACL, int userID, bool useUIColumnNames = false)
         {
             Dictionary<string, string> columnsPermissionMapping = new Dictionary<string, string>();
 
@@ -304,7 +304,7 @@ namespace BravaTia.Server.Logic
         }
 
 
-        public Dictionary<string, string> GetActiveProductsPanelPermissions(bool useACL, int userID, bool useUIColumnNames)
+        public Dictionary<string, string> GetActiveProductsPanelPermissions(bool useACL, int userID, bool useUIColumnNames = false)
         {
             Dictionary<string, string> columnsPermissionMapping = new Dictionary<string, string>();
 

@@ -16,7 +16,6 @@ using BravaTia.Server.DAL;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Interfaces;
 using BravaTia.Server.Logic.Licensing;
 using BravaTia.Server.Properties;
 using BravaTia.Server.Utils.ErrorReport;

@@ -10,7 +10,6 @@ using BravaTia.Server.DAL.Cache;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Logic.ACL;
 using BravaTia.Server.Properties;
 
 #endregion

@@ -4,7 +4,6 @@ using BravaTia.Server.Enums;
 using BravaTia.Server.Logic;
 using BravaTia.Server.Logic.Licensing;
 using BravaTia.Server.Services.DataContracts;
-using BravaTia.Server.Services.Factories;
 using BravaTia.Server.Services.Implementations;
 using BravaTia.Server.Services.OperationContracts;
 using BravaTia.Server.Utils;

@@ -57,7 +57,7 @@ namespace BravaTia.Server.Utils
         /// Switches the root logging level and all LM handlers between All and Error, and records
         /// the chosen deadline in the customer config.
         /// </summary>
-        public static void SetLoggingLevel(string customerName, bool isFullLevel, DateTime? maxFullLogTime, CancellationTokenSource tokenSource, bool forceStop)
+        public static void SetLoggingLevel(string customerName, bool isFullLevel, DateTime? maxFullLogTime, CancellationTokenSource tokenSource, bool forceStop = false)
         {
             // A delayed reset whose token has already been cancelled by a newer request does
             // nothing.
@@ -127,7 +127,7 @@ namespace BravaTia.Server.Utils
         /// </summary>
         public static LoggingLevel GetRootLoggingLevel()
         {
-            string level = ServerTools.ReadRootLoggingLevel(BravaTia.Server.Properties.Settings.Default.logger_config_file);
+            string level = global::SeltaNo.Shared.ServerTools.ReadRootLoggingLevel(BravaTia.Server.Properties.Settings.Default.logger_config_file);
 
             if (level != null)
             {

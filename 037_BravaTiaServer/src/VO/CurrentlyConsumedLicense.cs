@@ -11,6 +11,15 @@ namespace BravaTia.Server.VO
     [DataContract]
     public class CurrentlyConsumedLicense
     {
+        /// <summary>
+        /// Values of Borrowed (the BORROWED column of the usage rows: 1 borrowed, 0 checked out).
+        /// </summary>
+        public enum BorrowStatus : byte
+        {
+            NotBorrowed = 0,
+            Borrowed = 1
+        }
+
         private string _userIdleTime;
 
         [DataMember]

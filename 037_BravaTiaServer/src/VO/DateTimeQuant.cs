@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using BravaTia.Shared.Extensions;
 using BravaTia.Shared.VO;
 
 namespace BravaTia.Server.VO

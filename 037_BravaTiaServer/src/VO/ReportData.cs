@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.NHibernateDAL;
-using BravaTia.Server.NHibernateDAL.DAO;
 using BravaTia.Server.Services.DataContracts;
 using BravaTia.Shared.Public.Enums;
 using BravaTia.Shared.VO;
@@ -564,7 +562,7 @@ namespace BravaTia.Server.VO
         /// Memoized per day, so each day's whole-day instance is built once and shared across
         /// threads.
         /// </summary>
-        private static readonly Func<DayOfWeek, WorkDay> GetWholeDayInternal = SeltaNo.Shared.Extensions.ConcurrentMemoize((DayOfWeek day) => new WorkDay(day, StartOfDay, EndOfDay));
+        private static readonly Func<DayOfWeek, WorkDay> GetWholeDayInternal = global::SeltaNo.Shared.Extensions.ConcurrentMemoize((DayOfWeek day) => new WorkDay(day, StartOfDay, EndOfDay));
 
         public WorkDay(DayOfWeek day, TimeSpan from, TimeSpan to)
         {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
-using BravaTia.Server.Reporting.DataContract;
 using BravaTia.Shared.VO;
 
 namespace BravaTia.Server.VO

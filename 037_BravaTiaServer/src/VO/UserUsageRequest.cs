@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using BravaTia.Server.Shared;
 using BravaTia.Server.Services.DataContracts;
 using BravaTia.Shared.VO;
 using BravaTia.Shared.Public.Enums;

@@ -1,6 +1,5 @@
 namespace BravaTia.Server.VO
 {
-    using SeltaNo.Shared.VO;
 
     /// <summary>
     /// Carries the name prefix filter for a user list query.

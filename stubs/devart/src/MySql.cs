@@ -26,6 +26,11 @@ namespace Devart.Data.MySql
             {
                 var builder = new DbConnectionStringBuilder { ConnectionString = value };
                 builder.Remove("FoundRows");
+                // No automatic joining of an ambient System.Transactions transaction on Open: the
+                // server opens none, and under Mono a completed one is left on threads that built
+                // an NHibernate session factory, which would leave pooled connections in a
+                // transaction ("Nested transactions are not supported").
+                builder["AutoEnlist"] = false;
                 Inner.ConnectionString = builder.ConnectionString;
             }
         }

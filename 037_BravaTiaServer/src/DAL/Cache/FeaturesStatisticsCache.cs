@@ -497,7 +497,7 @@ namespace BravaTia.Server.DAL.Cache
         /// <summary>
         /// Returns null, not an empty list, when the query throws.
         /// </summary>
-        public IList<FeatureStatistics> GetLicenseServerStatus(List<int> deniedServersIds)
+        public IList<FeatureStatistics> GetLicenseServerStatus(List<int> deniedServersIds = null)
         {
             IList<FeatureStatistics> results = null;
             try

@@ -443,7 +443,7 @@ namespace BravaTia.Server.DAL.Domain
             }
         }
 
-        protected internal virtual void Update(ISession session, bool fullUpdate, IList<Group> oldGroups = null, bool setDefaultGroupIfCan = true)
+        protected internal virtual void Update(ISession session, bool fullUpdate = false, IList<Group> oldGroups = null, bool setDefaultGroupIfCan = true)
         {
             try
             {

@@ -10,7 +10,7 @@ namespace BravaTia.Server.DAL.Mappings
         public LMLicenseFileMap()
 		{
             // The value read here is never used below in this constructor.
-            var databaseType = (DatabaseType)Settings.Default.db_type;
+            var databaseType = Settings.Default.db_type;
             Table(Tables.JALDEREN_LM_LICENSE_FILES);
             LazyLoad();
             Id(x => x.ID).GeneratedBy.Native("GEN_LICENSE_FILE_ID").Column("ID");

@@ -200,7 +200,7 @@ namespace BravaTia.Server.DAL.Repositories
             return volat;
         }
 
-        public ICollection<Computer> GetAll(string hostPrefix)
+        public ICollection<Computer> GetAll(string hostPrefix = null)
         {
             IList<Computer> rows = null;
             using (CurrentSession session = GetCurrentSession())

@@ -18,9 +18,9 @@ namespace BravaTia.Server.DAL.Repositories
         {
 			Dictionary<string, RecentLicensesDenialsResponse> featuresDenials = new Dictionary<string, RecentLicensesDenialsResponse>();
 
-			using (ISession session = SessionProducer.Instance.OpenSession(_customerName, serverPlugInVendor: request.ServerPlugInVendor))
+			using (ISession session = SessionProducer.Instance.OpenSession(_customerName))
             {
-				var FeatureVendorServerID = session.Query<License>().Where(ll => ll.ShowInStatistics == true && ll.DateToUTC == null).Select(ll => new FeatureVendorServerID { Name = ll.Name, Vendor = ll.Vendor, ParentServerID = ll.ParentServer.ID }).Distinct().ToList();
+				var FeatureVendorServerID = session.Query<License>().Where(ll => ll.ShowInStatistics == 'T' && ll.DateToUTC == null).Select(ll => new FeatureVendorServerID { Name = ll.Name, Vendor = ll.Vendor, ParentServerID = ll.ParentServer.ID }).Distinct().ToList();
 
 				// The first query covers StartTimeUTC up to RecentStartTimeUTC, and the end is
 				// exclusive, so no denial is counted in both windows.
@@ -70,7 +70,7 @@ namespace BravaTia.Server.DAL.Repositories
 
 			// Servers whose Enabled flag is null are kept, and only explicitly disabled servers
 			// are dropped.
-			testQuery = testQuery.Where(d => d.ServerEnabled != false);
+			testQuery = testQuery.Where(d => d.ServerEnabled != CharBool.False);
 
 			if (startTime.HasValue)
 			{

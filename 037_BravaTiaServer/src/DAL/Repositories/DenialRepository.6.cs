@@ -174,10 +174,134 @@ namespace BravaTia.Server.DAL.Repositories
         }
 
         /// <summary>
+        /// The denials list query: denials joined to their licence server (inner) and to their user
+        /// and user group (left, so denials without a user stay), under the alias names SortDenials
+        /// orders by. The filters are those of GetByAttributes; deleted servers ('2') are always left
+        /// out, disabled ones ('0') too unless includeDisabledServers.
+        /// </summary>
+        private IQueryOver<Denial, Denial> BuildDenialsQuery(DenialsRequest request, ISession session, List<int> deniedServersIds, bool includeDisabledServers)
+        {
+            Denial denialAlias = null;
+            User userAlias = null;
+            LicenseServer serverAlias = null;
+            Group groupAlias = null;
+
+            var query = session.QueryOver<Denial>(() => denialAlias)
+                .JoinAlias(() => denialAlias.LicenseServer, () => serverAlias)
+                .JoinAlias(() => denialAlias.DenialUser, () => userAlias, JoinType.LeftOuterJoin)
+                .JoinAlias(() => denialAlias.DenialUserGroup, () => groupAlias, JoinType.LeftOuterJoin)
+                .Where(Restrictions.Not(Restrictions.Eq(Projections.Property(() => serverAlias.Enabled), (char)SwitchState.DELETED)));
+
+            if (!includeDisabledServers)
+            {
+                query.And(Restrictions.Not(Restrictions.Eq(Projections.Property(() => serverAlias.Enabled), (char)SwitchState.OFF)));
+            }
+
+            if (!request.Workstations.IsNullOrEmpty())
+            {
+                var wsDisjunction = new Disjunction();
+                foreach (var ws in request.Workstations)
+                {
+                    wsDisjunction.Add(Restrictions.Like(Projections.Property(() => denialAlias.WorkstationName), ws.Replace("*", "%")));
+                }
+                query.And(wsDisjunction);
+            }
+
+            if (request.StartTimeUTC != null)
+            {
+                query.And(() => denialAlias.ActionTimeUtc >= request.StartTimeUTC.Value);
+            }
+
+            if (request.EndTimeUTC != null)
+            {
+                query.And(() => denialAlias.ActionTimeUtc <= request.EndTimeUTC.Value);
+            }
+
+            if (request.GetTrueDenialsOnly)
+            {
+                query.And(Restrictions.Or(
+                    Restrictions.Eq(Projections.Property(() => denialAlias.Status), DenialStatus.TrueDenial),
+                    Restrictions.IsNull(Projections.Property(() => denialAlias.Status))));
+            }
+
+            if (!request.DenialCategories.IsNullOrEmpty())
+            {
+                query.And(Restrictions.In(Projections.Property(() => denialAlias.DenialCategory), request.DenialCategories));
+            }
+
+            if (!string.IsNullOrWhiteSpace(request.SearchByError))
+            {
+                query.And(Restrictions.Like(Projections.Property(() => denialAlias.DenialErrorMsg), request.SearchByError, MatchMode.Anywhere));
+            }
+
+            if (request.Features.IsNullOrEmpty())
+            {
+                query.And(Subqueries.NotExists(GetExistsFeaturesNotInStatisticsQuery(
+                    Projections.Property(() => denialAlias.FeatureName),
+                    Projections.Property(() => serverAlias.Description),
+                    Projections.Property(() => denialAlias.Vendor),
+                    request.ServerName).DetachedCriteria));
+
+                if (!string.IsNullOrWhiteSpace(request.ServerName))
+                {
+                    query.And(() => serverAlias.Description == request.ServerName);
+                }
+                if (!string.IsNullOrWhiteSpace(request.Vendor))
+                {
+                    query.And(() => denialAlias.Vendor == request.Vendor);
+                }
+                if (!request.LicenseTypes.IsNullOrEmpty())
+                {
+                    query.And(Restrictions.In(Projections.Property(() => denialAlias.LicenseType), request.LicenseTypes));
+                }
+                if (!request.AdditionalKey.IsNullOrEmpty())
+                {
+                    query.And(Restrictions.In(Projections.Property(() => denialAlias.AdditionalKey), request.AdditionalKey));
+                }
+            }
+            else
+            {
+                var featuresDisjunction = new Disjunction();
+                foreach (var feature in request.Features)
+                {
+                    var conjunction = new Conjunction();
+                    conjunction.Add(Restrictions.Eq(Projections.Property(() => denialAlias.FeatureName), feature.Feature));
+                    if (!string.IsNullOrWhiteSpace(feature.Server))
+                    {
+                        conjunction.Add(Restrictions.Eq(Projections.Property(() => serverAlias.Description), feature.Server));
+                    }
+                    if (!string.IsNullOrWhiteSpace(feature.Vendor))
+                    {
+                        conjunction.Add(Restrictions.Eq(Projections.Property(() => denialAlias.Vendor), feature.Vendor));
+                    }
+                    featuresDisjunction.Add(conjunction);
+                }
+                query.And(featuresDisjunction);
+            }
+
+            if (!request.UserNames.IsNullOrEmpty())
+            {
+                query.And(Restrictions.In(Projections.Property(() => userAlias.UserName), request.UserNames.ToArray()));
+            }
+
+            if (!request.GroupIDS.IsNullOrEmpty())
+            {
+                query.And(Restrictions.In(Projections.Property(() => groupAlias.ID), request.GroupIDS.ToArray()));
+            }
+
+            if (deniedServersIds != null && deniedServersIds.Count > 0)
+            {
+                query.And(Restrictions.Not(Restrictions.In(Projections.Property(() => serverAlias.ID), deniedServersIds)));
+            }
+
+            return query;
+        }
+
+        /// <summary>
         /// Counts the rows from BuildDenialsQuery inside a transaction on a session opened with the
         /// arguments true and 120.
         /// </summary>
-        internal long GetTotalDenials(DenialsRequest request, List<int> deniedServersIds, bool includeDisabledServers = true)
+        internal long GetTotalDenials(DenialsRequest request, List<int> deniedServersIds = null, bool includeDisabledServers = true)
         {
             long count = 0;
 

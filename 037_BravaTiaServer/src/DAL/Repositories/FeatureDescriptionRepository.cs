@@ -157,7 +157,7 @@ namespace BravaTia.Server.DAL.Repositories
         private void Add(NHibernate.ISession session, BravaTia.Server.DAL.Domain.FeatureDescription feature)
         {
             session.Save((object)feature);
-            Log4NetExtensions.DebugFormatEx(FeatureDescriptionRepository._logger, FormattableStringFactory.Create("Add FeatureDescription {0}", (object)feature), (Exception)null);
+            Log4NetExtensions.DebugFormatEx(FeatureDescriptionRepository._logger, FormattableStringFactory.Create("Add FeatureDescription {0}", (object)feature));
         }
 
         /// <summary>
@@ -628,7 +628,7 @@ namespace BravaTia.Server.DAL.Repositories
           BravaTia.Server.DAL.Domain.License license,
           string description = null)
         {
-            Log4NetExtensions.DebugFormatEx(FeatureDescriptionRepository._logger, FormattableStringFactory.Create("Handling description for feature: {0}", (object)license), (Exception)null);
+            Log4NetExtensions.DebugFormatEx(FeatureDescriptionRepository._logger, FormattableStringFactory.Create("Handling description for feature: {0}", (object)license));
             BravaTia.Server.DAL.Domain.FeatureDescription featureDescription = (BravaTia.Server.DAL.Domain.FeatureDescription)null;
             lock (FeatureDescriptionRepository.featureDescLocker)
             {
@@ -651,7 +651,7 @@ namespace BravaTia.Server.DAL.Repositories
                                     BravaTia.Server.DAL.Domain.FeatureDescription featureDescription2 = this.FeatureExists(session, descriptionForFeature.Feature, descriptionForFeature.Vendor, (string)null);
                                     if (featureDescription2 != null && featureDescription2.Description != null && !featureDescription2.Description.Equals(featureDescription2.Feature))
                                     {
-                                        Log4NetExtensions.InfoFormatEx(FeatureDescriptionRepository._logger, FormattableStringFactory.Create("New feature: [{0}] version: [{1}] will get its description: [{2}] copied from existing description for same feature without version", (object)descriptionForFeature.Feature, (object)descriptionForFeature.FeatureVersion, (object)featureDescription2.Description), (Exception)null);
+                                        Log4NetExtensions.InfoFormatEx(FeatureDescriptionRepository._logger, FormattableStringFactory.Create("New feature: [{0}] version: [{1}] will get its description: [{2}] copied from existing description for same feature without version", (object)descriptionForFeature.Feature, (object)descriptionForFeature.FeatureVersion, (object)featureDescription2.Description));
                                         descriptionForFeature.Description = featureDescription2.Description;
                                     }
                                 }

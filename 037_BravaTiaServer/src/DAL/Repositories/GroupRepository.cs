@@ -235,7 +235,7 @@ namespace BravaTia.Server.DAL.Repositories
 			return GetById(groupID, true, null);
 		}
 
-		public Group GetById(int groupID, bool initAllProxies, IList<MappingProxyType> initProxiesList)
+		public Group GetById(int groupID, bool initAllProxies, IList<MappingProxyType> initProxiesList = null)
 		{
 			Group result = null;
 
@@ -247,7 +247,7 @@ namespace BravaTia.Server.DAL.Repositories
 			return result;
 		}
 
-		public Group GetById(int groupID, ISession session, bool initAllProxies, IList<MappingProxyType> initProxiesList)
+		public Group GetById(int groupID, ISession session, bool initAllProxies = true, IList<MappingProxyType> initProxiesList = null)
 		{
 			Group result = session.CreateCriteria<Group>()
 				.Add(Restrictions.Eq("ID", groupID))
@@ -637,7 +637,7 @@ namespace BravaTia.Server.DAL.Repositories
 		/// </summary>
 		/// <param name="groupName"></param>
 		/// <returns></returns>
-		public Group GetByNameSource(string groupName, EntityCreationSource? source, bool initAllProxies, IList<MappingProxyType> initProxiesList)
+		public Group GetByNameSource(string groupName, EntityCreationSource? source = null, bool initAllProxies = false, IList<MappingProxyType> initProxiesList = null)
 		{
 			Group result = null;
 

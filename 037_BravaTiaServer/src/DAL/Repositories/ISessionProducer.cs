@@ -20,7 +20,7 @@ namespace BravaTia.Server.DAL.Repositories
 		/// Opens a session for the given key. It is writable by default, with a timeout of 120
 		/// unless another is given.
 		/// </summary>
-		ISession OpenSession(string currKey, bool readOnly = false, int defaultTimeout = 120, IInterceptor sessionLocalInterceptor = null);
+		ISession OpenSession(string currKey = Logic.CustomerMapper.noneCustomerId, bool readOnly = false, int defaultTimeout = 120, IInterceptor sessionLocalInterceptor = null);
 
 		IStatelessSession OpenStatelessSession(string currKey);
 

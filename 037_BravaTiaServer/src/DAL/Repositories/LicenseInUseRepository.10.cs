@@ -461,7 +461,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// build it.
         /// </summary>
         private void UpdateActiveProducts2Query(ISQLQuery query, List<int> deniedServersIds,
-          CurrentlyConsumedLicensesRequest request, bool isCountSQL, Dictionary<string, string> columnsPermissions)
+          CurrentlyConsumedLicensesRequest request, bool isCountSQL, Dictionary<string, string> columnsPermissions = null)
         {
             bool isNotHasFeatureOrProduct =
                 request.Features.IsNullOrEmpty() && request.Products.IsNullOrEmpty();

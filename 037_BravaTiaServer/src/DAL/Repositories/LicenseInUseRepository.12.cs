@@ -44,7 +44,7 @@ namespace BravaTia.Server.DAL.Repositories
                     // Left outer join so sessions with no project usage rows stay possible; the
                     // project filter below then restricts on the joined project ID. The alias is
                     // only joined when projects are given, so sessionFields receives an unjoined
-                    // alias otherwise.
+                    // alias otherwise (it does not project it).
                     query.JoinAlias(() => licenseInUseHSAlias.UsedProjects, () => projUsageAlias,
                                         JoinType.LeftOuterJoin);
                 }
@@ -137,6 +137,36 @@ namespace BravaTia.Server.DAL.Repositories
                     .List<LicenseSession>();
             }
             return historicSessions;
+        }
+
+        /// <summary>
+        /// The LicenseSession fields of a session query over licenseInUseHSAlias joined to
+        /// licenseAlias and serverAlias (the alias names the caller uses); the projected aliases are
+        /// LicenseSession property names, for AliasToBean. projUsageAlias is joined only when the
+        /// caller filters by project and is not projected.
+        /// </summary>
+        private static NHibernate.Criterion.Lambda.QueryOverProjectionBuilder<LicenseInUseHS> sessionFields(NHibernate.Criterion.Lambda.QueryOverProjectionBuilder<LicenseInUseHS> list, ProjectUsage projUsageAlias)
+        {
+            LicenseInUseHS licenseInUseHSAlias = null;
+            License licenseAlias = null;
+            LicenseServer serverAlias = null;
+            LicenseSession licenseSession = null;
+
+            return list
+                .Select(() => licenseInUseHSAlias.Workstation).WithAlias(() => licenseSession.Workstation)
+                .Select(() => licenseInUseHSAlias.StartTime).WithAlias(() => licenseSession.StartTime)
+                .Select(() => licenseInUseHSAlias.EndTime).WithAlias(() => licenseSession.EndTime)
+                .Select(() => licenseInUseHSAlias.NumOfLicenses).WithAlias(() => licenseSession.NumOfLicenses)
+                .Select(() => licenseAlias.Name).WithAlias(() => licenseSession.License)
+                .Select(() => licenseAlias.Version).WithAlias(() => licenseSession.LicenseVersion)
+                .Select(() => licenseAlias.Vendor).WithAlias(() => licenseSession.Vendor)
+                .Select(() => licenseAlias.LicenseType).WithAlias(() => licenseSession.LicenseType)
+                .Select(() => licenseAlias.AdditionalKey).WithAlias(() => licenseSession.AdditionalKey)
+                .Select(() => serverAlias.Description).WithAlias(() => licenseSession.Server)
+                .Select(() => serverAlias.ID).WithAlias(() => licenseSession.ServerID)
+                .Select(() => licenseAlias.ID).WithAlias(() => licenseSession.LicenseID)
+                .Select(() => licenseInUseHSAlias.LicenseUser).WithAlias(() => licenseSession.LicenseUser)
+                .Select(() => licenseInUseHSAlias.LicenseGroup).WithAlias(() => licenseSession.LicenseGroup);
         }
     }
 }

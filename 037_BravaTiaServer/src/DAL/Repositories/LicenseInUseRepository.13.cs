@@ -72,20 +72,12 @@ namespace BravaTia.Server.DAL.Repositories
 					Logic.DenialClassifierSession sessionForDenialClassifing = null;
 
 					queryOver.SelectList(x => x
-						.Select(() => licenseInUseHsAlias.LicenseUser.ID).WithAlias(() => sessionForDenialClassifing.LicenseUser)
-						.Select(() => licenseInUseHsAlias.ID).WithAlias(() => sessionForDenialClassifing.ID)
-						.Select(() => licenseInUseHsAlias.StartTime).WithAlias(() => sessionForDenialClassifing.StartTime)
-						.Select(() => licenseInUseHsAlias.EndTime).WithAlias(() => sessionForDenialClassifing.EndTime)
-						.Select(() => licenseInUseHsAlias.Status).WithAlias(() => sessionForDenialClassifing.Status)
-						.Select(() => licenseAlias.Vendor).WithAlias(() => sessionForDenialClassifing.Vendor)
-						.Select(() => licenseAlias.AdditionalKey).WithAlias(() => sessionForDenialClassifing.AdditionalKey)
-						.Select(() => licenseAlias.Name).WithAlias(() => sessionForDenialClassifing.Name)
-						.Select(() => licenseAlias.Version).WithAlias(() => sessionForDenialClassifing.Version)
-						.Select(() => licenseAlias.LicenseType).WithAlias(() => sessionForDenialClassifing.LicenseType)
-						.Select(() => licenseAlias.ReleaseVersion).WithAlias(() => sessionForDenialClassifing.ReleaseVersion)
-						.Select(() => licenseAlias.Signature).WithAlias(() => sessionForDenialClassifing.Signature)
-						.Select(() => userAlias.Username).WithAlias(() => sessionForDenialClassifing.UserUsername)
-						.Select(() => userAlias.DomainName).WithAlias(() => sessionForDenialClassifing.UserDomainName)
+						.Select(() => licenseInUseHsAlias.LicenseUser.ID).WithAlias(() => sessionForDenialClassifing.UserID)
+						.Select(() => userAlias.UserName).WithAlias(() => sessionForDenialClassifing.UserName)
+						.Select(() => licenseInUseHsAlias.StartTime).WithAlias(() => sessionForDenialClassifing.StartUtc)
+						.Select(() => licenseInUseHsAlias.Workstation).WithAlias(() => sessionForDenialClassifing.WorkstationName)
+						.Select(() => licenseAlias.Vendor).WithAlias(() => sessionForDenialClassifing.VendorName)
+						.Select(() => licenseAlias.Name).WithAlias(() => sessionForDenialClassifing.FeatureName)
 					);
 					// AliasToBean fills properties by alias name, so each WithAlias above must
 					// name a writable property of DenialClassifierSession.

@@ -50,39 +50,28 @@ namespace BravaTia.Server.DAL.Repositories
                     queryOver.JoinAlias(() => licenseInUseAlias.UsedProjects, () => projUsageAlias, NHibernate.SqlCommand.JoinType.InnerJoin);
                 }
 
-                // Only servers whose Enabled flag equals LicenseServer.LS_OK contribute sessions.
+                // Only servers whose Enabled flag is ON contribute sessions.
                 queryOver.JoinAlias(() => licenseAlias.ParentServer, () => serverAlias)
-                    .Where(() => serverAlias.Enabled == LicenseServer.LS_OK);
+                    .Where(() => serverAlias.Enabled == (char)SwitchState.ON);
 
                 licenseSession = null;
                 // Projected aliases must match LicenseSession property names, because AliasToBean
                 // fills the result by name.
                 queryOver.SelectList(fop => fop
-                    .Select(() => licenseInUseAlias.Cid).WithAlias(() => licenseSession.Cid)
-                    .Select(() => licenseInUseAlias.Service).WithAlias(() => licenseSession.Service)
-                    .Select(() => licenseInUseAlias.ProcessId).WithAlias(() => licenseSession.ProcessId)
                     .Select(() => licenseInUseAlias.Workstation).WithAlias(() => licenseSession.Workstation)
                     .Select(() => licenseInUseAlias.StartTime).WithAlias(() => licenseSession.StartTime)
                     .Select(() => licenseInUseAlias.EndTime).WithAlias(() => licenseSession.EndTime)
+                    .Select(() => licenseInUseAlias.NumOfLicenses).WithAlias(() => licenseSession.NumOfLicenses)
                     .Select(() => licenseAlias.Name).WithAlias(() => licenseSession.License)
                     .Select(() => licenseAlias.Version).WithAlias(() => licenseSession.LicenseVersion)
                     .Select(() => licenseAlias.Vendor).WithAlias(() => licenseSession.Vendor)
                     .Select(() => licenseAlias.LicenseType).WithAlias(() => licenseSession.LicenseType)
                     .Select(() => licenseAlias.AdditionalKey).WithAlias(() => licenseSession.AdditionalKey)
-                    .Select(() => serverAlias.Alias).WithAlias(() => licenseSession.ServerAlias)
-                    .Select(() => serverAlias.Name).WithAlias(() => licenseSession.Server)
-                    .Select(() => serverAlias.Port).WithAlias(() => licenseSession.Port)
+                    .Select(() => serverAlias.Description).WithAlias(() => licenseSession.Server)
                     .Select(() => serverAlias.ID).WithAlias(() => licenseSession.ServerID)
                     .Select(() => licenseAlias.ID).WithAlias(() => licenseSession.LicenseID)
-                    .Select(() => serverAlias.Active).WithAlias(() => licenseSession.ServerActive)
-                    .Select(() => serverAlias.LastSeen).WithAlias(() => licenseSession.ServerLastSeen)
                     .Select(() => licenseInUseAlias.LicenseUser).WithAlias(() => licenseSession.LicenseUser)
                     .Select(() => licenseInUseAlias.LicenseGroup).WithAlias(() => licenseSession.LicenseGroup)
-                    .Select(() => licenseInUseAlias.Users).WithAlias(() => licenseSession.Users)
-                    .Select(() => licenseInUseAlias.ClosedReason).WithAlias(() => licenseSession.ClosedReason)
-                    .Select(() => licenseInUseAlias.LastSeen).WithAlias(() => licenseSession.LastSeen)
-                    .Select(() => licenseInUseAlias.UPID).WithAlias(() => licenseSession.UPID)
-                    .Select(() => licenseInUseAlias.SessionString).WithAlias(() => licenseSession.SessionString)
 
                     .Select(() => licenseAlias.ID).WithAlias(() => licenseSession.LicenseID)
                     );

@@ -275,7 +275,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// Finds open sessions, with no end time and no candidate, that match the process handle,
         /// the user ID and the workstation. When a start time is given, it must match as well.
         /// </summary>
-        public HashSet<LicenseInUseHS> GetCurrentByAttributes(NHibernate.ISession session, int handle, UserHeader user, string workstation, DateTime? startDate)
+        public HashSet<LicenseInUseHS> GetCurrentByAttributes(NHibernate.ISession session, int handle, UserHeader user, string workstation, DateTime? startDate = null)
         {
             LicenseInUseHS usageAlias = null;
             User userAlias = null;

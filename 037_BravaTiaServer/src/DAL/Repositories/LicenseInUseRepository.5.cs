@@ -21,7 +21,7 @@ namespace BravaTia.Server.DAL.Repositories
     {
         public IList<LicenseInUseHS> GetCurrentByLicenseType(ISession session, LicenseTypes licenseType)
         {
-            LicenseHS licenseAlias = null;
+            License licenseAlias = null;
             LicenseInUseHS licenseInUseAlias = null;
 
             // An open usage is one with no EndTime.
@@ -98,7 +98,7 @@ namespace BravaTia.Server.DAL.Repositories
         public IList<LicenseInUseHS> GetCurrentByProjectToSessionRequest(ProjectToSessionRequest request, int usageToleranceInterval)
         {
             IList<LicenseInUseHS> results = null;
-            LicenseHS licenseAlias = null;
+            License licenseAlias = null;
             LicenseInUseHS licenseInUseAlias = null;
             MonitoredProcFeature monitoredProcFeatureAlias = null;
             using (ISession session = SessionProducer.Instance.OpenSession(CustomerName, readOnly: true))
@@ -145,7 +145,7 @@ namespace BravaTia.Server.DAL.Repositories
         public IList<LicenseInUseHS> GetHistoricByProjectToSessionRequest(ProjectToSessionRequest request, int usageToleranceInterval)
         {
             IList<LicenseInUseHS> results = null;
-            LicenseHS licenseAlias = null;
+            License licenseAlias = null;
             LicenseInUseHS licenseInUseHSAlias = null;
             MonitoredProcFeature monitoredProcFeatureAlias = null;
             using (ISession session = SessionProducer.Instance.OpenSession(CustomerName, readOnly: true))
@@ -252,7 +252,7 @@ namespace BravaTia.Server.DAL.Repositories
             return retVal;
         }
 
-        public long GetTotalLicenseActivityCount(List<int> deniedServersIds, UserUsageRequest request, bool isGroupBy)
+        public long GetTotalLicenseActivityCount(List<int> deniedServersIds, UserUsageRequest request, bool isGroupBy = false)
         {
             // -1 is returned both when the query fails and when it yields no value; the exception
             // is only logged.

@@ -135,7 +135,7 @@ namespace BravaTia.Server.DAL.Repositories
             List<int> deniedServersIds,
             UserUsageRequest request,
             LicenseActivityRequestType requestType,
-            Dictionary<string, string> columnsPermissions)
+            Dictionary<string, string> columnsPermissions = null)
         {
             var pagingData = request.BaseInfo.PagingData;
             // True only when neither features nor products are given; the vendor, license type and

@@ -28,7 +28,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// <param name="additionalKey">RLM additional key</param>
         /// <returns></returns>
         public IList<SelectedStatisticsResponse> GetSelectedStatisticsResponse(string feature, string version,
-            string server, string vendor, List<int> deniedServersIds, BravaTia.Shared.Public.Enums.LicenseTypes? licenseType, string additionalKey)
+            string server, string vendor, List<int> deniedServersIds, BravaTia.Shared.Public.Enums.LicenseTypes? licenseType = null, string additionalKey = null)
         {
             // Stays null only if the query throws. Otherwise List returns a list, which may be
             // empty.

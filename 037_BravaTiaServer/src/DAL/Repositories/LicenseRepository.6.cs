@@ -88,8 +88,8 @@ namespace BravaTia.Server.DAL.Repositories
                         LicenseServerEnabled = x.feature.ParentServer.Enabled,
                         IsLicenseServerTokenEnabled = x.feature.ParentServer.IsTokenEnabled == 49,
 
-                        NumOfLicensesInUse = x.usage.Sum(c => c.NumOfLicenses) ?? 0,
-                        NumOfBorrowedLicenses = x.usage.Sum(c => c.NumOfLicenses * c.Borrowed) ?? 0
+                        NumOfLicensesInUse = x.usage.Sum(c => (int?)c.NumOfLicenses) ?? 0,
+                        NumOfBorrowedLicenses = x.usage.Sum(c => (int?)(c.NumOfLicenses * c.Borrowed)) ?? 0
 
                     }).ToList();
                 }

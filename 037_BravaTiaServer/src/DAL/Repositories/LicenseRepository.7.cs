@@ -45,7 +45,7 @@ namespace BravaTia.Server.DAL.Repositories
                       .JoinAlias(() => licenseAlias.ParentServer, () => licenseServerAlias)
                       .SelectList(sel => sel
                           .SelectGroup(() => licenseAlias.Vendor).WithAlias(() => vendorTotalsDateToAlias.VendorName)
-                          .Select(() => licenseServerAlias.DateToUTC).WithAlias(() => vendorTotalsDateToAlias.DateToUTC)
+                          .Select(() => licenseAlias.DateToUTC).WithAlias(() => vendorTotalsDateToAlias.DateToUTC)
                           .Select(Projections.Sum(Projections.Cast(NHibernateUtil.Int32, Projections.Property<License>(p => p.Quantity)))).WithAlias(() => vendorTotalsDateToAlias.TotalNumber));
 
                     query.TransformUsing(Transformers.AliasToBean<VendorTotalsDateTo>());
@@ -175,7 +175,7 @@ namespace BravaTia.Server.DAL.Repositories
         {
             // The vendor list is passed as an IN restriction, so a very long list becomes a long
             // SQL parameter list.
-            return session.QueryOver<License>().Where(Restrictions.IsIn(Projections.Property<License>(l => l.Vendor), vendors.ToArray()))
+            return session.QueryOver<License>().Where(Restrictions.In(Projections.Property<License>(l => l.Vendor), vendors.ToArray()))
                                                .AndRestrictionOn(l => l.DateToUTC).IsNull
                                                .List();
         }
@@ -269,11 +269,11 @@ namespace BravaTia.Server.DAL.Repositories
             // The server ID is bound as a parameter instead of being put into the SQL text.
             var result = await session.CreateSQLQuery(query).SetParameter("serverId", server.ID).ListAsync();
             Dictionary<string, List<string>> licensePerServer = new Dictionary<string, List<string>>();
-            // Every name goes under the single key server.Name, so the dictionary has one entry
+            // Every name goes under the single key server.Description, so the dictionary has one entry
             // when features exist and is empty otherwise.
             foreach (string name in result)
             {
-                var serverName = server.Name;
+                var serverName = server.Description;
                 if (licensePerServer.ContainsKey(serverName))
                     licensePerServer[serverName].Add(name);
                 else

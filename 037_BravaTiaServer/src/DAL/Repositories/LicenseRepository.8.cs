@@ -125,7 +125,7 @@ namespace BravaTia.Server.DAL.Repositories
                     }
                 }
                 // Throws if the session's customer has no entry in the map.
-                CustomerSetting customerSetting = CustomerMapper.Map[base.CustomerName];
+                CustomerMapper customerSetting = CustomerMapper.Map[base.CustomerName];
                 // Refreshes statistics only for the licenses just changed, package members
                 // included.
                 customerSetting.CustomerFeaturesStatisticsCache.RefreshFeatures(licenses.Select(l => l.ID).ToList(), true);

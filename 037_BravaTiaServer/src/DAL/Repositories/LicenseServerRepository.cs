@@ -120,7 +120,7 @@ namespace BravaTia.Server.DAL.Repositories
             }
         }
 
-        public void UpdateServerStatus(LicenseManagerStatus status, DateTime? statusDateUTC, string statusDescription, int serverID, DateTime? recentSuccessfulQueryDate, char? serverSideSampling, DateTime? licensesValidUntilDate)
+        public void UpdateServerStatus(LicenseManagerStatus status, DateTime? statusDateUTC, string statusDescription, int serverID, DateTime? recentSuccessfulQueryDate, char? serverSideSampling, DateTime? licensesValidUntilDate = null)
         {
             PluginLogger.Instance().DebugFormat("Start UpdateServerStatus for serverID:{0}, status:{1},statusDateUTC:{2}", serverID, status, statusDateUTC);
             // The same static lock also guards StopServerSideSampling and UpdateMaxFullLogTime, so
@@ -464,6 +464,17 @@ namespace BravaTia.Server.DAL.Repositories
             return slimLicenseDescriptionServers;
         }
 
+
+        /// <summary>
+        /// The token-enabled servers of GetTokenServers() without those in deniedServersIds (null
+        /// or empty excludes none).
+        /// </summary>
+        public IList<TokenFlexLicenseServer> GetTokenServers(List<int> deniedServersIds)
+        {
+            return GetTokenServers().GetAwaiter().GetResult()
+                ?.Where(server => deniedServersIds.IsNullOrEmpty() || !deniedServersIds.Contains(server.ID))
+                .ToList();
+        }
 
         public async Task<IList<TokenFlexLicenseServer>> GetTokenServers()
         {

@@ -313,6 +313,10 @@ namespace BravaTia.Server.DAL.Repositories
             String timeout = defaultTimeout.ToString(System.Globalization.CultureInfo.InvariantCulture);
             string dbType = Settings.Default.db_type;
             configuration.SetProperty("command_timeout", timeout);
+            // The server opens no TransactionScope: sessions use their own ADO.NET transactions and
+            // join no ambient System.Transactions transaction (under Mono a completed one is seen
+            // on the licence thread after a factory rebuild, and joining it breaks BeginTransaction).
+            configuration.SetProperty(NHibernate.Cfg.Environment.TransactionStrategy, typeof(NHibernate.Transaction.AdoNetTransactionFactory).AssemblyQualifiedName);
 
             if (dbType == "Firebird")
             {
@@ -556,7 +560,7 @@ namespace BravaTia.Server.DAL.Repositories
             return result;
         }
 
-        public ISession OpenSession(string currKey, bool readOnly = false, int defaultTimeout = DefaultSqlCommandTimeout, IInterceptor sessionLocalInterceptor = null)
+        public ISession OpenSession(string currKey = CustomerMapper.noneCustomerId, bool readOnly = false, int defaultTimeout = DefaultSqlCommandTimeout, IInterceptor sessionLocalInterceptor = null)
         {
             try
             {
@@ -688,8 +692,9 @@ namespace BravaTia.Server.DAL.Repositories
 
         public void CloseAllFactories()
         {
-            // Factories are closed but the dictionary is kept, so GetFactory will not rebuild them
-            // and later sessions come from closed factories.
+            // Factories are closed and the dictionary dropped: NHibernate 5 refuses sessions of a
+            // closed factory, so the next GetFactory rebuilds them (a licence problem stops the
+            // server and then goes on checking against the DB).
             if (_allSessionFactories != null)
             {
                 foreach (var key in _allSessionFactories.Keys)
@@ -701,6 +706,7 @@ namespace BravaTia.Server.DAL.Repositories
                     _allSessionFactories[key].Dispose();
                     _logger.Debug((object)"After Dispose");
                 }
+                _allSessionFactories = null;
         }
         }
 

@@ -1,6 +1,7 @@
 using NHibernate;
 using NHibernate.Criterion;
 using BravaTia.Server.DAL.Domain;
+using BravaTia.Shared.Public.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -128,11 +129,11 @@ namespace BravaTia.Server.DAL.Repositories
                 licenseUsages.And(l => l.LmStartTime.IsIn(LicenseStartTimes.ToArray()));
             }
 
-            // Keeps plain licenses with no DateToUTC whose id is not among the active usages
+            // Keeps unmanaged licenses with no DateToUTC whose id is not among the active usages
             // above.
             var unmanagedLicensesWithoutUsagesQuery =
                 QueryOver.Of<License>()
-                         .And(l => l.LicenseType == DAL.Domain.Common.LicenseType.License)
+                         .And(l => l.LicenseType == LicenseTypes.Unmanaged)
                          .AndRestrictionOn(l => l.DateToUTC).IsNull
                          .WithSubquery
                          .WhereProperty(item => item.ID)

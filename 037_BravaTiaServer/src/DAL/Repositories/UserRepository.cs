@@ -80,7 +80,7 @@ namespace BravaTia.Server.DAL.Repositories
             }
         }
 
-        public User GetById(int userID, bool initProxies, bool alsoSystemGroups = true)
+        public User GetById(int userID, bool initProxies = false, bool alsoSystemGroups = true)
         {
             User user = null;
             using (ISession session = SessionProducer.Instance.OpenSession(this.CustomerName))
@@ -1281,14 +1281,14 @@ namespace BravaTia.Server.DAL.Repositories
                 int inserted = deleteFilterService.Insert(processName, liveUserIds);
                 inserted += deleteFilterService
                     .InsertFromOtherTables()
-                    .Append<AgentProcess, UserHeader>(process => process.ProcessUser, processName, ignoreNull: true)
-                    .Append<ActiveAgentUser, UserHeader>(activeAgentUser => activeAgentUser.User, processName, ignoreNull: true)
-                    .Append<Denial, User>(denial => denial.DenialUser, processName, ignoreNull: true)
-                    .Append<BorrowDetails, User>(borrowDetails => borrowDetails.ActingUser, processName, ignoreNull: true)
-                    .Append<JALDERENMessage, User>(message => message.MessageUser, processName, ignoreNull: true)
-                    .Append<Closure, User>(closure => closure.ClosingUser, processName, ignoreNull: true)
-                    .Append<TmpLevels, int?>(level => level.UserId, processName, ignoreNull: true)
-                    .Append<LicenseInUseHS, User>(usage => usage.LicenseUser, processName, ignoreNull: true)
+                    .Append<AgentProcess, UserHeader>(process => process.ProcessUser, processName, applyIsNotNullFilter: true)
+                    .Append<ActiveAgentUser, UserHeader>(activeAgentUser => activeAgentUser.User, processName, applyIsNotNullFilter: true)
+                    .Append<Denial, User>(denial => denial.DenialUser, processName, applyIsNotNullFilter: true)
+                    .Append<BorrowDetails, User>(borrowDetails => borrowDetails.ActingUser, processName, applyIsNotNullFilter: true)
+                    .Append<JALDERENMessage, User>(message => message.MessageUser, processName, applyIsNotNullFilter: true)
+                    .Append<Closure, User>(closure => closure.ClosingUser, processName, applyIsNotNullFilter: true)
+                    .Append<TmpLevels, int?>(level => level.UserId, processName, applyIsNotNullFilter: true)
+                    .Append<LicenseInUseHS, User>(usage => usage.LicenseUser, processName, applyIsNotNullFilter: true)
                     .AppendProcessNameRecordIdSelect("SELECT DISTINCT '" + quotedProcessName + "', ID FROM " + Tables.JALDEREN_USERS + " WHERE USER_NAME IN ('GeneralUser', 'GuestUser')")
                     .AppendProcessNameRecordIdSelect(@"SELECT DISTINCT '" + quotedProcessName + @"', USER_ID 
                                 FROM " + Tables.ACL_USERS_TO_ROLES + @"

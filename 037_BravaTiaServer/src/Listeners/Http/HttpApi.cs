@@ -53,7 +53,11 @@ namespace BravaTia.Server.Listeners.Http
         {
             var privateFieldInfo = typeof(HttpListener)
                 .GetProperties(BindingFlags.NonPublic | BindingFlags.Instance)
-                .First(p => p.Name == "RequestQueueHandle");
+                .FirstOrDefault(p => p.Name == "RequestQueueHandle");
+            // Mono's HttpListener has no http.sys request queue (and there is no httpapi.dll):
+            // nothing to set, and the listener serves as it is.
+            if (privateFieldInfo == null)
+                return;
             var value = privateFieldInfo.GetValue(listener, null);
             // Both properties are always attempted before any error is raised. If both fail, the
             // queue-length code is the one thrown.

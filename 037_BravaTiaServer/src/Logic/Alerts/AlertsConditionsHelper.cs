@@ -11,6 +11,10 @@ using SeltaNo.Shared.Html;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AlertRule = BravaTia.Server.DAL.Domain.AlertRule;
+using AlertRuleCondition = BravaTia.Server.DAL.Domain.AlertRuleCondition;
+using LicenseProcurement = BravaTia.Server.DAL.Domain.LicenseProcurement;
+using User = BravaTia.Server.DAL.Domain.User;
 
 namespace BravaTia.Server.Logic.Alerts
 {

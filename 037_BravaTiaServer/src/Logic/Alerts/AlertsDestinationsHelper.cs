@@ -14,6 +14,8 @@ using SeltaNo.Shared.Mail.Workers;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using AlertRuleDestination = BravaTia.Server.DAL.Domain.AlertRuleDestination;
+using User = BravaTia.Server.DAL.Domain.User;
 
 namespace BravaTia.Server.Logic.Alerts
 {

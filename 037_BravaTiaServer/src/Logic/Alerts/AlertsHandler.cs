@@ -12,6 +12,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BravaTia.Server.Services.DataContracts;
+using AlertRule = BravaTia.Server.DAL.Domain.AlertRule;
+using AlertRuleCondition = BravaTia.Server.DAL.Domain.AlertRuleCondition;
+using AlertRuleDestination = BravaTia.Server.DAL.Domain.AlertRuleDestination;
 
 namespace BravaTia.Server.Logic.Alerts
 {

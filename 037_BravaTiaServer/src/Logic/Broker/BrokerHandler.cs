@@ -462,7 +462,7 @@ namespace BravaTia.Server.Logic.Broker
 
             try
             {
-                Broker broker = new Broker();
+                DAL.Domain.Broker broker = new DAL.Domain.Broker();
                 broker.Init(brokerKeepAliveMessage);
 
                 LicenseServerRepository lsRepository =

@@ -1,6 +1,5 @@
 using log4net;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.DAL.Tables;
 using BravaTia.Server.Logic.Alerts;
 using BravaTia.Server.VO;
 using System;

@@ -1,9 +1,8 @@
 using log4net;
 using BravaTia.Server.DAL;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.DAL.Tables;
+using static BravaTia.Server.DAL.Tables;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Logic.Managers;
 using BravaTia.Server.VO;
 using System;
 using System.Collections.Generic;
@@ -117,7 +116,7 @@ namespace BravaTia.Server.Logic.Cleanup
                         // a failure in any step rolls back the whole window.
                         try
                         {
-                            dataCleanupRep.DeleteStatistics(JALDEREN_STATISTICS_CLOSINGS.TABLE_NAME, "CLOSING_TIME_UTC", _processHistoryStartTime, _processHistoryEndTime, session);
+                            dataCleanupRep.DeleteStatistics(JALDEREN_STATISTICS_CLOSINGS, "CLOSING_TIME_UTC", _processHistoryStartTime, _processHistoryEndTime, session);
                             dataCleanupRep.DeleteDenials(_processHistoryStartTime, _processHistoryEndTime, session);
                             dataCleanupRep.DeleteTempLevels(_processHistoryStartTime, _processHistoryEndTime, session);
                             DeleteLicenseUsageHistory(_processHistoryStartTime, _processHistoryEndTime, session, transaction);

@@ -1,9 +1,6 @@
 using Newtonsoft.Json.Linq;
 using BravaTia.LicenseManager;
 using BravaTia.Server.Properties;
-using BravaTia.Server.Shared;
-using BravaTia.Server.Shared.XMLPropertiesStructures;
-using BravaTia.Shared.OfflineActivation;
 using SeltaNo.Shared;
 using System;
 using System.Collections.Generic;
@@ -29,7 +26,7 @@ namespace BravaTia.Server.Logic.Export
         static Font tahomaSml = FontFactory.GetFont("Tahoma", 10, Font.NORMAL);
         static Font tahoma = FontFactory.GetFont("Tahoma", 12, Font.NORMAL);
         static Font tahomaBd = FontFactory.GetFont("Tahoma", 12, Font.BOLD);
-        static Font tahomaBdGray = FontFactory.GetFont("Tahoma", 12, Font.BOLD, BaseColor.DARK_GRAY);
+        static Font tahomaBdGray = FontFactory.GetFont("Tahoma", 12, Font.BOLD, BaseColor.DarkGray);
         static Font tahomaBig = FontFactory.GetFont("Tahoma", 14, Font.BOLD);
         static Font tahomaVeryBig = FontFactory.GetFont("Tahoma", 24, Font.BOLD);
 
@@ -138,7 +135,7 @@ namespace BravaTia.Server.Logic.Export
             mainTbl.AddCell(jalderenTbl1);
 
             // This adds one blank line between the general license block and the feature table.
-            var dummySpacer = new PdfPCell(new Phrase(Chunk.NEWLINE));
+            var dummySpacer = new PdfPCell(new Phrase(Chunk.Newline));
             dummySpacer.Border = 0;
             mainTbl.AddCell(dummySpacer);
 
@@ -858,7 +855,7 @@ namespace BravaTia.Server.Logic.Export
                 cb = writer.DirectContent;
 
                 // header
-                iTextSharp.text.Image logo = iTextSharp.text.Image.GetInstance(Resources.BRAVATIA_LOGO, Resources.BRAVATIA_LOGO.RawFormat);
+                iTextSharp.text.Image logo = iTextSharp.text.Image.GetInstance(Properties.Resources.BRAVATIA_LOGO);
                 logo.ScalePercent(50f);
                 h1LineN = new PdfPCell(logo);
                 h1LineN.Border = 0;
@@ -876,7 +873,7 @@ namespace BravaTia.Server.Logic.Export
                 h2Line.Border = 0;
                 // The bottom border on this full-width cell draws the rule line under the header.
                 h2Line.BorderWidthBottom = 2.0f;
-                h2Line.BorderColorBottom = BaseColor.DARK_GRAY;
+                h2Line.BorderColorBottom = BaseColor.DarkGray;
                 h2Line.Colspan = 2;
 
                 spacer = new PdfPCell();

@@ -10,7 +10,6 @@ using System.Globalization;
 using log4net;
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.DAL.Domain.LicenseManager;
 using BravaTia.Server.Utils;
 using BravaTia.Server.Utils.ErrorReport;
 using BravaTia.Shared.Public;

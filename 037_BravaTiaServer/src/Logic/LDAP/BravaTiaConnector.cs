@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using log4net;
-using BravaTia.Server.Core;
-using BravaTia.Server.DAL.Config;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories.LDAP;
 using BravaTia.Server.DAL.Repositories;
@@ -14,6 +12,7 @@ using BravaTia.Shared.VO.LDAP;
 using BravaTia.Server.Enums;
 using NHibernate;
 using NHibernate.Linq;
+using LdapEntity = BravaTia.Server.DAL.Domain.LdapEntity;
 
 namespace BravaTia.Server.Logic.LDAP
 {

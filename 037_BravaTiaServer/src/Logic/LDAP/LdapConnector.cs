@@ -13,6 +13,7 @@ using BravaTia.Server.Logic.LDAP.SyncLogic;
 using BravaTia.Shared.Enums;
 using SeltaNo.Shared.Ldap;
 using BravaTia.Shared.VO.LDAP;
+using LdapEntity = BravaTia.Server.DAL.Domain.LdapEntity;
 
 namespace BravaTia.Server.Logic.LDAP
 {

@@ -5,30 +5,19 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using log4net;
-using BravaTia.LicenseManager.Plugin.Common.DTO;
-using BravaTia.LicenseManager.Plugin.Common.DTO.Builder;
 using BravaTia.LicenseManager.Plugin.Common.Enums;
-using BravaTia.Server.Core.Resources;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
 using BravaTia.Server.Logic.Alerts;
-using BravaTia.Server.Logic.Audits;
-using BravaTia.Server.Logic.BrokerMgr.Notifications;
-using BravaTia.Server.Logic.ServiceDesk.Common;
-using BravaTia.Server.Logic.ServiceDesk.Common.DTO;
 using BravaTia.Server.VO.LDAP;
 using BravaTia.Shared;
-using BravaTia.Shared.Encryption;
 using BravaTia.Shared.Enums;
 using BravaTia.Shared.Public.Enums;
 using BravaTia.Shared.VO.LDAP;
 using NHibernate;
 using NHibernate.SqlCommand;
 using NHibernate.Util;
-using BravaTia.Server.DAL.Exceptions;
-using BravaTia.Shared.VO.ServiceDesk;
-using ServiceProblem = BravaTia.Server.Sugar.Services.ServiceDesk.DTO.ServiceProblem;
 
 #endregion
 

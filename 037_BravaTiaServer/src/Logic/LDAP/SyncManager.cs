@@ -17,7 +17,8 @@ using BravaTia.Server.Logic.Licensing;
 using BravaTia.Server.VO.LDAP;
 using BravaTia.Shared.Enums;
 using BravaTia.Shared.VO.LDAP;
-using UIRequestHeader = BravaTia.Server.Entities.UIRequestHeader;
+using UIRequestHeader = BravaTia.Server.UIRequestHeader;
+using LdapEntity = BravaTia.Server.DAL.Domain.LdapEntity;
 
 namespace BravaTia.Server.Logic.LDAP
 {
@@ -909,7 +910,7 @@ namespace BravaTia.Server.Logic.LDAP
             // Sync entities, their parents and the parents' entities are fetched eagerly, so the
             // loop below reads group ids without extra lazy loads. userID is nullable, so a null
             // id matches entities whose object id is null.
-            var userEnts =  session.Query<LdapEntity>().FetchMany(e=>e.SyncEntities).ThenFetch(e=>e.ParentLdapSyncEntity).ThenFetch(e=>e.Entity).Where(e => e.BravatiaObjectId == userID && e.BravatiaObjectType == BravaTiaObjectType.User).ToArray();
+            var userEnts =  session.Query<LdapEntity>().FetchMany(e=>e.SyncEntities).ThenFetch(e=>e.ParentLdapSyncEntity).ThenFetch(e=>e.Entity).Where(e => e.BravatiaObjectId == userID && e.BravatiaObjectType == BravaTiaObjectTypes.User).ToArray();
             foreach (var ldapEntity in userEnts)
             {
                 foreach (var ldapSyncEntity in ldapEntity.SyncEntities)

@@ -11,8 +11,7 @@ using log4net;
 using System.Xml.Serialization;
 using System.Xml.XPath;
 using Newtonsoft.Json;
-using BravaTia.Common;
-using BravaTia.Server.Licensing.Dto;
+using LdapEntity = BravaTia.Server.DAL.Domain.LdapEntity;
 
 namespace BravaTia.Server.Logic.LDAP
 {

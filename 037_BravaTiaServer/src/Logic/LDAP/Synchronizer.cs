@@ -18,6 +18,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Timers;
 using NHibernate;
+using LdapEntity = BravaTia.Server.DAL.Domain.LdapEntity;
 
 namespace BravaTia.Server.Logic.LDAP
 {

@@ -1,4 +1,3 @@
-using BravaTia.Server.Cache;
 using BravaTia.Server.DAL;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using log4net;
-using BravaTia.Server.Cache;
 using BravaTia.Server.DAL;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
@@ -114,7 +113,7 @@ namespace BravaTia.Server.Logic.LicenseUsageLogic
                         // Candidates go to the resolver ordered by SortOrder. A missing SortOrder
                         // takes the repository default.
                         fr.Resolve(sessionByDupGroup, actionsBySeriesno,
-                                    potentialLicenses.Select(pl => new FeatureResolver.ConflictedFeature() { ID = pl.ID, LicenseType = pl.LicenseType, Name = pl.Name, SortOrder = pl.SortOrder ?? LicenseRepository.DEFAULT_SORT_VALUE })
+                                    potentialLicenses.Select(pl => new Licenses.FeatureResolver.ConflictedFeature() { ID = pl.ID, LicenseType = pl.LicenseType, Name = pl.Name, SortOrder = pl.SortOrder ?? LicenseRepository.DEFAULT_SORT_VALUE })
                                                     .OrderBy(l => l.SortOrder).ToList(), potentialLicenses);
                     }
 

@@ -51,7 +51,7 @@ namespace BravaTia.Server.Logic.LicenseUsageLogic
 
         public virtual string AdditionalKey { get; set; }
 
-        public CompletionDenial(ILogAction denialAction, DenialStatus denialStatus, License parentLicense)
+        public CompletionDenial(ILogAction denialAction, DenialStatus denialStatus, License parentLicense = null)
         {
             if (parentLicense != null)
             {

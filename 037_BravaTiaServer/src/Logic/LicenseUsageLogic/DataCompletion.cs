@@ -5,7 +5,6 @@ using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
 using BravaTia.Server.Logic.Licenses;
-using BravaTia.Server.Logic.SuggestionsLogic;
 using BravaTia.Server.Utils;
 using System;
 using System.Collections.Generic;
@@ -110,12 +109,12 @@ namespace BravaTia.Server.Logic.LicenseUsageLogic
                     // means no later OUT granted the license.
                     if (seriesNo.Last().LogAction.ActionType == LogAction.DENIED && _groupedLicensesInDbByFeature.ContainsKey(licKey))
                     {
-                        CompletionDenial denial = new CompletionDenial(seriesNo.Last().LogAction, DenialStatus.TrueDenial, licensePool: null);
+                        CompletionDenial denial = new CompletionDenial(seriesNo.Last().LogAction, DenialStatus.TrueDenial, null);
                         FeatureResolver featureResolver = new FeatureResolver(_lmlogger, _customerName);
                         // Pools are passed in sort order, with a null sort order counted as the
                         // default value, so the resolver sees them in the order the server tries
                         // them.
-                        foreach (var newDenial in featureResolver.Resolve(denial, seriesNo.ToList(), _groupedLicensesInDbByFeature[licKey].Select(pl => new FeatureResolver.ConflictedFeature() { ID = pl.ID, LicenseType = pl.LicenseType, Name = pl.Name, SortOrder = (pl.SortOrder ?? LicenseRepository.DEFAULT_SORT_VALUE) }).OrderBy(l => l.SortOrder).ToList(), _groupedLicensesInDbByFeature[licKey]))
+                        foreach (var newDenial in featureResolver.Resolve(denial, seriesNo.ToList(), _groupedLicensesInDbByFeature[licKey].Select(pl => new Licenses.FeatureResolver.ConflictedFeature() { ID = pl.ID, LicenseType = pl.LicenseType, Name = pl.Name, SortOrder = (pl.SortOrder ?? LicenseRepository.DEFAULT_SORT_VALUE) }).OrderBy(l => l.SortOrder).ToList(), _groupedLicensesInDbByFeature[licKey]))
                         {
                             _newDenials.Add(newDenial);
                         }
@@ -573,7 +572,7 @@ namespace BravaTia.Server.Logic.LicenseUsageLogic
         private IList<OrderedLogAction> ResolveFeature(LicenseInUseHS licInUse, OrderedLogAction matchOut, List<OrderedLogAction> actions)
         {
             var seriesActions = actions.Where(a => a.LogAction.SeriesNo == matchOut.LogAction.SeriesNo).ToList();
-            var conflictedFeatures = _licensesInDB.Where(lic => licInUse.CandidateFeatureIds.Contains(lic.ID)).Select(lic => new FeatureResolver.ConflictedFeature() { ID = lic.ID, Name = lic.Name, LicenseType = lic.LicenseType, SortOrder = (lic.SortOrder ?? LicenseRepository.DEFAULT_SORT_VALUE) }).OrderBy(l => l.SortOrder).ToList();
+            var conflictedFeatures = _licensesInDB.Where(lic => licInUse.CandidateFeatureIds.Contains(lic.ID)).Select(lic => new Licenses.FeatureResolver.ConflictedFeature() { ID = lic.ID, Name = lic.Name, LicenseType = lic.LicenseType, SortOrder = (lic.SortOrder ?? LicenseRepository.DEFAULT_SORT_VALUE) }).OrderBy(l => l.SortOrder).ToList();
             _lmlogger.DebugFormat("Found {0} conflictedFeatures", conflictedFeatures == null ? "NULL" : conflictedFeatures.Count.ToString());
 
             FeatureResolver featureResolver = new FeatureResolver(_lmlogger, _customerName);

@@ -2,7 +2,6 @@ using System;
 using BravaTia.Server.DAL.Domain;
 using System.Collections.Generic;
 using System.Linq;
-using BravaTia.Server.Logic.Interfaces;
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.Shared.Public;
 using LogActionType = BravaTia.Shared.Public.Enums.LogActionType;

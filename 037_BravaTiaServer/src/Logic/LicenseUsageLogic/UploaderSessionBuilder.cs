@@ -3,6 +3,8 @@ using log4net;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.Enums;
 using BravaTia.Server.Services.DataContracts;
+using Denial = BravaTia.Server.DAL.Domain.Denial;
+using User = BravaTia.Server.DAL.Domain.User;
 
 namespace BravaTia.Server.Logic.LicenseUsageLogic
 {

@@ -3,44 +3,23 @@
 using log4net;
 using NHibernate;
 using BravaTia.LicenseManager.Plugin.Common;
-using BravaTia.LicenseManager.Plugin.Common.DTO;
 using BravaTia.LicenseManager.Plugin.Common.Enums;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Filters;
 using BravaTia.Server.Logic.Alerts;
-using BravaTia.Server.Logic.BrokerMgr;
-using BravaTia.Server.Logic.Objects;
-using BravaTia.Server.Logic.ProductsUsage;
-using BravaTia.Server.OnDemand;
-using BravaTia.Server.Shared.LicenseServerPlugin;
-using BravaTia.Server.Sugar.Analyzer.DTO;
-using BravaTia.Server.Sugar.Analyzer.Enums;
-using BravaTia.Server.Sugar.Analyzer.File;
-using BravaTia.Server.Sugar.Analyzer.Validation;
-using BravaTia.Server.Sugar.PluginData;
-using BravaTia.Server.Sugar.PluginData.Reports;
 using BravaTia.Server.Utils;
 using BravaTia.Server.VO;
 using BravaTia.Server.VO.BrokerMessages;
-using BravaTia.Shared.VO.BravaTia;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using NHibernate.Type;
-using BravaTia.Server.DAL.Exceptions;
-using NAnalyzer.Logic;
 using SeltaNo.Shared.LicenseServerPlugin;
-using FeatureGroup = BravaTia.Server.Sugar.Analyzer.DTO.FeatureGroup;
 using log4net.Repository.Hierarchy;
 using BravaTia.Shared.Public.Enums;
-using BravaTia.Server.DAL.Domain.Projections;
-using BravaTia.Server.DAL.Query;
-using BravaTia.Server.DAL.ProjectionProperties;
-using BravaTia.Server.DAL.CustomTypes;
 
 #endregion
 

@@ -11,9 +11,7 @@ using NHibernate;
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.LicenseManager.Plugin.Common.Enums;
 
-using BravaTia.LicenseManager.ServerLogic;
 
-using BravaTia.LicenseManager.ServerLogic.Analyse;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 

@@ -7,7 +7,6 @@ using NHibernate;
 
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.LicenseManager.Plugin.Common.Enums;
-using BravaTia.LicenseManager.ServerLogic.Analyse;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 
@@ -214,7 +213,7 @@ namespace BravaTia.Server.Logic.Licenses
 
         private IFeature CreateIFeatureFromLicenseManagerFeature(ILicenseManagerFeature featureFromOutput)
         {
-             IFeature feature = new Feature
+             var feature = new Feature
             {
                 FeatureName = featureFromOutput.Name,
                 AdditionalKey = featureFromOutput.AdditionalKey,

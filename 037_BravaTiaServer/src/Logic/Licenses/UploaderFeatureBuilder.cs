@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BravaTia.Server.Services.DataContracts;
 using BravaTia.Server.VO;
+using LicenseProcurement = BravaTia.Server.DAL.Domain.LicenseProcurement;
 
 namespace BravaTia.Server.Logic.Licenses
 {

@@ -24,6 +24,7 @@ using System.Threading.Tasks;
 using System.Timers;
 using System.Xml;
 using System.Xml.Serialization;
+using LicenseServer = BravaTia.LicenseManager.Shared.Domain.LicenseServer;
 
 namespace BravaTia.Server.Logic.Licensing
 {
@@ -111,7 +112,7 @@ namespace BravaTia.Server.Logic.Licensing
         /// Holds one manager per customer name and creates it on first request. The lock with a
         /// second ContainsKey check keeps two callers from both adding the same name.
         /// </summary>
-        public static BravaTiaLicensingManager Instance(string customerName)
+        public static BravaTiaLicensingManager Instance(string customerName = CustomerMapper.noneCustomerId)
         {
             if (!_instances.ContainsKey(customerName))
             {

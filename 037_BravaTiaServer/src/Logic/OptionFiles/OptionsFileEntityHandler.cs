@@ -5,7 +5,6 @@ using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
 using SeltaNo.Shared;
 using NHibernate;
-using BravaTia.Server.DAL.Repositories.JoinProvider;
 using BravaTia.Shared;
 using BravaTia.Server.DAL.Cache;
 using BravaTia.Server.Enums;

@@ -4,7 +4,6 @@ using System.Linq;
 using NHibernate;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.Logic.Mail;
 using BravaTia.Shared;
 using System.Threading;
 using System.Timers;

@@ -5,19 +5,11 @@ using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Domain.Router;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Logic.Alerts.D2P;
-using BravaTia.Server.Logic.Security;
-using BravaTia.Server.Managers;
 using BravaTia.Server.Services.DataContracts.Router;
 using System;
 using BravaTia.Server.DAL.Repositories.Router;
 using BravaTia.Shared;
 using BravaTia.Shared.Public;
-using FireDataAccessLayer;
-using BravaTia.Server.DAL.Domain.Helpers;
-using BravaTia.Server.Services.DataContracts.DRM;
-using BravaTia.Server.Util;
-using BravaTia.Server.Services.DataContracts.TokenManagement;
 
 namespace BravaTia.Server.Logic.Router
 {

@@ -3,10 +3,8 @@ using Newtonsoft.Json;
 using NHibernate;
 using BravaTia.Server.DAL;
 using BravaTia.Server.DAL.Domain;
-using BravaTia.Server.DAL.Domain.Reports;
 using BravaTia.Server.DAL.Domain.TokenFlex;
 using BravaTia.Server.DAL.Repositories;
-using BravaTia.Server.DAL.Repositories.Reports;
 using BravaTia.Server.DAL.Repositories.TokenFlex;
 using BravaTia.Server.Enums;
 using BravaTia.Server.VO.TokenFlex;
@@ -207,7 +205,7 @@ namespace BravaTia.Server.Logic.TokenFlex
             {
                 Logger.InfoFormat("Building TokenFlex families for vendor: {0}", vendorName);
                 // The vendor's structure is set up before features are mapped to its families.
-                await repository.InitStructure(vendorName).ConfigureAwait(false);
+                await repository.InitStructure(vendorName, false).ConfigureAwait(false);
 
                 await BuildActualFamilies(licenseListByVendor[vendorName], vendorName, new TokenFlexRepository(CustomerName), alertOnChanges).ConfigureAwait(false);
 

@@ -1,6 +1,5 @@
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.Enums;
-using BravaTia.Server.Logic.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;

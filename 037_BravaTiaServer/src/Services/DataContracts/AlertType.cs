@@ -1,4 +1,3 @@
-using BravaTia.Common;
 
 namespace BravaTia.Server.Services.DataContracts
 {

@@ -1,4 +1,3 @@
-using BravaTia.Server.Broker.Messages.Response;
 using BravaTia.Shared.VO;
 using BravaTia.Server.Services.DataContracts;
 using BravaTia.Server.VO;

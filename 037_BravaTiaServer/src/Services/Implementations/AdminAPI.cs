@@ -9,8 +9,6 @@ using BravaTia.Server.Services.DataContracts;
 using BravaTia.Server.Services.DataContracts.Router;
 using BravaTia.Server.Services.DataContracts.TokenFlex;
 using BravaTia.Server.Services.OperationContracts;
-using BravaTia.Server.Services.Processors;
-using BravaTia.Server.Services.Utils;
 using SeltaNo.Shared.Wcf;
 using BravaTia.Server.VO;
 using BravaTia.Shared.Enums;
@@ -833,7 +831,7 @@ namespace BravaTia.Server.Services.Implementations
             // synchronous overloads, so no access-context values such as the deny list, ACL flag
             // or login session are supplied here.
             return await PerformRequestAsync(request, MessageTypes.TOKEN_FLEX_COMPUTATION_RUN_REQUEST,
-                t => RequestProcessor.RunTokenFlexComputation(t[0] as Processors.SoapAnalyzer),null);
+                t => RequestProcessor.RunTokenFlexComputation(t[0] as SoapAnalyzer),null);
         }
 
         public VendorDistinctFamiliesResponse GetVendorDistinctFamilies(GetVendorDistinctFamiliesRequest request)

@@ -6,6 +6,8 @@ using BravaTia.Shared.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security.Principal;
 using System.ServiceModel;
 using System.ServiceModel.Web;
@@ -74,6 +76,89 @@ namespace BravaTia.Server.Services.Implementations
             }
 
             return response;
+        }
+
+        /// <summary>
+        /// The forms the service operations call: the handler as a lambda taking the analyzer and
+        /// then one value per listed RequestProcessFuncParamType, in that order. The handlers
+        /// return object, so the response type is the calling operation's return type, and the
+        /// result is typed at the caller's return.
+        /// </summary>
+        protected dynamic PerformRequest<TRequest>(TRequest request, MessageTypes messageType, Func<SoapAnalyzer, object> d,
+            [CallerMemberName] string operation = null) where TRequest : BaseRequest, new()
+        {
+            return PerformOperation(request, messageType, d, null, operation);
+        }
+
+        protected dynamic PerformRequest<TRequest>(TRequest request, MessageTypes messageType, Func<SoapAnalyzer, object> d,
+            List<RequestProcessFuncParamType> processFuncParams, [CallerMemberName] string operation = null) where TRequest : BaseRequest, new()
+        {
+            return PerformOperation(request, messageType, d, processFuncParams, operation);
+        }
+
+        protected dynamic PerformRequest<TRequest>(TRequest request, MessageTypes messageType, Func<SoapAnalyzer, dynamic, object> d,
+            RequestProcessFuncParamType p1, [CallerMemberName] string operation = null) where TRequest : BaseRequest, new()
+        {
+            return PerformOperation(request, messageType, d, new List<RequestProcessFuncParamType> { p1 }, operation);
+        }
+
+        protected dynamic PerformRequest<TRequest>(TRequest request, MessageTypes messageType, Func<SoapAnalyzer, dynamic, dynamic, object> d,
+            RequestProcessFuncParamType p1, RequestProcessFuncParamType p2, [CallerMemberName] string operation = null) where TRequest : BaseRequest, new()
+        {
+            return PerformOperation(request, messageType, d, new List<RequestProcessFuncParamType> { p1, p2 }, operation);
+        }
+
+        protected dynamic PerformRequest<TRequest>(TRequest request, MessageTypes messageType, Func<SoapAnalyzer, dynamic, dynamic, dynamic, object> d,
+            RequestProcessFuncParamType p1, RequestProcessFuncParamType p2, RequestProcessFuncParamType p3,
+            [CallerMemberName] string operation = null) where TRequest : BaseRequest, new()
+        {
+            return PerformOperation(request, messageType, d, new List<RequestProcessFuncParamType> { p1, p2, p3 }, operation);
+        }
+
+        protected dynamic PerformRequest<TRequest>(TRequest request, MessageTypes messageType, Func<SoapAnalyzer, dynamic, dynamic, dynamic, dynamic, object> d,
+            RequestProcessFuncParamType p1, RequestProcessFuncParamType p2, RequestProcessFuncParamType p3, RequestProcessFuncParamType p4,
+            [CallerMemberName] string operation = null) where TRequest : BaseRequest, new()
+        {
+            return PerformOperation(request, messageType, d, new List<RequestProcessFuncParamType> { p1, p2, p3, p4 }, operation);
+        }
+
+        private static readonly MethodInfo _performRequestDefinition = typeof(BaseAPI)
+            .GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
+            .Single(m => m.Name == nameof(PerformRequest) && m.GetGenericArguments().Length == 2);
+
+        /// <summary>
+        /// Runs PerformRequest&lt;TRequest, TResponse&gt; with TResponse the return type of the
+        /// operation (of a Task's result for async ones); BaseResponse when it is not a response.
+        /// </summary>
+        private object PerformOperation<TRequest>(TRequest request, MessageTypes messageType, Delegate d,
+            List<RequestProcessFuncParamType> processFuncParams, string operation) where TRequest : BaseRequest, new()
+        {
+            var responseType = ResponseTypeOf(operation);
+            try
+            {
+                return _performRequestDefinition.MakeGenericMethod(typeof(TRequest), responseType)
+                    .Invoke(this, new object[] { request, messageType, d, processFuncParams });
+            }
+            catch (TargetInvocationException ex)
+            {
+                _logger.Error("Failed to run PerformRequest", ex.InnerException ?? ex);
+                var response = (BaseResponse)Activator.CreateInstance(responseType);
+                response.Error = new Error() { Code = 2, Message = "Unexpected server error" };
+                return response;
+            }
+        }
+
+        private Type ResponseTypeOf(string operation)
+        {
+            var method = operation == null ? null : GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public).FirstOrDefault(m => m.Name == operation);
+            var type = method?.ReturnType;
+            if (type != null && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
+            {
+                type = type.GetGenericArguments()[0];
+            }
+            return type != null && typeof(BaseResponse).IsAssignableFrom(type) && !type.IsAbstract && type.GetConstructor(Type.EmptyTypes) != null
+                ? type
+                : typeof(BaseResponse);
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ using BravaTia.Server.DAL.Domain;
 using BravaTia.LicenseManager.Plugin.Common;
 using BravaTia.Server.Logic.Offline;
 using BravaTia.LicenseManager.Plugin.Execute;
+using User = BravaTia.Server.DAL.Domain.User;
 
 namespace BravaTia.Server.Utils.ErrorReport
 {

@@ -14,7 +14,7 @@ namespace BravaTia.Server.Utils.ErrorReport
     /// </summary>
     public List<KeyValuePair<string, object>> Elements { get; set; } = new List<KeyValuePair<string, object>>();
 
-    public Incident(ErrorType errorType, string message, Exception exception)
+    public Incident(ErrorType errorType, string message, Exception exception = null)
     {
       ErrorType = errorType;  
       Message = message;

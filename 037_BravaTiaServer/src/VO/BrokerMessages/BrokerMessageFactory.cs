@@ -234,9 +234,9 @@ namespace BravaTia.Server.VO.BrokerMessages
             System.Globalization.CultureInfo cultureInfo = null;
             try
             {
-                if (!SeltaNo.Shared.Extensions.IsNullOrWhiteSpace(language))
+                if (!global::SeltaNo.Shared.Extensions.IsNullOrWhiteSpace(language))
                 {
-                    cultureInfo = new System.Globalization.CultureInfo(language + (SeltaNo.Shared.Extensions.IsNullOrWhiteSpace(country) ? "" : "-" + country));
+                    cultureInfo = new System.Globalization.CultureInfo(language + (global::SeltaNo.Shared.Extensions.IsNullOrWhiteSpace(country) ? "" : "-" + country));
                     bce.InfoFormat("CultureInfo for composite message. Name: {0}, Display name: {1}, English name: {2}", cultureInfo.Name, cultureInfo.DisplayName, cultureInfo.EnglishName);
                 }
                 else

@@ -29,7 +29,7 @@ namespace BravaTia.Server.DAL.Repositories.LDAP
 
         public string CustomerName;
 
-        public ConfigLdapSyncDefRepository(string custName)
+        public ConfigLdapSyncDefRepository(string custName = Logic.CustomerMapper.noneCustomerId)
         {
             CustomerName = custName;
         }
@@ -82,7 +82,7 @@ namespace BravaTia.Server.DAL.Repositories.LDAP
                     Enabled = s.Enabled,
                     LatestSyncDate = SoapBuilder.ConvertDateTimeFromUTCToSystemTimeZone(s.RecentSyncUtc, filter.UIHeader.ReqHeader),
                     Name = s.Name,
-                    NextSyncDate = s.NextRunTime != null ? SoapBuilder.ConvertDateTimeFromUTCToSystemTimeZone(s.NextRunTime, filter.UIHeader.ReqHeader) : new BravaTia.Shared.VO.SlimDateTime(DateTime.MinValue),
+                    NextSyncDate = s.NextRunTime != null ? SoapBuilder.ConvertDateTimeFromUTCToSystemTimeZone(s.NextRunTime, filter.UIHeader.ReqHeader) : new BravaTia.Shared.VO.SlimDateTime(DateTime.MinValue, null),
                     ObjectType = s.ObjectsTypeToSync.ToString(),
                     SyncType = ((LdapSyncType)s.SyncType).ToString(),
                     SetDefaultGroup = s.SetDefaultGroup.ToString(),

@@ -18,7 +18,7 @@ namespace BravaTia.Server.DAL.Repositories.LDAP
         public string CustomerName;
         private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        public LdapEntityRepository(String custName)
+        public LdapEntityRepository(String custName = Logic.CustomerMapper.noneCustomerId)
         {
             this.CustomerName = custName;
         }

@@ -149,7 +149,7 @@ namespace BravaTia.Server.DAL.Repositories.TokenFlex
                 }
                 // The groups use the family or user ID. Names and other columns are taken with MAX
                 // because each ID has one value for them, which keeps them valid inside GROUP BY.
-                if (request.GroupByType == TokenFlexGroupByType.Product)
+                if (request.GroupByType == TokenFlexGroupByType.Family)
                 {
                     projBuilder.SelectGroup(() => tFlexFamilyAlias.ID)
                         .SelectMax(() => tFlexFamilyAlias.FamilyName)
@@ -205,10 +205,10 @@ namespace BravaTia.Server.DAL.Repositories.TokenFlex
                     // paging the caller sent.
                     pagingData.StartRecord = 0;
                     pagingData.NumOfRecord = CHART_TOP_NUMBER_OF_RESULTS;
-                    // Counters charts rank by Tokens and other charts by TokensWeight.
+                    // Most-used (counter) charts rank by Tokens and other charts by TokensWeight.
                     // ConsumptionTime breaks ties. The names must match the alias names SortUsage
                     // recognises.
-                    pagingData.Sort = new List<string>() { request.ChartType == TokenFlexChartType.Counters ? "Tokens" : "TokensWeight", "ConsumptionTime" };
+                    pagingData.Sort = new List<string>() { request.ChartType == TokenFlexUsageChartType.MostUsed ? "Tokens" : "TokensWeight", "ConsumptionTime" };
                     pagingData.Direction = "desc";
                 }
 
@@ -356,7 +356,7 @@ namespace BravaTia.Server.DAL.Repositories.TokenFlex
                     .JoinAlias(() => tFlexUsageAlias.Family, () => tFlexFamilyAlias)
                     .JoinAlias(() => tFlexUsageAlias.User, () => userAlias)
                     .Where(() => tFlexUsageAlias.Server != null)
-                    .Where(() => tFlexUsageAlias.DoubleChargeSuspect == (int?)DoubleChargeSuspectType.Suspect)
+                    .Where(() => tFlexUsageAlias.DoubleChargeSuspect == CharBool.True)
                     .Where(() => tFlexUsageAlias.UsageDate >= request.StartDateInvariant && tFlexUsageAlias.UsageDate <= request.EndDateInvariant)
                     .WithSubquery.WhereExists(GetDoubleConsumptionFromTotalUsagePeriodQuery(deniedServersIDs, request, userProperty, familyProperty));
 

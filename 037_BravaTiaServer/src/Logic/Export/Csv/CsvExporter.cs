@@ -8,9 +8,7 @@ using BravaTia.Server.VO;
 using BravaTia.Server.VO.TokenFlex;
 using BravaTia.Shared.Public.Enums;
 using BravaTia.Server.Logic.Export.Csv;
-using Features = BravaTia.LicenseManager.Features;
 using BravaTia.Server.DAL.Domain.TokenFlex;
-using BravaTia.Server.DAL.DTO;
 
 namespace BravaTia.Server.Logic.Export.Csv
 {

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using BravaTia.Shared.VO.LDAP;
 using SeltaNo.Shared.Ldap;
+using LdapEntity = BravaTia.Server.DAL.Domain.LdapEntity;
 
 namespace BravaTia.Server.Logic.LDAP.SyncLogic
 {

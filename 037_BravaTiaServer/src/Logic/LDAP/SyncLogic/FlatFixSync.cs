@@ -4,6 +4,7 @@ using BravaTia.Shared.Enums;
 using System.Collections.Generic;
 using BravaTia.Shared.VO.LDAP;
 using SeltaNo.Shared.Ldap;
+using LdapEntity = BravaTia.Server.DAL.Domain.LdapEntity;
 
 namespace BravaTia.Server.Logic.LDAP.SyncLogic
 {

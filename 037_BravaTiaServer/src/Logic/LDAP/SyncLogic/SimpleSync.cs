@@ -9,6 +9,7 @@ using System.DirectoryServices;
 using System.DirectoryServices.Protocols;
 using System.Linq;
 using log4net;
+using LdapEntity = BravaTia.Server.DAL.Domain.LdapEntity;
 
 namespace BravaTia.Server.Logic.LDAP.SyncLogic
 {
@@ -48,7 +49,7 @@ namespace BravaTia.Server.Logic.LDAP.SyncLogic
 		{
             Logger.DebugFormat("Handling entry [{0}] of parent [{1}]", entry.Name, parentDir?.Name);
 
-            var type = entry.GetLdapEntityType(SyncDef.SyncType);
+            var type = entry.GetLdapEntityType((LdapSyncType)SyncDef.SyncType);
 			if (!type.HasValue)
             {
                 Logger.Warn("Entry " + entry.Name + " has EntryType null, hence will not be handled");
@@ -98,7 +99,7 @@ namespace BravaTia.Server.Logic.LDAP.SyncLogic
 			// Objects with no parent always pass the membership filter.
 			var addUser = HandleMembershipFilter(parentEntry, entry);
             
-			var type = entry.GetLdapEntityType(SyncDef.SyncType);
+			var type = entry.GetLdapEntityType((LdapSyncType)SyncDef.SyncType);
 			if (type == LdapEntityType.Computer && SyncDef.ObjectsTypeToSync == LdapObjectsTypeToSync.Users)
 			{
 				Logger.Debug(string.Format("Do not add computer entry [{0}], since syncing users in sync [{1},{2}].", entry.Name, SyncDef.Id, SyncDef.Name));
@@ -131,7 +132,7 @@ namespace BravaTia.Server.Logic.LDAP.SyncLogic
 			// rejected, as is any unlisted filter value.
 			if (parentEntry == null) return true;
 
-			var parentType = parentEntry.GetLdapEntityType(SyncDef.SyncType);
+			var parentType = parentEntry.GetLdapEntityType((LdapSyncType)SyncDef.SyncType);
 
 			switch (SyncDef.UserMembershipFilter)
 			{
@@ -230,7 +231,7 @@ namespace BravaTia.Server.Logic.LDAP.SyncLogic
 				return Entities[entry.Path];
 			}
 
-			var entryType = entry.GetLdapEntityType(SyncDef.SyncType);
+			var entryType = entry.GetLdapEntityType((LdapSyncType)SyncDef.SyncType);
 			if (entryType == null)
 			{
 				return null;
@@ -367,7 +368,7 @@ namespace BravaTia.Server.Logic.LDAP.SyncLogic
 			// null parent.
 			if (entry is LdapElement lsr)
 			{
-				var syncType = SyncDef.SyncType;
+				var syncType = (LdapSyncType)SyncDef.SyncType;
 				// A group must be within the depth limit and match the sync type. It must also
 				// have groups of its own, unless CreateGroupFromStartNode is '1'.
 				var result = lsr.Groups

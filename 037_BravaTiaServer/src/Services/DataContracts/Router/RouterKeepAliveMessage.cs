@@ -1,4 +1,3 @@
-using BravaTia.Server.DAL.Domain.Router;
 using BravaTia.Server.Utils;
 using BravaTia.Shared.Public.Enums;
 using BravaTia.Shared.VO;

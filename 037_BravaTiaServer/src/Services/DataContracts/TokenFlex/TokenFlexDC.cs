@@ -6,7 +6,6 @@ using NHibernate;
 using BravaTia.Server.DAL;
 using BravaTia.Server.DAL.Domain.TokenFlex;
 using BravaTia.Server.Logic.Export;
-using BravaTia.Server.Logic.RequestTranslators.TokenFlex;
 using SeltaNo.Shared;
 using BravaTia.Server.VO;
 using BravaTia.Server.VO.TokenFlex;

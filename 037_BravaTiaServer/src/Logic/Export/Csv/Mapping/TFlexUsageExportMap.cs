@@ -1,6 +1,7 @@
 using CsvHelper.Configuration;
 using BravaTia.Server.Services.DataContracts.TokenFlex;
 using BravaTia.Server.VO.TokenFlex;
+using BravaTia.Server.Enums;
 
 namespace BravaTia.Server.Logic.Export.Csv.Mapping
 {
@@ -10,7 +11,7 @@ namespace BravaTia.Server.Logic.Export.Csv.Mapping
         {
             // Both branches fill indexes 0 to 3 or 0 to 2, so the following columns keep fixed
             // positions; the product family branch leaves index 3 empty.
-            if (request.GroupByType == TFlexGroupByType.ProductFamily)
+            if (request.GroupByType == TokenFlexGroupByType.Family)
             {
                 Map(fd => fd.ProductFamilyName).Name("Product Family").Index(0);
                 Map(fd => fd.DeprecatedDate.StringFormatted).Name("Family Deprecated Date").Index(1);
@@ -24,7 +25,7 @@ namespace BravaTia.Server.Logic.Export.Csv.Mapping
                 Map(fd => fd.Email).Name("Email").Index(3);
             }
             // With no period grouping, index 4 is left unmapped and that column is skipped.
-            if(request.GroupByPeriod != TFlexGroupByPeriod.None)
+            if(request.GroupByPeriod != TokenFlexGroupByPeriod.Off)
             {
                 Map(fd => fd.GroupByPeriod).Name("Group By Period").Index(4);
             }

@@ -6,10 +6,11 @@
 // (IApplication.Shutdown or the window closed) and, as it closes, calls Shutdown on each extension.
 //   mono ArcMap.exe --load QuadeVex.BravaTia.ArcGisExtension.dll [--name ArcMap] [--product ArcInfo]
 //        [--extension SpatialAnalyst]... [--document file.mxd] [--group NAME] [--layer NAME=WORKSPACE]...
-//        [--raster NAME=FOLDER]... [--dirty] [--edit LAYER]
+//        [--raster NAME=FOLDER]... [--dirty] [--edit LAYER] [--edit-workspace LAYER]
 // --group puts the layers after it into a group layer; --dirty marks the document changed; --edit opens an
-// edit session on that layer's workspace and makes one edit in it. Prints "READY <pid>" once the extensions
-// have started and "CLOSED" when they have been shut down. A line "close" on standard input closes the main
+// edit session on that layer's workspace in the Editor and makes one edit in it; --edit-workspace does so on
+// the workspace itself, outside the Editor (as a tool editing through ArcObjects would). Prints "READY <pid>" once the extensions
+// have started and the main window is shown, and "CLOSED" when they have been shut down. A line "close" on standard input closes the main
 // window, as the user closing the application.
 using System;
 using System.Collections.Generic;
@@ -31,7 +32,7 @@ namespace ESRI.ArcGIS.Host
         [STAThread]
         public static int Main(string[] args)
         {
-            string name = "ArcMap", product = "ArcInfo", document = null, load = null, edit = null;
+            string name = "ArcMap", product = "ArcInfo", document = null, load = null, edit = null, editWorkspace = null;
             bool dirty = false;
             List<string> extensions = new List<string>();
             List<string[]> layers = new List<string[]>();
@@ -46,6 +47,7 @@ namespace ESRI.ArcGIS.Host
                     case "--document": document = value; i++; break;
                     case "--load": load = value; i++; break;
                     case "--edit": edit = value; i++; break;
+                    case "--edit-workspace": editWorkspace = value; i++; break;
                     case "--dirty": dirty = true; break;
                     case "--group": layers.Add(new[] { "group", value }); i++; break;
                     case "--layer":
@@ -111,6 +113,13 @@ namespace ESRI.ArcGIS.Host
                 editor.StartOperation();
                 editor.StopOperation("Edit " + edit);
             }
+            if (editWorkspace != null)
+            {
+                IWorkspaceEdit workspaceEdit = (IWorkspaceEdit)((IDataset)FindLayer(mxd.FocusMap, editWorkspace)).Workspace;
+                workspaceEdit.StartEditing(false);
+                workspaceEdit.StartEditOperation();
+                workspaceEdit.StopEditOperation();
+            }
 
             // The extensions are shut down while the application closes, before its windows are gone.
             mainWindow.FormClosed += delegate
@@ -134,7 +143,7 @@ namespace ESRI.ArcGIS.Host
             });
             user.IsBackground = true;
             user.Start();
-            Console.WriteLine("READY " + Process.GetCurrentProcess().Id);
+            mainWindow.Shown += delegate { Console.WriteLine("READY " + Process.GetCurrentProcess().Id); };
             Application.Run(mainWindow);
             Console.WriteLine("CLOSED");
             return 0;

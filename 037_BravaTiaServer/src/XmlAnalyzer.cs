@@ -177,7 +177,8 @@ namespace BravaTia.Server
             // callers can tell "wrong type" (null) from "nothing reported" (empty).
             List<ProcessCycleInfo> processCycles = null;
             if (_typeOfMessage == MessageTypes.APPLICATIONSTARTUP ||
-                _typeOfMessage == MessageTypes.APPLICATION_CYCLE)
+                _typeOfMessage == MessageTypes.APPLICATION_CYCLE ||
+                _typeOfMessage == MessageTypes.ProcessCycleInfo || _typeOfMessage == MessageTypes.AsyncProcessCycleInfo)
             {
                 processCycles = new List<ProcessCycleInfo>();
                 var senderNode = _xmlDoc.SelectSingleNode("//ULM/SENDER");

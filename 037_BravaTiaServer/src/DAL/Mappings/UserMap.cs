@@ -40,7 +40,7 @@ namespace BravaTia.Server.DAL.Mappings
 
 			// Default group and project load eagerly with the user, so reading them never needs an
 			// open session.
-			References(x => x.DefaultGroup).Column("DEFAULT_GROUP_ID").LazyLoad(Laziness.False);
+			References(x => x.DefaultGroup).Column("DEFAULT_GROUP_ID").LazyLoad(Laziness.False).NotFound.Ignore();
 			References(x => x.DefaultProject).Column("DEFAULT_PROJECT_ID").LazyLoad(Laziness.False);
 
 			// Cascade.None: saving or deleting a user only changes join rows, never the groups,

@@ -1,0 +1,85 @@
+extern alias tool;
+
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using BravaTia.Shared.Enums;
+using BravaTia.Shared.VO.LDAP;
+using Xunit;
+using LdapBrowser = tool::BravaTia.Server.Controls.LDAP.LdapBrowser;
+using LdapSyncControl = tool::BravaTia.Server.Controls.LDAP.LdapSyncControl;
+
+namespace ConfigTool.Tests
+{
+    /// <summary>
+    /// The LDAP page's "Select..." browse (LdapSyncControl.LoadTree, then LdapBrowser.FillTree) against the slapd stand-in
+    /// (stubs/ldap). The page itself opens only with the LDAP licence, so the test starts behind that check.
+    /// </summary>
+    [Collection("display")]
+    public class LdapBrowseTests
+    {
+        static void StartDirectory()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "ldap", "start.sh")))
+            {
+                dir = dir.Parent;
+            }
+            using (var start = Process.Start(new ProcessStartInfo("bash", Path.Combine(dir.FullName, "stubs", "ldap", "start.sh")) { UseShellExecute = false }))
+            {
+                start.WaitForExit();
+                Assert.Equal(0, start.ExitCode);
+            }
+        }
+
+        static async Task<(bool, SeltaNo.Shared.Ldap.TreeNode)> LoadTree(LdapDomain domain)
+        {
+            var control = (LdapSyncControl)FormatterServices.GetUninitializedObject(typeof(LdapSyncControl));
+            GC.SuppressFinalize(control);
+            return await (Task<(bool, SeltaNo.Shared.Ldap.TreeNode)>)typeof(LdapSyncControl)
+                .GetMethod("LoadTree", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { domain });
+        }
+
+        static LdapDomain Domain(string password) => new LdapDomain
+        {
+            DomainName = "127.0.0.1:3890/dc=example,dc=test", User = "cn=admin,dc=example,dc=test", Password = password,
+            ServerType = LDAPServers.ActiveDirectory
+        };
+
+        [Fact]
+        public async Task Browse_reads_the_directory_and_shows_its_root()
+        {
+            StartDirectory();
+            var domain = Domain("secret");
+
+            var (ok, tree) = await LoadTree(domain);
+            Assert.True(ok);
+            Assert.Equal(new[] { "/ou=Groups,dc=example,dc=test", "/ou=People,dc=example,dc=test" }, tree.Children.Select(c => c.Path).OrderBy(p => p));
+
+            using (var browser = new LdapBrowser())
+            {
+                await browser.FillTree(domain, tree);
+
+                var view = (TreeView)typeof(LdapBrowser).GetField("treeView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(browser);
+                Assert.Equal("dc=example", Assert.Single(view.Nodes.Cast<System.Windows.Forms.TreeNode>()).Text);
+                Assert.True(browser.IsFilled(domain));
+            }
+        }
+
+        [Fact]
+        public async Task Wrong_password_gives_no_tree()
+        {
+            StartDirectory();
+
+            var (ok, tree) = await LoadTree(Domain("wrong"));
+
+            Assert.False(ok);
+            Assert.Null(tree);
+        }
+    }
+}

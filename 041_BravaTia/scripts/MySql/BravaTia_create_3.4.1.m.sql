@@ -1211,6 +1211,7 @@ INSERT INTO jalderen_config (CONFIG_NAME, CONFIG_TYPE, CONFIG_VAL, CONFIG_CATEGO
   ('ui_listener_secure', 'System.Boolean', 'False', 0),
   ('agent_listener_port', 'System.Int32', '7015', 0),
   ('agent_listener_secure', 'System.Boolean', 'False', 0),
+  ('agent_listener_threads', 'System.Int32', '4', 0),
   ('logging_listener_port', 'System.Int32', '7016', 0),
   ('logging_listener_secure', 'System.Boolean', 'False', 0),
   ('api_service_port', 'System.Int32', '7017', 0),

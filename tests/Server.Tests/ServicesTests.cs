@@ -2,11 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlTypes;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Text;
 using System.Xml;
 using BravaTia.Server;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Domain.TokenFlex;
+using BravaTia.Server.DAL.Repositories;
+using BravaTia.Server.Logic;
 using BravaTia.Server.Logic.TokenFlex;
+using BravaTia.Server.Services;
 using BravaTia.Server.Services.DataContracts;
 using BravaTia.Server.Services.DataContracts.NNU;
 using BravaTia.Server.Services.DataContracts.Router;
@@ -528,6 +536,133 @@ namespace Server.Tests
             Assert.Null(groups.RouterGroups);
             Assert.NotNull(vendors.Error);
             Assert.NotNull(approve.Error);
+        }
+    }
+
+    [CollectionDefinition("WCF hosts", DisableParallelization = true)]
+    public class WcfHostsCollection
+    {
+    }
+
+    // The three WCF hosts as SeltaNo.Start opens them, on the ports the "none" customer's
+    // configuration holds. The configuration is read from an in-memory store; there is no
+    // database, so the operations answer the way they do when the database fails.
+    [Collection("WCF hosts")]
+    public class WcfHostsTests : IDisposable
+    {
+        private static readonly FieldInfo MapField = typeof(CustomerMapper).GetField("_map", BindingFlags.NonPublic | BindingFlags.Static);
+        private static readonly FieldInfo ConfigField = typeof(CustomerMapper).GetField("_config", BindingFlags.NonPublic | BindingFlags.Instance);
+        private readonly object _savedMap;
+        private readonly int _port = FreePort();
+
+        public WcfHostsTests()
+        {
+            _savedMap = MapField.GetValue(null);
+            var none = (CustomerMapper)FormatterServices.GetUninitializedObject(typeof(CustomerMapper));
+            ConfigField.SetValue(none, new ConfigService("none", new MemoryConfigRepository(
+                ("router_service_port", _port.ToString()), ("router_port_secured", "false"),
+                ("api_service_port", _port.ToString()), ("api_port_secured", "false"), ("use_acl", "false"))));
+            MapField.SetValue(null, new Dictionary<string, CustomerMapper> { { "none", none } });
+        }
+
+        public void Dispose()
+        {
+            MapField.SetValue(null, _savedMap);
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void RouterService_AnswersSoapCalls_OnTheRouterPort()
+        {
+            var service = new RouterService();
+            service.Start();
+            try
+            {
+                // The SOAP 1.1 call a router makes: the contract's namespace names the action and
+                // the body. (Test is the contract's probe call; the other calls need the database.)
+                const string envelope =
+                    "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body>" +
+                    "<Test xmlns=\"BravaTia.Server.Services\"><client>rt1</client></Test></s:Body></s:Envelope>";
+
+                XmlDocument reply;
+                using (var client = new WebClient())
+                {
+                    client.Headers[HttpRequestHeader.ContentType] = "text/xml; charset=utf-8";
+                    client.Headers["SOAPAction"] = "\"BravaTia.Server.Services/IRouterAPI/Test\"";
+                    reply = new XmlDocument();
+                    reply.LoadXml(client.UploadString($"http://localhost:{_port}/RouterAPI", envelope));
+                }
+
+                Assert.Equal("rt1", reply.GetElementsByTagName("TestResult")[0].InnerText);
+            }
+            finally
+            {
+                service.Stop();
+            }
+        }
+
+        [Fact]
+        public void AdminAndSubscriptionServices_ShareTheApiPort_OverWebHttp()
+        {
+            var admin = new UIService();
+            var subscription = new SubscriptionService();
+            admin.Start();
+            subscription.Start();
+            try
+            {
+                const string request = "<BaseRequest xmlns=\"http://schemas.datacontract.org/2004/07/BravaTia.Server.Services.DataContracts\"/>";
+
+                var adminDoc = Post($"http://localhost:{_port}/AdminAPI/CheckStrongPasswordOn", request);
+                Assert.Equal("ResultResponse", adminDoc.DocumentElement.LocalName);
+                Assert.NotEmpty(adminDoc.GetElementsByTagName("Code")[0].InnerText);
+
+                var subscriptionDoc = Post($"http://localhost:{_port}/SubscriptionAPI/GetSubscriptionUtilization", request);
+                Assert.Equal("SubscriptionUtilizationResponse", subscriptionDoc.DocumentElement.LocalName);
+                Assert.NotEmpty(subscriptionDoc.GetElementsByTagName("Code")[0].InnerText);
+            }
+            finally
+            {
+                subscription.Stop();
+                admin.Stop();
+            }
+        }
+
+        private static XmlDocument Post(string url, string body)
+        {
+            using (var client = new WebClient())
+            {
+                client.Headers[HttpRequestHeader.ContentType] = "application/xml";
+                var doc = new XmlDocument();
+                doc.LoadXml(client.UploadString(url, body));
+                return doc;
+            }
+        }
+
+        // The configuration store of the tests: settings by name, read-only.
+        private sealed class MemoryConfigRepository : IConfigRepository
+        {
+            private readonly List<Config> _items;
+
+            public MemoryConfigRepository(params (string Name, string Value)[] items)
+            {
+                _items = items.Select((item, i) => new Config { ID = i + 1, ConfigName = item.Name, ConfigVal = item.Value }).ToList();
+            }
+
+            public void Add(Config config) => _items.Add(config);
+            public Config GetByID(int configID) => _items.FirstOrDefault(c => c.ID == configID);
+            public Config GetByName(string configName) => _items.FirstOrDefault(c => c.ConfigName == configName);
+            public IList<Config> GetAll() => _items.ToList();
+            public void Update(Config config, NHibernate.ISession session) { }
+            public IList<Config> GetByCategory(BravaTia.Shared.Enums.ConfigurationCategory cat) => _items.Where(c => c.ConfigCategory == cat).ToList();
+            public IList<Config> GetByNames(List<string> configNames) => _items.Where(c => configNames.Contains(c.ConfigName)).ToList();
         }
     }
 }

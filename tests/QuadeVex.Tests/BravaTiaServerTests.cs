@@ -91,7 +91,8 @@ namespace QuadeVex.Tests
                 "<MESSAGE type=\"CycleInfoRequest\"><PARAM type=\"idletime\">0</PARAM></MESSAGE></ULM>");
 
             _server.Run.WaitFor(() => !Lmutil(_server.Run, "lmstat -c 27000@127.0.0.1 -a").Contains("hank"), "lmremove of hank's licence");
-            Assert.Equal("T", Scalar("SELECT SUCCESSFUL FROM JALDEREN_LICENSE_KILL_HS WHERE STATION_NAME='ws-hung' AND HANDLE='103'"));
+            // The kill is recorded after lmremove returns.
+            _server.Run.WaitFor(() => Scalar("SELECT SUCCESSFUL FROM JALDEREN_LICENSE_KILL_HS WHERE STATION_NAME='ws-hung' AND HANDLE='103'") as string == "T", "the recorded kill");
         }
 
         internal static string Lmutil(ServiceRun run, string arguments)

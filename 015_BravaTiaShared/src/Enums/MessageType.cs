@@ -56,6 +56,7 @@ namespace BravaTia.Shared.Enums
         ActiveUsersList = 26,
 
         Error = 27,
+        Exception = Error,
         Success = 28,
         GetADUserDetails = 30,
         ADUserDetails = 31,
@@ -1818,7 +1819,6 @@ namespace BravaTia.Shared.Enums
         NONE = None,
         LogInNotRequiredResponse = SkipLoginForm,
         ErrorMessage = Error,
-        Exception = Error,
         USER_AUTHENTICATION_REQUEST = UserAuthentication,
         SaveConfig = UpdateConfig,
         LogInFormSettingsResponse = ShowLoginForm,

@@ -23,6 +23,7 @@ using BravaTia.Server.VO;
 using BravaTia.Server.VO.TokenFlex;
 using BravaTia.Shared.Public.Enums;
 using Xunit;
+using static Server.Tests.VoRequestsTests;
 
 namespace Server.Tests
 {
@@ -30,18 +31,6 @@ namespace Server.Tests
     // the licence, project, denial, option-file and user messages. No database, no licence.
     public class ReportMessagesTests
     {
-        private static XmlAnalyzer Analyzer(string type, string body, string timezone = "UTC")
-        {
-            return new XmlAnalyzer($"<ULM><MESSAGE type=\"{type}\" timezone=\"{timezone}\"/>{body}</ULM>", "none", null);
-        }
-
-        private static XmlDocument Load(string xml)
-        {
-            var doc = new XmlDocument();
-            doc.LoadXml(xml);
-            return doc;
-        }
-
         [Fact]
         public void LicenseNotInUse_FiltersParsed_UnlimitedShownInReply()
         {

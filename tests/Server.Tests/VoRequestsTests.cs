@@ -18,12 +18,12 @@ namespace Server.Tests
     // from them (XMLBuilder). No database and no licence are needed.
     public class VoRequestsTests
     {
-        private static XmlAnalyzer Analyzer(string type, string body, string timezone = "UTC")
+        internal static XmlAnalyzer Analyzer(string type, string body, string timezone = "UTC")
         {
             return new XmlAnalyzer($"<ULM><MESSAGE type=\"{type}\" timezone=\"{timezone}\"/>{body}</ULM>", "none", null);
         }
 
-        private static XmlDocument Load(string xml)
+        internal static XmlDocument Load(string xml)
         {
             var doc = new XmlDocument();
             doc.LoadXml(xml);

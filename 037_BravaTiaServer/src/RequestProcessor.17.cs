@@ -398,7 +398,8 @@ namespace BravaTia.Server
             var request = analyzer.GetUserDetailsRequest();
 
             UserRepository repository = new UserRepository(analyzer.CustomerName);
-            var existingUser = repository.GetById(request.UserID, false, false);
+            // BuildUserDetailsMessage reads Projects/Groups after the session is closed: load them here (as GetUserDetails2 does).
+            var existingUser = repository.GetById(request.UserID, true, false);
             if (existingUser != null)
             {
                 retXml = XMLBuilder.BuildUserDetailsMessage(existingUser);

@@ -653,7 +653,7 @@ namespace BravaTia.Server
                     node = xmlDoc.CreateElement("DENIAL");
                     node.SetAttribute("id", denial.DenialID.ToString());
                     node.SetAttribute("user_name", denial.DenialUser.UserName);
-                    node.SetAttribute("user_group", denial.DenialUserGroup.GroupName);
+                    node.SetAttribute("user_group", denial.DenialUserGroup?.GroupName); // no group: the placeholder group 0 reads as null (DenialMap)
                     node.SetAttribute("workstation", denial.WorkstationName);
                     node.SetAttribute("denial_time", ConvertDateTimeFromUTCToSystemTimeZone(denial.ActionTimeUtc, display));
                     node.SetAttribute("server", denial.LicenseServer.Description);

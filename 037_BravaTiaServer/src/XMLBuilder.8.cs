@@ -46,7 +46,7 @@ namespace BravaTia.Server
                 licensingElement.SetAttribute("Read_License_File", BravaTiaLicensingManager.Instance(custName).IsReadLicenseFileLicensed.ToString().ToLower());
                 licensingElement.SetAttribute("FLEXlm_Option_File_Management", BravaTiaLicensingManager.Instance(custName).IsOptionFileLicensed.ToString().ToLower());
                 licensingElement.SetAttribute("LDAP_Group_Synchronization", BravaTiaLicensingManager.Instance(custName).IsLDAPLicensed.ToString().ToLower());
-                licensingElement.SetAttribute("Number_of_Ports", BravaTiaLicensingManager.Instance(custName).UsageInfo[BravaTiaFeatures.ConCurrentLightPorts].Quantity.ToString());
+                licensingElement.SetAttribute("Number_of_Ports", BravaTiaLicensingManager.Instance(custName).UsageInfo[BravaTiaFeatures.PORT].Quantity.ToString());
                 licensingElement.SetAttribute("IsLightVersion", ServerTools.IsLightVersion().ToString().ToLower());
                 licensingElement.SetAttribute("IsLiveMonitoringVersion", ServerTools.IsLiveMonitoringVersion().ToString().ToLower());
                 licensingElement.SetAttribute("MasterID", BravaTiaLicensingManager.Instance(custName).MasterId);

@@ -217,7 +217,9 @@ namespace BravaTia.Server
         {
             // Only these three message types carry a usable send time. Any other type throws
             // instead of returning a default.
-            if (this._typeOfMessage != MessageTypes.MSG_REPORT_BORROW_TOKENS_USAGE && this._typeOfMessage != MessageTypes.MSG_RESPONSE_LICENSE_CHECK_EX && this._typeOfMessage != MessageTypes.MSG_REQUEST_STATUS)
+            if (this._typeOfMessage != MessageTypes.MSG_REPORT_BORROW_TOKENS_USAGE && this._typeOfMessage != MessageTypes.MSG_RESPONSE_LICENSE_CHECK_EX && this._typeOfMessage != MessageTypes.MSG_REQUEST_STATUS
+                // the types whose handlers read it (AgentAliveRequestHandler, ProcessCycleInfoRequestHandler)
+                && this._typeOfMessage != MessageTypes.AgentAlive && this._typeOfMessage != MessageTypes.ProcessCycleInfo && this._typeOfMessage != MessageTypes.AsyncProcessCycleInfo)
             {
                 throw new ArgumentOutOfRangeException(string.Format("Unsupported message type: {0}", this._typeOfMessage));
             }

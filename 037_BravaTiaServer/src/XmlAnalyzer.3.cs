@@ -725,7 +725,8 @@ namespace BravaTia.Server
             // This returns null for any other message type, so callers must check for null.
             // CLOSED_PROCESS and PROCESSES_SUSPENDED are parsed the same way.
             Closure closeProcess = null;
-            if (_typeOfMessage == BravaTia.Shared.Enums.MessageTypes.CLOSED_PROCESS || _typeOfMessage == BravaTia.Shared.Enums.MessageTypes.PROCESSES_SUSPENDED)
+            if (_typeOfMessage == BravaTia.Shared.Enums.MessageTypes.CLOSED_PROCESS || _typeOfMessage == BravaTia.Shared.Enums.MessageTypes.PROCESSES_SUSPENDED
+                || _typeOfMessage == BravaTia.Shared.Enums.MessageTypes.AgentLicenseReleased) // as AgentsListener.ProcessLicenseReleasedRequest hands it
             {
                 closeProcess = new Closure();
                 XmlNode messageNode = _xmlDoc.SelectSingleNode("//ULM/MESSAGE");

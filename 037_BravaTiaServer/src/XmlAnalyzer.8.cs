@@ -877,7 +877,9 @@ namespace BravaTia.Server
             // Both GET_LICENSE_INFO2 and GET_LICENSE_INFO are answered here with the same request
             // shape; any other message type gets null, so callers must check for null before
             // reading the request.
-            if (_typeOfMessage != Shared.Enums.MessageTypes.GET_LICENSE_INFO2 && _typeOfMessage != Shared.Enums.MessageTypes.GET_LICENSE_INFO)
+            if (_typeOfMessage != Shared.Enums.MessageTypes.GET_LICENSE_INFO2 && _typeOfMessage != Shared.Enums.MessageTypes.GET_LICENSE_INFO
+                // the agents' types AgentsListener hands to ProcessLicenseInfo2Request
+                && _typeOfMessage != Shared.Enums.MessageTypes.LicenseInfo2 && _typeOfMessage != Shared.Enums.MessageTypes.ReqArcGisLevelUsage)
                 return null;
 
             // The properties below are read through the XmlUlmContext wrapper rather than through

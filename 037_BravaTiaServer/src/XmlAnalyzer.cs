@@ -401,7 +401,9 @@ namespace BravaTia.Server
             AgentProcess process = null;
             if (_typeOfMessage == MessageTypes.CHECKOUT ||          // One of the following message types
                 _typeOfMessage == MessageTypes.PROCESS_HEARTBEAT ||
-                _typeOfMessage == MessageTypes.CHECKIN)
+                _typeOfMessage == MessageTypes.CHECKIN ||
+                // the types AgentsListener reads the process of (ProcessShuttingDown/LicenseReleasedRequest)
+                _typeOfMessage == MessageTypes.AgentShuttingDown || _typeOfMessage == MessageTypes.AgentLicenseReleased)
             {
                 XmlNodeList nodeProcessID = _xmlDoc.GetElementsByTagName("SENDER");
                 // Exactly one SENDER is required. Zero or several SENDER elements return null
@@ -530,7 +532,11 @@ namespace BravaTia.Server
                 (_typeOfMessage == MessageTypes.HEARTBEAT) ||
                 (_typeOfMessage == MessageTypes.SERVERSESSIONDATA) ||
                 (_typeOfMessage == MessageTypes.AGENT) ||
-                (_typeOfMessage == MessageTypes.AGENTRESPONSE)
+                (_typeOfMessage == MessageTypes.AGENTRESPONSE) ||
+                // the agents' types whose handlers read the sender (project list, default project, add project)
+                (_typeOfMessage == MessageTypes.GetProjectsListPerUser) ||
+                (_typeOfMessage == MessageTypes.ReqSetDefaultProject) ||
+                (_typeOfMessage == MessageTypes.AddProject)
                 )
             {
                 XmlNodeList nodeList = _xmlDoc.GetElementsByTagName("SENDER");

@@ -9,7 +9,11 @@ DIR=${LDAP_STUB_DIR:-/tmp/ldap-stub}
 HERE=$(cd "$(dirname "$0")" && pwd)
 SEARCH="ldapsearch -x -H ldap://127.0.0.1:$PORT -b dc=example,dc=test -s base"
 
-if command -v ldapsearch >/dev/null 2>&1 && $SEARCH >/dev/null 2>&1; then exit 0; fi
+# Up and already with the AD classes of config.ldif: nothing to do. Up with an older config: replace it.
+if command -v ldapsearch >/dev/null 2>&1 && $SEARCH >/dev/null 2>&1; then
+    ldapsearch -x -LLL -H "ldap://127.0.0.1:$PORT" -b cn=Subschema -s base objectClasses 2>/dev/null | grep -q "NAME 'adTop'" && exit 0
+    [ -f "$DIR/data/slapd.pid" ] && kill "$(cat "$DIR/data/slapd.pid")" && sleep 1
+fi
 
 if ! command -v slapd >/dev/null 2>&1 && [ ! -x /usr/sbin/slapd ]; then
     export DEBIAN_FRONTEND=noninteractive

@@ -52,7 +52,7 @@ namespace ConfigTool.Tests
         };
 
         [Fact]
-        public async Task Browse_reads_the_directory_and_shows_its_root()
+        public async Task Browse_reads_the_directory_and_shows_its_containers()
         {
             StartDirectory();
             var domain = Domain("secret");
@@ -66,7 +66,11 @@ namespace ConfigTool.Tests
                 await browser.FillTree(domain, tree);
 
                 var view = (TreeView)typeof(LdapBrowser).GetField("treeView", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(browser);
-                Assert.Equal("dc=example", Assert.Single(view.Nodes.Cast<System.Windows.Forms.TreeNode>()).Text);
+                var root = Assert.Single(view.Nodes.Cast<System.Windows.Forms.TreeNode>());
+                Assert.Equal("dc=example", root.Text);
+                Assert.Equal(new[] { "ldap://127.0.0.1:3890/ou=Groups,dc=example,dc=test", "ldap://127.0.0.1:3890/ou=People,dc=example,dc=test" },
+                    root.Nodes.Cast<System.Windows.Forms.TreeNode>().Select(n => (string)n.Tag).OrderBy(t => t));
+                Assert.Equal(new[] { "Groups", "People" }, root.Nodes.Cast<System.Windows.Forms.TreeNode>().Select(n => n.Text).OrderBy(t => t));
                 Assert.True(browser.IsFilled(domain));
             }
         }

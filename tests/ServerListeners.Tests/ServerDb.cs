@@ -107,6 +107,15 @@ namespace ServerListeners.Tests
             }
         }
 
+        /// <summary>Waits until the query's first value reads as expected (work the server does on its own threads).</summary>
+        public void WaitFor(string sql, string expected, int seconds = 60)
+        {
+            string value = null;
+            for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; System.Threading.Thread.Sleep(250))
+                if ((value = Convert.ToString(Scalar(sql), System.Globalization.CultureInfo.InvariantCulture)) == expected) return;
+            Assert.Fail($"{sql}: {value}, expected {expected} (server log: {LogFile})");
+        }
+
         /// <summary>POSTs a ULM message to a listener on loopback as an agent or broker does; returns the reply.</summary>
         public static string Post(int port, string body, string contentType = "text/xml")
         {

@@ -236,11 +236,6 @@ namespace BravaTia.Shared.Enums
         // Kinds named by the server (037)
         Container = 7,
         DomainComponent = 8,
-        SimpleGroup = 9,
-        LdapGroupOfNamesGroup = 10,
-        LdapGroupOfUniqueNamesGroup = 11,
-        InetOrgPersonGroupGroup = 12,
-        Other = 13,
         PolicyGroup = 14,
         UserGroup = 15,
         Product = 16,
@@ -252,7 +247,14 @@ namespace BravaTia.Shared.Enums
         OrgUnit = OrganizationalUnit,
         DomainDns = domainDNS,
         BaseEntity = domainDNS,
-        Domain = DomainComponent
+        Domain = DomainComponent,
+        // The server's (037 BravaTiaConnector) older names of the group-like kinds above (every kind but User and
+        // Computer, in their order): as own values 9-13 no synced group or OU ever became a BravaTia group.
+        SimpleGroup = SecurityGroup,
+        LdapGroupOfNamesGroup = OrganizationalUnit,
+        LdapGroupOfUniqueNamesGroup = DistributionGroup,
+        InetOrgPersonGroupGroup = domainDNS,
+        Other = VirtualGroup
     }
 
 

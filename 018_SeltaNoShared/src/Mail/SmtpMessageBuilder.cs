@@ -132,10 +132,13 @@ namespace SeltaNo.Shared.Mail
                 return;
             }
 
-            // If the logo resource is missing, nothing is set as the body, so the message leaves
-            // with an empty body rather than unlogged text.
+            // If the logo resource is missing, the message leaves with an empty body rather than
+            // unlogged text. Set explicitly: Mono's SmtpClient, unlike .NET's, fails on a null Body.
             if (LogoLinkedResource == null)
+            {
+                _message.Body = string.Empty;
                 return;
+            }
 
             // The img src refers to the linked resource through its ContentId, so the two must
             // stay in step.

@@ -744,6 +744,10 @@ namespace BravaTia.Server.Controls
             // controls from marking the server modified or overwriting fields such as cluster and
             // vendor name. It must be reset at the end.
             _inTreeViewServersAfterSelect = true;
+            // .NET ends the hosts grid's edit when the focus leaves it; Mono does not, and clearing the grid below then
+            // ended it into the newly selected server, which got the previous server's host (with the empty text of
+            // Mono's edit-on-enter box). The pending edit is dropped instead.
+            dataGridViewHosts.CancelEdit();
 
             // the actual node with the licensing server configs is the parent
             if (e.Node.Parent == null)
@@ -782,6 +786,10 @@ namespace BravaTia.Server.Controls
             // The flag marks the rows as cleared programmatically. RowValidated resets it.
             _gridRowsCleared = true;
             dataGridViewHosts.Rows.Clear();
+            // Mono's Clear also drops the new-row line yet keeps it as the grid's editing row: no line to enter a host
+            // shows, and the next Rows.Add takes it for a row the user began, after which none shows again (a new
+            // server got no host line). Made anew here; on .NET the line is still there and nothing happens.
+            if (dataGridViewHosts.Rows.Count == 0 && dataGridViewHosts.AllowUserToAddRows) { dataGridViewHosts.AllowUserToAddRows = false; dataGridViewHosts.AllowUserToAddRows = true; }
 
             if (_selectedServer.LMHosts != null && _selectedServer.LMHosts.Count > 0)
             {

@@ -178,7 +178,7 @@ namespace BravaTia.Server.Listeners
                 {
                     String requestStr = ReadRequestStream(context.Request);
 
-                    if (requestStr.StartsWith("body="))
+                    if (requestStr != null && requestStr.StartsWith("body="))
                     {
                         requestStr = requestStr.Remove(0, "body=".Length);
                     }

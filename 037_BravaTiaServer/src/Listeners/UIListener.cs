@@ -1014,6 +1014,8 @@ namespace BravaTia.Server.Listeners
                 case MessageTypes.UPDATE_LDIF_FILE_LIST_REQUEST:
                 case MessageTypes.LDIF_SYNC_REQUEST:
                 case MessageTypes.LDAP_SYNC_REQUEST:
+                // The configuration tool's sync preview (LdapPreviewRequest, the same value).
+                case MessageTypes.LDAP_GET_PREVIEW_MESSAGE_TYPE:
                 case MessageTypes.GET_LDAP_SYNC_MESSAGES_REQUEST:
                 case MessageTypes.CLEAR_LDAP_SYNC_MESSAGES_REQUEST:
                 case MessageTypes.GET_SYNC_SCHEDULE_SETTINGS_REQUEST:

@@ -830,7 +830,7 @@ namespace BravaTia.Server.Logic
             bool exceeded = false;
             errMessage = null;
             var numberOfServersInConfigRequests = effectiveServersList.Count;
-            int licPorts = BravaTiaLicensingManager.Instance(_customerName).UsageInfo[BravaTiaFeatures.LICENSE_SERVER].Quantity;
+            int licPorts = BravaTiaLicensingManager.Instance(_customerName).UsageInfo[BravaTiaFeatures.PORT].Quantity;
             // Each enabled server uses one licensed slot. For example, 6 servers against a
             // quantity of 5 fails.
             if (numberOfServersInConfigRequests > licPorts)

@@ -6,3 +6,5 @@ using System.Runtime.CompilerServices;
 [assembly: InternalsVisibleTo("ServerListeners.Tests")]
 // The UI-protocol job tests (tests/ServerUi.Tests) start the customer mapper and call the request processors.
 [assembly: InternalsVisibleTo("ServerUi.Tests")]
+// The DAL round-trip tests (tests/ServerDal.Tests) call the internal repository reads through the server's session factory.
+[assembly: InternalsVisibleTo("ServerDal.Tests")]

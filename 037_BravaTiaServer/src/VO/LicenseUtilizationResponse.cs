@@ -8,7 +8,7 @@ namespace BravaTia.Server.VO
     /// </summary>
     public class LicenseUtilizationResponse
     {
-        public Dictionary<int, UtilizationLevels> Utilizations { get; set; }
+        public Dictionary<int, UtilizationLevels> Utilizations { get; set; } = new Dictionary<int, UtilizationLevels>();
         public List<DateLevel> Totals { get; set; }
         public int TotalNumberOfLicenses { get; set; }
     }

@@ -3,8 +3,9 @@
 -- Tables and columns as the server's FluentNHibernate mappings (037 src/DAL/Mappings, ACL/Mappings) and its raw SQL
 -- use them; Firebird generators GEN_* are AUTO_INCREMENT keys here. The server needs lower_case_table_names=1.
 
+-- One row per rule: ENTITY_ID is the user, role or group (ENTITY_TYPE 0/1/2) the rule is for, so it repeats (no key).
 CREATE TABLE acl_entities_to_resources (
-  ENTITY_ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ENTITY_ID INT NULL,
   ENTITY_TYPE INT NULL,
   IS_ALLOWED CHAR(1) NULL,
   RESOURCE_ID INT NULL
@@ -403,7 +404,7 @@ CREATE TABLE jalderen_ldap_entities (
 
 CREATE TABLE jalderen_ldap_sync_entities (
   LDAP_PATH VARCHAR(250) NOT NULL PRIMARY KEY,
-  PARENT_LDAP_PATH INT NULL,
+  PARENT_LDAP_PATH VARCHAR(250) NULL,
   SYNC_DEF_ID INT NULL,
   ENTITY_ID INT NULL,
   SHOULD_BE_SYNC CHAR(1) NULL,
@@ -412,7 +413,7 @@ CREATE TABLE jalderen_ldap_sync_entities (
 );
 
 CREATE TABLE jalderen_license_inventory (
-  ID INT NOT NULL PRIMARY KEY,
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   VENDOR TEXT NULL,
   PACKAGE_ID INT NULL,
   DUP_GROUP INT NULL,
@@ -1023,8 +1024,10 @@ CREATE TABLE jalderen_tmp_no_delete (
   RECORD_ID INT NULL
 );
 
+-- ID is the key of one staging batch (LicenseRepository/LicenseInUseRepository *Time2 stage many rows under one key),
+-- so it is no primary key.
 CREATE TABLE jalderen_tmp_times (
-  ID VARCHAR(255) NOT NULL PRIMARY KEY,
+  ID VARCHAR(255) NOT NULL,
   START_UTC DATETIME NULL,
   END_UTC DATETIME NULL,
   TOTAL_COUNT INT NULL
@@ -1199,10 +1202,29 @@ CREATE INDEX idx_la_groupby_hostname ON jalderen_used_licenses_hs (HOSTNAME(100)
 
 INSERT INTO jalderen_version (MAJOR, MINOR, BUILD, REVISION, VERSION_NAME) VALUES (3, 4, 1, 0, '3.4.1.0');
 
+-- The week (JALDERENWeekDayRepository): one row per DayOfWeek name, which GetWeekDayData (STATISTICS2) reads and
+-- SET_WORKING_HOURS only updates. Hours "HH:mm" from 08:00 (the start XMLBuilder.BuildWorkingHoursMessage falls
+-- back on), Monday to Friday working, the weekend (ignore_weekends) not.
+INSERT INTO jalderen_workdays (WEEK_DAY, FROM_HOUR, TO_HOUR, WORK_DAY) VALUES
+  ('Monday', '08:00', '17:00', '1'),
+  ('Tuesday', '08:00', '17:00', '1'),
+  ('Wednesday', '08:00', '17:00', '1'),
+  ('Thursday', '08:00', '17:00', '1'),
+  ('Friday', '08:00', '17:00', '1'),
+  ('Saturday', '08:00', '17:00', '0'),
+  ('Sunday', '08:00', '17:00', '0');
+-- The week's first day (GET/SET_WORKING_HOURS; read with the default Sunday, SetValue only updates an existing row).
+INSERT INTO jalderen_config (CONFIG_NAME, CONFIG_TYPE, CONFIG_VAL, CONFIG_CATEGORY) VALUES
+  ('first_day_of_week', 'System.String', 'Sunday', 0);
+
 -- Built-in groups (GroupRepository.BravaTiaAllGroupsGroup / BravaTiaEveryoneGroup), creation source System.
 INSERT INTO jalderen_groups (NAME, SOURCE, IS_VALID, IS_USERS_GROUP, IS_COMPUTERS_GROUP, ORIGINAL_NAME) VALUES
   ('BravaTia Groups', 'System', '1', '0', '0', 'BravaTia Groups'),
   ('BravaTia_Everyone', 'System', '1', '1', '0', 'BravaTia_Everyone');
+
+-- The logout resource every new role is granted (RoleRepository.AddNewRoleToLogoutResource looks it up by name).
+INSERT INTO acl_resources (NAME, DESCRIPTION, DEFAULT_PERMISSION) VALUES
+  ('control_panel_menu_logout', 'Control panel menu - Logout', 'Allow');
 
 -- Settings the server reads at start (listener ports; file fetching, whose four rows must exist).
 -- CONFIG_CATEGORY: 0 General, 6 FetchFile.
@@ -1223,3 +1245,34 @@ INSERT INTO jalderen_config (CONFIG_NAME, CONFIG_TYPE, CONFIG_VAL, CONFIG_CATEGO
   ('fetch_file_download_path', 'System.String', '', 6),
   ('fetch_file_timeout', 'System.Int32', '60', 6),
   ('enable_file_fetching', 'System.Boolean', 'False', 6);
+
+-- Read by LMHandler.Analyze on every licence output (Config.Get(...).ToLower(): the row must exist).
+INSERT INTO jalderen_config (CONFIG_NAME, CONFIG_TYPE, CONFIG_VAL, CONFIG_CATEGORY) VALUES
+  ('support_spacious_usernames', 'System.Boolean', 'False', 0);
+
+-- Settings the alerts handler, the e-mail/SMS senders, trusted login and the customer timers read, with the
+-- defaults their code falls back on (AlertsHandler.PrepareConfigValues, DenialsClassifier, ApplicationsCloser,
+-- ProjectSessionAssignmentHandler). CONFIG_CATEGORY: 0 General, 1 Projects, 2 ActiveAgent, 4 EmailSMS.
+INSERT INTO jalderen_config (CONFIG_NAME, CONFIG_TYPE, CONFIG_VAL, CONFIG_CATEGORY) VALUES
+  ('alerts_polling_interval_in_minutes', 'System.Int32', '1', 0),
+  ('alerts_interval_in_minutes', 'System.Double', '0', 0),
+  ('email_server', 'System.String', 'smtp.gmail.com', 4),
+  ('email_port', 'System.Int32', '', 4),
+  ('email_useSSL', 'System.Boolean', 'False', 4),
+  ('email_user', 'System.String', '', 4),
+  ('email_password', 'System.String', '', 4),
+  ('email_from', 'System.String', '', 4),
+  ('email_recipient', 'System.String', '', 4),
+  ('send_email_alerts', 'System.Boolean', 'False', 4),
+  ('email_security_alerts', 'System.Boolean', 'False', 4),
+  ('email_settings_tested', 'System.Boolean', 'False', 4),
+  ('sms_server_url', 'System.String', 'http://api.clickatell.com/http/sendmsg', 4),
+  ('sms_username', 'System.String', '', 4),
+  ('sms_pwd', 'System.String', '', 4),
+  ('sms_clickatell_api_id', 'System.String', '', 4),
+  ('sms_use_unicode', 'System.String', '0', 4),
+  ('use_trusted_authentication', 'System.Boolean', 'False', 0),
+  ('project_session_usage_tolerance_interval', 'System.Int32', '120', 1),
+  ('denial_usage_tolerance_interval', 'System.Int32', '60', 0),
+  ('run_shutdown_all', 'System.Boolean', 'False', 2),
+  ('shutdown_all_time', 'System.String', '00:00', 2);

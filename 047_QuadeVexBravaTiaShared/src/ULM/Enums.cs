@@ -13,13 +13,16 @@ namespace QuadeVex.ULM.Shared.Enums
         // Other spellings used by the agent (048) and by the extension (050) whose messages it forwards.
         Unknown = unknown,
         update_int_hw_configurations = AGENT_INFO, ImAlive = AGENT_INFO,
-        recent_cycle_info = CYCLE_INFO, LICENSE = CYCLE_INFO,
+        recent_cycle_info = CYCLE_INFO, LICENSE = CYCLE_INFO, CycleInfo = CYCLE_INFO,
         RecentlyClosedProcess = PROCESS_DEATH, CLOSE_VIA_EXTENSION = PROCESS_DEATH
     }
 
     public enum ShutdownReasons
     {
         NormalClose = 0,
-        Unknown = 1
+        Unknown = 1,
+        // The extension (050) writes its reason with the BravaTia spellings: the application it closed on the agent's
+        // request (APPLICATION_CLOSING, printed as one of its aliases).
+        ServerShutdown = NormalClose, AutomaticShutdown = NormalClose, APPLICATION_CLOSING = NormalClose
     }
 }

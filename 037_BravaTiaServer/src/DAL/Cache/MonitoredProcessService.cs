@@ -155,7 +155,9 @@ namespace BravaTia.Server.DAL.Cache
 				if (Processes != null)
 					return;
 
-				using (var session = SessionProducer.OpenSession(CustomerName, false, 120, null))
+				// Read-only (no flush): NULL number columns load as 0, and flushing that change would raise
+				// CachedEntityChanged -> ClearCache inside this write lock (LockRecursionException).
+				using (var session = SessionProducer.OpenSession(CustomerName, true, 120, null))
 				{
 					MonitoredProcessRepository repository = new MonitoredProcessRepository(CustomerName, session);
 					var processes = repository.GetAll(true, true, true);

@@ -51,9 +51,10 @@ namespace BravaTia.Server.DAL.Mappings
 			Map(x => x.AdditionalKey, "ADDITIONAL_KEY");
 
 			// User, group and server are join-fetched; a dangling id throws, and saving a denial
-			// never saves them.
+			// never saves them. The group is the exception: a user without a default group carries
+			// the placeholder group ID 0 (no such row), read as no group (as UserMap's DefaultGroup).
 			References(x => x.DenialUser, "USER_ID").LazyLoad(Laziness.Proxy).Fetch.Join().NotFound.Exception().Cascade.None();
-			References(x => x.DenialUserGroup, "GROUP_ID").LazyLoad(Laziness.Proxy).Fetch.Join().NotFound.Exception().Cascade.None();
+			References(x => x.DenialUserGroup, "GROUP_ID").LazyLoad(Laziness.Proxy).Fetch.Join().NotFound.Ignore().Cascade.None();
 			References(x => x.LicenseServer, "SERVER_ID").LazyLoad(Laziness.Proxy).Fetch.Join().NotFound.Exception().Cascade.None();
 		}
 	}

@@ -161,13 +161,16 @@ namespace BravaTia.Server.DAL.Repositories
         }
 
         /// <summary>
-        /// No transaction is opened here, so the change is written only if the session flushes on
-        /// dispose.
+        /// No transaction is opened here; the flush writes the change (a session does not flush on
+        /// dispose).
         /// </summary>
         internal void Update(BravaTia.Server.DAL.Domain.FeatureDescription featToUpdate)
         {
             using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
+            {
                 this.Update(session, featToUpdate);
+                session.Flush();
+            }
         }
 
         private void Update(NHibernate.ISession session, BravaTia.Server.DAL.Domain.FeatureDescription feature)

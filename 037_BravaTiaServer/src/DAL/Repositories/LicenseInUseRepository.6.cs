@@ -168,6 +168,8 @@ namespace BravaTia.Server.DAL.Repositories
             {
                 var durationNativeSQLPart = string.Empty;
                 var durationCalcPart = string.Empty;
+                // MySQL casts to SIGNED (64-bit); it has no CAST(... AS BIGINT).
+                var bigIntType = SessionProducer.Instance.DBType == "MySql" ? "SIGNED" : "BIGINT";
 
                 if (SessionProducer.Instance.DBType == "Firebird" || SessionProducer.Instance.DBType == "SQLEXPRESS" || SessionProducer.Instance.DBType == "SqlServer_WinAuth" || SessionProducer.Instance.DBType == "SqlServer_SQLServerAuth")
                 {
@@ -197,10 +199,10 @@ namespace BravaTia.Server.DAL.Repositories
                         query.Append(" , ");
                     }
                     query.Append($@"
-                                 (SUM(CAST({durationNativeSQLPart} AS BIGINT)){durationCalcPart}) AS UsageTime ");
+                                 (SUM(CAST({durationNativeSQLPart} AS {bigIntType})){durationCalcPart}) AS UsageTime ");
 
                     query.Append($@",
-                                 (SUM(CAST({durationNativeSQLPart}*ulh.NUM_OF_LICENSES AS BIGINT)){durationCalcPart}) AS TokenUsageTime ");
+                                 (SUM(CAST({durationNativeSQLPart}*ulh.NUM_OF_LICENSES AS {bigIntType})){durationCalcPart}) AS TokenUsageTime ");
                 }
                 else
                 {
@@ -235,9 +237,9 @@ namespace BravaTia.Server.DAL.Repositories
                 if (requestType == LicenseActivityRequestType.DurationByGroup || requestType == LicenseActivityRequestType.CountDurationByGroup || requestType == LicenseActivityRequestType.Duration)
                 {
                     query.Append($@", 
-                                 (SUM(CAST({durationNativeSQLPart} AS BIGINT)){durationCalcPart}) AS FilterUsageTime ");
+                                 (SUM(CAST({durationNativeSQLPart} AS {bigIntType})){durationCalcPart}) AS FilterUsageTime ");
                     query.Append($@",
-                                 (SUM(CAST({durationNativeSQLPart}*ulh.NUM_OF_LICENSES AS BIGINT)){durationCalcPart}) AS TokenFilterUsageTime ");
+                                 (SUM(CAST({durationNativeSQLPart}*ulh.NUM_OF_LICENSES AS {bigIntType})){durationCalcPart}) AS TokenFilterUsageTime ");
                 }
                 else
                 {

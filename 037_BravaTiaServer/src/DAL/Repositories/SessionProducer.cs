@@ -748,8 +748,16 @@ namespace BravaTia.Server.DAL.Repositories
 
         public string DBType => _dbType;
 
+        // Read once (the section never changes while the server runs): under Mono the first use of System.Web
+        // (HttpUtility) swaps the configuration system, and the section reads null from then on.
+        private static ConnectionPoolConfig _connectionPoolConfig;
+
         private static ConnectionPoolConfig GetConnectionPoolConfig()
         {
+            if (_connectionPoolConfig != null)
+            {
+                return _connectionPoolConfig;
+            }
             var connectionPoolConfigSection = ConfigurationManager.GetSection("applicationSettings/BravaTia.Public.Settings") as System.Configuration.ClientSettingsSection;
             if (connectionPoolConfigSection != null)
             {
@@ -766,7 +774,7 @@ namespace BravaTia.Server.DAL.Repositories
                 var CustomerDbMaxPoolSize = settings.Get("CustomerDbMaxPoolSize")?.Value.ValueXml.InnerText.TryConvertToInt() ?? 10;
                 var CustomerDbConnectionLifetime = settings.Get("CustomerDbConnectionLifetime")?.Value.ValueXml.InnerText.TryConvertToInt() ?? 1;
 
-                return new ConnectionPoolConfig(NoneDbMinPoolSize, NoneDbMaxPoolSize, NoneDbConnectionLifetime, CustomerDbMinPoolSize, CustomerDbMaxPoolSize, CustomerDbConnectionLifetime);
+                return _connectionPoolConfig = new ConnectionPoolConfig(NoneDbMinPoolSize, NoneDbMaxPoolSize, NoneDbConnectionLifetime, CustomerDbMinPoolSize, CustomerDbMaxPoolSize, CustomerDbConnectionLifetime);
             }
 
             // A null return makes MakeMysqlConnectionStringParameters throw when it reads the pool

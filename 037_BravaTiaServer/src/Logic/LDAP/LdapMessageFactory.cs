@@ -68,6 +68,8 @@ namespace BravaTia.Server.Logic.LDAP
                 {
                     switch (header.TypeOfMessage)
                     {
+                        // The UI listener hands its LDAP_SYNC_REQUEST here (sync now of one definition).
+                        case MessageTypes.LDAP_SYNC_REQUEST:
                         case MessageTypes.LDAP_SYNC_NOW_MESSAGE_TYPE:
                             message = new LdapMessageSyncNow(header);
                             break;

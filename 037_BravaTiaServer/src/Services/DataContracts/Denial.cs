@@ -61,9 +61,9 @@ namespace BravaTia.Server.Services.DataContracts
 
 
         /// <summary>
-        /// DenialUser, DenialUserGroup and LicenseServer are dereferenced without checks, so all
-        /// three must be loaded and non-null. IsStatusPending and HasSeries are never set here and
-        /// stay false.
+        /// DenialUser and LicenseServer are dereferenced without checks, so both must be loaded and
+        /// non-null; DenialUserGroup is null for a user without a default group. IsStatusPending
+        /// and HasSeries are never set here and stay false.
         /// </summary>
         public static Denial CopyFrom(BravaTia.Server.DAL.Domain.Denial domainDenial, RequestHeader display)
 		{
@@ -71,7 +71,7 @@ namespace BravaTia.Server.Services.DataContracts
 			{
 				ID = domainDenial.DenialID,
 				UserName = domainDenial.DenialUser.UserName,
-				UserGroupName = domainDenial.DenialUserGroup.GroupName,
+				UserGroupName = domainDenial.DenialUserGroup?.GroupName,
 				WorkstationName = domainDenial.WorkstationName,
 				DenialTime = SoapBuilder.ConvertDateTimeFromUTCToSystemTimeZone(domainDenial.ActionTimeUtc, display),
 				ServerDescription = domainDenial.LicenseServer.Description,

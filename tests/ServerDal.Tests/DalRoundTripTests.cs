@@ -1,0 +1,319 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using BravaTia.Server;
+using BravaTia.Server.DAL.Domain;
+using BravaTia.Server.DAL.Repositories;
+using BravaTia.Server.Enums;
+using BravaTia.Server.Logic;
+using BravaTia.Server.Properties;
+using BravaTia.Server.VO;
+using BravaTia.Shared.Enums;
+using BravaTia.Shared.Public.Enums;
+using Xunit;
+
+namespace ServerDal.Tests
+{
+    /// <summary>
+    /// A fresh server database for this run (stubs/mariadb/start.sh bravatia_dal_&lt;random&gt;, made from 041's MySQL
+    /// scripts, dropped at the end), named in the setting the server reads (mysql_datasource) with the other keys of the
+    /// server's SeltaNo.exe.config (db_type MySql); then CustomerMapper.Init and the licence check as
+    /// BravaTia_Services.StartBravaTia runs them (no licence: the gate stays shut). The repositories then open their
+    /// sessions through SessionProducer as the server builds it.
+    /// </summary>
+    public sealed class DalDb : IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        public string Name { get; } = "bravatia_dal_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        public DalDb()
+        {
+            Run("bash", Path.Combine(Root, "stubs", "mariadb", "start.sh") + " " + Name);
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            var doc = new XmlDocument();
+            doc.Load(Path.Combine(Root, "037_BravaTiaServer", "App.config"));
+            foreach (XmlElement e in doc.SelectNodes("/configuration/applicationSettings/BravaTia.Server.Properties.Settings/setting"))
+            {
+                var property = Settings.Default.Properties[e.GetAttribute("name")];
+                if (property == null) continue;
+                Settings.Default[property.Name] = System.ComponentModel.TypeDescriptor.GetConverter(property.PropertyType)
+                    .ConvertFromInvariantString(e.SelectSingleNode("value")?.InnerText ?? "");
+            }
+            Settings.Default["mysql_datasource"] = Name;
+            CustomerMapper.SaasMode = false;
+            CustomerMapper.Init(null, null, null, null, null);
+            BravaTia.Server.Logic.Licensing.BravaTiaLicensingManager.Instance("none").Start();
+        }
+
+        public string Sql(string sql) => Run("mariadb", "-N -B " + Name + " -e \"" + sql.Replace("\"", "\\\"") + "\"").Trim();
+
+        public static string Run(string file, string args)
+        {
+            var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            string output = p.StandardOutput.ReadToEnd();
+            string error = p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            if (p.ExitCode != 0) throw new InvalidOperationException($"{file} {args}: {error}{output}");
+            return output;
+        }
+
+        static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "stubs", "mariadb", "start.sh"))) dir = dir.Parent;
+            return dir?.FullName ?? throw new DirectoryNotFoundException("repository root (stubs/mariadb/start.sh)");
+        }
+
+        public void Dispose()
+        {
+            try { SessionProducer.Instance.CloseAllFactories(); } catch { }
+            try { Run("mariadb", "-e \"DROP DATABASE IF EXISTS `" + Name + "`\""); } catch { }
+        }
+    }
+
+    [CollectionDefinition("dal")]
+    public class DalCollection : ICollectionFixture<DalDb> { }
+
+    /// <summary>
+    /// The DAL's jobs through the server's own session factory (SessionProducer, MySql branch) on MariaDB: what the
+    /// server stores (licence servers with their LM hosts, features, licences in use, denials) comes back, and the
+    /// MySQL raw SQL of LicenseInUseRepository reads the stored sessions.
+    /// </summary>
+    [Collection("dal")]
+    public class DalRoundTripTests
+    {
+        const string Customer = "none";
+        readonly DalDb _db;
+        public DalRoundTripTests(DalDb db) { _db = db; }
+
+        static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 6);
+
+        /// <summary>A FLEXlm triad stored as RequestProcessor stores a new server (LicenseServerRepository.Add in a session).</summary>
+        static LicenseServer AddServer(string description, params (string host, int port)[] hosts)
+        {
+            var server = new LicenseServer
+            {
+                Description = description, LmType = "FLEXlm", TimeZone = "UTC", Enabled = '1', Status = LicenseManagerStatus.UP,
+                StatusDescription = "ok", SampleRate = 60, IsTriad = hosts.Length > 1 ? '1' : '0',
+            };
+            foreach (var (host, port) in hosts) server.LMHosts.Add(new LMHost { Hostname = host, Port = port, LicServer = server });
+            using (var session = SessionProducer.Instance.OpenSession(Customer))
+            using (var tx = session.BeginTransaction())
+            {
+                new LicenseServerRepository(Customer).Add(server, session);
+                tx.Commit();
+            }
+            return server;
+        }
+
+        static License AddFeature(LicenseServer server, string name, int quantity)
+        {
+            var license = new License
+            {
+                Name = name, Vendor = "ARCGIS", Version = "10.1", Quantity = quantity, ShowInStatistics = 'T', LicenseType = LicenseTypes.Floating,
+                ParentServer = server, DateFromUTC = DateTime.UtcNow.AddDays(-1), CreationSource = LicenseCreationSource.Output,
+            };
+            using (var session = SessionProducer.Instance.OpenSession(Customer))
+            using (var tx = session.BeginTransaction())
+            {
+                new LicenseRepository(Customer).Add(license, true, session);
+                tx.Commit();
+            }
+            return license;
+        }
+
+        /// <summary>A user as LMHandler adds the users of new sessions (into BravaTia_Everyone), read back by name.</summary>
+        static User AddUser(string name)
+        {
+            new User(name, EntityCreationSource.LicenseUsage) { Groups = new List<Group> { GroupRepository.BravaTiaEveryoneGroup } }.Add(Customer);
+            return new UserRepository(Customer).GetByUserName(name, null);
+        }
+
+        static LicenseInUseHS AddSession(License license, User user, string workstation, DateTime startUtc, int count)
+        {
+            var inUse = new LicenseInUseHS
+            {
+                ParentLicense = license, LicenseUser = user, Workstation = workstation, StartTime = startUtc, LmStartTime = startUtc,
+                NumOfLicenses = count, Handle = 101, CreationSource = HistoricSessionCreationSource.LicenseOutput,
+            };
+            using (var session = SessionProducer.Instance.OpenSession(Customer))
+            using (var tx = session.BeginTransaction())
+            {
+                new LicenseInUseRepository(Customer).Add(session, inUse);
+                tx.Commit();
+            }
+            return inUse;
+        }
+
+        /// <summary>A denial as a plug-in reports it (LogAction DENIED), made into the DB denial as LMHandler makes it and stored.</summary>
+        static Denial AddDenial(LicenseServer server, User user, string message, int majorError)
+        {
+            var action = new BravaTia.LicenseManager.Plugin.Common.LogAction
+            {
+                ActionType = "DENIED", ActionTimeUtc = new DateTime(2026, 12, 10, 14, 37, 5), FeatureName = "Viewer", FeatureVersion = "10.1",
+                Vendor = "ARCGIS", UserName = user.UserName, WorkstationName = "WS-Carol", NumOfLicenses = 1,
+                DenialErrorMsg = message, DenialMajorErr = majorError, DenialMinorErr = 342, DenialCategory = DenialCategory.Licensing,
+            };
+            var denial = new Denial(action, user, server.LMHosts[0], server);
+            using (var session = SessionProducer.Instance.OpenSession(Customer))
+            using (var tx = session.BeginTransaction())
+            {
+                new DenialRepository(Customer).Add(session, denial, new List<License>());
+                tx.Commit();
+            }
+            return denial;
+        }
+
+        [Fact]
+        public void LicenseServer_WithItsLmHosts_IsSavedAndReadBack()
+        {
+            string description = Unique("triad-");
+            var server = AddServer(description, ("lic1.example.test", 27000), ("lic2.example.test", 27000), ("lic3.example.test", 27000));
+            Assert.True(server.ID > 0);
+
+            var repository = new LicenseServerRepository(Customer);
+            var back = repository.GetById(server.ID);
+            Assert.Equal(description, back.Description);
+            Assert.Equal("FLEXlm", back.LmType);
+            Assert.Equal('1', back.IsTriad);
+            Assert.Equal('1', back.ServerSideSampling);
+            Assert.Equal(new[] { "lic1.example.test", "lic2.example.test", "lic3.example.test" }, back.LMHosts.Select(h => h.Hostname).OrderBy(h => h));
+            Assert.All(back.LMHosts, h => Assert.Equal(server.ID, h.LicServer.ID));
+            // The host lookup the listeners use (port@host, any case) finds the server.
+            Assert.Equal(server.ID, repository.GetByServerPort("LIC2.example.test", 27000).LicServer.ID);
+            Assert.Null(repository.GetByServerPort("lic2.example.test", 27001));
+            Assert.Equal(server.ID, repository.GetByServerDescription(description).ID);
+        }
+
+        [Fact]
+        public void Feature_WithLicencesInUse_IsSavedAndReadBack_AndTheMySqlReportsReadTheSessions()
+        {
+            var server = AddServer(Unique("flex-"), (Unique("host") + ".example.test", 27000));
+            string feature = Unique("ARC/INFO-");
+            var license = AddFeature(server, feature, 3);
+            var alice = AddUser(Unique("alice"));
+            var bob = AddUser(Unique("bob"));
+            DateTime now = DateTime.UtcNow;
+            AddSession(license, alice, "WS-Alice", now.AddHours(-2), 1);
+            AddSession(license, bob, "ws-bob", now.AddMinutes(-30), 2);
+
+            // The feature and its open sessions (License.UsedLicenses: END_TIME_UTC and END_TIME_CANDIDATE null).
+            using (var session = SessionProducer.Instance.OpenSession(Customer))
+            {
+                var back = session.Get<License>(license.ID);
+                Assert.Equal(feature, back.Name);
+                Assert.Equal(3, back.Quantity);
+                Assert.Equal(server.ID, back.ParentServer.ID);
+                Assert.Equal(feature, back.DescriptionObj.Feature);
+                Assert.Equal(new[] { "ws-alice", "ws-bob" }, back.UsedLicenses.Select(u => u.Workstation).OrderBy(w => w));
+                Assert.Equal(3, back.UsedLicenses.Sum(u => u.NumOfLicenses));
+                // Without the groups-billing licence every session is stored in BravaTia_Everyone.
+                Assert.All(back.UsedLicenses, u => Assert.Equal(GroupRepository.BravaTiaEveryoneGroup.ID, u.LicenseGroup.ID));
+            }
+
+            var repository = new LicenseInUseRepository(Customer);
+            var request = new UserUsageRequest
+            {
+                StartTimeUTC = now.AddHours(-3), EndTimeUTC = now.AddMinutes(1), IncludeCurrentUsage = true,
+                Features = new List<FeatureVendorServer> { new FeatureVendorServer { Feature = feature, Version = "AllVersions" } },
+            };
+            // The licence-activity report: raw SQL, MySQL's TIMESTAMPDIFF for the durations.
+            var activity = repository.GetLicenseActivityPerPage(null, request, null);
+            Assert.NotNull(activity);
+            Assert.Equal(new[] { alice.UserName, bob.UserName }, activity.OrderBy(a => a.StartTimeUTC).Select(a => a.UserName));
+            Assert.All(activity, a => Assert.Equal(feature, a.FeatureName));
+            Assert.InRange(activity.Single(a => a.UserName == alice.UserName).UsageTime, 1.95, 2.1);
+            Assert.InRange(activity.Single(a => a.UserName == bob.UserName).TokenUsageTime, 0.95, 1.1);
+
+            // The total usage time (days x licences, through jalderen_tmp_times and MySQL's TIMESTAMPDIFF): 2 h x 1 + 0.5 h x 2.
+            Assert.InRange(repository.GetTotalUsageTime2(now.AddHours(-3), now), 0.124, 0.126);
+
+            // The live sessions of the licence-usage report (a QueryOver projection into LicenseSession).
+            var current = repository.GetCurrentSessions(now.AddHours(-3), now.AddMinutes(1),
+                new List<FeatureVendorServer> { new FeatureVendorServer { Feature = feature, Version = "AllVersions" } }, null, null, null, null, null);
+            Assert.Equal(new[] { "ws-alice", "ws-bob" }, current.Select(c => c.Workstation).OrderBy(w => w));
+            Assert.All(current, c => { Assert.Equal(server.ID, c.ServerID); Assert.Equal(license.ID, c.LicenseID); Assert.Null(c.EndTime); });
+        }
+
+        [Fact]
+        public void Denial_IsSavedAndReadBack()
+        {
+            var server = AddServer(Unique("flex-"), (Unique("host") + ".example.test", 27001));
+            var carol = AddUser(Unique("carol"));
+            var denial = AddDenial(server, carol, "Licensed number of users already reached.", -4);
+            Assert.True(denial.DenialID > 0);
+
+            var back = new DenialRepository(Customer).GetById(denial.DenialID);
+            Assert.Equal("ws-carol", back.WorkstationName);
+            Assert.Equal("Viewer", back.FeatureName);
+            Assert.Equal(-4, back.DenialMajorErr);
+            Assert.Equal(server.ID, back.LicenseServer.ID);
+            Assert.Equal(carol.ID, back.DenialUser.ID);
+            Assert.Equal("10.1", back.Version);
+            Assert.Equal(DenialStatus.TrueDenial, back.Status);
+            // The time buckets the denial reports group by, derived from the denial time.
+            Assert.Equal(new DateTime(2026, 12, 10, 14, 0, 0), back.DenialHourDateUTC);
+            Assert.Equal(14, back.DenialHourInDayUTC);
+            Assert.Equal(new DateTime(2026, 12, 1), back.DenialMonthDateUTC.Date);
+        }
+
+        [Fact]
+        public void Denial_MatchingAnExclusionRuleOfItsServer_IsNotStored()
+        {
+            var server = AddServer(Unique("flex-"), (Unique("host") + ".example.test", 27002));
+            var other = AddServer(Unique("flex-"), (Unique("host") + ".example.test", 27003));
+            var dave = AddUser(Unique("dave"));
+            // The exclusion rules (message part, or major error) as the configuration stores them; the mapper reloads them.
+            new ExcludeDenialRepository(Customer).UpdateRange(new List<ExcludeDenial>
+            {
+                new ExcludeDenial { LicenseServerID = server.ID, DenialErrorMsg = "NUMBER OF USERS" },
+                new ExcludeDenial { LicenseServerID = server.ID, DenialMajorErr = -18 },
+            });
+            CustomerMapper.Map[Customer].UpdateExcludeDenialList();
+            try
+            {
+                string count = "SELECT COUNT(*) FROM jalderen_denials WHERE USER_ID=" + dave.ID;
+                // The message contains the rule's text (any case), or the major error is the rule's: not stored.
+                Assert.Equal(-1, AddDenial(server, dave, "Licensed number of users already reached.", -4).DenialID);
+                Assert.Equal(-1, AddDenial(server, dave, "License server does not support this feature.", -18).DenialID);
+                Assert.Equal("0", _db.Sql(count));
+                // Another error on that server, or the same error on a server without rules: stored.
+                Assert.True(AddDenial(server, dave, "License server does not support this feature.", -25).DenialID > 0);
+                Assert.True(AddDenial(other, dave, "Licensed number of users already reached.", -4).DenialID > 0);
+                Assert.Equal("2", _db.Sql(count));
+            }
+            finally
+            {
+                new ExcludeDenialRepository(Customer).UpdateRange(null);
+                CustomerMapper.Map[Customer].UpdateExcludeDenialList();
+            }
+        }
+
+        [Fact]
+        public void VersionCheck_ReadsJalderenVersion_AndAlertsOnAMismatch()
+        {
+            // BravaTia_Services' constructor reads JALDEREN_VERSION and compares it with the server's x.y.z.0.
+            Assert.Equal("3.4.1.0", _db.Sql("SELECT VERSION_NAME FROM jalderen_version"));
+            string alerts = "SELECT COUNT(*) FROM jalderen_easyadmin_alerts WHERE MESSAGE_TYPE=" + (int)ConsoleAlertMessageType.ServerAndDBVersionsAreNotMatching;
+            new BravaTia_Services().Dispose();
+            Assert.Equal("0", _db.Sql(alerts));
+
+            _db.Sql("UPDATE jalderen_version SET VERSION_NAME='3.4.0.0'");
+            try
+            {
+                new BravaTia_Services().Dispose();
+                Assert.Equal("1", _db.Sql(alerts));
+            }
+            finally
+            {
+                _db.Sql("UPDATE jalderen_version SET VERSION_NAME='3.4.1.0'");
+            }
+            // The next start on a matching database clears the alert again.
+            new BravaTia_Services().Dispose();
+            Assert.Equal("0", _db.Sql(alerts));
+        }
+    }
+}

@@ -113,7 +113,7 @@ namespace DbUpgrade.Tests
 
                 // The configured engine (MySql) is listed first and selected: Upgrade runs it on the background worker.
                 _display.Click("Upgrade", run.Process);
-                for (int i = 0; i < 300 && db.Version() == null; i++)
+                for (int i = 0; i < 300 && string.IsNullOrEmpty(db.Version()); i++)
                     Thread.Sleep(200);
                 Assert.Equal("3.4.1.0", db.Version());
                 Thread.Sleep(500);

@@ -1200,8 +1200,6 @@ CREATE VIEW jalderen_used_licenses AS SELECT * FROM jalderen_used_licenses_hs;
 CREATE INDEX idx_used_lic_HS_2 ON jalderen_used_licenses_hs (START_TIME_UTC, LICENSE_ID, USER_ID);
 CREATE INDEX idx_la_groupby_hostname ON jalderen_used_licenses_hs (HOSTNAME(100), START_TIME_UTC);
 
-INSERT INTO jalderen_version (MAJOR, MINOR, BUILD, REVISION, VERSION_NAME) VALUES (3, 4, 1, 0, '3.4.1.0');
-
 -- The week (JALDERENWeekDayRepository): one row per DayOfWeek name, which GetWeekDayData (STATISTICS2) reads and
 -- SET_WORKING_HOURS only updates. Hours "HH:mm" from 08:00 (the start XMLBuilder.BuildWorkingHoursMessage falls
 -- back on), Monday to Friday working, the weekend (ignore_weekends) not.
@@ -1276,3 +1274,6 @@ INSERT INTO jalderen_config (CONFIG_NAME, CONFIG_TYPE, CONFIG_VAL, CONFIG_CATEGO
   ('denial_usage_tolerance_interval', 'System.Int32', '60', 0),
   ('run_shutdown_all', 'System.Boolean', 'False', 2),
   ('shutdown_all_time', 'System.String', '00:00', 2);
+
+-- The version last: a database that shows it has the whole schema and its rows.
+INSERT INTO jalderen_version (MAJOR, MINOR, BUILD, REVISION, VERSION_NAME) VALUES (3, 4, 1, 0, '3.4.1.0');

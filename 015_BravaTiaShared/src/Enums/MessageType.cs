@@ -6,9 +6,9 @@ namespace BravaTia.Shared.Enums
     public enum MessageTypes : int
     {
         // Other spellings of messages below, placed here only so that ToString() keeps writing the first name (Mono).
+        GetAlertSystemMessages = GET_SYS_MESSAGES_REQUEST, // the UI's GET_SYS_MESSAGES_REQUEST under XmlAnalyzer.GetAlertSystemMessagesRequest's name
         GetProjectLevels = PROJECT_LEVELS_REQUEST, // the UI's PROJECT_LEVELS_REQUEST under XmlAnalyzer.GetProjectLevelsRequest's name
         LOGIN_FORM_SETTINGS_GET_REQUEST = GetLoginFormSettings,
-        GetConfigResponse = ConfigList,
         GET_LOGIN_FORM_SETTINGS_REQUEST = GetLoginFormSettings,
         
         /// <summary>
@@ -110,7 +110,6 @@ namespace BravaTia.Shared.Enums
 
         AlertResponse = 65,
 
-        GetAlertSystemMessages = 67,
         AlertSystemMessages = 68,
         LicenseReleased = 69,
 
@@ -269,6 +268,7 @@ namespace BravaTia.Shared.Enums
 
         UpdateConfig = 189,
 
+        GetConfigResponse = ConfigList,
         GetFeaturesDescriptionList = 190,
 
         DeleteFeatureDescription = 191,
@@ -1167,20 +1167,20 @@ namespace BravaTia.Shared.Enums
         DELETE_USERS_FROM_ROLE_REQUEST = 843,
         DELETE_USER_FROM_PROJECT_REQUEST = 844,
         DELETE_WORKSTATIONS_REQUEST = 845,
-        DEL_PROJECT = 846,
+        DEL_PROJECT = DELETE_USER_FROM_PROJECT_REQUEST,
         DENIALS_2_REQUEST = 847,
         DENIALS_REQUEST = 848,
         DENIALS_SETTINGS_GET_REQUEST = 849,
         DENIALS_SETTINGS_UPDATE_REQUEST = 850,
         DENIAL_CHART_GET_REQUEST = 851,
         DENIAL_SERIES_REQUEST = 852,
-        DISABLE_PROJECTS = DISABLE_PROJECT_REQUEST,
+        DisableProjectRequest = DISABLE_PROJECT_REQUEST,
         DISABLE_PROJECT_REQUEST = 854,
         DOWNGRADE_LICENSE_FILE_REQUEST = 855,
         DUPLICATE_GROUP_PERMISSION_REQUEST = 856,
         DUPLICATE_ROLE_REQUEST = 857,
         DUPLICATE_USER_PERMISSION_REQUEST = 858,
-        DisableProjectRequest = DISABLE_PROJECT_REQUEST,
+        DISABLE_PROJECTS = DISABLE_PROJECT_REQUEST,
         EDITUSER = 860,
         EDITUSERGROUP = 861,
         EDIT_ADMIN_LOGIN_REQUEST = 862,
@@ -1189,11 +1189,11 @@ namespace BravaTia.Shared.Enums
         EMAIL_TEST_SETTINGS_REQUEST = 865,
         ENABLE_DISABLE_USERS_REQUEST = 866,
         ENABLE_OR_DISABLE_USERS = ENABLE_DISABLE_USERS_REQUEST,
-        ENABLE_PROJECTS = ENABLE_PROJECT_REQUEST,
+        EnableProjectRequest = ENABLE_PROJECT_REQUEST,
         ENABLE_PROJECT_REQUEST = 869,
         EXCLUDED_DNIALS_GET_REQUEST = 870,
         EXCLUDED_DNIALS_UPDATE_REQUEST = 871,
-        EnableProjectRequest = ENABLE_PROJECT_REQUEST,
+        ENABLE_PROJECTS = ENABLE_PROJECT_REQUEST,
         ExternalCommandMessage = 873,
         FEATURE_LIST_REQUEST = 874,
         FEATURE_MESSAGE = 875,
@@ -1611,7 +1611,7 @@ namespace BravaTia.Shared.Enums
         SERVERS_LIST_REQUEST = 1287,
         SERVERS_STATISTICS2_REQUEST = 1288,
         SERVER_OBJECT = 1289,
-        SETTINGS = 1290,
+        SETTINGS = GET_PROJECT_DETAILS_REQUEST,
         SET_AGENT_SETTINGS_REQUEST = 1291,
         SET_CONFIGURATION_XLSX = 1292,
         SET_LDAP_LOGGING_LEVEL_REQUEST = 1295,
@@ -1663,7 +1663,7 @@ namespace BravaTia.Shared.Enums
         UIAddRoleToGroupsMessage = ADD_ROLE_TO_GROUPS_REQUEST,
         UIAddRolesToGroupMessage = ADD_ROLES_TO_GROUP_REQUEST,
         // The server's request readers name USER_AUTHENTICATE_REQUEST (UserAuthentication) so.
-        UIAuthenticationRequest = UserAuthentication,
+        UserLogin = UserAuthentication,
         UIDeleteEntityMessage = 1344,
         UIDeleteGroupsFromRoleMessage = DELETE_GROUP_FROM_ROLE_REQUEST,
         UIDeleteIpMessage = DELETE_IPS_REQUEST,
@@ -1737,13 +1737,13 @@ namespace BravaTia.Shared.Enums
         // XmlAnalyzer reads UPD_ACTIVE_PRODUCTS/UPD_FEATURES/PKG_UPD as 315/313/416: the same messages.
         UPD_ACTIVE_PRODUCTS = UpdateProductsFeatures2,
         UPD_FEATURES = UpdateProductsFeatures,
-        UPD_PROJECT = 1416,
+        UPD_PROJECT = ADD_USERS_TO_PROJECT_REQUEST,
         UPGRADE_LICENSE_FILE_REQUEST = 1417,
         UPLOAD_LICENSE_FILE_REQUEST = 1418,
         USERS_FULL_LIST = FULL_USERS_LIST_REQUEST,
         USERS_GET_FOR_PAGE_REQUEST = 1420,
-        USERS_LIST_REQUEST = USERS_LIST, // XmlAnalyzer.GetUsersListRequest reads USERS_LIST; placed first so ToString() writes USERS_LIST (Mono)
         USERS_LIST = 1421,
+        USERS_LIST_REQUEST = USERS_LIST, // XmlAnalyzer.GetUsersListRequest reads USERS_LIST; placed so that ToString() writes USERS_LIST (Mono)
         USER_DETAILS_2_REQUEST = 1423,
         USER_PASSWORD_RESET_REQUEST = 1424,
         USER_USAGE_2_REQUEST = 1425,
@@ -1795,41 +1795,41 @@ namespace BravaTia.Shared.Enums
         GetConfigMessages = ConfigList,
         USER_AUTHENTICATION_REQUEST = UserAuthentication,
         SuccessResponse = Success,
-        SessionId = UserAuthenticationResult,
+        UserAuthenticationResponse = UserAuthenticationResult,
         ErrorResponse = Error,
         LoginSettings = GetLoginFormSettings,
         LdapPreviewRequest = GetLdapPreview,
-        LMA_GET_LDAP_PREVIEW = LdapPreview,
         USER_AUTHENTICATE_REQUEST = UserAuthentication,
         UPDATE_PRODUCTS_FEATURES_2 = UpdateProductsFeatures2,
         PermissionDeniedResponse = NoPermission,
         AuthenticationRequired = ShowLoginForm,
-        GET_EXPORT_CONFIGURATION_REQUEST = GetConfig,
+        LogInFormSettingsResponse = ShowLoginForm,
         GET_CONFIG = GetConfig,
+        GET_EXPORT_CONFIGURATION_REQUEST = GetConfig,
         ADDUSER = AddUser,
         SuccessMessage = Success,
-        UserAuthenticationResponse = UserAuthenticationResult,
+        SessionId = UserAuthenticationResult,
         GROUPSLIST = GroupsList,
-        LoginSessionResponse = SkipLoginForm,
+        LogInNotRequiredResponse = SkipLoginForm,
         UPDATE_BRAVATIA_CONFIG_REQUEST = UpdateConfig,
         AccessDenied = NoPermission,
         MSG_NO_PERMISSION = NoPermission,
         UPDATE_FEATURES_PACKAGES = UpdateFeaturesPackages,
         GetLdapGroupRulesPreviewReturn = LdapPreview,
         SET_ADMIN_REQUEST = SetAdmin,
+        LMA_GET_LDAP_PREVIEW = LdapPreview,
         NONE = None,
-        LogInNotRequiredResponse = SkipLoginForm,
+        LoginSessionResponse = SkipLoginForm,
         ErrorMessage = Error,
-        UserLogin = UserAuthentication,
-        SaveConfig = UpdateConfig,
-        LogInFormSettingsResponse = ShowLoginForm,
+        UIAuthenticationRequest = UserAuthentication,
+        SET_CONFIG_UPDATE_RESPONSE = UpdateConfig,
         HOSTADDED = HostAdded,
         LDAP_GET_PREVIEW_MESSAGE_TYPE = GetLdapPreview,
         // 026 Apply (SaveConfig) and Import (ImportConfig) are the server's UPDATE_BRAVATIA_CONFIG_REQUEST (ProcessUpdateConfig,
         // import lists only when sent), whose XmlAnalyzer reads the parts under these names.
         ImportConfig = UpdateConfig,
         SET_CONFIG_RESPONSE = UpdateConfig,
-        SET_CONFIG_UPDATE_RESPONSE = UpdateConfig,
+        SaveConfig = UpdateConfig,
     }
 
 

@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Xml;
+using ServerUi.Tests;
 using BravaTia.Server;
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
@@ -18,76 +17,18 @@ using Xunit;
 namespace ServerDal.Tests
 {
     /// <summary>
-    /// A fresh server database for this run (stubs/mariadb/start.sh bravatia_dal_&lt;random&gt;, made from 041's MySQL
-    /// scripts, dropped at the end), named in the setting the server reads (mysql_datasource) with the other keys of the
-    /// server's SeltaNo.exe.config (db_type MySql); then CustomerMapper.Init and the licence check as
-    /// BravaTia_Services.StartBravaTia runs them (no licence: the gate stays shut). The repositories then open their
-    /// sessions through SessionProducer as the server builds it.
-    /// </summary>
-    public sealed class DalDb : IDisposable
-    {
-        public static readonly string Root = FindRoot();
-        public string Name { get; } = "bravatia_dal_" + Guid.NewGuid().ToString("N").Substring(0, 8);
-
-        public DalDb()
-        {
-            Run("bash", Path.Combine(Root, "stubs", "mariadb", "start.sh") + " " + Name);
-            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
-            var doc = new XmlDocument();
-            doc.Load(Path.Combine(Root, "037_BravaTiaServer", "App.config"));
-            foreach (XmlElement e in doc.SelectNodes("/configuration/applicationSettings/BravaTia.Server.Properties.Settings/setting"))
-            {
-                var property = Settings.Default.Properties[e.GetAttribute("name")];
-                if (property == null) continue;
-                Settings.Default[property.Name] = System.ComponentModel.TypeDescriptor.GetConverter(property.PropertyType)
-                    .ConvertFromInvariantString(e.SelectSingleNode("value")?.InnerText ?? "");
-            }
-            Settings.Default["mysql_datasource"] = Name;
-            CustomerMapper.SaasMode = false;
-            CustomerMapper.Init(null, null, null, null, null);
-            BravaTia.Server.Logic.Licensing.BravaTiaLicensingManager.Instance("none").Start();
-        }
-
-        public string Sql(string sql) => Run("mariadb", "-N -B " + Name + " -e \"" + sql.Replace("\"", "\\\"") + "\"").Trim();
-
-        public static string Run(string file, string args)
-        {
-            var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            string output = p.StandardOutput.ReadToEnd();
-            string error = p.StandardError.ReadToEnd();
-            p.WaitForExit();
-            if (p.ExitCode != 0) throw new InvalidOperationException($"{file} {args}: {error}{output}");
-            return output;
-        }
-
-        static string FindRoot()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "stubs", "mariadb", "start.sh"))) dir = dir.Parent;
-            return dir?.FullName ?? throw new DirectoryNotFoundException("repository root (stubs/mariadb/start.sh)");
-        }
-
-        public void Dispose()
-        {
-            try { SessionProducer.Instance.CloseAllFactories(); } catch { }
-            try { Run("mariadb", "-e \"DROP DATABASE IF EXISTS `" + Name + "`\""); } catch { }
-        }
-    }
-
-    [CollectionDefinition("dal")]
-    public class DalCollection : ICollectionFixture<DalDb> { }
-
-    /// <summary>
     /// The DAL's jobs through the server's own session factory (SessionProducer, MySql branch) on MariaDB: what the
     /// server stores (licence servers with their LM hosts, features, licences in use, denials) comes back, and the
     /// MySQL raw SQL of LicenseInUseRepository reads the stored sessions.
     /// </summary>
-    [Collection("dal")]
+    [Collection("server")]
     public class DalRoundTripTests
     {
         const string Customer = "none";
-        readonly DalDb _db;
-        public DalRoundTripTests(DalDb db) { _db = db; }
+        readonly ServerFixture _db;
+        public DalRoundTripTests(ServerFixture db) { _db = db; }
+
+        string Sql(string sql) => _db.Sql(sql).Trim();
 
         static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 6);
 
@@ -279,11 +220,11 @@ namespace ServerDal.Tests
                 // The message contains the rule's text (any case), or the major error is the rule's: not stored.
                 Assert.Equal(-1, AddDenial(server, dave, "Licensed number of users already reached.", -4).DenialID);
                 Assert.Equal(-1, AddDenial(server, dave, "License server does not support this feature.", -18).DenialID);
-                Assert.Equal("0", _db.Sql(count));
+                Assert.Equal("0", Sql(count));
                 // Another error on that server, or the same error on a server without rules: stored.
                 Assert.True(AddDenial(server, dave, "License server does not support this feature.", -25).DenialID > 0);
                 Assert.True(AddDenial(other, dave, "Licensed number of users already reached.", -4).DenialID > 0);
-                Assert.Equal("2", _db.Sql(count));
+                Assert.Equal("2", Sql(count));
             }
             finally
             {
@@ -296,24 +237,24 @@ namespace ServerDal.Tests
         public void VersionCheck_ReadsJalderenVersion_AndAlertsOnAMismatch()
         {
             // BravaTia_Services' constructor reads JALDEREN_VERSION and compares it with the server's x.y.z.0.
-            Assert.Equal("3.4.1.0", _db.Sql("SELECT VERSION_NAME FROM jalderen_version"));
+            Assert.Equal("3.4.1.0", Sql("SELECT VERSION_NAME FROM jalderen_version"));
             string alerts = "SELECT COUNT(*) FROM jalderen_easyadmin_alerts WHERE MESSAGE_TYPE=" + (int)ConsoleAlertMessageType.ServerAndDBVersionsAreNotMatching;
             new BravaTia_Services().Dispose();
-            Assert.Equal("0", _db.Sql(alerts));
+            Assert.Equal("0", Sql(alerts));
 
-            _db.Sql("UPDATE jalderen_version SET VERSION_NAME='3.4.0.0'");
+            Sql("UPDATE jalderen_version SET VERSION_NAME='3.4.0.0'");
             try
             {
                 new BravaTia_Services().Dispose();
-                Assert.Equal("1", _db.Sql(alerts));
+                Assert.Equal("1", Sql(alerts));
             }
             finally
             {
-                _db.Sql("UPDATE jalderen_version SET VERSION_NAME='3.4.1.0'");
+                Sql("UPDATE jalderen_version SET VERSION_NAME='3.4.1.0'");
             }
             // The next start on a matching database clears the alert again.
             new BravaTia_Services().Dispose();
-            Assert.Equal("0", _db.Sql(alerts));
+            Assert.Equal("0", Sql(alerts));
         }
     }
 }

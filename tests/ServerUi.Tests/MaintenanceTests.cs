@@ -25,7 +25,7 @@ namespace ServerUi.Tests
         public void AdministerHost_QueuesTheCommandForTheHostsBroker()
         {
             string host = Unique("brk");
-            LMHost lmHost = RolesTests.AddLicenseServer(Unique("lm-adm-"), host, 27001).LMHosts[0];
+            LMHost lmHost = StoredUsage.AddServer(Unique("lm-adm-"), host, 27001).LMHosts[0];
 
             var reply = RequestProcessor.ProcessAdministerHostRequest(Request("ADMINISTER_HOST_REQUEST",
                 $"<Host id=\"{lmHost.ID}\" action=\"reread\"/>"), null, false);
@@ -47,7 +47,7 @@ namespace ServerUi.Tests
         [Fact]
         public void AdministerHost_UnknownHostOrUserWithoutTheServerRight_QueuesNothing()
         {
-            LMHost lmHost = RolesTests.AddLicenseServer(Unique("lm-adm-"), Unique("brk"), 27002).LMHosts[0];
+            LMHost lmHost = StoredUsage.AddServer(Unique("lm-adm-"), Unique("brk"), 27002).LMHosts[0];
             var session = RolesTests.Login(Unique("noadmin"));
 
             var unknown = RequestProcessor.ProcessAdministerHostRequest(Request("ADMINISTER_HOST_REQUEST",

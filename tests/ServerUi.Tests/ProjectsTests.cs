@@ -93,7 +93,7 @@ namespace ServerUi.Tests
         [Fact]
         public void SystemMessages_ListsTheAlerts_LeavesOutDeniedServers()
         {
-            var denied = RolesTests.AddLicenseServer(Unique("lm-sys-"), "syshost", 27000);
+            var denied = StoredUsage.AddServer(Unique("lm-sys-"), "syshost", 27000);
             string general = Unique("general"), ofDenied = Unique("denied");
             ConsoleAlertHelper.AddConsoleAlert(null, general, "no server", AlertSeverity.Warning, AlertSource.Internal);
             ConsoleAlertHelper.AddConsoleAlert(denied, ofDenied, "on a denied server", AlertSeverity.Alert, AlertSource.Internal);

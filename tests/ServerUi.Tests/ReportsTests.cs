@@ -318,9 +318,12 @@ namespace ServerUi.Tests
                 server.Sql($"UPDATE jalderen_license_inventory SET DATE_TO_UTC = UTC_TIMESTAMP() WHERE DATE_TO_UTC IS NULL AND LICENSE_SERVER_ID IN ({string.Join(",", ids)})");
         }
 
-        public static LicenseServer AddServer(string description, string host = "lmhost", int port = 27000)
+        // A configured FlexLM licence server, stored by LicenseServerRepository.Add (which also makes its ACL resources
+        // server_<description> and admin_server_<description>). The UI's own way, UPDATE_BRAVATIA_CONFIG with
+        // SERVERCONFIG, stops unlicensed at LMsSupervisor.CheckLicensingPortsExceeded.
+        public static LicenseServer AddServer(string description, string host = "lmhost", int port = 27000, char serverSideSampling = '0')
         {
-            var server = new LicenseServer { Description = description, Enabled = '1', LmType = "FlexLM", VendorName = Vendor, TimeZone = "UTC", SampleRate = 60, IsTriad = '0' };
+            var server = new LicenseServer { Description = description, Enabled = '1', LmType = "FlexLM", VendorName = Vendor, TimeZone = "UTC", SampleRate = 60, IsTriad = '0', ServerSideSampling = serverSideSampling };
             server.LMHosts.Add(new LMHost { Hostname = host, Port = port, LicServer = server });
             using (var session = SessionProducer.Instance.OpenSession(Customer))
             using (var transaction = session.BeginTransaction())

@@ -57,8 +57,8 @@ namespace ServerUi.Tests
         [Fact]
         public void LicenseServersList_WithAcl_ShowsOnlyTheServersTheUsersRoleAllows()
         {
-            LicenseServer allowed = AddLicenseServer(Unique("lm-a-"), "acla", 27000);
-            LicenseServer hidden = AddLicenseServer(Unique("lm-b-"), "aclb", 27000);
+            LicenseServer allowed = StoredUsage.AddServer(Unique("lm-a-"), "acla", 27000);
+            LicenseServer hidden = StoredUsage.AddServer(Unique("lm-b-"), "aclb", 27000);
             string roleId = RoleAllowedToSee(allowed);
             LoginSession session = Login(Unique("viewer"));
             var linked = RequestProcessor.ProcessAddRolesToUser(Request("ADD_ROLES_TO_USER_REQUEST",
@@ -83,7 +83,7 @@ namespace ServerUi.Tests
         [Fact]
         public void LicenseServersList_WithAcl_RoleOfTheUsersGroupCounts()
         {
-            LicenseServer allowed = AddLicenseServer(Unique("lm-g-"), "aclg", 27000);
+            LicenseServer allowed = StoredUsage.AddServer(Unique("lm-g-"), "aclg", 27000);
             string roleId = RoleAllowedToSee(allowed);
             string group = Unique("grp");
             Assert.Equal(MessageTypes.Success, TypeOf(RequestProcessor.ProcessAddGroup2Request(Request("ADD_GROUP2_REQUEST",
@@ -105,8 +105,8 @@ namespace ServerUi.Tests
         [Fact]
         public void LicenseServersList_BrokerSamplingOnly_LeavesOutServerSideSampledServers()
         {
-            LicenseServer broker = AddLicenseServer(Unique("lm-brk-"), Unique("brkhost"), 27000);
-            LicenseServer serverSide = AddLicenseServer(Unique("lm-ssd-"), Unique("ssdhost"), 27000, serverSideSampling: '1');
+            LicenseServer broker = StoredUsage.AddServer(Unique("lm-brk-"), Unique("brkhost"), 27000);
+            LicenseServer serverSide = StoredUsage.AddServer(Unique("lm-ssd-"), Unique("ssdhost"), 27000, serverSideSampling: '1');
 
             var names = ServerNames(RequestProcessor.ProcessServersListRequest(Request("SERVERS_LIST_REQUEST",
                 "<PARAMETERS><PARAM name=\"broker_sampling_only\">true</PARAM></PARAMETERS>"), new List<int>()));
@@ -343,27 +343,11 @@ namespace ServerUi.Tests
             return CustomerMapper.Map[Customer].LoginSessions.GetById(reply.SelectSingleNode("/ULM/SESSIONID").InnerText.Trim());
         }
 
-        // A configured FlexLM licence server, stored by LicenseServerRepository.Add (which also makes its ACL resources
-        // server_<description> and admin_server_<description>). The UI's own way, UPDATE_BRAVATIA_CONFIG with
-        // SERVERCONFIG, stops unlicensed at LMsSupervisor.CheckLicensingPortsExceeded.
-        internal static LicenseServer AddLicenseServer(string description, string host, int port, char serverSideSampling = '0')
-        {
-            var server = new LicenseServer { Description = description, LmType = "FlexLM", Enabled = '1', SampleRate = 60, TimeZone = "UTC", IsTriad = '0', HasLicenseFile = '0', ServerSideSampling = serverSideSampling };
-            server.LMHosts = new List<LMHost> { new LMHost { Hostname = host, Port = port, LicServer = server } };
-            using (var session = SessionProducer.Instance.OpenSession(Customer))
-            using (var tx = session.BeginTransaction())
-            {
-                new LicenseServerRepository(Customer).Add(server, session);
-                tx.Commit();
-            }
-            return server;
-        }
-
         // The options file a broker's OptionFileReader message stores for a licence server (PortHandler), through the
         // server's own mapping.
         private static int AddOptionFile(bool writable)
         {
-            LicenseServer server = AddLicenseServer(Unique("lm-opt-"), Unique("opthost"), 27000);
+            LicenseServer server = StoredUsage.AddServer(Unique("lm-opt-"), Unique("opthost"), 27000);
             var file = new OptionFile
             {
                 Vendor = "adskflex", Description = "options", FilePath = "/opt/flexlm/adskflex.opt", ParentServer = server,

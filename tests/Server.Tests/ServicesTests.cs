@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlTypes;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
@@ -542,7 +541,7 @@ namespace Server.Tests
         private static readonly FieldInfo MapField = typeof(CustomerMapper).GetField("_map", BindingFlags.NonPublic | BindingFlags.Static);
         private static readonly FieldInfo ConfigField = typeof(CustomerMapper).GetField("_config", BindingFlags.NonPublic | BindingFlags.Instance);
         private readonly object _savedMap;
-        private readonly int _port = FreePort();
+        private readonly int _port = ServerStartTests.FreePort();
 
         public WcfHostsTests()
         {
@@ -557,15 +556,6 @@ namespace Server.Tests
         public void Dispose()
         {
             MapField.SetValue(null, _savedMap);
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         [Fact]

@@ -215,8 +215,8 @@ namespace BravaTia.Server
         /// <returns></returns>
         internal DateTime GetAgentMessageSendTimeUTC()
         {
-            // Only these three message types carry a usable send time. Any other type throws
-            // instead of returning a default.
+            // Only these message types carry a usable send time. Any other type throws instead of
+            // returning a default.
             if (this._typeOfMessage != MessageTypes.MSG_REPORT_BORROW_TOKENS_USAGE && this._typeOfMessage != MessageTypes.MSG_RESPONSE_LICENSE_CHECK_EX && this._typeOfMessage != MessageTypes.MSG_REQUEST_STATUS
                 // the types whose handlers read it (AgentAliveRequestHandler, ProcessCycleInfoRequestHandler)
                 && this._typeOfMessage != MessageTypes.AgentAlive && this._typeOfMessage != MessageTypes.ProcessCycleInfo && this._typeOfMessage != MessageTypes.AsyncProcessCycleInfo)

@@ -30,17 +30,17 @@ namespace ServerListeners.Tests
             StoreArcmapProfile();
             _listener = new AgentsListener();
             new Thread(_listener.Start) { Name = "Agent Listener Thread", IsBackground = true }.Start();
-            WaitServing(_db.AgentPort);
+            WaitServing(_db, _db.AgentPort);
         }
 
-        internal static void WaitServing(int port)
+        internal static void WaitServing(ServerDb db, int port)
         {
             for (int i = 0; i < 100; i++)
             {
                 try { if (ServerDb.Post(port, "<ULM>Connection Check</ULM>").Contains("Success")) return; } catch { }
                 Thread.Sleep(100);
             }
-            throw new TimeoutException("listener on port " + port + " does not answer");
+            throw new TimeoutException("listener on port " + port + " does not answer (server log: " + db.LogFile + ")\n" + db.LogTail());
         }
 
         /// <summary>The UI's request XML, parsed by XmlAnalyzer as UIListener.AnalyzeMessage does (no ACL: no session).</summary>

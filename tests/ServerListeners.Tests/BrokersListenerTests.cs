@@ -172,7 +172,7 @@ namespace ServerListeners.Tests
                 try { if (ServerDb.Post(db.LoggingPort, "<ULM>BravaTia Connection Check</ULM>").Contains("Success")) return listener; } catch { }
                 Thread.Sleep(100);
             }
-            throw new TimeoutException("brokers listener does not answer");
+            throw new TimeoutException("brokers listener does not answer (server log: " + db.LogFile + ")\n" + db.LogTail());
         }
 
         [Fact]

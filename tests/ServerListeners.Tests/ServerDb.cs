@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -107,13 +108,20 @@ namespace ServerListeners.Tests
             }
         }
 
+        /// <summary>The server log's last lines, for the message of a failed wait.</summary>
+        public string LogTail()
+        {
+            using (var reader = new StreamReader(new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return string.Join("\n", reader.ReadToEnd().Split('\n').Reverse().Take(40).Reverse());
+        }
+
         /// <summary>Waits until the query's first value reads as expected (work the server does on its own threads).</summary>
         public void WaitFor(string sql, string expected, int seconds = 60)
         {
             string value = null;
             for (var end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; System.Threading.Thread.Sleep(250))
                 if ((value = Convert.ToString(Scalar(sql), System.Globalization.CultureInfo.InvariantCulture)) == expected) return;
-            Assert.Fail($"{sql}: {value}, expected {expected} (server log: {LogFile})");
+            Assert.Fail($"{sql}: {value}, expected {expected} (server log: {LogFile})\n{LogTail()}");
         }
 
         /// <summary>POSTs a ULM message to a listener on loopback as an agent or broker does; returns the reply.</summary>
@@ -126,13 +134,18 @@ namespace ServerListeners.Tests
             }
         }
 
+        // Ports below Linux's ephemeral range (32768-60999), from which the outgoing connections of the test runs beside this
+        // one take theirs, counted up from a random start so that this run never hands out one twice.
+        static int _nextPort = new Random(Guid.NewGuid().GetHashCode()).Next(20000, 30000);
+
         public static int FreePort()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
+            while (true)
+            {
+                int port = System.Threading.Interlocked.Increment(ref _nextPort);
+                try { var l = new TcpListener(IPAddress.Loopback, port); l.Start(); l.Stop(); return port; }
+                catch (SocketException) { }
+            }
         }
 
         public static string Run(string file, string args)

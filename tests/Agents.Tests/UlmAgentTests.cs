@@ -21,13 +21,14 @@ namespace Agents.Tests
     public sealed class UlmAgentFixture : IDisposable
     {
         private readonly List<XmlDocument> _received = new List<XmlDocument>();
+        // The ULM server's listener, held as the server holds it.
+        private readonly UlmServer _server = new UlmServer();
 
         public UlmAgentFixture()
         {
             Desktop.Start();
             int serverPort = Desktop.FreePort();
-            UlmServer server = new UlmServer();
-            server.OnDataReceived += delegate (object sender, string message)
+            _server.OnDataReceived += delegate (object sender, string message)
             {
                 XmlDocument xml = new XmlDocument();
                 xml.LoadXml(message);
@@ -36,7 +37,7 @@ namespace Agents.Tests
                     _received.Add(xml);
                 }
             };
-            server.Listen(serverPort, 10);
+            _server.Listen(serverPort, 10);
             AgentPort = Desktop.FreePort();
             // As the first-run ConfigurationForm leaves them.
             Settings.Default["server_ip"] = "127.0.0.1";

@@ -4,6 +4,11 @@ using QuadeVex.ULM.Shared.TcpLib;
 using Xunit;
 using static QuadeVex.Tests.ServiceRun;
 
+// Under Mono, on a loaded machine, the agent's listener (047 TcpLib, an asynchronous accept) now and then leaves a
+// pushed connection in its accept queue while the other test classes' sockets open and close beside it: the test
+// classes of this assembly run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace QuadeVex.Tests
 {
     public sealed class UlmServerRun : IDisposable
@@ -46,14 +51,14 @@ namespace QuadeVex.Tests
         private readonly UlmServerRun _server;
         private readonly BlockingCollection<string> _pushed = new BlockingCollection<string>();
         private readonly int _agentPort = FreePort();
+        // The agent's own listener, as the ULM agent (048) opens it; held by the test as the agent holds it.
+        private readonly TcpServer _agent = new TcpServer();
 
         public UlmServerTests(UlmServerRun server)
         {
             _server = server;
-            // The agent's own listener, as the ULM agent (048) opens it.
-            TcpServer agent = new TcpServer();
-            agent.Listen(_agentPort, 10);
-            agent.OnDataReceived += (sender, message) => _pushed.Add(message);
+            _agent.Listen(_agentPort, 10);
+            _agent.OnDataReceived += (sender, message) => _pushed.Add(message);
         }
 
         private void Alive(string host, int idleSeconds)

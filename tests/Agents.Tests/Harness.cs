@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -64,20 +63,6 @@ namespace Agents.Tests
                     }
                 };
                 AppDomain.CurrentDomain.ProcessExit += end;
-            }
-        }
-
-        // Ports below Linux's ephemeral range (32768-60999), from which the outgoing connections of the test runs beside this
-        // one take theirs, counted up from a random start so that this run never hands out one twice.
-        static int _nextPort = new Random(Guid.NewGuid().GetHashCode()).Next(20000, 30000);
-
-        public static int FreePort()
-        {
-            while (true)
-            {
-                int port = System.Threading.Interlocked.Increment(ref _nextPort);
-                try { var listener = new TcpListener(IPAddress.Loopback, port); listener.Start(); listener.Stop(); return port; }
-                catch (SocketException) { }
             }
         }
 
@@ -220,7 +205,7 @@ namespace Agents.Tests
 
         public HttpReceiver(Func<XmlDocument, string> answer)
         {
-            Port = Desktop.FreePort();
+            Port = TestPorts.FreePort();
             _listener.Prefixes.Add("http://127.0.0.1:" + Port + "/SeltaNo/");
             _listener.Start();
             Thread thread = new Thread(delegate ()

@@ -27,7 +27,7 @@ namespace Agents.Tests
         public UlmAgentFixture()
         {
             Desktop.Start();
-            int serverPort = Desktop.FreePort();
+            int serverPort = TestPorts.FreePort();
             _server.OnDataReceived += delegate (object sender, string message)
             {
                 XmlDocument xml = new XmlDocument();
@@ -38,7 +38,7 @@ namespace Agents.Tests
                 }
             };
             _server.Listen(serverPort, 10);
-            AgentPort = Desktop.FreePort();
+            AgentPort = TestPorts.FreePort();
             // As the first-run ConfigurationForm leaves them.
             Settings.Default["server_ip"] = "127.0.0.1";
             Settings.Default["server_port"] = serverPort;

@@ -13,13 +13,13 @@ namespace QuadeVex.Tests
         public void IdleProcessHoldingAScarceLicenceIsMailed()
         {
             ClearDb();
-            int agentPort = FreePort();
+            int agentPort = TestPorts.FreePort();
             using (SmtpSink smtp = new SmtpSink())
             using (ServiceRun run = new ServiceRun("QuadeVex.BravaTia.Server.exe",
                 LmState(Feature("ARC/INFO", 1, Checkout("dave", "ws-idle", 201, 5))),
                 "<PRODUCT extensionname=\"ArcMap\" lmname=\"ARC/INFO\"/>",
                 "db_location", Db, "lm_path", LmTools, "license_chek_interval", "1000",
-                "ui_listener_port", FreePort().ToString(), "agent_listener_port", agentPort.ToString(),
+                "ui_listener_port", TestPorts.FreePort().ToString(), "agent_listener_port", agentPort.ToString(),
                 "bravatia_demo_version", "True", "send_email_alerts", "True", "default_idle_timeout_in_minutes", "1",
                 "email_server", "127.0.0.1", "email_port", smtp.Port.ToString(), "email_recipient", "admin@example.org"))
             {

@@ -8,7 +8,7 @@ namespace QuadeVex.Tests
     /// <summary>QuadeVex.BravaTia.Server as a full version: cycler, UI and agents listeners, licence release.</summary>
     public sealed class BravaTiaServerRun : IDisposable
     {
-        public readonly int UiPort = FreePort(), AgentPort = FreePort();
+        public readonly int UiPort = TestPorts.FreePort(), AgentPort = TestPorts.FreePort();
         public readonly ServiceRun Run;
 
         public BravaTiaServerRun()

@@ -80,20 +80,6 @@ namespace QuadeVex.Tests
             try { Directory.Delete(Dir, true); } catch (IOException) { }
         }
 
-        // Ports below Linux's ephemeral range (32768-60999), from which the outgoing connections of the test runs beside this
-        // one take theirs, counted up from a random start so that this run never hands out one twice.
-        static int _nextPort = new Random(Guid.NewGuid().GetHashCode()).Next(20000, 30000);
-
-        public static int FreePort()
-        {
-            while (true)
-            {
-                int port = System.Threading.Interlocked.Increment(ref _nextPort);
-                try { var listener = new TcpListener(IPAddress.Loopback, port); listener.Start(); listener.Stop(); return port; }
-                catch (SocketException) { }
-            }
-        }
-
         public static string Post(int port, string xml)
         {
             using (WebClient client = new WebClient { Encoding = Encoding.UTF8 })
@@ -172,7 +158,7 @@ namespace QuadeVex.Tests
     /// <summary>The SMTP stand-in (stubs/smtp/smtp_sink.py) on a free port, storing each mail in a folder of its own.</summary>
     public sealed class SmtpSink : IDisposable
     {
-        public readonly int Port = ServiceRun.FreePort();
+        public readonly int Port = TestPorts.FreePort();
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "quadevex-smtp-" + Guid.NewGuid().ToString("N"));
         private readonly Process _process;
 

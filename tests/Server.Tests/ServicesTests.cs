@@ -541,7 +541,7 @@ namespace Server.Tests
         private static readonly FieldInfo MapField = typeof(CustomerMapper).GetField("_map", BindingFlags.NonPublic | BindingFlags.Static);
         private static readonly FieldInfo ConfigField = typeof(CustomerMapper).GetField("_config", BindingFlags.NonPublic | BindingFlags.Instance);
         private readonly object _savedMap;
-        private readonly int _port = ServerStartTests.FreePort();
+        private readonly int _port = TestPorts.FreePort();
 
         public WcfHostsTests()
         {

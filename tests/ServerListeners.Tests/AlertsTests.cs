@@ -31,7 +31,7 @@ namespace ServerListeners.Tests
 
         public SmsGateway()
         {
-            int port = ServerDb.FreePort();
+            int port = TestPorts.FreePort();
             Url = $"http://127.0.0.1:{port}/http/sendmsg";
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/http/");
             _listener.Start();

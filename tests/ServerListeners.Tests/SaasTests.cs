@@ -32,7 +32,7 @@ namespace ServerListeners.Tests
         private readonly Process _process;
         private readonly ServerDb _db;
         public string StateFile { get; }
-        public int SaasPort { get; } = ServerDb.FreePort();
+        public int SaasPort { get; } = TestPorts.FreePort();
         public string SaasManager { get; }
         public string CustomerDb => _db.Name + "-" + Customer;
 
@@ -141,14 +141,14 @@ namespace ServerListeners.Tests
         [Fact]
         public void SaasListener_CustomerListEmailSettingsProductsFeatures_AndLicenceServerRefusedUnlicensed()
         {
-            int port = ServerDb.FreePort();
+            int port = TestPorts.FreePort();
             File.WriteAllText(_saas.StateFile, File.ReadAllText(_saas.StateFile).Replace("\"saasport\": " + _saas.SaasPort, "\"saasport\": " + port));
             int saasPort = Handshake();
             Assert.Equal(port, saasPort);
 
             // Products file the SaaS manager points the server at (PRODUCTS/RECORD: product, feature, vendor, original feature, licence type).
             var products = new HttpListener();
-            int productsPort = ServerDb.FreePort();
+            int productsPort = TestPorts.FreePort();
             products.Prefixes.Add($"http://127.0.0.1:{productsPort}/");
             products.Start();
             var serving = new Thread(() =>

@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using BravaTia.Server.DAL.Repositories;
 using BravaTia.Server.Logic;
@@ -32,10 +30,10 @@ namespace ServerListeners.Tests
         public static readonly string Root = FindRoot();
         public string Name { get; }
         public string LogFile { get; }
-        public int AgentPort { get; } = FreePort();
-        public int LoggingPort { get; } = FreePort();
-        public int ApiPort { get; } = FreePort();
-        public int RouterPort { get; } = FreePort();
+        public int AgentPort { get; } = TestPorts.FreePort();
+        public int LoggingPort { get; } = TestPorts.FreePort();
+        public int ApiPort { get; } = TestPorts.FreePort();
+        public int RouterPort { get; } = TestPorts.FreePort();
 
         public ServerDb()
         {
@@ -131,20 +129,6 @@ namespace ServerListeners.Tests
             {
                 var reply = http.PostAsync($"http://127.0.0.1:{port}/SeltaNo/", new StringContent(body, Encoding.UTF8, contentType)).Result;
                 return reply.Content.ReadAsStringAsync().Result;
-            }
-        }
-
-        // Ports below Linux's ephemeral range (32768-60999), from which the outgoing connections of the test runs beside this
-        // one take theirs, counted up from a random start so that this run never hands out one twice.
-        static int _nextPort = new Random(Guid.NewGuid().GetHashCode()).Next(20000, 30000);
-
-        public static int FreePort()
-        {
-            while (true)
-            {
-                int port = System.Threading.Interlocked.Increment(ref _nextPort);
-                try { var l = new TcpListener(IPAddress.Loopback, port); l.Start(); l.Stop(); return port; }
-                catch (SocketException) { }
             }
         }
 

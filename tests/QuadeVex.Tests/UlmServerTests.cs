@@ -13,7 +13,7 @@ namespace QuadeVex.Tests
 {
     public sealed class UlmServerRun : IDisposable
     {
-        public readonly int Port = FreePort();
+        public readonly int Port = TestPorts.FreePort();
         public readonly ServiceRun Run;
 
         public UlmServerRun()
@@ -50,7 +50,7 @@ namespace QuadeVex.Tests
     {
         private readonly UlmServerRun _server;
         private readonly BlockingCollection<string> _pushed = new BlockingCollection<string>();
-        private readonly int _agentPort = FreePort();
+        private readonly int _agentPort = TestPorts.FreePort();
         // The agent's own listener, as the ULM agent (048) opens it; held by the test as the agent holds it.
         private readonly TcpServer _agent = new TcpServer();
 
@@ -76,33 +76,32 @@ namespace QuadeVex.Tests
         /// <summary>
         /// The server handles each message on a pool thread (a cycle info may overtake the alive that
         /// registers its agent) and its licence table is empty while the reader refills it, so the
-        /// message is repeated until the server pushes the expected message type to the agent (a repeated message may
-        /// be answered more than once: the other pushes are passed over).
+        /// message is repeated until the server pushes something to the agent.
         /// </summary>
-        private string PushAfter(Action send, string expectedType = "")
+        private string PushAfter(Action send)
         {
-            for (int i = 0; i < 30; i++)
+            string message = null;
+            for (int i = 0; i < 30 && message == null; i++)
             {
                 send();
-                string message;
-                while (_pushed.TryTake(out message, 700)) // out of step with the reader's 1 s timer
-                    if (message.Contains("type=\"" + expectedType)) return message;
+                _pushed.TryTake(out message, 700); // out of step with the reader's 1 s timer
             }
-            Assert.Fail("nothing was pushed to the agent. Service log:\n" + _server.Run.Log);
-            return null;
+            Assert.True(message != null, "nothing was pushed to the agent. Service log:\n" + _server.Run.Log);
+            return message;
         }
 
         [Fact]
         public void ReaderRunsTheToolOnItsTimer()
         {
             Alive("ws-reader", 0);
-            PushAfter(() => CycleInfo("ws-reader", 11, "ArcMap", 120), "POLICY");
-            System.Threading.Thread.Sleep(1500);
-            Assert.DoesNotContain(_pushed.ToArray(), m => m.Contains("SELFSHUTDOWN")); // ARC/INFO is only half used
+            Assert.Contains("type=\"POLICY\"", PushAfter(() => CycleInfo("ws-reader", 11, "ArcMap", 120)));
+            string none;
+            Assert.False(_pushed.TryTake(out none, 1500), "ARC/INFO is only half used, yet: " + none);
 
             _server.Run.WriteState(UlmServerRun.State(2));
             System.Threading.Thread.Sleep(2000); // the reader's timer runs lmstat every second
-            string shutdown = PushAfter(() => CycleInfo("ws-reader", 11, "ArcMap", 120), "SELFSHUTDOWN");
+            string shutdown = PushAfter(() => CycleInfo("ws-reader", 11, "ArcMap", 120));
+            Assert.Contains("type=\"SELFSHUTDOWN\"", shutdown);
             Assert.Contains("process_id=\"11\"", shutdown);
         }
 
@@ -110,10 +109,11 @@ namespace QuadeVex.Tests
         public void AliveAgentReceivesThePushedResult()
         {
             Alive("ws-alive", 0);
-            Assert.Contains("<PARAM type=\"cycletime\">60000</PARAM>", PushAfter(() => CycleInfo("ws-alive", 22, "ArcReader", 0), "POLICY"));
+            Assert.Contains("<PARAM type=\"cycletime\">60000</PARAM>", PushAfter(() => CycleInfo("ws-alive", 22, "ArcReader", 0)));
 
             // idle past the timeout while the only Viewer licence is held
-            string shutdown = PushAfter(() => Alive("ws-alive", 120), "SELFSHUTDOWN");
+            string shutdown = PushAfter(() => Alive("ws-alive", 120));
+            Assert.Contains("type=\"SELFSHUTDOWN\"", shutdown);
             Assert.Contains("process_id=\"22\"", shutdown);
         }
 

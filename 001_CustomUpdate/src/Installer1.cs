@@ -40,8 +40,8 @@ namespace CustomUpdate
         private void UpdateConfigFile(string path)
         {
             // Path is joined by plain concatenation, so configPath must end with a backslash:
-            // "C:\App\" gives "C:\App\bin\SeltaNo.exe.config".
-            string configfilename = path + "bin\\SeltaNo.exe.config";
+            // "C:\App\" gives "C:\App\bin\QuadeVex.BravaTia.Server.exe.config".
+            string configfilename = path + "bin\\QuadeVex.BravaTia.Server.exe.config";
 
             ExeConfigurationFileMap exeConfigurationFileMap = new ExeConfigurationFileMap();
             exeConfigurationFileMap.ExeConfigFilename = configfilename;

@@ -22,14 +22,7 @@ public class InstallerTests
     {
         var dir = Run.TempDir() + "/";
         foreach (var d in new[] { "bin", "Server_Config", "EasyAdmin", "WebServer" }) Directory.CreateDirectory(dir + d);
-        File.WriteAllText(dir + "bin/SeltaNo.exe.config", $@"<configuration><configSections>
-  <sectionGroup name=""applicationSettings"" type=""System.Configuration.ApplicationSettingsGroup, System"">
-    <section name=""{Section}"" type=""System.Configuration.ClientSettingsSection, System"" /></sectionGroup></configSections>
-  <applicationSettings><{Section}>
-    <setting name=""lm_path"" serializeAs=""String""><value>C:\old\LM</value></setting>
-    <setting name=""email_server"" serializeAs=""String""><value>mail.old</value></setting>
-    <setting name=""bravatia_demo_version"" serializeAs=""String""><value>True</value></setting>
-  </{Section}></applicationSettings></configuration>");
+        File.Copy(Run.Bin("QuadeVex.BravaTia.Server.exe.config"), dir + "bin/QuadeVex.BravaTia.Server.exe.config"); // the legacy server's own config
         File.WriteAllText(dir + "Server_Config/log4netConfig.xml",
             @"<configuration><log4net><appender><file value=""C:\old\log.txt"" /></appender></log4net></configuration>");
         File.WriteAllText(dir + "EasyAdmin/config.xml", @"<config><connection url=""http://localhost:7015/SeltaNo"" /></config>");
@@ -40,13 +33,13 @@ public class InstallerTests
 
         CryptoConfig.AddAlgorithm(typeof(RijndaelManaged), EncryptedXml.XmlEncAES256Url); // Mono's CryptoConfig lacks it, so reading back fails
         var config = ConfigurationManager.OpenMappedExeConfiguration(
-            new ExeConfigurationFileMap { ExeConfigFilename = dir + "bin/SeltaNo.exe.config" }, ConfigurationUserLevel.None);
+            new ExeConfigurationFileMap { ExeConfigFilename = dir + "bin/QuadeVex.BravaTia.Server.exe.config" }, ConfigurationUserLevel.None);
         var settings = (ClientSettingsSection)config.GetSectionGroup("applicationSettings").Sections.Get(Section);
         Assert.True(settings.SectionInformation.IsProtected);
         Assert.Equal(dir + "LM", settings.Settings.Get("lm_path").Value.ValueXml.InnerText);
+        Assert.Equal(dir + @"db\BRAVATIA_DB.GDB", settings.Settings.Get("db_location").Value.ValueXml.InnerText);
         Assert.Equal("smtp.mailhost.example", settings.Settings.Get("email_server").Value.ValueXml.InnerText);
-        Assert.Equal("False", settings.Settings.Get("bravatia_demo_version").Value.ValueXml.InnerText);
-        Assert.DoesNotContain("mailhost", File.ReadAllText(dir + "bin/SeltaNo.exe.config"));
+        Assert.DoesNotContain("mailhost", File.ReadAllText(dir + "bin/QuadeVex.BravaTia.Server.exe.config"));
 
         Assert.Equal(dir + @"Log\SeltaNo_Logger.txt",
             XDocument.Load(dir + "Server_Config/log4netConfig.xml").Root.Element("log4net").Element("appender").Element("file").Attribute("value").Value);

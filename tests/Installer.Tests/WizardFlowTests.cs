@@ -70,6 +70,15 @@ namespace Installer.Tests
         }
 
         [Fact]
+        public void LicenceAgreement_IsTheSecondResource_AndRtfAfterItsHeader()
+        {
+            // WelcomeViewModel and TermsAndConditionsViewModel: resource [1], its first 261 characters dropped, the rest loaded as RTF.
+            var assembly = typeof(Model).Assembly;
+            using (var stream = assembly.GetManifestResourceStream(assembly.GetManifestResourceNames()[1]))
+                Assert.StartsWith(@"{\rtf", new StreamReader(stream).ReadToEnd().Substring(261));
+        }
+
+        [Fact]
         public void Registration_RefusedByLicgen_LeadsToActivationError_AndActivationCodeToItsPopup()
         {
             var consumer = NewModel(_licgen.Url).LicenseConsumer;

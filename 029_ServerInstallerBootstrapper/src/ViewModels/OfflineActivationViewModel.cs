@@ -65,6 +65,8 @@ namespace Server.Installer.Bootstrapper.ViewModels
             }
         }
 
+        public string LedTooltipText { get { return "BravaTia license server is online"; } }
+
         public string LicGenStatusText
         {
             get { return _licGenStatusText; }

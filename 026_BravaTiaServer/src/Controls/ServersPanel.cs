@@ -804,6 +804,9 @@ namespace BravaTia.Server.Controls
                     dataGridViewHosts.Rows[newRowIndex].Cells["Password"].Tag = host.LoginPassword ?? string.Empty;
                     dataGridViewHosts.Rows[newRowIndex].Cells["Password"].Value = string.IsNullOrWhiteSpace(host.LoginPassword) ? "Set" : "Change";
                 }
+                // Mono begins the edit-on-enter as a row is added, before its values are set: the box showed an empty host
+                // name over the cell and wrote it back when the edit ended. It is handed the cells' values now.
+                dataGridViewHosts.RefreshEdit();
 
                 // The triad flag is restored only when the server has hosts. A server with no
                 // hosts keeps the checkbox state of the previously selected server.

@@ -20,6 +20,8 @@ fi
 pidof fbguard >/dev/null || /etc/init.d/firebird3.0 start
 for i in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/3050) 2>/dev/null && break; sleep 1; done
 if [ ! -f "$DB" ]; then
+  # The server, as user firebird, creates the file: a missing folder is made for that user.
+  [ -d "$(dirname "$DB")" ] || install -d -o firebird -g firebird "$(dirname "$DB")"
   { echo "create database 'localhost:$DB' user 'SYSDBA' password 'masterkey';"; cat "$DIR/quadevex.sql"; } | isql-fb -q -bail
   echo "firebird: localhost:$DB (SYSDBA/masterkey)"
 fi

@@ -3,12 +3,15 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using QuadeVex.BravaTia.Client;
 using QuadeVex.BravaTia.Client.Properties;
 using QuadeVex.BravaTia.Shared;
 using QuadeVex.BravaTia.Shared.Enums;
+using QuadeVex.BravaTia.Shared.HttpLib;
 using Xunit;
 
 namespace Agents.Tests
@@ -143,6 +146,35 @@ namespace Agents.Tests
             Assert.True(Desktop.WaitUntil(() => _f.Server.Requests(MessageTypes.AgentAlive).Count > count));
             int nextIdle = int.Parse(_f.Server.Requests(MessageTypes.AgentAlive)[count].SelectSingleNode("/ULM/MESSAGE/PARAM[@type='useridletime']").InnerText);
             Assert.True(nextIdle > firstIdle, "nobody touches the test display, so its idle time grows: " + firstIdle + " then " + nextIdle);
+        }
+
+        [Fact]
+        public void ServerOutage_ChangesTheTrayOnTheUiThread()
+        {
+            Assert.True(Desktop.WaitUntil(() => _f.Server.Requests(MessageTypes.AgentAlive).Count > 0));
+            FieldInfo requestor = Context.GetType().GetField("_requsetor", BindingFlags.Instance | BindingFlags.NonPublic);
+            object reachable = requestor.GetValue(Context);
+            NotifyIcon tray = Desktop.Field<NotifyIcon>(Context, "clientNotifyIcon");
+            ManualResetEvent busy = new ManualResetEvent(false), release = new ManualResetEvent(false);
+            try
+            {
+                // The server goes away while the UI thread is busy: the sender thread leaves the tray to the UI thread.
+                requestor.SetValue(Context, new HttpRequestor("127.0.0.1", TestPorts.FreePort(), false));
+                _f.Agent.BeginInvoke(() => { busy.Set(); release.WaitOne(); });
+                busy.WaitOne();
+                Desktop.Call(Context, "SendImAliveMessage");
+                Assert.True(Desktop.WaitUntil(() => !Desktop.Field<bool>(Context, "_connectedToserver")));
+                Assert.Equal("BravaTia Agent - Status ok", tray.Text);
+                release.Set();
+                Assert.True(Desktop.WaitUntil(() => tray.Text == "BravaTia Agent - Error. Agent can not connect to server"));
+            }
+            finally
+            {
+                release.Set();
+                requestor.SetValue(Context, reachable);
+                Desktop.Call(Context, "SendImAliveMessage");
+                Desktop.WaitUntil(() => tray.Text == "BravaTia Agent - Status ok");
+            }
         }
 
         [Fact]

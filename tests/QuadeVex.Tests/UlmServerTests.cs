@@ -118,6 +118,23 @@ namespace QuadeVex.Tests
         }
 
         [Fact]
+        public void ClosedProcessIsGoneOnTheNextHeartbeat()
+        {
+            Alive("ws-closed", 0);
+            Assert.Contains("type=\"POLICY\"", PushAfter(() => CycleInfo("ws-closed", 44, "ArcReader", 0)));
+
+            // the extension's close message, as the agent forwards it
+            Assert.True(UlmServerRun.Send(_server.Port, "<ULM><SENDER hostname=\"ws-closed\" hostip=\"127.0.0.1\" process_id=\"44\" process_name=\"ArcReader.exe\"/>" +
+                "<MESSAGE type=\"CLOSE_VIA_EXTENSION\"><PARAM type=\"reason\">NormalClose</PARAM></MESSAGE></ULM>"));
+            _server.Run.WaitFor(() => _server.Run.Log.Contains("Removing process ArcReader.exe (44)"), "the close message");
+
+            // idle past the timeout while the only Viewer licence is held: nothing left to shut down
+            Alive("ws-closed", 120);
+            string none;
+            Assert.False(_pushed.TryTake(out none, 1500), "the closed process was shut down again: " + none);
+        }
+
+        [Fact]
         public void MalformedMessageIsAnsweredOkAndIgnored()
         {
             Assert.True(UlmServerRun.Send(_server.Port, "<ULM><MESSAGE type="));

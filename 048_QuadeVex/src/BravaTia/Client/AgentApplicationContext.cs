@@ -67,6 +67,7 @@ namespace QuadeVex.BravaTia.Client
         private Timer _imAliveTimer;
 
         private HttpRequestor _requsetor;
+        private Control _uiControl;
         #endregion
 
         #region Constructor
@@ -85,6 +86,9 @@ namespace QuadeVex.BravaTia.Client
                 Environment.Exit(0);
             }
             InitializeContext();
+            // The tray is changed on this (the UI) thread: the sender threads invoke it through this control.
+            _uiControl = new Control();
+            _uiControl.CreateControl();
             _hostDetails = GetLocalHostDetails();
 
             string _logger_config = QuadeVex.BravaTia.Client.Properties.Settings.Default.logger_config_file;
@@ -647,16 +651,19 @@ namespace QuadeVex.BravaTia.Client
             // disconnected. The flag starts true, so the first successful send changes nothing.
             if (sent != this._connectedToserver)
             {
-                if (sent)
+                _uiControl.BeginInvoke((MethodInvoker)delegate
                 {
-                    this.clientNotifyIcon.Icon = new Icon(typeof(AgentApplicationContext), "Icons.bravatia_green_16a.ico");
-                    this.clientNotifyIcon.Text = "BravaTia Agent - Status ok";
-                }
-                else
-                {
-                    this.clientNotifyIcon.Icon = new Icon(typeof(AgentApplicationContext), "Icons.bravatia_dis_16d.ico");
-                    this.clientNotifyIcon.Text = "BravaTia Agent - Error. Agent can not connect to server";
-                }
+                    if (sent)
+                    {
+                        this.clientNotifyIcon.Icon = new Icon(typeof(AgentApplicationContext), "Icons.bravatia_green_16a.ico");
+                        this.clientNotifyIcon.Text = "BravaTia Agent - Status ok";
+                    }
+                    else
+                    {
+                        this.clientNotifyIcon.Icon = new Icon(typeof(AgentApplicationContext), "Icons.bravatia_dis_16d.ico");
+                        this.clientNotifyIcon.Text = "BravaTia Agent - Error. Agent can not connect to server";
+                    }
+                });
                 this._connectedToserver = sent;
             }
         }

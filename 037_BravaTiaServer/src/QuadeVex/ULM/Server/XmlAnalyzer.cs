@@ -93,10 +93,11 @@ namespace QuadeVex.ULM.Server
         public AgentProcess GetProcess()
         {
             AgentProcess _agentProcess = null;
-            // Both process_init and recent_cycle_info messages carry a process description; other
-            // types return null.
+            // process_init, recent_cycle_info and PROCESS_DEATH messages carry a process description;
+            // other types return null.
             if (_typeOfMessage == MessageTypes.process_init ||
-                _typeOfMessage == MessageTypes.recent_cycle_info)
+                _typeOfMessage == MessageTypes.recent_cycle_info ||
+                _typeOfMessage == MessageTypes.PROCESS_DEATH)
             {
                 XmlNodeList senderDetails = _xmlDoc.GetElementsByTagName("SENDER");
                 if (senderDetails != null && senderDetails.Count == 1)
@@ -131,7 +132,8 @@ namespace QuadeVex.ULM.Server
         {
             string retStr = "";
             if (_typeOfMessage == MessageTypes.process_init ||
-                _typeOfMessage == MessageTypes.recent_cycle_info)
+                _typeOfMessage == MessageTypes.recent_cycle_info ||
+                _typeOfMessage == MessageTypes.PROCESS_DEATH)
             {
                 XmlNodeList senderDetails = _xmlDoc.GetElementsByTagName("SENDER");
                 if (senderDetails != null && senderDetails.Count == 1)

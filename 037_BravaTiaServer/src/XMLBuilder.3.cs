@@ -454,12 +454,9 @@ namespace BravaTia.Server
 			var usersXml = ((XmlUlmContext.XmlItem)xml.Ulm.AddMessage(MessageTypes.USERS_LIST))
 				.AddItem("USERS");
 
-			// Attributes are written onto the single USERS element rather than onto per-user
-			// children.
 			foreach (var user in users.OrEmpty())
 			{
-				usersXml.SetAttribute("id", user.ID);
-				usersXml.SetAttribute("name", user.UserName);
+				usersXml.AddItem("USER").SetAttribute("id", user.ID).SetAttribute("name", user.UserName);
 			}
 
 			return xml.AsString();

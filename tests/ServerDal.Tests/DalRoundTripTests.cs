@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using ServerUi.Tests;
 using BravaTia.Server;
 using BravaTia.Server.DAL.Domain;
@@ -230,6 +231,55 @@ namespace ServerDal.Tests
             {
                 new ExcludeDenialRepository(Customer).UpdateRange(null);
                 CustomerMapper.Map[Customer].UpdateExcludeDenialList();
+            }
+        }
+
+        /// <summary>
+        /// The configuration keys the server reads by name: ConfigService's key constants, and the names its callers
+        /// pass as literals (AgentsListener, AlertsHandler, ExportManager, MonitoredProcessRepository, ProcessCycleInfo
+        /// handler, ServerChecks, TokenFlexLogic, LMHandler, RequestProcessor.*...).
+        /// </summary>
+        static readonly string[] ConfigKeys = typeof(ConfigService).GetFields(BindingFlags.Public | BindingFlags.Static)
+            .Where(f => f.IsLiteral && f.FieldType == typeof(string)).Select(f => (string)f.GetRawConstantValue())
+            .Concat(new[]
+            {
+                "agent_manifest_path", "agent_msi_location", "agent_release_extensions_at_shutdown", "agent_release_user_extensions_at_shutdown",
+                "agent_show_extensions_on_startup", "agent_use_automatic_updates", "alerts_interval_in_minutes", "alerts_polling_interval_in_minutes",
+                "api_port_secured", "api_service_port", "billing_cart_url", "default_extension_cycle_time", "default_idle_timeout_in_minutes",
+                "default_trashhold", "denial_usage_tolerance_interval", "dns_resolve_time", "enable_file_fetching", "extension_cpu_rate",
+                "extension_io_rate", "extension_user_rate", "fetch_file_download_path", "fetch_file_timeout", "fetch_file_url",
+                "if_extension_over_used_release_and_dont_shutdown", "license_reservation_period", "logging_listener_port", "logging_listener_secure",
+                "minimum_inactivity_time_in_minutes", "new_version_notification_frequency", "notify_denied_license_available",
+                "override_existing_project_when_saving", "project_session_usage_tolerance_interval", "router_port_secured", "router_service_port",
+                "run_dns_resolving", "run_shutdown_all", "save_process_activity", "server_manifest_path", "shutdown_all_time", "sms_clickatell_api_id",
+                "sms_pwd", "sms_server_url", "sms_use_unicode", "sms_username", "support_spacious_usernames", "temp_projects_location",
+                "tflex_default_familes_url", "token_flex_computation_time", "token_flex_double_charge_suspect_sessions_dist",
+                "token_flex_early_session_time", "token_flex_idle_period", "track_true_denials_only", "ui_listener_port", "ui_listener_secure",
+                "user_privacy_mode",
+            }).ToArray();
+
+        [Fact]
+        public void ConfigRows_EveryKeyTheServerReads_IsInTheCreatedAndInTheUpgradedDatabase()
+        {
+            string scripts = Path.Combine(ServerFixture.RepoRoot, "041_BravaTia", "scripts", "MySql");
+            string name = "bravatia_cfg_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string Run(string sql) => ServerFixture.Run("mariadb", "-N -B " + name, sql);
+            ServerFixture.Run("mariadb", "-e \"CREATE DATABASE `" + name + "`\"");
+            try
+            {
+                Run(File.ReadAllText(Directory.GetFiles(scripts, "*_create_3.4.1.m.sql").Single()));
+                Assert.Empty(ConfigKeys.Except(Run("SELECT CONFIG_NAME FROM jalderen_config").Split('\n')));
+
+                // An older database holding part of the rows: the upgrade adds the missing ones and repeats none.
+                Run("DELETE FROM jalderen_config WHERE ID % 2 = 0");
+                Run(File.ReadAllText(Directory.GetFiles(scripts, "*_3.4.0_3.4.1.m_upgrade.sql").Single()));
+                var names = Run("SELECT CONFIG_NAME FROM jalderen_config").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                Assert.Empty(ConfigKeys.Except(names));
+                Assert.Equal(names.Length, names.Distinct().Count());
+            }
+            finally
+            {
+                ServerFixture.Run("mariadb", "-e \"DROP DATABASE IF EXISTS `" + name + "`\"");
             }
         }
 

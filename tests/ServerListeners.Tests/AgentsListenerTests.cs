@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Xml;
 using BravaTia.Server;
@@ -96,6 +97,9 @@ namespace ServerListeners.Tests
             var doc = Xml(reply);
             Assert.True(doc.SelectSingleNode("/ULM/MESSAGE[@type='ErrorMessage']") == null, reply);
             Assert.NotNull(doc.SelectSingleNode("/ULM/MESSAGE"));
+            // The policy's intervals come from the configuration rows (seconds; the keep-alive sent in ms).
+            Assert.Equal("60000 60 5 240", string.Join(" ", new[] { "defaultkeepalivainterval", "shutdown_duration", "tokeninquiryintervalsec", "tokenagesec" }
+                .Select(p => doc.SelectSingleNode($"/ULM/MESSAGE/PARAM[@type='{p}']")?.InnerText)));
             Assert.Equal("12", Convert.ToString(_db.Scalar("SELECT a.USER_IDLE_TIME FROM jalderen_active_agent_users a JOIN jalderen_users u ON u.ID=a.USER_ID " +
                 "JOIN jalderen_computers c ON c.ID=a.COMPUTER_ID WHERE u.USER_NAME='alice' AND c.HOSTNAME='ws-hb'"), CultureInfo.InvariantCulture));
         }

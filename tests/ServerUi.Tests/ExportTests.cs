@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
+using System.Xml.Xsl;
 using System.Globalization;
 using BravaTia.Server;
 using BravaTia.Server.DAL.Repositories;
@@ -61,6 +62,43 @@ namespace ServerUi.Tests
             Assert.Equal(new[] { $"\"cad,pro\",\"1.0\",\"{StoredUsage.Vendor}\",\"{server.Description}\",\"Floating\",\"\",\"4\"",
                                  $"\"inv\",\"1.0\",\"{StoredUsage.Vendor}\",\"{server.Description}\",\"Floating\",\"\",\"2\"" },
                 lines.Skip(1).OrderBy(l => l));
+        }
+
+        // A second report as CSV: the features list (PRODUCTS_LIST2, one server's features), read back from its file.
+        [Fact]
+        public void ProductsList_CsvExport_TwoFeaturesReadBack()
+        {
+            var server = StoredUsage.AddServer(Unique("csvp"));
+            StoredUsage.AddFeature(server, "cad", 4, Day);
+            StoredUsage.AddFeature(server, "inv", 2, Day);
+
+            var reply = RequestProcessor.ProcessProductsListRequest2(Request("PRODUCTS_LIST2_REQUEST",
+                $"<PARAM type=\"server\">{server.Description}</PARAM>", "format=\"csv\""), new List<int>());
+
+            string[] lines = File.ReadAllLines(ExportedFile(reply));
+            Assert.Equal("Server,Vendor,Name,Version,Product Name,License Type,Additional Key", lines[0]);
+            Assert.Equal(new[] { $"\"{server.Description}\",\"{StoredUsage.Vendor}\",\"cad\",\"1.0\",\"cad - 1.0\",\"Floating\",\"\"",
+                                 $"\"{server.Description}\",\"{StoredUsage.Vendor}\",\"inv\",\"1.0\",\"inv - 1.0\",\"Floating\",\"\"" },
+                lines.Skip(1).OrderBy(l => l));
+        }
+
+        // Every CSV stylesheet is named by a message type as RequestProcessor.Transform spells it (MessageTypes.ToString),
+        // loads, and begins its text with the header line.
+        [Fact]
+        public void CsvStylesheets_NamedByTheirMessageType_Transform()
+        {
+            const string Prefix = "BravaTia.Server.Xslt_files.", Suffix = ".csv.xsl";
+            var assembly = typeof(RequestProcessor).Assembly;
+            foreach (var name in assembly.GetManifestResourceNames().Where(n => n.StartsWith(Prefix) && n.EndsWith(Suffix)))
+            {
+                string type = name.Substring(Prefix.Length, name.Length - Prefix.Length - Suffix.Length);
+                Assert.Equal(type, ((MessageTypes)Enum.Parse(typeof(MessageTypes), type)).ToString());
+                var xslt = new XslCompiledTransform();
+                xslt.Load(new XmlTextReader(assembly.GetManifestResourceStream(name)));
+                var csv = new StringWriter();
+                xslt.Transform(Xml("<ULM><MESSAGE type=\"x\"/></ULM>"), null, csv);
+                Assert.Matches("^[^<\n]+\n", csv.ToString());
+            }
         }
 
         // The audit summary PDF (GET_PNG_REPORT_REQUEST): RequestProcessor.GetAuditSummaryReportRequest reads the vendors,

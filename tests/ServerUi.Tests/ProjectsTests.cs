@@ -33,6 +33,8 @@ namespace ServerUi.Tests
             Assert.Equal(MessageTypes.ProjectDetailResponse, TypeOf(details.OuterXml));
             Assert.Equal(project, ((XmlElement)details.SelectSingleNode("/ULM/PROJECT")).GetAttribute("id"));
             Assert.Equal(new[] { ann, bob }, UserIds(details));
+            Assert.Equal(new[] { ann, bob }, UserIds(Xml(RequestProcessor.ProcessGetProjectUsersRequest(Request("GET_PROJECT_USERS_REQUEST",
+                $"<PARAMETERS><PARAM name=\"project_id\">{project}</PARAM></PARAMETERS>")))));
         }
 
         [Fact]
@@ -49,7 +51,7 @@ namespace ServerUi.Tests
             Assert.Equal(bob, Server.Sql($"SELECT USER_ID FROM jalderen_projects_users WHERE PROJECT_ID={project}").Trim());
             var users = Xml(RequestProcessor.ProcessGetProjectUsersRequest(Request("GET_PROJECT_USERS_REQUEST",
                 $"<PARAMETERS><PARAM name=\"project_id\">{project}</PARAM></PARAMETERS>")));
-            Assert.Equal(bob, ((XmlElement)users.SelectSingleNode("//USERS")).GetAttribute("id"));
+            Assert.Equal(new[] { bob }, UserIds(users));
         }
 
         // A user id that does not exist stops the whole request: none of the listed users is added. A project that
@@ -131,7 +133,7 @@ namespace ServerUi.Tests
             => $"<PROJECTID>{project}</PROJECTID><USERS>" + string.Concat(users.Select(u => $"<USERID>{u}</USERID>")) + "</USERS>";
 
         private static string[] UserIds(XmlDocument reply)
-            => reply.SelectNodes("/ULM/USERS/USER").Cast<XmlElement>().Select(u => u.GetAttribute("id")).OrderBy(int.Parse).ToArray();
+            => reply.SelectNodes("//USERS/USER").Cast<XmlElement>().Select(u => u.GetAttribute("id")).OrderBy(int.Parse).ToArray();
 
         private static string Message(object reply) => Xml(reply).SelectSingleNode("/ULM/MESSAGE").InnerText;
 

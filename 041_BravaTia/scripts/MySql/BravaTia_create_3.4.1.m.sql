@@ -1275,5 +1275,90 @@ INSERT INTO jalderen_config (CONFIG_NAME, CONFIG_TYPE, CONFIG_VAL, CONFIG_CATEGO
   ('run_shutdown_all', 'System.Boolean', 'False', 2),
   ('shutdown_all_time', 'System.String', '00:00', 2);
 
+-- The other settings the server reads through ConfigService (its key names and the names its callers pass), with the
+-- value their code implies: the fall-back where it is a setting (False, 0 = no limit, '' = not set, dates empty until
+-- the server writes them, track_true_denials_only True as LMHandler assumes, the TokenFlex hours 6 and 10), else the
+-- unit the code names. agent_keepalive_message_interval: seconds (sent x1000 as defaultkeepalivainterval), 60 as the
+-- agents' own I'm-alive interval of 60000 ms. agent_token_age_sec: the 4 minutes AgentsListener keeps an asynchronous
+-- result under its token. default_extension_cycle_time: seconds, 60 as the floor MonitoredProcessRepository applies.
+-- default_idle_timeout_in_minutes 15 and default_trashhold 80 as the product installed them.
+-- license_reservation_period: minutes (DeleteOldReservations). new_version_notification_frequency: a
+-- NotificationFrequency name. No value in the code, chosen within those: shutdown_duration (seconds),
+-- agent_token_inquiry_interval_sec, project_ui_poppup_interval_in_minutes, project_ui_fading_time_in_seconds and
+-- minimum_inactivity_time_in_minutes.
+-- CONFIG_CATEGORY: 0 General, 1 Projects, 2 ActiveAgent, 3 AgentPolicy, 7 Logs.
+INSERT INTO jalderen_config (CONFIG_NAME, CONFIG_TYPE, CONFIG_VAL, CONFIG_CATEGORY) VALUES
+  ('strong_password', 'System.Boolean', 'False', 0),
+  ('max_password_age_months', 'System.Int32', '0', 0),
+  ('password_history_length', 'System.Int32', '0', 0),
+  ('max_allowed_login_failures', 'System.Int32', '0', 0),
+  ('easyadmin_session_lifetime', 'System.Int32', '0', 0),
+  ('enable_guest_account', 'System.Boolean', 'False', 0),
+  ('trusted_domains', 'System.String', '', 0),
+  ('use_default_timezone', 'System.Boolean', 'False', 0),
+  ('default_timezone', 'System.String', '', 0),
+  ('send_performance_improvement', 'System.Boolean', 'False', 0),
+  ('send_license_violations', 'System.Boolean', 'False', 0),
+  ('send_usability_report', 'System.Boolean', 'False', 0),
+  ('server_check_for_updates', 'System.Boolean', 'False', 0),
+  ('server_manifest_path', 'System.String', '', 0),
+  ('new_version_notification_frequency', 'System.String', 'Once', 0),
+  ('notify_denied_license_available', 'System.Boolean', 'False', 0),
+  ('license_reservation_period', 'System.Int32', '30', 0),
+  ('track_true_denials_only', 'System.Boolean', 'True', 0),
+  ('user_privacy_mode', 'System.Boolean', 'False', 0),
+  ('run_dns_resolving', 'System.Boolean', 'False', 0),
+  ('dns_resolve_time', 'System.String', '00:00:00', 0),
+  ('billing_cart_url', 'System.String', '', 0),
+  ('process_features_last_update', 'System.DateTime', '', 0),
+  ('project_settings_last_update', 'System.DateTime', '', 0),
+  ('tflex_default_familes_url', 'System.String', '', 0),
+  ('token_flex_computation_time', 'System.TimeSpan', '00:00:00', 0),
+  ('token_flex_idle_period', 'System.TimeSpan', '00:00:00', 0),
+  ('token_flex_early_session_time', 'System.Int32', '6', 0),
+  ('token_flex_double_charge_suspect_sessions_dist', 'System.Int32', '10', 0),
+  ('use_project_select_tool_at_agent', 'System.Boolean', 'False', 1),
+  ('projects_use_bravatia_implementation', 'System.Boolean', 'False', 1),
+  ('allow_creating_projects_in_agent', 'System.Boolean', 'False', 1),
+  ('projects_add_unknown_projects', 'System.Boolean', 'False', 1),
+  ('projects_environment_var_name', 'System.String', '', 1),
+  ('project_show_unassigned', 'System.Boolean', 'False', 1),
+  ('show_project_ui_at_license_startup', 'System.Boolean', 'False', 1),
+  ('show_project_ui_periodically', 'System.Boolean', 'False', 1),
+  ('project_ui_poppup_interval_in_minutes', 'System.Int32', '30', 1),
+  ('project_ui_fading_time_in_seconds', 'System.Int32', '10', 1),
+  ('minimum_project_lifetime_in_minutes', 'System.Int32', '0', 1),
+  ('shut_idle_sessions', 'System.Boolean', 'False', 2),
+  ('default_idle_timeout_in_minutes', 'System.Int32', '15', 2),
+  ('default_trashhold', 'System.Int32', '80', 2),
+  ('minimum_inactivity_time_in_minutes', 'System.Int32', '5', 2),
+  ('default_extension_cycle_time', 'System.Int32', '60', 2),
+  ('extension_io_rate', 'System.Double', '0', 2),
+  ('extension_cpu_rate', 'System.Double', '0', 2),
+  ('extension_user_rate', 'System.Double', '0', 2),
+  ('save_process_activity', 'System.Boolean', 'False', 2),
+  ('override_existing_project_when_saving', 'System.Boolean', 'True', 2),
+  ('if_extension_over_used_release_and_dont_shutdown', 'System.Boolean', 'False', 2),
+  ('temp_projects_location', 'System.String', '%UserDocuments%\\BravaTiaSavedProjects', 2),
+  ('agent_show_extensions_on_startup', 'System.Boolean', 'False', 2),
+  ('agent_release_extensions_at_shutdown', 'System.Boolean', 'False', 2),
+  ('agent_release_user_extensions_at_shutdown', 'System.Boolean', 'False', 2),
+  ('agent_hide_exit', 'System.Boolean', 'False', 3),
+  ('agent_hide_configuration', 'System.Boolean', 'False', 3),
+  ('agent_hide_server_status_query', 'System.Boolean', 'False', 3),
+  ('agent_hide_set_arcgis_level', 'System.Boolean', 'False', 3),
+  ('agent_hide_projects_context_menu', 'System.Boolean', 'False', 3),
+  ('agent_keepalive_message_interval', 'System.Int32', '60', 3),
+  ('shutdown_duration', 'System.Int32', '60', 3),
+  ('agent_token_inquiry_interval_sec', 'System.Int32', '5', 3),
+  ('agent_token_age_sec', 'System.Int32', '240', 3),
+  ('agent_use_automatic_updates', 'System.Boolean', 'False', 3),
+  ('agent_manifest_path', 'System.String', '', 3),
+  ('agent_msi_location', 'System.String', '', 3),
+  ('max_full_logging_time', 'System.DateTime', '', 7),
+  ('max_LDAP_logging_time', 'System.DateTime', '', 7),
+  ('last_logging_level', 'System.String', '', 7),
+  ('last_lm_logging_level', 'System.String', '', 7);
+
 -- The version last: a database that shows it has the whole schema and its rows.
 INSERT INTO jalderen_version (MAJOR, MINOR, BUILD, REVISION, VERSION_NAME) VALUES (3, 4, 1, 0, '3.4.1.0');

@@ -1,0 +1,50 @@
+<?xml version="1.0" encoding="utf-8"?>
+<!-- The usage per directory group (XMLBuilder.BuildADGroupsUsageMessage: /ULM/GROUPS/GROUP) as CSV, for
+     RequestProcessor.Transform (ACTIVE_AND_DIRECTORY_GROUPS_REQUEST with format="csv"): a header line, then one line
+     per group and feature; every field quoted, quotes inside doubled. -->
+<xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
+  <xsl:output method="text" encoding="utf-8"/>
+
+  <xsl:template match="/">
+    <xsl:text>Name,Server,Vendor,Feature,Hours,Total Usage,Relative Consumption,Total,Utilization&#10;</xsl:text>
+    <xsl:for-each select="/ULM/GROUPS/GROUP">
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@name"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@server"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@vendor"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@feature"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@hours"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@total_usage"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@relative_consumption"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@total"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@utilization"/></xsl:call-template>
+      <xsl:text>&#10;</xsl:text>
+    </xsl:for-each>
+  </xsl:template>
+
+  <xsl:template name="field">
+    <xsl:param name="value"/>
+    <xsl:text>"</xsl:text>
+    <xsl:call-template name="double-quotes"><xsl:with-param name="text" select="string($value)"/></xsl:call-template>
+    <xsl:text>"</xsl:text>
+  </xsl:template>
+
+  <xsl:template name="double-quotes">
+    <xsl:param name="text"/>
+    <xsl:choose>
+      <xsl:when test="contains($text, '&quot;')">
+        <xsl:value-of select="substring-before($text, '&quot;')"/>
+        <xsl:text>""</xsl:text>
+        <xsl:call-template name="double-quotes"><xsl:with-param name="text" select="substring-after($text, '&quot;')"/></xsl:call-template>
+      </xsl:when>
+      <xsl:otherwise><xsl:value-of select="$text"/></xsl:otherwise>
+    </xsl:choose>
+  </xsl:template>
+</xsl:stylesheet>

@@ -1,0 +1,50 @@
+<?xml version="1.0" encoding="utf-8"?>
+<!-- The feature descriptions (XMLBuilder.BuildFeatureMessage: /ULM/FEATUREDESCRIPTION) as CSV, for
+     RequestProcessor.Transform (GET_FEATURE_DESCRIPTION_LIST_REQUEST with format="csv"): a header line, then one
+     line per description; every field quoted, quotes inside doubled. -->
+<xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
+  <xsl:output method="text" encoding="utf-8"/>
+
+  <xsl:template match="/">
+    <xsl:text>ID,Feature,Description,Vendor,Is Package,Parent Package ID,Parent Package,Feature Version,Is Fixed&#10;</xsl:text>
+    <xsl:for-each select="/ULM/FEATUREDESCRIPTION">
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@id"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@feature"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@description"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@vendor"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@ispackage"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@parent_package_id"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@parent_package"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@feature_version"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@is_fixed"/></xsl:call-template>
+      <xsl:text>&#10;</xsl:text>
+    </xsl:for-each>
+  </xsl:template>
+
+  <xsl:template name="field">
+    <xsl:param name="value"/>
+    <xsl:text>"</xsl:text>
+    <xsl:call-template name="double-quotes"><xsl:with-param name="text" select="string($value)"/></xsl:call-template>
+    <xsl:text>"</xsl:text>
+  </xsl:template>
+
+  <xsl:template name="double-quotes">
+    <xsl:param name="text"/>
+    <xsl:choose>
+      <xsl:when test="contains($text, '&quot;')">
+        <xsl:value-of select="substring-before($text, '&quot;')"/>
+        <xsl:text>""</xsl:text>
+        <xsl:call-template name="double-quotes"><xsl:with-param name="text" select="substring-after($text, '&quot;')"/></xsl:call-template>
+      </xsl:when>
+      <xsl:otherwise><xsl:value-of select="$text"/></xsl:otherwise>
+    </xsl:choose>
+  </xsl:template>
+</xsl:stylesheet>

@@ -1,0 +1,38 @@
+<?xml version="1.0" encoding="utf-8"?>
+<!-- The option file's policies (XMLBuilder.BuildFullPoliciesListMessage: an element per policy under /ULM, with a
+     value or PARAM options) as CSV, for RequestProcessor.Transform (FULL_POLICY_LIST_REQUEST with format="csv"): a
+     header line, then one line per policy value or option; every field quoted, quotes inside doubled. -->
+<xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
+  <xsl:output method="text" encoding="utf-8"/>
+
+  <xsl:template match="/">
+    <xsl:text>Policy,Value Name,Value&#10;</xsl:text>
+    <xsl:for-each select="/ULM/*[@value] | /ULM/*/PARAM">
+      <xsl:call-template name="field"><xsl:with-param name="value" select="name(ancestor-or-self::*[parent::ULM])"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@value_name"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@value"/></xsl:call-template>
+      <xsl:text>&#10;</xsl:text>
+    </xsl:for-each>
+  </xsl:template>
+
+  <xsl:template name="field">
+    <xsl:param name="value"/>
+    <xsl:text>"</xsl:text>
+    <xsl:call-template name="double-quotes"><xsl:with-param name="text" select="string($value)"/></xsl:call-template>
+    <xsl:text>"</xsl:text>
+  </xsl:template>
+
+  <xsl:template name="double-quotes">
+    <xsl:param name="text"/>
+    <xsl:choose>
+      <xsl:when test="contains($text, '&quot;')">
+        <xsl:value-of select="substring-before($text, '&quot;')"/>
+        <xsl:text>""</xsl:text>
+        <xsl:call-template name="double-quotes"><xsl:with-param name="text" select="substring-after($text, '&quot;')"/></xsl:call-template>
+      </xsl:when>
+      <xsl:otherwise><xsl:value-of select="$text"/></xsl:otherwise>
+    </xsl:choose>
+  </xsl:template>
+</xsl:stylesheet>

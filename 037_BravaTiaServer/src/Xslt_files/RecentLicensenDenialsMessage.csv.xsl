@@ -1,0 +1,40 @@
+<?xml version="1.0" encoding="utf-8"?>
+<!-- The recent denials per feature (XMLBuilder.BuildRecentLicensesDenialMessage: /ULM/FEATURES/FEATURE) as CSV, for
+     RequestProcessor.Transform (GET_RECENT_LICENSE_DENIALS_REQUEST with format="csv"): a header line, then one line
+     per feature; every field quoted, quotes inside doubled. -->
+<xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">
+  <xsl:output method="text" encoding="utf-8"/>
+
+  <xsl:template match="/">
+    <xsl:text>Name,Is Pending,Num Of Denials,Num Of Recent Denials&#10;</xsl:text>
+    <xsl:for-each select="/ULM/FEATURES/FEATURE">
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@name"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@is_pending"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@num_of_denials"/></xsl:call-template>
+      <xsl:text>,</xsl:text>
+      <xsl:call-template name="field"><xsl:with-param name="value" select="@num_of_recent_denials"/></xsl:call-template>
+      <xsl:text>&#10;</xsl:text>
+    </xsl:for-each>
+  </xsl:template>
+
+  <xsl:template name="field">
+    <xsl:param name="value"/>
+    <xsl:text>"</xsl:text>
+    <xsl:call-template name="double-quotes"><xsl:with-param name="text" select="string($value)"/></xsl:call-template>
+    <xsl:text>"</xsl:text>
+  </xsl:template>
+
+  <xsl:template name="double-quotes">
+    <xsl:param name="text"/>
+    <xsl:choose>
+      <xsl:when test="contains($text, '&quot;')">
+        <xsl:value-of select="substring-before($text, '&quot;')"/>
+        <xsl:text>""</xsl:text>
+        <xsl:call-template name="double-quotes"><xsl:with-param name="text" select="substring-after($text, '&quot;')"/></xsl:call-template>
+      </xsl:when>
+      <xsl:otherwise><xsl:value-of select="$text"/></xsl:otherwise>
+    </xsl:choose>
+  </xsl:template>
+</xsl:stylesheet>

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 using System.Xml.Linq;
+using System.Xml.Xsl;
 using BravaTia.Server;
 using BravaTia.Shared.Enums;
 using Xunit;
@@ -78,6 +79,32 @@ namespace ServerUi.Tests
             Assert.Contains("INCLUDE ACAD GROUP designers", data);
             // Only rules of features the licence server has are written (it has no GHOST).
             Assert.DoesNotContain("GHOST", data);
+        }
+
+        // GET_PER_USERS_DATA_REQUEST as UIListener hands it on (under the update type): one feature's rules per user.
+        [Fact]
+        public void PerUserData_ListsTheFeaturesUserRules()
+        {
+            string id = ReadOptionsFile("vendpu", "EXCLUDE ACAD USER mallory\nINCLUDE ACAD USER alice\nTIMEOUT ACAD 3600\n");
+            string mallory = Server.Sql("SELECT ID FROM jalderen_users WHERE USER_NAME='mallory'").Trim();
+
+            var reply = Xml(RequestProcessor.ProcessGetPerEntityPermissionsDataRequest(Request("GET_PER_USERS_DATA_REQUEST",
+                $"<FEATURE name=\"ACAD\"/><OPTFILE id=\"{id}\"/>"), MessageTypes.UPDATE_PER_USERS_DATA_REQUEST, BravaTia.Server.Enums.OptionEntityType.USER));
+            var user = (XmlElement)reply.SelectSingleNode($"/ULM/PERUSER_PERMISSIONS/PERUSER_PERMISSION[@user_id='{mallory}']");
+            Assert.Equal("true", user.GetAttribute("excluded"));
+            Assert.NotNull(reply.SelectSingleNode("/ULM/PERUSER_PERMISSIONS/PERUSER_PERMISSION[@name='alice'][@included='true']"));
+
+            // Its CSV stylesheet (the reply's own type names it): one line per user.
+            var xslt = new XslCompiledTransform();
+            xslt.Load(new XmlTextReader(typeof(RequestProcessor).Assembly.GetManifestResourceStream(
+                $"BravaTia.Server.Xslt_files.{reply.SelectSingleNode("/ULM/MESSAGE/@type").Value}.csv.xsl")));
+            var csv = new StringWriter();
+            xslt.Transform(reply, null, csv);
+            Assert.Contains($"\"ACAD\",\"{mallory}\",\"mallory\",\"true\"", csv.ToString());
+
+            // GET_PER_FEATURES_DATA_REQUEST: the feature's own rules, by the same permission rows.
+            Assert.NotNull(Xml(RequestProcessor.ProcessGetPerFeatureDataRequest(Request("GET_PER_FEATURES_DATA_REQUEST", $"<FEATURE name=\"ACAD\"/><OPTFILE id=\"{id}\"/>")))
+                .SelectSingleNode("/ULM/PERFEATURE_PERMISSIONS/PERFEATURE_PERMISSION[@permission_name='TIMEOUT'][@value='3600']"));
         }
 
         // Rules the option-file jobs rest on.

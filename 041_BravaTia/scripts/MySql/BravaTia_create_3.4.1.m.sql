@@ -1224,6 +1224,25 @@ INSERT INTO jalderen_groups (NAME, SOURCE, IS_VALID, IS_USERS_GROUP, IS_COMPUTER
 INSERT INTO acl_resources (NAME, DESCRIPTION, DEFAULT_PERMISSION) VALUES
   ('control_panel_menu_logout', 'Control panel menu - Logout', 'Allow');
 
+-- The option-file permission kinds (PermissionRepository): one row per FlexLM keyword OptionFileHandler stores, in
+-- the table it stores that keyword's rules in, with the column of its count. PERMISSION_TYPE (PrivilegeType): 1 per
+-- user/group/host (GET_PER_*_DATA, FULL_PERMISIONS_LIST), 2 per feature (GET_PER_FEATURE_DATA); FOR_ALL_FEATURES '1'
+-- for the rules without a feature (INCLUDEALL, EXCLUDEALL); VALUE_EXISTS '1' where the rule carries a number.
+INSERT INTO jalderen_option_permissions (NAME, PERMISSION_TYPE, VALUE_EXISTS, UNITS, HELP_STRING, TABLE_NAME, UNITS_FIELD_NAME, FOR_ALL_FEATURES) VALUES
+  ('RESERVE', 1, '1', 'licenses', 'Licenses reserved for the user, group or host', 'jalderen_option_reserved', 'NUM_LIC', '0'),
+  ('INCLUDE', 1, '0', NULL, 'Allowed to use the feature', 'jalderen_option_included', NULL, '0'),
+  ('EXCLUDE', 1, '0', NULL, 'Denied the feature', 'jalderen_option_excluded', NULL, '0'),
+  ('MAX', 1, '1', 'licenses', 'Most licenses the user, group or host may use', 'jalderen_option_max', 'NUM_LIC', '0'),
+  ('INCLUDE_BORROW', 1, '0', NULL, 'Allowed to borrow the feature', 'jalderen_option_include_borrow', NULL, '0'),
+  ('EXCLUDE_BORROW', 1, '0', NULL, 'Denied borrowing the feature', 'jalderen_option_exclude_borrow', NULL, '0'),
+  ('INCLUDEALL', 1, '0', NULL, 'Allowed to use every feature', 'jalderen_option_includeall', NULL, '1'),
+  ('EXCLUDEALL', 1, '0', NULL, 'Denied every feature', 'jalderen_option_excludeall', NULL, '1'),
+  ('TIMEOUT', 2, '1', 'seconds', 'Idle time after which a license is taken back', 'jalderen_option_timeout', 'N_SECONDS', '0'),
+  ('LINGER', 2, '1', 'seconds', 'Time a license stays taken after it is returned', 'jalderen_option_linger', 'N_SECONDS', '0'),
+  ('MAX_BORROW_HOURS', 2, '1', 'hours', 'Longest time a license may be borrowed', 'jalderen_option_max_borrow_hours', 'N_HOURS', '0'),
+  ('MAX_OVERDRAFT', 2, '1', 'licenses', 'Licenses usable beyond the count', 'jalderen_option_max_overdraft', 'N_LICENSES', '0'),
+  ('BORROW_LOWWATER', 2, '1', 'licenses', 'Licenses that may not be borrowed', 'jalderen_option_borrow_lowwater', 'N_LICENSES', '0');
+
 -- Settings the server reads at start (listener ports; file fetching, whose four rows must exist).
 -- CONFIG_CATEGORY: 0 General, 6 FetchFile.
 INSERT INTO jalderen_config (CONFIG_NAME, CONFIG_TYPE, CONFIG_VAL, CONFIG_CATEGORY) VALUES

@@ -3,9 +3,10 @@
 -- JALDEREN_VERSION after it. 041 needs at least one upgrade script beside the creation script, also when it creates a
 -- new database (it then runs none whose version is not above the one just created).
 -- It makes sure a database of an earlier version has the indexes the 3.4.1 server's MySQL hint interceptors name
--- (DAL/Interceptions) and every configuration row the 3.4.1 server reads (the creation script's jalderen_config rows,
--- with their values and categories). Each statement is idempotent (MariaDB's IF NOT EXISTS; rows only where their
--- CONFIG_NAME is missing), so it is harmless on a database the 3.4.1 creation script made.
+-- (DAL/Interceptions), every configuration row the 3.4.1 server reads (the creation script's jalderen_config rows,
+-- with their values and categories) and the option-file permission kinds (its jalderen_option_permissions rows). Each
+-- statement is idempotent (MariaDB's IF NOT EXISTS; rows only where their CONFIG_NAME or NAME is missing), so it is
+-- harmless on a database the 3.4.1 creation script made.
 
 CREATE INDEX IF NOT EXISTS idx_used_lic_HS_2 ON jalderen_used_licenses_hs (START_TIME_UTC, LICENSE_ID, USER_ID);
 CREATE INDEX IF NOT EXISTS idx_la_groupby_hostname ON jalderen_used_licenses_hs (HOSTNAME(100), START_TIME_UTC);
@@ -125,3 +126,21 @@ WITH r (CONFIG_NAME, CONFIG_TYPE, CONFIG_VAL, CONFIG_CATEGORY) AS (VALUES
   ('last_lm_logging_level', 'System.String', '', 7))
 SELECT r.CONFIG_NAME, r.CONFIG_TYPE, r.CONFIG_VAL, r.CONFIG_CATEGORY FROM r
 WHERE NOT EXISTS (SELECT 1 FROM jalderen_config c WHERE c.CONFIG_NAME = r.CONFIG_NAME);
+
+INSERT INTO jalderen_option_permissions (NAME, PERMISSION_TYPE, VALUE_EXISTS, UNITS, HELP_STRING, TABLE_NAME, UNITS_FIELD_NAME, FOR_ALL_FEATURES)
+WITH r (NAME, PERMISSION_TYPE, VALUE_EXISTS, UNITS, HELP_STRING, TABLE_NAME, UNITS_FIELD_NAME, FOR_ALL_FEATURES) AS (VALUES
+  ('RESERVE', 1, '1', 'licenses', 'Licenses reserved for the user, group or host', 'jalderen_option_reserved', 'NUM_LIC', '0'),
+  ('INCLUDE', 1, '0', NULL, 'Allowed to use the feature', 'jalderen_option_included', NULL, '0'),
+  ('EXCLUDE', 1, '0', NULL, 'Denied the feature', 'jalderen_option_excluded', NULL, '0'),
+  ('MAX', 1, '1', 'licenses', 'Most licenses the user, group or host may use', 'jalderen_option_max', 'NUM_LIC', '0'),
+  ('INCLUDE_BORROW', 1, '0', NULL, 'Allowed to borrow the feature', 'jalderen_option_include_borrow', NULL, '0'),
+  ('EXCLUDE_BORROW', 1, '0', NULL, 'Denied borrowing the feature', 'jalderen_option_exclude_borrow', NULL, '0'),
+  ('INCLUDEALL', 1, '0', NULL, 'Allowed to use every feature', 'jalderen_option_includeall', NULL, '1'),
+  ('EXCLUDEALL', 1, '0', NULL, 'Denied every feature', 'jalderen_option_excludeall', NULL, '1'),
+  ('TIMEOUT', 2, '1', 'seconds', 'Idle time after which a license is taken back', 'jalderen_option_timeout', 'N_SECONDS', '0'),
+  ('LINGER', 2, '1', 'seconds', 'Time a license stays taken after it is returned', 'jalderen_option_linger', 'N_SECONDS', '0'),
+  ('MAX_BORROW_HOURS', 2, '1', 'hours', 'Longest time a license may be borrowed', 'jalderen_option_max_borrow_hours', 'N_HOURS', '0'),
+  ('MAX_OVERDRAFT', 2, '1', 'licenses', 'Licenses usable beyond the count', 'jalderen_option_max_overdraft', 'N_LICENSES', '0'),
+  ('BORROW_LOWWATER', 2, '1', 'licenses', 'Licenses that may not be borrowed', 'jalderen_option_borrow_lowwater', 'N_LICENSES', '0'))
+SELECT r.NAME, r.PERMISSION_TYPE, r.VALUE_EXISTS, r.UNITS, r.HELP_STRING, r.TABLE_NAME, r.UNITS_FIELD_NAME, r.FOR_ALL_FEATURES FROM r
+WHERE NOT EXISTS (SELECT 1 FROM jalderen_option_permissions p WHERE p.NAME = r.NAME);

@@ -79,7 +79,9 @@ namespace ConfigTool.Tests
             // A zone of Mono's list (it lists no "UTC"); one licensed port for the one enabled server.
             var reply = new ToolAnalyzer("<ULM><MESSAGE type=\"GetConfigMessages\"/><LICENSING Number_of_Ports=\"1\"/>" +
                 "<SERVERCONFIG id=\"1\" description=\"main\" timezone=\"Europe/Berlin\" enabled=\"1\" sampleRate=\"60\" is_triad=\"0\" licensemanager=\"FLEXlm\" " +
-                "has_license_file=\"0\" server_side_sampling=\"1\"><HOST id=\"1\" hostname=\"lsnhost\" port=\"27555\"/></SERVERCONFIG></ULM>");
+                "has_license_file=\"0\" server_side_sampling=\"1\"><HOST id=\"1\" hostname=\"lsnhost\" port=\"27555\"/></SERVERCONFIG>" +
+                "<SERVERCONFIG id=\"2\" description=\"utc\" timezone=\"UTC\" enabled=\"0\" sampleRate=\"60\" is_triad=\"0\" licensemanager=\"FLEXlm\" " +
+                "has_license_file=\"0\" server_side_sampling=\"1\"><HOST id=\"2\" hostname=\"utchost\" port=\"27556\"/></SERVERCONFIG></ULM>");
             using (var form = new ConfigurationForm(reply, "", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SeltaNo.exe.config"), false, false))
             {
                 form.Show();
@@ -94,6 +96,11 @@ namespace ConfigTool.Tests
                 var host = Assert.Single(grid.Rows.Cast<DataGridViewRow>());
                 Assert.Equal("lsnhost", host.Cells["ColumnHostName"].Value);
                 Assert.Equal(27555, host.Cells["ColumnPort"].Value);
+
+                // A server whose zone Mono doesn't list shows none, not the zone of the server shown before it.
+                var tree = (TreeView)Get("treeViewServers");
+                tree.SelectedNode = tree.Nodes.Cast<TreeNode>().Single(n => n.Text.StartsWith("utc"));
+                Assert.Equal(-1, ((ComboBox)Get("cmbTimeZones")).SelectedIndex);
             }
         }
     }

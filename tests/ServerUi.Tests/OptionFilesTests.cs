@@ -83,9 +83,9 @@ namespace ServerUi.Tests
 
         // GET_PER_USERS_DATA_REQUEST as UIListener hands it on (under the update type): one feature's rules per user.
         [Fact]
-        public void PerUserData_ListsTheFeaturesUserRules()
+        public void PerEntityData_ListsTheFeaturesRules()
         {
-            string id = ReadOptionsFile("vendpu", "EXCLUDE ACAD USER mallory\nINCLUDE ACAD USER alice\nTIMEOUT ACAD 3600\n");
+            string id = ReadOptionsFile("vendpu", "EXCLUDE ACAD USER mallory\nINCLUDE ACAD USER alice\nTIMEOUT ACAD 3600\nEXCLUDE ACAD INTERNET 10.1.2.*\n");
             string mallory = Server.Sql("SELECT ID FROM jalderen_users WHERE USER_NAME='mallory'").Trim();
 
             var reply = Xml(RequestProcessor.ProcessGetPerEntityPermissionsDataRequest(Request("GET_PER_USERS_DATA_REQUEST",
@@ -105,6 +105,11 @@ namespace ServerUi.Tests
             // GET_PER_FEATURES_DATA_REQUEST: the feature's own rules, by the same permission rows.
             Assert.NotNull(Xml(RequestProcessor.ProcessGetPerFeatureDataRequest(Request("GET_PER_FEATURES_DATA_REQUEST", $"<FEATURE name=\"ACAD\"/><OPTFILE id=\"{id}\"/>")))
                 .SelectSingleNode("/ULM/PERFEATURE_PERMISSIONS/PERFEATURE_PERMISSION[@permission_name='TIMEOUT'][@value='3600']"));
+
+            // GET_PER_DOMAINS_DATA_REQUEST: the feature's rules per internet address.
+            Assert.NotNull(Xml(RequestProcessor.ProcessGetPerEntityPermissionsDataRequest(Request("GET_PER_DOMAINS_DATA_REQUEST",
+                $"<FEATURE name=\"ACAD\"/><OPTFILE id=\"{id}\"/>"), MessageTypes.UPDATE_PER_DOMAINS_DATA_REQUEST, BravaTia.Server.Enums.OptionEntityType.INTERNET))
+                .SelectSingleNode("/ULM/PERIP_PERMISSIONS/PERIP_PERMISSION[@ip='10.1.2.*'][@excluded='true']"));
         }
 
         // Rules the option-file jobs rest on.

@@ -782,6 +782,9 @@ namespace BravaTia.Server.Controls
             cmbType.SelectedItem = _selectedServer.LicenseManagerType;
             // TimeZone holds a TimeZoneInfo Id, which is the ValueMember set in
             // PopulateTimeZonesComboBox.
+            // Mono keeps the previous server's zone (or falls back to the list's first) for an Id not in the list; .NET
+            // clears the selection. Cleared first, such a server shows an empty zone on both.
+            cmbTimeZones.SelectedIndex = -1;
             cmbTimeZones.SelectedValue = _selectedServer.TimeZone;
             // The flag marks the rows as cleared programmatically. RowValidated resets it.
             _gridRowsCleared = true;

@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Input;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Server.Installer.Bootstrapper.Core;
@@ -60,7 +61,15 @@ namespace Server.Installer.Bootstrapper.ViewModels
             var dlg = new System.Windows.Forms.FolderBrowserDialog { SelectedPath = InstallDirectory };
             if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                InstallDirectory = dlg.SelectedPath;
+                try
+                {
+                    InstallDirectory = dlg.SelectedPath;
+                }
+                catch (ApplicationException e)
+                {
+                    // A refused folder (e.g. a network share) leaves the last valid one on the page.
+                    Model.Engine.Log(LogLevel.Standard, string.Format("InstallLocationViewModel.ExecuteBrowse: {0}: {1}", dlg.SelectedPath, e.Message));
+                }
             }
         }
 

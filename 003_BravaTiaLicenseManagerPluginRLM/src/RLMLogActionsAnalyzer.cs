@@ -397,7 +397,7 @@ namespace BravaTia.LicenseManager.Plugin.RLM
                 {
                     // Any string TimeSpan.Parse rejects ends in the catch below, which returns
                     // false.
-                    var actionTime = TimeSpan.Parse(actionTimeStr);
+                    var actionTime = TimeSpan.Parse(actionTimeStr.Substring(actionTimeStr.LastIndexOf(' ') + 1));
                     if (prevActTime != TimeSpan.MinValue)
                     {
                         var sec = (actionTime - prevActTime).TotalSeconds;

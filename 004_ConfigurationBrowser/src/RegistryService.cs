@@ -40,7 +40,7 @@ namespace Configuration.Browser
 
                         // Computed inside the using so the subkey handle is closed before the key
                         // is deleted.
-                        empty = subkey.GetValueNames().Length == 0;
+                        empty = subkey.GetValueNames().Length == 0 && subkey.SubKeyCount == 0;
                     }
 
                     // deleting empty key

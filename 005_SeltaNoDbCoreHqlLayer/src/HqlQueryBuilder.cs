@@ -458,7 +458,7 @@ namespace SeltaNo.DbCore.HqlLayer
 
       textBuilder.AppendLine()
         .IncreaseIntent()
-        .AppendLineIfNotEmpty(() => FormatCollection(@case.Cases, HqlTextBuilder.CommaNewLine))
+        .AppendLineIfNotEmpty(() => FormatCollection(@case.Cases, Environment.NewLine))
         .AppendLine(Format(@case.Default, "ELSE"))
         .DecreaseIntent()
         .Append("END");
@@ -671,11 +671,11 @@ namespace SeltaNo.DbCore.HqlLayer
       switch (databaseType)
       {
         case DatabaseType.Firebird:
-          return dateTime.ToString("yyyy-MM-dd HH:mm:ss");
+          return dateTime.ToString("yyyy-MM-dd HH:mm:ss", FormatProvider);
         case DatabaseType.MSSQL:
-          return dateTime.ToString("yyyy-MM-dd HH:mm:ss");
+          return dateTime.ToString("yyyy-MM-dd HH:mm:ss", FormatProvider);
         case DatabaseType.MySql:
-          return dateTime.ToString("yyyy-MM-dd HH:mm:ss");
+          return dateTime.ToString("yyyy-MM-dd HH:mm:ss", FormatProvider);
         default:
           return dateTime.ToString("o", FormatProvider);
       }

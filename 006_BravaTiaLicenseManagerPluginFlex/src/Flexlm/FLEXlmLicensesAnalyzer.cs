@@ -62,7 +62,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                 }
                 else
                 {
-                    if (server.Vendors != null) recenFeatureVendor = server.Vendors.Last().Name;
+                    if (server.Vendors != null && server.Vendors.Count > 0) recenFeatureVendor = server.Vendors.Last().Name;
                 }
             }
 

@@ -70,7 +70,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
 
             // Sub-feature entries are made only for usage of the main token feature; other
             // features go straight to the base handling.
-            if (subFeature != null && currentFeature.Name.Equals(this.ParamsCache.MainTokenName))
+            if (!string.IsNullOrEmpty(subFeature) && currentFeature.Name.Equals(this.ParamsCache.MainTokenName))
             {
                 // SingleOrDefault throws if the result already holds two features with this name.
                 var subFeatureMatch = result.Where(lic => lic.Name.Equals(subFeature)).SingleOrDefault();

@@ -53,9 +53,9 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Helpers
             }
 
             DynamicHashWrapper other = obj as DynamicHashWrapper;
-            // Equality means the same key set plus an equal hash; the values themselves are never
-            // compared.
-            return keyComparer.Equals(this.keys, other.keys) && this.GetHashCode() == other.GetHashCode();
+            // Equality means the same key set, an equal hash and equal values for every key.
+            return keyComparer.Equals(this.keys, other.keys) && this.GetHashCode() == other.GetHashCode()
+                && this.dict.All(p => object.Equals(p.Value, other.dict[p.Key]));
         }
 
         public override string ToString()

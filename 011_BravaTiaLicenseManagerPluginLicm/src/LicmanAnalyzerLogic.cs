@@ -200,9 +200,9 @@ namespace BravaTia.LicenseManager.Plugin.Licman
         /// </summary>
         void HandleDuplicates(ILicenseManagerAnalysis retval, LicenseManagerFeature feature, FeatureExpirationDate featExpDate)
         {
-            // Uses Equals on Name and AdditionalKey, so a stored feature with a null name or
-            // serial throws here.
-            var foundFeatures = retval.Features.ToList().FindAll(x => x.Name.Equals(feature.Name) && x.AdditionalKey.Equals(feature.AdditionalKey));
+            // Compares Name and AdditionalKey with string.Equals, so a null name or serial
+            // matches only another null.
+            var foundFeatures = retval.Features.ToList().FindAll(x => string.Equals(x.Name, feature.Name) && string.Equals(x.AdditionalKey, feature.AdditionalKey));
             if(foundFeatures.Count > 0)
             {
                 var newerExists = foundFeatures.Count(x => x.ExpirationDates.First().IssuingDate > featExpDate.IssuingDate);
@@ -219,7 +219,7 @@ namespace BravaTia.LicenseManager.Plugin.Licman
 
                 // remove the old features
                 PluginLogger.Instance().DebugFormat("The are older License for key={0} and serial={1}, so remove them ", feature.Name, feature.AdditionalKey);
-                foreach (var found in retval.Features.Where(x => x.Name.Equals(feature.Name) && x.AdditionalKey.Equals(feature.AdditionalKey)).ToList())
+                foreach (var found in retval.Features.Where(x => string.Equals(x.Name, feature.Name) && string.Equals(x.AdditionalKey, feature.AdditionalKey)).ToList())
                 {
                     retval.Features.Remove(found);
                 }
@@ -254,7 +254,7 @@ namespace BravaTia.LicenseManager.Plugin.Licman
                 var clientServ = splitted[8].Split("//".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 var procID = GetIntFromStr(splitted[5]);
 
-                var feature =  features.Find(x => x.Name.Equals(splitted[3]));
+                var feature =  features.Find(x => splitted[3].Equals(x.Name));
                 // Rows with Seq other than 0 only add a server for a usage already stored under
                 // the same Procid, so the Seq 0 row has to come first.
                 if (!splitted[6].Equals("0"))  // usage is always with seq. 0, next ones stand for same license and prints to next line only the client and server field that might differ from the Seq. 0 entry.

@@ -374,7 +374,7 @@ namespace BravaTia.LicenseManager.Plugin.RMS
                     }
                     else
                     {
-                        string[] date = lineForBrokenDate[1].Trim().Split(' ');
+                        string[] date = lineForBrokenDate[1].Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                         // Fewer than four chunks means no hh:mm:ss time, and fewer than six words
                         // means no full date. StartTime then stays null and GroupRMSUsage drops
                         // this session.

@@ -32,7 +32,7 @@ namespace BravaTia.Shared.IpcLib
 						invoker = (RemoteEventHandler)d;
 						invoker.Invoke(this,e);
 					}
-					catch(TargetInvocationException tIEx)
+					catch(Exception tIEx)
 					{
 						//subscriber has not be deactivated.
 						//remove remote channel. Prevents this 

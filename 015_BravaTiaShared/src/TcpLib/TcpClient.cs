@@ -12,6 +12,7 @@ namespace BravaTia.Shared.TcpLib
         private const int SEND_TIMEOUT = 1000;
 
         private Socket _server = null;
+        private bool _greetingReceived = false;
         private static readonly ILog _logger = LogManager.GetLogger(typeof(BravaTia.Shared.TcpLib.TcpClient));
 
         /// <param name="serverName">contains ip only</param>
@@ -83,6 +84,7 @@ namespace BravaTia.Shared.TcpLib
 
                 _server.Close();
                 _server = null;
+                _greetingReceived = false;
             }
         }
 
@@ -96,8 +98,14 @@ namespace BravaTia.Shared.TcpLib
                 {
 
                     Byte[] bytesReceived = new Byte[16384];
-                    Int32 rs = this._server.Receive(bytesReceived);
-                    string recStr = System.Text.Encoding.UTF8.GetString(bytesReceived, 0, rs);
+                    Int32 rs;
+                    string recStr;
+                    if (!_greetingReceived)
+                    {
+                        rs = this._server.Receive(bytesReceived);
+                        recStr = System.Text.Encoding.UTF8.GetString(bytesReceived, 0, rs);
+                        _greetingReceived = true;
+                    }
 
                     if (_server.Send(Encoding.UTF8.GetBytes(message)) != 0)
                     {

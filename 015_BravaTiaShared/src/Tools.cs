@@ -15,6 +15,7 @@ using Microsoft.Win32;
 using System.Management;
 using System.Linq;
 using System.ComponentModel;
+using System.Text.RegularExpressions;
 
 namespace BravaTia.Shared
 {
@@ -817,14 +818,22 @@ namespace BravaTia.Shared
 
             // Embedded double quotes are backslash-escaped so the XML stays one quoted argument
             // after the config path. For example, a="1" becomes a=\"1\".
-            xml = xml.Replace("\"", "\\\"");
+            xml = EscapeArgument(xml);
             // Argument order is config path first, then the XML; the launched program reads them
             // in that order.
-            string arguments = string.Format("\"{0}\" \"{1}\"", configpath, xml);
+            string arguments = string.Format("\"{0}\" \"{1}\"", EscapeArgument(configpath), xml);
 
             log.DebugFormat("LaunchElevatedProcess exePath:{0}, xml:{1} ", spmexe, xml);
 
             return LaunchProcess(parentFormHandle, spmexe, arguments, log);
+        }
+
+        private static string EscapeArgument(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+                return value;
+            value = Regex.Replace(value, @"(\\*)""", @"$1$1\""");
+            return Regex.Replace(value, @"(\\+)$", @"$1$1");
         }
 
         /// <summary>
@@ -837,9 +846,9 @@ namespace BravaTia.Shared
             {
                 using WindowsIdentity identity = WindowsIdentity.GetCurrent();
                 WindowsPrincipal principal = new WindowsPrincipal(identity);
-                // Checks membership in the group named "Administrators". Under UAC a filtered
+                // Checks membership in the built-in Administrators group. Under UAC a filtered
                 // token can report false even for an administrator account.
-                return principal.IsInRole("Administrators");
+                return principal.IsInRole(WindowsBuiltInRole.Administrator);
             }
             catch (Exception exp)
             {

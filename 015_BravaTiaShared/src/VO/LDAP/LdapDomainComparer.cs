@@ -39,7 +39,7 @@ namespace BravaTia.Shared.VO.LDAP
 
         public int GetHashCode(LdapDomain domain)
         {
-            return domain.Id.GetHashCode();
+            return domain.DomainName == null ? 0 : domain.DomainName.GetHashCode();
         }
 
         #endregion

@@ -59,7 +59,7 @@ namespace BravaTia.Shared.VO.LDAP
 
         public int GetHashCode(LdapSyncDefinition sync)
         {
-            return sync.Id.GetHashCode();
+            return sync.Name == null ? 0 : sync.Name.GetHashCode();
         }
     }
 }

@@ -324,7 +324,7 @@ namespace BravaTia.Shared.XML {
             }
 
             public XmlElement AddParam(string type) {
-                return AddParam(type, (IEnumerable<string>)null);
+                return AddParam(type, (object)null);
             }
         }
 

@@ -17,7 +17,13 @@ namespace SeltaNo.Shared.ConfigurationUI
             if (controller is { Status: not ServiceControllerStatus.Stopped })
             {
                 controller.Stop();
-                controller.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 60));
+                try
+                {
+                    controller.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 60));
+                }
+                catch (System.ServiceProcess.TimeoutException)
+                {
+                }
                 if (controller.Status != ServiceControllerStatus.Stopped)
                 {
                     logger.Error("ERROR - BravaTia Server could not stop");
@@ -41,7 +47,13 @@ namespace SeltaNo.Shared.ConfigurationUI
                   
                     controller.Start();
                     // Blocks up to 60 seconds for the service to report Running.
-                    controller.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 60));
+                    try
+                    {
+                        controller.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 60));
+                    }
+                    catch (System.ServiceProcess.TimeoutException)
+                    {
+                    }
                     if (controller.Status != ServiceControllerStatus.Running)
                     {
                         errorTitle = "Failed to start BravaTia";

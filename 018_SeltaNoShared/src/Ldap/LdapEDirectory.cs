@@ -244,10 +244,10 @@ namespace SeltaNo.Shared.Ldap
                     DistinguishedName = g
                 }));
 
-                // First() throws when a base search comes back with no entry, so an unreadable
-                // group fails the whole load.
+                // FirstOrDefault() yields null when a base search comes back with no entry, so an
+                // unreadable group is skipped.
                 var searchResponses = (await Task.WhenAll(searchTasks).ConfigureAwait(false))
-                    .Select(s => s.Entries.Cast<SearchResultEntry>().First())
+                    .Select(s => s.Entries.Cast<SearchResultEntry>().FirstOrDefault())
                     .Where(r => r != null);
 
                 foreach (var searchResultEntry in searchResponses)

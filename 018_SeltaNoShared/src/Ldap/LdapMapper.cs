@@ -99,7 +99,7 @@ namespace SeltaNo.Shared.Ldap
                 }
                 catch { }
 
-                return valueBytes.ToString() ?? "";
+                return Convert.ToBase64String(valueBytes);
 
 
             }

@@ -31,7 +31,7 @@ namespace SeltaNo.Shared.Mail.Workers
         public override async Task SendMailAsync(MailParameters parameters)
         {
             ResetLastSent();
-            await SendMailWithOperationResultAsync(parameters);
+            await SendMailWithOperationResultAsync(parameters).ConfigureAwait(false);
         }
 
         public async Task<OperationResult> SendMailWithOperationResultAsync(MailParameters parameters)

@@ -57,10 +57,11 @@ namespace SeltaNo.Shared.Mail.Workers
                 using (var content = response.Content)
                 {
                     result = await content.ReadAsStringAsync().ConfigureAwait(false);                    
+                    response.EnsureSuccessStatusCode();
                 }
 
-                // Any HTTP response counts as success here; neither the status code nor the body
-                // is checked.
+                // Any HTTP response with a success status code counts as success here; the body
+                // is not checked.
                 Logger.Info($"SendMail. {parameters}. responseString={result}");
                 SuccessAction();
                 return;

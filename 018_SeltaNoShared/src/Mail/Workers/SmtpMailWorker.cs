@@ -86,7 +86,7 @@ namespace SeltaNo.Shared.Mail.Workers
             }
 
             // If there are errors in the certificate chain, look at each error to determine the cause.
-            if ((sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+            if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)
             {
                 if (chain != null)
                 {
@@ -103,7 +103,7 @@ namespace SeltaNo.Shared.Mail.Workers
                             return false;
                     }
                 }
-                return true;
+                return chain != null;
             }
 
             // In all other cases, return false.

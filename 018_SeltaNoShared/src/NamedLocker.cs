@@ -2,6 +2,7 @@ namespace SeltaNo.Shared
 {
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 
 /// <summary>
 /// Hands out one lock object per name, so callers that use the same name serialise while different
@@ -84,18 +85,31 @@ public sealed class NamedLocker
             throw new ArgumentNullException("action");
         }
 
-        try
+        while (true)
         {
-            lock (this.GetLock(name))
+            object lockObj = this.GetLock(name);
+            lock (lockObj)
             {
-                action();
+                object current;
+                if (!this.Locks.TryGetValue(name, out current) || !ReferenceEquals(current, lockObj))
+                {
+                    // The entry was replaced or removed while waiting; take the current one.
+                    continue;
+                }
+
+                try
+                {
+                    action();
+                }
+                finally
+                {
+                    // The lock entry is removed even when the action throws, but only while it is still
+                    // the object held here, so waiting threads move on to the current entry.
+                    ((ICollection<KeyValuePair<string, object>>)this.Locks).Remove(new KeyValuePair<string, object>(name, lockObj));
+                }
+
+                return;
             }
-        }
-        finally
-        {
-            // The lock entry is removed even when the action throws. A thread still waiting on the
-            // old object and a new caller that creates a fresh one can then run at the same time.
-            this.RemoveLock(name);
         }
     }
 

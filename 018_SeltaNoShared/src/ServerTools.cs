@@ -229,10 +229,9 @@ public static class ServerTools
 
     private static void ReplaceConfig(XDocument xDoc, string configName)
     {
-        var dbPass = xDoc.Descendants()
-                         .SingleOrDefault(
-                             e => e.Name.ToString() == "CONFIG" && e.Attribute("name").Value == configName);
-        if (dbPass != null)
+        foreach (var dbPass in xDoc.Descendants()
+                         .Where(
+                             e => e.Name.ToString() == "CONFIG" && (string)e.Attribute("name") == configName))
         {
             dbPass.Attribute("value").Value = "*****";
         }

@@ -264,6 +264,7 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP
                         groupByResult = tempAl.GroupBy(l => new { l.Handle });
                         break;
                     default:
+                        groupByResult = tempAl.GroupBy(l => (object)l);
                         break;
                 }
 

@@ -71,7 +71,7 @@ namespace BravaTia.LicenseManager.Plugin.Nvidia.HTMLResponse
             var UsagesList = allNodes.Where(x => x.Attributes["class"] != null && x.Attributes["class"].Value.Contains("TRTableBorderBottom")).ToList();
 
             // GeneralData is null when the page has no ViewDeviceDetailsPageForm, and
-            // InsertLicInUse would then throw.
+            // InsertLicInUse then skips the client.
             ClientUsageHtmls UserSIP = new ClientUsageHtmls {
                 GeneralData = allNodes.Where(d => d.Id == "ViewDeviceDetailsPageForm").SingleOrDefault(),
                 UsagesList = UsagesList };
@@ -87,6 +87,12 @@ namespace BravaTia.LicenseManager.Plugin.Nvidia.HTMLResponse
             {
                 IpInfoList = IPInfo.GetIPInfo(PluginLogger.Instance());
                 IpInfoListDate = DateTime.UtcNow.ToShortDateString();
+            }
+
+            if (client.GeneralData == null)
+            {
+                PluginLogger.Instance().Error("Error parsing client usage. Missing device details.");
+                return;
             }
 
             var hostIdNode = client.GeneralData.Descendants().Where(d => d.Id == "ViewDeviceDetailsPageForm_device_hostId").SingleOrDefault();
@@ -130,8 +136,8 @@ namespace BravaTia.LicenseManager.Plugin.Nvidia.HTMLResponse
                         licInUse.WorkstationName = hostName;
 
                         // MACs are compared ignoring case and dashes. For example, "00-1A-2B"
-                        // matches "001a2b". A null hostId throws here.
-                        var ipEntry = IpInfoList.Where(x => x.MacAddress.ToLower().Replace("-", "") == hostId.ToLower().Replace("-", "")).FirstOrDefault();
+                        // matches "001a2b". A null hostId matches no entry.
+                        var ipEntry = hostId == null ? null : IpInfoList.Where(x => x.MacAddress.ToLower().Replace("-", "") == hostId.ToLower().Replace("-", "")).FirstOrDefault();
 
                         if (ipEntry != null)
                             FillInfoFromIpEntryInLicenseUsage(licInUse, ipEntry);

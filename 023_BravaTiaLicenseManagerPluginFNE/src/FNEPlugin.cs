@@ -93,7 +93,7 @@ namespace BravaTia.LicenseManager.Plugin.FNE
         /// <summary>
         /// Regular expression for reporting the Flexera FNE server status in its response.
         /// </summary>
-        private Regex STATUS_REG = new Regex(@"server_status\s+status=""(?<status>.*)""");
+        private Regex STATUS_REG = new Regex(@"server_status\s+status=""(?<status>[^""]*)""");
 
         /// <summary>
         /// In this method the implementation provides an analysis of the already captured output and returns objects 

@@ -83,11 +83,13 @@ namespace BravaTia.LicenseManager.Plugin.LSDYNA
 
                         case LineType.RunningPrograms:
                             var runningProgram = RunningProgram.Deserialize(line, ref _runningProgramDateParser, yearOfExecutionLicenseManagerLocalTime);
-                            // Dictionary.Add throws on a duplicate key; two jobs with the same
-                            // program, user and first 20 host characters land in the catch, which
-                            // logs the line and resets the state to Unknown, so rows after it up
-                            // to the next header are skipped.
-                            RunningPrograms.Add(CreateRunnigProgramKey(runningProgram), runningProgram);
+                            // Two jobs with the same program, user and first 20 host characters
+                            // share a key; the first one is kept and parsing goes on.
+                            var runningProgramKey = CreateRunnigProgramKey(runningProgram);
+                            if (!RunningPrograms.ContainsKey(runningProgramKey))
+                                RunningPrograms.Add(runningProgramKey, runningProgram);
+                            else
+                                PluginLogger.Instance().DebugFormat("Duplicate running program key <{0}> for {1}", runningProgramKey, runningProgram);
                             lineType = ReadAssumeLineType(stream, ref line, lineType);
                             break;
 
@@ -335,11 +337,11 @@ namespace BravaTia.LicenseManager.Plugin.LSDYNA
         private void ComputeActionTime(ILogAction act, TimeZoneInfo confTimeZoneInfo)
         {
             DateTime actionTime;
-            // "dd" and "HH" need two-digit day and hour, e.g. "Wed Mar 03 08:59:47 2010". On
+            // "d" takes a one- or two-digit day and "HH" a two-digit hour, e.g. "Wed Mar 3 08:59:47 2010". On
             // failure ActionTimeUtc is left as set, and the action is still returned.
-            const string format = "ddd MMM dd HH:mm:ss yyyy";
+            const string format = "ddd MMM d HH:mm:ss yyyy";
 
-            if (!DateTime.TryParseExact(act.ActionTimeStr, format, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out actionTime))
+            if (!DateTime.TryParseExact(act.ActionTimeStr, format, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AllowInnerWhite, out actionTime))
             {
                 PluginLogger.Instance().ErrorFormat("Failed to parse time {0}, wrong format time", act.ActionTimeStr);
                 return;

@@ -75,9 +75,9 @@ namespace BravaTia.LicenseManager.Plugin.UnifiedXml.UnifiedXml
 
                             if (resultFeatures[lmAnalysisFeature].ExpirationDates.Contains(newExp, expKey))
                             {
-                                // Single assumes the existing list holds at most one entry per
-                                // expiration key, which the add-or-combine step keeps true.
-                                var existingExp = resultFeatures[lmAnalysisFeature].ExpirationDates.Where((ex) => expKey.Equals(ex, newExp)).Single();
+                                // The first feature's list may already hold more than one entry per
+                                // expiration key, so the first matching entry takes the quantity.
+                                var existingExp = resultFeatures[lmAnalysisFeature].ExpirationDates.Where((ex) => expKey.Equals(ex, newExp)).First();
 
                                 // -99 is kept whenever either side has it, instead of being added.
                                 // For example, 5 merged with -99 gives -99, while 5 merged with 3

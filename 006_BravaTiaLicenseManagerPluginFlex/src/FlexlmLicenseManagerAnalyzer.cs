@@ -619,10 +619,14 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm
                     DateTime timestampUTC = action.LicsrvTimestamp;
                     String[] parts = action.ActionTimeStr.Split(":".ToCharArray());
                     // The date comes from the server timestamp and only the clock time from the
-                    // line, so an action logged before midnight but read after it gets the next
-                    // day's date.
+                    // line; an action time later than the server time was logged before
+                    // midnight, so it gets the previous day's date.
                     DateTime dt = new DateTime(timestampUTC.Year, timestampUTC.Month, timestampUTC.Day,
                         Convert.ToInt32(parts[0]), Convert.ToInt32(parts[1]), Convert.ToInt32(parts[2]));
+                    if (dt > timestampUTC)
+                    {
+                        dt = dt.AddDays(-1);
+                    }
                     // The assembled time is treated as server-zone wall time and converted to UTC.
                     action.ActionTimeUtc = TimeZoneInfo.ConvertTimeToUtc(dt, _config.Timezone);
                 }

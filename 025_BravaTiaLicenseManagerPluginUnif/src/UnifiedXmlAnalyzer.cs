@@ -238,10 +238,14 @@ namespace BravaTia.LicenseManager.Plugin.UnifiedXml
                     // Expects "H:M:S", e.g. "14:05:09" on a server date of 3 March gives 3 March
                     // 14:05:09 local time. Fewer than three parts throws and is logged.
                     string[] timeParts = action.ActionTimeStr.Split(":".ToCharArray());
-                    // The date always comes from the server timestamp, so an action logged just
-                    // before midnight but read after it gets the next day's date.
+                    // The date comes from the server timestamp; an action time later than the server
+                    // time was logged before midnight, so it gets the previous day's date.
                     DateTime actionTime = new DateTime(serverTime.Year, serverTime.Month, serverTime.Day,
                         Convert.ToInt32(timeParts[0]), Convert.ToInt32(timeParts[1]), Convert.ToInt32(timeParts[2]));
+                    if (actionTime > serverTime)
+                    {
+                        actionTime = actionTime.AddDays(-1);
+                    }
                     // The time is read as wall-clock time in the configured server time zone.
                     action.ActionTimeUtc = TimeZoneInfo.ConvertTimeToUtc(actionTime, _config.Timezone);
                 }

@@ -116,7 +116,8 @@ namespace PluginsTools.Tests
             Assert.Equal(new[] { "OUT F1 alice@ws1 1", "DENIED F1 bob@ws2 1", "OUT F1 bob@ws2 2", "IN F1 alice@ws1 1", "DENIED F2 carol@ws3 1",
                 "OUT MSCONE dave@ws4 2", "OUT NASTRAN dave@ws4 2" },
                 actions.Select(a => $"{a.ActionType} {a.FeatureName} {a.UserName}@{a.WorkstationName} {a.NumOfLicenses}"));
-            Assert.Equal(new DateTime(2024, 5, 14, 10, 15, 32), actions[0].ActionTimeUtc);
+            // read at midnight of 14 May: an action logged at 10:15:32 is from the day before
+            Assert.Equal(new DateTime(2024, 5, 13, 10, 15, 32), actions[0].ActionTimeUtc);
             // bob's denial is followed by his checkout in the same second: a false denial; carol's is real
             Assert.Equal(('1', '1', '0'), (actions[1].IsFalseDenial, actions[2].IsFalseDenial, actions[4].IsFalseDenial));
             Assert.Equal((-4, 342, -38), (actions[1].DenialMajorErr, actions[1].DenialMinorErr, actions[4].DenialMajorErr));

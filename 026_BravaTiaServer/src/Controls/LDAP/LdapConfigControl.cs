@@ -86,9 +86,10 @@ namespace BravaTia.Server.Controls.LDAP
                         ldapDomain.SyncDefinitions.Remove(ldapSyncDefinition);
                     }
                 }
+                var parentNode = treeViewDomains.SelectedNode.Parent;
                 treeViewDomains.Nodes.Remove(treeViewDomains.SelectedNode);
                  
-                treeViewDomains.SelectedNode = treeViewDomains.SelectedNode.Parent;
+                treeViewDomains.SelectedNode = parentNode;
             }
             treeViewDomains.EndUpdate();
         }
@@ -112,6 +113,7 @@ namespace BravaTia.Server.Controls.LDAP
             treeViewDomains.BeginUpdate();
             if (treeViewDomains.SelectedNode.Text.Equals(""))
             {
+                _workingConfigLdapDomainList.Remove(treeViewDomains.SelectedNode.Tag as LdapDomain);
                 treeViewDomains.Nodes.Remove(treeViewDomains.SelectedNode);
                 treeViewDomains.SelectedNode = _rootNode;
             }
@@ -135,7 +137,7 @@ namespace BravaTia.Server.Controls.LDAP
                 treeNode.ToolTipText = updateDomain.DomainName;
 
                 treeViewDomains.EndUpdate();
-                if(isChangedName)
+                if(isChangedName && !string.IsNullOrEmpty(oldDomainValue))
                     if (updateDomain.SyncDefinitions!=null)
                         foreach (var sync in updateDomain.SyncDefinitions)
                         {

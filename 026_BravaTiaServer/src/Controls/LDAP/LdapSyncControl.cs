@@ -252,6 +252,7 @@ namespace BravaTia.Server.Controls.LDAP
                 default:
                     throw new ArgumentOutOfRangeException();
             }
+            cmbGroupAttributeSync.Text = _sync.GroupAttribute;
 
             //Set Object state to Sync Method
             this.rbtByInterval_CheckedChanged(null, null);
@@ -586,8 +587,10 @@ namespace BravaTia.Server.Controls.LDAP
         #endregion Advance
         private void btnConfirm_Click(object sender, EventArgs e)
         {
-           this.Confirm();
-           this.messageControl.Show("Temporarily saved Successfully", MessageControlType.Info, 2000);
+           if (this.Confirm())
+           {
+               this.messageControl.Show("Temporarily saved Successfully", MessageControlType.Info, 2000);
+           }
         }
 
         private void btnCancel_Click(object sender, EventArgs e)

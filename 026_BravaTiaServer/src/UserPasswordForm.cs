@@ -172,10 +172,10 @@ namespace BravaTia.Server
                 }
             }
 
-            // Every path that reaches here, including a successful name check, sets Abort, but the
-            // dialog stays open because Close is not called; the OK result is set only in
+            // Every path that reaches here, including a successful name check, sets None, so the
+            // dialog stays open for the next step or a retry; the OK result is set only in
             // GetConfigResponse.
-            DialogResult = DialogResult.Abort;
+            DialogResult = DialogResult.None;
         }
 
         public XmlAnalyzer Analyzer { get; set; }

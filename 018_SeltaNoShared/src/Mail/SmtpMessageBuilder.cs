@@ -87,12 +87,12 @@ namespace SeltaNo.Shared.Mail
 
         private void ProcessCc()
         {
-            // Addresses are split on ';' without trimming. An entry such as "a@x; b@x" or a
-            // trailing ';' yields an entry that MailAddress may reject.
+            // Addresses are split on ';' without trimming, skipping empty entries. An entry such
+            // as "a@x; b@x" yields an entry that MailAddress may reject.
             if ((_parameters.Cc == null) || (_parameters.Cc.Trim() == ""))
                 return;
 
-            foreach (string cc in _parameters.Cc.Split(';'))
+            foreach (string cc in _parameters.Cc.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 _message.CC.Add(new MailAddress(cc));
             }
@@ -103,7 +103,7 @@ namespace SeltaNo.Shared.Mail
             if ((_parameters.Bcc == null) || (_parameters.Bcc.Trim() == ""))
                 return;
 
-            foreach (string bcc in _parameters.Bcc.Split(';'))
+            foreach (string bcc in _parameters.Bcc.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 _message.Bcc.Add(new MailAddress(bcc));
             }
@@ -116,7 +116,7 @@ namespace SeltaNo.Shared.Mail
                 throw new Exception("Error creating mail message. [To] parameter is null");
             }
 
-            foreach (string to in _parameters.To.Split(';'))
+            foreach (string to in _parameters.To.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 _message.To.Add(new MailAddress(to));
             }

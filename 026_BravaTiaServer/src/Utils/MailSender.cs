@@ -37,21 +37,21 @@ namespace BravaTia.Server.Utils
             {
                 if( cc.Trim() != "" )
                 {
-                    string[] ccarr = cc.Split( ';' );
+                    string[] ccarr = cc.Split( new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries );
                     foreach( string s in ccarr )
                         mail.CC.Add( new MailAddress( s ) );
                 }
 
                 if( bcc.Trim() != "" )
                 {
-                    string[] bccarr = bcc.Split( ';' );
+                    string[] bccarr = bcc.Split( new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries );
                     foreach( string s in bccarr )
                         mail.Bcc.Add( new MailAddress( s ) );
                 }
 
                 if( to.Trim() != "" )
                 {
-                    string[] toarr = to.Split( ';' );
+                    string[] toarr = to.Split( new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries );
                     foreach( string s in toarr )
                         mail.To.Add( new MailAddress( s ) );
                 }
@@ -100,7 +100,7 @@ namespace BravaTia.Server.Utils
             if (sslPolicyErrors == SslPolicyErrors.None)
                 return true;
 
-            if ((sslPolicyErrors & (SslPolicyErrors.RemoteCertificateChainErrors )) != 0)
+            if (sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors)
             {
                 if (chain != null && chain.ChainStatus != null)
                 {

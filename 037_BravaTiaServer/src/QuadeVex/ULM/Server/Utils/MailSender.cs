@@ -45,10 +45,10 @@ namespace QuadeVex.ULM.Server.Utils
             try
             {
                 // cc and bcc must not be null; an empty or blank string means no copies, otherwise
-                // each ';'-separated part must be a valid address.
+                // each non-empty ';'-separated part must be a valid address.
                 if (cc.Trim() != "")
                 {
-                    String[] ccl = cc.Split(';');
+                    String[] ccl = cc.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (String toCC in ccl)
                     {
                         email.CC.Add(new System.Net.Mail.MailAddress(toCC));
@@ -56,7 +56,7 @@ namespace QuadeVex.ULM.Server.Utils
                 }
                 if (bcc.Trim() != "")
                 {
-                    String[] bccl = bcc.Split(';');
+                    String[] bccl = bcc.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (String toBcc in bccl)
                     {
                         email.Bcc.Add(new System.Net.Mail.MailAddress(toBcc));

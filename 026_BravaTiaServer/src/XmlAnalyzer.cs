@@ -534,12 +534,12 @@ namespace BravaTia.Server
                                 ldapSyncDef.BravatiaUsersOnly = ldapSyncDefAttrib.Value.Trim().Equals("1") ? true : false;
                                 break;
                             case "RecentSyncUtc":
-                                // The "hh" format is a 12-hour clock with no AM/PM marker. For
-                                // example, "05/03/2024 01:30:00" parses to 01:30, and an hour of
-                                // 13 fails to parse. Whitespace-only text gives null.
+                                // The "HH" format is a 24-hour clock. For example,
+                                // "05/03/2024 13:30:00" parses to 13:30. Whitespace-only text
+                                // gives null.
                                 if (ldapSyncDefAttrib.Value.Trim() != "")
                                     ldapSyncDef.RecentSyncUtc =
-                                        DateTime.ParseExact(ldapSyncDefAttrib.Value.Trim(), "dd/MM/yyyy hh:mm:ss",
+                                        DateTime.ParseExact(ldapSyncDefAttrib.Value.Trim(), "dd/MM/yyyy HH:mm:ss",
                                             CultureInfo.InvariantCulture);
                                 else
                                 {

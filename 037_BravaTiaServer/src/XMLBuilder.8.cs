@@ -128,7 +128,7 @@ namespace BravaTia.Server
                             var recentSyncUtcStr = "";
                             if (syncDef.RecentSyncUtc != null)
                             {
-                                recentSyncUtcStr = syncDef.RecentSyncUtc.Value.ToString("dd/MM/yyyy hh:mm:ss", CultureInfo.InvariantCulture).Trim();
+                                recentSyncUtcStr = syncDef.RecentSyncUtc.Value.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture).Trim();
                             }
                             itemElementSync.SetAttribute("RecentSyncUtc", recentSyncUtcStr);
                             itemElementSync.SetAttribute("StartNodePath", syncDef.StartNodePath.ToString().Trim());

@@ -54,12 +54,11 @@ namespace BravaTia.LicenseManager.Plugin.Analyze
 
         public bool TryParse(string dateStr, out DateTime date)
         {
-            // The cached format is always tried with invariant culture, even when the parser was
-            // built with another culture, so a culture-specific match may fail here and fall
-            // through.
+            // The cached format is tried with the same culture the parser was built with, so a
+            // culture-specific match keeps working on later lines.
             if (!string.IsNullOrWhiteSpace(CachedFormat))
             {
-                if (DateTime.TryParseExact(dateStr, CachedFormat, CultureInfo.InvariantCulture,  DateTimeStyles.AllowWhiteSpaces, out var cachedResult))
+                if (DateTime.TryParseExact(dateStr, CachedFormat, _cultureInfo,  DateTimeStyles.AllowWhiteSpaces, out var cachedResult))
                 {
                     date = cachedResult;
                     return true;

@@ -95,15 +95,15 @@ namespace BravaTia.LicenseManager.Plugin.Common
         }
 
         /// <summary>
-        /// DupGroup is hashed even though CompareDupGroup lets different groups be equal. Features
-        /// that are equal under this comparer can therefore get different hashes in dictionaries.
+        /// DupGroup is not hashed because CompareDupGroup lets different groups be equal. Features
+        /// that are equal under this comparer therefore get the same hash in dictionaries.
         /// </summary>
         public override int GetHashCode(IFeature obj)
         {
             var hash = unchecked((int)2166136261);
             unchecked
             {
-                hash = hash * 16777619 ^ obj.DupGroup.GetHashCode();
+                hash = hash * 16777619; // DupGroup left out, see CompareDupGroup.
                 hash = hash * 16777619 ^ (string.IsNullOrEmpty(obj.FeatureName) ? 0 : obj.FeatureName.GetHashCode());
                 hash = hash * 16777619 ^ (string.IsNullOrEmpty(obj.HostIDs) ? 0 : obj.HostIDs.GetHashCode());
                 hash = hash * 16777619 ^ obj.IsTokenBased.GetHashCode();

@@ -54,6 +54,7 @@ namespace BravaTia.LicenseManager.Plugin.Execute.Tools
             }
             else
             {
+                ConsumeReader(_process.StandardError, null, "error");
                 retVal = _process.StandardOutput;
             }
 

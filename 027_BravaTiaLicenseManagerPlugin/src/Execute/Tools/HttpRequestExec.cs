@@ -112,13 +112,14 @@ namespace BravaTia.LicenseManager.Plugin.Execute.Tools
                 var responseString= await response.Content.ReadAsStringAsync();
 
                 // Logs the full response body.
-                logger.InfoFormat("Web response from: {0}, is: {1}", address, responseString);
+                logger.InfoFormat("Web response from: {0}, is: {1}", WriteToLogsWithoutPassword(address), responseString);
+                response.EnsureSuccessStatusCode();
 
                 return responseString;
             }
             catch (Exception ex)
             {
-                logger.Error("Error posting web request to " + address, ex);
+                logger.Error("Error posting web request to " + WriteToLogsWithoutPassword(address), ex);
                 throw;
             }
         }
@@ -190,13 +191,13 @@ namespace BravaTia.LicenseManager.Plugin.Execute.Tools
                 // The body is always decoded as UTF-8, whatever charset the response declares.
                 string responseString = System.Text.Encoding.UTF8.GetString(resultBytes, 0, resultBytes.Length);
 
-                PluginLogger.Instance().InfoFormat("Web response from: {0}, is: {1}", address, responseString);
+                PluginLogger.Instance().InfoFormat("Web response from: {0}, is: {1}", WriteToLogsWithoutPassword(address), responseString);
 
                 return responseString;
             }
             catch (Exception ex)
             {
-                PluginLogger.Instance().Error(string.Format("Error getting web request from {0}", address), ex);
+                PluginLogger.Instance().Error(string.Format("Error getting web request from {0}", WriteToLogsWithoutPassword(address)), ex);
                 throw;
             }
 

@@ -14,9 +14,8 @@ namespace BravaTia.LicenseManager.Plugin.Execute.Tools
             using (MemoryStream memoryStream = new MemoryStream())
             {
                 serializer.WriteObject(memoryStream, obj);
-                // Encoding.Default is the system ANSI code page, while the serializer writes
-                // UTF-8, so non-ASCII text may not round-trip.
-                return Encoding.Default.GetString(memoryStream.ToArray());
+                // The serializer writes UTF-8, so the bytes are decoded as UTF-8.
+                return Encoding.UTF8.GetString(memoryStream.ToArray());
             }
         }
 

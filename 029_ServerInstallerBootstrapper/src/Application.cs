@@ -20,9 +20,14 @@ namespace Server.Installer.Bootstrapper
 
         protected override void Run()
         {
+            int exitCode = 0;
             try
             {
                 this.EnsureElevated();
+                if (this.Engine.NumericVariables["WixBundleElevated"] != 1)
+                {
+                    return;
+                }
 
                 // Captured on the UI thread so that Exit shuts down this same dispatcher loop.
                 this.Dispatcher = Dispatcher.CurrentDispatcher;
@@ -51,10 +56,11 @@ namespace Server.Installer.Bootstrapper
             catch (Exception ex)
             {
                 this.Engine.Log(LogLevel.Error, $"Server.Installer.Bootstrapper: the installation exited with error: " + ex.ToString());
+                exitCode = System.Runtime.InteropServices.Marshal.GetHRForException(ex);
             }
 
-            // The engine is always told exit code 0, even after a logged failure.
-            this.Engine.Quit(0);
+            // The engine is told exit code 0 on success, or the error code of a logged failure.
+            this.Engine.Quit(exitCode);
         }
         #endregion BootstrapperApplication overrides
 
@@ -96,10 +102,10 @@ namespace Server.Installer.Bootstrapper
 
             try
             {
-                // The elevated copy receives the same command line, joined with spaces.
-                var args = string.Join(" ", this.Command.GetCommandLineArgs());
+                // The elevated copy receives the same command line, each argument quoted and joined with spaces.
+                var args = string.Join(" ", Array.ConvertAll(this.Command.GetCommandLineArgs(), QuoteArgument));
 
-                var startInfo = new System.Diagnostics.ProcessStartInfo(System.IO.Path.GetFileName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName));
+                var startInfo = new System.Diagnostics.ProcessStartInfo(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
                 // The runas verb needs shell execution in order to raise the elevation prompt.
                 startInfo.UseShellExecute = true;
                 startInfo.Verb = "runas";
@@ -118,6 +124,33 @@ namespace Server.Installer.Bootstrapper
                 // start failed.
                 this.Engine.Quit(0);
             }
+        }
+
+        private static string QuoteArgument(string arg)
+        {
+            if (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '"' }) < 0)
+            {
+                return arg;
+            }
+
+            var sb = new System.Text.StringBuilder("\"");
+            int backslashes = 0;
+            foreach (char c in arg)
+            {
+                if (c == '\\')
+                {
+                    backslashes++;
+                    continue;
+                }
+
+                sb.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes);
+                backslashes = 0;
+                sb.Append(c);
+            }
+
+            sb.Append('\\', backslashes * 2);
+            sb.Append('"');
+            return sb.ToString();
         }
 
         #endregion Helper methods

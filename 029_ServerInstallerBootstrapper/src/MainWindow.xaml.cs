@@ -17,7 +17,7 @@ namespace Server.Installer.Bootstrapper
         public MainWindow ()
         {
             InitializeComponent();
-            _handle = new WindowInteropHelper(this).Handle;
+            _handle = new WindowInteropHelper(this).EnsureHandle();
         }
 
         /// <summary>

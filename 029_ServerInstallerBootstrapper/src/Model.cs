@@ -876,7 +876,7 @@ namespace Server.Installer.Bootstrapper
                     {
                         MessageBox.Show(this.Application.MainWindow, string.Format("Setup requires .NET Framework 4.7.2 to be installed.", new object[0]), this.ProductName, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     }));
-                    this.Engine.Quit(0);
+                    this.Engine.Quit(1603);
                     return; // Exit the installation process
                 }
                 else if ((int)ndpKey.GetValue("Release") < 461808)
@@ -886,7 +886,7 @@ namespace Server.Installer.Bootstrapper
                     {
                         MessageBox.Show(this.Application.MainWindow, string.Format("Setup requires .NET Framework 4.7.2 to be installed.", new object[0]), this.ProductName, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     }));
-                    this.Engine.Quit(0);
+                    this.Engine.Quit(1603);
                     return; // Exit the installation process
                 }
             }
@@ -921,7 +921,7 @@ namespace Server.Installer.Bootstrapper
                     }
                     else if (this.InstallState == InstallState.DetectedPresent)
                     {
-                        this.PlanAction(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LaunchAction.Uninstall);
+                        this.PlanAction(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.LaunchAction.Install);
                     }
                 }
             }

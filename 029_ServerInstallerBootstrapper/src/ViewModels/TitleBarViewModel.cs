@@ -31,9 +31,9 @@ namespace Server.Installer.Bootstrapper.ViewModels
         public TitleBarViewModel(RootViewModelBase root)
             : base(root)
         {
-            // OpenPopupCommand exits the application rather than opening the popup; the popup is
+            // OpenPopupCommand opens the popup; the popup can also be
             // opened through CancelCommand.
-            OpenPopupCommand = new RelayCommand(param => this.Model.Application.Exit(), param => true);
+            OpenPopupCommand = new RelayCommand(param => this.ExecuteOpenPopup(), param => true);
 			ClosePopupCommand = new RelayCommand(param => this.ExecuteClosePopup(), param => true);
             // Cancel asks for confirmation by opening the popup instead of exiting at once.
             CancelCommand = new RelayCommand(param => this.ExecuteOpenPopup(), param => true);

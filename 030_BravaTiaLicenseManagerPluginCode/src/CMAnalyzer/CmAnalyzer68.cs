@@ -16,6 +16,7 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter.CMAnalyzer
     {
         private readonly string _handle = "Handle:";
         private readonly string _available = "Server:";
+        private string _lastInUseLine;
         private string FirstLine = "License: ";
         private Regex REG_ACCESSMODE = new Regex(@"Handle:\s+\d+\s+AccessMode:\s+0x(\w{8})\s+PID:\s*\w*\s+User:\s*(\S*)");
         private const string Text = "Text: ";
@@ -101,7 +102,7 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter.CMAnalyzer
                             // The product text is expected on the line right after a new license
                             // line. If it is not there, that line is not checked again as another
                             // section.
-                            lineInFile = sr.ReadLine().TrimStart();
+                            lineInFile = sr.ReadLine().TrimStart().TrimStart('|').Trim();
                             if (lineInFile.StartsWith(Text))
                             {
                                 finalFeature.ProductName = lineInFile.Replace(Text, string.Empty);
@@ -123,6 +124,10 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter.CMAnalyzer
                     // Needs a license line earlier in the block. If a handle appears first,
                     // finalFeature is null and this throws.
                     AnalyzeInUse(sr, features, finalFeature.Name, finalFeature.Vendor, finalFeature.Version, lineInFile);
+                    if (string.IsNullOrEmpty(_lastInUseLine))
+                    {
+                        break;
+                    }
                 }
                 else if (lineInFile.StartsWith(FeatureQuantity))
                 {
@@ -160,6 +165,7 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter.CMAnalyzer
                 line = sr.ReadLine();
                 line = line?.Trim();
             }
+            _lastInUseLine = line;
 
             HandleNumOfLicenses(features, numOfUsage, featureName, featureVendor, usage, ref allUsersAreFound, featureVersion);
         }

@@ -86,7 +86,7 @@ namespace BravaTia.LicenseManager.Plugin.Olicense
 		/// Captures host and port from "Server: &lt;host:27000:lm1&gt;". The third field is matched
 		/// but discarded, and the port must be all digits.
 		/// </summary>
-		private static readonly Regex HeaderParse = CreateRegex(@"Server:\s*<\s*(?<server>[^:]*):(?<port>[0-9]+):[0-9]*\s*>");
+		private static readonly Regex HeaderParse = CreateRegex(@"Server\s*:\s*<\s*(?<server>[^:]*?)\s*:\s*(?<port>[0-9]+)\s*:[^>]*>");
 		private static readonly Regex ListOfLicensesLabel = CreateRegex(@".*\s*List\s*of\s*requested\s*licenses\s*.*");
 		private static readonly Regex LicenseHrLabel = CreateRegex(@"[=]+\s*");
 		private static readonly Regex PackageNameParse = CreateRegex(@"Application:\s*(.*)");
@@ -99,8 +99,7 @@ namespace BravaTia.LicenseManager.Plugin.Olicense
 		private static readonly Regex ModulesHeaderDividerLabel = CreateRegex(@"\s*[-]+\s*");
 		/// <summary>
 		/// One module row, "Name; Type; Count; yyyy-M-d H:m:s;". The date groups allow one or two
-		/// digits, but ParseExact below then demands two, so "2025-1-5 0:0:0" matches here yet
-		/// fails in conversion.
+		/// digits, and ParseExact below accepts either, so "2025-1-5 0:0:0" also converts.
 		/// </summary>
 		private static readonly Regex LicenseParse = CreateRegex(@"\s*([\w-]+);\s*([\w]+)\s*;\s*([\d]+)\s*;\s*([\d]{4}-[\d]{1,2}-[\d]{1,2}\s+[\d]{1,2}:[\d]{1,2}:[\d]{1,2});\s*");
 		/// <summary>
@@ -213,7 +212,7 @@ namespace BravaTia.LicenseManager.Plugin.Olicense
 			string featureName = Extract(match, 1, "FeatureName", item => item);
 			string licType = Extract(match, 2, "LicenseType", item => item);
 			int quantity = Extract(match, 3, "Quantity", int.Parse);
-			DateTime expirationDate = Extract(match, 4, "ExpirationDate", item => DateTime.ParseExact(item, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
+			DateTime expirationDate = Extract(match, 4, "ExpirationDate", item => DateTime.ParseExact(item, "yyyy-M-d H:m:s", System.Globalization.CultureInfo.InvariantCulture));
 
 			IList<LicenseUsage> licenses = null;
 			string errorMessage = null;

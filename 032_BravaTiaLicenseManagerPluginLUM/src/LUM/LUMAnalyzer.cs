@@ -240,9 +240,9 @@ namespace BravaTia.LicenseManager.Plugin.LUM.LUM
                             // Today is taken in the server's time zone and compared as a date
                             // only. Licenses that expire today still count.
                             var today = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _timezone).Date;
-                            // A null ExpirationDate fails the >= test, so those quantities are
-                            // dropped from the new total.
-                            sum = feature.ExpirationDates.Where(exp => exp.ExpirationDate >= today).Sum(exp => exp.Quantity);
+                            // A null ExpirationDate never expires, so those quantities are
+                            // kept in the new total.
+                            sum = feature.ExpirationDates.Where(exp => exp.ExpirationDate == null || exp.ExpirationDate >= today).Sum(exp => exp.Quantity);
                             if (sum < feature.Quantity)
                             {
 
@@ -313,6 +313,7 @@ namespace BravaTia.LicenseManager.Plugin.LUM.LUM
                     // The inner loop stops at the next "User:" line without reading past it, so
                     // the outer loop picks that line up as the next user.
                     while (!usersline.Contains(@"User:") &&
+                           !usersline.Contains("=== End of Product Status Report ===") &&
                            usersline != "===========================================================================")
                     {
                         if (usersline.Contains(@"In-Use Since:")) //LM Start Time

@@ -141,7 +141,7 @@ namespace BravaTia.LicenseManager.Plugin.Altium
             DateTime toDate = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, _config.Timezone);
             // UrlEncode gives lowercase "%3a"; it is raised to "%3A" to match the encoding the
             // server expects.
-            string dateFrom = HttpUtility.UrlEncode(toDate.Date.ToString("r")).Replace("%3a", "%3A");
+            string dateFrom = HttpUtility.UrlEncode(TimeZoneInfo.ConvertTimeToUtc(toDate.Date, _config.Timezone).ToString("r")).Replace("%3a", "%3A");
             var pageSize = 5000;
             var allLicenseLeasesLogResponses = new List<string>();
 

@@ -52,7 +52,7 @@ namespace BravaTia.Server
                 {
                     try
                     {
-                        var typeValue = brokerMessages[0].Attributes["type"].Value;
+                        var typeValue = brokerMessages[0].Attributes["type"]?.Value;
                         result = (MessageTypes)Enum.Parse(typeof(MessageTypes), typeValue, true);
 
                     }

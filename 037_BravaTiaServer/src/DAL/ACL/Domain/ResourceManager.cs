@@ -113,8 +113,8 @@ namespace BravaTia.Server.DAL.ACL.Domain
 
         /// <summary>
         /// Resolves a user's permission: first the user's own rule or roles, then the user's
-        /// groups. No result becomes Deny, and the result is cached. If an exception occurs, the
-        /// value reached so far is returned and nothing is cached.
+        /// groups. No result becomes Deny, and the result is cached. If an exception occurs, Deny
+        /// is returned and nothing is cached.
         /// </summary>
         public static ACLPermissionType ResourcePermitted(string sResourceName, int userID, ISession session)
         {
@@ -171,6 +171,7 @@ namespace BravaTia.Server.DAL.ACL.Domain
                 catch (Exception ex)
                 {
                     _logger.Error($"Error checking permissions for resource name: {sResourceName}, user id: {userID}", ex);
+                    permission = ACLPermissionType.Deny;
                 }
 
             }

@@ -472,7 +472,14 @@ namespace BravaTia.Server.DAL.ACL.Repositories
                 {
                     bResult = UpdateRecordUserToRoles(userID, roles, session);
 
-                    trans.Commit();
+                    if (bResult)
+                    {
+                        trans.Commit();
+                    }
+                    else
+                    {
+                        trans.Rollback();
+                    }
                 }
             }
 
@@ -515,7 +522,7 @@ namespace BravaTia.Server.DAL.ACL.Repositories
             catch(Exception ex)
             {
                 // Errors are logged and false is returned without rethrowing, so the calling
-                // overload still commits whatever ran before the failure.
+                // overload rolls back whatever ran before the failure.
                 _logger.Error("Failed to commit transaction in UpdateRecordUserToRoles function", ex);
                 bResult = false;
             }

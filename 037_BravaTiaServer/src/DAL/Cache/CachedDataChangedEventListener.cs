@@ -105,10 +105,15 @@ namespace BravaTia.Server.DAL.Cache
 
         public Task<bool> OnPreUpdateAsync(PreUpdateEvent @event, CancellationToken cancellationToken)
         {
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return Task.FromCanceled<bool>(cancellationToken);
+            }
+
             PreUpdateEvent(@event);
-            // A cancelled token makes this return true, which vetoes the update, unlike the
+            // A cancelled token ends the task as cancelled; otherwise this matches the
             // synchronous path.
-            return Task.FromResult(cancellationToken.IsCancellationRequested);
+            return Task.FromResult(false);
         }
 
         public Task<bool> OnPreDeleteAsync(PreDeleteEvent @event, CancellationToken cancellationToken)

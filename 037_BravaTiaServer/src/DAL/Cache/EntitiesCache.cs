@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.Caching;
 
 namespace BravaTia.Server.DAL.Cache
@@ -106,13 +107,25 @@ namespace BravaTia.Server.DAL.Cache
         }
 
         /// <summary>
-        /// Removes all items from the cache.
+        /// Removes all items of this entity type from the cache.
         /// </summary>
         public void RemoveAll()
         {
-            // Trim takes a percentage; 100 asks MemoryCache to evict all of its entries, including
-            // ones owned by other entity types in the same cache.
-            Cache.Trim(100);
+            // Only keys carrying this EntityName prefix are removed; other entity types keep theirs.
+            var prefix = $"{EntityName}.";
+            var keys = new List<string>();
+            foreach (var item in Cache)
+            {
+                if (item.Key.StartsWith(prefix, StringComparison.Ordinal))
+                {
+                    keys.Add(item.Key);
+                }
+            }
+
+            foreach (var key in keys)
+            {
+                Cache.Remove(key);
+            }
         }
 
         /// <param name="readEntity">Reads the entity if not found.</param>

@@ -55,8 +55,16 @@ namespace BravaTia.Server.DAL.Cache
 
 		public ICollection<LoginSession> GetSessions()
 		{
-			// Returns the live value collection without taking the lock.
-			return SessionById.Values;
+			// Returns a snapshot of the sessions taken under the read lock.
+			Lock.EnterReadLock();
+			try
+			{
+				return SessionById.Values.ToList();
+			}
+			finally
+			{
+				Lock.ExitReadLock();
+			}
 		}
 
 		public LoginSession GetOrNull(int userId, string senderIp, SessionCreationSource source)
@@ -86,7 +94,7 @@ namespace BravaTia.Server.DAL.Cache
 			Lock.EnterUpgradeableReadLock();
 			try
 			{
-				if (SessionByUserSenderIpSource.TryGetValue(key, out var sessionId))
+				if (SessionByUserSenderIpSource.TryGetValue(key, out var sessionId) && SessionById.ContainsKey(sessionId))
 				{
 					session = SessionById[sessionId];
 				}

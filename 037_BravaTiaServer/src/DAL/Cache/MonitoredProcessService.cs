@@ -44,8 +44,7 @@ namespace BravaTia.Server.DAL.Cache
 			if (processName == null)
 				throw new ArgumentNullException(nameof(processName));
 
-			CheckProcessesState();
-			Lock.EnterReadLock();
+			EnterReadLockLoaded();
 			try
 			{
 				return GetByNameInternal(processName);
@@ -75,8 +74,7 @@ namespace BravaTia.Server.DAL.Cache
 		{
 			if (procNames.Length == 0)
 				return Array.Empty<MonitoredProcess>();
-			CheckProcessesState();
-			Lock.EnterReadLock();
+			EnterReadLockLoaded();
 			try
 			{
 				return procNames
@@ -97,8 +95,7 @@ namespace BravaTia.Server.DAL.Cache
 			if (vendor == null)
 				throw new ArgumentNullException(nameof(vendor));
 
-			CheckProcessesState();
-			Lock.EnterReadLock();
+			EnterReadLockLoaded();
 			try
 			{
 				return GetByFeatureVendorInternal(featureName, vendor);
@@ -111,9 +108,28 @@ namespace BravaTia.Server.DAL.Cache
 
 		public ICollection<MonitoredProcess> GetAll()
 		{
-			CheckProcessesState();
-			// The returned collection is read without the lock.
-			return Processes.Values;
+			EnterReadLockLoaded();
+			try
+			{
+				// The returned collection is read without the lock.
+				return Processes.Values;
+			}
+			finally
+			{
+				Lock.ExitReadLock();
+			}
+		}
+
+		private void EnterReadLockLoaded()
+		{
+			while (true)
+			{
+				CheckProcessesState();
+				Lock.EnterReadLock();
+				if (Processes != null)
+					return;
+				Lock.ExitReadLock();
+			}
 		}
 
 		private static event EventHandler OnCachedEntityChanged;
@@ -185,6 +201,7 @@ namespace BravaTia.Server.DAL.Cache
 
 		public void Dispose()
 		{
+			OnCachedEntityChanged -= MonitoredProcessService_OnCachedEntityChanged;
 			Lock.Dispose();
 		}
 	}

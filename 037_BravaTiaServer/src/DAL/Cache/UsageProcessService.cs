@@ -55,7 +55,7 @@ namespace BravaTia.Server.DAL.Cache
         {
             if (UsageProcesses.TryGetValue(usageId, out var cacheValue))
             {
-                // Returns the live set, not a copy, so it can change while the caller reads it.
+                // Returns a copy taken under the lock, so later adds do not affect the caller.
                 return cacheValue.MonitoredProcessIds;
             }
 
@@ -126,7 +126,16 @@ namespace BravaTia.Server.DAL.Cache
 
             public int UsageId { get; }
 
-            public IReadOnlyCollection<string> MonitoredProcessIds => MonitoredProcessIdsInternal;
+            public IReadOnlyCollection<string> MonitoredProcessIds
+            {
+                get
+                {
+                    lock (Lock)
+                    {
+                        return MonitoredProcessIdsInternal.ToArray();
+                    }
+                }
+            }
 
             public DateTimeOffset LastAccessTime
             {

@@ -38,6 +38,10 @@ namespace BravaTia.Server.DAL.Domain
                     // зануляем миллисекунды, см. OLMAS-122
                     _expirationDate = new DateTime(dateTime.Ticks - (dateTime.Ticks % 10000000), dateTime.Kind);
                 }
+                else
+                {
+                    _expirationDate = null;
+                }
             }
         }
 

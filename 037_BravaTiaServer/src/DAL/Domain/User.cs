@@ -417,6 +417,7 @@ namespace BravaTia.Server.DAL.Domain
                 catch (Exception ex)
                 {
                     _logger.Error(ex.Message);
+                    throw;
                 }
             }
         }
@@ -458,7 +459,7 @@ namespace BravaTia.Server.DAL.Domain
                 {
                     foreach (Group oldGroup in oldGroups)
                     {
-                        Boolean groupExistsInDb = Groups.Any(g => g.ID == oldGroup.ID);
+                        Boolean groupExistsInDb = Groups != null && Groups.Any(g => g.ID == oldGroup.ID);
                         if (!groupExistsInDb)
                         {
                             oldGroup.LastModified = DateTime.UtcNow;

@@ -27,7 +27,7 @@ namespace BravaTia.Server.DAL.Mappings.Router
             
             // SaveUpdate cascade: saving a log also saves or updates its router. ROUTER_ID must be
             // set before the insert, since the column is not nullable.
-            References(x => x.ParentRouter).Column("ROUTER_ID").Not.Nullable().LazyLoad().Unique().Cascade.SaveUpdate();
+            References(x => x.ParentRouter).Column("ROUTER_ID").Not.Nullable().LazyLoad().Cascade.SaveUpdate();
 
         }
     }

@@ -21,9 +21,9 @@ namespace BravaTia.Server.DAL.Mappings.Router
             Map(x => x.DenialsInInterval).Column("DENIALS_IN_INTERVAL");
             Map(x => x.PortStatus).Column("PORT_STATUS").CustomType<RouterListenerPortStatus>();
             Map(x => x.ErrorMsg).Column("ERROR_MSG");
-            // Unique allows only one statistics row per router in the schema. Note that the
-            // collection on RouterMap expects many.
-            References(x => x.ParentRouter).Column("ROUTER_ID").Not.Nullable().LazyLoad().Unique().Cascade.SaveUpdate();
+            // Many statistics rows may reference one router, matching the collection on
+            // RouterMap.
+            References(x => x.ParentRouter).Column("ROUTER_ID").Not.Nullable().LazyLoad().Cascade.SaveUpdate();
         }
     }
 }

@@ -126,7 +126,7 @@ namespace BravaTia.Server.DAL.Repositories
             // filter.
             IQueryOver<AgentProcess, AgentProcess> Query(ISession session) =>
                 QueryOver.Of<AgentProcess>()
-                    .Where(filter)
+                    .Where(filter ?? Restrictions.Conjunction())
                     .GetExecutableQueryOver(session);
 
             return Executor(

@@ -239,7 +239,10 @@ namespace BravaTia.Server.DAL.Repositories
             // Eager fetch loads ActiveAgentUsers in the same query, so they can be read after the
             // session closes.
             if (fetchActiveAgents)
-            { query.Fetch(item => item.ActiveAgentUsers).Eager(); }
+            {
+                query.Fetch(item => item.ActiveAgentUsers).Eager();
+                query.TransformUsing(Transformers.DistinctRootEntity);
+            }
 
             return QueryExecutor.Execute(session => query.GetExecutableQueryOver(session).List());
         }
@@ -414,7 +417,7 @@ namespace BravaTia.Server.DAL.Repositories
             using (CurrentSession session = GetCurrentSession())
             {
                 StringBuilder queryString =
-                    new StringBuilder("select count(c.ID) from Computer c left join c.ComputerGroups hg ");
+                    new StringBuilder("select count(distinct c.ID) from Computer c left join c.ComputerGroups hg ");
                 bool whereNotSetYet = true;
                 if (request.Paging.Search != null && request.Paging.Search.Trim() != "")
                 {
@@ -556,11 +559,10 @@ namespace BravaTia.Server.DAL.Repositories
                     try
                     {
                         session.Save(newComputer);
-                        // The computer is cached before commit. If the commit fails, the error is
-                        // only logged and the uncached object remains in the cache until it
-                        // expires.
-                        this.AddToCache(newComputer);
+                        // The computer is cached only after a successful commit. If the commit
+                        // fails, the error is only logged.
                         t.Commit();
+                        this.AddToCache(newComputer);
                     }
                     catch (Exception exc)
                     { _logger.Error(exc.Message); }

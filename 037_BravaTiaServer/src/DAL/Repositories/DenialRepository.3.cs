@@ -342,7 +342,7 @@ namespace BravaTia.Server.DAL.Repositories
             // of -1 means no paging.
             if (request.BaseInfo.PagingData != null && request.BaseInfo.PagingData.StartRecord!= -1 && request.BaseInfo.PagingData.NumOfRecord!=-1)
             {
-                hqlBuilder.AppendFormat(" ORDER BY COUNT({0}) DESC", groupBy);
+                hqlBuilder.AppendFormat(" ORDER BY COUNT({0}) DESC, {0}", groupBy);
             }
             
             using (var session = SessionProducer.Instance.OpenSession(_customerName))

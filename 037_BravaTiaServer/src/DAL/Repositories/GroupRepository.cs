@@ -492,15 +492,21 @@ namespace BravaTia.Server.DAL.Repositories
 
 		public List<Group> GetGroupDescendants(Group group, bool retrieveUSers)
 		{
+			return GetGroupDescendants(group, retrieveUSers, new HashSet<int?>());
+		}
+
+		private List<Group> GetGroupDescendants(Group group, bool retrieveUSers, HashSet<int?> visitedGroups)
+		{
 			List<Group> result = new List<Group>();
 			if (group != null)
 			{
+				visitedGroups.Add(group.ID);
 				using (ISession session = SessionProducer.Instance.OpenSession(_customerName))
 				{
 					StringBuilder queryString = new StringBuilder("select g from Group g join g.ParentGroups pg ");
 					if (retrieveUSers)
 					{
-						queryString.Append(" join fetch g.Users ");
+						queryString.Append(" left join fetch g.Users ");
 					}
 
 					queryString.Append("where pg.ID = :group");
@@ -519,9 +525,10 @@ namespace BravaTia.Server.DAL.Repositories
 						result.AddRange(subGroups);
 						foreach (Group subGroup in subGroups)
 						{
-							// Each level opens a new session, and unlike GetGroupDescendantIDS
-							// this walk keeps no visited set.
-							List<Group> subSubGroups = GetGroupDescendants(subGroup, retrieveUSers);
+							// Each level opens a new session, and like GetGroupDescendantIDS
+							// this walk skips groups it has already visited.
+							if (!visitedGroups.Add(subGroup.ID)) continue;
+							List<Group> subSubGroups = GetGroupDescendants(subGroup, retrieveUSers, visitedGroups);
 							if (subSubGroups != null)
 							{
 								result.AddRange(subSubGroups);
@@ -861,7 +868,7 @@ namespace BravaTia.Server.DAL.Repositories
 			{
 				return session.CreateQuery(@"Select g.ID 
                                                                     From Group g
-                                                                    Where g.SOURCE = 'System'")
+                                                                    Where g.CreationSource = 'System'")
 					.List<int>();
 			}
 		}
@@ -1344,9 +1351,8 @@ namespace BravaTia.Server.DAL.Repositories
 			var query =
 				session.CreateSQLQuery("select count(1) from " + Tables.JALDEREN_GROUPS_USERS + " where GROUP_ID = :groupid");
 			query.SetInt32("groupid", groupID);
-			// The direct cast assumes the provider returns an Int32 for count; a different numeric
-			// type throws InvalidCastException.
-			return (int)query.UniqueResult();
+			// The count is converted, so any numeric type the provider returns is accepted.
+			return Convert.ToInt32(query.UniqueResult());
 		}
 
 		public int GroupHostsCount(ISession session, int groupID)
@@ -1354,7 +1360,7 @@ namespace BravaTia.Server.DAL.Repositories
 			var query =
 				session.CreateSQLQuery("select count(1) from " + Tables.JALDEREN_GROUPS_COMPUTERS + " where GROUP_ID = :groupid");
 			query.SetInt32("groupid", groupID);
-			return (int)query.UniqueResult();
+			return Convert.ToInt32(query.UniqueResult());
 		}
 	}
 }

@@ -105,6 +105,7 @@ namespace BravaTia.Server.DAL.Repositories.LDAP
                 // Sync days are fetched eagerly so that callers can read them after the session
                 // has closed.
                 result = session.QueryOver<ConfigLdapSyncDef>(() => syncDefAlias).Fetch(x => x.LdapSyncDays).Eager
+                    .TransformUsing(Transformers.DistinctRootEntity)
                     .List();
 
 

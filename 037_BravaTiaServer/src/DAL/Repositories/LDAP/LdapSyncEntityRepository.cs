@@ -118,10 +118,10 @@ namespace BravaTia.Server.DAL.Repositories.LDAP
                     shouldCloseSession = true;
                 }
 
-                // An inner join is used on the parent here. Rows without a parent sync entity are
-                // therefore dropped before the null-parent check runs.
+                // A left join is used on the parent here. Rows without a parent sync entity are
+                // therefore kept for the null-parent check.
                 var query = session.QueryOver(() => ldapSyncEntityAlias)
-                            .JoinAlias(() => ldapSyncEntityAlias.ParentLdapSyncEntity, () => ldapSyncEntityAliasParents);
+                            .Left.JoinAlias(() => ldapSyncEntityAlias.ParentLdapSyncEntity, () => ldapSyncEntityAliasParents);
 
                 query.Where(() => ldapSyncEntityAlias.Entity.Id == ldapEntityId);
 

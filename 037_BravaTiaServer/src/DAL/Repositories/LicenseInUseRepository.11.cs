@@ -258,11 +258,11 @@ namespace BravaTia.Server.DAL.Repositories
                 {
                     //JALDEREN-2156 JALDEREN-2157 JALDEREN-2158
                     sbSqlTotalAVailable.Append(" round ( sum  ");
-                    sbSqlTotalAVailable.Append("(sysdate + ( ");
+                    sbSqlTotalAVailable.Append("((sysdate + ( ");
                     sbSqlTotalAVailable.Append("(CASE WHEN li.DATE_TO_UTC < :endTime THEN li.DATE_TO_UTC ELSE :endTime END) - ");
                     sbSqlTotalAVailable.Append("( CASE WHEN li.DATE_FROM_UTC  > :startTime THEN li.DATE_FROM_UTC ELSE :startTime END)");
-                    sbSqlTotalAVailable.Append(")  - sysdate )");
-                    sbSqlTotalAVailable.Append(",5)*24*li.QUANTITY  as TOTAL_MAY_USE ");
+                    sbSqlTotalAVailable.Append(")  - sysdate) * li.QUANTITY )");
+                    sbSqlTotalAVailable.Append(",5)*24  as TOTAL_MAY_USE ");
                 }
                 else if (SessionProducer.Instance.DBType == "MySql")
                 {
@@ -363,11 +363,17 @@ namespace BravaTia.Server.DAL.Repositories
                 sbSqlUsageByName.Append("(CASE WHEN l.END_TIME_UTC < :endTime THEN l.END_TIME_UTC ELSE :endTime END) - ");
                 sbSqlUsageByName.Append("( CASE WHEN l.START_TIME_UTC  > :startTime THEN l.START_TIME_UTC ELSE :startTime END)");
                 sbSqlUsageByName.Append(")  - sysdate )");
-                // This branch multiplies the day fraction by 60*24, so Usage is in minutes here,
-                // while the two subqueries above multiply by 24 and get hours. The non-aggregated
-                // reader divides Usage by 60 and relies on these minutes. No MySql branch exists
-                // in this block, so the select has no Usage expression on MySql.
-                sbSqlUsageByName.Append(",5)*60*24  as Usage ");
+                // This branch multiplies the day fraction by 24, so Usage is in hours here,
+                // like the two subqueries above.
+                sbSqlUsageByName.Append(",5)*24  as Usage ");
+            }
+            else if (SessionProducer.Instance.DBType == "MySql")
+            {
+                sbSqlUsageByName.Append("sum(TIMESTAMPDIFF(second, ");
+                sbSqlUsageByName.Append("IF (l.START_TIME_UTC  > :startTime , l.START_TIME_UTC , :startTime) ,");
+                sbSqlUsageByName.Append("IF (l.END_TIME_UTC  < :endTime , l.END_TIME_UTC , :endTime ");
+                // USAGE is a reserved word on MySql, so the alias is quoted.
+                sbSqlUsageByName.Append("))*1.000/3600.00) as `Usage` ");
             }
             if (aggregateByServer)
             {
@@ -489,10 +495,8 @@ namespace BravaTia.Server.DAL.Repositories
                         {
                             // Without aggregation only two columns come back, so the derived
                             // values are set to -1 (shown as N\A) and the texts to "N\A". The
-                            // division by 60 turns the Usage column into hours only where it was
-                            // computed in minutes; see the Oracle branch, which multiplies by
-                            // 60*24.
-                            adGroupUsage = new ADGroupUsage(row[0].ToString().Trim(), decimal.Round(decimal.Parse(row[1].ToString()) / 60, 4, MidpointRounding.AwayFromZero), -1,
+                            // Usage column is already computed in hours on every engine.
+                            adGroupUsage = new ADGroupUsage(row[0].ToString().Trim(), decimal.Round(decimal.Parse(row[1].ToString()), 4, MidpointRounding.AwayFromZero), -1,
                                 -1, -1, -1, "N\\A", "N\\A", "N\\A");
                         }
 

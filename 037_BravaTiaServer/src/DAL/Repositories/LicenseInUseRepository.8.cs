@@ -421,7 +421,7 @@ namespace BravaTia.Server.DAL.Repositories
                         
                         // By default, subtracting dates is taken to yield days, so the result
                         // times 24 gives hours.
-                        var queryStatement = "SELECT PROJECT_ID as ProjectID, MAX(PROJECT_NAME) as ProjectName, SUM(CAST((END_UTC - START_UTC) as bigint))*24.00  as UsageLevel FROM " + Tables.JALDEREN_TMP_LEVELS + " WHERE ID=:key GROUP BY PROJECT_ID";
+                        var queryStatement = "SELECT PROJECT_ID as ProjectID, MAX(PROJECT_NAME) as ProjectName, SUM(CAST((END_UTC - START_UTC) as double precision))*24.00  as UsageLevel FROM " + Tables.JALDEREN_TMP_LEVELS + " WHERE ID=:key GROUP BY PROJECT_ID";
                         if (SessionProducer.Instance.DBType == "Firebird" || SessionProducer.Instance.DBType == "SQLEXPRESS" ||
                             SessionProducer.Instance.DBType == "SqlServer_WinAuth" || SessionProducer.Instance.DBType == "SqlServer_SQLServerAuth")
                         {

@@ -279,7 +279,7 @@ namespace BravaTia.Server.DAL.Repositories
 				// Errors are logged and swallowed, so callers get 0 and cannot tell a failure from
 				// no usage.
 				_logger.Error(string.Format("Error querying group levels of features: {0} vendor: {1} server {2}. Start date (utc): {3} End date (utc): {4}", 
-					string.Join(", ", request.Features), request.Vendor, request.ServerName, 
+					request.Features == null ? string.Empty : string.Join(", ", request.Features), request.Vendor, request.ServerName, 
 					request.StartTimeUTC.ToString("G"), request.EndTimeUTC.ToString("G")), e);
 			}
 			return result;

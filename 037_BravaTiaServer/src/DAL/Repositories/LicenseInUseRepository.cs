@@ -4,6 +4,7 @@ namespace BravaTia.Server.DAL.Repositories
     using log4net;
     using NHibernate.Criterion;
     using NHibernate.Linq;
+    using NHibernate.Transform;
     using global::SeltaNo.DbCore.HqlLayer;
     using BravaTia.Server.Logic;
     using BravaTia.Server.Logic.Licensing;
@@ -282,8 +283,10 @@ namespace BravaTia.Server.DAL.Repositories
                 var query = session.QueryOver<LicenseInUseHS>();
                 if (includeUsedProjects)
                 {
-                    // The eager fetch can repeat the root rows once per used project.
+                    // The eager fetch repeats the root rows once per used project; the
+                    // transformer folds them back into one entity each.
                     query.Fetch(liu => liu.UsedProjects).Eager();
+                    query.TransformUsing(Transformers.DistinctRootEntity);
                 }
                 query.Where(lu => lu.EndTime == null)
                     .JoinQueryOver(l => l.ParentLicense)

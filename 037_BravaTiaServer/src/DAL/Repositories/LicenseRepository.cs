@@ -147,9 +147,8 @@ namespace BravaTia.Server.DAL.Repositories
         }
 
         /// <summary>
-        /// Returns null when no row exists. In that case, asking for procurements would fail on the
-        /// null result. Procurements are initialised inside the session, because lazy loading is no
-        /// longer possible after the session closes.
+        /// Returns null when no row exists. Procurements are initialised inside the session,
+        /// because lazy loading is no longer possible after the session closes.
         /// </summary>
         public License GetById(int licenseID, bool initProcurements = false)
         {
@@ -160,7 +159,7 @@ namespace BravaTia.Server.DAL.Repositories
                 {
                     result = dbSession.Get<License>(licenseID);
 
-                    if (initProcurements)
+                    if (initProcurements && result != null)
                     {
                         NHibernate.NHibernateUtil.Initialize(result.Procurements);
                     }
@@ -411,7 +410,7 @@ namespace BravaTia.Server.DAL.Repositories
             {
                 startTimeUTC = request.StartTimeUTC;
             }
-            if (!request.EndTimeUTC.Equals(null))
+            if (request.EndTimeUTC != default(DateTime))
             {
                 endTimeUTC = request.EndTimeUTC;
             }

@@ -163,7 +163,7 @@ namespace BravaTia.Server.DAL.Repositories
                 if (readOnly)
                     queryOver.ReadOnly();
 
-                return queryOver.List();
+                return queryOver.TransformUsing(Transformers.DistinctRootEntity).List();
             });
         }
 
@@ -267,7 +267,7 @@ namespace BravaTia.Server.DAL.Repositories
             {
                 var queryOver = query.GetExecutableQueryOver(session);
                 InitFetchProperties(queryOver, initFeatures, fetchUnreleased: false);
-                return queryOver.List();
+                return queryOver.TransformUsing(Transformers.DistinctRootEntity).List();
             });
         }
 

@@ -27,8 +27,8 @@ namespace BravaTia.Server.DAL.Repositories
         }
 
         /// <summary>
-        /// Wraps the session overload in a transaction; the overload already catches save errors,
-        /// so this commit runs even when the save failed or was skipped.
+        /// Wraps the session overload in a transaction; a save error rolls it back and is logged
+        /// here, not rethrown.
         /// </summary>
         public void Add(IOptCommand incl)
         {
@@ -53,7 +53,7 @@ namespace BravaTia.Server.DAL.Repositories
 
         /// <summary>
         /// Saves the rule into the caller's session without committing; a rule already excluded is
-        /// logged as a warning and not saved, and errors are logged, never thrown.
+        /// logged as a warning and not saved, and errors are logged and rethrown.
         /// </summary>
         public void Add(IOptCommand incl, ISession session)
         {
@@ -75,6 +75,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception ex)
             {
                 _logger.Error(String.Format("Exception in adding included ID = {0}", incl.ID.ToString()), ex);
+                throw;
             }
         }
 
@@ -104,18 +105,18 @@ namespace BravaTia.Server.DAL.Repositories
         }
 
         /// <summary>
-        /// Loads the id as an OptReserved, not an OptIncluded; returns null when no row is found or
+        /// Loads the id as an OptIncluded; returns null when no row is found or
         /// the read throws.
         /// </summary>
         public IOptCommand GetById(int resID)
         {
-            OptReserved res = null;
+            OptIncluded res = null;
 
             try
             {
                 using (ISession session = SessionProducer.Instance.OpenSession(CustomerName, false))
                 {
-                    res = session.Get<OptReserved>(resID);
+                    res = session.Get<OptIncluded>(resID);
                 }
             }
             catch (Exception ex)

@@ -182,13 +182,14 @@ namespace BravaTia.Server.DAL.Repositories
                 _logger.Error("Failed to commit transaction in DeleteIPsList function", ex);
                 // If opening the session or starting the transaction throws, transaction is still
                 // null here.
-                transaction.Rollback();
+                if (transaction != null)
+                    transaction.Rollback();
             }
             finally
             {
                 // The using block has already disposed the session by the time this runs, so this
                 // only matters if IsOpen is still true afterwards.
-                if(session.IsOpen)
+                if(session != null && session.IsOpen)
                 {
                     session.Close();
                     session.Dispose();

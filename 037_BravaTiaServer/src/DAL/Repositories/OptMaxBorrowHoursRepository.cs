@@ -31,7 +31,8 @@ namespace BravaTia.Server.DAL.Repositories
         /// <param name="res">OptMaxBorrowHours object to be added</param>
         public void Add(IOptCommand res)
         {
-            // Errors are logged and swallowed, so callers cannot tell whether the save succeeded.
+            // Errors are logged and not rethrown, so an option-file import goes on with its next
+            // line.
             try
             {
                 using (var session = SessionProducer.Instance.OpenSession(this.CustomerName))
@@ -139,6 +140,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception e)
             {
                 _logger.Error("Exception in removing max borrow hours", e);
+                throw;
             }
         }
 
@@ -151,12 +153,13 @@ namespace BravaTia.Server.DAL.Repositories
             try
             {
                 // Saves in the caller's session with no transaction; a failure is logged and
-                // swallowed, and the caller's commit still goes ahead.
+                // rethrown to the caller.
                 session.Save(res);
             }
             catch (Exception e)
             {
                 _logger.Error(string.Format("Exception in adding linger ID = {0}", res.ID.ToString()), e);
+                throw;
             }
         }
     }

@@ -113,8 +113,8 @@ namespace BravaTia.Server.DAL.Repositories
         }
 
         /// <summary>
-        /// Saves into the caller's session without committing. The caller owns the transaction, and
-        /// a logged failure here does not stop it from committing the rest.
+        /// Saves into the caller's session without committing. The caller owns the transaction; a
+        /// failure is logged and rethrown.
         /// </summary>
         public void Add(IOptCommand res, ISession session)
         {
@@ -125,6 +125,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception ex)
             {
                 _logger.Error(string.Format("Exception in adding borrow lowwater ID = {0}", res.ID.ToString()), ex);
+                throw;
             }
         }
 
@@ -169,6 +170,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception ex)
             {
                 _logger.Error("Exception in removing borrow lowwater", ex);
+                throw;
             }
         }
 

@@ -109,7 +109,7 @@ namespace BravaTia.Server.DAL.Repositories
         public void Add(IOptCommand res, ISession session)
         {
             // Saves in the caller's session with no transaction of its own. An exception is logged
-            // and swallowed, so the caller's later commit goes ahead without this row.
+            // and rethrown to the caller.
             try
             {
                 session.Save(res);
@@ -117,6 +117,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception e)
             {
                 _logger.Error(string.Format("Exception in adding linger ID = {0}", res.ID.ToString()), e);
+                throw;
             }
         }
 
@@ -156,6 +157,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception e)
             {
                 _logger.Error("Exception in removing linger", e);
+                throw;
             }
         }
     }

@@ -60,8 +60,7 @@ namespace BravaTia.Server.DAL.Repositories
         public void Add(IOptCommand res, ISession session)
         {
             // The caller owns the session and any transaction, and nothing is committed here. A
-            // failed save is only logged, so the caller's transaction may still be committed
-            // without this row.
+            // failed save is logged and rethrown, so the caller can roll back its transaction.
             try
             {
                 session.Save(res);
@@ -69,6 +68,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception ex)
             {
                 _logger.Error(string.Format("Exception in adding Max Overdraft ID = {0}", res.ID.ToString()), ex);
+                throw;
             }
         }
 
@@ -114,6 +114,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception ex)
             {
                 _logger.Error("Exception in removing max overdraft", ex);
+                throw;
             }
         }
         /// <summary>

@@ -298,7 +298,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// <param name="session">A valid hibernate session</param>
         public void CleanOptionFileEntity(int iOptionFileID, OptionFileFeature feature, OptionEntityType entity, ISession session)
         {
-            // Errors are logged and swallowed, and any later tables or link prunes are skipped.
+            // Errors are logged and rethrown, and any later tables or link prunes are skipped.
             try
             {
                 // These are the per-entity rule tables, filtered by file, feature, keyword and
@@ -369,6 +369,7 @@ namespace BravaTia.Server.DAL.Repositories
                     string.Format(
                         "Exception clearing entity: {0} for Feature: {1} with keyword {3}={4} of Option file id: {2}",
                         entity.ToString(), feature.FeatureName, iOptionFileID.ToString(), feature.KeywordName, feature.KeywordValue), ex);
+                throw;
             }
         }
 

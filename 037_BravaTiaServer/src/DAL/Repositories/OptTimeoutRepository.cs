@@ -49,7 +49,7 @@ namespace BravaTia.Server.DAL.Repositories
         }
 
         /// <summary>
-        /// Uses the caller's session and leaves commit to the caller; errors are logged and not
+        /// Uses the caller's session and leaves commit to the caller; errors are logged and
         /// rethrown.
         /// </summary>
         public void Add(IOptCommand res, ISession session)
@@ -61,6 +61,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception e)
             {
                 _logger.Error(string.Format("Exception in adding Timeout ID = {0}", res.ID.ToString()), e);
+                throw;
             }
         }
 
@@ -97,6 +98,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception e)
             {
                 _logger.Error("Exception in removing timeout", e);
+                throw;
             }
         }
 

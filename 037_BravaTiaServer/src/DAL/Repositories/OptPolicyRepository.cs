@@ -38,7 +38,8 @@ namespace BravaTia.Server.DAL.Repositories
                     using (ITransaction transaction = session.BeginTransaction())
                     {
                         // Save and commit happen in one transaction of their own. Exceptions are
-                        // logged and not rethrown, so callers cannot tell that the add failed.
+                        // logged and not rethrown, so an option-file import goes on with its next
+                        // line.
                         session.Save(policy);
                         transaction.Commit();
                     }
@@ -62,6 +63,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception ex)
             {
                 _logger.Error(string.Format("Exception in adding policy ID = {0}", policy.ID.ToString()), ex);
+                throw;
             }
         }
 

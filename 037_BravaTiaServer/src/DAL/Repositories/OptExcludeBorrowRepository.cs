@@ -52,6 +52,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception ex)
             {
                 _logger.Error(string.Format("Exception in adding exclude borrow ID = {0}", res.ID.ToString()), ex);
+                throw;
             }
         }
 

@@ -59,7 +59,7 @@ namespace BravaTia.Server.DAL.Repositories
         public void Add(IOptCommand res, ISession session)
         {
             // The caller's session and transaction are used, and the caller must commit. A save
-            // failure is only logged.
+            // failure is logged and rethrown.
             try
             {
                 session.Save(res);
@@ -67,6 +67,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception ex)
             {
                 _logger.Error(string.Format("Exception in adding max ID = {0}", res.ID.ToString()), ex);
+                throw;
             }
         }
 

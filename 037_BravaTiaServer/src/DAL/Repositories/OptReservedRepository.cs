@@ -33,8 +33,8 @@ namespace BravaTia.Server.DAL.Repositories
         /// <param name="res">The reserved instance</param>
         public void Add(IOptCommand res)
         {
-            // Insert failures are logged and not rethrown, so callers get no signal that the row
-            // is missing.
+            // Insert failures are logged and not rethrown, so an option-file import goes on with
+            // its next line.
             try
             {
                 using (var session = SessionProducer.Instance.OpenSession(CustomerName))
@@ -61,8 +61,8 @@ namespace BravaTia.Server.DAL.Repositories
         /// <param name="res">The reserved instance</param>
         public void Add(IOptCommand res, ISession session)
         {
-            // Runs inside the caller's session, and the caller must commit. Exceptions are only
-            // logged.
+            // Runs inside the caller's session, and the caller must commit. Exceptions are logged
+            // and rethrown.
             try
             {
                 session.Save(res);
@@ -70,6 +70,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception ex)
             {
                 _logger.Error(string.Format("Exception in adding reserved ID = {0}", res.ID.ToString()), ex);
+                throw;
             }
         }
 
@@ -92,6 +93,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception ex)
             {
                 _logger.Error("Exception in removing Reserved", ex);
+                throw;
             }
         }
 

@@ -180,7 +180,7 @@ namespace BravaTia.Server.DAL.Repositories
                 _logger.Debug(string.Format("OptIncludeBorrowRepository trying to add IncludeBorrow"));
 
                 // The cast yields null for any command that is not an OptIncludeBorrow.
-                // AlreadyExcluded then throws, and the catch below only logs it.
+                // AlreadyExcluded then throws, and the catch below logs and rethrows it.
                 OptIncludeBorrow borrow = incl as OptIncludeBorrow;
 
                 if (AlreadyExcluded(borrow, session))
@@ -195,6 +195,7 @@ namespace BravaTia.Server.DAL.Repositories
             catch (Exception ee)
             {
                 _logger.Error(string.Format("Exception in adding include borrow ID = {0}", incl.ID.ToString()), ee);
+                throw;
             }
         }
         public void Update(OptCommand res)

@@ -246,7 +246,7 @@ namespace BravaTia.Server.DAL.Repositories
                     // the same column count and order that AddScalar expects.
                     strQuery += "'ALL' AS FEATURE_NAME,";
                     strQuery += "'ALL' AS KEYWORD_NAME,";
-                    strQuery += "'ALL' AS KEYWORD_VALUE";
+                    strQuery += "'ALL' AS KEYWORD_VALUE ";
                 }
                 else
                 {
@@ -749,7 +749,7 @@ namespace BravaTia.Server.DAL.Repositories
 
                 strQuery += string.Format("FROM {0} ", strTblName);
 
-                strQuery += string.Format(" WHERE ENTITY_TYPE = {0} AND ENTITY_ID = {1} AND OPT_FILE_ID = {2}", Convert.ToInt32(OptionEntityType.INTERNET), iEntityID, iOptFileID);
+                strQuery += string.Format(" WHERE ENTITY_TYPE = {0} AND ENTITY_ID = {1} AND OPT_FILE_ID = {2}", Convert.ToInt32(OptionEntityType.INTERNET), (object)iEntityID ?? "NULL", iOptFileID);
             }
 
             return strQuery;

@@ -370,7 +370,7 @@ namespace BravaTia.Server.DAL.Repositories
                 SET 
 	                p.END_DATE_UTC = (CASE 
 		                              WHEN 
-				                            DATEDIFF(second, '2017-12-18 10:25:42', COALESCE(h.END_TIME_UTC, h.END_TIME_CANDIDATE, '2017-12-18 10:25:42')) > 0
+				                            DATEDIFF(second, :closeTime, COALESCE(h.END_TIME_UTC, h.END_TIME_CANDIDATE, :closeTime)) > 0
 				                      THEN
 					                        :closeTime
 				                      ELSE

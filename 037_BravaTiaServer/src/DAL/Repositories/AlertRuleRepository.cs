@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using NHibernate;
 using NHibernate.Criterion;
 using NHibernate.Transform;
@@ -274,13 +275,13 @@ namespace BravaTia.Server.DAL.Repositories
                 var result = query.List();
                 foreach (AlertRuleDestination dest in result)
                 {
-                    // The database match ignores case but Replace is case-sensitive, so an address
-                    // with different casing is selected and updated but left unchanged.
+                    // The database match ignores case, and so does the replacement, so an address
+                    // with different casing is replaced too.
                     if (!string.IsNullOrEmpty(email))
-                        dest.Address = dest.Address.Replace(email, anonymizedValue);
+                        dest.Address = Regex.Replace(dest.Address, Regex.Escape(email), m => anonymizedValue, RegexOptions.IgnoreCase);
 
                     if (!string.IsNullOrEmpty(phoneNumber))
-                        dest.Address = dest.Address.Replace(phoneNumber, anonymizedValue);
+                        dest.Address = Regex.Replace(dest.Address, Regex.Escape(phoneNumber), m => anonymizedValue, RegexOptions.IgnoreCase);
 
                     session.Update(dest);
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using NHibernate;
 using NHibernate.Criterion;
 using BravaTia.Server.DAL.Domain;
@@ -149,21 +150,21 @@ namespace BravaTia.Server.DAL.Repositories
 
             queryOver.Where(orConditions);
             var list = queryOver.List();
-            // The database match ignores case, but string.Replace is case-sensitive, so a row
-            // found through a differently cased value is updated with that text unchanged.
+            // The database match ignores case, and so does the replacement below, so a row
+            // found through a differently cased value has that text replaced too.
             foreach (UserSaveQuery item in list)
             {
                 if (!string.IsNullOrEmpty(username))
                 {
-                    item.XmlQueryData = item.XmlQueryData.Replace(username, anonymizedValue);
+                    item.XmlQueryData = Regex.Replace(item.XmlQueryData, Regex.Escape(username), m => anonymizedValue, RegexOptions.IgnoreCase);
                 }
                 if (!string.IsNullOrEmpty(email))
                 {
-                    item.XmlQueryData = item.XmlQueryData.Replace(email, anonymizedValue);
+                    item.XmlQueryData = Regex.Replace(item.XmlQueryData, Regex.Escape(email), m => anonymizedValue, RegexOptions.IgnoreCase);
                 }
                 if (!string.IsNullOrEmpty(phone))
                 {
-                    item.XmlQueryData = item.XmlQueryData.Replace(phone, anonymizedValue);
+                    item.XmlQueryData = Regex.Replace(item.XmlQueryData, Regex.Escape(phone), m => anonymizedValue, RegexOptions.IgnoreCase);
                 }
 
                 session.Update(item);

@@ -80,8 +80,7 @@ namespace BravaTia.Server.DAL.Repositories
             // match, which avoids counting every matching row.
             TEntity alias = null;
 
-            QueryOver<TEntity> query = QueryOver.Of(() => alias)
-                .Where(predicate)
+            QueryOver<TEntity> query = (predicate != null ? QueryOver.Of(() => alias).Where(predicate) : QueryOver.Of(() => alias))
                 .Select(Projections.Constant(1))
                 .Take(1);
 

@@ -132,6 +132,7 @@ namespace BravaTia.Server.DAL.Repositories
 
         public void ReloadSessions(List<string> newCustomerNames, bool removeExtraSessions)
         {
+            lock (locker)
             if (_allSessionFactories != null)
             {
                 // Iterates over a copy because names that fail are taken out of newCustomerNames
@@ -208,8 +209,8 @@ namespace BravaTia.Server.DAL.Repositories
                     if (null == factory)
                     {
                         // Without the shared database nothing can work, so this aborts the whole
-                        // mapping. The outer catch logs it and leaves a dictionary with no "none"
-                        // entry.
+                        // mapping. The outer catch logs it and clears the dictionary so it is built
+                        // again later.
                         throw new ApplicationException("failed to map nhibernate domain in none db");
                     }
 
@@ -247,6 +248,8 @@ namespace BravaTia.Server.DAL.Repositories
                 catch (Exception ex)
                 {
                     logger.Fatal("Can't map nhibernate domains", ex);
+                    DisposeSessionFactories();
+                    _allSessionFactories = null;
                 }
             }
         }
@@ -627,7 +630,7 @@ namespace BravaTia.Server.DAL.Repositories
         private ISessionFactory GetFactory(string customerName, int defaultTimeout)
         {
             // Double-checked creation: it rebuilds lazily after a failed OpenSession has cleared
-            // the dictionary. Only this null test is taken under the lock.
+            // the dictionary. The lookup below is also taken under the lock.
             if (_allSessionFactories == null)
             {
                 lock (locker)
@@ -640,20 +643,23 @@ namespace BravaTia.Server.DAL.Repositories
                 }
             }
 
-            if (_logPooling)
+            lock (locker)
             {
-                LogConnectionsPoolStatus(customerName);
-            }
+                if (_logPooling)
+                {
+                    LogConnectionsPoolStatus(customerName);
+                }
 
-            // Assumes CreateFactory left a dictionary. If it failed before creating one, this
-            // throws, and the caller's catch clears and disposes everything again.
-            if (!_allSessionFactories.TryGetValue(customerName, out var factory))
-            {
-                _logger.ErrorFormatEx($"no session provider for {customerName}", null);
-                return null;
-            }
+                // Assumes CreateFactory left a dictionary. If it failed, this throws, and the
+                // caller's catch clears and disposes everything again.
+                if (!_allSessionFactories.TryGetValue(customerName, out var factory))
+                {
+                    _logger.ErrorFormatEx($"no session provider for {customerName}", null);
+                    return null;
+                }
 
-            return factory;
+                return factory;
+            }
         }
 
         private static void LogConnectionsPoolStatus(string customer)
@@ -714,6 +720,7 @@ namespace BravaTia.Server.DAL.Repositories
         {
             string result = "none";
 
+            lock (locker)
             foreach (var key in _allSessionFactories.Keys)
             {
                 // Sessions are matched to tenants by factory reference. A session whose factory
@@ -732,6 +739,7 @@ namespace BravaTia.Server.DAL.Repositories
         {
             string result = "none";
 
+            lock (locker)
             foreach (var key in _allSessionFactories.Keys)
             {
                 if (ReferenceEquals(_allSessionFactories[key], statelessSession.GetSessionImplementation().Factory))

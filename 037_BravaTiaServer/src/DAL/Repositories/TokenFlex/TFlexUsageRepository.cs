@@ -273,15 +273,15 @@ namespace BravaTia.Server.DAL.Repositories.TokenFlex
                                 orderBuilder = query.OrderByAlias(() => aggUsageAlias.UsageWeekOfYear);
                             else if (request.GroupByPeriod == TokenFlexGroupByPeriod.Month)
                             {
-                                // The sort direction is set on the month key here. The year key is
+                                // The sort direction is set on the year key here. The month key is
                                 // added as a second ordering, and its direction is set by the
                                 // common block after the switch.
-                                orderBuilder = query.OrderByAlias(() => aggUsageAlias.UsageMonthOfYear);
+                                orderBuilder = query.OrderByAlias(() => aggUsageAlias.UsageYear);
                                 if (pagingData.SortByAscending)
                                     orderBuilder.Asc();
                                 else
                                     orderBuilder.Desc();
-                                orderBuilder = query.OrderByAlias(() => aggUsageAlias.UsageYear);
+                                orderBuilder = query.OrderByAlias(() => aggUsageAlias.UsageMonthOfYear);
                             }
                             else if (request.GroupByPeriod == TokenFlexGroupByPeriod.Year)
                                 orderBuilder = query.OrderByAlias(() => aggUsageAlias.UsageYear);
@@ -408,9 +408,9 @@ namespace BravaTia.Server.DAL.Repositories.TokenFlex
                     rowCount = query.RowCount();
                 }
 
-                // The first double-charge session is a left join, so its columns may be null. The
-                // second session and the server use inner joins, so a usage row without them does
-                // not appear in the list.
+                // .Left applies to the join after it: the second double-charge session is a left
+                // join, so its columns may be null (a session running across midnight is flagged
+                // with no second session). The first session and the server use inner joins.
                 query.JoinAlias(() => tFlexUsageAlias.Server, () => licenseServerAlias)
                     .JoinAlias(() => tFlexUsageAlias.FirstDoubleChargeSession, () => firstSessionAlias).Left
                     .JoinAlias(() => tFlexUsageAlias.SecondDoubleChargeSession, () => secondSessionAlias);

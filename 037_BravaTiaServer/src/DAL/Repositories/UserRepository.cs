@@ -1339,7 +1339,7 @@ namespace BravaTia.Server.DAL.Repositories
 
                         transaction.Commit();
 
-                        result = true;
+                        result = fromUser != null && toUser != null;
                     }
                 }
 

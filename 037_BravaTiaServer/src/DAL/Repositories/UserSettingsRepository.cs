@@ -86,9 +86,9 @@ using NHibernate.Criterion;
             UserSettings settings = null;
             using (ISession session = SessionProducer.Instance.OpenSession(CustomerName))
             {
-                // The user name is matched case-insensitively with LIKE, so '%' or '_' in userName
-                // act as wildcards and may match several users, making SingleOrDefault throw.
-                settings = session.QueryOver<UserSettings>().JoinQueryOver<User>(u => u.Owner).Where(v => v.UserName.IsInsensitiveLike(userName)).SingleOrDefault() as UserSettings;
+                // The user name is matched case-insensitively by equality, so '%' or '_' in userName
+                // are taken literally.
+                settings = session.QueryOver<UserSettings>().JoinQueryOver<User>(u => u.Owner).Where(Restrictions.Eq(Projections.Property<User>(v => v.UserName), userName).IgnoreCase()).SingleOrDefault() as UserSettings;
             }
 
             return settings;

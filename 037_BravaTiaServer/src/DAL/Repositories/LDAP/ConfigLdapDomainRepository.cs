@@ -237,13 +237,12 @@ namespace BravaTia.Server.DAL.Repositories.LDAP
         /// </summary>
         public void AnonymizeUserDetails(NHibernate.ISession session, UserHeader user, string anonymizedValue)
         {
-            // The user name is trimmed and then matched exactly but without regard to case, so
-            // "Bob " matches a stored "bob". Every matching domain gets the anonymized user name
-            // and an emptied password.
+            // The user name is trimmed and then matched by equality without regard to case, so
+            // "Bob " matches a stored "bob" and '%' or '_' are taken literally. Every matching
+            // domain gets the anonymized user name and an emptied password.
             var name = user.UserName.Trim();
             var configs = session.QueryOver<ConfigLdapDomain>()
-                .WhereRestrictionOn(c => c.Username)
-                .IsInsensitiveLike(name, MatchMode.Exact).List();
+                .Where(Restrictions.Eq(Projections.Property<ConfigLdapDomain>(c => c.Username), name).IgnoreCase()).List();
             foreach (ConfigLdapDomain item in configs)
             {
                 item.Username = anonymizedValue;

@@ -75,7 +75,7 @@ namespace BravaTia.Server.DAL.Repositories
                 // Unknown sort names map to null and are dropped, so an unrecognised column is
                 // ignored rather than rejected.
                 paging.Sort.Select(GetPropertiesByName)
-                    .Where(item => item != null)
+                    .Where(item => item.All(p => p != null))
                     .ForEach(properties =>
                     {
                         // Every sort column after the first still starts with OrderBy. All columns

@@ -178,6 +178,18 @@ namespace BravaTia.Server.Listeners.Http
                 context.Response.SendChunked = true;
                 _persister.PersistIncomingMessage(context);
             }
+            catch (Exception ex)
+            {
+                _logger.Error("Error persisting incoming request", ex);
+                try
+                {
+                    context.Response.Abort();
+                }
+                catch (Exception abortEx)
+                {
+                    _logger.Error("Error closing response", abortEx);
+                }
+            }
             finally
             {
                 sw.Stop();

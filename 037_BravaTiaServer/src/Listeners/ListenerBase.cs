@@ -275,6 +275,7 @@ namespace BravaTia.Server.Listeners
             catch (Exception e)
             {
                 _logger.Error("General error accepting message.", e);
+                context.Response.Abort();
             }
         }
 

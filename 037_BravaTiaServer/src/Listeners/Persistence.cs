@@ -79,13 +79,22 @@ namespace BravaTia.Server.Listeners
         {
             foreach (var hostPort in hostsPorts)
             {
-                IThreadHandler th = _lmThreads.Find(p => p.CustomerName == customerName && p.Contains(hostPort.Item1, hostPort.Item2));
+                IThreadHandler th;
+                lock (_threadAddLock)
+                {
+                    th = _lmThreads.Find(p => p.CustomerName == customerName && p.Contains(hostPort.Item1, hostPort.Item2));
+                }
                 if (th != null)
                 {
                     _logger.Info($"Stopping lmThread of host:[{hostPort.Item1}] port:[{hostPort.Item2}]");
                     th.RequestStop();
                     th.Join(5000);
-                    if (!_lmThreads.Remove(th))
+                    bool removed;
+                    lock (_threadAddLock)
+                    {
+                        removed = _lmThreads.Remove(th);
+                    }
+                    if (!removed)
                     {
                         _logger.Info($"Could not remove lmThread of host:[{hostPort.Item1}] port:[{hostPort.Item2}] after LMHandler changed");
                     }
@@ -422,10 +431,13 @@ namespace BravaTia.Server.Listeners
 
         private void StopCustomerPortThreads(string customerName)
         {
-            foreach (IThreadHandler t in _lmThreads.Where(t=> t.CustomerName== customerName).ToList())
+            lock (_threadAddLock)
             {
-                t.RequestStop();
-                _lmThreads.Remove(t);
+                foreach (IThreadHandler t in _lmThreads.Where(t=> t.CustomerName== customerName).ToList())
+                {
+                    t.RequestStop();
+                    _lmThreads.Remove(t);
+                }
             }
         }
 
@@ -524,17 +536,20 @@ namespace BravaTia.Server.Listeners
             //Remove all deleted customers
             var toRemove = new List<IThreadHandler>();
             var custNames = new List<string>(CustomerMapper.CustomerNames);
-            foreach (IThreadHandler th in _lmThreads)
+            lock (_threadAddLock)
             {
-                if (th.CustomerName != "none" && !custNames.Contains(th.CustomerName))
+                foreach (IThreadHandler th in _lmThreads)
                 {
-                    th.RequestStop(); toRemove.Add(th);
+                    if (th.CustomerName != "none" && !custNames.Contains(th.CustomerName))
+                    {
+                        th.RequestStop(); toRemove.Add(th);
+                    }
                 }
-            }
-            foreach (IThreadHandler th in toRemove)
-            {
-                th.Abort(); 
-                _lmThreads.Remove(th);
+                foreach (IThreadHandler th in toRemove)
+                {
+                    th.Abort(); 
+                    _lmThreads.Remove(th);
+                }
             }
         }
         #endregion

@@ -98,9 +98,9 @@ namespace BravaTia.Server.Listeners
 
         public bool Join(int milisecTimeout)
         {
-            // A thread that is unstarted, already stopped or blocked in a wait counts as joined at
-            // once, without waiting.
-            if (_thread.ThreadState != System.Threading.ThreadState.Running)
+            // A thread that is unstarted or already stopped counts as joined at once, without
+            // waiting.
+            if ((_thread.ThreadState & (System.Threading.ThreadState.Unstarted | System.Threading.ThreadState.Stopped)) != 0)
             {
                 return true;
             }
@@ -115,6 +115,7 @@ namespace BravaTia.Server.Listeners
             while (_isReading)
             {
                 ResponseToRequest response = new ResponseToRequest();
+                PersistedMessage currentMsg = null;
                 try
                 {
                     var persistedMsgs = ReadNextMessages();
@@ -129,6 +130,7 @@ namespace BravaTia.Server.Listeners
                         {
                             if (!_isReading) break;
 
+                            currentMsg = persistedMsg;
                             _logger.InfoFormatEx($"NOW Processing {persistedMsg} ");
 
                             // Zipped bodies are gzip-decompressed and the plain bodies are read as
@@ -157,9 +159,10 @@ namespace BravaTia.Server.Listeners
                                 }
                             }
                             _logger.DebugFormat("Removing persisted messages ID: {0}", persistedMsg.ID);
-                            // Removal happens only after processing, so a message whose handler
-                            // throws stays queued and is read again on the next pass.
+                            // Removal happens only after processing; a message whose handler
+                            // throws is removed in the catch below so it is not read again.
                             _persistedMsgRepository.Remove(persistedMsg, _logger);
+                            currentMsg = null;
 
                             if (!_isReading) break;
                         }
@@ -195,6 +198,17 @@ namespace BravaTia.Server.Listeners
                     // pass.
                     response.ResponseString = XMLBuilder.BuildErrorMessage("Server Error");
                     _logger.Error("Error processing message for port", e);
+                    if (currentMsg != null)
+                    {
+                        try
+                        {
+                            _persistedMsgRepository.Remove(currentMsg, _logger);
+                        }
+                        catch (Exception removeError)
+                        {
+                            _logger.Error("Error removing persisted message", removeError);
+                        }
+                    }
                 }
             }
             _logger.Debug(">>> Graceful Exiting [while(IsReading)]");

@@ -144,10 +144,11 @@ namespace BravaTia.Server.Logic.Alerts
                 // The lambda captures a snapshot, because address is extended further below as
                 // affected users are added and the Task may run only after that.
                 var tmp_address = address;
+                var mainSender = mSender;
                 // Fire-and-forget: the method returns true once the send is queued. A delivery
                 // failure only reaches the OnMailError log and is never reported in the return
                 // value.
-                System.Threading.Tasks.Task.Run(() => mSender?.SendMailAsync(new MailParameters()
+                System.Threading.Tasks.Task.Run(() => mainSender?.SendMailAsync(new MailParameters()
                 {
                     From = from,
                     To = tmp_address,
@@ -187,9 +188,10 @@ namespace BravaTia.Server.Logic.Alerts
                                 // through the worker created for this item. The error and success
                                 // log handlers wired earlier are not attached to these workers, so
                                 // failures of per-user sends are not logged here.
+                                var itemSender = mSender;
                                 System.Threading.Tasks.Task.Run(() =>
                                 {
-                                    return mSender?.SendMailAsync(new MailParameters()
+                                    return itemSender?.SendMailAsync(new MailParameters()
                                     {
                                         From = from,
                                         To = user.Email,

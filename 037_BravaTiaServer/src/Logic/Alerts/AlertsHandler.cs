@@ -244,8 +244,9 @@ namespace BravaTia.Server.Logic.Alerts
         private void AlertsHandlerTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // Thread.Name can be set only once per thread, and timer callbacks run on pool threads
-            // that get reused, so this line can throw on a thread that already has a name.
-            System.Threading.Thread.CurrentThread.Name = "AlertsHandlerTimer Thread";
+            // that get reused, so the name is set only on a thread that has no name yet.
+            if (System.Threading.Thread.CurrentThread.Name == null)
+                System.Threading.Thread.CurrentThread.Name = "AlertsHandlerTimer Thread";
             _timer.Enabled = false;
             if (_shouldStop == false)
             {
@@ -363,17 +364,27 @@ namespace BravaTia.Server.Logic.Alerts
                                     {
                                         // Sending runs on a separate task so a slow destination
                                         // does not hold up the remaining rules or the commit. The
-                                        // task therefore reads _alertsSent while this loop may be
-                                        // changing it, and a rule is only marked as sent after
-                                        // SendAlerts returns.
+                                        // task therefore shares _alertsSent with this loop, so
+                                        // access to it is locked, and a rule is only marked as
+                                        // sent after SendAlerts returns.
                                         System.Threading.Tasks.Task t = new System.Threading.Tasks.Task(() =>
                                         {
-                                            SendAlerts(rule, response.Description, response.AffectingUsersAndMessages, response.InvolvedServers);
-                                            // _alertsSent holds rule names, not IDs, so two rules
-                                            // with the same name share one suppression state.
-                                            if (!_alertsSent.Contains(rule.Name))
+                                            try
                                             {
-                                                _alertsSent.Add(rule.Name);
+                                                SendAlerts(rule, response.Description, response.AffectingUsersAndMessages, response.InvolvedServers);
+                                                // _alertsSent holds rule names, not IDs, so two rules
+                                                // with the same name share one suppression state.
+                                                lock (_alertsSent)
+                                                {
+                                                    if (!_alertsSent.Contains(rule.Name))
+                                                    {
+                                                        _alertsSent.Add(rule.Name);
+                                                    }
+                                                }
+                                            }
+                                            catch (Exception x)
+                                            {
+                                                _logger.Error(string.Format("Error sending alerts for rule {0}", rule.Name), x);
                                             }
                                         });
                                         t.Start();
@@ -384,9 +395,12 @@ namespace BravaTia.Server.Logic.Alerts
                                         // the next time the rule fires it is sent again even to
                                         // destinations that suppress duplicates. A null response
                                         // leaves the mark as it was.
-                                        if (_alertsSent.Contains(rule.Name))
+                                        lock (_alertsSent)
                                         {
-                                            _alertsSent.Remove(rule.Name);
+                                            if (_alertsSent.Contains(rule.Name))
+                                            {
+                                                _alertsSent.Remove(rule.Name);
+                                            }
                                         }
                                     }
                                 }
@@ -455,7 +469,12 @@ namespace BravaTia.Server.Logic.Alerts
                         // always sent. With '1' it is sent only when this rule name is not already
                         // marked. Any other value sends nothing and falls through to the "already
                         // sent" log message.
-                        if (destination.SuppressDuplicates == '0' || (destination.SuppressDuplicates == '1' && !_alertsSent.Contains(rule.Name)))
+                        bool alreadySent;
+                        lock (_alertsSent)
+                        {
+                            alreadySent = _alertsSent.Contains(rule.Name);
+                        }
+                        if (destination.SuppressDuplicates == '0' || (destination.SuppressDuplicates == '1' && !alreadySent))
                         {
                             bool sent = false;
 

@@ -292,7 +292,7 @@ namespace BravaTia.Server.Logic.Broker
                 foreach (XmlNode serversNode in  brokerXml.SelectNodes(@"//servers//server"))
                 {
                     string serverHost = serversNode.SelectSingleNode(@"host").InnerText;
-                    foreach (XmlNode portNode in serversNode.SelectNodes(@"//ports//port"))
+                    foreach (XmlNode portNode in serversNode.SelectNodes(@"ports//port"))
                     {
                         int portNumber = int.Parse(portNode.SelectSingleNode(@"portNumber").InnerText);
                         //first get host port according to configuration in broker xml
@@ -395,6 +395,7 @@ namespace BravaTia.Server.Logic.Broker
             catch (Exception e)
             {
                 _logger.Error($"Failed to parse broker xml to get available files for download for host:{hostName}. xml:{brokerXml.OuterXml} ", e);
+                throw;
             }
             return files;
         }

@@ -214,10 +214,12 @@ namespace BravaTia.Server.Logic.Broker
                             try
                             {
                                 string downloadPath = cmd.CommandData;
-                                // A link is built only when the stored path contains the
+                                // A link is built only when the stored path lies inside the
                                 // customer's download path and the file exists on disk. Any other
                                 // path is reported as a failed download.
-                                if (downloadPath.Contains(ExportManager.Instance().GetDownloadPath(_customerName)) && File.Exists(downloadPath))
+                                string downloadRoot = Path.GetFullPath(ExportManager.Instance().GetDownloadPath(_customerName)).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                                string fullDownloadPath = Path.GetFullPath(downloadPath);
+                                if (fullDownloadPath.StartsWith(downloadRoot, StringComparison.OrdinalIgnoreCase) && File.Exists(fullDownloadPath))
                                 {
                                     string downloadLink= ExportManager.Instance().CreateDownloadLink(downloadPath, _customerName);
                                     // An empty link means the file fetch URL is not configured.

@@ -44,6 +44,7 @@ namespace BravaTia.Server.Logic.Cleanup
         private int _historyProcessedRecords;
         private int _groupsProcessedRecords;
         private int _usersProcessedRecords;
+        private int _historyTickRunning;
 		private readonly DalChunkProcessor _chunkProcessor;
 		private readonly IAppConfigJalderen _jalderenConfig;
 
@@ -62,6 +63,11 @@ namespace BravaTia.Server.Logic.Cleanup
         /// </summary>
         private void HistoryCleanupTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            if (Interlocked.CompareExchange(ref _historyTickRunning, 1, 0) != 0)
+            {
+                return;
+            }
+
             _historyCleanerTimer.Enabled = false;
 
             if (!_shouldStop)
@@ -73,7 +79,10 @@ namespace BravaTia.Server.Logic.Cleanup
                 DataCleanupRepository dataCleanupRep = new DataCleanupRepository(_customerName);
 
                 Thread thread = Thread.CurrentThread;
-                thread.Name = "History Cleaning Thread " + _historyRequest.ProcessName;
+                if (thread.Name == null)
+                {
+                    thread.Name = "History Cleaning Thread " + _historyRequest.ProcessName;
+                }
                 thread.Priority = ThreadPriority.Lowest;
 
                 if (_processHistoryStartTime == DateTime.MinValue)
@@ -150,6 +159,8 @@ namespace BravaTia.Server.Logic.Cleanup
                     }
                 }
             }
+
+            Interlocked.Exchange(ref _historyTickRunning, 0);
         }
 
         /// <summary>
@@ -188,7 +199,10 @@ namespace BravaTia.Server.Logic.Cleanup
             if (!_shouldStop)
             {
                 Thread thread = Thread.CurrentThread;
-                thread.Name = "Group Cleaning Thread " + _groupsRequest.ProcessName;
+                if (thread.Name == null)
+                {
+                    thread.Name = "Group Cleaning Thread " + _groupsRequest.ProcessName;
+                }
                 thread.Priority = ThreadPriority.Lowest;
 
                 try
@@ -230,7 +244,10 @@ namespace BravaTia.Server.Logic.Cleanup
             if (!_shouldStop)
             {
                 Thread thread = Thread.CurrentThread;
-                thread.Name = "Users cleaning Thread";
+                if (thread.Name == null)
+                {
+                    thread.Name = "Users cleaning Thread";
+                }
                 thread.Priority = ThreadPriority.Lowest;
 
                 try
@@ -330,6 +347,7 @@ namespace BravaTia.Server.Logic.Cleanup
             }
 
             _historyRequest = req;
+            Interlocked.Exchange(ref _historyTickRunning, 0);
             _historyCleanerTimer = new System.Timers.Timer(1000);
             _historyCleanerTimer.Elapsed += new ElapsedEventHandler(HistoryCleanupTimer_Elapsed);
             _historyCleanerTimer.Enabled = true;

@@ -1,5 +1,6 @@
 using BravaTia.Server.DAL.Domain;
 using BravaTia.Server.DAL.Repositories;
+using System;
 using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
@@ -60,8 +61,15 @@ namespace BravaTia.Server.Logic
             if (_dictionary.ContainsKey(hostName))
                 return;
             _dictionary[hostName] = hostName;
-            // TryAdd returns false after Stop, so later posts are dropped without error.
-            _queue.TryAdd(hostName);
+            // The queue refuses names after Stop, so later posts are dropped without error.
+            try
+            {
+                _queue.TryAdd(hostName);
+            }
+            catch (InvalidOperationException)
+            {
+                _dictionary.TryRemove(hostName, out _);
+            }
         }
 
     }

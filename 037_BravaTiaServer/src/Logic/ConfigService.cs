@@ -163,11 +163,14 @@ namespace BravaTia.Server.Logic
         {
             if (config == null)
                 throw new ArgumentNullException(nameof(config));
-            // A false result is taken to mean the name is unknown; an unchanged value or a failed
-            // update also returns false, and then the config is added anyway.
-            if (!SetValue(config.ConfigName, config.ConfigVal))
+            // An existing name is updated through SetValue; only an unknown name is added.
+            if (Items.ContainsKey(config.ConfigName))
             {
-                //if the set value fails, we assume that its because the value wasn't found
+                SetValue(config.ConfigName, config.ConfigVal);
+            }
+            else
+            {
+                //the name wasn't found, so the config is added
                 this.ConfigRepository.Add(config);
                 this.Items[config.ConfigName] = config;
             }

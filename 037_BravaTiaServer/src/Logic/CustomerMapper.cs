@@ -784,6 +784,18 @@ namespace BravaTia.Server.Logic
                 StopCustomer(customerName);
                 _logger.Debug("Restarting customer handlers");
                 StartCustomer(customerName);
+                _map[customerName].ComputerService = new ComputerService(new ComputerRepository(customerName));
+                _map[customerName]._optFileMgr.OptionFileMonitors.Clear();
+                var optionFiles = new OptionFileRepository(customerName).GetOptionsFilesForMonitoring();
+                if (null != optionFiles)
+                {
+                    foreach (BravaTia.Server.VO.OptionFileDetails optionFileDetail in optionFiles)
+                    {
+                        OptionFileMonitor optFileMonitor = new OptionFileMonitor(optionFileDetail.OptFileID, customerName);
+                        _map[customerName]._optFileMgr.AddOptionFileMonitor(optFileMonitor);
+                        optFileMonitor.StartTimer(optionFileDetail.UpdateTime);
+                    }
+                }
                 CustomerReloadInProcessList.Remove(customerName);
                 _logger.Debug("Refresh ended");
             }

@@ -102,7 +102,8 @@ namespace BravaTia.Server.Logic
         /// </summary>
         private void ShutDownAllSessionAtNightTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            Thread.CurrentThread.Name = "ShutDownAllSessionAtNightTimer Thread";
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = "ShutDownAllSessionAtNightTimer Thread";
 
             // Disabled during the work so ticks cannot overlap; re-armed with a 24-hour interval
             // after DoWork.

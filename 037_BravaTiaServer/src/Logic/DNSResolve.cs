@@ -74,7 +74,8 @@ namespace BravaTia.Server.Logic
         }
         private void DNSResolveTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            Thread.CurrentThread.Name = "DNSResolveTimer Thread";
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = "DNSResolveTimer Thread";
 
             // Disabled while resolving so a slow pass over many hosts cannot overlap the next
             // tick.

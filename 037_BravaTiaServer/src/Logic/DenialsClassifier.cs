@@ -81,7 +81,10 @@ namespace BravaTia.Server.Logic
 
         private void DenialsClassifierTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            System.Threading.Thread.CurrentThread.Name = "DenialsClassifierTimer Thread";
+            if (System.Threading.Thread.CurrentThread.Name == null)
+            {
+                System.Threading.Thread.CurrentThread.Name = "DenialsClassifierTimer Thread";
+            }
             // The timer is disabled while a run is in progress so ticks cannot overlap; it is
             // re-enabled only if Stop was not called during DoWork.
             _dcTimer.Enabled = false;

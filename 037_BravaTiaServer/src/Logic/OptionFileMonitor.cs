@@ -117,7 +117,8 @@ namespace BravaTia.Server.Logic
 
         private void UpdateServer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            Thread.CurrentThread.Name = "AutomaticUpdateOptionFileInLicenseManager Thread";
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = "AutomaticUpdateOptionFileInLicenseManager Thread";
             // Disabling the timer before the work keeps a long run from overlapping the next tick;
             // it is re-enabled only after DoWork returns.
             _updateServerTimer.Enabled = false;

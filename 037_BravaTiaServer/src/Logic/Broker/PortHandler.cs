@@ -869,7 +869,8 @@ namespace BravaTia.Server.Logic.Broker
             _logsUploaderKeepaliveTimer.Enabled = false;
             if (!_shouldStop)
             {
-                Thread.CurrentThread.Name = String.Format("LogsUploaderKeepaliveTimerThread_Server-{0}_Port-{1}", _host, _port);
+                if (Thread.CurrentThread.Name == null)
+                    Thread.CurrentThread.Name = String.Format("LogsUploaderKeepaliveTimerThread_Server-{0}_Port-{1}", _host, _port);
                 try
                 {
                     if (!_logsUploadingKeepAliveTime.HasValue)

@@ -62,7 +62,7 @@ namespace BravaTia.Server.Logic.Export
             var newCulture = new CultureInfo(CultureInfo.CurrentUICulture.Name);
             // TimeFormat must hold the date pattern and the time pattern separated by a space,
             // such as "dd/MM/yyyy HH:mm"; with fewer parts [1] throws.
-            var dateTimeFormat = requestHeader.TimeFormat.Split(" ".ToCharArray());
+            var dateTimeFormat = requestHeader.TimeFormat.Split(" ".ToCharArray(), 2);
             newCulture.DateTimeFormat.LongDatePattern = dateTimeFormat[0];
             // Long and short patterns are set equal so that dates are written the same whichever
             // pattern the writer picks.
@@ -228,9 +228,9 @@ namespace BravaTia.Server.Logic.Export
                 if (!urlPrefix.TrimEnd('/').EndsWith(customerName, StringComparison.OrdinalIgnoreCase))
                 {
                     Uri uri;
-                    // Without a trailing '/' on the prefix, the customer name replaces the last
-                    // segment instead of being added after it.
-                    if (Uri.TryCreate(new Uri(urlPrefix), customerName, out uri))
+                    // The prefix is given a trailing '/' so the customer name is added after its
+                    // last segment instead of replacing it.
+                    if (Uri.TryCreate(new Uri(urlPrefix.TrimEnd('/') + "/"), customerName + "/", out uri))
                     {
                         urlPrefix = uri.AbsoluteUri;
                     }
@@ -256,7 +256,7 @@ namespace BravaTia.Server.Logic.Export
             {
                 directoryPath = CreateDefaultDownloadFolder();
             }
-            else if (IsSaas(customerName) && !directoryPath.Trim('\\').EndsWith(customerName, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrEmpty(directoryPath) && IsSaas(customerName) && !directoryPath.Trim('\\').EndsWith(customerName, StringComparison.OrdinalIgnoreCase))
             {
                 directoryPath = Path.Combine(directoryPath, customerName);
             }

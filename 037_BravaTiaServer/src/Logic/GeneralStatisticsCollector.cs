@@ -72,7 +72,10 @@ namespace BravaTia.Server.Logic
 
         private void StCollectorTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            Thread.CurrentThread.Name = "StatisticsCollectorTimer Thread";
+            if (Thread.CurrentThread.Name == null)
+            {
+                Thread.CurrentThread.Name = "StatisticsCollectorTimer Thread";
+            }
 
             _collectorTimer.Enabled = false;
 

@@ -325,7 +325,7 @@ namespace BravaTia.Server.Logic.LDAP.SyncLogic
 		private void SetSyncEntities(IList<LdapSyncEntityDto> syncEntities)
 		{
 			if (syncEntities == null)
-				return;
+				syncEntities = new List<LdapSyncEntityDto>();
 
 			// Distinct drops only exact repeats of path and date. The same path with two different
 			// dates still makes ToDictionary throw.

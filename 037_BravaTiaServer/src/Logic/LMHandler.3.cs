@@ -285,11 +285,11 @@ namespace BravaTia.Server.Logic
                     for (int i = 0; i < usersWithSpaces.Count; i++)
                     {
                         string s = users[i].UserName;
-                        s = s.Replace(' ', '&');
-                        // The user name is used as a regex pattern and matched without regard to
+                        s = s.Replace(' ', '&').Replace("$", "$$");
+                        // The user name is matched as literal text and without regard to
                         // case.
                         readerString = System.Text.RegularExpressions.Regex.Replace(readerString,
-                            users[i].UserName, s, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                            System.Text.RegularExpressions.Regex.Escape(users[i].UserName), s, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     }
 
                     _lmLogger.Info("The reader string after names replacing " + readerString);

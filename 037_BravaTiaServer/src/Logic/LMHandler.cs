@@ -317,7 +317,7 @@ namespace BravaTia.Server.Logic
                     // real that is associated with the earliest action. Note that the zero actions did come
                     // from the output of the most recent execution request from BravaTiaAgent to SeltaNo, but the
                     // data in the output (the zero actions) are from an earlier time then requestTimeUtc
-                    var firstActionPeriodUtc = (from a in zeroActions select a.ActionTimeUtc).OrderBy( at => at.Date).First();
+                    var firstActionPeriodUtc = (from a in zeroActions select a.ActionTimeUtc).OrderBy( at => at).First();
                     
                     bool updateDbFlag = false;
                     // The first logs-only message, or one received when no successful query is
@@ -539,14 +539,15 @@ namespace BravaTia.Server.Logic
         // The timer is stopped before sampling so that a long ReadLM cannot overlap with further
         // ticks; it is restarted only after the pass, so the interval runs from the end of one
         // pass to the start of the next.
-        _lmReaderTimer.Stop();
 
         // Only one thread may run a sampling pass at a time; a second Elapsed callback that finds
         // the flag set returns at once instead of queuing behind the running ReadLM.
         if (0 == Interlocked.CompareExchange(ref _synchPoint, 1, 0))      // first thread to get here?
         {
+            _lmReaderTimer.Stop();
             Thread current = Thread.CurrentThread;
-            current.Name = "LMreaderTimer_" + _configServer.Description;
+            if (current.Name == null)
+                current.Name = "LMreaderTimer_" + _configServer.Description;
             log4net.ThreadContext.Properties[LicenseManagerPlugin.THREAD_ID_PROPERTY] = current.ManagedThreadId;
 
             if (!_shouldStop)
@@ -567,8 +568,8 @@ namespace BravaTia.Server.Logic
                 _lmLogger.Debug("LMhandler requested to stop. Not reading LM");
             }
 
-            // The flag is cleared only after the decision to restart the timer, so a tick raised
-            // by that restart cannot enter while this pass still holds it.
+            // The flag is cleared only after the decision to restart the timer; a tick raised
+            // by that restart while this pass still holds it returns without touching the timer.
             _synchPoint = 0;
         }
         else

@@ -497,7 +497,7 @@ namespace BravaTia.Server.Logic
 
         private void LmSupervisorTimerHandler(string customerName)
         {
-            Thread.CurrentThread.Name = "LmSupervisorTimer";
+            if (Thread.CurrentThread.Name == null) Thread.CurrentThread.Name = "LmSupervisorTimer";
            
             // The timer is turned off for the run and turned back on afterwards. This stops cycles
             // from overlapping if one run takes longer than a minute.

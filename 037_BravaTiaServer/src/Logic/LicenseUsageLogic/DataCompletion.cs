@@ -490,7 +490,7 @@ namespace BravaTia.Server.Logic.LicenseUsageLogic
                                                                         a.LogAction.FeatureName == licInUse.ParentLicense.Name &&
                                                                         a.LogAction.NumOfLicenses == licInUse.NumOfLicenses &&
                                                                        (a.LogAction.ActionTimeUtc.AddSeconds(-a.LogAction.ActionTimeUtc.Second) == licInUse.StartTime.AddSeconds(-licInUse.StartTime.Second) || //support rounding of session to minutes for pre IGEL application
-                                                                        a.LogAction.ActionTimeUtc.AddSeconds(-a.LogAction.ActionTimeUtc.Second).AddMinutes(-1) == licInUse.StartTime.AddSeconds(-licInUse.StartTime.Second)) &&
+                                                                        a.LogAction.ActionTimeUtc.AddSeconds(-a.LogAction.ActionTimeUtc.Second).AddMinutes(1) == licInUse.StartTime.AddSeconds(-licInUse.StartTime.Second)) &&
                                                                         a.LogAction.ActionTimeUtc <= licInUse.OutputExecutionTimeUtc &&
                                                                         a.LogAction.ActionTimeUtc >= _previousOutputExecutionTimeUtc
                                                                  ).ToList();

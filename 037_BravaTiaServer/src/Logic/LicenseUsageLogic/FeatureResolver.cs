@@ -250,11 +250,19 @@ namespace BravaTia.Server.Logic.LicenseUsageLogic
                         }
 
                         // This runs when no checkout was matched. featuresIndex then points one
-                        // past the last matched action, so if it equals _conflictedFeatures.Count
-                        // the index is out of range.
+                        // past the last matched action. If it equals _conflictedFeatures.Count
+                        // there is no pool left, and the session is marked as failed.
                         if (!b)
                         {
-                            FixFeature(licInUse, _conflictedFeatures[featuresIndex]);
+                            if (featuresIndex < _conflictedFeatures.Count)
+                            {
+                                FixFeature(licInUse, _conflictedFeatures[featuresIndex]);
+                            }
+                            else
+                            {
+                                _lmLogger.ErrorFormat("No pool left for checkout after {0} matched actions, pools count:{1}", featuresIndex, _conflictedFeatures.Count);
+                                licInUse.ResolveStatus = UsageResolveStatus.ResolvingFailed;
+                            }
                         }
                     }
                     else

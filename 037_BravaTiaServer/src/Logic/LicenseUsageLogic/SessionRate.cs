@@ -161,13 +161,13 @@ namespace BravaTia.Server.Logic.LicenseUsageLogic
 			int index = 0;
 			foreach (var pair in items)
 			{
-				// Equal consecutive keys keep only the first item's score. Later items with the
-				// same key stay at 0 and do not advance the index, so scores are dense ranks.
+				// Equal consecutive keys share the first item's score. Later items with the
+				// same key do not advance the index, so scores are dense ranks.
 				if (prevDistance != pair.Key)
 				{
-					apply(pair.Value, index);
 					index++;
 				}
+				apply(pair.Value, index - 1);
 				prevDistance = pair.Key;
 			}
 		}

@@ -26,9 +26,8 @@ namespace BravaTia.Server.Logic.LicenseUsageLogic
         /// <param name="log">Writable console logger.</param>
         public UsageLogger(ILog log = null)
         {
-            // A null log is accepted here but not checked, so writing through this instance with
-            // no log fails on dereference.
-            this.Log = log;
+            // A null log falls back to the logger named for this type.
+            this.Log = log ?? LogManager.GetLogger(typeof(UsageLogger));
         }
 
         /// <summary>

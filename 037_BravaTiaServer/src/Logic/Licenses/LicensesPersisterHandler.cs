@@ -181,7 +181,7 @@ namespace BravaTia.Server.Logic.Licenses
                                                                                                _updatedFeaturesPool,
                                                                                                _featureKeyComparer);
             // find exists but obsolete, and also move them to obsolete list 
-            IList<PersistedFeature> existsObsolete = comparedListResult.Exist.Where(pf => !pf.Item2.Procurements.Any(proc => proc.Status == ProcurementStatus.Active))
+            IList<PersistedFeature> existsObsolete = comparedListResult.Exist.Where(pf => !pf.Item2.Procurements.Any(proc => proc.Status == ProcurementStatus.Active || proc.Status == ProcurementStatus.PendingActive))
                                                                                        .Select(pf => pf.Item1)
                                                                                        .ToList();
             comparedListResult.Obsolete = comparedListResult.Obsolete.Concat(existsObsolete).ToList();

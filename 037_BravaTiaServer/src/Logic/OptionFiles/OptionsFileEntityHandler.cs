@@ -512,7 +512,7 @@ namespace BravaTia.Server.Logic.OptionFiles
 					if (userGroupToRemove != null)
 					{
 						//reset user default group if needed
-						if (userToRemove.DefaultGroup.ID == userGroupToRemove.ID)
+						if (userToRemove.DefaultGroup?.ID == userGroupToRemove.ID)
 						{
 							userToRemove.DefaultGroup = GroupRepository.BravaTiaEveryoneGroup;
 						}

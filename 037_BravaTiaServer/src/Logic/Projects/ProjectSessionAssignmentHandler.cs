@@ -225,6 +225,7 @@ namespace BravaTia.Server.Logic.Projects
                             }
                         }
                     }                                       
+                    trans.Commit();
                 }
             }
         }
@@ -269,7 +270,8 @@ namespace BravaTia.Server.Logic.Projects
         /// </summary>
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            Thread.CurrentThread.Name = "ProjectSessionAssigmentHandlerTimer Thread";
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = "ProjectSessionAssigmentHandlerTimer Thread";
 
             _timer.Enabled = false;
             if (_shouldStop == false)

@@ -40,7 +40,7 @@ namespace BravaTia.Server.Logic.Router
         /// <summary>
         /// A null RouterId in the response marks a rejected handshake, either an unknown router or
         /// an exception. A router that is found always gets its config and a full routing map,
-        /// whatever its last-sent time.
+        /// whatever its last-sent time, unless the map cannot be built, in which case the map is null.
         /// </summary>
         internal RouterHandshakeResponse RouterHandshake(RouterHandshakeMessage handshakeMessage)
         {
@@ -81,9 +81,9 @@ namespace BravaTia.Server.Logic.Router
                             session.Save(routerStatus);
                         }
 
-                        // Stamped on every handshake so that later keep-alives compare against
-                        // this time and do not send the same map again.
-                        routerStatus.RouteInstructionsLastSentUtc = DateTime.UtcNow;
+                        // Stamped on every handshake that sends a map so that later keep-alives
+                        // compare against this time and do not send the same map again.
+                        routerStatus.RouteInstructionsLastSentUtc = routingMap != null ? DateTime.UtcNow : (DateTime?)null;
                         routerStatus.Update(session, handshakeMessage, router);
 
                         // Only this branch commits. In the unknown-router branch the transaction
@@ -168,7 +168,8 @@ namespace BravaTia.Server.Logic.Router
                             // so the map is resent and stamped 10:06; the next keep-alive then
                             // gets a null map.
                             routingMap = BuildRoutingMap(router);
-                            routerStatus.RouteInstructionsLastSentUtc = DateTime.UtcNow;
+                            if (routingMap != null)
+                                routerStatus.RouteInstructionsLastSentUtc = DateTime.UtcNow;
                         }
                         else
                         {
@@ -205,8 +206,7 @@ namespace BravaTia.Server.Logic.Router
         }
 
         /// <summary>
-        /// Errors are logged and not rethrown. The instruction list is fully built before AddRange,
-        /// so on failure the map holds the config timestamp but no instructions at all.
+        /// Errors are logged and not rethrown. On failure null is returned instead of a partial map.
         /// </summary>
         private RoutingMap BuildRoutingMap(DAL.Domain.Router.Router router)
         {
@@ -226,8 +226,8 @@ namespace BravaTia.Server.Logic.Router
                 {
                     // Only instructions that are both enabled and licensed are sent. TargetHosts
                     // is a semicolon-separated list of host:port entries; for example "a:80;b:443"
-                    // gives two HostPort entries. A malformed entry throws, and the map is then
-                    // returned without any instructions.
+                    // gives two HostPort entries. A malformed entry throws, and null is then
+                    // returned instead of a map.
                     routingMap.RouteInstructions.AddRange(routeInstructions.Where(ri => ri.IsEnabled == '1' && ri.IsLicensed == '1').Select(x => new Services.DataContracts.Router.RouteInstruction()
                     {
                         ClientIPEnd = x.ClientIPEnd,
@@ -253,6 +253,7 @@ namespace BravaTia.Server.Logic.Router
             {
                 string alertMessage = string.Format("Failed to build routing map for router@group:{0}@{1}", router.ID, router.ParentGroup.ID);
                 _logger.Error(alertMessage, exc);
+                routingMap = null;
             }
 
             return routingMap;

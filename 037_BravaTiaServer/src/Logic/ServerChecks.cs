@@ -115,7 +115,8 @@ namespace BravaTia.Server.Logic
         /// </summary>
         private void LMchecksTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            System.Threading.Thread.CurrentThread.Name = "ServerChecksTimer Thread";
+            if (System.Threading.Thread.CurrentThread.Name == null)
+                System.Threading.Thread.CurrentThread.Name = "ServerChecksTimer Thread";
 
             _checksTimer.Enabled = false;
             if (!_shouldStop)

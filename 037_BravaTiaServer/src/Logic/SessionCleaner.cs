@@ -105,7 +105,8 @@ namespace BravaTia.Server.Logic
 
         private void SessionCleanerTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            System.Threading.Thread.CurrentThread.Name = "SessionCleanerTimer Thread";
+            if (System.Threading.Thread.CurrentThread.Name == null)
+                System.Threading.Thread.CurrentThread.Name = "SessionCleanerTimer Thread";
             _sessionCleanerTimer.Enabled = false;
             if (!_shouldStop)
             {
@@ -124,7 +125,8 @@ namespace BravaTia.Server.Logic
         /// </summary>
         private void SessionCleanerHourlyTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            System.Threading.Thread.CurrentThread.Name = "SessionCleanerHourlyTimer Thread";
+            if (System.Threading.Thread.CurrentThread.Name == null)
+                System.Threading.Thread.CurrentThread.Name = "SessionCleanerHourlyTimer Thread";
             _sessionCleanerHourlyTimer.Enabled = false;
             if (!_shouldStop)
             {
@@ -145,7 +147,8 @@ namespace BravaTia.Server.Logic
 
         private void SessionCleanerDailyTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            System.Threading.Thread.CurrentThread.Name = "SessionCleanerDailyTimer Thread";
+            if (System.Threading.Thread.CurrentThread.Name == null)
+                System.Threading.Thread.CurrentThread.Name = "SessionCleanerDailyTimer Thread";
             _sessionCleanerDailyTimer.Enabled = false;
             if (!_shouldStop)
             {
@@ -428,6 +431,7 @@ namespace BravaTia.Server.Logic
         public void ClearRecent(TimeSpan time)
         {
             string keyItem = "";
+            lock (_hashLocker)
             try
             {
                 // Keys are collected first and removed afterwards, because removing entries while

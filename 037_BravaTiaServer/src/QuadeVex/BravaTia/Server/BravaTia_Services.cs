@@ -42,7 +42,7 @@ namespace QuadeVex.BravaTia.Server {
 
             // Logging is configured only when a config path is set; log calls before that, or
             // without it, are not written anywhere.
-            if (logConfFilePath != null) {
+            if (!string.IsNullOrEmpty(logConfFilePath)) {
                 string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
                 // ConfigureAndWatch reloads logging settings when the file changes, without a

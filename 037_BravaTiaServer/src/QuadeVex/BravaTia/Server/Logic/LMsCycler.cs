@@ -172,24 +172,35 @@ namespace QuadeVex.BravaTia.Server.Logic
                 //Make sure that job is not duplicated
                 if (!_readerProcessing)
                 {
-                    // The flag is set and cleared without a lock and is not reset if a step below
-                    // throws, so an exception in ReadLMs or RemoveDeadProcesses leaves it true and
-                    // every later tick skips the read.
+                    // The flag is set and cleared without a lock; a step below that throws is
+                    // logged and the flag is reset in the finally block, so later ticks read again.
                     _readerProcessing = true;
-                    //Read All LM servers
-                    ReadLMs();
-                    //Remove Dead Processes
-                    RemoveDeadProcesses();
-                    //Check LM Integrity and maintain it
-                    LMchecks();
-                    //define latest read time
-                    _recentReadTime = System.DateTime.Now;
-                    // Cleared only after _recentReadTime is updated, so the next tick measures the
-                    // interval from the end of this read.
-                    _readerProcessing = false;
+                    try
+                    {
+                        //Read All LM servers
+                        ReadLMs();
+                        //Remove Dead Processes
+                        RemoveDeadProcesses();
+                        //Check LM Integrity and maintain it
+                        LMchecks();
+                        //define latest read time
+                        _recentReadTime = System.DateTime.Now;
+                    }
+                    catch (Exception ex)
+                    {
+                        // Logged rather than thrown: an exception leaving a timer callback ends
+                        // the service.
+                        _logger.Error("Error reading license managers", ex);
+                    }
+                    finally
+                    {
+                        // Cleared only after _recentReadTime is updated, so the next tick measures the
+                        // interval from the end of this read.
+                        _readerProcessing = false;
 
-                    _logger.Debug("Setting event synchronizer");
-                    BravaTia_Services.syncEvent.Set();
+                        _logger.Debug("Setting event synchronizer");
+                        BravaTia_Services.syncEvent.Set();
+                    }
                 }
             }
 

@@ -203,7 +203,7 @@ namespace QuadeVex.BravaTia.Server
                 {
                     server = serverNode.InnerText;
                 }
-                // This provider is never passed to the conversions below.
+                // Times arrive with a period as the decimal separator, whatever the server culture.
                 CultureInfo provider = new CultureInfo("en-US", true);
                 // MinValue marks a time that was missing or failed to convert; the failure is only
                 // logged.
@@ -213,7 +213,7 @@ namespace QuadeVex.BravaTia.Server
                     try
                     {
                         // The time arrives as a number that Tools.Num2Date converts to a DateTime.
-                        startTime = Tools.Num2Date(Convert.ToDouble(startTimeNode.InnerText));
+                        startTime = Tools.Num2Date(Convert.ToDouble(startTimeNode.InnerText, provider));
                         _logger.Debug("Start time: " + startTime.ToString("G"));
                     }
                     catch
@@ -227,7 +227,7 @@ namespace QuadeVex.BravaTia.Server
                 {
                     try
                     {
-                        endTime = Tools.Num2Date(Convert.ToDouble(endTimeNode.InnerText));
+                        endTime = Tools.Num2Date(Convert.ToDouble(endTimeNode.InnerText, provider));
                         _logger.Debug("End time: " + endTime.ToString("G"));
                     }
                     catch

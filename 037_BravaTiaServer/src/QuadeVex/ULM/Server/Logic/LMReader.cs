@@ -220,10 +220,12 @@ namespace QuadeVex.ULM.Server.Logic
                 string userName = productLine.Substring(indexStart , indexEnd - indexStart);
                 
                 indexStart = indexEnd + 1;
+                while (productLine[indexStart] == ' ') indexStart++;
                 indexEnd = productLine.IndexOf(" " , indexStart);
                 string computerName = productLine.Substring(indexStart, indexEnd - indexStart);
 
                 indexStart = indexEnd + 1;
+                while (productLine[indexStart] == ' ') indexStart++;
                 indexEnd = productLine.IndexOf(" ", indexStart);
                 string passwd = productLine.Substring(indexStart, indexEnd - indexStart);
 

@@ -52,7 +52,7 @@ namespace QuadeVex.ULM.Server
         {
             _agents = new Dictionary<string, Agent>();
             string log_file = Properties.Settings.Default.logger_config_file;
-            if (log_file != null)
+            if (!string.IsNullOrEmpty(log_file))
             {
                 XmlConfigurator.ConfigureAndWatch(new FileInfo(log_file));
                 _logger.Info("ULM Server Init");
@@ -89,7 +89,10 @@ namespace QuadeVex.ULM.Server
         void TcpServer_OnDataReceived(object sender, string message)
         {
             _logger.Info("Client sent information: " + message);
-            AnalyzeMessage(message);
+            lock (_agents)
+            {
+                AnalyzeMessage(message);
+            }
         }
 
         /// <summary>
@@ -181,8 +184,11 @@ namespace QuadeVex.ULM.Server
         private void LMreaderTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             LMReader.ReadLM();
-            RemoveDeadProcesses();
-            RemoveDeadAgents();
+            lock (_agents)
+            {
+                RemoveDeadProcesses();
+                RemoveDeadAgents();
+            }
         }
         
         /// <summary>

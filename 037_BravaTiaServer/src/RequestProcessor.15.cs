@@ -209,12 +209,12 @@ namespace BravaTia.Server
             var activeProcessesPermissions = PermissionsHelper.Instance.GetActiveProductsPanelPermissions(useACL, userID);
 
             // The cache computes the total count only for non-CSV requests that do not exclude it.
-            // This dereferences PagingData without a null check, unlike the CSV branch above.
+            // Missing PagingData is treated as not excluding the total count.
             var result = OpenSessionsCache.Create(analyzer.CustomerName, _logger).GetActiveProductsPerPage(serversIds, request, activeProcessesPermissions,
-                !isCsvRequest && !request.BaseInfo.PagingData.ExcludeTotalCount);
+                !isCsvRequest && request.BaseInfo.PagingData?.ExcludeTotalCount != true);
 
             var repo = new LicenseInUseRepository(analyzer.CustomerName);
-            if (!isCsvRequest && !request.BaseInfo.PagingData.ExcludeTotalCount)
+            if (!isCsvRequest && request.BaseInfo.PagingData?.ExcludeTotalCount != true)
             {
                 result.Sessions.ToList().ForEach(l =>
                 {

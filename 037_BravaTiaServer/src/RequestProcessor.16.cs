@@ -575,6 +575,7 @@ namespace BravaTia.Server
             var doubleUsers = repo.GetDoubleUserWarning();
             foreach (FeatureWarning wrn in doubleUsers)
             {
+                if (stats != null)
                 foreach (FeatureStatistics stat in stats)
                 {
                     // The match on server and feature name ignores case, so names differing only
@@ -594,8 +595,7 @@ namespace BravaTia.Server
                   wrn.HostsNames;
                 warnings.Add(new SystemWarning(text));
             }
-            // The double-user loop above iterates stats without this null check, so a null status
-            // list fails there before reaching this point.
+            // The double-user loop above also skips stats when the status list is null.
             if (stats != null)
             {
                 foreach (FeatureStatistics feature in stats)
@@ -655,12 +655,10 @@ namespace BravaTia.Server
                 // message.
                 var serverVersion = new Version(jalderenVer);
                 var agentVersion = new Version(agentVer);
-                // Weighted sum that turns a version into one integer for comparison, e.g. 4.2.7
-                // gives 400 + 20 + 7 = 427. Minor and build are not range-limited, so a minor of
-                // 10 or more overlaps the next major (3.12.0 gives 420, equal to 4.2.0). The
-                // revision part is ignored.
-                var serverVerInteger = serverVersion.Major * 100 + serverVersion.Minor * 10 + serverVersion.Build;
-                var agentVerInteger = agentVersion.Major * 100 + agentVersion.Minor * 10 + agentVersion.Build;
+                // Major, minor and build are compared in order as a version, e.g. 4.2.0 is newer
+                // than 3.12.0. The revision part is ignored.
+                var serverVerInteger = serverVersion.Build < 0 ? new Version(serverVersion.Major, serverVersion.Minor) : new Version(serverVersion.Major, serverVersion.Minor, serverVersion.Build);
+                var agentVerInteger = agentVersion.Build < 0 ? new Version(agentVersion.Major, agentVersion.Minor) : new Version(agentVersion.Major, agentVersion.Minor, agentVersion.Build);
 
                 // The update is refused only when the manifest's agent is newer than the server;
                 // an equal or older agent is still offered.

@@ -545,7 +545,7 @@ namespace BravaTia.Server
         {
             oldGroups = oldGroups ?? new List<int>();
             newGroups = newGroups ?? new List<int>();
-            var addedGroups = oldGroups.Except(newGroups).ToList();
+            var addedGroups = oldGroups.Except(newGroups).Union(newGroups.Except(oldGroups)).ToList();
             if (addedGroups != null && addedGroups.Count > 0)
             {
                 RoleRepository roleRepository = new RoleRepository(custName);

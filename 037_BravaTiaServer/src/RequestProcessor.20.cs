@@ -228,10 +228,11 @@ namespace BravaTia.Server {
                             {
                                 configDontSaveRepository.Add(configDontSave, session);
                             }
-                            // The in-memory folder list is rebuilt only when items were added;
-                            // clearing alone leaves the cached list as it was.
-                            CustomerMapper.Map[analyzer.CustomerName].InitDoNotSaveDirectoryList();
                         }
+                        // The in-memory folder list is rebuilt when the list was cleared or items
+                        // were added.
+                        if (analyzer.Changed("dont_save") || (configDontSaveList != null && configDontSaveList.Count > 0))
+                            CustomerMapper.Map[analyzer.CustomerName].InitDoNotSaveDirectoryList();
 
                         var configUnreportedList = analyzer.UpdateConfigUnreportedRequest();
                         ConfigUnreportedRepository configUnreportedRepository = new ConfigUnreportedRepository(analyzer.CustomerName);
@@ -243,10 +244,11 @@ namespace BravaTia.Server {
                             {
                                 configUnreportedRepository.Add(configUnreported, session);
                             }
-                            // As with the folder list, the cached unreported list is refreshed
-                            // only when rows were added.
-                            CustomerMapper.Map[analyzer.CustomerName].InitUnreportedSoftwareList();
                         }
+                        // As with the folder list, the cached unreported list is refreshed when
+                        // the list was cleared or rows were added.
+                        if (analyzer.Changed("unreported") || (configUnreportedList != null && configUnreportedList.Count > 0))
+                            CustomerMapper.Map[analyzer.CustomerName].InitUnreportedSoftwareList();
 
                         response = XMLBuilder.BuildSuccessMessage();
                     }
@@ -586,11 +588,12 @@ namespace BravaTia.Server {
                                 }
                                 catch (Exception e)
                                 {
-                                    // A failure here is rolled back and logged only; the method
-                                    // still goes on and replies with the updated server list
-                                    // rather than an error.
+                                    // A failure here is rolled back and logged, and the caller
+                                    // receives an error reply.
                                     transaction.Rollback();
                                     _logger.Error(e);
+                                    response = XMLBuilder.BuildErrorMessage("Failed to import monitored processes");
+                                    return response;
                                 }
                             }
                         }

@@ -464,8 +464,8 @@ namespace BravaTia.Server
                 SortedDictionary<DateTime, long> groupByValues = new SortedDictionary<DateTime, long>();
                 foreach (Denial denial in denials)
                 {
-                    DateTime adjustedTime = new DateTime(denial.ActionTimeUtc.Year, denial.ActionTimeUtc.Month, denial.ActionTimeUtc.Day, 0, 0, 0);
-                    adjustedTime = TimeZoneInfo.ConvertTimeFromUtc(adjustedTime, header.TimeZoneData);
+                    DateTime adjustedTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(denial.ActionTimeUtc, DateTimeKind.Utc), header.TimeZoneData);
+                    adjustedTime = adjustedTime.Date;
 
                     if (groupByValues.ContainsKey(adjustedTime))
                     {

@@ -175,7 +175,7 @@ namespace BravaTia.Server
                 if (user != null)
                 {
                     _logger.DebugFormatEx($"Found user requesting change password in DB: {user.UserName}", null);
-                    if (changePasswordRequest.IsInitial || user.Password == cTripleDES.Encrypt(changePasswordRequest.OldPassword.Trim()))
+                    if (user.Password == cTripleDES.Encrypt(changePasswordRequest.OldPassword.Trim()))
                     {
                         if (IsPasswordStrong(analyzer, changePasswordRequest))
                         {

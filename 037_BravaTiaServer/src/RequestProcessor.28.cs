@@ -159,6 +159,11 @@ namespace BravaTia.Server
             string response = "";
             try
             {
+                if (!CheckPermissionAllowd("configuration_form_update", loginSession, useACL))
+                {
+                    _logger.Error($"User {loginSession.SessionUser.UserName} does not have permissions to add features to monitored processes");
+                    return XMLBuilder.BuildErrorMessage("You do not have permissions to add features to monitored processes");
+                }
                 MonitoredProcFeature feature = analyzer.GetMonitoredProcessFeature();
                 if (feature != null)
                 {
@@ -197,6 +202,11 @@ namespace BravaTia.Server
             string response = "";
             try
             {
+                if (!CheckPermissionAllowd("configuration_form_update", loginSession, useACL))
+                {
+                    _logger.Error($"User {loginSession.SessionUser.UserName} does not have permissions to add vendor features to monitored processes");
+                    return XMLBuilder.BuildErrorMessage("You do not have permissions to add vendor features to monitored processes");
+                }
                 AddVendorFeaturesRequest request = analyzer.GetAddVendorFeatureRequest();
                 if (request != null)
                 {
@@ -234,6 +244,11 @@ namespace BravaTia.Server
             string response = "";
             try
             {
+                if (!CheckPermissionAllowd("configuration_form_update", loginSession, useACL))
+                {
+                    _logger.Error($"User {loginSession.SessionUser.UserName} does not have permissions to remove features from monitored processes");
+                    return XMLBuilder.BuildErrorMessage("You do not have permissions to remove features from monitored processes");
+                }
                 MonitoredProcFeature feature = analyzer.GetMonitoredProcessFeature();
                 if (feature != null)
                 {

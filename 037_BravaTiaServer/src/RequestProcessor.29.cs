@@ -103,10 +103,9 @@ namespace BravaTia.Server
                 // order.
                 for (int index = 0; index < 3; index++)
                 {
-                    // ToUniversalTime treats these values as server-local, not as the requester's
-                    // zone used to build them, so the UTC bounds match only when both zones agree.
-                    var start = startMonth.ToUniversalTime();
-                    var end = endMonth.ToUniversalTime();
+                    // The bounds are converted to UTC from the requester's zone used to build them.
+                    var start = TimeZoneInfo.ConvertTimeToUtc(startMonth, analyzer.ReqHeader.TimeZoneData);
+                    var end = TimeZoneInfo.ConvertTimeToUtc(endMonth, analyzer.ReqHeader.TimeZoneData);
                     int numberOfUniqueUsers = userRepository.GetNumberOfUniqueUsers(start, end, session);
                     counts.Add(new PeriodCounter { Count = numberOfUniqueUsers, StartTime = startMonth, EndTime = endMonth });
                     

@@ -470,6 +470,11 @@ namespace BravaTia.Server
 
                             if (imports != null && imports.Count > 0)
                             {
+                                if (routeGroup.Instructions == null)
+                                {
+                                    routeGroup.Instructions = new List<RouteInstruction>();
+                                }
+
                                 foreach (var instructionItem in imports)
                                 {
                                     var newInstruction = new RouteInstruction();

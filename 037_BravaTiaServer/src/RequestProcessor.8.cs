@@ -25,6 +25,12 @@ namespace BravaTia.Server
 		internal static BaseResponse DeleteUnmanagedVendorAndFeatures(SoapAnalyzer analyzer, DAL.ACL.Domain.LoginSession loginSession, bool useACL)
 		{
 			var res = new BaseResponse();
+			if (!CheckPermissionAllowd("control_panel_menu_administration", loginSession, useACL))
+			{
+				_logger.Error("User does not have permissions to delete unmanaged vendor\\process");
+				res.Error = SoapBuilder.BuildErrorMessage(MessageErrorCodes.ACLCantViewFeaturesConfig, "You do not have permissions to edit Unmanaged configuration").Error;
+				return res;
+			}
 			var monitoredProcessRepository = new MonitoredProcessRepository(analyzer.CustomerName);
 
 			var models = analyzer.GetDeleteVendorsProcessRequest();
@@ -189,7 +195,7 @@ namespace BravaTia.Server
 									}
 
 									// Add a new process/feature
-									var addProcessFeature = ((models.vendorId == 0 && vendorAddedSuccessfully && models.ProcessFeatures != null && models.ProcessFeatures[0].ID == 0) || (models.vendorId != 0 && models.ProcessFeatures != null && models.ProcessFeatures.Count > 0 && models.ProcessFeatures[0].ID == 0));
+									var addProcessFeature = ((models.vendorId == 0 && vendorAddedSuccessfully && models.ProcessFeatures != null && models.ProcessFeatures.Count > 0 && models.ProcessFeatures[0].ID == 0) || (models.vendorId != 0 && models.ProcessFeatures != null && models.ProcessFeatures.Count > 0 && models.ProcessFeatures[0].ID == 0));
 									if (addProcessFeature)
 									{
 										if (models.ProcessFeatures.Count > 1)

@@ -459,6 +459,7 @@ namespace BravaTia.Server
                 CustomerMapper.StopComputerServices();
                 CustomerMapper.OnStop();
 
+                _subscriptionService?.Stop();
                 _ldapSyncManager?.Stop();
 
                 // Stop was already requested above; this call waits for the broker threads to

@@ -87,8 +87,8 @@ namespace BravaTia.Server.Services.DataContracts
             return actionList;
         }
         /// <summary>
-        /// Same shape as the change-point export but from period aggregates; any exception yields
-        /// an empty list.
+        /// Same shape as the change-point export but from period aggregates; any exception is
+        /// passed on to the caller.
         /// </summary>
         List<LicenseUsageAggregateExport> IExportable<LicenseUsageAggregateExport>.Export()
         {
@@ -125,7 +125,7 @@ namespace BravaTia.Server.Services.DataContracts
                 // them unordered.
                 actionList = expQ.ToList().OrderBy(lu => lu.FeatureUserGroup).ThenBy(lu => lu.Time).ToList() as List<LicenseUsageAggregateExport>;
             }
-            catch (Exception e) { /* no logging neeed */ }
+            catch (Exception) { throw; }
 
             return actionList;
         }

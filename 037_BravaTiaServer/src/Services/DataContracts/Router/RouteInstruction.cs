@@ -57,9 +57,9 @@ namespace BravaTia.Server.Services.DataContracts.Router
          this.ClientIPEnd = instruction.ClientIPEnd;
          this.ListenerPort = instruction.ListenerPort;
          this.ListenerPortProtocol = instruction.ListenerPortProtocol;
-         // The stored format is "host:port;host:port". A null or empty value, or a missing port,
-         // throws here.
-         this.TargetHosts = instruction.TargetHosts.Split(';').Select(th => new HostPort
+         // The stored format is "host:port;host:port". An empty value gives an empty list; a null
+         // value or a missing port throws here.
+         this.TargetHosts = instruction.TargetHosts.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(th => new HostPort
          {
             Host = th.Split(':')[0],
             Port = int.Parse(th.Split(':')[1])
@@ -88,8 +88,8 @@ namespace BravaTia.Server.Services.DataContracts.Router
          instruction.ClientIPEnd = this.ClientIPEnd;
          instruction.ListenerPort = this.ListenerPort;
          instruction.ListenerPortProtocol = this.ListenerPortProtocol;
-         // Null target hosts are stored as an empty string. Reading that string back in CopyFrom
-         // would fail on the port.
+         // Null target hosts are stored as an empty string. CopyFrom reads that string back as an
+         // empty list.
          instruction.TargetHosts = this.TargetHosts != null ?
             string.Join(";", this.TargetHosts.Select(x => string.Format("{0}:{1}", x.Host, x.Port))) :
             string.Empty;

@@ -77,8 +77,8 @@ namespace BravaTia.Server.Services.DataContracts.Router
             group.LastConfigurationUpdatedUTC = DateTime.UtcNow;
          }
 
-         // Every router and instruction becomes a new record. Passing isNew through means their
-         // parent group is set only for new groups.
+         // Every router and instruction becomes a new record, so each is copied as new and gets
+         // its parent group set.
          if (includeComponents)
          {
             group.Routers = this.Routers == null ?
@@ -86,7 +86,7 @@ namespace BravaTia.Server.Services.DataContracts.Router
                this.Routers.Select(r =>
                {
                   var dbRouter = new DAL.Domain.Router.Router();
-                  r.CopyTo(dbRouter, group, isNew);
+                  r.CopyTo(dbRouter, group, true);
                   return dbRouter;
                }).ToList();
 
@@ -95,7 +95,7 @@ namespace BravaTia.Server.Services.DataContracts.Router
                this.RouteInstructions.Select(r =>
                {
                   var instr = new DAL.Domain.Router.RouteInstruction();
-                  r.CopyTo(instr, group, isNew);
+                  r.CopyTo(instr, group, true);
                   return instr;
                }).ToList();
          }

@@ -67,7 +67,7 @@ namespace BravaTia.Server
             if (request.BaseInfo.UserLocalSettings != null && !string.IsNullOrWhiteSpace(_request.BaseInfo.UserLocalSettings.TimeFormat))
                 _requestHeader.TimeFormat = _request.BaseInfo.UserLocalSettings.TimeFormat;
             else
-                _requestHeader.TimeFormat = "yyyy-mm-dd hh:mm:ss";
+                _requestHeader.TimeFormat = "yyyy-MM-dd HH:mm:ss";
 
             stb.AppendFormat("TimeFormat: {0}, ", _requestHeader.TimeFormat);
 
@@ -512,8 +512,8 @@ namespace BravaTia.Server
         {
             UserUsageRequest sr = ConvertRequestByType<UserUsageRequest>();
 
-            // The StartTimeUTC and EndTimeUTC defaults set here are overwritten right after by the
-            // conversions below. The final values depend only on StartTime and EndTime.
+            // The StartTimeUTC and EndTimeUTC defaults set here are replaced by the conversions
+            // below only when StartTime or EndTime is supplied.
             if (sr.StartTimeUTC == DateTime.MinValue)
                 sr.StartTimeUTC = DateTime.MinValue;
 
@@ -521,8 +521,10 @@ namespace BravaTia.Server
                 sr.EndTimeUTC = DateTime.MaxValue;
 
             //Converting time to UTC
-            sr.StartTimeUTC = ConvertDateTimeFromUserTimeZoneToUTC(sr.StartTime);
-            sr.EndTimeUTC = ConvertDateTimeFromUserTimeZoneToUTC(sr.EndTime);
+            if (sr.StartTime != null)
+                sr.StartTimeUTC = ConvertDateTimeFromUserTimeZoneToUTC(sr.StartTime);
+            if (sr.EndTime != null)
+                sr.EndTimeUTC = ConvertDateTimeFromUserTimeZoneToUTC(sr.EndTime);
 
             return sr;
         }

@@ -772,11 +772,10 @@ namespace BravaTia.Server
                     response.EndTime = ConvertDateTimeFromUTCToSystemTimeZone(response.EndTimeUTC, requestHeader);
                     response.UsageTime= RoundDouble(response.UsageTime);
                     response.FilterUsageTime = RoundDouble(response.FilterUsageTime);
-                    // The token fields are filled from the non-token usage values, not from the
-                    // TokenUsageTime and TokenFilterUsageTime properties. After this, each token
-                    // field equals its plain counterpart.
-                    response.TokenUsageTime = RoundDouble(response.UsageTime);
-                    response.TokenFilterUsageTime = RoundDouble(response.FilterUsageTime);
+                    // The token fields are rounded from their own TokenUsageTime and
+                    // TokenFilterUsageTime values.
+                    response.TokenUsageTime = RoundDouble(response.TokenUsageTime);
+                    response.TokenFilterUsageTime = RoundDouble(response.TokenFilterUsageTime);
                     // IdleTime arrives in seconds and is shown in hours. For example, "5400"
                     // becomes 1.5 before formatting. A blank value becomes NOT_AVAILABLE, and a
                     // non-numeric value makes double.Parse throw.

@@ -67,7 +67,16 @@ namespace BravaTia.Server
                 // Rechecked after the delay so a Stop that lands as the delay finishes doesn't
                 // start a run.
                 if (!cancellationToken.IsCancellationRequested)
-                    await action.Invoke();
+                {
+                    try
+                    {
+                        await action.Invoke();
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Error("Scheduled TokenFlex computation failed", ex);
+                    }
+                }
             }
         }
 

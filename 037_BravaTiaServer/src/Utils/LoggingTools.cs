@@ -74,7 +74,8 @@ namespace BravaTia.Server.Utils
                 // The current levels are saved before they are raised, so a later reset can read
                 // back the LM level from last_lm_logging_level.
                 CustomerMapper.Map[customerName].Config.SetValue("last_logging_level", GetRootLoggingLevel().ToString());
-                CustomerMapper.Map[customerName].Config.SetValue("last_lm_logging_level", ((Logger)LogManager.GetLogger("LM_LOG_Default_Logger").Logger).Level.Name);
+                if (((Logger)LogManager.GetLogger("LM_LOG_Default_Logger").Logger).Level != null)
+                    CustomerMapper.Map[customerName].Config.SetValue("last_lm_logging_level", ((Logger)LogManager.GetLogger("LM_LOG_Default_Logger").Logger).Level.Name);
                 lmLoggingLevel = LoggingLevel.All;
                 rootLoggingLevel = LoggingLevel.All;
             }

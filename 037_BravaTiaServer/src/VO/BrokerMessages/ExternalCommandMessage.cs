@@ -85,7 +85,7 @@ namespace BravaTia.Server.VO.BrokerMessages
                     {
                         // Without server_time the base is DateTime.MinValue; with a negative
                         // offset AddHours below it throws.
-                        serverUtcTime = BravaTia.Shared.Public.Tools.Num2Date(Convert.ToDouble(details.Attributes["server_time"].Value), true);
+                        serverUtcTime = BravaTia.Shared.Public.Tools.Num2Date(Convert.ToDouble(details.Attributes["server_time"].Value, CultureInfo.InvariantCulture.NumberFormat), true);
                     }
                     if (details.Attributes["timeZone_offset"] != null)
                     {
@@ -136,13 +136,13 @@ namespace BravaTia.Server.VO.BrokerMessages
                     DateTime executionUtc = DateTime.MinValue;
                     if (details.Attributes["execution_date_utc"] != null)
                     {
-                        executionUtc = BravaTia.Shared.Public.Tools.Num2Date(Convert.ToDouble(details.Attributes["execution_date_utc"].Value), true);
+                        executionUtc = BravaTia.Shared.Public.Tools.Num2Date(Convert.ToDouble(details.Attributes["execution_date_utc"].Value, CultureInfo.InvariantCulture.NumberFormat), true);
                     }
                     else if (details.Attributes["execution_date_utc"] == null)
                     {
-                        // Fallback uses the already-shifted local time, so the offset below is
-                        // applied a second time.
-                        executionUtc = LmServerMessageLocalTime;
+                        // Fallback uses the already-shifted local time, so the offset is taken
+                        // off here before it is applied below.
+                        executionUtc = LmServerMessageLocalTime.AddHours(-_timeZoneOffset);
                     }
                     // Kind is Unspecified because the value is the license server's wall clock,
                     // not this machine's.

@@ -44,9 +44,9 @@ namespace BravaTia.Server.VO.BrokerMessages
                     }
                     if (details.Attributes["server_time"] != null)
                     {
-                        // Parsed with the current culture, unlike the offset; e.g. 1601909949.5
+                        // Parsed with the invariant culture, like the offset; e.g. 1601909949.5
                         // plus offset 2 gives the UTC instant shifted two hours.
-                        double unixTimeStamp = Convert.ToDouble(details.Attributes["server_time"].Value);
+                        double unixTimeStamp = Convert.ToDouble(details.Attributes["server_time"].Value, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
                         _serverUTCtime = BravaTia.Shared.Public.Tools.Num2Date(unixTimeStamp, true);
                         LmServerMessageLocalTime = DateTime.SpecifyKind(_serverUTCtime.AddHours(timeZoneOffset), DateTimeKind.Unspecified);
                     }

@@ -42,7 +42,7 @@ namespace BravaTia.Server.VO.BrokerMessages
                     }
                     if (statusInfoNode.Attributes["server_time"] != null)
                     {
-                        double unixTimeStamp = Convert.ToDouble(statusInfoNode.Attributes["server_time"].Value);
+                        double unixTimeStamp = Convert.ToDouble(statusInfoNode.Attributes["server_time"].Value, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
                         _serverUTCtime = BravaTia.Shared.Public.Tools.Num2Date(unixTimeStamp, true);
                         // e.g. offset -3 turns 12:00 UTC into 09:00 license server time.
                         LmServerMessageLocalTime = DateTime.SpecifyKind(_serverUTCtime.AddHours(timeZoneOffset), DateTimeKind.Unspecified);

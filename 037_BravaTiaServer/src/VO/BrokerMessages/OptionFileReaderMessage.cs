@@ -51,7 +51,7 @@ namespace BravaTia.Server.VO.BrokerMessages
                         }
                         if (details.Attributes["server_time"] != null)
                         {
-                            double unixTimeStamp = Convert.ToDouble(details.Attributes["server_time"].Value);
+                            double unixTimeStamp = Convert.ToDouble(details.Attributes["server_time"].Value, System.Globalization.CultureInfo.InvariantCulture.NumberFormat);
                             _serverUTCtime = BravaTia.Shared.Public.Tools.Num2Date(unixTimeStamp, true);
                             LmServerMessageLocalTime = DateTime.SpecifyKind(_serverUTCtime.AddHours(timeZoneOffset), DateTimeKind.Unspecified);
                         }

@@ -12,6 +12,8 @@ using ToolServer = tool::BravaTia.Server.VO.LicenseServerConfiguration;
 using ServerAnalyzer = server::BravaTia.Server.XmlAnalyzer;
 using ServerBuilder = server::BravaTia.Server.XMLBuilder;
 using ServerUserHeader = server::BravaTia.Server.DAL.Domain.UserHeader;
+using ServerLdapDomain = server::BravaTia.Server.DAL.Domain.ConfigLdapDomain;
+using ServerLdapSyncDef = server::BravaTia.Server.DAL.Domain.ConfigLdapSyncDef;
 
 namespace ConfigTool.Tests
 {
@@ -104,6 +106,18 @@ namespace ConfigTool.Tests
 
             Assert.Equal(MessageTypes.UserAuthenticationResponse, reply.TypeOfMessage);
             Assert.Equal("S-42", reply.GetSessionID());
+        }
+
+        [Fact]
+        public void Afternoon_recent_sync_time_reaches_the_tool_unchanged()
+        {
+            var sync = new ServerLdapSyncDef { Name = "staff", StartFrom = "", RecentSyncUtc = new System.DateTime(2024, 3, 5, 15, 30, 0) };
+            var domain = new ServerLdapDomain { Username = "admin", DomainName = "corp.test" };
+            domain.LdapSyncDefs.Add(sync);
+
+            var reply = new ToolAnalyzer(ServerBuilder.BuildConfigMessage(null, null, null, new[] { domain }, true, null, null, null, null));
+
+            Assert.Equal(new System.DateTime(2024, 3, 5, 15, 30, 0), reply.GetConfigLdapDomainsElements()[0].SyncDefinitions[0].RecentSyncUtc);
         }
 
         [Fact]

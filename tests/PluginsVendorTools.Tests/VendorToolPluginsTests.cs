@@ -160,6 +160,7 @@ namespace PluginsVendorTools.Tests
         [InlineData("LMX", 6200, true, "<tool>", "carol@ws3")]
         [InlineData("LMX", 6200, false, "[2024-05-13 09:30:00] CHECKOUT by alice@ws1 [10.0.0.5]: SOLVER (2 licenses)\n[2024-05-13 10:30:00] CHECKIN by alice@ws1 [10.0.0.5]: SOLVER (2 licenses)", "OUT:alice@ws1,IN:alice@ws1")]
         [InlineData("LSDYNA", 31010, false, "[Mon May 13 09:30:00 2024][1234] LIC: alice 1@ws1 MPPDYNA started\n[Mon May 13 09:31:00 2024][1235] LIC: carol 1@ws3 MPPDYNA queued", "OUT:alice@ws1,DENIED:carol@ws3")]
+        [InlineData("LSDYNA", 31010, false, "[Fri May 3 09:30:00 2024][1234] LIC: alice 1@ws1 MPPDYNA started", "OUT:alice@ws1")]
         [InlineData("LUM", 0, true, "Sequence     : 12 Event Type: 3\nTime Stamp   : May 13 2024 09:40:00 Event Subtype: 1\nServer Name  : Network License Server: ip:127.0.0.1\nVendor Name  : IBM\nProduct Name : CATIA \nVersion      : 5.0 Group\nMessage      : No licenses available.\nUser  Id: carol\nNode  Id: ws3\nAmount (  1): 1\n---------------------------------------------------------------------------", "carol@ws3")]
         [InlineData("DSLS", 4084, true, "2024/05/13 09:40:00:000 W LICENSESERV MDG-5 not granted, no more available license ( from client ws3 (4A5B-1234|carol|carol|/opt/catia))", "carol@ws3")]
         [InlineData("BetaLM", 27001, false, "ANSA|alice@ws1(:0)|1.0|Mon May 13 09:30:00 2024|Mon May 13 10:30:00 2024\nANSA|carol@ws3|1.0|Mon May 13 09:40:00 2024:All licenses in use", "OUT:alice@ws1,IN:alice@ws1,DENIED:carol@ws3")]

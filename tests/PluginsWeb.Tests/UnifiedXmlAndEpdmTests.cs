@@ -38,6 +38,15 @@ namespace PluginsWeb.Tests
         }
 
         [Fact]
+        public void UnifiedXml_LogActionLoggedBeforeMidnightAndReadAfterItKeepsItsDay()
+        {
+            var plugin = Host.Create("BravaTia Generic", 0);
+            var action = plugin.Analyzer.ParseLogActions(new DateTime(2025, 1, 6, 0, 5, 0),
+                new[] { "23:58:00 (acme) OUT: \"Solver\" joe@ws1" }, "acme", DateTime.MinValue).Single();
+            Assert.Equal(new DateTime(2025, 1, 5, 23, 58, 0), action.ActionTimeUtc);
+        }
+
+        [Fact]
         public void Epdm_NoSqlServerGivesNoSessions_StatusLinesGiveSessionsPerSeatType()
         {
             var plugin = Host.Create("EPDM", 0, new Dictionary<string, string>

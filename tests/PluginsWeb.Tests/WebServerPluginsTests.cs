@@ -50,6 +50,16 @@ namespace PluginsWeb.Tests
         }
 
         [Fact]
+        public void Hasp_FeatureCountedOtherwiseKeepsItsSessions()
+        {
+            using (var server = new LmHttp(Hasp.Replace("'count': 'login'", "'count': 'none'")))
+            {
+                var view = Host.Query(Host.Create("HASP", server.Port)).Features.Single(f => f.Name == "View-Suite");
+                Assert.Equal("ann", view.ActiveLicenses.Single().LicenseUser.UserName);
+            }
+        }
+
+        [Fact]
         public void Nvidia_WalksEveryPageAndFindsClientsAddresses()
         {
             // This machine's ARP table stand-in: the first client's MAC is at 127.0.0.1.

@@ -95,6 +95,20 @@ namespace QuadeVex.Tests
             _server.Run.WaitFor(() => Scalar("SELECT SUCCESSFUL FROM JALDEREN_LICENSE_KILL_HS WHERE STATION_NAME='ws-hung' AND HANDLE='103'") as string == "T", "the recorded kill");
         }
 
+        [Fact]
+        public void ServiceWithABlankLoggerConfigSettingStillStarts()
+        {
+            int uiPort = TestPorts.FreePort();
+            using (ServiceRun run = new ServiceRun("QuadeVex.BravaTia.Server.exe", LmState(""), "",
+                "db_location", Path.Combine(Path.GetTempPath(), "quadevex-none-" + uiPort + ".fdb"), "lm_path", LmTools, "logger_config_file", "",
+                "ui_listener_port", uiPort.ToString(), "agent_listener_port", TestPorts.FreePort().ToString()))
+            {
+                string reply = null;
+                run.WaitFor(() => { try { reply = Post(uiPort, "<ULM><MESSAGE type=\"NO_SUCH_REQUEST\"/></ULM>"); return true; } catch (System.Net.WebException) { return false; } }, "the UI listener");
+                Assert.Contains("Server Error", reply);
+            }
+        }
+
         internal static string Lmutil(ServiceRun run, string arguments)
         {
             var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(LmTools, "lmutil"), arguments) { UseShellExecute = false, RedirectStandardOutput = true };

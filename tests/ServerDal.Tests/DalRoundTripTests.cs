@@ -234,6 +234,35 @@ namespace ServerDal.Tests
             }
         }
 
+        [Fact]
+        public void GroupUsersAndHostsCount_OnMariaDb_ReturnTheCounts()
+        {
+            AddUser(Unique("erin"));
+            int everyone = GroupRepository.BravaTiaEveryoneGroup.ID.Value;
+            using (var session = SessionProducer.Instance.OpenSession(Customer))
+            {
+                // The NNU allocation report adds these counts; MariaDB returns COUNT as a 64-bit number.
+                var groups = new GroupRepository(Customer);
+                Assert.Equal(Sql("SELECT COUNT(*) FROM jalderen_groups_users WHERE GROUP_ID=" + everyone), groups.GroupUsersCount(session, everyone).ToString());
+                Assert.Equal(Sql("SELECT COUNT(*) FROM jalderen_groups_computers WHERE GROUP_ID=" + everyone), groups.GroupHostsCount(session, everyone).ToString());
+            }
+        }
+
+        [Fact]
+        public void ADGroupsUsage_WithoutAggregation_OnMariaDb_GivesTheGroupsHours()
+        {
+            var server = AddServer(Unique("flex-"), (Unique("host") + ".example.test", 27004));
+            var license = AddFeature(server, Unique("ARC/INFO-"), 2);
+            var frank = AddUser(Unique("frank"));
+            var inUse = AddSession(license, frank, "WS-Frank", new DateTime(2026, 1, 5, 8, 0, 0), 1);
+            Sql("UPDATE jalderen_used_licenses_hs SET END_TIME_UTC='2026-01-05 10:00:00' WHERE ID=" + inUse.ID);
+
+            var usage = new LicenseInUseRepository(Customer).GetADGroupsUsage(new DateTime(2026, 1, 5), new DateTime(2026, 1, 6),
+                new List<ADUsersGroup> { new ADUsersGroup { Name = "Engineering", Users = new List<string> { frank.UserName } } }, null);
+            Assert.Equal("Engineering", usage.Single().GroupName);
+            Assert.Equal(2m, usage.Single().Usage);
+        }
+
         /// <summary>
         /// The configuration keys the server reads by name: ConfigService's key constants, and the names its callers
         /// pass as literals (AgentsListener, AlertsHandler, ExportManager, MonitoredProcessRepository, ProcessCycleInfo
@@ -305,6 +334,31 @@ namespace ServerDal.Tests
             // The next start on a matching database clears the alert again.
             new BravaTia_Services().Dispose();
             Assert.Equal("0", Sql(alerts));
+        }
+
+        [Fact]
+        public void MonitoredProcess_WithTwoFeatures_IsReadOnceWithItsFeatures()
+        {
+            string name = Unique("proc-"), vendor = Unique("vendor");
+            var repo = new MonitoredProcessRepository(Customer);
+            var process = new MonitoredProcess { ProcName = name, Vendor = vendor, Enabled = '1', IsDeleted = '0', IsFake = '1' };
+            repo.Add(process);
+            repo.AddProcessFeature(new MonitoredProcFeature { FeatureName = "Viewer", ParentProc = process });
+            repo.AddProcessFeature(new MonitoredProcFeature { FeatureName = "Editor", ParentProc = process });
+
+            Assert.Equal(2, Assert.Single(repo.GetByNames(new List<string> { name }, initFeatures: true)).ProcFeatures.Count);
+            Assert.Single(repo.GetUnmanagedByVendors(new List<string> { vendor }, initFeatures: true));
+        }
+
+        [Fact]
+        public void UserSettings_OfAUserNameWithAnUnderscore_AreThatUsers()
+        {
+            string prefix = Unique("ann");
+            var ann = AddUser(prefix + "_lee");
+            var other = AddUser(prefix + "xlee");
+            Sql("INSERT INTO jalderen_user_settings (DATE_FORMAT, USER_ID) VALUES ('dd/MM/yyyy', " + ann.ID + "), ('MM/dd/yyyy', " + other.ID + ")");
+
+            Assert.Equal("dd/MM/yyyy", new UserSettingsRepository(Customer).GetByUserName(prefix + "_lee").DateFormat);
         }
     }
 }

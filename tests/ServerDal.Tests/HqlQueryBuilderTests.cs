@@ -50,6 +50,16 @@ namespace ServerDal.Tests
             return Hql.Or(Hql.LessThan(t.Column(x => x.Total), zero), Hql.GreaterThan(t.Column(x => x.Total), zero));
         }
 
+        [Fact]
+        public void Case_with_two_branches_lists_them_without_commas()
+        {
+            var t = Hql.Table<Order>();
+            var size = Hql.Case(Hql.Constant(0)).Case(Hql.LessThan(t.Column(x => x.Total), Hql.Constant(5)), Hql.Constant(1))
+                .Case(Hql.GreaterThan(t.Column(x => x.Total), Hql.Constant(9)), Hql.Constant(2));
+            Assert.Equal(Lines("SELECT", "\tCASE", "\t\tWHEN t_1.Total < 5 THEN 1", "\t\tWHEN t_1.Total > 9 THEN 2", "\t\tELSE 0", "\tEND", "FROM Order t_1"),
+                HqlQueryBuilder.Build(Hql.Select(t, new IHqlItem[] { size })));
+        }
+
         [Theory]
         [InlineData(DatabaseType.MySql, "'2024-01-02 03:04:05'")]
         [InlineData(DatabaseType.Firebird, "'2024-01-02 03:04:05'")]

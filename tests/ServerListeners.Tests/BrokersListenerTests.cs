@@ -186,6 +186,25 @@ namespace ServerListeners.Tests
                 ("@p", RemoteFlexServer.Port)));
         }
 
+        /// <summary>
+        /// A broker configuration lists two servers on the same port: each stored host gets the files of its own server
+        /// only.
+        /// </summary>
+        [Fact]
+        public void Configuration_OfTwoServersOnOnePort_GivesEachServerItsOwnFiles()
+        {
+            string Server(string host) => $"<server><host>{host}</host><ports><port><portNumber>27000</portNumber>" +
+                $"<logFiles><log><enabled>true</enabled><filePath>/var/log/{host}.log</filePath><description>{host} log</description></log></logFiles>" +
+                "<isLicensePathManuallyConfigured>false</isLicensePathManuallyConfigured><licenseFilePath></licenseFilePath></port></ports></server>";
+            var xml = new System.Xml.XmlDocument();
+            xml.LoadXml("<broker><servers>" + Server("lma") + Server("lmb") + "</servers></broker>");
+            var hosts = new List<LMHost> { new LMHost { Hostname = "lma", Port = 27000 }, new LMHost { Hostname = "lmb", Port = 27000 } };
+
+            var files = new BravaTia.Server.Logic.Broker.BrokerHandler(null, "broker", "none").GetFilesForDownloadAndCommandsFromXml(hosts, xml, "broker");
+
+            Assert.Equal(new[] { "lma:/var/log/lma.log", "lmb:/var/log/lmb.log" }, files.Select(f => f.LmHost.Hostname + ":" + f.PathOnHost).ToArray());
+        }
+
         static string KeepAlive(long msgId, DateTime brokerLocalTime) =>
             $"<ULM><MESSAGE type=\"BrokerKeepAliveMessage\" msg_id=\"{msgId}\" server_local_time=\"{RemoteFlexServer.LocalTime(brokerLocalTime)}\" offline=\"false\" />" +
             $"<details machineName=\"{RemoteFlexServer.Host}\" ip=\"127.0.0.1\" brokerVersion=\"3.4.1\" javaVersion=\"1.8.0\" /></ULM>";

@@ -243,6 +243,28 @@ namespace ServerListeners.Tests
             Assert.Equal(2, Convert.ToInt32(_db.Scalar("SELECT NUM_OF_REC_HANDLED FROM jalderen_data_cleanup WHERE PROCESS_NAME=@n", ("@n", name))));
         }
 
+        // ---------------- project assignment (ProjectSessionAssignmentHandler) ----------------
+
+        /// <summary>
+        /// A project request for a feature that no licence serves is dropped, and stays dropped after the cycle.
+        /// </summary>
+        [Fact]
+        public void ProjectAssignment_DropsARequestNoLicenceCanServe()
+        {
+            int project = Convert.ToInt32(_db.Scalar("INSERT INTO jalderen_projects (NAME, IS_VALID) VALUES (@n, '1'); SELECT LAST_INSERT_ID();",
+                ("@n", "timers-project-" + Guid.NewGuid().ToString("N").Substring(0, 8))));
+            int user = Convert.ToInt32(_db.Scalar("INSERT INTO jalderen_users (USER_NAME, IS_VALID, SOURCE) VALUES (@n, '1', 'LicenseUsage'); SELECT LAST_INSERT_ID();",
+                ("@n", "timers-project-user-" + project)));
+            int request = Convert.ToInt32(_db.Scalar(
+                "INSERT INTO jalderen_project_to_session_request (PROJECT_ID, USER_ID, FEATURE_NAME, WORKSTATION, PROCESS_START_TIME) " +
+                "VALUES (@p, @u, @f, 'ws-project', @t); SELECT LAST_INSERT_ID();",
+                ("@p", project), ("@u", user), ("@f", "no-such-feature-" + project), ("@t", Now().AddMinutes(-5))));
+
+            Invoke(new BravaTia.Server.Logic.Projects.ProjectSessionAssignmentHandler(Cust), "DoWork");
+
+            Assert.Equal(0L, Convert.ToInt64(_db.Scalar("SELECT COUNT(*) FROM jalderen_project_to_session_request WHERE ID=@id", ("@id", request))));
+        }
+
         // ---------------- helpers ----------------
 
         static DateTime Now()

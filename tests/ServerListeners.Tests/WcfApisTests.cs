@@ -135,6 +135,27 @@ namespace ServerListeners.Tests
         }
 
         [Fact]
+        public void InitialPasswordChange_NeedsTheCurrentPassword()
+        {
+            string name = "ini" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            RequestProcessor.ProcessAddUser2Request(new XmlAnalyzer("<ULM><MESSAGE type=\"GET_ADD_PAGE_INFORMATION_REQUEST\" timezone=\"UTC\"/><PARAMETERS>" +
+                $"<PARAM name=\"user_name\">{name}</PARAM><PARAM name=\"first_name\">Ann</PARAM><PARAM name=\"last_name\">Lee</PARAM>" +
+                $"<PARAM name=\"email\">{name}@example.test</PARAM><PARAM name=\"enabled\">true</PARAM>" +
+                "<PARAM name=\"password\">Secret#123</PARAM><PARAM name=\"repassword\">Secret#123</PARAM></PARAMETERS></ULM>", "none", null), null, false);
+            object Change(string oldPassword)
+            {
+                var request = new ChangePasswordRequest { UserName = name, OldPassword = oldPassword, NewPassword = "Changed#456", IsInitial = true };
+                request.BaseInfo.SessionData = new SessionRefresh();
+                return RequestProcessor.ProcessChangePassword(Analyzer(request, MessageTypes.CHANGE_PASSWORD_REQUEST), "127.0.0.1");
+            }
+
+            Assert.Equal((int)MessageErrorCodes.FAILED_TO_CHANGE_PASSWORD, ((BaseResponse)Change("Mistyped#1")).Error.Code);
+            Assert.Null(((BaseResponse)Change("Secret#123")).Error);
+            Assert.Null(((BaseResponse)RequestProcessor.ProcessUserAuthentication(Analyzer(new UserAuthenticationRequest { UserName = name, Password = "Changed#456" },
+                MessageTypes.USER_AUTHENTICATION_REQUEST), "127.0.0.1")).Error);
+        }
+
+        [Fact]
         public void LicenseServers_ListShowsTheEnabledStoredServer_DenyListHidesIt()
         {
             string description = "lm-" + Guid.NewGuid().ToString("N").Substring(0, 6);

@@ -93,6 +93,37 @@ public class MailTests
     }
 
     [Fact]
+    public async Task PhpWorkerRecordsAGatewayErrorAsFailed()
+    {
+        MailWorker.SaasMode = true;
+        var php = HttpMailService(500);
+        var worker = MailWorker.GetMailWorker(null, new MailConfig { MailType = MailerType.PhpMail, MailServerUrl = php.url });
+        worker.SendMail(Mail("Php report"));
+        await php.request;
+        MailWorker.SaasMode = false;
+
+        Assert.True(worker.LastSentFailed());
+    }
+
+    [Fact]
+    public void SmtpWorkerSendsToAListEndingWithASemicolon()
+    {
+        Stubs.Start("smtp");
+        var subject = "Alert " + Guid.NewGuid().ToString("N");
+        var p = Mail(subject);
+        p.To = "admin@example.test;ops@example.test;";
+
+        MailWorker.SaasMode = false;
+        var worker = MailWorker.GetMailWorker(new MailServerSettings { Host = "127.0.0.1", Port = 2525 });
+        worker.SendMail(p);
+
+        Assert.True(worker.LastSentSuccessful(), worker.LastSendingErrorMessage);
+        var stored = Directory.GetFiles(Environment.GetEnvironmentVariable("SMTP_STUB_DIR") ?? "/tmp/smtp-stub", "*.eml")
+            .Select(File.ReadAllText).Single(m => m.Contains(subject));
+        Assert.Contains("ops@example.test", stored);
+    }
+
+    [Fact]
     public async Task CoreWorkerMapsHttpErrorsToResultTypes()
     {
         MailWorker.SaasMode = true;

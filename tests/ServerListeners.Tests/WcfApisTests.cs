@@ -56,6 +56,17 @@ namespace ServerListeners.Tests
             if (error != null) throw new InvalidOperationException("service start/stop failed", error);
         }
 
+        /// <summary>
+        /// Stores a user with the password Secret#123 by the UI's add-user job, as an administrator adds a user.
+        /// </summary>
+        protected static void AddUser(string name)
+        {
+            RequestProcessor.ProcessAddUser2Request(new XmlAnalyzer("<ULM><MESSAGE type=\"GET_ADD_PAGE_INFORMATION_REQUEST\" timezone=\"UTC\"/><PARAMETERS>" +
+                $"<PARAM name=\"user_name\">{name}</PARAM><PARAM name=\"first_name\">Ann</PARAM><PARAM name=\"last_name\">Lee</PARAM>" +
+                $"<PARAM name=\"email\">{name}@example.test</PARAM><PARAM name=\"enabled\">true</PARAM>" +
+                "<PARAM name=\"password\">Secret#123</PARAM><PARAM name=\"repassword\">Secret#123</PARAM></PARAMETERS></ULM>", "none", null), null, false);
+        }
+
         /// <summary>The analyzer UIService.AnalyzeRequest builds (no Windows identity), with AdminAPI's message type.</summary>
         protected static SoapAnalyzer Analyzer(BaseRequest request, MessageTypes type)
         {
@@ -117,11 +128,7 @@ namespace ServerListeners.Tests
         public void Login_BehindTheGate_OpensASessionForTheRightPasswordOnly()
         {
             string name = "wcf" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            // Stored by the UI's add-user job, as an administrator adds a user.
-            RequestProcessor.ProcessAddUser2Request(new XmlAnalyzer("<ULM><MESSAGE type=\"GET_ADD_PAGE_INFORMATION_REQUEST\" timezone=\"UTC\"/><PARAMETERS>" +
-                $"<PARAM name=\"user_name\">{name}</PARAM><PARAM name=\"first_name\">Ann</PARAM><PARAM name=\"last_name\">Lee</PARAM>" +
-                $"<PARAM name=\"email\">{name}@example.test</PARAM><PARAM name=\"enabled\">true</PARAM>" +
-                "<PARAM name=\"password\">Secret#123</PARAM><PARAM name=\"repassword\">Secret#123</PARAM></PARAMETERS></ULM>", "none", null), null, false);
+            AddUser(name);
 
             var ok = RequestProcessor.ProcessUserAuthentication(Analyzer(new UserAuthenticationRequest { UserName = name, Password = "Secret#123" },
                 MessageTypes.USER_AUTHENTICATION_REQUEST), "127.0.0.1");
@@ -138,10 +145,7 @@ namespace ServerListeners.Tests
         public void InitialPasswordChange_NeedsTheCurrentPassword()
         {
             string name = "ini" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            RequestProcessor.ProcessAddUser2Request(new XmlAnalyzer("<ULM><MESSAGE type=\"GET_ADD_PAGE_INFORMATION_REQUEST\" timezone=\"UTC\"/><PARAMETERS>" +
-                $"<PARAM name=\"user_name\">{name}</PARAM><PARAM name=\"first_name\">Ann</PARAM><PARAM name=\"last_name\">Lee</PARAM>" +
-                $"<PARAM name=\"email\">{name}@example.test</PARAM><PARAM name=\"enabled\">true</PARAM>" +
-                "<PARAM name=\"password\">Secret#123</PARAM><PARAM name=\"repassword\">Secret#123</PARAM></PARAMETERS></ULM>", "none", null), null, false);
+            AddUser(name);
             object Change(string oldPassword)
             {
                 var request = new ChangePasswordRequest { UserName = name, OldPassword = oldPassword, NewPassword = "Changed#456", IsInitial = true };

@@ -613,16 +613,24 @@ namespace BravaTia.Server.Logic
         {
             foreach (KeyValuePair<string, CustomerMapper> keyValuePair in _map)
             {
-                OptionFileRepository optFileRepo = new OptionFileRepository(keyValuePair.Key);
-                var optionFiles = optFileRepo.GetOptionsFilesForMonitoring();
-                if (null != optionFiles)
+                keyValuePair.Value.StartOptFileMonitors(keyValuePair.Key);
+            }
+        }
+
+        /// <summary>
+        /// Starts a monitor for each of the customer's monitored option files.
+        /// </summary>
+        private void StartOptFileMonitors(string customerName)
+        {
+            OptionFileRepository optFileRepo = new OptionFileRepository(customerName);
+            var optionFiles = optFileRepo.GetOptionsFilesForMonitoring();
+            if (null != optionFiles)
+            {
+                foreach (BravaTia.Server.VO.OptionFileDetails optionFileDetail in optionFiles)
                 {
-                    foreach (BravaTia.Server.VO.OptionFileDetails optionFileDetail in optionFiles)
-                    {
-                        OptionFileMonitor optFileMonitor = new OptionFileMonitor(optionFileDetail.OptFileID, keyValuePair.Key);
-                        keyValuePair.Value._optFileMgr.AddOptionFileMonitor(optFileMonitor);
-                        optFileMonitor.StartTimer(optionFileDetail.UpdateTime);
-                    }
+                    OptionFileMonitor optFileMonitor = new OptionFileMonitor(optionFileDetail.OptFileID, customerName);
+                    _optFileMgr.AddOptionFileMonitor(optFileMonitor);
+                    optFileMonitor.StartTimer(optionFileDetail.UpdateTime);
                 }
             }
         }
@@ -786,16 +794,7 @@ namespace BravaTia.Server.Logic
                 StartCustomer(customerName);
                 _map[customerName].ComputerService = new ComputerService(new ComputerRepository(customerName));
                 _map[customerName]._optFileMgr.OptionFileMonitors.Clear();
-                var optionFiles = new OptionFileRepository(customerName).GetOptionsFilesForMonitoring();
-                if (null != optionFiles)
-                {
-                    foreach (BravaTia.Server.VO.OptionFileDetails optionFileDetail in optionFiles)
-                    {
-                        OptionFileMonitor optFileMonitor = new OptionFileMonitor(optionFileDetail.OptFileID, customerName);
-                        _map[customerName]._optFileMgr.AddOptionFileMonitor(optFileMonitor);
-                        optFileMonitor.StartTimer(optionFileDetail.UpdateTime);
-                    }
-                }
+                _map[customerName].StartOptFileMonitors(customerName);
                 CustomerReloadInProcessList.Remove(customerName);
                 _logger.Debug("Refresh ended");
             }

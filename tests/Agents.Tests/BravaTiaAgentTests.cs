@@ -151,7 +151,9 @@ namespace Agents.Tests
         [Fact]
         public void ServerOutage_ChangesTheTrayOnTheUiThread()
         {
-            Assert.True(Desktop.WaitUntil(() => _f.Server.Requests(MessageTypes.AgentAlive).Count > 0));
+            // The policy is read: the start's own message has had its reply, and no send that began before the outage
+            // can end after it (its success would turn the tray back).
+            Assert.True(Desktop.WaitUntil(() => Available("licenseStatusContextMenuItem")));
             FieldInfo requestor = Context.GetType().GetField("_requsetor", BindingFlags.Instance | BindingFlags.NonPublic);
             object reachable = requestor.GetValue(Context);
             NotifyIcon tray = Desktop.Field<NotifyIcon>(Context, "clientNotifyIcon");

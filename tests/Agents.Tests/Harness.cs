@@ -42,7 +42,7 @@ namespace Agents.Tests
                 xvfb.UseShellExecute = false;
                 xvfb.RedirectStandardOutput = true;
                 _xvfb = Process.Start(xvfb);
-                Environment.SetEnvironmentVariable("DISPLAY", ":" + _xvfb.StandardOutput.ReadLine().Trim());
+                Environment.SetEnvironmentVariable("DISPLAY", TestDisplay.WaitUntilOpen(":" + _xvfb.StandardOutput.ReadLine().Trim()));
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
                 EventHandler end = delegate
@@ -107,10 +107,10 @@ namespace Agents.Tests
             ManualResetEvent ready = new ManualResetEvent(false);
             _thread = new Thread(delegate ()
             {
-                _invoker = new Control();
-                _invoker.CreateControl();
                 try
                 {
+                    _invoker = new Control();
+                    _invoker.CreateControl();
                     Context = create();
                 }
                 catch (Exception e)

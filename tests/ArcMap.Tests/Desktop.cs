@@ -33,7 +33,7 @@ namespace ArcMap.Tests
             xvfb.RedirectStandardOutput = true;
             Process xvfbProcess = Process.Start(xvfb);
             string display = xvfbProcess.StandardOutput.ReadLine();
-            Environment.SetEnvironmentVariable("DISPLAY", ":" + display.Trim());
+            Environment.SetEnvironmentVariable("DISPLAY", TestDisplay.WaitUntilOpen(":" + display.Trim()));
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Folder, "registry"));
 
             string logConfig = Path.Combine(Folder, "log4net.xml");

@@ -32,7 +32,7 @@ namespace ConfigTool.Tests
             });
             _xvfb.ErrorDataReceived += (s, e) => { };
             _xvfb.BeginErrorReadLine();
-            Environment.SetEnvironmentVariable("DISPLAY", ":" + _xvfb.StandardOutput.ReadLine().Trim());
+            Environment.SetEnvironmentVariable("DISPLAY", TestDisplay.WaitUntilOpen(":" + _xvfb.StandardOutput.ReadLine().Trim()));
             // No message loop runs on the test threads: forms must not put their synchronization context there (an
             // await would then wait for that loop).
             WindowsFormsSynchronizationContext.AutoInstall = false;

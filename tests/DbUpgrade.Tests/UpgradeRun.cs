@@ -123,7 +123,7 @@ namespace DbUpgrade.Tests
             });
             _xvfb.ErrorDataReceived += (s, e) => { };
             _xvfb.BeginErrorReadLine();
-            Name = ":" + _xvfb.StandardOutput.ReadLine().Trim();
+            Name = TestDisplay.WaitUntilOpen(":" + _xvfb.StandardOutput.ReadLine().Trim());
         }
 
         public string Name { get; }

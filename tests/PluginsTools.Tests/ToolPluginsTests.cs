@@ -151,7 +151,7 @@ namespace PluginsTools.Tests
                 // a WinForms control needs an X display under Mono: a private Xvfb, ended once this test process is gone
                 var xvfb = Process.Start(new ProcessStartInfo("sh", "-c \"Xvfb -displayfd 1 -nolisten tcp & x=$!; " +
                     $"while kill -0 {Process.GetCurrentProcess().Id} 2>/dev/null; do sleep 1; done; kill $x\"") { UseShellExecute = false, RedirectStandardOutput = true });
-                Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+                Environment.SetEnvironmentVariable("DISPLAY", TestDisplay.WaitUntilOpen(":" + xvfb.StandardOutput.ReadLine()));
             }
             var manager = new LMPluginsManager();
             foreach (var loaded in PluginsLoader<IPluginInitiator>.Instance.Plugins)

@@ -633,11 +633,11 @@ namespace BravaTia.Server
                     }
 
                     // LmStartTimeUTC is used only when it holds a real value, meaning it is
-                    // neither the SQL minimum date nor Tools.FIRST_EXECUTION_TIME. Otherwise
+                    // neither unset (the default or SQL minimum date) nor Tools.FIRST_EXECUTION_TIME. Otherwise
                     // StartTimeUTC is used. If both are unset, the start time and duration are
                     // left as they were.
-                    var licensedStartTimeUtc = license.LmStartTimeUTC != SqlDateTime.MinValue && license.LmStartTimeUTC != Shared.Public.Tools.FIRST_EXECUTION_TIME ? license.LmStartTimeUTC : license.StartTimeUTC;
-                    if (licensedStartTimeUtc != SqlDateTime.MinValue)
+                    var licensedStartTimeUtc = license.LmStartTimeUTC != DateTime.MinValue && license.LmStartTimeUTC != SqlDateTime.MinValue.Value && license.LmStartTimeUTC != Shared.Public.Tools.FIRST_EXECUTION_TIME ? license.LmStartTimeUTC : license.StartTimeUTC;
+                    if (licensedStartTimeUtc != DateTime.MinValue && licensedStartTimeUtc != SqlDateTime.MinValue.Value)
                     {
                         DateTime currentTimeUtc = DateTime.UtcNow; 
                         // The duration is measured up to the moment this response is built, so two

@@ -73,14 +73,14 @@ namespace BravaTia.Server
 
 					string duration = "";
 
-					// The LM start time is preferred unless it is the SQL minimum or the
+					// The LM start time is preferred unless it is unset (the default or SQL minimum) or the
 					// first-execution marker; in that case the record's own start time is used.
 					// When both are missing, the start attributes are empty and duration stays "".
-					var startTimeTemp = (license.LmStartTimeUTC != SqlDateTime.MinValue && license.LmStartTimeUTC != BravaTia.Shared.Public.Tools.FIRST_EXECUTION_TIME)
+					var startTimeTemp = (license.LmStartTimeUTC != DateTime.MinValue && license.LmStartTimeUTC != SqlDateTime.MinValue.Value && license.LmStartTimeUTC != BravaTia.Shared.Public.Tools.FIRST_EXECUTION_TIME)
 						? license.LmStartTimeUTC
 						: license.StartTimeUTC;
 
-					if (startTimeTemp != SqlDateTime.MinValue)
+					if (startTimeTemp != DateTime.MinValue && startTimeTemp != SqlDateTime.MinValue.Value)
 					{
 						product.SetAttribute("start_time_in_seconds", ConvertDate(startTimeTemp, display, false));
 						product.SetAttribute("start_time", ConvertDateTimeFromUTCToSystemTimeZone(startTimeTemp, display));

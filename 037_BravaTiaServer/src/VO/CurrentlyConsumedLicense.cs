@@ -143,9 +143,9 @@ namespace BravaTia.Server.VO
         /// </summary>
         public DateTime GetLingerDueDate()
         {
-            // LmStartTimeUTC equal to SqlDateTime.MinValue means unset, so StartTimeUTC is used in
+            // LmStartTimeUTC equal to DateTime.MinValue or SqlDateTime.MinValue means unset, so StartTimeUTC is used in
             // its place.
-            DateTime startTime = (LmStartTimeUTC == System.Data.SqlTypes.SqlDateTime.MinValue ? StartTimeUTC : LmStartTimeUTC);
+            DateTime startTime = (LmStartTimeUTC == DateTime.MinValue || LmStartTimeUTC == System.Data.SqlTypes.SqlDateTime.MinValue.Value ? StartTimeUTC : LmStartTimeUTC);
             return startTime.AddSeconds(LingerTime);
         }
 

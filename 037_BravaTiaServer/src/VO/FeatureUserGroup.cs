@@ -39,7 +39,7 @@ namespace BravaTia.Server.VO
                     {
                         if (Group != null)
                         {
-                            result = Group.CompareTo(rhs.Group);
+                            result = rhs.Group == null ? -1 : Group.CompareTo(rhs.Group);
                         }
                         else
                         {

@@ -37,11 +37,10 @@ namespace BravaTia.Server.VO
                 // The cast needs unchecked because the value is larger than int.MaxValue.
                 int result = (int)2166136261;
 
-                // GetHashCode is case-sensitive while Equals ignores case, so "A" and "a" are
-                // equal but can hash apart.
-                result = (result * 16777619) ^ (Username == null ? "0" : Username).GetHashCode();
-                result = (result * 16777619) ^ (Workstation == null ? "0" : Workstation).GetHashCode();
-                result = (result * 16777619) ^ (ProcessName == null ? "0" : ProcessName).GetHashCode();
+                // Hashing ignores case, as Equals does, so "A" and "a" hash alike.
+                result = (result * 16777619) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(Username == null ? "0" : Username);
+                result = (result * 16777619) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(Workstation == null ? "0" : Workstation);
+                result = (result * 16777619) ^ StringComparer.OrdinalIgnoreCase.GetHashCode(ProcessName == null ? "0" : ProcessName);
 
                 return result;
             }

@@ -24,9 +24,9 @@ namespace BravaTia.Server.VO.LDAP
             var node = _header.XmlDoc.SelectSingleNode("ULM/LdapEntity");
             if (node != null)
             {
-                // The ?. only guards a null Attributes collection; a missing Id attribute makes
-                // the indexer return null and .Value throw.
-                var strVal = node.Attributes?["Id"].Value;
+                // The ?. operators guard both a null Attributes collection and a missing Id
+                // attribute, leaving strVal null.
+                var strVal = node.Attributes?["Id"]?.Value;
                 EntityId = int.TryParse(strVal, out var intVal) ? (int?)intVal : null;
             }
         }
@@ -255,7 +255,7 @@ namespace BravaTia.Server.VO.LDAP
             var lsdNode = _header.XmlDoc.SelectSingleNode("ULM/LdapSyncDef");
             if (lsdNode != null)
             {
-                var strId = lsdNode.Attributes["Id"].Value;
+                var strId = lsdNode.Attributes["Id"]?.Value;
                 if (!string.IsNullOrEmpty(strId))
                 {
                     SyncId = int.Parse(strId);

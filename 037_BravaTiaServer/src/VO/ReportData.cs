@@ -144,7 +144,7 @@ namespace BravaTia.Server.VO
 
             if(this.Feature != null)
             {
-                result = this.Feature.CompareTo(entry.Feature);
+                result = entry.Feature == null ? -1 : this.Feature.CompareTo(entry.Feature);
             }
             else
             {
@@ -153,18 +153,21 @@ namespace BravaTia.Server.VO
 
             if (result == 0)
             {
-                // Unlike the other fields, a null Version here leaves the result at 0 and does not
-                // push the entry after a non-null one.
+                // As with the other fields, a null Version sorts after a non-null one.
                 if (this.Version != null)
                 {
-                    result = this.Version.CompareTo(entry.Version);
+                    result = entry.Version == null ? -1 : this.Version.CompareTo(entry.Version);
+                }
+                else
+                {
+                    result = entry.Version == null ? 0 : 1;
                 }
 
                 if (result == 0)
                 {
                     if (this.Vendor != null)
                     {
-                        result = this.Vendor.CompareTo(entry.Vendor);
+                        result = entry.Vendor == null ? -1 : this.Vendor.CompareTo(entry.Vendor);
                     }
                     else
                     {
@@ -175,7 +178,7 @@ namespace BravaTia.Server.VO
                     {
                         if (this.ServerId.HasValue)
                         {
-                            result = this.ServerId.Value.CompareTo(entry.ServerId);
+                            result = !entry.ServerId.HasValue ? -1 : this.ServerId.Value.CompareTo(entry.ServerId.Value);
                             
                         }
                         else
@@ -187,7 +190,7 @@ namespace BravaTia.Server.VO
                         {
                             if (this.Server != null)
                             {
-                                result = this.Server.CompareTo(entry.Server);
+                                result = entry.Server == null ? -1 : this.Server.CompareTo(entry.Server);
                             }
                             else
                             {
@@ -202,7 +205,7 @@ namespace BravaTia.Server.VO
                                 {
                                     if (this.AdditionalKey != null)
                                     {
-                                        result = this.AdditionalKey.CompareTo(entry.AdditionalKey);
+                                        result = entry.AdditionalKey == null ? -1 : this.AdditionalKey.CompareTo(entry.AdditionalKey);
                                     }
                                     else
                                     {
@@ -513,9 +516,8 @@ namespace BravaTia.Server.VO
         
         public override int GetHashCode()
         {
-            // The hash is case-sensitive while Equals is not, so "A" and "a" are equal but may
-            // hash differently in sets and dictionaries.
-            return (this.UserName + this.Workstation).GetHashCode();
+            // The hash ignores case, matching Equals.
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(this.UserName + this.Workstation);
         }
     }
 

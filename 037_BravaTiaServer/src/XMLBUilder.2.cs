@@ -30,7 +30,7 @@ namespace BravaTia.Server
             if (response.AggregateSessionsDictionary.Count > 0)
             {
                 // Only the first entry of the dictionary is drawn. Each point's total is the last
-                // total dated at or before its period, so Last() throws if no total is that early.
+                // total dated at or before its period, or 0 if no total is that early.
                 var values = response.AggregateSessionsDictionary.First().Value;
                 foreach (var item in values)
                 {
@@ -39,7 +39,8 @@ namespace BravaTia.Server
                     pointTag.SetAttribute("level", item.Max.ToString());
                     // Totals are assumed to be in date order, so the last match is the total in
                     // force at this period.
-                    pointTag.SetAttribute("total", response.Totals.First().Value.Where(dl => dl.DateUTC <= item.PeriodUTC).Last().Level.ToString());
+                    var totalLevel = response.Totals.First().Value.Where(dl => dl.DateUTC <= item.PeriodUTC).LastOrDefault();
+                    pointTag.SetAttribute("total", totalLevel != null ? totalLevel.Level.ToString() : "0");
                     pointsTag.AppendChild(pointTag);
                 }
             }
@@ -278,9 +279,8 @@ namespace BravaTia.Server
                                 // 0 there is nothing before it, so the raw level is used.
                                 var levelToAdd = new DateLevel { DateUTC = totals[i].DateUTC, Level = existingIndex == 0 ? totals[i].Level : mergedLevels[existingIndex - 1].Level + currentLevel };
                                 mergedLevels.Insert(existingIndex, levelToAdd);
-                                // Moves past the inserted point so the loop below starts after it
-                                // and does not add the change a second time.
-                                existingIndex++;
+                                // The loop below starts right after the inserted point, so it does
+                                // not add the change to it a second time but raises every later point.
                             }
 
                             for (int j = existingIndex + 1; j < mergedLevels.Count; j++)

@@ -359,6 +359,7 @@ namespace BravaTia.Server
             root.AppendChild(param);
 
             param = doc.CreateElement("PARAM");
+            param.SetAttribute("name", "server_uptime");
             param.SetAttribute("server_uptime", "message");
             param.InnerText = uptime;
             root.AppendChild(param);

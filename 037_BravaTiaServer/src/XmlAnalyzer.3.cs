@@ -767,10 +767,10 @@ namespace BravaTia.Server
                 DateTime closingTimeUtc = (DateTime)SqlDateTime.MinValue;
                 if (node != null)
                 {
-                    // Here the closing time is parsed with the current thread culture, unlike
-                    // suspend_time_utc above, so the decimal separator accepted depends on the
-                    // server's culture settings.
-                    closingTimeUtc = BravaTia.Shared.Public.Tools.Num2Date(Convert.ToDouble(node.InnerText), true);
+                    // Here the closing time is parsed with the invariant number format, like
+                    // suspend_time_utc above, so a decimal point is read the same whatever the
+                    // server culture is.
+                    closingTimeUtc = BravaTia.Shared.Public.Tools.Num2Date(Convert.ToDouble(node.InnerText, System.Globalization.CultureInfo.InvariantCulture.NumberFormat), true);
                 }
                 closeProcess.ClosingTimeUTC = closingTimeUtc;
 

@@ -914,9 +914,9 @@ namespace BravaTia.Server
                 // sender type
                 XmlNode requestSenderTypeNode = _xmlDoc.SelectSingleNode("//ULM/SENDER_TYPE");
                 // If SHOW_DISABLED was missing, the request is still null at this point, so a
-                // SENDER_TYPE element throws NullReferenceException. An unknown sender type maps
+                // SENDER_TYPE element is ignored. An unknown sender type maps
                 // to None.
-                if (requestSenderTypeNode != null && requestSenderTypeNode.InnerText.Trim() != "")
+                if (getChildGroupsRequest != null && requestSenderTypeNode != null && requestSenderTypeNode.InnerText.Trim() != "")
                 {
                     PermissibleEntityType senderType;
                     getChildGroupsRequest.RequestSenderType =  Enum.TryParse<PermissibleEntityType>(requestSenderTypeNode.InnerText.Trim(), out senderType) ? senderType : PermissibleEntityType.None;

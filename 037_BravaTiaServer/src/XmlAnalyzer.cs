@@ -579,7 +579,7 @@ namespace BravaTia.Server
                         {
                             feature.Vendor = node.Attributes["vendor"].Value;
                         }
-                        if (node.Attributes["feature"] != null && node.Attributes["feature"].Value.Trim() != "feature")
+                        if (node.Attributes["feature"] != null && node.Attributes["feature"].Value.Trim() != "")
                         {
                             feature.Feature = node.Attributes["feature"].Value;
                         }

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using BravaTia.LicenseManager.Plugin.Common;
@@ -74,7 +75,7 @@ namespace BravaTia.LicenseManager.Plugin.EPDM
                         epdmDB.LicenseType = reader["LicenseType"].ToString().Trim();
                         // The "hh:mm:ss tt" format has to stay in step with the first entry of
                         // AnalyzeEpdm.formats, otherwise login times stop parsing.
-                        epdmDB.LoginTime = reader.GetDateTime(reader.GetOrdinal("LoginTime")).ToString("yyyy-MM-dd hh:mm:ss tt");
+                        epdmDB.LoginTime = reader.GetDateTime(reader.GetOrdinal("LoginTime")).ToString("yyyy-MM-dd hh:mm:ss tt", CultureInfo.InvariantCulture);
                         // Field order username;database;type;computer;time is what AnalyzeEpdm
                         // expects, by index 0, 3, 2 and 4.
                         string fulloutput = String.Join(";",epdmDB.Username, epdmDB.DatabaseName, epdmDB.LicenseType, epdmDB.ClientComputer, epdmDB.LoginTime);

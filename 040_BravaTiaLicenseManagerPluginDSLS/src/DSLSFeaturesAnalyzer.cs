@@ -197,10 +197,11 @@ namespace BravaTia.LicenseManager.Plugin.DSLS
                     "{0} features found. Grouping by expiration date (trying to minimize number of repeated tests in case of failure)",
                     featuresFound.Count());
 
-                // Keeps the first feature of each distinct expiry string. Features sharing one
-                // string would all produce the same culture test.
+                // Keeps the first feature of each distinct expiry string and matching key. Features
+                // sharing both would all produce the same culture test.
                 featuresFound = featuresFound
-                    .GroupBy(f => f.ExpirationDate, (key, g) => g.First())
+                    .GroupBy(f => new { f.ExpirationDate, f.FeatureName, f.Version, f.FeatureType, f.CustomerID, f.Count },
+                        (key, g) => g.First())
                     .ToList();
 
                 PluginLogger.Instance()

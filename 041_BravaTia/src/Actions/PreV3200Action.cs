@@ -81,6 +81,7 @@ namespace BravaTia.Actions
                 using (ISession session = _factory.OpenSession(_connection))
                 {
                     PerformInternal(session);
+                    session.Flush();
                 }
             }
         }

@@ -30,6 +30,7 @@ namespace BravaTia
                     // a half-opened object.
                     conn.Close();
                     conn.Dispose();
+                    conn = null;
                 }
             }
 

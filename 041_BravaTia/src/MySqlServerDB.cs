@@ -217,13 +217,17 @@ namespace BravaTia
                 catch (Exception ex)
                 {
                     // MySQL error 1146 (table does not exist) means an empty database, and the
-                    // method returns without a version. Other MySqlExceptions are swallowed too,
-                    // without a log entry; only non-MySQL errors rethrow.
+                    // method returns without a version. All other errors are logged and rethrown.
                     if (ex is MySqlException)
                     {
                         if ((ex as MySqlException).ErrorCode == 1146)
                         {
                             _logger.DebugFormat($"DB is empty - upgrade process will run latest creation script, and then run upgrade scripts");
+                        }
+                        else
+                        {
+                            _logger.Error("Error occurred while querying mysql db version. Upgrade will not proceed", ex);
+                            throw;
                         }
                     }
                     else

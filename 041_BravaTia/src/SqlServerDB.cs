@@ -94,16 +94,27 @@ namespace BravaTia
                 catch (Exception e)
                 {
                     _logger.ErrorFormat("Error occurred during script execution.Rolling back all changes. Stopping Upgrade process");
-                    // If the failure happened while building the Server, server is still null here
-                    // and this line throws instead of rolling back.
-                    server.ConnectionContext.RollBackTransaction();
-                    _logger.DebugFormat("Sql server Transaction rolled back");
+                    // If the failure happened while building the Server, there is nothing to roll
+                    // back. RollBackTransaction itself does nothing when no transaction is open, and
+                    // a rollback that fails is logged so that it does not hide the original error.
+                    if (server != null)
+                    {
+                        try
+                        {
+                            server.ConnectionContext.RollBackTransaction();
+                            _logger.DebugFormat("Sql server Transaction rolled back");
+                        }
+                        catch (Exception rollbackError)
+                        {
+                            _logger.Error("Rolling back the sql server transaction failed", rollbackError);
+                        }
+                    }
                     if (sqlConn != null && sqlConn.State == ConnectionState.Open)
                     {
                         sqlConn.Close();
                     }
-                    // Rethrowing with "throw e" resets the stack trace to this line.
-                    throw e;
+                    // Rethrowing keeps the original stack trace.
+                    throw;
                 }
             }
         }
@@ -256,9 +267,8 @@ namespace BravaTia
                 }
                 catch (Exception ex)
                 {
-                    // Assumes the exception has an InnerException; if it has none, this throws a
-                    // NullReferenceException.
-                    if (ex.InnerException.ToString().ToLower().Contains("invalid object name 'jalderen_version'"))
+                    // An exception without an InnerException is not the missing-table case.
+                    if (ex.InnerException != null && ex.InnerException.ToString().ToLower().Contains("invalid object name 'jalderen_version'"))
                     {
                         _logger.Fatal("DB is empty.Something went wrong during the update version process");
                         throw ex;

@@ -37,7 +37,7 @@ namespace BravaTia
 
                 // The revision is set to 0, so a database that differs from the server only in
                 // revision counts as up to date.
-                if (currVersion == null || currVersion < new Version(Program.seltaNoVersion.Major, Program.seltaNoVersion.Minor , Program.seltaNoVersion.Build, 0))
+                if (currVersion == null || currVersion < new Version(Program.seltaNoVersion.Major, Program.seltaNoVersion.Minor , Math.Max(Program.seltaNoVersion.Build, 0), 0))
                 {
                     selectedServer.BuildUpgradeScriptsList();
                     int targetVersionIndex = selectedServer.ExecuteDecider();

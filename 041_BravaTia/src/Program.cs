@@ -109,7 +109,7 @@ namespace BravaTia
             seltaNoVersion = (!String.IsNullOrEmpty(res.Version)) ? new Version(res.Version) : Tools.GetSeltaNoVersion(res.BinLocation);
             //for version 3.4 and up, all folders are equal to what was before 3.4, except the revision, which refers to hotfix relase
             if (seltaNoVersion >= new Version(3, 4))
-                seltaNoVersion = new Version(seltaNoVersion.Major, seltaNoVersion.Minor, seltaNoVersion.Build, 0);
+                seltaNoVersion = new Version(seltaNoVersion.Major, seltaNoVersion.Minor, Math.Max(seltaNoVersion.Build, 0), 0);
             log.DebugFormat("Server file configuration location: {0}", res.ServerFileConfiguration);
             log.DebugFormat("Installation server version: {0}", seltaNoVersion);
             log.DebugFormat("The parameter skipUi is: {0}", res.SkipUi);
@@ -131,7 +131,7 @@ namespace BravaTia
                 seltaNoVersion = Tools.GetSeltaNoVersion(bravatiaBin);
                 //for version 3.4 and up, all folders are equal to what was before 3.4, except the revision, which refers to hotfix relase
                 if (seltaNoVersion >= new Version(3, 4))
-                    seltaNoVersion = new Version(seltaNoVersion.Major, seltaNoVersion.Minor, seltaNoVersion.Build, 0);
+                    seltaNoVersion = new Version(seltaNoVersion.Major, seltaNoVersion.Minor, Math.Max(seltaNoVersion.Build, 0), 0);
                 log.DebugFormat("Installation server version: {0}", seltaNoVersion);
                 // Convert.ToBoolean throws on anything except "true" or "false", in any case.
                 var skipUi = Convert.ToBoolean(args[2]);
@@ -146,7 +146,7 @@ namespace BravaTia
                 seltaNoVersion = new Version(args[3]);
                 //for version 3.4 and up, all folders are equal to what was before 3.4, except the revision, which refers to hotfix relase
                 if (seltaNoVersion >= new Version(3, 4))
-                    seltaNoVersion = new Version(seltaNoVersion.Major, seltaNoVersion.Minor, seltaNoVersion.Build, 0);
+                    seltaNoVersion = new Version(seltaNoVersion.Major, seltaNoVersion.Minor, Math.Max(seltaNoVersion.Build, 0), 0);
                 log.DebugFormat("Installation server version: {0}", seltaNoVersion);
                 var skipUi = Convert.ToBoolean(args[2]);
                 log.DebugFormat("The parameter skipUi is: {0}", skipUi);

@@ -48,7 +48,7 @@ namespace BravaTia
             Version version = new Version(verStr);
             if (version >= new Version(3, 4))
             {
-                version = new Version(version.Major, version.Minor, version.Build, 0);
+                version = new Version(version.Major, version.Minor, Math.Max(version.Build, 0), 0);
             }
 
             return version;

@@ -117,12 +117,12 @@ namespace BravaTia.LicenseManager.Plugin.MathLM
         {
             ILicenseManagerFeature parentFeature = null;
 
-            // Features are tried from longest name to shortest, and the last match wins, so the
-            // shortest matching prefix is chosen. For features "Math" and "Math Kernel", a "Math
-            // Kernel" row therefore goes to "Math".
+            // Features are tried from longest name to shortest, and the first match wins, so the
+            // longest matching prefix is chosen. For features "Math" and "Math Kernel", a "Math
+            // Kernel" row therefore goes to "Math Kernel".
             retval.Features.OrderByDescending(feature => feature.Name.Length).ToList().ForEach((feature) =>
             {
-                            if (line.Trim().StartsWith(feature.Name))
+                            if (parentFeature == null && line.Trim().StartsWith(feature.Name))
                 {
                     parentFeature = feature;
                 }

@@ -124,10 +124,9 @@ namespace BravaTia.LicenseManager.Plugin.BetaLM.BetaLM
 
                                     //Add Workstation name
                                     int index = serverUserOutput[1].IndexOf('(');
-                                    // IndexOf returns -1 when there is no "(", and Substring then
-                                    // throws, which ends the whole analysis through the outer
-                                    // catch.
-                                    info.WorkstationName = serverUserOutput[1].Substring(0, index); //Remove port number in workstation name
+                                    // IndexOf returns -1 when there is no "(", and the host part
+                                    // is then taken whole.
+                                    info.WorkstationName = index >= 0 ? serverUserOutput[1].Substring(0, index) : serverUserOutput[1].Trim(); //Remove port number in workstation name
                                     info.LicenseType = feature.LicenseType;
 
                                     feature.ActiveLicenses.Add(info);
@@ -193,20 +192,25 @@ namespace BravaTia.LicenseManager.Plugin.BetaLM.BetaLM
                             if (packageInfo.Count() > 3)
                             {
                                 BetaLMPackage item = new BetaLMPackage();
-                                item.PackageName = packageInfo[0].Trim();
-                                item.IssueDate = ConvertTimeTo_UTC(packageInfo[1].Trim());
+                                // The issue date has a column of its own, or follows the package name
+                                // in the first column, as in the example above; the later columns then
+                                // move one to the left.
+                                int issued = packageInfo.Count() > 4 ? 1 : 0;
+                                string[] nameAndIssued = issued == 1 ? new[] { packageInfo[0], packageInfo[1] } : packageInfo[0].Trim().Split(new[] { ' ' }, 2);
+                                item.PackageName = nameAndIssued[0].Trim();
+                                item.IssueDate = ConvertTimeTo_UTC(nameAndIssued.Length > 1 ? nameAndIssued[1].Trim() : "");
                                 // The expiry goes through FetchTimeFromString, not
                                 // ConvertTimeTo_UTC, so it stays in server local time, while the
                                 // issue date is converted to UTC.
-                                item.ExpirationDate = FetchTimeFromString(packageInfo[2].Trim());
+                                item.ExpirationDate = FetchTimeFromString(packageInfo[issued + 1].Trim());
                                 item.ExpirationDate = PluginTools.FixExpirationDate(item.ExpirationDate);
-                                if (int.TryParse(packageInfo[3].Trim(), out credit))
+                                if (int.TryParse(packageInfo[issued + 2].Trim(), out credit))
                                 {
                                     item.Credit = credit;
                                 }
                                 else
                                 {
-                                    PluginLogger.Instance().Debug(string.Format("Could not process credit for package {0}. Credit value {1} is not numeric.", item.PackageName, packageInfo[3]));
+                                    PluginLogger.Instance().Debug(string.Format("Could not process credit for package {0}. Credit value {1} is not numeric.", item.PackageName, packageInfo[issued + 2]));
                                     // A credit that is not numeric counts as 0, so the package
                                     // still gets an expiration entry.
                                     item.Credit = 0;

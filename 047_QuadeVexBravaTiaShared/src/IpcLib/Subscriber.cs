@@ -67,10 +67,10 @@ namespace QuadeVex.BravaTia.Shared.IpcLib
                         temp = (RemoteEventHandler)handler;
                         temp(this, e);
                     }
-                    catch (TargetInvocationException)
+                    catch (Exception)
                     {
-                        // Only TargetInvocationException removes a listener; any other exception
-                        // leaves this loop and skips the remaining handlers.
+                        // Any exception removes the failing listener; the loop goes on with the
+                        // remaining handlers.
                         OnEvent -= temp; //remove bad listeners
                     }
                 }

@@ -110,7 +110,10 @@ namespace BravaTia.Shared.TcpLib
 
                     if (OnDataReceived != null)
                     {
-                        OnDataReceived.BeginInvoke(this, dataGot, null, null);
+                        foreach (OnDataReceivedEventHandler handler in OnDataReceived.GetInvocationList())
+                        {
+                            handler.BeginInvoke(this, dataGot, null, null);
+                        }
                     }
 
                     Byte[] data = Encoding.UTF8.GetBytes("ok");

@@ -113,7 +113,10 @@ namespace QuadeVex.BravaTia.Shared.TcpLib
                 {
                     // Handlers run asynchronously, so "ok" is sent without waiting for them and
                     // their exceptions never reach this method.
-                    OnDataReceived.BeginInvoke(this, message, null, null);
+                    foreach (OnDataReceivedEventHandler handler in OnDataReceived.GetInvocationList())
+                    {
+                        handler.BeginInvoke(this, message, null, null);
+                    }
                 }
                 
                 // Every received chunk is acknowledged with "ok", and the loop continues through

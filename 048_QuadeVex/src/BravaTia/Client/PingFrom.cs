@@ -267,9 +267,20 @@ namespace QuadeVex.BravaTia.Client
 		{
 			// Called from the ping thread, so list updates are marshalled to the UI thread. Invoke
 			// waits until the item is added.
+			if (lstPing.IsDisposed)
+			{
+				return;
+			}
 			if (lstPing.InvokeRequired)
 			{
-				lstPing.Invoke(new AddListBoxItemDelegate(AddListBoxItem),new object[]{text});
+				try
+				{
+					lstPing.Invoke(new AddListBoxItemDelegate(AddListBoxItem),new object[]{text});
+				}
+				catch (InvalidOperationException)
+				{
+					// The form was closed while pinging; nothing is left to update.
+				}
 				return;
 			}
 			lstPing.Items.Add(text);
@@ -279,9 +290,20 @@ namespace QuadeVex.BravaTia.Client
 		private delegate void ShowLabelDelegate();
 		private void ShowLabel()
 		{
+			if (lblPress.IsDisposed)
+			{
+				return;
+			}
 			if (lblPress.InvokeRequired)
 			{
-				lblPress.Invoke(new ShowLabelDelegate(ShowLabel));
+				try
+				{
+					lblPress.Invoke(new ShowLabelDelegate(ShowLabel));
+				}
+				catch (InvalidOperationException)
+				{
+					// The form was closed while pinging; nothing is left to update.
+				}
 				return;
 			}
 			lblPress.Visible = true;			

@@ -120,15 +120,14 @@ namespace QuadeVex.BravaTia.Client
             ProcessMessage processMessage = null;
 
             int processId = -1;
-            // The path starts at the document root, so with several messages this finds the first
-            // TARGET in the document, which may belong to another message.
-            XmlNode targetNode = messageNode.SelectSingleNode("//MESSAGE/TARGET");
+            // The path is relative to this message, so only its own TARGET is found.
+            XmlNode targetNode = messageNode.SelectSingleNode("TARGET");
             
             if (targetNode != null)
             {
                 processId = Convert.ToInt32(targetNode.Attributes["process_id"].Value);
                 // The TARGET is removed from the source document before copying, so the forwarded
-                // XML carries no process id; a later match of the same path sees the next TARGET.
+                // XML carries no process id.
                 messageNode.RemoveChild(targetNode); 
                 XmlDocument retVal = new XmlDocument();
                 retVal.LoadXml(messageNode.OuterXml);

@@ -33,7 +33,7 @@ namespace QuadeVex.BravaTia.Extension
             // missing; if the key itself is absent it returns null, and Convert.ToString turns
             // that into an empty string rather than null.
             string logger_config = Convert.ToString(Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\QuadeVex\\BravaTia", @"logger_config_path", @"C:\Dev\ULM_ArcGIS_Extension\ULM_ArcGIS_Extension\config\log4netConfig.xml"));
-            if (logger_config != null)
+            if (!string.IsNullOrEmpty(logger_config))
             {
                 string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 // ConfigureAndWatch re-reads the file whenever it changes, so logging levels can

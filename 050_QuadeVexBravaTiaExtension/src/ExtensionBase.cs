@@ -35,7 +35,7 @@ namespace QuadeVex.BravaTia.Extension
         {
             
             String logConfigFile = Convert.ToString(Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\QuadeVex\BravaTia", "logger_config_path", @"C:\Dev\ULM_ArcGIS_Extension\ULM_ArcGIS_Extension\config\log4netConfig.xml"));
-            if (logConfigFile != null)
+            if (!String.IsNullOrEmpty(logConfigFile))
             {
                 String version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 log4net.Config.XmlConfigurator.ConfigureAndWatch(new System.IO.FileInfo(logConfigFile));

@@ -37,6 +37,24 @@ namespace ArcMap.Tests
             }
         }
 
+        // On Windows an absent key reads as "": the extension then starts without its log.
+        [Fact]
+        public void Startup_WithoutALoggerConfiguration()
+        {
+            _desktop.SetMachineValue(@"SOFTWARE\QuadeVex\BravaTia", "logger_config_path", "");
+            try
+            {
+                using (Host arcmap = _desktop.Start())
+                {
+                    Assert.True(arcmap.Next(MessageTypes.LICENSE, 15000) != null, "no LICENSE message\n" + arcmap.Output);
+                }
+            }
+            finally
+            {
+                _desktop.SetMachineValue(@"SOFTWARE\QuadeVex\BravaTia", "logger_config_path", Path.Combine(_desktop.Folder, "log4net.xml"));
+            }
+        }
+
         [Fact]
         public void GetConfiguration_ChangesTheCycleTimeAndTheRates()
         {

@@ -32,6 +32,7 @@ namespace DbUpgrade.Tests
         [InlineData("BravaTia_create_3.4.1.m", 'm', "3.4.1.0")]
         [InlineData("BravaTia_create_3.4.1.7.m", 'm', "3.4.1.0")]      // from 3.4 on the revision is a hotfix: zeroed
         [InlineData("BravaTia_create_3.1.0.30.f", 'f', "3.1.0.30")]
+        [InlineData("BravaTia_create_3.5.m", 'm', "3.5.0.0")]           // major and minor only
         [InlineData("BravaTia_upgrade_3.4.0_3.4.1.m_upgrade", 'm', "3.4.1.0")] // upgrade scripts: the fourth field
         [InlineData("BravaTia_upgrade_3.4.1.s_upgrade", 's', "3.4.1.0")]       // ... unless that field is the word upgrade
         public void The_target_version_is_read_from_the_name(string script, char engine, string version)
@@ -81,6 +82,9 @@ namespace DbUpgrade.Tests
             Assert.False(Get<bool>(p, "SkipUi"));
             Assert.True(Get<bool>(p, "ShowLogWindows"));
             Assert.Equal(new Version(3, 1, 0, 30), Program.seltaNoVersion);
+
+            Parse("-bravatiaBin", "/opt/server/bin", "-skipUi", "true", "-version", "3.5");
+            Assert.Equal(new Version(3, 5, 0, 0), Program.seltaNoVersion);
         }
 
         [Fact]

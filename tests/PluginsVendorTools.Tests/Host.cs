@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using BravaTia.LicenseManager.Plugin;
 using BravaTia.LicenseManager.Plugin.Analyze;
 using BravaTia.LicenseManager.Plugin.Common;
@@ -69,9 +70,11 @@ namespace PluginsVendorTools.Tests
             return plugin;
         }
 
-        public static ILicenseManagerAnalysis Query(ILicenseManagerPlugin plugin, out LicenseOutput output)
+        public static ILicenseManagerAnalysis Query(ILicenseManagerPlugin plugin, out LicenseOutput output, Func<string, string> edit = null)
         {
             output = plugin.Executer.ExecuteLicenseOutput();
+            if (edit != null)
+                output.OutputStream = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(edit(output.OutputStream.ReadToEnd()))));
             output.ExecutionTime = DateTime.UtcNow;
             output.ExecutionEnvironment = CommandExecutionEnvironment.License_Server;
             plugin.Analyzer.PreAnalyze(output);

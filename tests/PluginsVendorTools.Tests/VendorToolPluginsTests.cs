@@ -155,6 +155,31 @@ namespace PluginsVendorTools.Tests
             Assert.Equal("CAE", analysis.Features.Single(f => f.Name == "ANSA").ParentPackage.Name);
         }
 
+        // A user whose host has no "(:0)" suffix, and package rows that keep the issue date in the name's column.
+        [Fact]
+        public void BetaLm_UserWithoutDisplayAndIssueDateBesideThePackageName()
+        {
+            var analysis = Host.Query(Host.Create("BetaLM", 27001), out _,
+                text => Regex.Replace(text.Replace("(:0)", ""), @"^(CAE +)\| ", "$1", RegexOptions.Multiline));
+
+            Assert.Equal(LicenseManagerStatus.Up, analysis.Header.Status);
+            var ansa = analysis.Features.Single(f => f.Name == "ANSA");
+            Assert.Equal("ws1", ansa.ActiveLicenses.Single().WorkstationName);
+            Assert.Equal("2030-12-31", ansa.ExpirationDates[0].ExpirationDate?.ToString("yyyy-MM-dd"));
+        }
+
+        // "Mathematica" starts "Mathematica Student" too: a session goes to the longest name it starts with.
+        [Fact]
+        public void MathLm_SessionGoesToTheLongestFeatureNameItStartsWith()
+        {
+            Host.EditState("\"features\": [\n   {\"name\": \"Mathematica\"", "\"features\": [\n   {\"name\": \"Mathematica Student\", \"version\": \"Student\", \"total\": 5, " +
+                "\"checkouts\": [{\"user\": \"bob\", \"host\": \"ws2\", \"handle\": 4, \"start\": 30}]},\n   {\"name\": \"Mathematica\"");
+            var analysis = Host.Query(Host.Create("MathLM", 0));
+
+            Assert.Equal("bob", analysis.Features.Single(f => f.Name == "Mathematica Student").ActiveLicenses.Single().LicenseUser.UserName.Trim());
+            Assert.Equal("alice", analysis.Features.Single(f => f.Name == "Mathematica").ActiveLicenses.Single().LicenseUser.UserName.Trim());
+        }
+
         // "<tool>": the denials the tool itself prints (LM-X lists them in its XML). Denials are listed as user@host.
         [Theory]
         [InlineData("LMX", 6200, true, "<tool>", "carol@ws3")]

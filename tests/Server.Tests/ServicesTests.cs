@@ -133,6 +133,21 @@ namespace Server.Tests
             Assert.Equal(new[] { "5", "7" }, totals.Select(t => t.GetAttribute("num_of_licenses")));
         }
 
+        // A borrowed licence whose licence manager gave no start time (LmStartTimeUTC unset): its own start is shown.
+        [Fact]
+        public void ActiveProducts_WithoutTheLmStartTimeUseTheLicencesOwn()
+        {
+            var analyzer = Analyzer("ACTIVE_PRODUCTS2_REQUEST", "<PAGING start_record=\"0\" page_size=\"20\"/>");
+            var reply = Load(XMLBuilder.BuildActiveProductsInfo2Message(new List<CurrentlyConsumedLicense>
+            {
+                new CurrentlyConsumedLicense { FeatureName = "acad", UserName = "alice", StartTimeUTC = new DateTime(2024, 5, 13, 9, 30, 0), Borrowed = 1, LingerTime = 90 }
+            }, 1, analyzer.ReqHeader, false, false, null, analyzer.Paging));
+
+            var product = (XmlElement)reply.SelectSingleNode("//PRODUCT");
+            Assert.Equal("2024-05-13 09:30:00", product.GetAttribute("start_time"));
+            Assert.Equal("2024-05-13 09:31:30", product.GetAttribute("linger_due"));
+        }
+
         [Fact]
         public void RecentDenials_TrueDenialsByDefault_CountsInReply()
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using System.Data.SqlTypes;
 
 using BravaTia.Server.Services.DataContracts;
 using BravaTia.Server.DAL.Domain;
@@ -636,8 +635,8 @@ namespace BravaTia.Server
                     // neither unset (the default or SQL minimum date) nor Tools.FIRST_EXECUTION_TIME. Otherwise
                     // StartTimeUTC is used. If both are unset, the start time and duration are
                     // left as they were.
-                    var licensedStartTimeUtc = license.LmStartTimeUTC != DateTime.MinValue && license.LmStartTimeUTC != SqlDateTime.MinValue.Value && license.LmStartTimeUTC != Shared.Public.Tools.FIRST_EXECUTION_TIME ? license.LmStartTimeUTC : license.StartTimeUTC;
-                    if (licensedStartTimeUtc != DateTime.MinValue && licensedStartTimeUtc != SqlDateTime.MinValue.Value)
+                    var licensedStartTimeUtc = !VO.CurrentlyConsumedLicense.IsUnset(license.LmStartTimeUTC) && license.LmStartTimeUTC != Shared.Public.Tools.FIRST_EXECUTION_TIME ? license.LmStartTimeUTC : license.StartTimeUTC;
+                    if (!VO.CurrentlyConsumedLicense.IsUnset(licensedStartTimeUtc))
                     {
                         DateTime currentTimeUtc = DateTime.UtcNow; 
                         // The duration is measured up to the moment this response is built, so two

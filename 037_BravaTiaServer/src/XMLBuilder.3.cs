@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlTypes;
 using System.Linq;
 using System.Xml;
 using BravaTia.LicenseManager;
@@ -76,11 +75,11 @@ namespace BravaTia.Server
 					// The LM start time is preferred unless it is unset (the default or SQL minimum) or the
 					// first-execution marker; in that case the record's own start time is used.
 					// When both are missing, the start attributes are empty and duration stays "".
-					var startTimeTemp = (license.LmStartTimeUTC != DateTime.MinValue && license.LmStartTimeUTC != SqlDateTime.MinValue.Value && license.LmStartTimeUTC != BravaTia.Shared.Public.Tools.FIRST_EXECUTION_TIME)
+					var startTimeTemp = (!CurrentlyConsumedLicense.IsUnset(license.LmStartTimeUTC) && license.LmStartTimeUTC != BravaTia.Shared.Public.Tools.FIRST_EXECUTION_TIME)
 						? license.LmStartTimeUTC
 						: license.StartTimeUTC;
 
-					if (startTimeTemp != DateTime.MinValue && startTimeTemp != SqlDateTime.MinValue.Value)
+					if (!CurrentlyConsumedLicense.IsUnset(startTimeTemp))
 					{
 						product.SetAttribute("start_time_in_seconds", ConvertDate(startTimeTemp, display, false));
 						product.SetAttribute("start_time", ConvertDateTimeFromUTCToSystemTimeZone(startTimeTemp, display));

@@ -143,10 +143,17 @@ namespace BravaTia.Server.VO
         /// </summary>
         public DateTime GetLingerDueDate()
         {
-            // LmStartTimeUTC equal to DateTime.MinValue or SqlDateTime.MinValue means unset, so StartTimeUTC is used in
-            // its place.
-            DateTime startTime = (LmStartTimeUTC == DateTime.MinValue || LmStartTimeUTC == System.Data.SqlTypes.SqlDateTime.MinValue.Value ? StartTimeUTC : LmStartTimeUTC);
+            // An unset LmStartTimeUTC is replaced by StartTimeUTC.
+            DateTime startTime = (IsUnset(LmStartTimeUTC) ? StartTimeUTC : LmStartTimeUTC);
             return startTime.AddSeconds(LingerTime);
+        }
+
+        /// <summary>
+        /// A date that was never set: DateTime.MinValue, or the SQL minimum date.
+        /// </summary>
+        public static bool IsUnset(DateTime date)
+        {
+            return date == DateTime.MinValue || date == System.Data.SqlTypes.SqlDateTime.MinValue.Value;
         }
 
         [IgnoreDataMember]

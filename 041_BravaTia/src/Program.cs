@@ -108,8 +108,7 @@ namespace BravaTia
 
             seltaNoVersion = (!String.IsNullOrEmpty(res.Version)) ? new Version(res.Version) : Tools.GetSeltaNoVersion(res.BinLocation);
             //for version 3.4 and up, all folders are equal to what was before 3.4, except the revision, which refers to hotfix relase
-            if (seltaNoVersion >= new Version(3, 4))
-                seltaNoVersion = new Version(seltaNoVersion.Major, seltaNoVersion.Minor, Math.Max(seltaNoVersion.Build, 0), 0);
+            seltaNoVersion = VersionComparer.ReleaseVersion(seltaNoVersion);
             log.DebugFormat("Server file configuration location: {0}", res.ServerFileConfiguration);
             log.DebugFormat("Installation server version: {0}", seltaNoVersion);
             log.DebugFormat("The parameter skipUi is: {0}", res.SkipUi);
@@ -130,8 +129,7 @@ namespace BravaTia
                 log.DebugFormat("Server file configuration location: {0}", JALDERENConfigFile);
                 seltaNoVersion = Tools.GetSeltaNoVersion(bravatiaBin);
                 //for version 3.4 and up, all folders are equal to what was before 3.4, except the revision, which refers to hotfix relase
-                if (seltaNoVersion >= new Version(3, 4))
-                    seltaNoVersion = new Version(seltaNoVersion.Major, seltaNoVersion.Minor, Math.Max(seltaNoVersion.Build, 0), 0);
+                seltaNoVersion = VersionComparer.ReleaseVersion(seltaNoVersion);
                 log.DebugFormat("Installation server version: {0}", seltaNoVersion);
                 // Convert.ToBoolean throws on anything except "true" or "false", in any case.
                 var skipUi = Convert.ToBoolean(args[2]);
@@ -145,8 +143,7 @@ namespace BravaTia
                 log.DebugFormat("Server file configuration location: {0}", JALDERENConfigFile);
                 seltaNoVersion = new Version(args[3]);
                 //for version 3.4 and up, all folders are equal to what was before 3.4, except the revision, which refers to hotfix relase
-                if (seltaNoVersion >= new Version(3, 4))
-                    seltaNoVersion = new Version(seltaNoVersion.Major, seltaNoVersion.Minor, Math.Max(seltaNoVersion.Build, 0), 0);
+                seltaNoVersion = VersionComparer.ReleaseVersion(seltaNoVersion);
                 log.DebugFormat("Installation server version: {0}", seltaNoVersion);
                 var skipUi = Convert.ToBoolean(args[2]);
                 log.DebugFormat("The parameter skipUi is: {0}", skipUi);

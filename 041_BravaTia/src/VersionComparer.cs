@@ -45,7 +45,15 @@ namespace BravaTia
             {
                 verStr = scriptName.Split('_')[2].ToLower().Split(dbPrefix)[0].TrimEnd('.');
             }
-            Version version = new Version(verStr);
+            return ReleaseVersion(new Version(verStr));
+        }
+
+        /// <summary>
+        /// From 3.4 on the revision refers to a hotfix release and counts as 0, and a missing build
+        /// counts as 0 too; earlier versions are returned as they are.
+        /// </summary>
+        public static Version ReleaseVersion(Version version)
+        {
             if (version >= new Version(3, 4))
             {
                 version = new Version(version.Major, version.Minor, Math.Max(version.Build, 0), 0);

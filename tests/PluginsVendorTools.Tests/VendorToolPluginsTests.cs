@@ -15,7 +15,7 @@ namespace PluginsVendorTools.Tests
         public VendorToolPluginsTests() => Host.ResetState();
         public void Dispose() => Host.ResetState();
 
-        // 016 keeps its header DOWN even with features (gaps/D §6); MathLM knows no expiry, SlickEdit's are permanent.
+        // 016 keeps its header DOWN even with features; MathLM knows no expiry, SlickEdit's are permanent.
         [Theory]
         [InlineData("SPLM", 0, "SPLMENG", null, "2030-12-31", 10, "ws1", 1, LicenseManagerStatus.DOWN)]
         [InlineData("LMX", 6200, "SOLVER", "2.0", "2030-12-31", 5, "ws1", 2, LicenseManagerStatus.UP)]
@@ -86,7 +86,7 @@ namespace PluginsVendorTools.Tests
             Assert.All(analysis.Features, f => Assert.True(f.ActiveLicenses == null || f.ActiveLicenses.Count == 0, f.Name));
         }
 
-        // The status commands gaps/D "missing joins" names (019, 030, 033; 040's command had no file name).
+        // The status commands of 019, 030, 033 and 040 run and their nodes are up.
         [Theory]
         [InlineData("LMX", 6200)] [InlineData("CodeMeter", 0)] [InlineData("SlickEdit", 27100)] [InlineData("DSLS", 4084)]
         public void StatusCommand_RunsAndTheNodeIsUp(string lmType, int port)

@@ -295,7 +295,7 @@ namespace BravaTia.Server.DAL.Repositories
                                                     && (usage.Workstation == workstation || usage.Workstation.StartsWith(workstation + "."))
                                                     && usage.ParentLicense.Name == featureName
                                                     && usage.ParentLicense.Vendor == vendor
-                                                    && usage.ParentLicense.ParentServer.Enabled == 49
+                                                    && usage.ParentLicense.ParentServer.Enabled == (int)SwitchState.ON
                                                     && usage.ParentLicense.ParentServer.Description == serverName
                                                     && usage.Handle == handle
                                                 )

@@ -50,7 +50,7 @@ namespace BravaTia.Server.DAL.Repositories
                 }
 
                 query.JoinAlias(() => licenseAlias.ParentServer, () => serverAlias)
-                     .Where(() => serverAlias.Enabled != 50)
+                     .Where(() => serverAlias.Enabled != (int)SwitchState.DELETED)
                     ;
 
                 LicenseSession ls = null;

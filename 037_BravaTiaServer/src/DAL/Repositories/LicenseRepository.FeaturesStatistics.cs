@@ -46,7 +46,7 @@ namespace BravaTia.Server.DAL.Repositories
 					// given, so asking for a specific server still returns its features.
 					if (!wasIDsOrServerID)
 					{
-						query = query.Where(f => f.ParentServer.Enabled != 50); // if its disabled we do not need this
+						query = query.Where(f => f.ParentServer.Enabled != (int)SwitchState.DELETED); // if its disabled we do not need this
 					}
 
 					var projectedQuery =

@@ -35,8 +35,8 @@ namespace BravaTia.Server.DAL.Repositories
                         // boundary-touching rows are included.
                         query.Where(() => quantityAlias.DateFromUTC <= toTimeUTC &&
                                           (quantityAlias.DateToUTC == null || quantityAlias.DateToUTC >= fromTimeUTC));
-                        // Rows whose server Enabled value casts to 50 are dropped.
-                        query.Where(() => (int)serverAlias.Enabled != 50);
+                        // Rows whose server Enabled value is SwitchState.DELETED are dropped.
+                        query.Where(() => (int)serverAlias.Enabled != (int)SwitchState.DELETED);
 
                         // An empty features list leaves this disjunction with no terms.
                         var restrictions = new Disjunction();

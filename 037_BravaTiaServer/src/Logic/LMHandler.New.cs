@@ -182,7 +182,7 @@ namespace BravaTia.Server.Logic
             // then decides whether a valid one was received.
             if (_configServer.HasLicenseFile == '1')
             {
-                LMLicneseFileRepository LMLicenseFileRepository = new LMLicneseFileRepository(_customerName);
+                LMLicenseFileRepository LMLicenseFileRepository = new LMLicenseFileRepository(_customerName);
                 if (!LMLicenseFileRepository.HasValidLicenseFile(_configServer))
                 {
                     serverAnalysis.Header.Status = LicenseManagerStatus.NoValidLicenseFile;

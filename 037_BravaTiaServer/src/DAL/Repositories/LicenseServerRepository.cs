@@ -1248,7 +1248,7 @@ namespace BravaTia.Server.DAL.Repositories
 
         internal void SetLicenseFileObsolete(LicenseServer server, ISession session)
         {
-            LMLicneseFileRepository lmRep = new LMLicneseFileRepository(CustomerName);
+            LMLicenseFileRepository lmRep = new LMLicenseFileRepository(CustomerName);
 
             var files = lmRep.GetValidLicenseFiles(server, session);
             if (files != null && files.Count > 0)

@@ -74,7 +74,7 @@ namespace BravaTia.Server.Logic.Licenses
             IList<AnalyzableLicenseFile> filesToAnalyze = new List<AnalyzableLicenseFile>();
             
             var isCalcRequired = false;
-            var licFileRepo = new LMLicneseFileRepository(_customerName);
+            var licFileRepo = new LMLicenseFileRepository(_customerName);
 
             currentLicenseFiles = licFileRepo.GetByServer(_configServer);
             filesToAnalyze = GetAnalyzableLicenseFile(licenseFiles, currentLicenseFiles, timeZone);
@@ -173,7 +173,7 @@ namespace BravaTia.Server.Logic.Licenses
                     using (var tran = session.BeginTransaction())
                     {
                         LMLicenseFile    lic;
-                        LMLicneseFileRepository licFileRepo = new LMLicneseFileRepository(_customerName);
+                        LMLicenseFileRepository licFileRepo = new LMLicenseFileRepository(_customerName);
 
                         foreach (var licFile in filesToAnalyze)
                         {
@@ -335,7 +335,7 @@ namespace BravaTia.Server.Logic.Licenses
 
         public override void ReCalculateLicenses(bool isLogsOnlyMode = false)
         {
-            var licFileRepo = new LMLicneseFileRepository(_customerName);
+            var licFileRepo = new LMLicenseFileRepository(_customerName);
             // Every stored file is marked Same, so the analysis runs again on unchanged data and
             // no headers are rewritten.
             var filesToAnalyze = licFileRepo.GetByServer(_configServer).Select(dbLicFile => AnalyzableLicenseFile.CreateSame(dbLicFile)).ToList();

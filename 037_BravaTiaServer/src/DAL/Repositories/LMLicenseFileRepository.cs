@@ -12,12 +12,12 @@ namespace BravaTia.Server.DAL.Repositories
     /// Repository for license files of one customer's database; every method that opens its own
     /// session opens it for the customer name given at construction.
     /// </summary>
-    public class LMLicneseFileRepository
+    public class LMLicenseFileRepository
     {
-        private static readonly ILog _logger = LogManager.GetLogger(typeof(LMLicneseFileRepository));
+        private static readonly ILog _logger = LogManager.GetLogger(typeof(LMLicenseFileRepository));
         private string _customerName;
 
-        public LMLicneseFileRepository(string custName)
+        public LMLicenseFileRepository(string custName)
         {
             _customerName = custName;
         }

@@ -9,15 +9,15 @@ namespace BravaTia.Server.DAL.Repositories
 	/// <summary>
 	/// Keeps one running row of broker-matching counters, always at ID 1.
 	/// </summary>
-	public class BrokerMatchStatisticsReoisitory
+	public class BrokerMatchStatisticsRepository
 	{
         #region members
-        private static readonly ILog _logger = LogManager.GetLogger(typeof(BrokerMatchStatisticsReoisitory));
+        private static readonly ILog _logger = LogManager.GetLogger(typeof(BrokerMatchStatisticsRepository));
         public string CustomerName;
         #endregion
 
         #region constructor(s)
-        public BrokerMatchStatisticsReoisitory(string custName)
+        public BrokerMatchStatisticsRepository(string custName)
         {
             CustomerName = custName;
         }

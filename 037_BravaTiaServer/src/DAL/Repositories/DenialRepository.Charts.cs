@@ -442,7 +442,7 @@ namespace BravaTia.Server.DAL.Repositories
 
                     //Then we will make a reduction on all denials with the same (groupby) information and 
                     //concot that group into a new DenialsGroupBy object.
-                    var tmp = denialQuery.Select(d => new GroupabelDenial
+                    var tmp = denialQuery.Select(d => new GroupableDenial
                     {
                         DenialHourDateUTC = d.DenialHourDateUTC,
                         DenialHourInDayUTC = d.DenialHourInDayUTC,

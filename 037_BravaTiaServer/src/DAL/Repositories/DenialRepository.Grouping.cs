@@ -30,7 +30,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// Totals NumOfLicenses per key. The GroupBy value is trimmed but compared
         /// case-sensitively, so "user" falls to the default.
         /// </summary>
-        private IList<DenialsGroupBy> GroupDenials(List<GroupabelDenial> denials, DenialChartRequest request)
+        private IList<DenialsGroupBy> GroupDenials(List<GroupableDenial> denials, DenialChartRequest request)
         {
             IList<DenialsGroupBy> denialsGroupBy = new List<DenialsGroupBy>();
             // A null GroupBy throws here before any grouping.
@@ -83,7 +83,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// Loads every current shown feature into memory and checks each denial against it with
         /// Any, so the cost grows with denials times features. Denials keep their input order.
         /// </summary>
-        private List<GroupabelDenial> FilterDenialsToShow(ISession session, List<GroupabelDenial> denials)
+        private List<GroupableDenial> FilterDenialsToShow(ISession session, List<GroupableDenial> denials)
         {
             //select all the features that show in statistics.
             var featuresToShow = session.Query<License>().Where(l => l.DateToUTC == null  && l.ParentServer.Enabled != 50 && l.ShowInStatistics == 84);

@@ -7,7 +7,7 @@ namespace BravaTia.Server.DAL.Repositories
     /// license count, with its UTC time cut into hour, week and month buckets and the hour of the
     /// day.
     /// </summary>
-    internal class GroupabelDenial
+    internal class GroupableDenial
     {
         public string FeatureName { get; internal set; }
         public string Vendor { get; internal set; }

@@ -217,7 +217,7 @@ namespace BravaTia.Server
             else
             {
                 var res1 = repository.GetClosuresPerPage(req);
-                var totalCount = repository.GetTotalCLosuresCount(req);
+                var totalCount = repository.GetTotalClosuresCount(req);
                 res = XMLBuilder.BuildClosedProcessesMessage(res1, totalCount, analyzer.ReqHeader, outputAsCSV, req.IsTokenFlex);
                 // The transform gets token_flex as lowercase "true" or "false", matching XSLT
                 // boolean literals.

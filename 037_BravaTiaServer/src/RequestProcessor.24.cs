@@ -539,7 +539,7 @@ namespace BravaTia.Server
                             //Check if User(user) exist in DB
                             if (userRepository.GetById(entity.ID) != null)
                             {
-                                if (!resourceRepository.UpdateRecordEnitiesToResources(entity.ID, entity.Type, resources))
+                                if (!resourceRepository.UpdateRecordEntitiesToResources(entity.ID, entity.Type, resources))
                                 {
                                     response = XMLBuilder.BuildErrorMessage("Update Entity To Resources failed");
                                     _logger.Error("failed to Add recordes to table acl_entities_to_resources");
@@ -563,7 +563,7 @@ namespace BravaTia.Server
                             //Check if Role(group) exist in db
                             if (roleRepository.GetById(entity.ID) != null)
                             {
-                                if (!resourceRepository.UpdateRecordEnitiesToResources(entity.ID, entity.Type, resources))
+                                if (!resourceRepository.UpdateRecordEntitiesToResources(entity.ID, entity.Type, resources))
                                 {
                                     response = XMLBuilder.BuildErrorMessage("Update Entity To Resources failed");
                                     _logger.Error("failed to Add recordes to table acl_entities_to_resources");

@@ -531,7 +531,7 @@ namespace BravaTia.Server.Logic
                 {
                     var licenseInvitationRepository = new LicenseInvitationRepository(_customerName);
                     licenseInvitationRepository.DeleteOldReservations(licenseReservationPeriodDays);
-                    licenseInvitationRepository.UpdateAvaillableReservedLicenses();
+                    licenseInvitationRepository.UpdateAvailableReservedLicenses();
                 }
             }
             catch (Exception x)

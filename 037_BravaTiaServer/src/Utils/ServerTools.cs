@@ -49,7 +49,7 @@ namespace BravaTia.Server.Utils
         /// <summary>The largest sample rate, in seconds, of the customer's enabled licence servers.</summary>
         public static int GetMaxLicenseSampleInterval(string customerName)
         {
-            return new LicenseServerRepository(customerName).GetMaxSmapleInterval();
+            return new LicenseServerRepository(customerName).GetMaxSampleInterval();
         }
 
         /// <summary>

@@ -310,7 +310,7 @@ namespace BravaTia.Server.DAL.Repositories
                     _logger.InfoFormat("Process {0} ({1}) from agent [{2}] is unmanaged. Archiving also license usage", process.ProcessName, process.ProcessID, process.Workstation);
                     // Call the repository that will archive the unmanaged session usage from license usage table to license usage history table
                     var liuRepository = new LicenseInUseRepository(CustomerName);
-                    liuRepository.MoveUnmanagedOldProccesesInUseToHistory(process, _logger);
+                    liuRepository.MoveUnmanagedOldProcessesInUseToHistory(process, _logger);
                 }
             }
 

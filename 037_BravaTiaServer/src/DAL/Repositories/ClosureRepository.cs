@@ -79,7 +79,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// Returns -1 when the query fails, because the exception is logged and swallowed. Callers
         /// must treat -1 as "unknown" and not as a count.
         /// </summary>
-        public long GetTotalCLosuresCount(ClosedProcessesRequest request)
+        public long GetTotalClosuresCount(ClosedProcessesRequest request)
         {
             long count = -1;
             try

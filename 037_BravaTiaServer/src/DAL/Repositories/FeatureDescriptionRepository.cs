@@ -455,7 +455,7 @@ namespace BravaTia.Server.DAL.Repositories
                 // a null pagingData throws there.
                 if (pagingData != null)
                 {
-                    this.SortFeeturesDescriptions(query, pagingData);
+                    this.SortFeaturesDescriptions(query, pagingData);
                     // -1 in either StartRecord or NumOfRecord turns paging off and returns every
                     // matching row.
                     if (pagingData.StartRecord != -1 && pagingData.NumOfRecord != -1)
@@ -530,7 +530,7 @@ namespace BravaTia.Server.DAL.Repositories
             return queryOver;
         }
 
-        private void SortFeeturesDescriptions(
+        private void SortFeaturesDescriptions(
             IQueryOver<BravaTia.Server.DAL.Domain.FeatureDescription, BravaTia.Server.DAL.Domain.FeatureDescription> query,
             PagingData pagingData)
         {

@@ -39,7 +39,7 @@ namespace BravaTia.Server.DAL.Repositories
 			return ret;
 		}
 		//gets temporary data for session denial classification
-		internal IList<Logic.DenialClassifierSession> GetHistoricSessionForDenialClassifing(DateTime startTime, DateTime endTime, List<int> userIDs, List<string> features, int denialUsageToleranceInterval)
+		internal IList<Logic.DenialClassifierSession> GetHistoricSessionForDenialClassifying(DateTime startTime, DateTime endTime, List<int> userIDs, List<string> features, int denialUsageToleranceInterval)
 		{
 			AddUseIndexHS2 addUseIndexHS2 = new AddUseIndexHS2();
 			IList<Logic.DenialClassifierSession> ret = null;

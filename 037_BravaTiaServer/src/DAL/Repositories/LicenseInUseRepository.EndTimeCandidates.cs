@@ -214,7 +214,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// Closes the open sessions left by a process that is no longer alive. Each one gets its
         /// last heartbeat as its end time.
         /// </summary>
-        public void MoveUnmanagedOldProccesesInUseToHistory(AgentProcess processToHistory, log4net.ILog logger)
+        public void MoveUnmanagedOldProcessesInUseToHistory(AgentProcess processToHistory, log4net.ILog logger)
         {
             try
             {

@@ -100,7 +100,7 @@ namespace BravaTia.Server.DAL.Repositories
 		/// Marks a reservation available when a current inventory licence matching it on server,
 		/// feature, vendor, type and additional key still has free seats.
 		/// </summary>
-		public void UpdateAvaillableReservedLicenses()
+		public void UpdateAvailableReservedLicenses()
 		{
 			DateTime now = DateTime.Now.ToUniversalTime();
 

@@ -18,7 +18,7 @@ namespace BravaTia.Server.DAL.Repositories
             // request is matched only by its own positive ID.
             if (serverConfigurationRequest.LicenseServerId != null)
             {
-                serverReq = GetExistingReuqestForLicenseServer(dbSession, (int)serverConfigurationRequest.LicenseServerId);
+                serverReq = GetExistingRequestForLicenseServer(dbSession, (int)serverConfigurationRequest.LicenseServerId);
             }
             else if (serverConfigurationRequest.ID > 0)
             {
@@ -52,7 +52,7 @@ namespace BravaTia.Server.DAL.Repositories
             }
         }
 
-        private LicenseServerConfigurationRequest GetExistingReuqestForLicenseServer(ISession dbSession, int licenseServerID)
+        private LicenseServerConfigurationRequest GetExistingRequestForLicenseServer(ISession dbSession, int licenseServerID)
         {
             // SingleOrDefault expects at most one request per license manager and throws if more
             // exist.

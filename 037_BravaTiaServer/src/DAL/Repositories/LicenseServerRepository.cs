@@ -758,7 +758,7 @@ namespace BravaTia.Server.DAL.Repositories
             }
         }
 
-        public int GetMaxSmapleInterval()
+        public int GetMaxSampleInterval()
         {
             int maxSampleRate = 1;
             using (ISession session = SessionProducer.Instance.OpenSession(CustomerName))

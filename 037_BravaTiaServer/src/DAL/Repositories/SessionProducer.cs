@@ -262,7 +262,7 @@ namespace BravaTia.Server.DAL.Repositories
             var extention = string.IsNullOrEmpty(customerName) ? null : "-" + customerName;
 
             var result = Fluently.Configure()
-                .Database(GetPersisenceConfig(extention))
+                .Database(GetPersistenceConfig(extention))
                 .Mappings(m =>
                 {
                     // Every mapped DateTime and DateTime? property uses DateTimeNoMsType.
@@ -346,7 +346,7 @@ namespace BravaTia.Server.DAL.Repositories
             configuration.EventListeners.PostInsertEventListeners = new IPostInsertEventListener[] { listener };
         }
 
-        private IPersistenceConfigurer GetPersisenceConfig(string customerDbExtention)
+        private IPersistenceConfigurer GetPersistenceConfig(string customerDbExtention)
         {
             IPersistenceConfigurer config;
 

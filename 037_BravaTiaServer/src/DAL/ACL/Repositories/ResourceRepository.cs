@@ -193,7 +193,7 @@ namespace BravaTia.Server.DAL.ACL.Repositories
         /// given list is inserted in the same transaction. An empty list leaves the entity with no
         /// links. If an insert fails, the delete is not committed either.
         /// </summary>
-        public bool UpdateRecordEnitiesToResources(int id, int type, List<BravaTia.Server.VO.ACL.ResourceToEntity> resources)
+        public bool UpdateRecordEntitiesToResources(int id, int type, List<BravaTia.Server.VO.ACL.ResourceToEntity> resources)
         {
             bool ret = false;
             using (ISession session = DAL.Repositories.SessionProducer.Instance.OpenSession(CustomerName, false, 120))

@@ -24,9 +24,9 @@ namespace BravaTia.Server.DAL.Cache
 
         private log4net.ILog _logger;
 
-        public OpenSessionsCache(IBravaTiaCacheManager chacheManager, string customerName, log4net.ILog logger)
+        public OpenSessionsCache(IBravaTiaCacheManager cacheManager, string customerName, log4net.ILog logger)
         {
-            this._cacheManager = chacheManager;
+            this._cacheManager = cacheManager;
             this._customerName = customerName;
             this._logger = logger;
         }
@@ -570,9 +570,9 @@ namespace BravaTia.Server.DAL.Cache
             bool vendor = featureProperties.Vendor.IsNullOrWhiteSpace() || featureProperties.Vendor == os.Vendor;
             bool type = featureProperties.LicenseType == null || featureProperties.LicenseType == os.LicenseType;
             bool key = featureProperties.AdditionalKey.IsNullOrWhiteSpace() || (os.AdditionalKey != null && featureProperties.AdditionalKey == os.AdditionalKey);
-            bool vorsion = featureProperties.Version == "AllVersions" || (featureProperties.Version.IsNullOrWhiteSpace() && (os.Version == null || os.Version.Trim() == "")) || (os.Version != null && (featureProperties.Version == os.Version));
+            bool version = featureProperties.Version == "AllVersions" || (featureProperties.Version.IsNullOrWhiteSpace() && (os.Version == null || os.Version.Trim() == "")) || (os.Version != null && (featureProperties.Version == os.Version));
 
-            return name && vendor && type && key && vorsion;
+            return name && vendor && type && key && version;
         }
     }
 }

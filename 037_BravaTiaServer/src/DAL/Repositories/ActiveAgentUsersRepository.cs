@@ -27,13 +27,13 @@ namespace BravaTia.Server.DAL.Repositories
 
         public IList<ActiveAgentUser> GetAll(ICollection<string> workstations, bool fetchUser = false, bool fetchComputer = false)
         {
-            Computer compuer = null;
+            Computer computer = null;
 
             // The Computer join is needed because the filter is on the computer's hostname, not
             // its ID.
             var query = QueryOver.Of<ActiveAgentUser>()
-                .JoinAlias(item => item.Computer, () => compuer)
-                .And(Restrictions.InG(Projections.Property(() => compuer.Hostname), workstations));
+                .JoinAlias(item => item.Computer, () => computer)
+                .And(Restrictions.InG(Projections.Property(() => computer.Hostname), workstations));
             // FetchRelations changes the query in place, so it must run before the query is
             // executed.
             FetchRelations(query, fetchUser, fetchComputer);

@@ -509,9 +509,9 @@ namespace BravaTia.Server.DAL.Repositories
         /// <summary>
         /// This throws on a null hostname. For example, "PC-01" gives the key "computer.pc-01".
         /// </summary>
-        public static string CacheKey(string hosthame)
+        public static string CacheKey(string hostname)
         {
-            string result = CACHE_NAME + hosthame.ToLower();
+            string result = CACHE_NAME + hostname.ToLower();
             return result;
         }
 

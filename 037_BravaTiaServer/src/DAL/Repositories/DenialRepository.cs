@@ -33,7 +33,7 @@ namespace BravaTia.Server.DAL.Repositories
             denial.WorkstationName = denial.WorkstationName.ToLower();
         }
 
-        public void Add(ISession dbSsession , Denial denial , IList<License> licensesInDb)
+        public void Add(ISession dbSession , Denial denial , IList<License> licensesInDb)
         {
              if (Exclude(denial))
              {
@@ -54,14 +54,14 @@ namespace BravaTia.Server.DAL.Repositories
             // Without a session the base class adds the denial in its own unit of work. With a
             // caller's session this method calls BeforeAddOrUpdate itself so the workstation name
             // is still lowercased, and the row is written when that session's transaction commits.
-            if (dbSsession == null)
+            if (dbSession == null)
             {
                 AddInternal(denial);
             }
             else
             {
                 BeforeAddOrUpdate(denial);
-                dbSsession.Save(denial);
+                dbSession.Save(denial);
             }
                
             // The invitation is queued only when the customer's config enables it. A customer name
@@ -94,7 +94,7 @@ namespace BravaTia.Server.DAL.Repositories
                     if (licenseInvitationRepository.HasDuplicates(reservationInDb))
                         _logger.InfoFormatEx($"Invitation of feature: {denial.FeatureName} for user: {denial.DenialUser?.UserName} already exists in DB and a new one will not be inserted to DB");
                     else
-                        licenseInvitationRepository.Add(dbSsession, reservationInDb);
+                        licenseInvitationRepository.Add(dbSession, reservationInDb);
                 }
             }
         }

@@ -21,7 +21,7 @@ namespace BravaTia.Server.DAL.Repositories
     public partial class LicenseInUseRepository : RepositoryBase<LicenseInUseHS, int?>
     {
         internal IList<ADGroupUsage> GetADGroupsUsage(DateTime startTimeUTC, DateTime endTimeUTC, List<ADUsersGroup> groups,
-                    LinkedList<string> aggrigation)
+                    LinkedList<string> aggregation)
         {
             // Batch key that tags this call's rows in the temp table so the report query reads
             // only them. It has a resolution of microseconds from local time, so two calls in the
@@ -57,14 +57,14 @@ namespace BravaTia.Server.DAL.Repositories
 
             // Aggregation is a list of the literal names "Server", "Vendor" and "Feature". Any
             // other entry still turns on the aggregated path but adds no grouping column.
-            bool doAggregation = aggrigation != null && aggrigation.Count > 0;
+            bool doAggregation = aggregation != null && aggregation.Count > 0;
 
             //columns names for group by
             string columnNamesForGroupBy = "";
 
-            bool aggregateByServer = aggrigation != null && aggrigation.Contains("Server");
-            bool aggregateByVendor = aggrigation != null && aggrigation.Contains("Vendor");
-            bool aggregateByFeature = aggrigation != null && aggrigation.Contains("Feature");
+            bool aggregateByServer = aggregation != null && aggregation.Contains("Server");
+            bool aggregateByVendor = aggregation != null && aggregation.Contains("Vendor");
+            bool aggregateByFeature = aggregation != null && aggregation.Contains("Feature");
 
             sbSqlUsageByName.Append(" select ");
             sbSqlUsageByName.Append(" GroupQuery.GroupName, ");
@@ -113,7 +113,7 @@ namespace BravaTia.Server.DAL.Repositories
                     columnNamesForGroupBy += " Vendor ";
                 }
 
-                if (aggrigation.Contains("Feature"))
+                if (aggregation.Contains("Feature"))
                 {
                     //firebird need fetch index start from zero
                     aggregateByFeature = true;
@@ -407,7 +407,7 @@ namespace BravaTia.Server.DAL.Repositories
             sbSqlUsageByName.Append(" group by g.GROUP_NAME  ");
             // Group name is always a grouping key. The chosen keys are added after it, so each
             // group gets one row for each server, vendor and feature combination.
-            if (aggrigation != null && columnNamesForGroupBy.Length > 0)
+            if (aggregation != null && columnNamesForGroupBy.Length > 0)
             {
                 sbSqlUsageByName.Append(" ,  " + columnNamesForGroupBy);
             }

@@ -360,7 +360,7 @@ namespace BravaTia.Server.DAL.Repositories
             // Direction defaults to ascending. Any non-blank value other than "asc"
             // (case-insensitive) gives descending, and one direction applies to every sort field.
             int sortDir = (int)SortDirection.Asc;
-            List<string> sortFilde = pagingData.Sort;
+            List<string> sortFields = pagingData.Sort;
             if (pagingData.Direction != null && pagingData.Direction.Trim() != "")
             {
                 if (pagingData.Direction.Trim().ToLower() == "asc")
@@ -372,11 +372,11 @@ namespace BravaTia.Server.DAL.Repositories
                     sortDir = (int)SortDirection.Dsc;
                 }
             }
-            if (sortFilde != null)
+            if (sortFields != null)
             {
                 // Fields are applied in list order, so the first one is the primary sort. Names
                 // that are not recognised are skipped without error.
-                foreach (var str in sortFilde)
+                foreach (var str in sortFields)
                 {
                     switch (str.Trim())
                     {

@@ -217,13 +217,13 @@ namespace BravaTia.Server.DAL.Repositories
             }
         }
 
-        public LicenseServer GetById(int lisenseServerID)
+        public LicenseServer GetById(int licenseServerID)
         {
             LicenseServer response = null;
 
             using (ISession session = SessionProducer.Instance.OpenSession(CustomerName))
             {
-                response = GetById(lisenseServerID, session);
+                response = GetById(licenseServerID, session);
             }
 
             return response;
@@ -336,31 +336,31 @@ namespace BravaTia.Server.DAL.Repositories
         public Tuple<IList<LicenseServerBase>, IList<LicenseServerConfigurationRequest>> GetConfigServersBase()
         {
             IList<LicenseServerBase> enabled = new List<LicenseServerBase>();
-            IList<LicenseServerConfigurationRequest> delted = new List<LicenseServerConfigurationRequest>();
+            IList<LicenseServerConfigurationRequest> pendingRequests = new List<LicenseServerConfigurationRequest>();
 
             using (ISession session = SessionProducer.Instance.OpenSession(CustomerName, true))
             {
                 using (var transaction = session.BeginTransaction())
                 {
-                    var enbleDisbale = GetConfigServers(false, session);
+                    var enabledAndDisabled = GetConfigServers(false, session);
                     // Servers whose configuration is dirty ('1') are left out of the enabled list.
                     // Their pending requests, along with requests that have no server ID yet, come
                     // back instead, minus any request marked deleted.
-                    var dirtyServersList = enbleDisbale.Where(srv => srv.ConfigurationIsDirty == '1').Select(srv => srv.ID).ToList();
-                    enabled = enbleDisbale.Where(srv => srv.ConfigurationIsDirty != '1').Select(s => s.ServerBase).ToList();
+                    var dirtyServersList = enabledAndDisabled.Where(srv => srv.ConfigurationIsDirty == '1').Select(srv => srv.ID).ToList();
+                    enabled = enabledAndDisabled.Where(srv => srv.ConfigurationIsDirty != '1').Select(s => s.ServerBase).ToList();
 
                     var deletedResult = session.QueryOver<LicenseServerConfigurationRequest>().
                         Where(req => req.LicenseServerId.IsIn(dirtyServersList) || req.LicenseServerId == null).List();
 
                     if (deletedResult.Count > 0)
                     {
-                        delted = deletedResult.Where(ds => ds.Request.Enabled != (char)SwitchState.DELETED).ToList();
+                        pendingRequests = deletedResult.Where(ds => ds.Request.Enabled != (char)SwitchState.DELETED).ToList();
                     }
                     // rollbacked
                 }
             }
 
-            return new Tuple<IList<LicenseServerBase>, IList<LicenseServerConfigurationRequest>>(enabled, delted);
+            return new Tuple<IList<LicenseServerBase>, IList<LicenseServerConfigurationRequest>>(enabled, pendingRequests);
         }
 
         public IList<SlimLicenseServer> GetRelatedServers()

@@ -24,7 +24,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// Errors are logged and swallowed. The save joins the caller's session and is only flushed
         /// or committed by the caller.
         /// </summary>
-        internal void Add(NHibernate.ISession dbSsession, Denial denial)
+        internal void Add(NHibernate.ISession dbSession, Denial denial)
         {
             try
             {
@@ -48,7 +48,7 @@ namespace BravaTia.Server.DAL.Repositories
                 pendingDenial.LicenseManager = denial.LicenseServer.LmType;
                 pendingDenial.DenialDateUTC = denial.ActionTimeUtc;
 
-                dbSsession.Save(pendingDenial);
+                dbSession.Save(pendingDenial);
             }
             catch (Exception exc)
             {

@@ -259,10 +259,10 @@ namespace BravaTia.Server.DAL.Repositories
         {
             // The customer suffix is "-" plus the name, e.g. "acme" gives "-acme". The shared
             // database gets null, so it keeps the base name from the settings.
-            var extention = string.IsNullOrEmpty(customerName) ? null : "-" + customerName;
+            var extension = string.IsNullOrEmpty(customerName) ? null : "-" + customerName;
 
             var result = Fluently.Configure()
-                .Database(GetPersistenceConfig(extention))
+                .Database(GetPersistenceConfig(extension))
                 .Mappings(m =>
                 {
                     // Every mapped DateTime and DateTime? property uses DateTimeNoMsType.
@@ -346,11 +346,11 @@ namespace BravaTia.Server.DAL.Repositories
             configuration.EventListeners.PostInsertEventListeners = new IPostInsertEventListener[] { listener };
         }
 
-        private IPersistenceConfigurer GetPersistenceConfig(string customerDbExtention)
+        private IPersistenceConfigurer GetPersistenceConfig(string customerDbExtension)
         {
             IPersistenceConfigurer config;
 
-            string strConn = GetConnectionString(customerDbExtention);
+            string strConn = GetConnectionString(customerDbExtension);
 
             switch (_dbType)
             {
@@ -385,14 +385,14 @@ namespace BravaTia.Server.DAL.Repositories
             return config;
         }
 
-        private string GetConnectionString(string customerDbExtention)
+        private string GetConnectionString(string customerDbExtension)
         {
             var connectionString = "";
             var connectionStringWithOutCredentials = "";
             string dataSource, initCatalog, userName, password, instance, serverName;
             // Both a null and a blank suffix count as the shared database, which decides whether
             // none-db or customer-db pool values are used.
-            bool isNoneDb = string.IsNullOrWhiteSpace(customerDbExtention);
+            bool isNoneDb = string.IsNullOrWhiteSpace(customerDbExtension);
             bool saasMode = CustomerMapper.SaasMode;
             string dbType = _dbType;
 
@@ -403,7 +403,7 @@ namespace BravaTia.Server.DAL.Repositories
                     {
                         UserID = Settings.Default.firebird_user,
                         Password = Settings.Default.firebird_password,
-                        Database = Settings.Default.firebird_database.Replace(".FDB", customerDbExtention + ".FDB"),
+                        Database = Settings.Default.firebird_database.Replace(".FDB", customerDbExtension + ".FDB"),
                         Charset = "UTF8",
                         ServerType = Settings.Default.firebird_embedded ? FirebirdSql.Data.FirebirdClient.FbServerType.Embedded : FirebirdSql.Data.FirebirdClient.FbServerType.Default
                     };
@@ -417,7 +417,7 @@ namespace BravaTia.Server.DAL.Repositories
                     break;
 
                 case "SQLEXPRESS":
-                    dataSource = Settings.Default.sqlexpress_data_source + customerDbExtention;
+                    dataSource = Settings.Default.sqlexpress_data_source + customerDbExtension;
                     string attachedFile = Settings.Default.sqlexpress_attached_db_file;
 
                     connectionString = $"Data Source={dataSource};AttachDbFilename={attachedFile};Integrated Security=True;User Instance=True;";
@@ -426,7 +426,7 @@ namespace BravaTia.Server.DAL.Repositories
 
                 case "SqlServer_WinAuth":
                     dataSource = Settings.Default.sqlserverwin_data_source;
-                    initCatalog = Settings.Default.sqlserverwin_init_catalog + customerDbExtention;
+                    initCatalog = Settings.Default.sqlserverwin_init_catalog + customerDbExtension;
                     var maxPoolSizeWin = validateMaxPoolSize(Settings.Default.sqlserverwin_max_pool_size).ToString();
                     connectionString = $"Data Source={dataSource};Initial Catalog={initCatalog};Integrated Security=True;Max Pool Size={maxPoolSizeWin}";
                     connectionStringWithOutCredentials = connectionString;
@@ -435,7 +435,7 @@ namespace BravaTia.Server.DAL.Repositories
                 case "SqlServer_SQLServerAuth":
                     userName = Settings.Default.sqlserveruser_user;
                     password = Settings.Default.sqlserveruser_password;
-                    initCatalog = Settings.Default.sqlserveruser_init_catalog + customerDbExtention;
+                    initCatalog = Settings.Default.sqlserveruser_init_catalog + customerDbExtension;
                     serverName = Settings.Default.sqlserveruser_server;
                     var maxPoolSizeUser = validateMaxPoolSize(Settings.Default.sqlserveruser_max_pool_size).ToString();
 
@@ -447,7 +447,7 @@ namespace BravaTia.Server.DAL.Repositories
                     userName = Settings.Default.oracle_user;
                     password = Settings.Default.oracle_password;
                     serverName = Settings.Default.oracle_server;
-                    instance = Settings.Default.oracle_instance + customerDbExtention;
+                    instance = Settings.Default.oracle_instance + customerDbExtension;
                     int port = Settings.Default.oracle_port;
 
                     connectionString = "Data Source=(DESCRIPTION=(ADDRESS_LIST=(ADDRESS=(PROTOCOL=TCP)(HOST="+serverName+")(PORT="+port+")))(CONNECT_DATA=(SERVICE_NAME="+instance+")));User ID="+userName+";Password="+password;
@@ -457,7 +457,7 @@ namespace BravaTia.Server.DAL.Repositories
                 case "MySql":
                     userName = Settings.Default.mysql_userid;
                     password = Settings.Default.mysql_password;
-                    dataSource = Settings.Default.mysql_datasource + customerDbExtention;
+                    dataSource = Settings.Default.mysql_datasource + customerDbExtension;
                     serverName = Settings.Default.mysql_database;
                     // Port 3306 is used when the setting is empty.
                     string port2 = string.IsNullOrEmpty(Settings.Default.mysql_port) ? "3306" : Settings.Default.mysql_port;

@@ -62,11 +62,11 @@ namespace BravaTia.Server.DAL.Repositories
             }
 
             UserHeader userAlias = null;
-            var nameProerty = Projections.Property(() => userAlias.UserName);
+            var nameProperty = Projections.Property(() => userAlias.UserName);
             var criterion =
                 Restrictions.Or(
-                    Restrictions.Eq(nameProerty, userName),
-                    Restrictions.Eq(nameProerty, userName).IgnoreCase());
+                    Restrictions.Eq(nameProperty, userName),
+                    Restrictions.Eq(nameProperty, userName).IgnoreCase());
 
             var query =
                 QueryOver.Of(() => userAlias)

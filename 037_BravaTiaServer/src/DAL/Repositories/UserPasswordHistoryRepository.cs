@@ -50,10 +50,10 @@ namespace BravaTia.Server.DAL.Repositories
 
             using (ISession session = SessionProducer.Instance.OpenSession(this.CustomerName))
             {
-                IList<UserPasswordHistory> listAllreadyUsed = session.QueryOver<UserPasswordHistory>()
+                IList<UserPasswordHistory> listAlreadyUsed = session.QueryOver<UserPasswordHistory>()
                     .Where(h => h.UserId == userID).OrderBy(h => h.PasswordUpdateTime).Desc.Take(historyLength).List();
 
-                if (listAllreadyUsed.Any(x => x.Password == password))
+                if (listAlreadyUsed.Any(x => x.Password == password))
                 {
                     bIsPasswordUsed = true;
                 }

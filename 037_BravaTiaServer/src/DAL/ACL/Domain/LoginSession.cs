@@ -19,14 +19,14 @@ namespace BravaTia.Server.DAL.ACL.Domain
 		/// A user header is required; passing null throws. The other arguments are stored as given.
 		/// </summary>
 		public LoginSession(string sessionID,
-							string ipAdress,
+							string ipAddress,
 							UserHeader userHeader,
 							DateTime dateModify,
 							SessionCreationSource creationSource)
 		{
 			if (userHeader == null) throw new ArgumentNullException(nameof(userHeader));
 			SessionID = sessionID;
-			IPAddress = ipAdress;
+			IPAddress = ipAddress;
 			SessionUser = userHeader;
 			LastModifyDate = dateModify;
 			CreationSource = creationSource;

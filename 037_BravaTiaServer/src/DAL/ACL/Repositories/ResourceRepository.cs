@@ -469,13 +469,13 @@ namespace BravaTia.Server.DAL.ACL.Repositories
                 // matches "License Servers Panel ...".
                 if (requestAnalyze.SearchName != null && requestAnalyze.SearchName.Trim() != "")
                 {
-                    String temp1 = requestAnalyze.SearchName.Trim();
+                    String searchText = requestAnalyze.SearchName.Trim();
                     Disjunction dis = new Disjunction();
                     Restrictions.Disjunction();
-                    ICriterion prjType = Restrictions.On(() => ResourceAlias.Description).IsInsensitiveLike("%" + temp1 + "%");
-                    ICriterion tech = Restrictions.On(() => ResourceAlias.Name).IsInsensitiveLike("%" + temp1 + "%");
-                    dis.Add(prjType);
-                    dis.Add(tech);
+                    ICriterion descriptionMatch = Restrictions.On(() => ResourceAlias.Description).IsInsensitiveLike("%" + searchText + "%");
+                    ICriterion nameMatch = Restrictions.On(() => ResourceAlias.Name).IsInsensitiveLike("%" + searchText + "%");
+                    dis.Add(descriptionMatch);
+                    dis.Add(nameMatch);
                     query.Where(dis);
                 }   
                 ret = query.RowCountInt64();
@@ -499,12 +499,12 @@ namespace BravaTia.Server.DAL.ACL.Repositories
 
                 if (requestAnalyze.SearchName != null && requestAnalyze.SearchName.Trim() != "")
                 {
-                    String temp1 = requestAnalyze.SearchName.Trim();
+                    String searchText = requestAnalyze.SearchName.Trim();
                     Restrictions.Disjunction();                            
-                    ICriterion prjType = Restrictions.On(() => ResourceAlias.Description).IsInsensitiveLike("%" + temp1 + "%");
-                    ICriterion tech = Restrictions.On(() => ResourceAlias.Name).IsInsensitiveLike("%" + temp1 + "%");
-                    dis.Add(prjType);
-                    dis.Add(tech);
+                    ICriterion descriptionMatch = Restrictions.On(() => ResourceAlias.Description).IsInsensitiveLike("%" + searchText + "%");
+                    ICriterion nameMatch = Restrictions.On(() => ResourceAlias.Name).IsInsensitiveLike("%" + searchText + "%");
+                    dis.Add(descriptionMatch);
+                    dis.Add(nameMatch);
                     query.Where(dis);
                 }
 
@@ -530,9 +530,9 @@ namespace BravaTia.Server.DAL.ACL.Repositories
                 // key.
                 if (requestAnalyze.Sort != null && requestAnalyze.Sort.Count > 0)
                 {
-                    foreach (String temp2 in requestAnalyze.Sort)
+                    foreach (String sortKey in requestAnalyze.Sort)
                     {
-                        switch (temp2.Trim().ToLower())
+                        switch (sortKey.Trim().ToLower())
                         {
                             case "name":
                                 {

@@ -38,7 +38,7 @@ namespace BravaTia.Server.DAL.Repositories
             string vendor,
             string version)
         {
-            BravaTia.Server.DAL.Domain.FeatureDescription featureDescription = (BravaTia.Server.DAL.Domain.FeatureDescription)null;
+            BravaTia.Server.DAL.Domain.FeatureDescription featureDescription = null;
             IQueryOver<BravaTia.Server.DAL.Domain.FeatureDescription, BravaTia.Server.DAL.Domain.FeatureDescription> queryOver = session.QueryOver<BravaTia.Server.DAL.Domain.FeatureDescription>().Where((System.Linq.Expressions.Expression<Func<BravaTia.Server.DAL.Domain.FeatureDescription, bool>>)(f => f.Feature == featureName)).And((System.Linq.Expressions.Expression<Func<BravaTia.Server.DAL.Domain.FeatureDescription, bool>>)(f => f.Vendor == vendor));
             if (!string.IsNullOrWhiteSpace(version))
             {
@@ -144,7 +144,7 @@ namespace BravaTia.Server.DAL.Repositories
 
         internal void Add(BravaTia.Server.DAL.Domain.FeatureDescription featureDes)
         {
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
             {
                 using (NHibernate.ITransaction transaction = session.BeginTransaction())
                 {
@@ -166,7 +166,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// </summary>
         internal void Update(BravaTia.Server.DAL.Domain.FeatureDescription featToUpdate)
         {
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
             {
                 this.Update(session, featToUpdate);
                 session.Flush();
@@ -180,7 +180,7 @@ namespace BravaTia.Server.DAL.Repositories
 
         public void Remove(BravaTia.Server.DAL.Domain.FeatureDescription feature)
         {
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
             {
                 using (NHibernate.ITransaction transaction = session.BeginTransaction())
                 {
@@ -192,8 +192,8 @@ namespace BravaTia.Server.DAL.Repositories
 
         public BravaTia.Server.DAL.Domain.FeatureDescription GetByID(int featID)
         {
-            BravaTia.Server.DAL.Domain.FeatureDescription featureDescription = (BravaTia.Server.DAL.Domain.FeatureDescription)null;
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
+            BravaTia.Server.DAL.Domain.FeatureDescription featureDescription = null;
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
                 featureDescription = session.Get<BravaTia.Server.DAL.Domain.FeatureDescription>((object)featID);
             return featureDescription;
         }
@@ -204,7 +204,7 @@ namespace BravaTia.Server.DAL.Repositories
         public bool PackageHasChildren(int featDescID)
         {
             long num = 0;
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
             {
                 IQuery query = session.CreateQuery("select count(Package) from FeatureDescription where Package = :featPackageNum");
                 query.SetInt32("featPackageNum", featDescID);
@@ -216,7 +216,7 @@ namespace BravaTia.Server.DAL.Repositories
         public IList<BravaTia.Server.DAL.Domain.FeatureDescription> GetPackagesList()
         {
             IList<BravaTia.Server.DAL.Domain.FeatureDescription> featureDescriptionList = (IList<BravaTia.Server.DAL.Domain.FeatureDescription>)null;
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
                 featureDescriptionList = session.CreateQuery("from FeatureDescription where IsPackage = 1").List<BravaTia.Server.DAL.Domain.FeatureDescription>();
             return featureDescriptionList;
         }
@@ -224,7 +224,7 @@ namespace BravaTia.Server.DAL.Repositories
         public IList<BravaTia.Server.DAL.Domain.FeatureDescription> GetFeaturesPerPackage(int packageID)
         {
             IList<BravaTia.Server.DAL.Domain.FeatureDescription> featureDescriptionList = (IList<BravaTia.Server.DAL.Domain.FeatureDescription>)null;
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
             {
                 IQuery query = session.CreateQuery("from FeatureDescription where Package.ID = :packID");
                 query.SetInt32("packID", packageID);
@@ -240,10 +240,10 @@ namespace BravaTia.Server.DAL.Repositories
         public bool UpdateFeaturesDescription(UpdateFeaturesDescriptionList request, out string errorMessage)
         {
             bool flag = false;
-            errorMessage = (string)null;
+            errorMessage = null;
             try
             {
-                using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
+                using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
                 {
                     using (ITransaction transaction = session.BeginTransaction())
                     {
@@ -342,12 +342,12 @@ namespace BravaTia.Server.DAL.Repositories
             BravaTia.Server.DAL.Domain.FeatureDescription packageFeature,
             List<int> featToPackageList)
         {
-            NHibernate.ISession session = (NHibernate.ISession)null;
+            NHibernate.ISession session = null;
             try
             {
                 // No transaction is opened, so each bulk update takes effect on its own. Errors
                 // are logged and not rethrown, so callers cannot tell that the update failed.
-                using (session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
+                using (session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
                 {
                     // All current members are unlinked first, so the package ends up holding
                     // exactly the IDs in featToPackageList.
@@ -382,7 +382,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// </summary>
         public void UpdateFeaturesPackages(List<FeaturesPackagesRequest> request)
         {
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
             {
                 using (ITransaction transaction = session.BeginTransaction())
                 {
@@ -448,7 +448,7 @@ namespace BravaTia.Server.DAL.Repositories
             PagingData pagingData)
         {
             IList<BravaTia.Server.DAL.Domain.FeatureDescription> featureDescriptionList = (IList<BravaTia.Server.DAL.Domain.FeatureDescription>)null;
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
             {
                 IQueryOver<BravaTia.Server.DAL.Domain.FeatureDescription, BravaTia.Server.DAL.Domain.FeatureDescription> query = this.BuildFeatureDescriptionsQuery(session, pagingData);
                 // BuildFeatureDescriptionsQuery reads pagingData.Search before this null check, so
@@ -474,8 +474,8 @@ namespace BravaTia.Server.DAL.Repositories
             NHibernate.ISession session,
             PagingData pagingData)
         {
-            BravaTia.Server.DAL.Domain.FeatureDescription featureDescriptionAlias = (BravaTia.Server.DAL.Domain.FeatureDescription)null;
-            BravaTia.Server.DAL.Domain.FeatureDescription packageAlias = (BravaTia.Server.DAL.Domain.FeatureDescription)null;
+            BravaTia.Server.DAL.Domain.FeatureDescription featureDescriptionAlias = null;
+            BravaTia.Server.DAL.Domain.FeatureDescription packageAlias = null;
             // A left outer join keeps features that have no package, and gives the parent package
             // filter and sort a package alias to use.
             IQueryOver<BravaTia.Server.DAL.Domain.FeatureDescription, BravaTia.Server.DAL.Domain.FeatureDescription> queryOver = session.QueryOver<BravaTia.Server.DAL.Domain.FeatureDescription>((System.Linq.Expressions.Expression<Func<BravaTia.Server.DAL.Domain.FeatureDescription>>)(() => featureDescriptionAlias)).JoinAlias((System.Linq.Expressions.Expression<Func<object>>)(() => featureDescriptionAlias.Package), (System.Linq.Expressions.Expression<Func<object>>)(() => packageAlias), JoinType.LeftOuterJoin);
@@ -534,8 +534,8 @@ namespace BravaTia.Server.DAL.Repositories
             IQueryOver<BravaTia.Server.DAL.Domain.FeatureDescription, BravaTia.Server.DAL.Domain.FeatureDescription> query,
             PagingData pagingData)
         {
-            BravaTia.Server.DAL.Domain.FeatureDescription featureDescriptionAlias = (BravaTia.Server.DAL.Domain.FeatureDescription)null;
-            BravaTia.Server.DAL.Domain.FeatureDescription packageAlias = (BravaTia.Server.DAL.Domain.FeatureDescription)null;
+            BravaTia.Server.DAL.Domain.FeatureDescription featureDescriptionAlias = null;
+            BravaTia.Server.DAL.Domain.FeatureDescription packageAlias = null;
             int num = 1;
             List<string> sort = pagingData.Sort;
             // Any direction other than "asc" sorts descending; a missing or blank direction keeps
@@ -612,7 +612,7 @@ namespace BravaTia.Server.DAL.Repositories
         internal long GetTotalFeatureDescriptions(PagingData pagingData)
         {
             long num = 0;
-            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
+            using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
                 num = this.BuildFeatureDescriptionsQuery(session, pagingData).RowCountInt64();
             return num;
         }
@@ -632,13 +632,13 @@ namespace BravaTia.Server.DAL.Repositories
           string description = null)
         {
             Log4NetExtensions.DebugFormatEx(FeatureDescriptionRepository._logger, FormattableStringFactory.Create("Handling description for feature: {0}", (object)license));
-            BravaTia.Server.DAL.Domain.FeatureDescription featureDescription = (BravaTia.Server.DAL.Domain.FeatureDescription)null;
+            BravaTia.Server.DAL.Domain.FeatureDescription featureDescription = null;
             lock (FeatureDescriptionRepository.featureDescLocker)
             {
                 try
                 {
                     BravaTia.Server.DAL.Domain.FeatureDescription descriptionForFeature = this.CreateDescriptionForFeature(license, description);
-                    using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, (NHibernate.IInterceptor)null))
+                    using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
                     {
                         using (ITransaction transaction = session.BeginTransaction())
                         {
@@ -651,7 +651,7 @@ namespace BravaTia.Server.DAL.Repositories
                                     // A new versioned feature takes the description of the
                                     // versionless row for the same feature, unless that
                                     // description is only the feature name.
-                                    BravaTia.Server.DAL.Domain.FeatureDescription featureDescription2 = this.FeatureExists(session, descriptionForFeature.Feature, descriptionForFeature.Vendor, (string)null);
+                                    BravaTia.Server.DAL.Domain.FeatureDescription featureDescription2 = this.FeatureExists(session, descriptionForFeature.Feature, descriptionForFeature.Vendor, null);
                                     if (featureDescription2 != null && featureDescription2.Description != null && !featureDescription2.Description.Equals(featureDescription2.Feature))
                                     {
                                         Log4NetExtensions.InfoFormatEx(FeatureDescriptionRepository._logger, FormattableStringFactory.Create("New feature: [{0}] version: [{1}] will get its description: [{2}] copied from existing description for same feature without version", (object)descriptionForFeature.Feature, (object)descriptionForFeature.FeatureVersion, (object)featureDescription2.Description));

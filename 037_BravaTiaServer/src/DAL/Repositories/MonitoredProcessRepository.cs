@@ -342,10 +342,10 @@ namespace BravaTia.Server.DAL.Repositories
                 else
                 {
                     result.TrackIdleTimes = configService.GetBool("save_process_activity", false).AsChar();
-                    result.IoRate = configService.GetDouble("extension_io_rate", (double)0);
+                    result.IoRate = configService.GetDouble("extension_io_rate", 0);
                     result.MinInacivityTimeInMinutes = configService.GetInt("minimum_inactivity_time_in_minutes", -1);
-                    result.CpuRate = configService.GetDouble("extension_cpu_rate", (double)0);
-                    result.UserRate = configService.GetDouble("extension_user_rate", (double)0);
+                    result.CpuRate = configService.GetDouble("extension_cpu_rate", 0);
+                    result.UserRate = configService.GetDouble("extension_user_rate", 0);
                     // Missing config keys fall back to -1 for the integer settings and 0 for the
                     // rates; unlike the other branch, the 60-second floor is not applied to the
                     // cycle time here.

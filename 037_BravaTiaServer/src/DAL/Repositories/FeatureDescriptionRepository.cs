@@ -156,8 +156,8 @@ namespace BravaTia.Server.DAL.Repositories
 
         private void Add(NHibernate.ISession session, BravaTia.Server.DAL.Domain.FeatureDescription feature)
         {
-            session.Save((object)feature);
-            Log4NetExtensions.DebugFormatEx(FeatureDescriptionRepository._logger, FormattableStringFactory.Create("Add FeatureDescription {0}", (object)feature));
+            session.Save(feature);
+            Log4NetExtensions.DebugFormatEx(FeatureDescriptionRepository._logger, FormattableStringFactory.Create("Add FeatureDescription {0}", feature));
         }
 
         /// <summary>
@@ -175,7 +175,7 @@ namespace BravaTia.Server.DAL.Repositories
 
         private void Update(NHibernate.ISession session, BravaTia.Server.DAL.Domain.FeatureDescription feature)
         {
-            session.Update((object)feature);
+            session.Update(feature);
         }
 
         public void Remove(BravaTia.Server.DAL.Domain.FeatureDescription feature)
@@ -184,7 +184,7 @@ namespace BravaTia.Server.DAL.Repositories
             {
                 using (NHibernate.ITransaction transaction = session.BeginTransaction())
                 {
-                    session.Delete((object)feature);
+                    session.Delete(feature);
                     transaction.Commit();
                 }
             }
@@ -194,7 +194,7 @@ namespace BravaTia.Server.DAL.Repositories
         {
             BravaTia.Server.DAL.Domain.FeatureDescription featureDescription = null;
             using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
-                featureDescription = session.Get<BravaTia.Server.DAL.Domain.FeatureDescription>((object)featID);
+                featureDescription = session.Get<BravaTia.Server.DAL.Domain.FeatureDescription>(featID);
             return featureDescription;
         }
 
@@ -215,7 +215,7 @@ namespace BravaTia.Server.DAL.Repositories
 
         public IList<BravaTia.Server.DAL.Domain.FeatureDescription> GetPackagesList()
         {
-            IList<BravaTia.Server.DAL.Domain.FeatureDescription> featureDescriptionList = (IList<BravaTia.Server.DAL.Domain.FeatureDescription>)null;
+            IList<BravaTia.Server.DAL.Domain.FeatureDescription> featureDescriptionList = null;
             using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
                 featureDescriptionList = session.CreateQuery("from FeatureDescription where IsPackage = 1").List<BravaTia.Server.DAL.Domain.FeatureDescription>();
             return featureDescriptionList;
@@ -223,7 +223,7 @@ namespace BravaTia.Server.DAL.Repositories
 
         public IList<BravaTia.Server.DAL.Domain.FeatureDescription> GetFeaturesPerPackage(int packageID)
         {
-            IList<BravaTia.Server.DAL.Domain.FeatureDescription> featureDescriptionList = (IList<BravaTia.Server.DAL.Domain.FeatureDescription>)null;
+            IList<BravaTia.Server.DAL.Domain.FeatureDescription> featureDescriptionList = null;
             using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
             {
                 IQuery query = session.CreateQuery("from FeatureDescription where Package.ID = :packID");
@@ -256,56 +256,56 @@ namespace BravaTia.Server.DAL.Repositories
                             // inventory rows lose their reference before the delete itself, so the
                             // delete does not leave rows pointing at missing IDs.
                             ISQLQuery sqlQuery1 = session.CreateSQLQuery("UPDATE " + Tables.JALDEREN_FEATURES_DESCRIPTION_LUT + " SET PACKAGE_ID = NULL Where PACKAGE_ID In (:idList)");
-                            sqlQuery1.SetParameterList("idList", (IEnumerable)list1);
-                            ((NHibernate.IQuery)sqlQuery1).ExecuteUpdate();
+                            sqlQuery1.SetParameterList("idList", list1);
+                            sqlQuery1.ExecuteUpdate();
                             ISQLQuery sqlQuery2 = session.CreateSQLQuery("UPDATE " + Tables.JALDEREN_LICENSE_INVENTORY + " SET FEATURE_LUT_ID = NULL Where FEATURE_LUT_ID In (:idList)");
-                            sqlQuery2.SetParameterList("idList", (IEnumerable)list1);
-                            ((NHibernate.IQuery)sqlQuery2).ExecuteUpdate();
+                            sqlQuery2.SetParameterList("idList", list1);
+                            sqlQuery2.ExecuteUpdate();
                             ISQLQuery sqlQuery3 = session.CreateSQLQuery("Delete From " + Tables.JALDEREN_FEATURES_DESCRIPTION_LUT + " Where ID In (:idList)");
-                            sqlQuery3.SetParameterList("idList", (IEnumerable)list1);
-                            ((NHibernate.IQuery)sqlQuery3).ExecuteUpdate();
+                            sqlQuery3.SetParameterList("idList", list1);
+                            sqlQuery3.ExecuteUpdate();
                         }
                         IList<FeatureDescriptionRecord> list2 = request.Items.Where<BravaTia.Server.VO.ResponseObjects.Action>((Func<BravaTia.Server.VO.ResponseObjects.Action, bool>)(d => d.ActionType == "add")).Select<BravaTia.Server.VO.ResponseObjects.Action, List<FeatureDescriptionRecord>>((Func<BravaTia.Server.VO.ResponseObjects.Action, List<FeatureDescriptionRecord>>)(d => d.featureDescriptions)).SingleOrDefault<List<FeatureDescriptionRecord>>();
                         if (list2 != null)
                         {
-                            foreach (FeatureDescriptionRecord descriptionRecord in (IEnumerable<FeatureDescriptionRecord>)list2)
+                            foreach (FeatureDescriptionRecord descriptionRecord in list2)
                             {
                                 BravaTia.Server.DAL.Domain.FeatureDescription featureDescription = descriptionRecord.ToFeatureDescription();
                                 BravaTia.Server.DAL.Domain.FeatureDescription package = featureDescription.Package;
                                 // A record is saved only when it has no package, or its package ID
                                 // exists. Otherwise it is skipped with an error message, but the
                                 // rest of the batch still commits.
-                                if (package == null || !package.ID.HasValue || session.Get<BravaTia.Server.DAL.Domain.FeatureDescription>((object)featureDescription.Package.ID) != null)
+                                if (package == null || !package.ID.HasValue || session.Get<BravaTia.Server.DAL.Domain.FeatureDescription>(featureDescription.Package.ID) != null)
                                 {
-                                    session.Save((object)featureDescription);
+                                    session.Save(featureDescription);
                                 }
                                 else
                                 {
-                                    FeatureDescriptionRepository._logger.Error((object)string.Format("Failed to add feature description: Package ID {0} does not exist.", (object)featureDescription.Package.ID));
+                                    FeatureDescriptionRepository._logger.Error(string.Format("Failed to add feature description: Package ID {0} does not exist.", featureDescription.Package.ID));
                                     // This false is overwritten by the true set after commit, so a
                                     // request with a missing package still returns true; only
                                     // errorMessage reports the skipped record.
                                     flag = false;
-                                    errorMessage = string.Format(": Package ID {0} does not exist.", (object)featureDescription.Package.ID);
+                                    errorMessage = string.Format(": Package ID {0} does not exist.", featureDescription.Package.ID);
                                 }
                             }
                         }
                         IList<FeatureDescriptionRecord> list3 = request.Items.Where<BravaTia.Server.VO.ResponseObjects.Action>((Func<BravaTia.Server.VO.ResponseObjects.Action, bool>)(d => d.ActionType == "edit")).Select<BravaTia.Server.VO.ResponseObjects.Action, List<FeatureDescriptionRecord>>((Func<BravaTia.Server.VO.ResponseObjects.Action, List<FeatureDescriptionRecord>>)(d => d.featureDescriptions)).SingleOrDefault<List<FeatureDescriptionRecord>>();
                         if (list3 != null)
                         {
-                            foreach (FeatureDescriptionRecord descriptionRecord in (IEnumerable<FeatureDescriptionRecord>)list3)
+                            foreach (FeatureDescriptionRecord descriptionRecord in list3)
                             {
                                 BravaTia.Server.DAL.Domain.FeatureDescription featureDescription = descriptionRecord.ToFeatureDescription();
                                 BravaTia.Server.DAL.Domain.FeatureDescription package = featureDescription.Package;
-                                if (package == null || !package.ID.HasValue || session.Get<BravaTia.Server.DAL.Domain.FeatureDescription>((object)featureDescription.Package.ID) != null)
+                                if (package == null || !package.ID.HasValue || session.Get<BravaTia.Server.DAL.Domain.FeatureDescription>(featureDescription.Package.ID) != null)
                                 {
-                                    session.Update((object)featureDescription);
+                                    session.Update(featureDescription);
                                 }
                                 else
                                 {
-                                    FeatureDescriptionRepository._logger.Error((object)string.Format("Failed to update feature description: Package ID {0} does not exist.", (object)featureDescription.Package.ID));
+                                    FeatureDescriptionRepository._logger.Error(string.Format("Failed to update feature description: Package ID {0} does not exist.", featureDescription.Package.ID));
                                     flag = false;
-                                    errorMessage = string.Format(": Package ID {0} does not exist.", (object)featureDescription.Package.ID);
+                                    errorMessage = string.Format(": Package ID {0} does not exist.", featureDescription.Package.ID);
                                 }
                                 // When an edited record is not a package, any rows that named it
                                 // as their package are unlinked.
@@ -314,7 +314,7 @@ namespace BravaTia.Server.DAL.Repositories
                                     ISQLQuery sqlQuery = session.CreateSQLQuery("UPDATE " + Tables.JALDEREN_FEATURES_DESCRIPTION_LUT + " SET PACKAGE_ID=NULL where PACKAGE_ID in (:idList)");
                                     // The "in" list here holds a single ID.
                                     sqlQuery.SetInt32("idList", descriptionRecord.ID);
-                                    ((NHibernate.IQuery)sqlQuery).ExecuteUpdate();
+                                    sqlQuery.ExecuteUpdate();
                                 }
                             }
                         }
@@ -328,7 +328,7 @@ namespace BravaTia.Server.DAL.Repositories
             }
             catch (Exception ex)
             {
-                FeatureDescriptionRepository._logger.Error((object)"Failed to commit transaction", ex);
+                FeatureDescriptionRepository._logger.Error("Failed to commit transaction", ex);
                 flag = false;
             }
             return flag;
@@ -353,18 +353,18 @@ namespace BravaTia.Server.DAL.Repositories
                     // exactly the IDs in featToPackageList.
                     IQuery query1 = session.CreateQuery("update FeatureDescription set Package = null where Package.ID = :packid");
                     query1.SetInt32("packid", packageID);
-                    ((NHibernate.IQuery)query1).ExecuteUpdate();
+                    query1.ExecuteUpdate();
                     // Packages cannot be nested: rows flagged as packages are left out even when
                     // their IDs are listed.
                     IQuery query2 = session.CreateQuery("update FeatureDescription set Package = :packFeature where ID in (:idList) and IsPackage <> 1");
                     query2.SetParameter<BravaTia.Server.DAL.Domain.FeatureDescription>("packFeature", packageFeature);
-                    query2.SetParameterList("idList", (IEnumerable)featToPackageList);
-                    ((NHibernate.IQuery)query2).ExecuteUpdate();
+                    query2.SetParameterList("idList", featToPackageList);
+                    query2.ExecuteUpdate();
                 }
             }
             catch (Exception ex)
             {
-                FeatureDescriptionRepository._logger.Error((object)"Failed to execute update of features per package", ex);
+                FeatureDescriptionRepository._logger.Error("Failed to execute update of features per package", ex);
             }
             finally
             {
@@ -407,7 +407,7 @@ namespace BravaTia.Server.DAL.Repositories
                         }
                         // The description is copied to every version of the same feature and
                         // vendor that is not fixed, so all versions show the same text.
-                        foreach (BravaTia.Server.DAL.Domain.FeatureDescription descriptionsList in (IEnumerable<BravaTia.Server.DAL.Domain.FeatureDescription>)this.GetDescriptionsList(session, packagesRequest.Feature, packagesRequest.Vendor))
+                        foreach (BravaTia.Server.DAL.Domain.FeatureDescription descriptionsList in this.GetDescriptionsList(session, packagesRequest.Feature, packagesRequest.Vendor))
                         {
                             if (!descriptionsList.IsFixed.HasValue || descriptionsList.IsFixed == '0')
                                 descriptionsList.Description = packagesRequest.Description;
@@ -430,7 +430,7 @@ namespace BravaTia.Server.DAL.Repositories
                                     feature1.Description = packageFeature.Description;
                                     feature1.Package = feature;
                                 }
-                                foreach (BravaTia.Server.DAL.Domain.FeatureDescription descriptionsList in (IEnumerable<BravaTia.Server.DAL.Domain.FeatureDescription>)this.GetDescriptionsList(session, packageFeature.Feature, packageFeature.Vendor))
+                                foreach (BravaTia.Server.DAL.Domain.FeatureDescription descriptionsList in this.GetDescriptionsList(session, packageFeature.Feature, packageFeature.Vendor))
                                 {
                                     if (!descriptionsList.IsFixed.HasValue || descriptionsList.IsFixed == '0')
                                         descriptionsList.Description = packageFeature.Description;
@@ -447,7 +447,7 @@ namespace BravaTia.Server.DAL.Repositories
         public IList<BravaTia.Server.DAL.Domain.FeatureDescription> GetFeaturesDescriptionPerPage(
             PagingData pagingData)
         {
-            IList<BravaTia.Server.DAL.Domain.FeatureDescription> featureDescriptionList = (IList<BravaTia.Server.DAL.Domain.FeatureDescription>)null;
+            IList<BravaTia.Server.DAL.Domain.FeatureDescription> featureDescriptionList = null;
             using (NHibernate.ISession session = SessionProducer.Instance.OpenSession(CustomerName, false, 120, null))
             {
                 IQueryOver<BravaTia.Server.DAL.Domain.FeatureDescription, BravaTia.Server.DAL.Domain.FeatureDescription> query = this.BuildFeatureDescriptionsQuery(session, pagingData);
@@ -621,7 +621,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// A single static lock covers every customer, so lookup and create run one at a time
         /// across all instances and two callers cannot insert the same feature twice.
         /// </summary>
-        private static object featureDescLocker = (object)new object();
+        private static object featureDescLocker = new object();
 
         /// <summary>
         /// Returns the stored description for the license, creating it when missing. This is the
@@ -631,7 +631,7 @@ namespace BravaTia.Server.DAL.Repositories
           BravaTia.Server.DAL.Domain.License license,
           string description = null)
         {
-            Log4NetExtensions.DebugFormatEx(FeatureDescriptionRepository._logger, FormattableStringFactory.Create("Handling description for feature: {0}", (object)license));
+            Log4NetExtensions.DebugFormatEx(FeatureDescriptionRepository._logger, FormattableStringFactory.Create("Handling description for feature: {0}", license));
             BravaTia.Server.DAL.Domain.FeatureDescription featureDescription = null;
             lock (FeatureDescriptionRepository.featureDescLocker)
             {
@@ -645,7 +645,7 @@ namespace BravaTia.Server.DAL.Repositories
                             featureDescription = this.FeatureExists(session, descriptionForFeature.Feature, descriptionForFeature.Vendor, descriptionForFeature.FeatureVersion);
                             if (featureDescription == null)
                             {
-                                FeatureDescriptionRepository._logger.Debug((object)"Description does not exist");
+                                FeatureDescriptionRepository._logger.Debug("Description does not exist");
                                 if (!string.IsNullOrWhiteSpace(descriptionForFeature.FeatureVersion))
                                 {
                                     // A new versioned feature takes the description of the
@@ -654,7 +654,7 @@ namespace BravaTia.Server.DAL.Repositories
                                     BravaTia.Server.DAL.Domain.FeatureDescription featureDescription2 = this.FeatureExists(session, descriptionForFeature.Feature, descriptionForFeature.Vendor, null);
                                     if (featureDescription2 != null && featureDescription2.Description != null && !featureDescription2.Description.Equals(featureDescription2.Feature))
                                     {
-                                        Log4NetExtensions.InfoFormatEx(FeatureDescriptionRepository._logger, FormattableStringFactory.Create("New feature: [{0}] version: [{1}] will get its description: [{2}] copied from existing description for same feature without version", (object)descriptionForFeature.Feature, (object)descriptionForFeature.FeatureVersion, (object)featureDescription2.Description));
+                                        Log4NetExtensions.InfoFormatEx(FeatureDescriptionRepository._logger, FormattableStringFactory.Create("New feature: [{0}] version: [{1}] will get its description: [{2}] copied from existing description for same feature without version", descriptionForFeature.Feature, descriptionForFeature.FeatureVersion, featureDescription2.Description));
                                         descriptionForFeature.Description = featureDescription2.Description;
                                     }
                                 }
@@ -673,7 +673,7 @@ namespace BravaTia.Server.DAL.Repositories
                                     featureDescription.Description = description;
                                     featureDescription.IsPackage = descriptionForFeature.IsPackage;
                                     featureDescription.Package = descriptionForFeature.Package;
-                                    session.Update((object)featureDescription);
+                                    session.Update(featureDescription);
                                 }
                             }
                             transaction.Commit();
@@ -684,7 +684,7 @@ namespace BravaTia.Server.DAL.Repositories
                 {
                     // Errors are logged and swallowed, so the result may be null, or a row whose
                     // transaction never committed.
-                    FeatureDescriptionRepository._logger.Error((object)string.Format("Error handling description for feature: {0}", (object)license), ex);
+                    FeatureDescriptionRepository._logger.Error(string.Format("Error handling description for feature: {0}", license), ex);
                 }
             }
             return featureDescription;

@@ -706,11 +706,11 @@ namespace BravaTia.Server.DAL.Repositories
                 foreach (var key in _allSessionFactories.Keys)
                 {
                     _logger.Debug($"SessionOpenCount: {_allSessionFactories[key].Statistics.SessionOpenCount}, SessionCloseCount {_allSessionFactories[key].Statistics.SessionCloseCount}, diff: {(_allSessionFactories[key].Statistics.SessionOpenCount - _allSessionFactories[key].Statistics.SessionCloseCount)}");
-                    _logger.Debug((object)"Closing DB Factory");
+                    _logger.Debug("Closing DB Factory");
                     _allSessionFactories[key].Close();
-                    _logger.Debug((object)"Disposing DB Factory");
+                    _logger.Debug("Disposing DB Factory");
                     _allSessionFactories[key].Dispose();
-                    _logger.Debug((object)"After Dispose");
+                    _logger.Debug("After Dispose");
                 }
                 _allSessionFactories = null;
         }

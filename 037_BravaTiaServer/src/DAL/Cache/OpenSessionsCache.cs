@@ -34,8 +34,7 @@ namespace BravaTia.Server.DAL.Cache
         {
             // CustomerMapper.Map indexer throws for a customer name it does not know, so Create
             // fails for unknown customers.
-            OpenSessionsCache openSessions = new OpenSessionsCache(new MSMemoryCacheManager(CustomerMapper.Map[customerName].Cache), customerName, logger);
-            return openSessions;
+            return new OpenSessionsCache(new MSMemoryCacheManager(CustomerMapper.Map[customerName].Cache), customerName, logger);
         }
         /// <summary>
         /// Returns the list stored under "CurrentlyConsumed" in this customer's cache. The Exists

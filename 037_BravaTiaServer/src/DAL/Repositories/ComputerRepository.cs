@@ -511,8 +511,7 @@ namespace BravaTia.Server.DAL.Repositories
         /// </summary>
         public static string CacheKey(string hostname)
         {
-            string result = CACHE_NAME + hostname.ToLower();
-            return result;
+            return CACHE_NAME + hostname.ToLower();
         }
 
         Computer GetCached(string hostname)
@@ -543,8 +542,7 @@ namespace BravaTia.Server.DAL.Repositories
             string cacheKey = this.CacheKey(computer);
             // MemoryCache.Add keeps any existing entry and returns false, so it never refreshes a
             // stale cached computer.
-            bool result = _cache.Add(cacheKey, computer, policy);
-            return result;
+            return _cache.Add(cacheKey, computer, policy);
         }
         public void AddImmediateCached(Computer newComputer)
         {

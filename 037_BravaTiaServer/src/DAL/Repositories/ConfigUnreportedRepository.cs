@@ -36,8 +36,7 @@ namespace BravaTia.Server.DAL.Repositories
         public IList<ConfigUnreported> GetAll(NHibernate.ISession session)
         {
             string hql = "from ConfigUnreported cu";
-            var result = session.CreateQuery(hql).List<ConfigUnreported>();
-            return result;
+            return session.CreateQuery(hql).List<ConfigUnreported>();
         }
 
         public void RemoveAll()

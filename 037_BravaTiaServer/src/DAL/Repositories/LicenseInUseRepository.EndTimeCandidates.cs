@@ -302,8 +302,7 @@ namespace BravaTia.Server.DAL.Repositories
                 query.Where(Restrictions.Eq("StartTime", startDate));
             }
 
-            var t = query.List().ToHashSet();
-            return t;
+            return query.List().ToHashSet();
         }
 
         /// <summary>

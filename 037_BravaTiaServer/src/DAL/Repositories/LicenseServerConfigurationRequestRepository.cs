@@ -111,8 +111,7 @@ namespace BravaTia.Server.DAL.Repositories
         private IList<LicenseServerConfigurationRequest> GetNewlyAddedServerRequests(ISession dbSession)
         {           
             // Requests without a license manager ID belong to license managers not yet added.
-            var reqs = dbSession.QueryOver<LicenseServerConfigurationRequest>().Where(lc => lc.LicenseServerId == null).List();
-            return reqs;
+            return dbSession.QueryOver<LicenseServerConfigurationRequest>().Where(lc => lc.LicenseServerId == null).List();
         }
     }
 }

@@ -29,7 +29,7 @@ namespace BravaTia.Server.DAL
         }
     }
 
-    public static class ExpressionExtentioncs
+    public static class ExpressionExtensions
     {
         /// <summary>
         /// One predicate (over the first predicate's parameter) that holds when any of the given ones holds.

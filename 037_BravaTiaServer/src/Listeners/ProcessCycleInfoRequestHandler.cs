@@ -1255,7 +1255,7 @@ namespace BravaTia.Server.Listeners
                 }
 
                 Logger.Debug("Unmanaged session is new. Adding it to unmanaged usage queue to be added to used licenses table");
-                var featureStatistics = Context.CustomerMapper.CustomerFeaturesStatisticsCache.GetLicenseUnmamangedFeature(unmanagedCycleInfo.FeatureName, unmanagedCycleInfo.Info.Vendor);
+                var featureStatistics = Context.CustomerMapper.CustomerFeaturesStatisticsCache.GetLicenseUnmanagedFeature(unmanagedCycleInfo.FeatureName, unmanagedCycleInfo.Info.Vendor);
                 if (featureStatistics == null)
                 {
                     Logger.ErrorFormat("Unmanaged feature {0} vendor {1} not found. Usage will not be added", unmanagedCycleInfo.FeatureName, unmanagedCycleInfo.Info.Vendor);

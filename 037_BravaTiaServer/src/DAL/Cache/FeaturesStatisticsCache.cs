@@ -521,7 +521,7 @@ namespace BravaTia.Server.DAL.Cache
         /// Name and vendor are compared exactly and case-sensitively. If several rows match, the
         /// first in dictionary order is returned.
         /// </summary>
-        public FeatureStatistics GetLicenseUnmamangedFeature(string featureName, string vendor)
+        public FeatureStatistics GetLicenseUnmanagedFeature(string featureName, string vendor)
         {
             FeatureStatistics result = null;
             try

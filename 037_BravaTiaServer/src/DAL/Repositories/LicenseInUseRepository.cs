@@ -118,10 +118,10 @@ namespace BravaTia.Server.DAL.Repositories
                 {   // SessionClosed event is always affected at the last used project. The last used project is the one with the latest start time
                     // If several usages share the latest start time, which one gets closed depends
                     // on the order of the set.
-                    var affecteProjectUsage = licenseInUse.UsedProjects.OrderByDescending(up => up.StartDateUTC).First();
+                    var affectedProjectUsage = licenseInUse.UsedProjects.OrderByDescending(up => up.StartDateUTC).First();
                     // Only the latest project usage gets an end time. Earlier usages keep whatever
                     // end date they already have.
-                    affecteProjectUsage.EndDateUTC = licenseInUse.EndTime;
+                    affectedProjectUsage.EndDateUTC = licenseInUse.EndTime;
                 }
 
                 session.Update(licenseInUse);

@@ -111,7 +111,7 @@ namespace BravaTia.Server.DAL.Repositories
               // Overlap test: the period ends after StartTime or is still open, and it begins
               // before EndTime. For a window 10:00-12:00, a period 09:00-10:30 matches; one
               // 08:00-10:00 does not.
-              crit.Where(ExpressionExtentioncs.BuildORLambda<LmUptime>(
+              crit.Where(ExpressionExtensions.BuildORLambda<LmUptime>(
                     l => l.DateTo != null &&
                         l.DateTo > downRequest.StartTime,
                     l => l.DateTo == null))

@@ -424,7 +424,7 @@ namespace BravaTia.Server.DAL.Repositories
             }
         }
 
-        internal IList<MonitoredProcess> GetLicenseReleasEnabledByMethod(LicenseReleaseMethod licenseReleaseMethod)
+        internal IList<MonitoredProcess> GetLicenseReleaseEnabledByMethod(LicenseReleaseMethod licenseReleaseMethod)
         {
             // Only processes that shut idle sessions are returned for the given release method.
             return GetAllInternal(item => item.ReleaseMethod == licenseReleaseMethod && item.ShutIdleSessions == CharBool.True);

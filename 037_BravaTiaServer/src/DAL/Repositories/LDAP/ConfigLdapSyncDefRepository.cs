@@ -55,7 +55,7 @@ namespace BravaTia.Server.DAL.Repositories.LDAP
         /// returns IList<LdapSync> containing all the syncs
         /// </summary>
         /// <returns>IList<LdapSync> containing all the syncs</returns>
-        internal IList<LdapSync> GetAll(int runninSyncId,  LdapMessageGetLdapSyncs filter)
+        internal IList<LdapSync> GetAll(int runningSyncId,  LdapMessageGetLdapSyncs filter)
         {
             ConfigLdapDomain domainAlias = null;
             ConfigLdapSyncDef syncDefAlias = null;
@@ -78,7 +78,7 @@ namespace BravaTia.Server.DAL.Repositories.LDAP
                     Domain = s.LdapDomain.DomainName,
                     StartNode = s.StartNodePath,
                     //Editable used to indicate if the sync is running and should not be able to edit it.
-                    Editable = s.Id == runninSyncId ? "0" : "1" ,
+                    Editable = s.Id == runningSyncId ? "0" : "1" ,
                     Enabled = s.Enabled,
                     LatestSyncDate = SoapBuilder.ConvertDateTimeFromUTCToSystemTimeZone(s.RecentSyncUtc, filter.UIHeader.ReqHeader),
                     Name = s.Name,

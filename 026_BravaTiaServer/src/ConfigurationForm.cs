@@ -1277,7 +1277,7 @@ namespace BravaTia.Server
                 MessageBox.Show("Import process failed. Please refer to log file for more details.", "Import process failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            else if ((int)analyzer.TypeOfMessage == (int)MessageTypes.SuccessResponse)
+            else if (analyzer.TypeOfMessage == MessageTypes.SuccessResponse)
             {
                 MessageBox.Show("Import process finished successfully.", "Import process", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 //Reload settings
@@ -1331,7 +1331,7 @@ namespace BravaTia.Server
                 }
                 return;
             }
-            else if ((int)analyzer.TypeOfMessage == (int)MessageTypes.ConfigurationResponse)
+            else if (analyzer.TypeOfMessage == MessageTypes.ConfigurationResponse)
             {
                 string content = response;
                 StreamWriter writer = new StreamWriter(_path);
@@ -1350,7 +1350,7 @@ namespace BravaTia.Server
         private void ReloadConfigResponse(string response)
         {
             XmlAnalyzer analyzer = new XmlAnalyzer(response);
-            if ((int)analyzer.TypeOfMessage == (int)MessageTypes.ConfigurationResponse)
+            if (analyzer.TypeOfMessage == MessageTypes.ConfigurationResponse)
             {
                 InitializeForm(analyzer, _userSessionID, _configFile, _showRestartForm, _startService);
                 // InitializeForm replaces the cached lists; they are loaded into the controls

@@ -211,7 +211,7 @@ namespace BravaTia
                     SqlDataReader execStatus = server.ConnectionContext.ExecuteReader(GetVersionQuerySQL());
                     while (execStatus.Read())
                     {
-                        Version ver = new Version((int)execStatus.GetInt16(0), (int)execStatus.GetInt16(1), (int)execStatus.GetInt16(2), (int)execStatus.GetInt16(3));
+                        Version ver = new Version(execStatus.GetInt16(0), execStatus.GetInt16(1), execStatus.GetInt16(2), execStatus.GetInt16(3));
                         _logger.DebugFormat("Reading version from SQL Server db....: {0}", ver);
                         vers.Add(ver);
                     }

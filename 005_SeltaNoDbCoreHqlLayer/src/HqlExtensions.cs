@@ -87,8 +87,7 @@ namespace SeltaNo.DbCore.HqlLayer
                 throw new ArgumentNullException(nameof(update));
             }
 
-            var result = CreateQuery(session, update).ExecuteUpdate();
-            return result;
+            return CreateQuery(session, update).ExecuteUpdate();
         }
 
         /// <summary>
@@ -109,8 +108,7 @@ namespace SeltaNo.DbCore.HqlLayer
                 throw new ArgumentNullException(nameof(update));
             }
 
-            var result = CreateQuery(session, update).ExecuteUpdate();
-            return result;
+            return CreateQuery(session, update).ExecuteUpdate();
         }
 
         /// <summary>
@@ -129,8 +127,7 @@ namespace SeltaNo.DbCore.HqlLayer
                 throw new ArgumentNullException(nameof(select));
             }
 
-            var result = CreateQuery(session, select).UniqueResult<TResult>();
-            return result;
+            return CreateQuery(session, select).UniqueResult<TResult>();
         }
 
         public static IList<TResult> List<TResult>(this ISession session, HqlSelect select)
@@ -145,8 +142,7 @@ namespace SeltaNo.DbCore.HqlLayer
                 throw new ArgumentNullException(nameof(select));
             }
 
-            var result = CreateQuery(session, select).List<TResult>();
-            return result;
+            return CreateQuery(session, select).List<TResult>();
         }
 
         /// <summary>

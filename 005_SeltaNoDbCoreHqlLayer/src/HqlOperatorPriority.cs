@@ -65,8 +65,7 @@ namespace SeltaNo.DbCore.HqlLayer
         /// </summary>
         public static Int32 Compare(EHqlOperator x, EHqlOperator y)
         {
-            var subresult = Priorities[x].CompareTo(Priorities[y]);
-            return subresult;
+            return Priorities[x].CompareTo(Priorities[y]);
         }
 
         #endregion

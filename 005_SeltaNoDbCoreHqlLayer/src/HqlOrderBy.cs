@@ -38,14 +38,12 @@ namespace SeltaNo.DbCore.HqlLayer
 
         public static HqlOrderBy Asc(IHqlItem item)
         {
-            var result = new HqlOrderBy(item, EHqlOrderBy.Asc);
-            return result;
+            return new HqlOrderBy(item, EHqlOrderBy.Asc);
         }
 
         public static HqlOrderBy Desc(IHqlItem item)
         {
-            var result = new HqlOrderBy(item, EHqlOrderBy.Desc);
-            return result;
+            return new HqlOrderBy(item, EHqlOrderBy.Desc);
         }
 
         #endregion

@@ -312,8 +312,7 @@ namespace BravaTia.Server
                     // being expanded.
                     xmlReader.DtdProcessing = DtdProcessing.Prohibit;
                     xmlReader.XmlResolver = null;
-                    var res = (List<HierarchyObject>)xs.Deserialize(xmlReader);
-                    return res;
+                    return (List<HierarchyObject>)xs.Deserialize(xmlReader);
                 }
 
             }

@@ -260,8 +260,7 @@ namespace BravaTia
             /// </summary>
             public bool IsFlag(string name)
             {
-                var res = _values.TryGetValue(name, out string value);
-                return res;
+                return _values.TryGetValue(name, out string value);
             }
 
             public string GetValue(string name)

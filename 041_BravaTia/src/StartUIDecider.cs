@@ -57,8 +57,7 @@ namespace BravaTia
         private IDBServer BuildConfiguredDBServer(string servrConfigLoc, string seltaNoLocation, string connectionString, string databaseType)
         {
             DBServerCreator dBServerCreator = new DBServerCreator(servrConfigLoc, connectionString, databaseType);
-            IDBServer dBServer = dBServerCreator.CreateDBServer();
-            return dBServer;
+            return dBServerCreator.CreateDBServer();
         }
 
         private List<Actor.AbstConnectionCredentials> BuildDBConfigurationList(string serverConfigLoc)

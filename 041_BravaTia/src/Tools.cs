@@ -35,8 +35,7 @@ namespace BravaTia
         {
             // Scripts live under scripts\<dbType> beside the executable, for example
             // scripts\SqlServer.
-            string scriptsPath = Path.Combine(AssemblyDirectory, "scripts", dbType);
-            return scriptsPath;
+            return Path.Combine(AssemblyDirectory, "scripts", dbType);
         }
 
         static string AssemblyDirectory
@@ -58,8 +57,7 @@ namespace BravaTia
         public static StreamReader ReadFromScript(string dbType, string scriptName)
         {
             scriptName = scriptName + ".sql";
-            StreamReader streamReader = new StreamReader(Path.Combine(GetLocalScriptsFolderPath(dbType), scriptName));
-            return streamReader;
+            return new StreamReader(Path.Combine(GetLocalScriptsFolderPath(dbType), scriptName));
         }
         #endregion
 

@@ -55,7 +55,7 @@ namespace BravaTia.Server
         private static readonly ILog _logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private static string _userSessionID = "";
         List<Button> _tabButtonsList;
-        Color _tabButtonUnclikedColor, _tabButtonClickedColor;
+        Color _tabButtonUnclickedColor, _tabButtonClickedColor;
         private string _path;
         private string _pluginPath;
 
@@ -101,7 +101,7 @@ namespace BravaTia.Server
             _tabButtonsList.Add(btnActiveDirectory);
             _tabButtonsList.Add(btnLicenseManager);
 
-            _tabButtonUnclikedColor = btnLicenseServerBases.BackColor;
+            _tabButtonUnclickedColor = btnLicenseServerBases.BackColor;
             _tabButtonClickedColor = Color.LightSteelBlue;
             foreach (Button button in _tabButtonsList)
             {
@@ -164,7 +164,7 @@ namespace BravaTia.Server
 
         private void ConfigurationForm_Load(object sender, EventArgs e)
         {
-            LoadSetttings(_configServerList, _configLdapDomainList);
+            LoadSettings(_configServerList, _configLdapDomainList);
 
             string formTitle = "BravaTia Server";
 
@@ -210,7 +210,7 @@ namespace BravaTia.Server
             _updateConfigSucceed = false;
             _showMessage = true;
 
-            // Captured before SaveSettings. Reloading after a successful save calls LoadSetttings,
+            // Captured before SaveSettings. Reloading after a successful save calls LoadSettings,
             // which resets _restartNeeded to false.
             bool restartNeeded = _restartNeeded;
             try
@@ -441,7 +441,7 @@ namespace BravaTia.Server
         /// Loading sets the controls, which can fire change handlers. The restart flag is cleared
         /// at the end so a plain load does not count as a change that needs a restart.
         /// </summary>
-        private void LoadSetttings(IList<LicenseServerConfiguration> configServerList, IList<LdapDomain> configAdDomainList)
+        private void LoadSettings(IList<LicenseServerConfiguration> configServerList, IList<LdapDomain> configAdDomainList)
         {
             LoadConfigServerSettings(configServerList);
             LoadConfigSettings();
@@ -978,7 +978,7 @@ namespace BravaTia.Server
         {
             foreach (Button item in _tabButtonsList)
             {
-                item.BackColor = _tabButtonUnclikedColor;
+                item.BackColor = _tabButtonUnclickedColor;
                 item.FlatAppearance.MouseOverBackColor = item.BackColor;
             }
             button.BackColor = _tabButtonClickedColor;
@@ -1355,7 +1355,7 @@ namespace BravaTia.Server
                 InitializeForm(analyzer, _userSessionID, _configFile, _showRestartForm, _startService);
                 // InitializeForm replaces the cached lists; they are loaded into the controls
                 // here, and local settings are re-read last.
-                LoadSetttings(_configServerList, _configLdapDomainList);
+                LoadSettings(_configServerList, _configLdapDomainList);
 
                 LoadSettingsFromConfig(_configFile);
             }

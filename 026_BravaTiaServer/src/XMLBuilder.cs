@@ -304,9 +304,9 @@ namespace BravaTia.Server
             message.SetAttribute("type", MessageTypes.UserLogin.ToString());
             root.AppendChild(message);
 
-            XmlElement twoPahseLogon = doc.CreateElement("TwoPhaseAuthentication");
-            twoPahseLogon.InnerXml = TwoPhaseAuthentication.ToString();
-            root.AppendChild(twoPahseLogon);
+            XmlElement twoPhaseLogon = doc.CreateElement("TwoPhaseAuthentication");
+            twoPhaseLogon.InnerXml = TwoPhaseAuthentication.ToString();
+            root.AppendChild(twoPhaseLogon);
 
             XmlElement webAuthenticationLogon = doc.CreateElement("WebAuthentication");
             webAuthenticationLogon.InnerXml = false.ToString();

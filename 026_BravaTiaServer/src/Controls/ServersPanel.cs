@@ -478,9 +478,9 @@ namespace BravaTia.Server.Controls
                     return true;
                 }
 
-                var serverMachinetHostEntry = Dns.GetHostAddresses(host).Where(a => a.AddressFamily == AddressFamily.InterNetwork).ToArray();
+                var serverMachineHostEntry = Dns.GetHostAddresses(host).Where(a => a.AddressFamily == AddressFamily.InterNetwork).ToArray();
                 var currMachineHostEntry = Dns.GetHostAddresses(serverMachine).Where(a => a.AddressFamily == AddressFamily.InterNetwork).ToArray();
-                foreach (var ipAddress in serverMachinetHostEntry)
+                foreach (var ipAddress in serverMachineHostEntry)
                 {
                     if (IPAddress.IsLoopback(ipAddress))
                     {
@@ -581,8 +581,8 @@ namespace BravaTia.Server.Controls
             DataTable dt = new DataTable();
             dt.Columns.Add("standardNAme");
             dt.Columns.Add("displayName");
-            ReadOnlyCollection<TimeZoneInfo> timez = TimeZoneInfo.GetSystemTimeZones();
-            foreach (var t in timez)
+            ReadOnlyCollection<TimeZoneInfo> timeZones = TimeZoneInfo.GetSystemTimeZones();
+            foreach (var t in timeZones)
             {
                 dt.Rows.Add(t.Id, t.DisplayName);
             }
@@ -1147,9 +1147,9 @@ namespace BravaTia.Server.Controls
             if (_selectedServer != null)
             {
                 // Plugins are looked up by the license manager type string. A type that has no
-                // initiator registered under NONE_CUSTORMER_ID throws here.
-                BravaTia.LicenseManager.Plugin.ILicenseManagerPlugin executer = LMPluginsManager.Instance[NONE_CUSTORMER_ID].PluginInitators[lmtype].CreatePlugin();
-                BravaTia.LicenseManager.Plugin.IPluginInitiator pluginInitiator = LMPluginsManager.Instance[NONE_CUSTORMER_ID].PluginInitators[lmtype];
+                // initiator registered under NONE_CUSTOMER_ID throws here.
+                BravaTia.LicenseManager.Plugin.ILicenseManagerPlugin executer = LMPluginsManager.Instance[NONE_CUSTOMER_ID].PluginInitators[lmtype].CreatePlugin();
+                BravaTia.LicenseManager.Plugin.IPluginInitiator pluginInitiator = LMPluginsManager.Instance[NONE_CUSTOMER_ID].PluginInitators[lmtype];
                 // The plugin's type is given its configuration values before Init, so that the
                 // plugin sees the current settings.
                 Dictionary<string, string> configs = ConfigurationForm.Instance.GetConfigs(((LicenseServerType)pluginInitiator.LicenseManagerType).ConfigNames);
@@ -1901,7 +1901,7 @@ namespace BravaTia.Server.Controls
         /// <summary>
         /// Key of the plugin set used for configuration tests.
         /// </summary>
-        const string NONE_CUSTORMER_ID = "none";
+        const string NONE_CUSTOMER_ID = "none";
         #endregion
         #region overrides
 

@@ -493,7 +493,7 @@ namespace BravaTia.Server
                 try
                 {
                     // Loop through parameters type and load
-                    foreach (LicenseManager.Plugin.IPluginInitiator _licenseServerInitiator in LMPluginsManager.Instance[_noneCustomerId].PluginInitators.Values)
+                    foreach (LicenseManager.Plugin.IPluginInitiator _licenseServerInitiator in LMPluginsManager.Instance[_noneCustomerId].PluginInitiators.Values)
                     {
                         PluginInitiator licenseServerInitiator = (PluginInitiator)_licenseServerInitiator;
                         var configs = GetConfigs(((LicenseServerType)licenseServerInitiator.LicenseManagerType).ConfigNames);

@@ -47,7 +47,7 @@ namespace PluginsCloud.Tests
                 manager.AddPluginInitiator(loaded.Plugin);
                 manager.AddSupportedLicenseServerType(loaded.PluginDescriptors, loaded.Plugin.LicenseManagerType);
             }
-            return manager.PluginInitators;
+            return manager.PluginInitiators;
         }
 
         public class Run

@@ -163,7 +163,7 @@ namespace PluginsTools.Tests
             Assert.Equal(new[] { "FLEXlm:FlexlmTypeConfigControl", "GreenHills:GreenHillsLicenseServerTypeConfigControl", "Licman:LicmanTypeConfigControl",
                 "RLM:RLMTypeConfigControl", "RMS:RMSTypeConfigControl" },
                 manager.SupportedTypesConfigControls.Select(c => $"{c.Key}:{c.Value.GetType().Name}").OrderBy(c => c));
-            Assert.Contains("Unmanaged", manager.PluginInitators.Keys);
+            Assert.Contains("Unmanaged", manager.PluginInitiators.Keys);
         }
     }
 }

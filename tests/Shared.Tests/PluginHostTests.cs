@@ -25,7 +25,7 @@ public class PluginHostTests
         var loaded = Assert.Single(plugins);
         Assert.Equal(new[] { "RLM", "RLM Cloud" }, loaded.PluginDescriptors);
         Assert.Equal("RLM", LMPluginsManager.LicenseManagersTypes["RLM Cloud"].Type);
-        Assert.NotNull(manager.PluginInitators["RLM"].CreatePlugin());
+        Assert.NotNull(manager.PluginInitiators["RLM"].CreatePlugin());
         Assert.Equal("BravaTia Generic", LMPluginsManager.LicenseServerTypeUnifiedXML.Type);
         Assert.True(LMPluginsManager.LicenseServerTypeUnifiedXML.SupportDenials);
         Assert.Equal("Unmanaged", LMPluginsManager.LicenseServerTypeUnmanaged.Type);

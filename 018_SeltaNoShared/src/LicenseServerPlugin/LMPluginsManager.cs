@@ -11,7 +11,7 @@ namespace SeltaNo.Shared.LicenseServerPlugin
     {
         private Dictionary<int, ILicenseManagerPlugin> _licenseManagersPlugin = new Dictionary<int, ILicenseManagerPlugin>();
         private Dictionary<string, LicenseServerTypeConfigControl> _licenseManagersTypesConfigControls = new Dictionary<string, LicenseServerTypeConfigControl>();
-        private Dictionary<string, IPluginInitiator> _licenseManagersPluginInitators = new Dictionary<string, IPluginInitiator>();
+        private Dictionary<string, IPluginInitiator> _licenseManagersPluginInitiators = new Dictionary<string, IPluginInitiator>();
 
         private static Dictionary<string, LMPluginsManager> _instance = new Dictionary<string, LMPluginsManager>();
         private static Dictionary<string, ILicenseServerType> _licenseManagersTypes = new Dictionary<string, ILicenseServerType>();
@@ -113,18 +113,18 @@ namespace SeltaNo.Shared.LicenseServerPlugin
 
         public void AddPluginInitiator(IPluginInitiator pi)
         {
-            if (!_licenseManagersPluginInitators.ContainsKey(pi.LicenseManagerType.Type))
+            if (!_licenseManagersPluginInitiators.ContainsKey(pi.LicenseManagerType.Type))
             {
-                _licenseManagersPluginInitators.Add(pi.LicenseManagerType.Type, pi);
+                _licenseManagersPluginInitiators.Add(pi.LicenseManagerType.Type, pi);
             }
 
         }
 
-        public Dictionary<string, IPluginInitiator> PluginInitators
+        public Dictionary<string, IPluginInitiator> PluginInitiators
         {
             get
             {
-                return _licenseManagersPluginInitators;
+                return _licenseManagersPluginInitiators;
             }
         }
 

@@ -1148,8 +1148,8 @@ namespace BravaTia.Server.Controls
             {
                 // Plugins are looked up by the license manager type string. A type that has no
                 // initiator registered under NONE_CUSTOMER_ID throws here.
-                BravaTia.LicenseManager.Plugin.ILicenseManagerPlugin executer = LMPluginsManager.Instance[NONE_CUSTOMER_ID].PluginInitators[lmtype].CreatePlugin();
-                BravaTia.LicenseManager.Plugin.IPluginInitiator pluginInitiator = LMPluginsManager.Instance[NONE_CUSTOMER_ID].PluginInitators[lmtype];
+                BravaTia.LicenseManager.Plugin.ILicenseManagerPlugin executer = LMPluginsManager.Instance[NONE_CUSTOMER_ID].PluginInitiators[lmtype].CreatePlugin();
+                BravaTia.LicenseManager.Plugin.IPluginInitiator pluginInitiator = LMPluginsManager.Instance[NONE_CUSTOMER_ID].PluginInitiators[lmtype];
                 // The plugin's type is given its configuration values before Init, so that the
                 // plugin sees the current settings.
                 Dictionary<string, string> configs = ConfigurationForm.Instance.GetConfigs(((LicenseServerType)pluginInitiator.LicenseManagerType).ConfigNames);

@@ -91,11 +91,11 @@ namespace BravaTia.Shared
             {
                 if (retVal.IndexOf("%UserDocuments%") > -1)
                 {
-                    string myDoccuments = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                    _logger.Info("myDoccuments: " + myDoccuments);
+                    string myDocuments = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                    _logger.Info("myDoccuments: " + myDocuments);
                     // The replacement is applied to inPath, so this must run before any other
                     // substitution touches retVal.
-                    retVal = inPath.Replace("%UserDocuments%", myDoccuments);
+                    retVal = inPath.Replace("%UserDocuments%", myDocuments);
                 }
             }
             catch (Exception exp)
@@ -186,7 +186,7 @@ namespace BravaTia.Shared
             return System.Xml.Linq.XDocument.Parse(xml).ToString();
         }
 
-        public static string DoubleQuate(string inText)
+        public static string DoubleQuote(string inText)
         {
             // Doubles single quotes for use inside a single-quoted literal. For example, O'Neil
             // becomes O''Neil.

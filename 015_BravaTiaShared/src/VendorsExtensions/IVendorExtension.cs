@@ -15,6 +15,6 @@ namespace BravaTia.Shared.VendorsExtensions
         /// Turns raw info from GetLicenseManagerInfo into LicenseManager entries; one info object
         /// may yield several managers.
         /// </summary>
-        IList<LicenseManager> PraseLicenseManagerInfo(LicenseManagerInfo serverInfo);
+        IList<LicenseManager> ParseLicenseManagerInfo(LicenseManagerInfo serverInfo);
     }
 }

@@ -37,7 +37,7 @@ namespace BravaTia.Shared.VendorsExtensions.ARCGIS
 
         #endregion
 
-        #region IVendor EXtensionseif members
+        #region IVendorExtension members
 
         LicenseManagerInfo IVendorExtension.GetLicenseManagerInfo()
         {
@@ -120,7 +120,7 @@ namespace BravaTia.Shared.VendorsExtensions.ARCGIS
             return lm;
         }
 
-        IList<VO.LicenseManager> IVendorExtension.PraseLicenseManagerInfo(VO.LicenseManagerInfo serverInfo)
+        IList<VO.LicenseManager> IVendorExtension.ParseLicenseManagerInfo(VO.LicenseManagerInfo serverInfo)
         {
             return ParseArcGisHosts(serverInfo);
         }

@@ -1181,7 +1181,7 @@ namespace BravaTia.Server.DAL.Repositories
             LicenseManagerInfo info = new LicenseManagerInfo();
             info.Info = serverInfo;
             
-            arcGisLicenseManagers = extension.PraseLicenseManagerInfo(info);
+            arcGisLicenseManagers = extension.ParseLicenseManagerInfo(info);
 
             try
             {

@@ -187,7 +187,7 @@ namespace SeltaNo.Shared.Ldap
             // GetDirectoryEntry(null) builds the root path.
             var startNode = _ldapSyncUserMembership == LdapSyncUserMembership.ActiveUsersOnly ? _syncStartNode : null;
             var result = _log.LogOperation(() => LoadLdapElementsByFilter(searchField, filter, startNode), $"Load objects by filter: {filter}", r => $"count: {r.Count}");
-            await _log.LogAyncOperation(() => FillGroups(result), "fill groups for active users").ConfigureAwait(false);
+            await _log.LogAsyncOperation(() => FillGroups(result), "fill groups for active users").ConfigureAwait(false);
 
             return result;
         }
@@ -229,8 +229,8 @@ namespace SeltaNo.Shared.Ldap
             // walk.
             var paths = elements.SelectMany(e =>
             {
-                var parrentDns = e.GetGroups().SelectMany(DistinguishedName.GetCurrentAndParentsDn);
-                return DistinguishedName.GetParentsDn(e.Path).Concat(parrentDns);
+                var parentDns = e.GetGroups().SelectMany(DistinguishedName.GetCurrentAndParentsDn);
+                return DistinguishedName.GetParentsDn(e.Path).Concat(parentDns);
             }).ToHashSet();
 
             var primaryGroupSids = elements

@@ -33,7 +33,7 @@ namespace SeltaNo.Shared.Ldap
 
         }
 
-        public static async Task LogAyncOperation(this ILog log, Func<Task> operation, string operationDescription)
+        public static async Task LogAsyncOperation(this ILog log, Func<Task> operation, string operationDescription)
         {
             string operationPrefixId = Guid.NewGuid().ToString("N").Substring(0, 6);
             log.Debug($"[{operationPrefixId}] Start operation {operationDescription}");

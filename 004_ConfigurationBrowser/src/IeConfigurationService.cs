@@ -146,7 +146,7 @@ namespace Configuration.Browser
                 ValueInt = ReadIntFromRegistry(registryKey, HttpsValueName),
                 ValueName = HttpsValueName
             };
-            // The intranet zone value is backed up too, because GetIntanetProtocolSupport always
+            // The intranet zone value is backed up too, because GetIntranetProtocolSupport always
             // overwrites it.
             yield return new RegistryKey
             {
@@ -201,20 +201,20 @@ namespace Configuration.Browser
         {
             if (domain.Type != DomainType.IpAddress)
             {
-                return GetIntanetComfigurationForDnsDomain(domain);
+                return GetIntranetConfigurationForDnsDomain(domain);
             }
 
-            return GetInternetConfigurationForIpAddress(domain, pageNumber.Value);
+            return GetIntranetConfigurationForIpAddress(domain, pageNumber.Value);
         }
 
-        private IEnumerable<RegistryKey> GetIntanetComfigurationForDnsDomain(BrowserConfigurationDomain domain)
+        private IEnumerable<RegistryKey> GetIntranetConfigurationForDnsDomain(BrowserConfigurationDomain domain)
         {
             var registryKey = _registryService.GetDomainZoneKey(domain);
 
-            return GetIntanetProtocolSupport(domain, registryKey);
+            return GetIntranetProtocolSupport(domain, registryKey);
         }
 
-        private IEnumerable<RegistryKey> GetInternetConfigurationForIpAddress(BrowserConfigurationDomain domain,
+        private IEnumerable<RegistryKey> GetIntranetConfigurationForIpAddress(BrowserConfigurationDomain domain,
             int rangeNumber)
         {
             var registryKey = _registryService.GetIntranetRangeKey(rangeNumber);
@@ -227,7 +227,7 @@ namespace Configuration.Browser
                 ValueName = RangeValueName
             };
 
-            foreach (var innerKey in GetIntanetProtocolSupport(domain, registryKey))
+            foreach (var innerKey in GetIntranetProtocolSupport(domain, registryKey))
             {
                 yield return innerKey;
             }
@@ -260,7 +260,7 @@ namespace Configuration.Browser
         /// Only the selected protocols are written, and the other protocol's value is left as it
         /// was. AutologinValueName in the intranet zone is always set to 0.
         /// </summary>
-        private IEnumerable<RegistryKey> GetIntanetProtocolSupport(BrowserConfigurationDomain domain,
+        private IEnumerable<RegistryKey> GetIntranetProtocolSupport(BrowserConfigurationDomain domain,
             string registryKey)
         {
             if (domain.SupportedProtocol.HasFlag(Protocol.Http))

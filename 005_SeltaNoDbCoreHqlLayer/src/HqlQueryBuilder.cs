@@ -239,12 +239,12 @@ namespace SeltaNo.DbCore.HqlLayer
       var textBuilder = new HqlTextBuilder();
 
       var formatItem = Format(@in.Item);
-      var fromatValues = FormatCollection(@in.Values, ", ");
+      var formattedValues = FormatCollection(@in.Values, ", ");
       textBuilder.Append(formatItem)
         .Space()
         .AppendLine("IN (")
         .IncreaseIntent()
-        .AppendLine(fromatValues)
+        .AppendLine(formattedValues)
         .DecreaseIntent()
         .Append(")");
 

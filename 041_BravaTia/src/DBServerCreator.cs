@@ -50,7 +50,7 @@ namespace BravaTia
             // An explicit database type wins; otherwise the db_type setting is used.
             DatabaseTypes selectedServer = SetSelectedServer(_databaseType);
 
-            AbstConnectionCredentials connCred = BuildConnectionCredenitials(selectedServer);
+            AbstConnectionCredentials connCred = BuildConnectionCredentials(selectedServer);
             switch (selectedServer)
             {
                 // All three SQL Server variants map to SqlServerDB; they differ only in the
@@ -331,7 +331,7 @@ namespace BravaTia
         /// Builds credentials only for the selected kind. Returns null for a kind with no case
         /// here, and CreateDBServer passes that null on.
         /// </summary>
-        private AbstConnectionCredentials BuildConnectionCredenitials(DatabaseTypes selectedServer)
+        private AbstConnectionCredentials BuildConnectionCredentials(DatabaseTypes selectedServer)
         {
             _logger.DebugFormat("building connection credentials in order to connect to configured db {0}", selectedServer.ToString());
             SettingElement sett = null;

@@ -182,7 +182,7 @@ namespace BravaTia
         public override Version QueryVersion()
         {
             var results = new List<Version>();
-            object verstionObj = null;
+            object versionObj = null;
             var dataAccess = new FirebirdDataAccess();
             FbConnection conn = null;
             using (conn = (FbConnection)dataAccess.GetConnection(ConnectionString))
@@ -199,7 +199,7 @@ namespace BravaTia
                         var results1 = cmd.ExecuteScalar();
                         if (results1 != null)
                         {
-                            verstionObj = Convert.ToString(results1);
+                            versionObj = Convert.ToString(results1);
                         }
                     }
                 }
@@ -224,9 +224,9 @@ namespace BravaTia
                 }
             }
 
-            if (verstionObj != null)
+            if (versionObj != null)
             {
-                this.Version = new Version((string)verstionObj);
+                this.Version = new Version((string)versionObj);
             }
             if (this.Version != null)
             {
@@ -328,15 +328,15 @@ namespace BravaTia
             return bSucceeded;
         }
 
-        private static void LogCommand(FbCommand commamd, SqlStatementType statementType)
+        private static void LogCommand(FbCommand command, SqlStatementType statementType)
         {
-            if (commamd == null)
-                throw new ArgumentNullException("commamd");
+            if (command == null)
+                throw new ArgumentNullException("command");
 
             _logger.DebugFormat("Executing {3} command:{0}{1}{0}{2}{0}{1}",
                 Environment.NewLine,
                 SCRIPT_CMD_LINE,
-                commamd.CommandText,
+                command.CommandText,
                 statementType);
         }
     }

@@ -20,7 +20,7 @@ namespace BravaTia
         public static Version UpdatedVersion { get; set; }
         public static bool NoUpgradeNeeded { get; set; }
 
-        const string HelpMesage = "console parameters:"+
+        const string HelpMessage = "console parameters:"+
             "\r\n bravatiaBin: bin directory of bravatia server" +
             "\r\n skipUi:skip ui and run in console" +
             "\r\n version:upgrade to version (optional)" +
@@ -51,7 +51,7 @@ namespace BravaTia
                     MessageBox.Show("AllDBUpgrade failed: Could not obtain run time parameters. Please contact support@vendor.example for assistance.");
                     // A null result covers both help requests and unparseable arguments. Either
                     // way Main returns 1, and a help request still shows the failure message box.
-                    throw new Exception("AllDBUpgrade process stopped." + HelpMesage);
+                    throw new Exception("AllDBUpgrade process stopped." + HelpMessage);
                 }
 
                 showLogWindow = filterMonitorConfiguration.ShowLogWindows;
@@ -86,7 +86,7 @@ namespace BravaTia
             Arguments arguments = new Arguments(args);
             if (arguments.IsFlag("help") || arguments.IsFlag("?"))
             {
-                log.Info(HelpMesage);
+                log.Info(HelpMessage);
                 return null;
             }
 

@@ -135,8 +135,8 @@ namespace BravaTia
 
             // Long scripts need CommandTimeout instead of the default statement timeout.
             server.ConnectionContext.StatementTimeout = CommandTimeout;
-            int efectedLines = server.ConnectionContext.ExecuteNonQuery(scriptCreateAllTables);
-            _logger.InfoFormat("Finished running script {0}. {1} lines were affected", resourceName, efectedLines);
+            int affectedLines = server.ConnectionContext.ExecuteNonQuery(scriptCreateAllTables);
+            _logger.InfoFormat("Finished running script {0}. {1} lines were affected", resourceName, affectedLines);
         }
 
         /// <summary>
@@ -244,9 +244,9 @@ namespace BravaTia
 
         private bool UpdateVersion(Server server, Version version)
         {
-            int efecLines = server.ConnectionContext.ExecuteNonQuery(GetVersionUpdateSQL(version));
-            _logger.InfoFormat("Updated to version {0}. {1} lines were affected", version, efecLines);
-            return (efecLines > 0);
+            int affectedLines = server.ConnectionContext.ExecuteNonQuery(GetVersionUpdateSQL(version));
+            _logger.InfoFormat("Updated to version {0}. {1} lines were affected", version, affectedLines);
+            return (affectedLines > 0);
         }
 
         /// <summary>

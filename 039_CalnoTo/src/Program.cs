@@ -65,7 +65,7 @@ namespace CalnoTo
                         string licNewFileName = Path.ChangeExtension(_licFile, ".bak");
                         if (File.Exists(licNewFileName))
                         {
-                            bool isFinded = true;
+                            bool searching = true;
                             int counter = 2;
                             do
                             {
@@ -75,11 +75,11 @@ namespace CalnoTo
                                 string oldItem = licNewFileName + "(" + Convert.ToString(counter) + ")";
                                 if (!File.Exists(oldItem))
                                 {
-                                    isFinded = false;
+                                    searching = false;
                                     File.Move(_licFile, oldItem);
                                 }
                                 counter++;
-                            } while (isFinded);
+                            } while (searching);
                         }
                         else File.Move(_licFile, licNewFileName);
                     }

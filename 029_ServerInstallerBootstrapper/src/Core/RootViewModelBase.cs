@@ -14,7 +14,7 @@ namespace Server.Installer.Bootstrapper.Core
         /// <summary>
         /// On top left one of the Main Dialogs which is visible.
         /// </summary>
-        private bool _isCloseButtonVisibale;
+        private bool _isCloseButtonVisible;
         private bool _isOpen;
         private string _installationPlanText;
 
@@ -32,7 +32,7 @@ namespace Server.Installer.Bootstrapper.Core
             ExitCommand = new RelayCommand(_ => Model.Application.Exit(), _ => true);
             
             
-            IsCloseButtonVisibale = false;
+            IsCloseButtonVisible = false;
         }
 
         /// <summary>
@@ -90,12 +90,12 @@ namespace Server.Installer.Bootstrapper.Core
 	        }
 	    }
 
-        public bool IsCloseButtonVisibale
+        public bool IsCloseButtonVisible
         {
-	        get { return _isCloseButtonVisibale; }
+	        get { return _isCloseButtonVisible; }
 	        set {
-	            _isCloseButtonVisibale = value;
-                OnPropertyChanged("IsCloseButtonVisibale");
+	            _isCloseButtonVisible = value;
+                OnPropertyChanged("IsCloseButtonVisible");
 	        }
         }
 

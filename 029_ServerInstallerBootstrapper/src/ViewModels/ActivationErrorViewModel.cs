@@ -336,7 +336,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                 var result = Model.LicenseConsumer.IsLicenseGeneratorOnline();
                 Model.IsLicGenOnline = result;
                 // The window's close button stays hidden on the step this leads back to.
-                Root.IsCloseButtonVisibale = false;
+                Root.IsCloseButtonVisible = false;
 
                 if (PreviouseStep == WizardStepsEnum.Registration)
                 {

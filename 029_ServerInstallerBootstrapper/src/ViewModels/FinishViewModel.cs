@@ -4,24 +4,24 @@ namespace Server.Installer.Bootstrapper.ViewModels
 {
     public class FinishViewModel : WizardStepViewModel
     {
-        private bool _isEasyAdminButtonVisibale = true;
-        private bool _isCloseButtonVisibale = true;
+        private bool _isEasyAdminButtonVisible = true;
+        private bool _isCloseButtonVisible = true;
 
         public FinishViewModel(RootViewModelBase root)
             : base(root)
         {
         }
 
-        public bool IsEasyAdminButtonVisibale
+        public bool IsEasyAdminButtonVisible
         {
-            get { return _isEasyAdminButtonVisibale; }
-            set { _isEasyAdminButtonVisibale = value; OnPropertyChanged("IsEasyAdminButtonVisibale"); }
+            get { return _isEasyAdminButtonVisible; }
+            set { _isEasyAdminButtonVisible = value; OnPropertyChanged("IsEasyAdminButtonVisible"); }
         }
 
-        public bool IsCloseButtonVisibale
+        public bool IsCloseButtonVisible
         {
-            get { return _isCloseButtonVisibale; }
-            set { _isCloseButtonVisibale = value; OnPropertyChanged("IsCloseButtonVisibale"); }
+            get { return _isCloseButtonVisible; }
+            set { _isCloseButtonVisible = value; OnPropertyChanged("IsCloseButtonVisible"); }
         }
     }
 }

@@ -76,7 +76,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
         private void InstallExecute()
         {
             this.Parent.CurrentStep = (int)WizardStepsEnum.Progress;
-            this.Root.IsCloseButtonVisibale = false;
+            this.Root.IsCloseButtonVisible = false;
             this.Model.PlanAction(LaunchAction.Install);
         }
 

@@ -377,7 +377,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
 
         private void ExecuteBackCommand()
         {
-            Root.IsCloseButtonVisibale = false;
+            Root.IsCloseButtonVisible = false;
             Parent.CurrentStep = (int)BravaTiaWizardSteps.Registration;
         }
 

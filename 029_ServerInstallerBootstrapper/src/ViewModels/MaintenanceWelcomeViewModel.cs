@@ -142,7 +142,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
         /// </summary>
         private void ExecuteNext()
         {
-            Root.IsCloseButtonVisibale = false;
+            Root.IsCloseButtonVisible = false;
 
             // The two flags are checked independently. If both were true, repair would be planned
             // and the uninstall popup would also open.

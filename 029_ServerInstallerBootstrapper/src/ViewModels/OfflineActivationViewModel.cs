@@ -342,7 +342,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                 // The result is stored on the model before navigating, so the registration page
                 // sees the same online state as its LED shows.
                 this.Model.IsLicGenOnline = isOnline;
-                Root.IsCloseButtonVisibale = false;
+                Root.IsCloseButtonVisible = false;
                 // CurrentStep takes the integer value of the enum, so the enum order must match
                 // the order of StepViewModels in the parent.
                 Parent.CurrentStep = (int)BravaTiaWizardSteps.Registration;

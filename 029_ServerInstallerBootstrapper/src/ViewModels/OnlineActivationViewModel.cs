@@ -373,7 +373,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                 }
                 
                 Model.Engine.Log(LogLevel.Error, "OnlineActivationViewModel.DownlaodLicense: error: " + errorMessage);
-                Root.IsCloseButtonVisibale = false;
+                Root.IsCloseButtonVisible = false;
                 ActivateActivationErrorStep();
                 Mouse.OverrideCursor = StoredCursor;
                 IsBusy = false;
@@ -395,7 +395,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
             if (!string.IsNullOrEmpty(errorMessage))
             {
                 Model.Engine.Log(LogLevel.Error, "OnlineActivationViewModel.DownlaodLicense: error: " + errorMessage);
-                Root.IsCloseButtonVisibale = false;
+                Root.IsCloseButtonVisible = false;
                 ActivateActivationErrorStep();
                 Mouse.OverrideCursor = StoredCursor;
                 IsBusy = false;
@@ -407,7 +407,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
             // file.
             ServiceUtility.RestartService("SeltaNo");
 
-            Root.IsCloseButtonVisibale = true;
+            Root.IsCloseButtonVisible = true;
             Parent.CurrentStep = (int)WizardStepsEnum.Completion;
             Mouse.OverrideCursor = StoredCursor;
             IsBusy = false;
@@ -528,7 +528,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                 var isOnline = Model.LicenseConsumer.IsLicenseGeneratorOnline();
                 Model.IsLicGenOnline = isOnline;
 
-                Root.IsCloseButtonVisibale = false;
+                Root.IsCloseButtonVisible = false;
                 Parent.CurrentStep = (int)WizardStepsEnum.Registration;
 
                 var registrationViewModel = Parent.StepViewModels.FirstOrDefault(vm => vm is RegistrationViewModel);

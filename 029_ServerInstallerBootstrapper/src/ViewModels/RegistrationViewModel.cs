@@ -375,7 +375,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                         }
 
                         ServiceUtility.RestartService("SeltaNo");
-                        Root.IsCloseButtonVisibale = true;
+                        Root.IsCloseButtonVisible = true;
 
                         this.Parent.CurrentStep = (int)WizardStepsEnum.ThankYou;
                     }
@@ -433,7 +433,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                             {
                                 this.Model.Engine.Log(LogLevel.Error, "RegistrationViewModel.ExecuteNextCommand: failed to download and save license file. Error: " + errorMessage);
 
-                                Root.IsCloseButtonVisibale = false;
+                                Root.IsCloseButtonVisible = false;
 
                                 ActivateActivationErrorStep();
                                 Mouse.OverrideCursor = this.StoredCursor;
@@ -447,7 +447,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                             this.Model.Engine.Log(LogLevel.Standard, "RegistrationViewModel.ValidationTask: BravaTia Server service restarted.");
 
                             this.Model.Engine.Log(LogLevel.Standard, "RegistrationViewModel.ValidationTask: activating Broker page.");
-                            Root.IsCloseButtonVisibale = true;
+                            Root.IsCloseButtonVisible = true;
 
                             this.Parent.CurrentStep = (int)WizardStepsEnum.ThankYou;
                             Mouse.OverrideCursor = this.StoredCursor;
@@ -461,7 +461,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                             StopEmailValidationTask();
                             StartEmailValidationTask();
 
-                            Root.IsCloseButtonVisibale = false;
+                            Root.IsCloseButtonVisible = false;
 
                             this.Parent.CurrentStep = (int)WizardStepsEnum.Validation;
                             Mouse.OverrideCursor = this.StoredCursor;
@@ -486,7 +486,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                         // to the activation error page.
                         if (errorMessage.Contains("redeem"))
                         {
-                            Root.IsCloseButtonVisibale = false;
+                            Root.IsCloseButtonVisible = false;
 
                             ActivateLicenseRedeemedStep();
                             Mouse.OverrideCursor = this.StoredCursor;
@@ -495,7 +495,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                         }
                         else
                         {
-                            Root.IsCloseButtonVisibale = false;
+                            Root.IsCloseButtonVisible = false;
 
                             ActivateActivationErrorStep();
                             Mouse.OverrideCursor = this.StoredCursor;
@@ -880,7 +880,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                     // thread.
                     this.Model.Application.Dispatcher.Invoke(new System.Action(() =>
                     {
-                        Root.IsCloseButtonVisibale = true;
+                        Root.IsCloseButtonVisible = true;
                         this.Parent.CurrentStep = (int)WizardStepsEnum.ThankYou;
                     }));
 
@@ -895,7 +895,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
 
         void HandleActivationApprovedOnUiThread()
         {
-            Root.IsCloseButtonVisibale = true;
+            Root.IsCloseButtonVisible = true;
             this.Parent.CurrentStep = (int)WizardStepsEnum.ThankYou;
         }
     }

@@ -68,7 +68,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                 // page.
                 if (plan.Display == global::Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Display.Passive)
                 {
-                    IsCloseButtonVisibale = false;
+                    IsCloseButtonVisible = false;
                     WizardViewModel.CurrentStep = 6;
                     return;
                 }
@@ -81,7 +81,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                     {
                         Model.InstallDirectory = Model.PreviousInstallDirecory;
                     }
-                    IsCloseButtonVisibale = false;
+                    IsCloseButtonVisible = false;
                     WizardViewModel.CurrentStep = 1;
                     InstallationPlanText = $"BravaTia {Model.InstallationPlanByLicense} {Model.Version}";
                 }
@@ -108,7 +108,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                     // though the product package itself is absent.
                     if (!string.IsNullOrEmpty(Model.ServerExecutablePath))
                     {
-                        IsCloseButtonVisibale = false;
+                        IsCloseButtonVisible = false;
                         Model.IsUpgrade = true;
                         if (!string.IsNullOrEmpty(Model.PreviousInstallDirecory))
                         {
@@ -154,7 +154,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                     }
                     else
                     {
-                        IsCloseButtonVisibale = false;
+                        IsCloseButtonVisible = false;
                         //Install mode
                         WizardViewModel.CurrentStep = 4;
                         var welcome = WizardViewModel.StepViewModels.FirstOrDefault(vm => vm is WelcomeViewModel) as WelcomeViewModel;
@@ -228,7 +228,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                 {
                     Model.Application.Dispatcher.InvokeAsync(new Action(() =>
                     {
-                        IsCloseButtonVisibale = true;
+                        IsCloseButtonVisible = true;
                         // Uninstall reuses the finish page but hides the admin button, since the
                         // product is gone.
                         WizardViewModel.CurrentStep = 13;
@@ -237,8 +237,8 @@ namespace Server.Installer.Bootstrapper.ViewModels
 
                         if (null != finishViewMode)
                         {
-                            (finishViewMode as FinishViewModel).IsEasyAdminButtonVisibale = false;
-                            (finishViewMode as FinishViewModel).IsCloseButtonVisibale = true;
+                            (finishViewMode as FinishViewModel).IsEasyAdminButtonVisible = false;
+                            (finishViewMode as FinishViewModel).IsCloseButtonVisible = true;
                         }
                     }));
                 }
@@ -356,13 +356,13 @@ namespace Server.Installer.Bootstrapper.ViewModels
 
         private void ActivateErrorStep()
         {
-            IsCloseButtonVisibale = true;
+            IsCloseButtonVisible = true;
             WizardViewModel.CurrentStep = 14;
         }
 
         private void ActivateFinishStep()
         {
-            IsCloseButtonVisibale = true;
+            IsCloseButtonVisible = true;
             WizardViewModel.CurrentStep = 13;
         }
 
@@ -418,7 +418,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                     registrationModel.LedColor = Color.FromRgb(0xFF, 0xA7, 0x0A);
                 }
             }
-            IsCloseButtonVisibale = false;
+            IsCloseButtonVisible = false;
             WizardViewModel.CurrentStep = 7;
         }
     }

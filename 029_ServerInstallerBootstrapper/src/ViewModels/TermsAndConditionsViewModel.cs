@@ -357,7 +357,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
         {
             // Step 6 is the progress page. Planning Install there starts the same flow as Next.
             Parent.CurrentStep = 6;
-            this.Root.IsCloseButtonVisibale = false;
+            this.Root.IsCloseButtonVisible = false;
             this.Model.PlanAction(PROC.LaunchAction.Install);
             IsNewerVersionPopupOpen = false;
         }
@@ -416,7 +416,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
             if (!this.IsCheckLatestVersionChecked)
             {
                 Parent.CurrentStep = 6;
-                this.Root.IsCloseButtonVisibale = false;
+                this.Root.IsCloseButtonVisible = false;
                 Model.PlanAction(PROC.LaunchAction.Install);
                 Mouse.OverrideCursor = StoredCursor;
                 IsBusy = false;
@@ -460,7 +460,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                 }
             }
             Parent.CurrentStep = 6;
-            this.Root.IsCloseButtonVisibale = false;
+            this.Root.IsCloseButtonVisible = false;
             Model.PlanAction(PROC.LaunchAction.Install);
             Mouse.OverrideCursor = StoredCursor;
             IsBusy = false;

@@ -8,9 +8,9 @@ namespace Server.Installer.Bootstrapper.ViewModels
     {
         #region Members
             private bool _isOpen;
-        private bool _isDbTextVisibale;
+        private bool _isDbTextVisible;
         private bool _isServerNameVisible;
-        private bool _isDatabseNameVisible;
+        private bool _isDatabaseNameVisible;
         private bool _isDowngradePopupOpen;
         #endregion
         #region Constructors
@@ -73,7 +73,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
         /// Firebird shows only the database text; any other non-empty type shows server and
         /// database names. An empty or null type shows none of them.
         /// </summary>
-        public bool IsDbTextVisibale
+        public bool IsDbTextVisible
         {
             get
             {
@@ -90,7 +90,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
         /// True for every non-empty type except Firebird, so exactly one layout is visible whenever
         /// a type is known.
         /// </summary>
-        public bool IsServerNameVisibale
+        public bool IsServerNameVisible
         {
             get
             {
@@ -103,7 +103,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
             }
         }
 
-        public bool IsDatabaseNameVisibale
+        public bool IsDatabaseNameVisible
         {
             get
             {

@@ -349,7 +349,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
 		        }
 
 		        // The close button is hidden once the user moves on past the welcome page.
-		        this.Root.IsCloseButtonVisibale = false;
+		        this.Root.IsCloseButtonVisible = false;
 		        this.Parent.CurrentStep = 5;
 		        Mouse.OverrideCursor = StoredCursor;
 		        IsBusy = false;

@@ -135,7 +135,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
 
         #endregion //END OF - Properties
 
-        #region Pirvate methods
+        #region Private methods
 
         /// <summary>
         /// Carries out the selected maintenance action.
@@ -192,9 +192,9 @@ namespace Server.Installer.Bootstrapper.ViewModels
         {
             IsUninstallPopupOpen = false;
         }
-        #endregion //END OF - Pirvate methods
+        #endregion //END OF - Private methods
 
-        #region Fileds
+        #region Fields
 
         private bool _isRepairSelected;
 
@@ -203,6 +203,6 @@ namespace Server.Installer.Bootstrapper.ViewModels
         private bool _isOpen;
 
         private bool _isUninstallPopupOpen;
-        #endregion //END OF - Fileds
+        #endregion //END OF - Fields
     }
 }

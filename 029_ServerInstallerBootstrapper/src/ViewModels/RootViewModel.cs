@@ -69,7 +69,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                 if (plan.Display == global::Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Display.Passive)
                 {
                     IsCloseButtonVisible = false;
-                    WizardViewModel.CurrentStep = 6;
+                    WizardViewModel.CurrentStep = (int)WizardStepsEnum.Progress;
                     return;
                 }
                 // Present means this version is already installed, so the wizard opens on
@@ -82,7 +82,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                         Model.InstallDirectory = Model.PreviousInstallDirecory;
                     }
                     IsCloseButtonVisible = false;
-                    WizardViewModel.CurrentStep = 1;
+                    WizardViewModel.CurrentStep = (int)WizardStepsEnum.Maintenance;
                     InstallationPlanText = $"BravaTia {Model.InstallationPlanByLicense} {Model.Version}";
                 }
                 else
@@ -115,7 +115,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                             Model.InstallDirectory = Model.PreviousInstallDirecory;
                         }
                         //Upgrade mode
-                        WizardViewModel.CurrentStep = 2;
+                        WizardViewModel.CurrentStep = (int)WizardStepsEnum.Upgrade;
                         var upgradeWelcomeViewModel = WizardViewModel.StepViewModels.FirstOrDefault(vm => vm is UpgradeWelcomeViewModel) as UpgradeWelcomeViewModel;
                         if (null
                             != upgradeWelcomeViewModel)
@@ -156,7 +156,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                     {
                         IsCloseButtonVisible = false;
                         //Install mode
-                        WizardViewModel.CurrentStep = 4;
+                        WizardViewModel.CurrentStep = (int)WizardStepsEnum.Welcome;
                         var welcome = WizardViewModel.StepViewModels.FirstOrDefault(vm => vm is WelcomeViewModel) as WelcomeViewModel;
                         if (null != welcome)
                         {
@@ -231,7 +231,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                         IsCloseButtonVisible = true;
                         // Uninstall reuses the finish page but hides the admin button, since the
                         // product is gone.
-                        WizardViewModel.CurrentStep = 13;
+                        WizardViewModel.CurrentStep = (int)WizardStepsEnum.Finish;
 
                         var finishViewMode = WizardViewModel.StepViewModels.FirstOrDefault(vm => vm is FinishViewModel);
 
@@ -357,13 +357,13 @@ namespace Server.Installer.Bootstrapper.ViewModels
         private void ActivateErrorStep()
         {
             IsCloseButtonVisible = true;
-            WizardViewModel.CurrentStep = 14;
+            WizardViewModel.CurrentStep = (int)WizardStepsEnum.InstallationError;
         }
 
         private void ActivateFinishStep()
         {
             IsCloseButtonVisible = true;
-            WizardViewModel.CurrentStep = 13;
+            WizardViewModel.CurrentStep = (int)WizardStepsEnum.Finish;
         }
 
         /// <summary>
@@ -419,7 +419,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                 }
             }
             IsCloseButtonVisible = false;
-            WizardViewModel.CurrentStep = 7;
+            WizardViewModel.CurrentStep = (int)WizardStepsEnum.Registration;
         }
     }
 }

@@ -356,7 +356,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
         private void ExecuteContinueInstallationCommand()
         {
             // Step 6 is the progress page. Planning Install there starts the same flow as Next.
-            Parent.CurrentStep = 6;
+            Parent.CurrentStep = (int)WizardStepsEnum.Progress;
             this.Root.IsCloseButtonVisible = false;
             this.Model.PlanAction(PROC.LaunchAction.Install);
             IsNewerVersionPopupOpen = false;
@@ -415,7 +415,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
             // server call is made.
             if (!this.IsCheckLatestVersionChecked)
             {
-                Parent.CurrentStep = 6;
+                Parent.CurrentStep = (int)WizardStepsEnum.Progress;
                 this.Root.IsCloseButtonVisible = false;
                 Model.PlanAction(PROC.LaunchAction.Install);
                 Mouse.OverrideCursor = StoredCursor;
@@ -459,7 +459,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                     return;
                 }
             }
-            Parent.CurrentStep = 6;
+            Parent.CurrentStep = (int)WizardStepsEnum.Progress;
             this.Root.IsCloseButtonVisible = false;
             Model.PlanAction(PROC.LaunchAction.Install);
             Mouse.OverrideCursor = StoredCursor;

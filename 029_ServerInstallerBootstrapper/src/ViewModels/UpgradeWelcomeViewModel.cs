@@ -151,7 +151,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
         {
             // Step 3 is a fixed index into the wizard's step list; reordering steps in the wizard
             // changes where Install leads.
-            this.Parent.CurrentStep = 3;
+            this.Parent.CurrentStep = (int)WizardStepsEnum.TermsAndConditions;
         }
 
         private void ExecuteOpenPopup()

@@ -302,7 +302,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
 		        // never called.
 		        if (!IsCheckLatestVersionChecked)
 		        {
-			        this.Parent.CurrentStep = 5;
+			        this.Parent.CurrentStep = (int)WizardStepsEnum.InstallDir;
 			        Mouse.OverrideCursor = StoredCursor;
 			        IsBusy = false;
 			        return;
@@ -350,7 +350,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
 
 		        // The close button is hidden once the user moves on past the welcome page.
 		        this.Root.IsCloseButtonVisible = false;
-		        this.Parent.CurrentStep = 5;
+		        this.Parent.CurrentStep = (int)WizardStepsEnum.InstallDir;
 		        Mouse.OverrideCursor = StoredCursor;
 		        IsBusy = false;
 	        }
@@ -381,7 +381,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
         private void ExecuteContinueInstallationCommand()
         {
             // Continuing skips the update and goes to the same step as the no-update path.
-            this.Parent.CurrentStep = 5;
+            this.Parent.CurrentStep = (int)WizardStepsEnum.InstallDir;
             IsNewerVersionPopupOpen = false;
         }
 

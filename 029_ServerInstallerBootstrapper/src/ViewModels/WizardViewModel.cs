@@ -26,25 +26,25 @@ namespace Server.Installer.Bootstrapper.ViewModels
                 // Moving from step 7, 13 or 14 to step 6 shows step 6 briefly, then a background
                 // task sets the step back through the dispatcher. Any other change is a plain
                 // assignment.
-                if (_currentStep == 7 && value == 6)
+                if (_currentStep == (int)WizardStepsEnum.Registration && value == (int)WizardStepsEnum.Progress)
                 {
                     _currentStep = value;
                     OnPropertyChanged("CurrentStep");
                     // Dispatcher.Invoke runs the restore on the UI thread, after the step 6 change
                     // notification has been handled.
-                    Task.Factory.StartNew(() => { this.Model.Application.Dispatcher.Invoke(() => { CurrentStep = 7; }); });
+                    Task.Factory.StartNew(() => { this.Model.Application.Dispatcher.Invoke(() => { CurrentStep = (int)WizardStepsEnum.Registration; }); });
                 }
-                else if (_currentStep == 13 && value == 6)
+                else if (_currentStep == (int)WizardStepsEnum.Finish && value == (int)WizardStepsEnum.Progress)
                 {
                     _currentStep = value;
                     OnPropertyChanged("CurrentStep");
-                    Task.Factory.StartNew(() => { this.Model.Application.Dispatcher.Invoke(() => { CurrentStep = 13; }); });
+                    Task.Factory.StartNew(() => { this.Model.Application.Dispatcher.Invoke(() => { CurrentStep = (int)WizardStepsEnum.Finish; }); });
                 }
-                else if (_currentStep == 14 && value == 6)
+                else if (_currentStep == (int)WizardStepsEnum.InstallationError && value == (int)WizardStepsEnum.Progress)
                 {
                     _currentStep = value;
                     OnPropertyChanged("CurrentStep");
-                    Task.Factory.StartNew(() => { this.Model.Application.Dispatcher.Invoke(() => { CurrentStep = 14; }); });
+                    Task.Factory.StartNew(() => { this.Model.Application.Dispatcher.Invoke(() => { CurrentStep = (int)WizardStepsEnum.InstallationError; }); });
                 }
                 else
                 {

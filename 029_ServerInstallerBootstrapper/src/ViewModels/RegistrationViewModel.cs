@@ -522,49 +522,49 @@ namespace Server.Installer.Bootstrapper.ViewModels
             ViewModelBase offlineActivationViewModel = Parent.StepViewModels.FirstOrDefault<ViewModelBase>((Func<ViewModelBase, bool>)(vm => vm is OfflineActivationViewModel));
             if (offlineActivationViewModel != null)
             {
-                OfflineActivationViewModel obj9 = offlineActivationViewModel as OfflineActivationViewModel;
-                if (obj9 != null)
+                OfflineActivationViewModel offlineActivation = offlineActivationViewModel as OfflineActivationViewModel;
+                if (offlineActivation != null)
                 {
-                    obj9.CompanyNameText = this.CompanyName;
-                    obj9.FirstNameText = this.FirstName;
-                    obj9.LastNameText = this.LastName;
-                    obj9.EmailText = this.Email;
-                    obj9.PhoneNumberText = this.PhoneNumber;
+                    offlineActivation.CompanyNameText = this.CompanyName;
+                    offlineActivation.FirstNameText = this.FirstName;
+                    offlineActivation.LastNameText = this.LastName;
+                    offlineActivation.EmailText = this.Email;
+                    offlineActivation.PhoneNumberText = this.PhoneNumber;
                 }
             }
             ViewModelBase vMOnlineActivation = Parent.StepViewModels.FirstOrDefault<ViewModelBase>((Func<ViewModelBase, bool>)(vm => vm is OnlineActivationViewModel));
             if (vMOnlineActivation != null)
             {
-                OnlineActivationViewModel obj = vMOnlineActivation as OnlineActivationViewModel;
-                if (obj != null)
+                OnlineActivationViewModel onlineActivation = vMOnlineActivation as OnlineActivationViewModel;
+                if (onlineActivation != null)
                 {
-                    obj.EmailText = this.Email;
+                    onlineActivation.EmailText = this.Email;
                 }
             }
             ViewModelBase vMOnlineValidatePageModel = Parent.StepViewModels.FirstOrDefault<ViewModelBase>((Func<ViewModelBase, bool>)(vm => vm is ActivationErrorViewModel));
             if (vMOnlineValidatePageModel != null)
             {
-                ActivationErrorViewModel obj2 = vMOnlineValidatePageModel as ActivationErrorViewModel;
-                if (obj2 != null)
+                ActivationErrorViewModel activationError = vMOnlineValidatePageModel as ActivationErrorViewModel;
+                if (activationError != null)
                 {
-                    obj2.CompanyNameText = this.CompanyName;
-                    obj2.FirstNameText = this.FirstName;
-                    obj2.LastNameText = this.LastName;
-                    obj2.EmailText = this.Email;
-                    obj2.PhoneNumberText = this.PhoneNumber;
+                    activationError.CompanyNameText = this.CompanyName;
+                    activationError.FirstNameText = this.FirstName;
+                    activationError.LastNameText = this.LastName;
+                    activationError.EmailText = this.Email;
+                    activationError.PhoneNumberText = this.PhoneNumber;
                 }
             }
             ViewModelBase vMLicenseRedeemedPageModel = Parent.StepViewModels.FirstOrDefault<ViewModelBase>((Func<ViewModelBase, bool>)(vm => vm is LicenseRedeemedViewModel));
             if (vMLicenseRedeemedPageModel != null)
             {
-                LicenseRedeemedViewModel obj3 = vMLicenseRedeemedPageModel as LicenseRedeemedViewModel;
-                if (obj3 != null)
+                LicenseRedeemedViewModel licenseRedeemed = vMLicenseRedeemedPageModel as LicenseRedeemedViewModel;
+                if (licenseRedeemed != null)
                 {
-                    obj3.CompanyNameText = this.CompanyName;
-                    obj3.FirstNameText = this.FirstName;
-                    obj3.LastNameText = this.LastName;
-                    obj3.EmailText = this.Email;
-                    obj3.PhoneNumberText = this.PhoneNumber;
+                    licenseRedeemed.CompanyNameText = this.CompanyName;
+                    licenseRedeemed.FirstNameText = this.FirstName;
+                    licenseRedeemed.LastNameText = this.LastName;
+                    licenseRedeemed.EmailText = this.Email;
+                    licenseRedeemed.PhoneNumberText = this.PhoneNumber;
                 }
             }
         }

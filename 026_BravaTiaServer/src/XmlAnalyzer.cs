@@ -659,13 +659,13 @@ namespace BravaTia.Server
                 {
                     // NextSibling can also return a comment or text node, not only an element, so
                     // whitespace or comments between the elements change the result.
-                    var nextS = node.NextSibling;
-                    if (nextS != null && nextS.InnerXml.Trim() == "OK")
+                    var statusNode = node.NextSibling;
+                    if (statusNode != null && statusNode.InnerXml.Trim() == "OK")
                     {
-                        var nextS2 = nextS.NextSibling;
+                        var idNode = statusNode.NextSibling;
                         // A successful login with no following sibling returns true with an empty
                         // id.
-                        authenticationID = nextS2 != null ? nextS2.InnerText.Trim() : String.Empty;
+                        authenticationID = idNode != null ? idNode.InnerText.Trim() : String.Empty;
                         return true;
                     }
                 }

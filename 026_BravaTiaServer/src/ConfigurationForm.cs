@@ -677,7 +677,7 @@ namespace BravaTia.Server
 
             foreach (LicenseServerConfiguration server in configServerList.Where(s => s.IsModified))
             {
-                if (server.LicenseManagerType == "LUM" && server.IsTriad == '1' && string.IsNullOrWhiteSpace(server.ClusterName))
+                if (server.LicenseManagerType == "LUM" && server.IsTriad == Convert.ToChar(IsTriad.True) && string.IsNullOrWhiteSpace(server.ClusterName))
                 {
                     // Switches to the License Servers page and selects the offending server, so
                     // the user can see which entry the warning refers to.

@@ -813,7 +813,7 @@ namespace BravaTia.Server.Controls
 
                 // The triad flag is restored only when the server has hosts. A server with no
                 // hosts keeps the checkbox state of the previously selected server.
-                chkIsTriad.Checked = _selectedServer.IsTriad == '1';
+                chkIsTriad.Checked = _selectedServer.IsTriad == Convert.ToChar(IsTriad.True);
                 if (!chkIsTriad.Checked)
                 {
                     // With a host present, a non-triad server offers no new row, which keeps one
@@ -830,7 +830,7 @@ namespace BravaTia.Server.Controls
             }
 
             // ShowClusterInfo
-            bool showClusterInfo = (_selectedServer.LicenseManagerType == "LUM" && _selectedServer.IsTriad == '1');
+            bool showClusterInfo = (_selectedServer.LicenseManagerType == "LUM" && _selectedServer.IsTriad == Convert.ToChar(IsTriad.True));
             ShowClusterInfo(showClusterInfo);
             if (showClusterInfo)
             {
@@ -906,7 +906,7 @@ namespace BravaTia.Server.Controls
             server.LicenseManagerType = (string)cmbType.SelectedItem;
             server.TimeZone = TimeZoneInfo.Local.Id;
             server.SampleRate = 60;
-            server.IsTriad = '0';
+            server.IsTriad = Convert.ToChar(IsTriad.False);
             server.HasLicenseFile = '0';
             server.LMHosts = new List<LMHostBase>();
             server.IsModified = true;
@@ -1156,12 +1156,12 @@ namespace BravaTia.Server.Controls
                 ((LicenseServerType)pluginInitiator.LicenseManagerType).InitConfigItems(configs);
 
                 LicenseServerBase server = null;
-                if (_selectedServer.IsTriad == '1' && servername != "")
+                if (_selectedServer.IsTriad == Convert.ToChar(IsTriad.True) && servername != "")
                 {
                     // The clone is treated as a single, non-triad server holding only the chosen
                     // host:port, so only that host is queried.
                     server = (LicenseServerBase)_selectedServer.Clone();
-                    server.IsTriad = '0';
+                    server.IsTriad = Convert.ToChar(IsTriad.False);
                     server.LMHosts = server.LMHosts
                         .Where(h => h.Hostname == servername && h.Port == Convert.ToInt32(port))
                         .ToList();
@@ -1425,7 +1425,7 @@ namespace BravaTia.Server.Controls
                 parentNode.Text = licenseServerBase.Description + " - " + licenseServerBase.LicenseManagerType.ToString();
                 _changed = true;
                 // Cluster info is re-evaluated from the stored triad flag, not the checkbox.
-                ShowClusterInfo(licenseServerBase.LicenseManagerType == "LUM" && licenseServerBase.IsTriad == '1');
+                ShowClusterInfo(licenseServerBase.LicenseManagerType == "LUM" && licenseServerBase.IsTriad == Convert.ToChar(IsTriad.True));
             }
 
 
@@ -1603,12 +1603,12 @@ namespace BravaTia.Server.Controls
                     {
                         ShowClusterInfo(true);
                     }
-                    licenseServerBase.IsTriad = '1';
+                    licenseServerBase.IsTriad = Convert.ToChar(IsTriad.True);
                 }
                 else
                 {
                     ShowClusterInfo(false);
-                    licenseServerBase.IsTriad = '0';
+                    licenseServerBase.IsTriad = Convert.ToChar(IsTriad.False);
                 }
 
                 _changed = true;

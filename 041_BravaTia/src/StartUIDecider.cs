@@ -15,14 +15,14 @@ namespace BravaTia
 
         public void Decider
         (
-            bool skipUI, string servrConfigLoc, string seltaNoLocation, string connectionString, string databaseType
+            bool skipUI, string serverConfigLoc, string seltaNoLocation, string connectionString, string databaseType
         )
         {
             Actor.DBUpgradeProcess updgradeDb = new Actor.DBUpgradeProcess();
 
             if (skipUI)
             {
-                IDBServer dBServer = BuildConfiguredDBServer(servrConfigLoc, seltaNoLocation, connectionString, databaseType);
+                IDBServer dBServer = BuildConfiguredDBServer(serverConfigLoc, seltaNoLocation, connectionString, databaseType);
 
                 if (dBServer != null)
                 {
@@ -40,23 +40,23 @@ namespace BravaTia
             }
             else
             {
-                AllDBUpgradeProcess allUpdgradeDb = new AllDBUpgradeProcess
+                AllDBUpgradeProcess allUpgradeDb = new AllDBUpgradeProcess
                 (
-                    BuildDBConfigurationList(servrConfigLoc), 
+                    BuildDBConfigurationList(serverConfigLoc), 
                     seltaNoLocation
                 );
 
                 // An Abort result from the dialog opens the log file for the user.
-                if (allUpdgradeDb.ShowDialog() == System.Windows.Forms.DialogResult.Abort)
+                if (allUpgradeDb.ShowDialog() == System.Windows.Forms.DialogResult.Abort)
                 {
                     Tools.OpenLogWindow();
                 }
             }
         }
 
-        private IDBServer BuildConfiguredDBServer(string servrConfigLoc, string seltaNoLocation, string connectionString, string databaseType)
+        private IDBServer BuildConfiguredDBServer(string serverConfigLoc, string seltaNoLocation, string connectionString, string databaseType)
         {
-            DBServerCreator dBServerCreator = new DBServerCreator(servrConfigLoc, connectionString, databaseType);
+            DBServerCreator dBServerCreator = new DBServerCreator(serverConfigLoc, connectionString, databaseType);
             return dBServerCreator.CreateDBServer();
         }
 

@@ -42,19 +42,19 @@ namespace BravaTia.Server.Http
                 string xml_data = System.Web.HttpUtility.UrlEncode(data);
                 var httpContent = new StringContent(xml_data, Encoding.UTF8, "application/xml");
 
-                HttpResponseMessage resposeMessage = null;
+                HttpResponseMessage responseMessage = null;
                 using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutsec)))
                 {
-                    resposeMessage = await _httpClient.PostAsync(_uri, httpContent, cts.Token).ConfigureAwait(false);
+                    responseMessage = await _httpClient.PostAsync(_uri, httpContent, cts.Token).ConfigureAwait(false);
                 }
-                if (resposeMessage.IsSuccessStatusCode)
+                if (responseMessage.IsSuccessStatusCode)
                 {
-                    result = await resposeMessage.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    result = await responseMessage.Content.ReadAsStringAsync().ConfigureAwait(false);
                     success = true;
                 }
                 else
                 {
-                    result = $"Error sending request to : [{_uri}]. Error code: {(int)resposeMessage.StatusCode} [{resposeMessage.StatusCode}] - {resposeMessage.ReasonPhrase}";
+                    result = $"Error sending request to : [{_uri}]. Error code: {(int)responseMessage.StatusCode} [{responseMessage.StatusCode}] - {responseMessage.ReasonPhrase}";
                     _logger.Error(result);
                 }
             }

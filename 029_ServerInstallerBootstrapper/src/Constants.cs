@@ -18,7 +18,7 @@ namespace Server.Installer.Bootstrapper
         public static class BundleVariables
         {
             public const string InstallDirectory = "InstallFolder";
-            public const string PreviousInstallDirecory = "PreviousInstallFolder";
+            public const string PreviousInstallDirectory = "PreviousInstallFolder";
             public const string BundleName = "WixBundleName";
             public const string BundleTag = "WixBundleTag";
             public const string BundleVersion = "WixBundleVersion";

@@ -121,7 +121,7 @@ namespace Server.Installer.Bootstrapper
             }
         }
 
-        public string PreviousInstallDirecory => this.Engine.StringVariables.Contains("PreviousInstallFolder") ? this.ResolveVariables(this.Engine.StringVariables["PreviousInstallFolder"]) : null;
+        public string PreviousInstallDirectory => this.Engine.StringVariables.Contains("PreviousInstallFolder") ? this.ResolveVariables(this.Engine.StringVariables["PreviousInstallFolder"]) : null;
 
         public string InstallationPlan => this.Engine.StringVariables.Contains("InstallationPlanType") ? this.ResolveVariables(this.Engine.StringVariables["InstallationPlanType"]) : null;
 
@@ -139,12 +139,12 @@ namespace Server.Installer.Bootstrapper
                 }
 
                 // if not exists, trying the previous install location
-                if (string.IsNullOrEmpty(this.PreviousInstallDirecory))
+                if (string.IsNullOrEmpty(this.PreviousInstallDirectory))
                 {
                     return string.Empty;
                 }
 
-                var previousLocation = Path.Combine(this.PreviousInstallDirecory, "bin");
+                var previousLocation = Path.Combine(this.PreviousInstallDirectory, "bin");
                 previousLocation = Path.Combine(previousLocation, "SeltaNo.exe");
 
                 if (File.Exists(previousLocation))
@@ -290,12 +290,12 @@ namespace Server.Installer.Bootstrapper
                 if (!File.Exists(newLocation))
                 {
                     // if not exists, trying the previous install location
-                    if (string.IsNullOrEmpty(this.PreviousInstallDirecory))
+                    if (string.IsNullOrEmpty(this.PreviousInstallDirectory))
                     {
                         return string.Empty;
                     }
 
-                    var previousLocation = Path.Combine(this.PreviousInstallDirecory, "bin");
+                    var previousLocation = Path.Combine(this.PreviousInstallDirectory, "bin");
                     previousLocation = Path.Combine(previousLocation, "SeltaNo.exe.config");
 
                     if (!File.Exists(previousLocation))
@@ -359,12 +359,12 @@ namespace Server.Installer.Bootstrapper
                 if (!File.Exists(newLocation))
                 {
                     // if not exists, trying the previous install location
-                    if (string.IsNullOrEmpty(this.PreviousInstallDirecory))
+                    if (string.IsNullOrEmpty(this.PreviousInstallDirectory))
                     {
                         return string.Empty;
                     }
 
-                    var previousLocation = Path.Combine(this.PreviousInstallDirecory, "bin");
+                    var previousLocation = Path.Combine(this.PreviousInstallDirectory, "bin");
                     previousLocation = Path.Combine(previousLocation, "SeltaNo.exe.config");
 
                     if (!File.Exists(previousLocation))
@@ -516,12 +516,12 @@ namespace Server.Installer.Bootstrapper
                 if (!File.Exists(newLocation))
                 {
                     // if not exists, trying the previous install location
-                    if (string.IsNullOrEmpty(this.PreviousInstallDirecory))
+                    if (string.IsNullOrEmpty(this.PreviousInstallDirectory))
                     {
                         return string.Empty;
                     }
 
-                    var previousLocation = Path.Combine(this.PreviousInstallDirecory, "bin");
+                    var previousLocation = Path.Combine(this.PreviousInstallDirectory, "bin");
                     previousLocation = Path.Combine(previousLocation, "SeltaNo.exe.config");
 
                     if (!File.Exists(previousLocation))
@@ -707,7 +707,7 @@ namespace Server.Installer.Bootstrapper
                     return this._installationPlanByLicense;
                 }
 
-                var previousLocation = this.PreviousInstallDirecory;
+                var previousLocation = this.PreviousInstallDirectory;
 
                 // if not exists, trying the previous install location
                 if (!string.IsNullOrEmpty(previousLocation) && System.IO.Directory.Exists(previousLocation))
@@ -758,9 +758,9 @@ namespace Server.Installer.Bootstrapper
         {
             InstallStateProperty.AddOwner(this);
 
-            if (!string.IsNullOrEmpty(this.PreviousInstallDirecory))
+            if (!string.IsNullOrEmpty(this.PreviousInstallDirectory))
             {
-                this.InstallDirectory = this.PreviousInstallDirecory;
+                this.InstallDirectory = this.PreviousInstallDirectory;
             }
 
             this.Application.DetectRelatedBundle += this.OnDetectRelatedBundle;

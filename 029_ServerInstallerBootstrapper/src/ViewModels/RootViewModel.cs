@@ -77,9 +77,9 @@ namespace Server.Installer.Bootstrapper.ViewModels
                 if (e.State == global::Microsoft.Tools.WindowsInstallerXml.Bootstrapper.PackageState.Present)
                 {
                     //Maintenance mode
-                    if (!string.IsNullOrEmpty(Model.PreviousInstallDirecory))
+                    if (!string.IsNullOrEmpty(Model.PreviousInstallDirectory))
                     {
-                        Model.InstallDirectory = Model.PreviousInstallDirecory;
+                        Model.InstallDirectory = Model.PreviousInstallDirectory;
                     }
                     IsCloseButtonVisible = false;
                     WizardViewModel.CurrentStep = (int)WizardStepsEnum.Maintenance;
@@ -110,9 +110,9 @@ namespace Server.Installer.Bootstrapper.ViewModels
                     {
                         IsCloseButtonVisible = false;
                         Model.IsUpgrade = true;
-                        if (!string.IsNullOrEmpty(Model.PreviousInstallDirecory))
+                        if (!string.IsNullOrEmpty(Model.PreviousInstallDirectory))
                         {
-                            Model.InstallDirectory = Model.PreviousInstallDirecory;
+                            Model.InstallDirectory = Model.PreviousInstallDirectory;
                         }
                         //Upgrade mode
                         WizardViewModel.CurrentStep = (int)WizardStepsEnum.Upgrade;
@@ -312,7 +312,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
             try
             {
                 var newLocation = Model.InstallDirectory;
-                var previousLocation = Model.PreviousInstallDirecory;
+                var previousLocation = Model.PreviousInstallDirectory;
                 // There is nothing to move if there was no earlier install, or if the directory
                 // did not change. Trailing separators are trimmed so "C:\X\" and "C:\X" compare
                 // equal.

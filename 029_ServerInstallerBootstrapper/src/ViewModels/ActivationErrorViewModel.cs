@@ -211,7 +211,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
             }
         }
 
-        public WizardStepsEnum PreviouseStep { get; set; }
+        public WizardStepsEnum PreviousStep { get; set; }
         /// <summary>
         /// Builds a mailto: URI and hands it to the shell's default mail handler. Line breaks are
         /// already written in percent-encoded form (%0D%0A). Other characters in the body, and in
@@ -318,7 +318,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
 
         /// <summary>
         /// Checks again whether the license generator is online, then goes back according to
-        /// PreviouseStep. Registration goes to RegistrationRequest and shows the LED popup in green
+        /// PreviousStep. Registration goes to RegistrationRequest and shows the LED popup in green
         /// or amber. OnlineActivation restarts the registration view model's e-mail validation
         /// task. Any exception is swallowed, and the cursor and IsBusy are still restored.
         /// </summary>
@@ -338,7 +338,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                 // The window's close button stays hidden on the step this leads back to.
                 Root.IsCloseButtonVisible = false;
 
-                if (PreviouseStep == WizardStepsEnum.Registration)
+                if (PreviousStep == WizardStepsEnum.Registration)
                 {
                     Parent.CurrentStep = (int)WizardStepsEnum.RegistrationRequest;
                     // The step is changed first. A missing RegistrationViewModel then only skips
@@ -363,7 +363,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                         }
                     }
                 }
-                if (PreviouseStep == WizardStepsEnum.OnlineActivation)
+                if (PreviousStep == WizardStepsEnum.OnlineActivation)
                 {
                     Parent.CurrentStep = (int)WizardStepsEnum.OnlineActivation;
                     var basedVM = (Parent.StepViewModels.FirstOrDefault(vm => vm is RegistrationViewModel));

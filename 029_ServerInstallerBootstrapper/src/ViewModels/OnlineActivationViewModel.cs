@@ -565,7 +565,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
         }
 
         /// <summary>
-        /// Switches to the activation error step and marks it red "Can't Access". PreviouseStep
+        /// Switches to the activation error step and marks it red "Can't Access". PreviousStep
         /// tells that step to return here.
         /// </summary>
         private void ActivateActivationErrorStep()
@@ -579,7 +579,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                 (completionViewModel as ActivationErrorViewModel).LicGenStatusText = "Can't Access";
                 (completionViewModel as ActivationErrorViewModel).LicGenStatusForeground = new SolidColorBrush(Color.FromRgb(255, 0, 0));
                 (completionViewModel as ActivationErrorViewModel).LedColor = Color.FromRgb(255, 0, 0);
-                (completionViewModel as ActivationErrorViewModel).PreviouseStep = WizardStepsEnum.OnlineActivation;
+                (completionViewModel as ActivationErrorViewModel).PreviousStep = WizardStepsEnum.OnlineActivation;
             }
         }
 

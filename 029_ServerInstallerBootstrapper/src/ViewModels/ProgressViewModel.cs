@@ -64,7 +64,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
 
         public ICommand ValidateCredentialsCommand { get; private set; }
         public ICommand CancelCommand { get; private set; }
-        public WizardStepsEnum PreviouseStep { get; set; }
+        public WizardStepsEnum PreviousStep { get; set; }
         [RelatedProperty("InstallState")]
         public Visibility LeftMenuVisibility
         {
@@ -340,9 +340,9 @@ namespace Server.Installer.Bootstrapper.ViewModels
         private void ExecuteCancelCommand()
         {
             IsAuthenticationPopupOpen = false;
-            // Goes back to whichever step the caller put in PreviouseStep. That is the step enum's
+            // Goes back to whichever step the caller put in PreviousStep. That is the step enum's
             // default unless it was set first.
-            Parent.CurrentStep = (int)PreviouseStep;
+            Parent.CurrentStep = (int)PreviousStep;
         }
 
         public IEnumerable GetErrors(string propertyName)

@@ -746,7 +746,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
         }
 
         /// <summary>
-        /// PreviouseStep is set to Registration so the error page can lead back to this step.
+        /// PreviousStep is set to Registration so the error page can lead back to this step.
         /// </summary>
         private void ActivateActivationErrorStep()
         {
@@ -759,7 +759,7 @@ namespace Server.Installer.Bootstrapper.ViewModels
                 (onlineValidatePageModel as ActivationErrorViewModel).LicGenStatusText = "Can't Access";
                 (onlineValidatePageModel as ActivationErrorViewModel).LicGenStatusForeground = new SolidColorBrush(Color.FromRgb(255, 0, 0));
                 (onlineValidatePageModel as ActivationErrorViewModel).LedColor = System.Windows.Media.Color.FromRgb(255, 0, 0);
-                (onlineValidatePageModel as ActivationErrorViewModel).PreviouseStep = WizardStepsEnum.Registration;
+                (onlineValidatePageModel as ActivationErrorViewModel).PreviousStep = WizardStepsEnum.Registration;
             }
         }
 

@@ -281,14 +281,14 @@ namespace Agents.Tests
             int forwarded = _f.Server.Requests(MessageTypes.ShuttingDown).Count;
 
             Assert.True(WinAPIs.SendMessageString("ULM_AGENT", close("/home/alice/maps/parcels.mxd", "Manual")));
-            Assert.True(Desktop.WaitUntil(() => Main.RecentlyClosedProjects.Values.Any(p => p.DocumetPath == "/home/alice/maps/parcels.mxd")));
+            Assert.True(Desktop.WaitUntil(() => Main.RecentlyClosedProjects.Values.Any(p => p.DocumentPath == "/home/alice/maps/parcels.mxd")));
             Assert.True(Desktop.WaitUntil(() => _f.Server.Requests(MessageTypes.ShuttingDown).Count == forwarded + 1));
             Assert.Equal(Environment.UserName, ((XmlElement)_f.Server.Requests(MessageTypes.ShuttingDown)[forwarded].SelectSingleNode("/ULM/SENDER")).GetAttribute("username"));
 
             // Closed by other means: reported to the server, not listed.
             Assert.True(WinAPIs.SendMessageString("ULM_AGENT", close("/home/alice/maps/roads.mxd", "Unknown")));
             Assert.True(Desktop.WaitUntil(() => _f.Server.Requests(MessageTypes.ShuttingDown).Count == forwarded + 2));
-            Assert.DoesNotContain(Main.RecentlyClosedProjects.Values, p => p.DocumetPath == "/home/alice/maps/roads.mxd");
+            Assert.DoesNotContain(Main.RecentlyClosedProjects.Values, p => p.DocumentPath == "/home/alice/maps/roads.mxd");
 
             _f.Agent.Invoke(() => Desktop.Call(Context, "showContextMenuItem_Click", null, EventArgs.Empty));
             Form main = Desktop.Field<Form>(Context, "mainForm");

@@ -112,7 +112,7 @@ namespace Agents.Tests
             Assert.True(WinAPIs.SendMessageString("ULM_AGENT", "<ULM><SENDER process_id=\"" + Process.GetCurrentProcess().Id + "\" process_name=\"ArcMap\" />" +
                 "<MESSAGE type=\"CLOSE_VIA_EXTENSION\"><PARAM type=\"docpath\">C:\\maps\\parcels.mxd</PARAM><PARAM type=\"reason\">" + QuadeVex.BravaTia.Shared.Enums.ShutdownReasons.APPLICATION_CLOSING + "</PARAM>" +
                 "<PARAM type=\"executablepath\">C:\\ArcGIS\\Bin\\ArcMap.exe</PARAM><PARAM type=\"closingtime\">" + Math.Ceiling(Tools.Date2Num(DateTime.Now)) + "</PARAM></MESSAGE></ULM>"));
-            Assert.True(Desktop.WaitUntil(() => QuadeVex.ULM.Client.Main.RecentlyClosedProjects.Values.Any(p => p.DocumetPath == "C:\\maps\\parcels.mxd")));
+            Assert.True(Desktop.WaitUntil(() => QuadeVex.ULM.Client.Main.RecentlyClosedProjects.Values.Any(p => p.DocumentPath == "C:\\maps\\parcels.mxd")));
             Assert.True(Desktop.WaitUntil(() => _f.Received(MessageTypes.RecentlyClosedProcess).Count > 0));
 
             _f.Agent.Invoke(() => Desktop.Call(_f.Agent.Context, "showContextMenuItem_Click", null, EventArgs.Empty));

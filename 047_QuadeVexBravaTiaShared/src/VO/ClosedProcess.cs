@@ -13,7 +13,7 @@ namespace QuadeVex.BravaTia.Shared.VO
         public ClosedProcess(string processPath, string documentPath, DateTime closeTime, ShutdownReasons shutdownReason)
         {
             ProcessPath = processPath;
-            DocumetPath = documentPath;
+            DocumentPath = documentPath;
             CloseTime = closeTime;
             ShutdownReason = shutdownReason;
             ID = _indexer++;
@@ -23,7 +23,7 @@ namespace QuadeVex.BravaTia.Shared.VO
         public static int Indexer { get { return _indexer; } }
         public int ID { get; private set; }
         public string ProcessPath { get; private set; }
-        public string DocumetPath { get; private set; }
+        public string DocumentPath { get; private set; }
         public DateTime CloseTime { get; private set; }
         public ShutdownReasons ShutdownReason { get; private set; }
     }

@@ -469,9 +469,9 @@ namespace QuadeVex.BravaTia.Client
                 string baloonText = "";
                 // The document line is left out when the path is blank or the document is a .tmp
                 // file.
-                if (recentProcess.DocumetPath.Trim() != "" && (System.IO.Path.GetExtension(recentProcess.DocumetPath).ToLower() != ".tmp"))
+                if (recentProcess.DocumentPath.Trim() != "" && (System.IO.Path.GetExtension(recentProcess.DocumentPath).ToLower() != ".tmp"))
                 {
-                    baloonText += "Document name: " + recentProcess.DocumetPath + "\r\n";
+                    baloonText += "Document name: " + recentProcess.DocumentPath + "\r\n";
                 }
                 baloonText += "Click here to reopen.";
 

@@ -54,7 +54,7 @@ namespace QuadeVex.BravaTia.Client
                     ListViewItem lst = new ListViewItem();
                     string executable = Path.GetFileName(p.ProcessPath);
                     lst.Text = executable;
-                    lst.SubItems.Add(p.DocumetPath);
+                    lst.SubItems.Add(p.DocumentPath);
                     lst.SubItems.Add(p.CloseTime.ToString("G"));
                     lst.SubItems.Add(p.ID.ToString());
                     listViewEvents.Items.Insert(0, lst);
@@ -99,9 +99,9 @@ namespace QuadeVex.BravaTia.Client
         {
             Process exe = new Process();
             exe.StartInfo.FileName = p.ProcessPath;
-            if (p.DocumetPath != "" && Path.GetExtension(p.DocumetPath).ToLower() != ".tmp")
+            if (p.DocumentPath != "" && Path.GetExtension(p.DocumentPath).ToLower() != ".tmp")
             {
-                exe.StartInfo.Arguments = "\"" + p.DocumetPath + "\"";
+                exe.StartInfo.Arguments = "\"" + p.DocumentPath + "\"";
             }
 
             exe.Start();

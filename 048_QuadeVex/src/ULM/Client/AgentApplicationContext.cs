@@ -351,9 +351,9 @@ namespace QuadeVex.ULM.Client
                 string app = cp.ProcessPath.Substring(cp.ProcessPath.LastIndexOf("\\") + 1);
                 string msgTitle = "BravaTia agent has recently closed " + app + ".";
                 string msgText = "";
-                if (cp.DocumetPath.Trim() != "" && Path.GetExtension(cp.DocumetPath).ToLower() != ".tmp")
+                if (cp.DocumentPath.Trim() != "" && Path.GetExtension(cp.DocumentPath).ToLower() != ".tmp")
                 {
-                    msgText += "Document name: " + cp.DocumetPath +"\r\n";
+                    msgText += "Document name: " + cp.DocumentPath +"\r\n";
                 }
                 msgText += "Click here to reopen.";
                 

@@ -51,7 +51,7 @@ namespace QuadeVex.ULM.Client
                     ListViewItem lst = new ListViewItem();
                     string executable = Path.GetFileName(p.ProcessPath);
                     lst.Text = executable;
-                    lst.SubItems.Add(p.DocumetPath);
+                    lst.SubItems.Add(p.DocumentPath);
                     lst.SubItems.Add(p.CloseTime.ToString("G"));
                     lst.SubItems.Add(p.ID.ToString());
                     listViewEvents.Items.Insert(0, lst);
@@ -96,9 +96,9 @@ namespace QuadeVex.ULM.Client
         {
             Process exe = new Process();
             exe.StartInfo.FileName = p.ProcessPath;
-            if (p.DocumetPath != "" && Path.GetExtension(p.DocumetPath).ToLower() != ".tmp")
+            if (p.DocumentPath != "" && Path.GetExtension(p.DocumentPath).ToLower() != ".tmp")
             {
-                exe.StartInfo.Arguments = "\"" + p.DocumetPath + "\"";
+                exe.StartInfo.Arguments = "\"" + p.DocumentPath + "\"";
             }
 
             exe.Start();

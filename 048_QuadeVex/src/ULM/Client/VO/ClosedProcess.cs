@@ -46,7 +46,7 @@ namespace QuadeVex.ULM.Client.VO
         //-----------------------------------------------------
 
         //-----------------------------------------------------
-        public string DocumetPath { get { return _documentPath; } }
+        public string DocumentPath { get { return _documentPath; } }
         //-----------------------------------------------------
 
         //-----------------------------------------------------

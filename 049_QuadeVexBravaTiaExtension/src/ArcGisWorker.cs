@@ -128,7 +128,7 @@ namespace QuadeVex.BravaTia.Extension
                     case "arcmap":
                         // ArcScene and ArcGlobe go through the ArcMap path on purpose, but
                         // DocumentMapsHaveEdits scans map layers only when the name is "arcmap".
-                        retval = ShutArcMap(args.TemporaryProjectsLocation, args.OvderrideExistingProject);
+                        retval = ShutArcMap(args.TemporaryProjectsLocation, args.OverrideExistingProject);
                         break;
                     case "arccatalog":
                         retval = ShutArcCatalog();
@@ -188,7 +188,7 @@ namespace QuadeVex.BravaTia.Extension
         /// Shutdown is refused while edits are pending; otherwise dirty work is saved first, and a
         /// failed save is only logged, so the application still closes.
         /// </summary>
-        private bool ShutArcMap(string temporaryProjectsLocation, bool ovderrideExistingProject)
+        private bool ShutArcMap(string temporaryProjectsLocation, bool overrideExistingProject)
         {
             bool retval = false;
             if (!IsInEditSession())
@@ -218,7 +218,7 @@ namespace QuadeVex.BravaTia.Extension
                         // The original file is overwritten only when the caller allows it and the
                         // file is writable; otherwise a copy is saved in the temporary folder
                         // under the same file name.
-                        if (ovderrideExistingProject && !isReadOnly)
+                        if (overrideExistingProject && !isReadOnly)
                         {
                             _logger.Info("Saving project - overriding existing project: " + docPath);
                             try

@@ -4,10 +4,10 @@ namespace QuadeVex.BravaTia.Extension.BravaTia_EventArgs
 {
     public class ShutdownEventArgs : EventArgs
     {
-        private bool _ovderrideExistingProject;
-        public bool OvderrideExistingProject
+        private bool _overrideExistingProject;
+        public bool OverrideExistingProject
         {
-            get { return _ovderrideExistingProject; }
+            get { return _overrideExistingProject; }
         }
 
         private String _temporaryProjectsLocation;
@@ -18,7 +18,7 @@ namespace QuadeVex.BravaTia.Extension.BravaTia_EventArgs
 
         public ShutdownEventArgs(bool overrideExistingProject, String temporaryProjectsLocation)
         {
-            _ovderrideExistingProject = overrideExistingProject;
+            _overrideExistingProject = overrideExistingProject;
             _temporaryProjectsLocation = temporaryProjectsLocation;
         }
     }

@@ -201,7 +201,7 @@ namespace QuadeVex.BravaTia.Extension
                     if (IsDocumentNew(docPath))
                     {
                         string newMxdName = GetNewMxdName();
-                        VerifyDirectoryExistance(temporaryProjectsLocation);
+                        VerifyDirectoryExistence(temporaryProjectsLocation);
                         _logger.Info("Saving new document: " + temporaryProjectsLocation + "\\" + newMxdName);
                         try
                         {
@@ -235,7 +235,7 @@ namespace QuadeVex.BravaTia.Extension
                             string fileName = Path.GetFileName(docPath);
                             // If the requested folder cannot be created, the copy goes to %TEMP%
                             // instead.
-                            if (!VerifyDirectoryExistance(temporaryProjectsLocation))
+                            if (!VerifyDirectoryExistence(temporaryProjectsLocation))
                             {
                                 temporaryProjectsLocation = GetTempDir();
                             }
@@ -367,7 +367,7 @@ namespace QuadeVex.BravaTia.Extension
             return _app.Name + Process.GetCurrentProcess().Id.ToString() + "-" + date;
         }
 
-        private bool VerifyDirectoryExistance(string path)
+        private bool VerifyDirectoryExistence(string path)
         {
             bool res = false;
             try

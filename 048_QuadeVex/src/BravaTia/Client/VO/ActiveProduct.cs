@@ -10,13 +10,13 @@ namespace QuadeVex.BravaTia.Client.VO
     {
         private string _workstation;
         private string _userName;
-        private DateTime _strartTime;
+        private DateTime _startTime;
 
         public ActiveProduct(string workstation, string userName, DateTime startTime)
         {
             _workstation = workstation;
             _userName = userName;
-            _strartTime = startTime;
+            _startTime = startTime;
         }
 
         public string Workstation
@@ -31,7 +31,7 @@ namespace QuadeVex.BravaTia.Client.VO
 
         public DateTime StartTime
         {
-            get { return _strartTime; }
+            get { return _startTime; }
         }
     }
 }

@@ -154,7 +154,7 @@ namespace Agents.Tests
             // The policy is read: the start's own message has had its reply, and no send that began before the outage
             // can end after it (its success would turn the tray back).
             Assert.True(Desktop.WaitUntil(() => Available("licenseStatusContextMenuItem")));
-            FieldInfo requestor = Context.GetType().GetField("_requsetor", BindingFlags.Instance | BindingFlags.NonPublic);
+            FieldInfo requestor = Context.GetType().GetField("_requestor", BindingFlags.Instance | BindingFlags.NonPublic);
             object reachable = requestor.GetValue(Context);
             NotifyIcon tray = Desktop.Field<NotifyIcon>(Context, "clientNotifyIcon");
             ManualResetEvent busy = new ManualResetEvent(false), release = new ManualResetEvent(false);

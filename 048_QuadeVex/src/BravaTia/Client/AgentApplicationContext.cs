@@ -66,7 +66,7 @@ namespace QuadeVex.BravaTia.Client
 
         private Timer _imAliveTimer;
 
-        private HttpRequestor _requsetor;
+        private HttpRequestor _requestor;
         private Control _uiControl;
         #endregion
 
@@ -622,14 +622,14 @@ namespace QuadeVex.BravaTia.Client
 
             // The requestor is built once with the address, port and SSL flag known at the first
             // send. Later setting changes do not reach it.
-            if (_requsetor == null)
+            if (_requestor == null)
             {
-                _requsetor = new HttpRequestor(this._serverIP, this._serverPort, this._serverUseSSL);
-                _requsetor.OnRequestEnd += new RequestEndedEventHandler(this.Requestor_OnRequestEnd);
+                _requestor = new HttpRequestor(this._serverIP, this._serverPort, this._serverUseSSL);
+                _requestor.OnRequestEnd += new RequestEndedEventHandler(this.Requestor_OnRequestEnd);
             }
             try
             {
-                sent = _requsetor.Send(message);
+                sent = _requestor.Send(message);
             }
             catch (Exception generalException)
             {

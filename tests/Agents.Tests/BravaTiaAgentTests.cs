@@ -307,9 +307,9 @@ namespace Agents.Tests
         [Fact]
         public void MessagesWithoutOneSender_AreNotForwarded()
         {
-            Assert.Equal("", XMLBuilder.AddClientDetailsToExtMessge("<ULM><MESSAGE type=\"CycleInfo\" /></ULM>", null));
-            Assert.Equal("", XMLBuilder.AddClientDetailsToExtMessge("<ULM><SENDER /><SENDER /><MESSAGE type=\"CycleInfo\" /></ULM>", null));
-            Assert.Equal("", XMLBuilder.AddClientDetailsToExtMessge("not xml", null));
+            Assert.Equal("", XMLBuilder.AddClientDetailsToExtMessage("<ULM><MESSAGE type=\"CycleInfo\" /></ULM>", null));
+            Assert.Equal("", XMLBuilder.AddClientDetailsToExtMessage("<ULM><SENDER /><SENDER /><MESSAGE type=\"CycleInfo\" /></ULM>", null));
+            Assert.Equal("", XMLBuilder.AddClientDetailsToExtMessage("not xml", null));
 
             // The agent keeps taking messages after one it cannot read.
             int before = _f.Server.Requests(MessageTypes.CycleInfo).Count;

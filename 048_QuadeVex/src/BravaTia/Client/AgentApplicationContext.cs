@@ -450,7 +450,7 @@ namespace QuadeVex.BravaTia.Client
 
             // Every local message, including Shutting messages already handled above, is forwarded
             // to the server with host details added. An empty result is not sent.
-            string serverMessage = XMLBuilder.AddClientDetailsToExtMessge(message, _hostDetails);
+            string serverMessage = XMLBuilder.AddClientDetailsToExtMessage(message, _hostDetails);
             if (serverMessage.Trim() != "")
             {
                 SendMessageToServer(serverMessage);

@@ -12,7 +12,7 @@ namespace QuadeVex.BravaTia.Client
         /// Returns an empty string when the input is not well-formed XML or holds zero or several
         /// SENDER elements, so callers must treat an empty result as "nothing to send".
         /// </summary>
-        public static string AddClientDetailsToExtMessge(string extensionMessage, HostDetails hostDetails)
+        public static string AddClientDetailsToExtMessage(string extensionMessage, HostDetails hostDetails)
         {
             string result = "";
             XmlDocument xmlMessage = new XmlDocument();

@@ -331,7 +331,7 @@ namespace QuadeVex.ULM.Client
                 ReadShuttingMessage(analyzer);
             }
 
-            string builtMessage = XMLBuilder.AddClientDetailsToExtMessge(message, _hostDetails);
+            string builtMessage = XMLBuilder.AddClientDetailsToExtMessage(message, _hostDetails);
             if (builtMessage.Trim() != "")
             {
                 SendMessageToServer(builtMessage);

@@ -11,7 +11,7 @@ namespace QuadeVex.ULM.Client
         //--------------------------------------------------------------------
 
         //--------------------------------------------------------------------
-        public static string AddClientDetailsToExtMessge(string extensionMessage, HostDetails hostDetails)
+        public static string AddClientDetailsToExtMessage(string extensionMessage, HostDetails hostDetails)
         {
             string extMergedMessage = "";
 

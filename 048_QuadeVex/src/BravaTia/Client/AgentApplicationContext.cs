@@ -62,7 +62,7 @@ namespace QuadeVex.BravaTia.Client
         private bool _isLightVersion;
 
         private LicenseDataForm _licForm;
-        private bool _notifyBaloonWasClosed;
+        private bool _notifyBalloonWasClosed;
 
         private Timer _imAliveTimer;
 
@@ -346,7 +346,7 @@ namespace QuadeVex.BravaTia.Client
         {
             // Skipped when the balloon was dismissed, because a click event can also fire when the
             // balloon is closed with its X button.
-            if (!_notifyBaloonWasClosed)
+            if (!_notifyBalloonWasClosed)
             {
                 Main.InvokeClosedProcess(Main.RecentlyClosedProjects[ClosedProcess.Indexer - 1]);
             }
@@ -361,7 +361,7 @@ namespace QuadeVex.BravaTia.Client
         /// <param name="e"></param>
         private void clientNotifyIcon_BalloonTipClosed(object sender, System.EventArgs e)
         {
-            this._notifyBaloonWasClosed = true;
+            this._notifyBalloonWasClosed = true;
         }
         #endregion
 
@@ -462,18 +462,18 @@ namespace QuadeVex.BravaTia.Client
             ClosedProcess recentProcess = analyzer.GetClosedProcess();
             if (recentProcess.ShutdownReason == ShutdownReasons.Manual)
             {
-                string baloonTitle;
+                string balloonTitle;
                 string filename = System.IO.Path.GetFileName(recentProcess.ProcessPath);
 
-                baloonTitle = "BravaTia Agent has recently closed " + filename + ".";
-                string baloonText = "";
+                balloonTitle = "BravaTia Agent has recently closed " + filename + ".";
+                string balloonText = "";
                 // The document line is left out when the path is blank or the document is a .tmp
                 // file.
                 if (recentProcess.DocumentPath.Trim() != "" && (System.IO.Path.GetExtension(recentProcess.DocumentPath).ToLower() != ".tmp"))
                 {
-                    baloonText += "Document name: " + recentProcess.DocumentPath + "\r\n";
+                    balloonText += "Document name: " + recentProcess.DocumentPath + "\r\n";
                 }
-                baloonText += "Click here to reopen.";
+                balloonText += "Click here to reopen.";
 
                 Main.RecentlyClosedProjects.Add(recentProcess.ID, recentProcess);
 
@@ -487,9 +487,9 @@ namespace QuadeVex.BravaTia.Client
                 if (!Main.UnreportedSoftwareList.Contains(filename))
                 {
                     // Cleared here so that a click on this new balloon reopens the program.
-                    this._notifyBaloonWasClosed = false;
+                    this._notifyBalloonWasClosed = false;
                     // 100 * 1000 = 100000 ms timeout for the balloon.
-                    clientNotifyIcon.ShowBalloonTip(100 * 1000, baloonTitle, baloonText, ToolTipIcon.Info);
+                    clientNotifyIcon.ShowBalloonTip(100 * 1000, balloonTitle, balloonText, ToolTipIcon.Info);
                 }
             }
         }

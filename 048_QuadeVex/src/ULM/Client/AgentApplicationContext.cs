@@ -51,7 +51,7 @@ namespace QuadeVex.ULM.Client
         TcpServer _tcpServer;
         MessageSender _messageSender;
 
-        bool _notifyBaloonWasClosed;
+        bool _notifyBalloonWasClosed;
         //-----------------------------------------------------
 
         //-----------------------------------------------------
@@ -226,7 +226,7 @@ namespace QuadeVex.ULM.Client
         //-----------------------------------------------------
         void clientNotifyIcon_BalloonTipClicked(object sender, EventArgs e)
         {
-            if (!_notifyBaloonWasClosed)
+            if (!_notifyBalloonWasClosed)
             {
                 Main.InvokeClosedProcess(Main.RecentlyClosedProjects[ClosedProcess.Indexer - 1]);
             }
@@ -237,7 +237,7 @@ namespace QuadeVex.ULM.Client
         void clientNotifyIcon_BalloonTipClosed(object sender, EventArgs e)
         {
             
-            _notifyBaloonWasClosed = true;
+            _notifyBalloonWasClosed = true;
         }
         //-----------------------------------------------------
 
@@ -364,7 +364,7 @@ namespace QuadeVex.ULM.Client
                 {
                     mainForm.FillListView();
                 }
-                _notifyBaloonWasClosed = false;
+                _notifyBalloonWasClosed = false;
                 clientNotifyIcon.ShowBalloonTip(100000, msgTitle, msgText, ToolTipIcon.Info);
 
             }

@@ -12,7 +12,7 @@ using QuadeVex.BravaTia.Shared;
 
 namespace QuadeVex.BravaTia.Client
 {
-	public class PingFrom : System.Windows.Forms.Form
+	public class PingForm : System.Windows.Forms.Form
 	{
 		private System.Windows.Forms.ListBox lstPing;
 		private System.Windows.Forms.Label lblPress;
@@ -90,7 +90,7 @@ namespace QuadeVex.BravaTia.Client
             this.Name = "PingFrom";
             this.Text = "PingFrom";
             this.TopMost = true;
-            this.Load += new System.EventHandler(this.PingFrom_Load);
+            this.Load += new System.EventHandler(this.PingForm_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
 
@@ -98,7 +98,7 @@ namespace QuadeVex.BravaTia.Client
 		#endregion
         
 
-		public PingFrom()
+		public PingForm()
 		{
 			InitializeComponent();
 
@@ -128,7 +128,7 @@ namespace QuadeVex.BravaTia.Client
 				}
 			}
 		}
-		private void PingFrom_Load(object sender, EventArgs e)
+		private void PingForm_Load(object sender, EventArgs e)
 		{
 			CenterToParent();       
 		}

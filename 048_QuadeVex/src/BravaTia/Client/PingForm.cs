@@ -175,7 +175,7 @@ namespace QuadeVex.BravaTia.Client
 			Ping pingSender = new Ping();
 			byte[] buffer = new byte[32];
 
-			int packetLost = 0;
+			int packetsReceived = 0;
 			List<long> roundTrips = new List<long>();
 			/*   Send Ping 4 Times   */
 			for(int count=0;count<4;count++)
@@ -193,9 +193,7 @@ namespace QuadeVex.BravaTia.Client
 						AddListBoxItem("Reply from " + pingReply.Address + ": bytes=" +
 						pingReply.Buffer.Length + " time=" + pingReply.RoundtripTime +
 						"ms TTL=" + pingReply.Options.Ttl);
-						// This counts successful replies, not losses, and the statistics below use
-						// it that way.
-						packetLost++;
+						packetsReceived++;
 						roundTrips.Add(pingReply.RoundtripTime);
 						break;
 					}
@@ -243,7 +241,7 @@ namespace QuadeVex.BravaTia.Client
 			sb = new StringBuilder();
 			// Received prints the success count, and Lost is the remainder out of 4. Integer
 			// division rounds the loss down: 1 reply gives (3 * 100) / 4 = 75%.
-			sb.AppendFormat("   Packets: Sent = 4, Received = {0}, Lost = {1} <{2}% loss>,", packetLost, 4 - packetLost, Convert.ToInt32(((4 - packetLost) * 100) / 4));
+			sb.AppendFormat("   Packets: Sent = 4, Received = {0}, Lost = {1} <{2}% loss>,", packetsReceived, 4 - packetsReceived, Convert.ToInt32(((4 - packetsReceived) * 100) / 4));
 			AddListBoxItem(sb.ToString());
 			sb = new StringBuilder();
 			sb.Append("Approximate round trip times in milli-seconds:");
@@ -253,7 +251,7 @@ namespace QuadeVex.BravaTia.Client
 			if (totalTime != -1)
 			{
 				sb = new StringBuilder();
-				sb.AppendFormat("    Minimum = {0}ms, Maximum = {1}ms, Average = {2}ms",minTime,maxTime,totalTime/packetLost);
+				sb.AppendFormat("    Minimum = {0}ms, Maximum = {1}ms, Average = {2}ms",minTime,maxTime,totalTime/packetsReceived);
 				AddListBoxItem(sb.ToString());
 			}
 			

@@ -213,40 +213,40 @@ namespace QuadeVex.BravaTia.Client
                     for (int i = 0; i < xnList.Count; i++)
                     {
                         // Missing attributes default to empty strings or zero instead of failing.
-                        XmlAttribute vendorAttr = xnList[i].Attributes["vendor"];
+                        XmlAttribute attribute = xnList[i].Attributes["vendor"];
                         string vendor = "";
-                        if( vendorAttr != null )
+                        if( attribute != null )
                         {
-                            vendor = vendorAttr.Value;
+                            vendor = attribute.Value;
                         }
-                        vendorAttr = xnList[i].Attributes["server_name"];
+                        attribute = xnList[i].Attributes["server_name"];
                         string server = "";
-                        if (vendorAttr != null)
+                        if (attribute != null)
                         {
-                            server = vendorAttr.Value;
+                            server = attribute.Value;
                         }
 
-                        vendorAttr = xnList[i].Attributes["name"];
-                        string n = "";
-                        if (vendorAttr != null)
+                        attribute = xnList[i].Attributes["name"];
+                        string name = "";
+                        if (attribute != null)
                         {
-                            n = vendorAttr.Value;
+                            name = attribute.Value;
                         }
 
-                        vendorAttr = xnList[i].Attributes["total"];
-                        int t = 0;
-                        if (vendorAttr != null)
+                        attribute = xnList[i].Attributes["total"];
+                        int total = 0;
+                        if (attribute != null)
                         {
-                            t = Convert.ToInt32(vendorAttr.Value);
+                            total = Convert.ToInt32(attribute.Value);
                         }
 
-                        vendorAttr =  xnList[i].Attributes["used"];
-                        int u = 0;
-                        if (vendorAttr != null)
+                        attribute =  xnList[i].Attributes["used"];
+                        int used = 0;
+                        if (attribute != null)
                         {
-                            u = Convert.ToInt32(vendorAttr.Value);
+                            used = Convert.ToInt32(attribute.Value);
                         }
-                        lic.Add(new LicenseData(vendor, server, n, t, u));
+                        lic.Add(new LicenseData(vendor, server, name, total, used));
                     }
                 }
             }

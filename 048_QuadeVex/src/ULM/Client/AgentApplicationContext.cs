@@ -324,9 +324,9 @@ namespace QuadeVex.ULM.Client
             }
 
             XmlAnalyzer analyzer = new XmlAnalyzer(message);
-            MessageTypes typeOFMessage = analyzer.TypeOfMessage;
+            MessageTypes typeOfMessage = analyzer.TypeOfMessage;
 
-            if (typeOFMessage == MessageTypes.RecentlyClosedProcess)
+            if (typeOfMessage == MessageTypes.RecentlyClosedProcess)
             {
                 ReadShuttingMessage(analyzer);
             }

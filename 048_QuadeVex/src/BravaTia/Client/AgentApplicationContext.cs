@@ -397,7 +397,7 @@ namespace QuadeVex.BravaTia.Client
         /// </summary>
         /// <param name="message"></param>
         /// <param name="targetProcessID"></param>
-        private void MessageSender(string message, int targetProcessID)
+        private void SendLocalMessage(string message, int targetProcessID)
         {
             if (_logger.IsInfoEnabled)
             {
@@ -536,7 +536,7 @@ namespace QuadeVex.BravaTia.Client
                {
                    ProcessMessage processMessage = (ProcessMessage)obj;
                    // The server asks the agent to relay this text to a local process.
-                   MessageSender(processMessage.Message, processMessage.ProcessID);
+                   SendLocalMessage(processMessage.Message, processMessage.ProcessID);
                }
            }
         }

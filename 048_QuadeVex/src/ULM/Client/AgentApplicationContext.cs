@@ -281,7 +281,7 @@ namespace QuadeVex.ULM.Client
         //-----------------------------------------------------
 
         //-----------------------------------------------------
-        void MessageSender(string message, int targetProcessID)
+        void SendLocalMessage(string message, int targetProcessID)
         {
             if (_logger.IsInfoEnabled)
             {
@@ -384,7 +384,7 @@ namespace QuadeVex.ULM.Client
 
             XmlAnalyzer analyzer = new XmlAnalyzer(message);
             int targetID = analyzer.GetTargetProcessID();
-            MessageSender(message, targetID);
+            SendLocalMessage(message, targetID);
         }
         //-----------------------------------------------------
 

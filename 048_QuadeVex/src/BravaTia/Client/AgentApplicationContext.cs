@@ -600,11 +600,11 @@ namespace QuadeVex.BravaTia.Client
         {
             // Each message is sent on a new thread so network delays never block the UI or timer
             // thread.
-            Thread senderThread = new Thread(SendMessageToServer2);
+            Thread senderThread = new Thread(SendMessageOnSenderThread);
             senderThread.Start(message);
         }
 
-        private void SendMessageToServer2(object messageObj)
+        private void SendMessageOnSenderThread(object messageObj)
         {
             string message = (string)messageObj;
             bool sent = true;

@@ -68,7 +68,7 @@ namespace QuadeVex.BravaTia.Extension {
         public void Startup(ref object initializationData) {
             _app = (IApplication)initializationData;
             ArcGisWorker arcgisWorker = new ArcGisWorker(_app);
-            _base = new ExtensionBase((IDralaVan)arcgisWorker);
+            _base = new ExtensionBase(arcgisWorker);
         }
 
         public string Description

@@ -107,8 +107,7 @@ namespace QuadeVex.BravaTia.Extension
             get
             {
                 string productNames = GetProductNames();
-                string[] prodsList = productNames.Split(("|").ToCharArray());
-                return prodsList;
+                return productNames.Split(("|").ToCharArray());
             }
         }
 
@@ -353,8 +352,7 @@ namespace QuadeVex.BravaTia.Extension
         private bool IsDocumentNew(string docPath)
         {
             string ext = Path.GetExtension(docPath);
-            bool res = ext.ToLower() == ".tmp";
-            return res;
+            return ext.ToLower() == ".tmp";
         }
 
         private string GetNewMxdName()

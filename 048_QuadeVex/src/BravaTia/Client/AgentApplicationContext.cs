@@ -580,8 +580,7 @@ namespace QuadeVex.BravaTia.Client
                 string user_name = Environment.UserName;
                 string ss_id = Process.GetCurrentProcess().SessionId.ToString();
 
-                HostDetails hostDetails = new HostDetails(local_host_name, local_ip_address, user_name, ss_id);
-                return hostDetails;
+                return new HostDetails(local_host_name, local_ip_address, user_name, ss_id);
             }
             catch (Exception ex)
             {

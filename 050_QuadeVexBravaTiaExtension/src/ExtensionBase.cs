@@ -90,9 +90,9 @@ namespace QuadeVex.BravaTia.Extension
         {
             if (_disactivatedTime == DateTime.MinValue)
             {
-                int val1 = WinAPIs.GetForegroundWindow().ToInt32();
-                int val2 = _mainWindowHandle.ToInt32();
-                if (val1 != val2)
+                int foregroundWindow = WinAPIs.GetForegroundWindow().ToInt32();
+                int mainWindow = _mainWindowHandle.ToInt32();
+                if (foregroundWindow != mainWindow)
                 {
                     _logger.Info(_currentProcessName + " is not active. Starting to count now...");
                     _disactivatedTime = DateTime.Now;

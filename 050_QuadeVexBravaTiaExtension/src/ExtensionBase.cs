@@ -17,7 +17,7 @@ namespace QuadeVex.BravaTia.Extension
         private static log4net.ILog _logger = log4net.LogManager.GetLogger(typeof(ExtensionBase));
         private IDralaVan _worker;
         private static object locker = new object();
-        private DateTime _disactivatedTime;
+        private DateTime _deactivatedTime;
         private String _docPath;
         private String _currentProcessName;
         private static IntPtr oldWndProc = IntPtr.Zero;
@@ -45,7 +45,7 @@ namespace QuadeVex.BravaTia.Extension
             this._currentProcessName = Process.GetCurrentProcess().ProcessName.ToLower();
             this._mainWindowHandle = this._worker.MainWindowHandler;
             _cycleTimer = null;
-            _disactivatedTime = DateTime.MinValue;
+            _deactivatedTime = DateTime.MinValue;
             _shutdownReason = ShutdownReasons.UNKNOWN;
             _defaultCpuRate = 2;
             _defaultIORate = 2;
@@ -88,14 +88,14 @@ namespace QuadeVex.BravaTia.Extension
 
         private void CycleTimer_Elapsed(Object sender, System.Timers.ElapsedEventArgs e)
         {
-            if (_disactivatedTime == DateTime.MinValue)
+            if (_deactivatedTime == DateTime.MinValue)
             {
                 int foregroundWindow = WinAPIs.GetForegroundWindow().ToInt32();
                 int mainWindow = _mainWindowHandle.ToInt32();
                 if (foregroundWindow != mainWindow)
                 {
                     _logger.Info(_currentProcessName + " is not active. Starting to count now...");
-                    _disactivatedTime = DateTime.Now;
+                    _deactivatedTime = DateTime.Now;
                 }
             }
             SendCycleInfoToLMUClient();
@@ -130,16 +130,16 @@ namespace QuadeVex.BravaTia.Extension
             if (cpuCounter > _defaultCpuRate || ioCounter > _defaultIORate)
             {
                 _logger.Info("Application is busy - Idle time will be nulled");
-                if (_disactivatedTime != DateTime.MinValue)
+                if (_deactivatedTime != DateTime.MinValue)
                 {
-                    _disactivatedTime = DateTime.Now;
+                    _deactivatedTime = DateTime.Now;
                 }
             }
             else
             {
-                if (_disactivatedTime != DateTime.MinValue)
+                if (_deactivatedTime != DateTime.MinValue)
                 {
-                    TimeSpan idleTime = DateTime.Now.Subtract(_disactivatedTime);                    
+                    TimeSpan idleTime = DateTime.Now.Subtract(_deactivatedTime);                    
                     timeInSeconds = idleTime.TotalSeconds;                    
                 }
 
@@ -195,13 +195,13 @@ namespace QuadeVex.BravaTia.Extension
                 if (wParam.ToInt32() == 0)  //application has been disactivated
                 {                    
                     _logger.Info("Application disactivated");
-                    _disactivatedTime = DateTime.Now;
+                    _deactivatedTime = DateTime.Now;
                 }                
             }
             else if (msg == WM_SETFOCUS)
             {
                 _logger.Info("Application focused");
-                _disactivatedTime = DateTime.MinValue;
+                _deactivatedTime = DateTime.MinValue;
             }
             else if (msg == WM_COPYDATA)
             {

@@ -19,7 +19,7 @@ namespace QuadeVex.BravaTia.Server.Enums
         ServerPort = 0,
         VendorDaemonUp = 1,
         VendorDaemonDown = 2,
-        LicnesedProduct = 3,
+        LicensedProduct = 3,
         LicenseInUse = 4,
         StatusDate = 5,
         Other = 6,

@@ -131,7 +131,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                     case FlexLMLineType.VendorDaemonDown:
                         vendor = AnalyzeVendorName(line);
                         break;
-                    case FlexLMLineType.LicnesedProduct:
+                    case FlexLMLineType.LicensedProduct:
                         // Statistics for a product are written only when the next "Users of" line
                         // arrives, or after the loop. At that point the count of in-use lines for
                         // the previous product is complete. Products with zero users add no
@@ -182,7 +182,7 @@ namespace QuadeVex.BravaTia.Server.Logic
             }
             else if (outputLine.StartsWith("Users of"))
             {
-                lineType = FlexLMLineType.LicnesedProduct;
+                lineType = FlexLMLineType.LicensedProduct;
             }
             else if (outputLine.IndexOf("start") > -1)
             {

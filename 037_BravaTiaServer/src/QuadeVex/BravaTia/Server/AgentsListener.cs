@@ -199,11 +199,11 @@ namespace QuadeVex.BravaTia.Server
                 int smtpPort = Properties.Settings.Default.email_port;
                 string fromAddress = Properties.Settings.Default.email_from;
                 string smtpUser = Properties.Settings.Default.email_user;
-                string smptPassword = Properties.Settings.Default.email_password;
+                string smtpPassword = Properties.Settings.Default.email_password;
                 string toAddress = Properties.Settings.Default.email_recipient;
                 bool smtpSSL = Properties.Settings.Default.email_useSSL;
 
-                MailSender sender = new MailSender(smtpServer, smtpPort, smtpUser, smptPassword, smtpSSL);
+                MailSender sender = new MailSender(smtpServer, smtpPort, smtpUser, smtpPassword, smtpSSL);
                 StringBuilder subject = new StringBuilder("BravaTia LT Alert - Workstation \"");
                 subject.Append(idleAgent.AgentHostName);
                 subject.Append("\" has an idle process - ACTION NEEDED");
@@ -340,7 +340,7 @@ namespace QuadeVex.BravaTia.Server
                 {
                     // Usage in percent. Example: 9 of 10 in use gives 90. With zero total licenses
                     // the double division gives infinity or NaN, not an exception.
-                    double persent = (((double)productList[i].NumOfLicensesInUse / (double)productList[i].TotalNumOfLicenses) * 100);
+                    double percent = (((double)productList[i].NumOfLicensesInUse / (double)productList[i].TotalNumOfLicenses) * 100);
 
                     if (_logger.IsInfoEnabled)
                     { 
@@ -353,7 +353,7 @@ namespace QuadeVex.BravaTia.Server
                         sb.Append("   Number of licenses in use: ");
                         sb.Append(productList[i].NumOfLicensesInUse.ToString());
                         sb.Append("   Usage rate: ");
-                        sb.Append(persent.ToString());
+                        sb.Append(percent.ToString());
                         sb.Append("   Default threshold: ");
                         sb.Append(_defaultThreshold.ToString());
 
@@ -366,7 +366,7 @@ namespace QuadeVex.BravaTia.Server
                     {
                         _logger.Info("Product is probably connected to a license manager that is not monitored by BravaTia Server");
                     }
-                    else if (persent > _defaultThreshold)
+                    else if (percent > _defaultThreshold)
                     {
                         // One qualifying product is enough; the loop continues only for logging.
                         if (!OtherProcessUsesProduct(da, proc, productList[i].LicenseId))
@@ -685,7 +685,7 @@ namespace QuadeVex.BravaTia.Server
 
             for (int i = 0; i < productList.Count; i++)
             {
-                double persent = (((double)productList[i].NumOfLicensesInUse / (double)productList[i].TotalNumOfLicenses) * 100);
+                double percent = (((double)productList[i].NumOfLicensesInUse / (double)productList[i].TotalNumOfLicenses) * 100);
 
                 if (_logger.IsInfoEnabled)
                 { 
@@ -698,16 +698,16 @@ namespace QuadeVex.BravaTia.Server
                     sb.Append("   Number of licenses in use: ");
                     sb.Append(productList[i].NumOfLicensesInUse.ToString());
                     sb.Append("   Usage rate: ");
-                    sb.Append(persent.ToString());
+                    sb.Append(percent.ToString());
                     sb.Append("   Default threshold: ");
                     sb.Append(_defaultThreshold.ToString());
                     sb.Append(".  Return value: ");
-                    sb.Append(Convert.ToString(persent > _defaultThreshold));
+                    sb.Append(Convert.ToString(percent > _defaultThreshold));
 
                     _logger.Info(sb.ToString());
                 }
 
-                if (persent > _defaultThreshold)
+                if (percent > _defaultThreshold)
                 {
                     retVal = true;
                     break;
@@ -750,11 +750,11 @@ namespace QuadeVex.BravaTia.Server
                 int smtpPort = Properties.Settings.Default.email_port;
                 string fromAddress = Properties.Settings.Default.email_from;
                 string smtpUser = Properties.Settings.Default.email_user;
-                string smptPassword = Properties.Settings.Default.email_password;
+                string smtpPassword = Properties.Settings.Default.email_password;
                 string toAddress = Properties.Settings.Default.email_recipient;
                 bool smtpSSL = Properties.Settings.Default.email_useSSL;
 
-                MailSender sender = new MailSender(smtpServer, smtpPort, smtpUser, smptPassword, smtpSSL);
+                MailSender sender = new MailSender(smtpServer, smtpPort, smtpUser, smtpPassword, smtpSSL);
                 StringBuilder subject = new StringBuilder("BravaTia LT Alert - Workstation \"");
                 subject.Append(idleAgent.AgentHostName);
                 subject.Append("\" is idle - ACTION NEEDED");

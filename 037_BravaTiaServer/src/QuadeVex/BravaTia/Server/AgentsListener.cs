@@ -129,12 +129,12 @@ namespace QuadeVex.BravaTia.Server
                 // name and user idle time.
                 Agent agent = DAL.GetAgentFromDB(agentProcess.HostName);
 
-                bool doubleProcess = UpdateProcessInDB(agentProcess);
+                bool isNewProcess = UpdateProcessInDB(agentProcess);
                 
                 XMLBuilder builder = new XMLBuilder();
                 // A policy reply is sent only when the process was inserted for the first time in
                 // this call, not on later updates.
-                if (doubleProcess)
+                if (isNewProcess)
                 {
                     retVal = builder.BuildPolicyMessage(agentProcess, _defaultExtensionCycleTime, _extensionIORate, _extensionCPURate);
                 }
@@ -553,11 +553,11 @@ namespace QuadeVex.BravaTia.Server
 
                 string[] parameterNames = new string[] { "@procnum", "@hostname", "@licenseid", "@username", "@sessionid", "@defaultidletimeout" };
                 string[] parameterValues = new string[] { proc.ProcessIdInDB.ToString(), proc.HostName, licenseID.ToString(), proc.UserName, proc.SessionID, _defaultIdleTimeOut.ToString() };
-                object otemp = da.SelectScalarParameters(sb.ToString(), parameterNames, parameterValues);
-                if (otemp != null)
+                object scalar = da.SelectScalarParameters(sb.ToString(), parameterNames, parameterValues);
+                if (scalar != null)
                 {
                     // COUNT is BIGINT in Firebird 3, so it is converted rather than cast.
-                    processesCount = Convert.ToInt32(otemp);
+                    processesCount = Convert.ToInt32(scalar);
                 }
 
                 if (processesCount > 0)

@@ -113,16 +113,16 @@ namespace QuadeVex.BravaTia.Server
                 }
                 else if (req.Resolution == "days")
                 {
-                    results = DAL.GetLicesnseUsagePerDay(da, req.ServerName, req.ProductName, req.StartTime, req.EndTime);
+                    results = DAL.GetLicenseUsagePerDay(da, req.ServerName, req.ProductName, req.StartTime, req.EndTime);
                     
                 }
                 else if (req.Resolution == "weeks")
                 {                    
-                    results = DAL.GetLicesnseUsagePerWeek(da, req.ServerName, req.ProductName, req.StartTime, req.EndTime);
+                    results = DAL.GetLicenseUsagePerWeek(da, req.ServerName, req.ProductName, req.StartTime, req.EndTime);
                 }
                 else if (req.Resolution == "months")
                 {                    
-                    results = DAL.GetLicesnseUsagePerMonth(da, req.ServerName, req.ProductName, req.StartTime, req.EndTime);
+                    results = DAL.GetLicenseUsagePerMonth(da, req.ServerName, req.ProductName, req.StartTime, req.EndTime);
                 }
 
                 int qty = DAL.GetLicenseQuantity(da, req.ServerName, req.ProductName, req.StartTime, req.EndTime); 

@@ -167,7 +167,7 @@ namespace QuadeVex.BravaTia.Server.Logic
             return result;
         }
 
-        public static List<LicenseUsageResponse> GetLicesnseUsagePerDay(iDataAccess da, string serverName, string productName, DateTime startTime, DateTime endTime)
+        public static List<LicenseUsageResponse> GetLicenseUsagePerDay(iDataAccess da, string serverName, string productName, DateTime startTime, DateTime endTime)
         {
             List<LicenseUsageResponse> result = new List<LicenseUsageResponse>();
 
@@ -216,7 +216,7 @@ namespace QuadeVex.BravaTia.Server.Logic
             return result;
         }
 
-        public static List<LicenseUsageResponse> GetLicesnseUsagePerWeek(iDataAccess da, string serverName, string productName, DateTime startTime, DateTime endTime)
+        public static List<LicenseUsageResponse> GetLicenseUsagePerWeek(iDataAccess da, string serverName, string productName, DateTime startTime, DateTime endTime)
         {
             // Both ends are moved to the start of their week so that loop steps of 7 days can hit
             // the START_DATE values of the weekly rows exactly.
@@ -265,7 +265,7 @@ namespace QuadeVex.BravaTia.Server.Logic
             return result;
         }
 
-        public static List<LicenseUsageResponse> GetLicesnseUsagePerMonth(iDataAccess da, string serverName, string productName, DateTime startTime, DateTime endTime)
+        public static List<LicenseUsageResponse> GetLicenseUsagePerMonth(iDataAccess da, string serverName, string productName, DateTime startTime, DateTime endTime)
         {
             // Both ends are aligned to the first of the month so that AddMonths steps line up with
             // the START_DATE values of the monthly rows.

@@ -440,11 +440,11 @@ namespace QuadeVex.BravaTia.Server
                     docPath = docPathNode.InnerText;
                 }                
                 ShutdownReasons reason = ShutdownReasons.Normal;
-                XmlNode resonNode = messageNodeList[0].SelectSingleNode("//ULM/MESSAGE/PARAM[@type='reason']");
-                if (resonNode != null)
+                XmlNode reasonNode = messageNodeList[0].SelectSingleNode("//ULM/MESSAGE/PARAM[@type='reason']");
+                if (reasonNode != null)
                 {
                     // Case-insensitive; an unknown reason name throws to the caller.
-                    reason = (ShutdownReasons)Enum.Parse(typeof(ShutdownReasons), resonNode.InnerText, true);
+                    reason = (ShutdownReasons)Enum.Parse(typeof(ShutdownReasons), reasonNode.InnerText, true);
                 }                
                 DateTime closingTime = DateTime.MinValue;
                 XmlNode closingTimeNode = messageNodeList[0].SelectSingleNode("//ULM/MESSAGE/PARAM[@type='closingtime']");

@@ -280,8 +280,7 @@ namespace QuadeVex.BravaTia.Server
         /// </summary>
         public UnmanagedWorkstationsRequest GetUnmanagedWorkstationsRequest()
         {
-            UnmanagedWorkstationsRequest request = new UnmanagedWorkstationsRequest();
-            return request;
+            return new UnmanagedWorkstationsRequest();
         }
 
         public StatisticsRequest GetStatisticsRequest()
@@ -333,9 +332,7 @@ namespace QuadeVex.BravaTia.Server
         /// </summary>
         public UsersListRequest GetUsersListRequest()
         {
-            UsersListRequest request = new UsersListRequest();
-                
-            return request;
+            return new UsersListRequest();
         }
 
         public UserUsageRequest GetUserUsageRequest()

@@ -288,7 +288,7 @@ namespace QuadeVex.BravaTia.Server {
                     var diff = DateTime.Now.Subtract(prod.StartingDate);
                     // Hours are total hours so runs past a day keep counting: 1 day 2 h 5 min 9 s
                     // gives "26:5:9", with no zero padding.
-                    var timeSincesProdStarted = String.Format("{0}:{1}:{2}", ((int)diff.TotalHours), diff.Minutes, diff.Seconds);
+                    var timeSinceProdStarted = String.Format("{0}:{1}:{2}", ((int)diff.TotalHours), diff.Minutes, diff.Seconds);
 
                     XmlElement _prod = _xmlDoc.CreateElement("PRODUCT");
                     _prod.SetAttribute("username", prod.UserName);
@@ -296,7 +296,7 @@ namespace QuadeVex.BravaTia.Server {
                     _prod.SetAttribute("product", prod.Product.Name);
                     _prod.SetAttribute("start_time", Convert.ToString(Math.Ceiling(Tools.Date2Num(prod.StartingDate))));
                     _prod.SetAttribute("workstation", prod.ComputerName);
-                    _prod.SetAttribute("duration", timeSincesProdStarted);
+                    _prod.SetAttribute("duration", timeSinceProdStarted);
                     _prod.SetAttribute("handle", prod.Handle);
                     _prod.SetAttribute("server_name", prod.LicenseServerName);
 
@@ -311,23 +311,23 @@ namespace QuadeVex.BravaTia.Server {
             return _xmlDoc.OuterXml;
         }
 
-        public static string BuildRemoveLicenseInfoMessage(VO.KillLicenseResponse repsonse) {
+        public static string BuildRemoveLicenseInfoMessage(VO.KillLicenseResponse response) {
             XmlDocument _xmlDoc = new XmlDocument();
             XmlElement _root = _xmlDoc.CreateElement("ULM");
             XmlElement _message = _xmlDoc.CreateElement("MESSAGE");
             _message.SetAttribute("type", MessageTypes.KillLicenseInfo.ToString());
 
             // SUCCESS and RESPONSE are placed under ULM beside MESSAGE, not inside it.
-            XmlElement _isSucceded = _xmlDoc.CreateElement("SUCCESS");
-            _isSucceded.InnerText = repsonse.Success.ToString();
+            XmlElement _isSucceeded = _xmlDoc.CreateElement("SUCCESS");
+            _isSucceeded.InnerText = response.Success.ToString();
 
 
             XmlElement _responseStr = _xmlDoc.CreateElement("RESPONSE");
-            _responseStr.InnerText = repsonse.Response;
+            _responseStr.InnerText = response.Response;
 
             _xmlDoc.AppendChild(_root);
             _root.AppendChild(_message);
-            _root.AppendChild(_isSucceded);
+            _root.AppendChild(_isSucceeded);
             _root.AppendChild(_responseStr);
 
 

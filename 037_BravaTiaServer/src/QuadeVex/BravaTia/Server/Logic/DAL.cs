@@ -84,7 +84,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                 for (int i = 0; i < processesData.Rows.Count; i++)
                 {
                     int licenseId, quantity, inUse;
-                    string name, vendor, lustyName, server;
+                    string name, vendor, licenseName, server;
                     // A product with no inventory entry has a null LICENSE_ID. It is reported with
                     // id -1 and a quantity and use of 1 each, and only its name is read.
                     if (!(processesData.Rows[i]["LICENSE_ID"] is DBNull))
@@ -94,7 +94,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                         inUse = Convert.ToInt32(processesData.Rows[i]["IN_USE"]);
                         name = (string)processesData.Rows[i]["NAME"];
                         vendor = (string)processesData.Rows[i]["VENDOR"];
-                        lustyName = (string)processesData.Rows[i]["LM_NAME"];
+                        licenseName = (string)processesData.Rows[i]["LM_NAME"];
                         server = (string)processesData.Rows[i]["SERVER"];
                     }
                     else
@@ -102,14 +102,14 @@ namespace QuadeVex.BravaTia.Server.Logic
                         licenseId = -1;
                         quantity = 1;
                         inUse = 1;
-                        lustyName = "";
+                        licenseName = "";
                         vendor = "";
                         server = "";
                         name = (string)processesData.Rows[i]["NAME"];
                     }
 
                     // Convert row to VO
-                    ProductData pd = new ProductData(licenseId, name, server, vendor, lustyName, quantity, inUse);
+                    ProductData pd = new ProductData(licenseId, name, server, vendor, licenseName, quantity, inUse);
 
                     // The list is created only on the first row, so an empty or failed query
                     // returns null rather than an empty list.
@@ -360,7 +360,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                 {
                     string userName = (string)recordsForTable1.Rows[i]["USER_NAME"];
                     string hostName = (string)recordsForTable1.Rows[i]["HOSTNAME"];
-                    string lustyName = (string)recordsForTable1.Rows[i]["NAME"];
+                    string licenseName = (string)recordsForTable1.Rows[i]["NAME"];
                     string pswd = (string)recordsForTable1.Rows[i]["PSWD"];
                     string server = (string)recordsForTable1.Rows[i]["SERVER"];
                     string vendor = (string)recordsForTable1.Rows[i]["VENDOR"];
@@ -370,7 +370,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                     DateTime startTime = (DateTime)recordsForTable1.Rows[i]["START_TIME"];
 
                     // Using this constructor cause there is no point to fill in the product reference
-                    LicensedProduct prod = new LicensedProduct(server, port, vendor, lustyName, quantity);
+                    LicensedProduct prod = new LicensedProduct(server, port, vendor, licenseName, quantity);
 
                     ProductInUse pu = new ProductInUse(userName, hostName, pswd, server, port.ToString(), handle.ToString(), startTime);
                     pu.Product = prod;
@@ -382,7 +382,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                     }
 
                     result.Add(pu);
-                    _logger.Info("Product in use: " + lustyName + " on computer: " + hostName + " handle: " + handle.ToString());
+                    _logger.Info("Product in use: " + licenseName + " on computer: " + hostName + " handle: " + handle.ToString());
                 }
             }
 
@@ -479,7 +479,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                 {
                     string userName = (string)oRecordsFoDataTable.Rows[i]["USER_NAME"];
                     string hostName = (string)oRecordsFoDataTable.Rows[i]["HOSTNAME"];
-                    string lustyName = (string)oRecordsFoDataTable.Rows[i]["NAME"];
+                    string licenseName = (string)oRecordsFoDataTable.Rows[i]["NAME"];
                     string pswd = (string)oRecordsFoDataTable.Rows[i]["PSWD"];
                     string server = (string)oRecordsFoDataTable.Rows[i]["SERVER"];
                     string vendor = (string)oRecordsFoDataTable.Rows[i]["VENDOR"];
@@ -489,7 +489,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                     DateTime startTime = (DateTime)oRecordsFoDataTable.Rows[i]["START_TIME"];
 
                     // Using this constructor cause there is no point to fill in the product reference
-                    LicensedProduct prod = new LicensedProduct(server, port, vendor, lustyName, quantity);
+                    LicensedProduct prod = new LicensedProduct(server, port, vendor, licenseName, quantity);
 
                     ProductInUse pu = new ProductInUse(userName, hostName, pswd, server, port.ToString(), handle.ToString(), startTime);
                     pu.Product = prod;
@@ -500,7 +500,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                     }
 
                     result.Add(pu);
-                    _logger.Info("Product: " + lustyName + " on computer: " + hostName + " display: " + pswd + " is doubled");
+                    _logger.Info("Product: " + licenseName + " on computer: " + hostName + " display: " + pswd + " is doubled");
                 }
             }
 
@@ -536,7 +536,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                 {
                     string userName = (string)oRecordsForDataTable.Rows[i]["USER_NAME"];
                     string hostName = (string)oRecordsForDataTable.Rows[i]["HOSTNAME"];
-                    string lustyName = (string)oRecordsForDataTable.Rows[i]["NAME"];
+                    string licenseName = (string)oRecordsForDataTable.Rows[i]["NAME"];
                     string pswd = (string)oRecordsForDataTable.Rows[i]["PSWD"];
                     string server = (string)oRecordsForDataTable.Rows[i]["SERVER"];
                     string vendor = (string)oRecordsForDataTable.Rows[i]["VENDOR"];
@@ -546,7 +546,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                     DateTime startTime = (DateTime)oRecordsForDataTable.Rows[i]["START_TIME"];
 
                     // Using this constructor cause there is no point to fill in the product reference
-                    LicensedProduct prod = new LicensedProduct(server, port, vendor, lustyName, quantity);
+                    LicensedProduct prod = new LicensedProduct(server, port, vendor, licenseName, quantity);
 
                     ProductInUse pu = new ProductInUse(userName, hostName, pswd, server, port.ToString(), handle.ToString(), startTime);
                     pu.Product = prod;
@@ -557,7 +557,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                     }
 
                     result.Add(pu);
-                    _logger.Info("Product: " + lustyName + " on computer: " + hostName + " handle: " + handle + " is orphaned");
+                    _logger.Info("Product: " + licenseName + " on computer: " + hostName + " handle: " + handle + " is orphaned");
                 }
             }
 
@@ -592,12 +592,12 @@ namespace QuadeVex.BravaTia.Server.Logic
                         int licenseId = (int)licenceServerStatus.Rows[i]["ID"];
                         string server = (string)licenceServerStatus.Rows[i]["SERVER"];
                         string vendor = (string)licenceServerStatus.Rows[i]["VENDOR"];
-                        string lustyName = (string)licenceServerStatus.Rows[i]["NAME"];
+                        string licenseName = (string)licenceServerStatus.Rows[i]["NAME"];
                         int quantity = (int)licenceServerStatus.Rows[i]["QUANTITY"];
                         int inUse = Convert.ToInt32(licenceServerStatus.Rows[i]["USED"]);
 
                         // Convert row to VO
-                        ProductData pd = new ProductData(licenseId, String.Empty, server, vendor, lustyName, quantity, inUse);
+                        ProductData pd = new ProductData(licenseId, String.Empty, server, vendor, licenseName, quantity, inUse);
 
                         if (result == null)
                         {
@@ -605,7 +605,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                         }
 
                         result.Add(pd);
-                        _logger.Info("Product: " + lustyName + " Total number of licenses " + quantity.ToString() + " Used licenses: " + inUse.ToString());
+                        _logger.Info("Product: " + licenseName + " Total number of licenses " + quantity.ToString() + " Used licenses: " + inUse.ToString());
                     }
                 }
             }

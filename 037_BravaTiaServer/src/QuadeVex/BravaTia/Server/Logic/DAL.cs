@@ -701,8 +701,8 @@ namespace QuadeVex.BravaTia.Server.Logic
                 endTime = DateTime.Now;
             }
 
-            string[] paramLoginNames = { "@startTime", "@endTime" };
-            string[] idLoginNames = { startTime.Value.ToString("G"), endTime.Value.ToString("G") };
+            string[] parameters = { "@startTime", "@endTime" };
+            string[] values = { startTime.Value.ToString("G"), endTime.Value.ToString("G") };
             StringBuilder query = new StringBuilder("SELECT COUNT(DISTINCT USER_NAME) FROM (");
             // Running holds count only if they started inside the range.
             query.Append("SELECT USER_NAME FROM JALDEREN_USED_LICENSES WHERE START_TIME >= CAST(@startTime as timestamp) AND START_TIME <= CAST(@endTime as timestamp) ");
@@ -712,7 +712,7 @@ namespace QuadeVex.BravaTia.Server.Logic
             query.Append("SELECT USER_NAME FROM JALDEREN_USED_LICENSES_HS WHERE CAST(@startTime as timestamp) BETWEEN START_TIME AND END_TIME OR CAST(@endTime as timestamp) BETWEEN START_TIME AND END_TIME OR CAST(@startTime as timestamp) <= START_TIME AND CAST(@endTime as timestamp) >= END_TIME");
             query.Append(")");
 
-            object cnt = da.SelectScalarParameters(query.ToString(), paramLoginNames, idLoginNames);
+            object cnt = da.SelectScalarParameters(query.ToString(), parameters, values);
             if (cnt != null)
             {
                 result = Convert.ToInt32(cnt);
@@ -734,8 +734,8 @@ namespace QuadeVex.BravaTia.Server.Logic
                 endTime = DateTime.Now;
             }
 
-            string[] paramLoginNames = { "@startTime", "@endTime" };
-            string[] idLoginNames = { startTime.Value.ToString("G"), endTime.Value.ToString("G") };
+            string[] parameters = { "@startTime", "@endTime" };
+            string[] values = { startTime.Value.ToString("G"), endTime.Value.ToString("G") };
 
             double result = 0;
             // Each inventory row contributes its quantity times the part of its validity that
@@ -746,7 +746,7 @@ namespace QuadeVex.BravaTia.Server.Logic
             query.Append("FROM JALDEREN_LICENSE_INVENTORY ");
             query.Append("WHERE date_from<= CAST(@endTime as timestamp)  and (date_to>=  CAST(@startTime as timestamp)  or date_to is null)");
 
-            object cnt = da.SelectScalarParameters(query.ToString(), paramLoginNames, idLoginNames);
+            object cnt = da.SelectScalarParameters(query.ToString(), parameters, values);
 
             // SUM over no rows gives DBNull, which is treated here as 0 days.
             if (cnt != null && !(cnt is DBNull))
@@ -771,8 +771,8 @@ namespace QuadeVex.BravaTia.Server.Logic
                 endTime = DateTime.Now;
             }
 
-            string[] paramLoginNames = { "@startTime", "@endTime" };
-            string[] idLoginNames = { startTime.Value.ToString("G"), endTime.Value.ToString("G") };
+            string[] parameters = { "@startTime", "@endTime" };
+            string[] values = { startTime.Value.ToString("G"), endTime.Value.ToString("G") };
 
             double durationUsedTime = 0;
             double durationFinishedTime = 0;
@@ -783,7 +783,7 @@ namespace QuadeVex.BravaTia.Server.Logic
 
             // Take into calculation processies that are still running
             string strQuery = "SELECT COALESCE(SUM(CAST(@endTime as timestamp) - START_TIME), 0) FROM JALDEREN_USED_LICENSES WHERE START_TIME >= CAST(@startTime as timestamp) AND START_TIME <= CAST(@endTime as timestamp)";
-            object cnt = da.SelectScalarParameters(strQuery, paramLoginNames, idLoginNames);
+            object cnt = da.SelectScalarParameters(strQuery, parameters, values);
             if (cnt != null)
             {
                 durationUsedTime = Convert.ToDouble(cnt);
@@ -792,7 +792,7 @@ namespace QuadeVex.BravaTia.Server.Logic
 
             // The license was running in the range of the desired interval and ended after the desired end
             strQuery = "SELECT COALESCE(SUM(CAST(@endTime as timestamp) - START_TIME), 0) FROM JALDEREN_USED_LICENSES_HS WHERE CAST(@startTime as timestamp) <= START_TIME AND START_TIME <= CAST(@endTime as timestamp) AND CAST(@endTime as timestamp) <= END_TIME";
-            cnt = da.SelectScalarParameters(strQuery, paramLoginNames, idLoginNames);
+            cnt = da.SelectScalarParameters(strQuery, parameters, values);
             if (cnt != null)
             {
                 durationFinishedTime += Convert.ToDouble(cnt);
@@ -800,7 +800,7 @@ namespace QuadeVex.BravaTia.Server.Logic
 
             // The license was running in the range of the desired interval and ended before the desired end
             strQuery = "SELECT COALESCE(SUM(END_TIME - START_TIME), 0) FROM JALDEREN_USED_LICENSES_HS WHERE CAST(@startTime as timestamp) <= START_TIME AND END_TIME < CAST(@endTime as timestamp)";
-            cnt = da.SelectScalarParameters(strQuery, paramLoginNames, idLoginNames);
+            cnt = da.SelectScalarParameters(strQuery, parameters, values);
             if (cnt != null)
             {
                 durationFinishedTime += Convert.ToDouble(cnt);
@@ -808,7 +808,7 @@ namespace QuadeVex.BravaTia.Server.Logic
 
             // License started before the desired period and ended after the desired start
             strQuery = "SELECT COALESCE(SUM(END_TIME - CAST(@startTime as timestamp)), 0) FROM JALDEREN_USED_LICENSES_HS WHERE START_TIME < CAST(@startTime as timestamp) AND @startTime <= END_TIME AND END_TIME <= CAST(@endTime as timestamp)";
-            cnt = da.SelectScalarParameters(strQuery, paramLoginNames, idLoginNames);
+            cnt = da.SelectScalarParameters(strQuery, parameters, values);
             if (cnt != null)
             {
                 durationFinishedTime += Convert.ToDouble(cnt);
@@ -816,7 +816,7 @@ namespace QuadeVex.BravaTia.Server.Logic
 
             // License started before the desired period and ended after the desired end
             strQuery = "SELECT COALESCE(SUM(CAST(@endTime as timestamp) - CAST(@startTime as timestamp)), 0) FROM JALDEREN_USED_LICENSES_HS WHERE START_TIME < CAST(@startTime as timestamp) AND END_TIME > CAST(@endTime as timestamp)";
-            cnt = da.SelectScalarParameters(strQuery, paramLoginNames, idLoginNames);
+            cnt = da.SelectScalarParameters(strQuery, parameters, values);
             if (cnt != null)
             {
                 durationFinishedTime += Convert.ToDouble(cnt);
@@ -952,8 +952,8 @@ namespace QuadeVex.BravaTia.Server.Logic
             // matches case exactly.
             string query = "SELECT COUNT(HOSTNAME) HOST_COUNT FROM JALDEREN_UNMANAGED_WORKSTATIONS WHERE LOWER(HOSTNAME)=@hostname";
             string[] parameters = { "@hostname" };
-            string[] idsToBeDeleted = { hostName.ToLower() };
-            object object2record = da.SelectScalarParameters(query, parameters, idsToBeDeleted);
+            string[] values = { hostName.ToLower() };
+            object object2record = da.SelectScalarParameters(query, parameters, values);
             if (object2record != null)
             {
                 hostNamesCount = Convert.ToInt32(object2record);
@@ -984,8 +984,8 @@ namespace QuadeVex.BravaTia.Server.Logic
             // The host name comparison ignores case.
             string query = "SELECT COUNT(HOSTNAME) HOST_COUNT FROM JALDEREN_COMPUTERS WHERE LOWER(HOSTNAME)=@hostname";
             string[] parameters = { "@hostname" };
-            string[] idsToBeDeleted = { hostName.ToLower() };
-            object object2record = da.SelectScalarParameters(query, parameters, idsToBeDeleted);
+            string[] values = { hostName.ToLower() };
+            object object2record = da.SelectScalarParameters(query, parameters, values);
             if (object2record != null)
             {
                 hostNamesCount = Convert.ToInt32(object2record);
@@ -1002,8 +1002,8 @@ namespace QuadeVex.BravaTia.Server.Logic
             int productNamesCount = 0;
             string query = "SELECT COUNT(PROCESS_ID) PROC_COUNT FROM JALDEREN_PROCESS_PRODUCTS WHERE PROCESS_ID=@processID AND PRODUCT_NAME=@productName";
             string[] parameters = { "@processID", "@productName" };
-            string[] idsToBeDeleted = { processID.ToString(), productName };
-            object object2record = da.SelectScalarParameters(query, parameters, idsToBeDeleted);
+            string[] values = { processID.ToString(), productName };
+            object object2record = da.SelectScalarParameters(query, parameters, values);
             if (object2record != null)
             {
                 productNamesCount = Convert.ToInt32(object2record);
@@ -1020,9 +1020,9 @@ namespace QuadeVex.BravaTia.Server.Logic
             double userIdle = -1.0d;
 
             string[] parameters = { "@agentHostName" };
-            string[] idsToBeDeleted = { agentHostName };
+            string[] values = { agentHostName };
             string query = "SELECT USER_IDLE_TIME FROM JALDEREN_COMPUTERS WHERE HOSTNAME=@agentHostName";
-            object object2record = da.SelectScalarParameters(query, parameters, idsToBeDeleted);
+            object object2record = da.SelectScalarParameters(query, parameters, values);
             if (object2record != null)
             {
                 userIdle = Convert.ToDouble(object2record);

@@ -142,10 +142,10 @@ namespace QuadeVex.BravaTia.Server.Logic
                 string[] param = { "@servername", "@productname", "@starttime", "@endtime" };
                 string[] values = { serverName, productName, time.ToString("G"), time.ToString("G") };
 
-                object object2record = da.SelectScalarParameters(query.ToString(), param, values);
-                if (object2record != null)
+                object scalar = da.SelectScalarParameters(query.ToString(), param, values);
+                if (scalar != null)
                 {
-                    result = Convert.ToInt32(object2record);
+                    result = Convert.ToInt32(scalar);
                 }
 
                 // Take into account those still running
@@ -157,10 +157,10 @@ namespace QuadeVex.BravaTia.Server.Logic
                 // @endtime is passed although this query does not use it.
                 string[] param2 = { "@servername", "@productname", "@starttime", "@endtime" };
                 string[] values2 = { serverName, productName, time.ToString("G"), time.ToString("G") };
-                object2record = da.SelectScalarParameters(query.ToString(), param2, values2);
-                if (object2record != null)
+                scalar = da.SelectScalarParameters(query.ToString(), param2, values2);
+                if (scalar != null)
                 {
-                    result += Convert.ToInt32(object2record);
+                    result += Convert.ToInt32(scalar);
                 }
             }
 
@@ -327,10 +327,10 @@ namespace QuadeVex.BravaTia.Server.Logic
             string[] param = { "@servername", "@productname", "@fromtime", "@totime" };
             string[] values = { serverName.ToLower(), productName, fromTime.ToString("G"), toTime.ToString("G") };
 
-            object object2record = da.SelectScalarParameters(query.ToString(), param, values);
-            if (object2record != null)
+            object scalar = da.SelectScalarParameters(query.ToString(), param, values);
+            if (scalar != null)
             {
-                result = (int)object2record;
+                result = (int)scalar;
             }
 
             return result;
@@ -351,23 +351,23 @@ namespace QuadeVex.BravaTia.Server.Logic
             query.Append(" JALDEREN_LICENSE_INVENTORY.NAME, JALDEREN_LICENSE_INVENTORY.VENDOR, JALDEREN_LICENSE_INVENTORY.SERVER, JALDEREN_LICENSE_INVENTORY.PORT, JALDEREN_LICENSE_INVENTORY.QUANTITY ");
             query.Append("FROM JALDEREN_USED_LICENSES LEFT JOIN JALDEREN_LICENSE_INVENTORY ON JALDEREN_USED_LICENSES.LICENSE_ID=JALDEREN_LICENSE_INVENTORY.ID ");
             query.Append("ORDER BY USER_NAME");
-            System.Data.DataTable recordsForTable1 = da.SelectDB(query.ToString());
+            System.Data.DataTable records = da.SelectDB(query.ToString());
 
-            if (recordsForTable1 != null)
+            if (records != null)
             {
                 // Fill fields
-                for (int i = 0; i < recordsForTable1.Rows.Count; i++)
+                for (int i = 0; i < records.Rows.Count; i++)
                 {
-                    string userName = (string)recordsForTable1.Rows[i]["USER_NAME"];
-                    string hostName = (string)recordsForTable1.Rows[i]["HOSTNAME"];
-                    string licenseName = (string)recordsForTable1.Rows[i]["NAME"];
-                    string pswd = (string)recordsForTable1.Rows[i]["PSWD"];
-                    string server = (string)recordsForTable1.Rows[i]["SERVER"];
-                    string vendor = (string)recordsForTable1.Rows[i]["VENDOR"];
-                    int port = (int)recordsForTable1.Rows[i]["PORT"];
-                    int handle = (int)recordsForTable1.Rows[i]["HANDLE"];
-                    int quantity = (int)recordsForTable1.Rows[i]["QUANTITY"];
-                    DateTime startTime = (DateTime)recordsForTable1.Rows[i]["START_TIME"];
+                    string userName = (string)records.Rows[i]["USER_NAME"];
+                    string hostName = (string)records.Rows[i]["HOSTNAME"];
+                    string licenseName = (string)records.Rows[i]["NAME"];
+                    string pswd = (string)records.Rows[i]["PSWD"];
+                    string server = (string)records.Rows[i]["SERVER"];
+                    string vendor = (string)records.Rows[i]["VENDOR"];
+                    int port = (int)records.Rows[i]["PORT"];
+                    int handle = (int)records.Rows[i]["HANDLE"];
+                    int quantity = (int)records.Rows[i]["QUANTITY"];
+                    DateTime startTime = (DateTime)records.Rows[i]["START_TIME"];
 
                     // Using this constructor cause there is no point to fill in the product reference
                     LicensedProduct prod = new LicensedProduct(server, port, vendor, licenseName, quantity);
@@ -405,21 +405,21 @@ namespace QuadeVex.BravaTia.Server.Logic
 
             string[] param = { "@productname", "@servername" };
             string[] values = { productName, serverName };
-            System.Data.DataTable recordsForTable1 = da.SelectDB(query.ToString(), param, values);
+            System.Data.DataTable records = da.SelectDB(query.ToString(), param, values);
 
-            if (recordsForTable1 != null)
+            if (records != null)
             {
                 // Fill fields
-                for (int i = 0; i < recordsForTable1.Rows.Count; i++)
+                for (int i = 0; i < records.Rows.Count; i++)
                 {
-                    string userName = (string)recordsForTable1.Rows[i]["USER_NAME"];
-                    string hostName = (string)recordsForTable1.Rows[i]["HOSTNAME"];
-                    string pswd = (string)recordsForTable1.Rows[i]["PSWD"];
-                    string vendor = (string)recordsForTable1.Rows[i]["VENDOR"];
-                    int port = (int)recordsForTable1.Rows[i]["PORT"];
-                    int handle = (int)recordsForTable1.Rows[i]["HANDLE"];
-                    int quantity = (int)recordsForTable1.Rows[i]["QUANTITY"];
-                    DateTime startTime = (DateTime)recordsForTable1.Rows[i]["START_TIME"];
+                    string userName = (string)records.Rows[i]["USER_NAME"];
+                    string hostName = (string)records.Rows[i]["HOSTNAME"];
+                    string pswd = (string)records.Rows[i]["PSWD"];
+                    string vendor = (string)records.Rows[i]["VENDOR"];
+                    int port = (int)records.Rows[i]["PORT"];
+                    int handle = (int)records.Rows[i]["HANDLE"];
+                    int quantity = (int)records.Rows[i]["QUANTITY"];
+                    DateTime startTime = (DateTime)records.Rows[i]["START_TIME"];
 
                     // Using this constructor cause there is no point to fill in the product reference
                     LicensedProduct prod = new LicensedProduct(serverName, port, vendor, productName, quantity);
@@ -470,23 +470,23 @@ namespace QuadeVex.BravaTia.Server.Logic
             // join to the doubles.
             query.Append("where doubles_table.NUM > 0 ");
 
-            System.Data.DataTable oRecordsFoDataTable = da.SelectDB(query.ToString());
+            System.Data.DataTable records = da.SelectDB(query.ToString());
 
-            if (oRecordsFoDataTable != null)
+            if (records != null)
             {
                 // Convert doubles to VO
-                for (int i = 0; i < oRecordsFoDataTable.Rows.Count; i++)
+                for (int i = 0; i < records.Rows.Count; i++)
                 {
-                    string userName = (string)oRecordsFoDataTable.Rows[i]["USER_NAME"];
-                    string hostName = (string)oRecordsFoDataTable.Rows[i]["HOSTNAME"];
-                    string licenseName = (string)oRecordsFoDataTable.Rows[i]["NAME"];
-                    string pswd = (string)oRecordsFoDataTable.Rows[i]["PSWD"];
-                    string server = (string)oRecordsFoDataTable.Rows[i]["SERVER"];
-                    string vendor = (string)oRecordsFoDataTable.Rows[i]["VENDOR"];
-                    int port = (int)oRecordsFoDataTable.Rows[i]["PORT"];
-                    int handle = (int)oRecordsFoDataTable.Rows[i]["HANDLE"];
-                    int quantity = (int)oRecordsFoDataTable.Rows[i]["QUANTITY"];
-                    DateTime startTime = (DateTime)oRecordsFoDataTable.Rows[i]["START_TIME"];
+                    string userName = (string)records.Rows[i]["USER_NAME"];
+                    string hostName = (string)records.Rows[i]["HOSTNAME"];
+                    string licenseName = (string)records.Rows[i]["NAME"];
+                    string pswd = (string)records.Rows[i]["PSWD"];
+                    string server = (string)records.Rows[i]["SERVER"];
+                    string vendor = (string)records.Rows[i]["VENDOR"];
+                    int port = (int)records.Rows[i]["PORT"];
+                    int handle = (int)records.Rows[i]["HANDLE"];
+                    int quantity = (int)records.Rows[i]["QUANTITY"];
+                    DateTime startTime = (DateTime)records.Rows[i]["START_TIME"];
 
                     // Using this constructor cause there is no point to fill in the product reference
                     LicensedProduct prod = new LicensedProduct(server, port, vendor, licenseName, quantity);
@@ -527,23 +527,23 @@ namespace QuadeVex.BravaTia.Server.Logic
             // reported as orphans.
             query.Append("WHERE jalderen_process_products.license_id is null and jalderen_computers.agent = 'T'");
 
-            System.Data.DataTable oRecordsForDataTable = da.SelectDB(query.ToString());
+            System.Data.DataTable records = da.SelectDB(query.ToString());
 
-            if (oRecordsForDataTable != null)
+            if (records != null)
             {
                 // Convert orphans to VO
-                for (int i = 0; i < oRecordsForDataTable.Rows.Count; i++)
+                for (int i = 0; i < records.Rows.Count; i++)
                 {
-                    string userName = (string)oRecordsForDataTable.Rows[i]["USER_NAME"];
-                    string hostName = (string)oRecordsForDataTable.Rows[i]["HOSTNAME"];
-                    string licenseName = (string)oRecordsForDataTable.Rows[i]["NAME"];
-                    string pswd = (string)oRecordsForDataTable.Rows[i]["PSWD"];
-                    string server = (string)oRecordsForDataTable.Rows[i]["SERVER"];
-                    string vendor = (string)oRecordsForDataTable.Rows[i]["VENDOR"];
-                    int port = (int)oRecordsForDataTable.Rows[i]["PORT"];
-                    int handle = (int)oRecordsForDataTable.Rows[i]["HANDLE"];
-                    int quantity = (int)oRecordsForDataTable.Rows[i]["QUANTITY"];
-                    DateTime startTime = (DateTime)oRecordsForDataTable.Rows[i]["START_TIME"];
+                    string userName = (string)records.Rows[i]["USER_NAME"];
+                    string hostName = (string)records.Rows[i]["HOSTNAME"];
+                    string licenseName = (string)records.Rows[i]["NAME"];
+                    string pswd = (string)records.Rows[i]["PSWD"];
+                    string server = (string)records.Rows[i]["SERVER"];
+                    string vendor = (string)records.Rows[i]["VENDOR"];
+                    int port = (int)records.Rows[i]["PORT"];
+                    int handle = (int)records.Rows[i]["HANDLE"];
+                    int quantity = (int)records.Rows[i]["QUANTITY"];
+                    DateTime startTime = (DateTime)records.Rows[i]["START_TIME"];
 
                     // Using this constructor cause there is no point to fill in the product reference
                     LicensedProduct prod = new LicensedProduct(server, port, vendor, licenseName, quantity);
@@ -953,10 +953,10 @@ namespace QuadeVex.BravaTia.Server.Logic
             string query = "SELECT COUNT(HOSTNAME) HOST_COUNT FROM JALDEREN_UNMANAGED_WORKSTATIONS WHERE LOWER(HOSTNAME)=@hostname";
             string[] parameters = { "@hostname" };
             string[] values = { hostName.ToLower() };
-            object object2record = da.SelectScalarParameters(query, parameters, values);
-            if (object2record != null)
+            object scalar = da.SelectScalarParameters(query, parameters, values);
+            if (scalar != null)
             {
-                hostNamesCount = Convert.ToInt32(object2record);
+                hostNamesCount = Convert.ToInt32(scalar);
             }
 
             // Any count above zero means the host is present. Duplicates still give true.
@@ -971,9 +971,9 @@ namespace QuadeVex.BravaTia.Server.Logic
         /// <param name="stationName"></param>
         public static void InsertToUnmanagedTable(iDataAccess da, string stationName)
         {
-            string[] colums = { "HOSTNAME" };
+            string[] columns = { "HOSTNAME" };
             string[] values = { stationName };
-            da.InsertDB("JALDEREN_UNMANAGED_WORKSTATIONS", colums, values);
+            da.InsertDB("JALDEREN_UNMANAGED_WORKSTATIONS", columns, values);
         }
 
         public static bool ComputerExists(iDataAccess da, string hostName)
@@ -985,10 +985,10 @@ namespace QuadeVex.BravaTia.Server.Logic
             string query = "SELECT COUNT(HOSTNAME) HOST_COUNT FROM JALDEREN_COMPUTERS WHERE LOWER(HOSTNAME)=@hostname";
             string[] parameters = { "@hostname" };
             string[] values = { hostName.ToLower() };
-            object object2record = da.SelectScalarParameters(query, parameters, values);
-            if (object2record != null)
+            object scalar = da.SelectScalarParameters(query, parameters, values);
+            if (scalar != null)
             {
-                hostNamesCount = Convert.ToInt32(object2record);
+                hostNamesCount = Convert.ToInt32(scalar);
             }
 
             result = !(hostNamesCount == 0);
@@ -1003,10 +1003,10 @@ namespace QuadeVex.BravaTia.Server.Logic
             string query = "SELECT COUNT(PROCESS_ID) PROC_COUNT FROM JALDEREN_PROCESS_PRODUCTS WHERE PROCESS_ID=@processID AND PRODUCT_NAME=@productName";
             string[] parameters = { "@processID", "@productName" };
             string[] values = { processID.ToString(), productName };
-            object object2record = da.SelectScalarParameters(query, parameters, values);
-            if (object2record != null)
+            object scalar = da.SelectScalarParameters(query, parameters, values);
+            if (scalar != null)
             {
-                productNamesCount = Convert.ToInt32(object2record);
+                productNamesCount = Convert.ToInt32(scalar);
             }
 
             result = !(productNamesCount == 0);
@@ -1022,10 +1022,10 @@ namespace QuadeVex.BravaTia.Server.Logic
             string[] parameters = { "@agentHostName" };
             string[] values = { agentHostName };
             string query = "SELECT USER_IDLE_TIME FROM JALDEREN_COMPUTERS WHERE HOSTNAME=@agentHostName";
-            object object2record = da.SelectScalarParameters(query, parameters, values);
-            if (object2record != null)
+            object scalar = da.SelectScalarParameters(query, parameters, values);
+            if (scalar != null)
             {
-                userIdle = Convert.ToDouble(object2record);
+                userIdle = Convert.ToDouble(scalar);
             }
 
             return userIdle;
@@ -1039,9 +1039,9 @@ namespace QuadeVex.BravaTia.Server.Logic
         public static void RemoveFromUnmanagedTable(iDataAccess da, string stationName)
         {
             // Delete command
-            string lC_delete = "DELETE FROM JALDEREN_UNMANAGED_WORKSTATIONS WHERE HOSTNAME = '" + EscapeSqlString(stationName) + "'";
+            string deleteQuery = "DELETE FROM JALDEREN_UNMANAGED_WORKSTATIONS WHERE HOSTNAME = '" + EscapeSqlString(stationName) + "'";
             // Delete
-            int numberOfDeletedRecords = da.ExecuteSQL(lC_delete);
+            int numberOfDeletedRecords = da.ExecuteSQL(deleteQuery);
             // Only an actual deletion is logged, so removing an unknown station does nothing.
             if (numberOfDeletedRecords > 0)
             {

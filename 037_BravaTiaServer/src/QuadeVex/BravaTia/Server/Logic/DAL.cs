@@ -863,8 +863,7 @@ namespace QuadeVex.BravaTia.Server.Logic
         public static DataTable GetUsersList(iDataAccess da)
         {
             // UNION removes duplicates, so a user in both tables appears once.
-            DataTable iRecords = da.SelectDB("select distinct USER_NAME from JALDEREN_USED_LICENSES_HS UNION select distinct USER_NAME from JALDEREN_USED_LICENSES");
-            return iRecords;
+            return da.SelectDB("select distinct USER_NAME from JALDEREN_USED_LICENSES_HS UNION select distinct USER_NAME from JALDEREN_USED_LICENSES");
         }
 
         public static DataTable GetUserUsage(iDataAccess da, string userName, DateTime? startTime, DateTime? endTime)
@@ -900,8 +899,7 @@ namespace QuadeVex.BravaTia.Server.Logic
             query.AppendLine("  and START_TIME >= cast(@startTime as timestamp)");
             query.AppendLine("  and START_TIME <= cast(@endTime as timestamp)");
 
-            DataTable iRecords = da.SelectDB(query.ToString(), parameters, values);
-            return iRecords;
+            return da.SelectDB(query.ToString(), parameters, values);
         }
 
         public static DataTable GetActiveUsersList(iDataAccess da, DateTime? startTime, DateTime? endTime)

@@ -106,7 +106,7 @@ namespace QuadeVex.BravaTia.Server.Logic
             string totalLMOutput = "";
             
             LicensedProduct currentProduct = null;
-            long currenLicensedProductDBID = -1;
+            long currentLicensedProductDBID = -1;
 
             ServerPort licenseServerDetails = null;
             string vendor = "";
@@ -147,7 +147,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                         // A DB id of -1 means the inventory lookup or insert failed or found
                         // several open rows. The in-use lines under this product are then skipped
                         // in UpdateProductInUseInDB but still counted for statistics.
-                        currenLicensedProductDBID = UpdateLicensedProductInDB(currentProduct);
+                        currentLicensedProductDBID = UpdateLicensedProductInDB(currentProduct);
                         break;
                     case FlexLMLineType.LicenseInUse:
                         // An in-use line must follow a product line. Otherwise currentProduct is
@@ -155,7 +155,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                         _logger.Info("Product in use located: " + currentProduct.Name);
                         numberOfLicensesInUse++;
                         ProductInUse prodInUse = AnalyzeProductInUse(line);
-                        UpdateProductInUseInDB(prodInUse, currenLicensedProductDBID);
+                        UpdateProductInUseInDB(prodInUse, currentLicensedProductDBID);
                         break;
                 }
             }

@@ -394,7 +394,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                                 String whereClause = "WHERE ID=" + dbID.ToString();
                                 da.UpdateDB("JALDEREN_LICENSE_INVENTORY", updateColumns, updateValues, whereClause);
                                 //insert new row to the table with the correct number of license.
-                                InsertProcToDB(da, product);
+                                InsertLicensedProductToDB(da, product);
                             }
                             //no change
                             else
@@ -409,7 +409,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                         //no row
                         else if (dt.Rows.Count == 0)
                         {
-                            productDBID = InsertProcToDB(da, product);
+                            productDBID = InsertLicensedProductToDB(da, product);
                         }
                     }
                 }
@@ -435,7 +435,7 @@ namespace QuadeVex.BravaTia.Server.Logic
             return productDBID;            
         }
 
-        private long InsertProcToDB(iDataAccess da, LicensedProduct product)
+        private long InsertLicensedProductToDB(iDataAccess da, LicensedProduct product)
         {
             // The id is taken from the sequence first so that it can be returned and used as
             // LICENSE_ID for the in-use rows.

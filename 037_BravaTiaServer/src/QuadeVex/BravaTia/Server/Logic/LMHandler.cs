@@ -231,7 +231,7 @@ namespace QuadeVex.BravaTia.Server.Logic
         {
             // Any parse failure returns the current time rather than throwing, so a bad date never
             // stops the run.
-            DateTime dtimeTemp = DateTime.Now;
+            DateTime parsedDate = DateTime.Now;
             try
             {
                 //construct valid DateTimeFormat
@@ -241,7 +241,7 @@ namespace QuadeVex.BravaTia.Server.Logic
                 dtfi.FullDateTimePattern = "ddd M/d/yyyy H:m";
 
                 //convert date/time string to date/time
-                dtimeTemp = DateTime.ParseExact(dateString, "ddd M/d/yyyy H:m", dtfi);
+                parsedDate = DateTime.ParseExact(dateString, "ddd M/d/yyyy H:m", dtfi);
 
 
             }
@@ -249,7 +249,7 @@ namespace QuadeVex.BravaTia.Server.Logic
             {
                 _logger.Warn("Can't format date time: " + dateString);
             }
-            return dtimeTemp;
+            return parsedDate;
         }
 
         private string AnalyzeVendorName(string productLine)

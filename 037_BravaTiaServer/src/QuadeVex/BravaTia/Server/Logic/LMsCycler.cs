@@ -51,7 +51,7 @@ namespace QuadeVex.BravaTia.Server.Logic
         /// <summary>
         /// Initializes the license servers handlers by the server-port list
         /// </summary>
-        private void InitLMHanderCollection()
+        private void InitLMHandlerCollection()
         {
             //get file name
             string fileName = Settings.Default.lm_fileName;
@@ -134,7 +134,7 @@ namespace QuadeVex.BravaTia.Server.Logic
         public void StartLMReaderTimer()
         {
             //initialize license managers handler collection
-            InitLMHanderCollection();
+            InitLMHandlerCollection();
 
             //Init license manager timer
             _lmReaderTimer = new Timer(new TimerCallback(LMreaderTimer_Elapsed), null, 0, 5000);
@@ -222,7 +222,7 @@ namespace QuadeVex.BravaTia.Server.Logic
             if (_licenseHandlerCollection != null)
             {
                 //Reset update flag field prior to each reading
-                ResetUpdateFlageInDB();
+                ResetUpdateFlagInDB();
                 //Iterate through license managers and read licenses
                 foreach (LMHandler handler in _licenseHandlerCollection.Values)
                 {
@@ -239,7 +239,7 @@ namespace QuadeVex.BravaTia.Server.Logic
         /// <summary>
         /// Reset records in table to make sure that they will not be considered as valid after Reading cycle
         /// </summary>
-        private void ResetUpdateFlageInDB()
+        private void ResetUpdateFlagInDB()
         {
             string firebircConnString = Settings.Default.db_location;
             iDataAccess da = new FirebirdDataAccess(firebircConnString);

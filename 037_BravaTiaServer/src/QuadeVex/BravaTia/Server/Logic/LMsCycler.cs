@@ -241,8 +241,8 @@ namespace QuadeVex.BravaTia.Server.Logic
         /// </summary>
         private void ResetUpdateFlagInDB()
         {
-            string firebircConnString = Settings.Default.db_location;
-            iDataAccess da = new FirebirdDataAccess(firebircConnString);
+            string firebirdConnString = Settings.Default.db_location;
+            iDataAccess da = new FirebirdDataAccess(firebirdConnString);
             string[] fields = new string[] { "UPDATE_FLAG" };
             string[] values = new string[] { "0" };
             // An empty where clause updates every row of the used-licenses table; for the
@@ -257,8 +257,8 @@ namespace QuadeVex.BravaTia.Server.Logic
         /// </summary>
         private void SetObsoleteLicenses()
         {
-            string firebircConnString = Settings.Default.db_location;
-            iDataAccess da = new FirebirdDataAccess(firebircConnString);
+            string firebirdConnString = Settings.Default.db_location;
+            iDataAccess da = new FirebirdDataAccess(firebirdConnString);
 
             //JALDEREN_LICENSE_INVENTORY table: Set DATE_TO to disable licenses that are not valid after read from LM
             string[] fields = new string[] { "DATE_TO" };
@@ -271,8 +271,8 @@ namespace QuadeVex.BravaTia.Server.Logic
 
         private void MoveOldProductsInUseToHistory()
         {
-            string firebircConnString = Settings.Default.db_location;
-            iDataAccess da = new FirebirdDataAccess(firebircConnString);
+            string firebirdConnString = Settings.Default.db_location;
+            iDataAccess da = new FirebirdDataAccess(firebirdConnString);
             StringBuilder query = new StringBuilder();
             // The copy runs before the delete with the same filter, so each stale usage record
             // reaches history before it is removed; the two statements are separate, so a failure
@@ -313,8 +313,8 @@ namespace QuadeVex.BravaTia.Server.Logic
         /// </summary>
         private void RemoveDeadProcesses()
         {
-            string firebircConnString = Settings.Default.db_location;
-            iDataAccess da = new FirebirdDataAccess(firebircConnString);
+            string firebirdConnString = Settings.Default.db_location;
+            iDataAccess da = new FirebirdDataAccess(firebirdConnString);
 
             //First: Delete inactive occurance
             StringBuilder query = new StringBuilder("DELETE FROM JALDEREN_PROCESS_PRODUCTS WHERE PROCESS_ID IN");
@@ -360,15 +360,15 @@ namespace QuadeVex.BravaTia.Server.Logic
                     return;
 
                 //DAL object instance
-                string firebircConnString = Settings.Default.db_location;
-                iDataAccess da = new FirebirdDataAccess(firebircConnString);
+                string firebirdConnString = Settings.Default.db_location;
+                iDataAccess da = new FirebirdDataAccess(firebirdConnString);
                 //Get all Orphan Licenses
-                List<ProductInUse> occurances = DAL.LocateOrphanLicenses(da);
+                List<ProductInUse> occurrences = DAL.LocateOrphanLicenses(da);
 
                 //Kill hanged licenses
-                if (occurances != null)
+                if (occurrences != null)
                 {
-                    foreach (ProductInUse prod in occurances)
+                    foreach (ProductInUse prod in occurrences)
                     {
                         TimeSpan duration = DateTime.Now - prod.StartingDate;
 
@@ -406,11 +406,11 @@ namespace QuadeVex.BravaTia.Server.Logic
 
 
                 //Get all double processes
-                occurances = DAL.LocateDoubleProcesses(da);
-                if (occurances != null)
+                occurrences = DAL.LocateDoubleProcesses(da);
+                if (occurrences != null)
                 {
                     //Killed doubled processes
-                    foreach (ProductInUse prod in occurances)
+                    foreach (ProductInUse prod in occurrences)
                     {
                         TimeSpan duration = DateTime.Now - prod.StartingDate;
                         if (duration.TotalMinutes > 10)

@@ -18,7 +18,7 @@ namespace QuadeVex.BravaTia.Server.Data
             if (File.Exists(dbLocation))
             {
                 String conStr = BuildConnectString(dbLocation);
-                ConncectDB(conStr);
+                ConnectDB(conStr);
             }
             else
                 _logger.Error("DB File: " + dbLocation + " does not exist. Can not connect database");
@@ -442,7 +442,7 @@ namespace QuadeVex.BravaTia.Server.Data
             return builder.ToString();
         }
 
-        private void ConncectDB(String connectionString)
+        private void ConnectDB(String connectionString)
         {
             try
             {

@@ -246,7 +246,7 @@ namespace QuadeVex.BravaTia.Server.Data
 
         public long SelectSequence(String seqName)
         {
-            long numOfRowsRetrieved = -1;
+            long nextValue = -1;
 
             try
             {
@@ -258,7 +258,7 @@ namespace QuadeVex.BravaTia.Server.Data
                 _connection.Open();
                 if (command.Connection.State == ConnectionState.Open)
                 {
-                    numOfRowsRetrieved = (long)command.ExecuteScalar();
+                    nextValue = (long)command.ExecuteScalar();
                     _connection.Close();
                 }
                 else
@@ -273,10 +273,10 @@ namespace QuadeVex.BravaTia.Server.Data
                     _connection.Close();
                 }
                 _logger.Error("Can not select from sequence: " + seqName, ex);
-                numOfRowsRetrieved = -1;
+                nextValue = -1;
             }
 
-            return numOfRowsRetrieved;
+            return nextValue;
         }
 
         public DataTable SelectDB(String query)

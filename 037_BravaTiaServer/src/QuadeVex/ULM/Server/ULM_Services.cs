@@ -215,12 +215,12 @@ namespace QuadeVex.ULM.Server
                             }
                             agent.RecentAliveTime = DateTime.Now;
                             agent.UserIdleTime = newAgent.UserIdleTime;
-                            List<int> agentOut = LogAgentOut(agent);
-                            if (agentOut != null)
+                            List<int> passedProcessIds = LogAgentOut(agent);
+                            if (passedProcessIds != null)
                             {
-                                for (int i = 0; i < agentOut.Count; i++)
+                                for (int i = 0; i < passedProcessIds.Count; i++)
                                 {
-                                    string shutdownMessage = XMLBuilder.BuildShutdownMessage(agent.Processes[agentOut[i]], _overrideExistingProjects, _tempProjectsLocation);
+                                    string shutdownMessage = XMLBuilder.BuildShutdownMessage(agent.Processes[passedProcessIds[i]], _overrideExistingProjects, _tempProjectsLocation);
                                     SendMessageToAgent(shutdownMessage, agent.AgentIpAddress, agent.Port);
                                 }
                             }

@@ -25,7 +25,7 @@ namespace QuadeVex.ULM.Server.Utils
             _mailClient.SendCompleted += new SendCompletedEventHandler(MailClient_SendCompleted);
             _mailClient.EnableSsl = true;
             NetworkCredential _creds = new NetworkCredential(userName, password);
-            _mailClient.Credentials = (ICredentialsByHost)_creds;
+            _mailClient.Credentials = _creds;
         }
 
         ~MailSender()

@@ -130,7 +130,7 @@ namespace QuadeVex.ULM.Server.Logic
                             tempProductInUse.Product = currProduct;
                             // Carrying the counter over lets the orphan check count consecutive
                             // misses across reads instead of restarting at zero.
-                            tempProductInUse.ErrosCounter = GetOldProductInUseErrors(oldProductsInUse, tempProductInUse);
+                            tempProductInUse.ErrorsCounter = GetOldProductInUseErrors(oldProductsInUse, tempProductInUse);
                             currProduct.NoOfLicensesInUse += 1;
                             _productsInUse.Add(tempProductInUse);
                         }
@@ -160,7 +160,7 @@ namespace QuadeVex.ULM.Server.Logic
                         oldProduct.Port == newProduct.Port &&
                         oldProduct.ComputerName == newProduct.ComputerName)
                     {
-                        oldErrorsNo = oldProduct.ErrosCounter;
+                        oldErrorsNo = oldProduct.ErrorsCounter;
                         break;
                     }
                 }

@@ -194,16 +194,16 @@ namespace QuadeVex.ULM.Server.Logic
 
                     if (!found)
                     {
-                        product.ErrosCounter += 1;
+                        product.ErrorsCounter += 1;
                         if (_logger.IsInfoEnabled)
                         {
                             _logger.Info("BravaTia found that the product: " + product.Product.Name +
                                 " uses a license but does not apear in any agent processes. " +
-                                "Number of errors increased to: " + product.ErrosCounter.ToString());
+                                "Number of errors increased to: " + product.ErrorsCounter.ToString());
                         }
                         // A checkout is returned only after four consecutive misses; a single
                         // match resets the counter to zero.
-                        if (product.ErrosCounter > 3)
+                        if (product.ErrorsCounter > 3)
                         {
                             if (retList == null)
                             {
@@ -221,7 +221,7 @@ namespace QuadeVex.ULM.Server.Logic
                     }
                     else
                     {
-                        product.ErrosCounter = 0;
+                        product.ErrorsCounter = 0;
                     }
                 }
             }
@@ -253,7 +253,7 @@ namespace QuadeVex.ULM.Server.Logic
                             }
                             if (!retList.Contains(LMReader.ProductsInUse[i]))
                             {
-                                LMReader.ProductsInUse[i].ErrosCounter += 1;
+                                LMReader.ProductsInUse[i].ErrorsCounter += 1;
                             }
                             if (!retList.Contains(LMReader.ProductsInUse[j]))
                             {

@@ -20,7 +20,7 @@ namespace QuadeVex.ULM.Server.VO
         /// Counts consecutive reads in which the checkout looked orphaned or duplicated; used to
         /// decide when to release it.
         /// </summary>
-        private int _errosCounter;
+        private int _errorsCounter;
 
         public ProductInUse(String userName, String computerName,
             String password, String licenseServerName,
@@ -33,7 +33,7 @@ namespace QuadeVex.ULM.Server.VO
             _port = port;
             _handle = handle;
             _startingDate = startingDate;
-            _errosCounter = 0;
+            _errorsCounter = 0;
         }
 
         public LicensedProduct Product
@@ -76,10 +76,10 @@ namespace QuadeVex.ULM.Server.VO
             get { return _startingDate; }
         }
 
-        public int ErrosCounter
+        public int ErrorsCounter
         {
-            get { return _errosCounter; }
-            set { _errosCounter = value; }
+            get { return _errorsCounter; }
+            set { _errorsCounter = value; }
         }
     }
 }

@@ -133,15 +133,15 @@ namespace QuadeVex.ULM.Server.Logic
                 lmRemoveCommand = lmPath + System.IO.Path.DirectorySeparatorChar + fileName;
 
 
-                Process proc1 = new Process();
-                proc1.StartInfo.WorkingDirectory = lmPath;
-                proc1.StartInfo.FileName = lmRemoveCommand;
-                proc1.StartInfo.Arguments = arguments;
-                proc1.StartInfo.CreateNoWindow = true;
-                proc1.StartInfo.RedirectStandardOutput = true;
-                proc1.StartInfo.UseShellExecute = false;
-                proc1.Start();
-                System.IO.StreamReader sr = proc1.StandardOutput;
+                Process removeProcess = new Process();
+                removeProcess.StartInfo.WorkingDirectory = lmPath;
+                removeProcess.StartInfo.FileName = lmRemoveCommand;
+                removeProcess.StartInfo.Arguments = arguments;
+                removeProcess.StartInfo.CreateNoWindow = true;
+                removeProcess.StartInfo.RedirectStandardOutput = true;
+                removeProcess.StartInfo.UseShellExecute = false;
+                removeProcess.Start();
+                System.IO.StreamReader sr = removeProcess.StandardOutput;
                 if (_logger.IsInfoEnabled)
                 {
                     _logger.Info("Killed license manager process. Command: " + lmRemoveCommand + " " + arguments +

@@ -124,15 +124,15 @@ namespace QuadeVex.ULM.Server.Logic
                     if (currStr.IndexOf("start") > -1)
                     {
                         _logger.Info("Product in use located: " + (currProduct != null ? currProduct.Name : ""));
-                        ProductInUse tempProductInUse = AnalyzeProductInUse(currStr);
-                        if (tempProductInUse != null && currProduct != null)
+                        ProductInUse productInUse = AnalyzeProductInUse(currStr);
+                        if (productInUse != null && currProduct != null)
                         {
-                            tempProductInUse.Product = currProduct;
+                            productInUse.Product = currProduct;
                             // Carrying the counter over lets the orphan check count consecutive
                             // misses across reads instead of restarting at zero.
-                            tempProductInUse.ErrorsCounter = GetOldProductInUseErrors(oldProductsInUse, tempProductInUse);
+                            productInUse.ErrorsCounter = GetOldProductInUseErrors(oldProductsInUse, productInUse);
                             currProduct.NoOfLicensesInUse += 1;
-                            _productsInUse.Add(tempProductInUse);
+                            _productsInUse.Add(productInUse);
                         }
                         else
                         {
@@ -186,8 +186,8 @@ namespace QuadeVex.ULM.Server.Logic
 
                 startIndex = productLine.IndexOf("Total of ") + "Total of ".Length;
                 endIndex = productLine.IndexOf(" license");
-                String tempStr = productLine.Substring(startIndex, endIndex - startIndex);
-                int noOfLicenses = Convert.ToInt32(tempStr.Trim());
+                String totalNumberString = productLine.Substring(startIndex, endIndex - startIndex);
+                int noOfLicenses = Convert.ToInt32(totalNumberString.Trim());
 
                 return new LicensedProduct(productName, noOfLicenses);
             }

@@ -55,8 +55,8 @@ namespace BravaTia.Server.VO.LDAP
             var enable = _header.XmlDoc.SelectSingleNode("ULM/EnableSyncDef");
             if (enable != null)
             {
-                var sycnDefNodes = enable.SelectNodes("LdapSyncDef");
-                foreach (XmlNode node in sycnDefNodes)
+                var syncDefNodes = enable.SelectNodes("LdapSyncDef");
+                foreach (XmlNode node in syncDefNodes)
                 {
                     // A bad or missing id is logged and skipped, so one faulty entry does not drop
                     // the rest.
@@ -73,8 +73,8 @@ namespace BravaTia.Server.VO.LDAP
             var disable = _header.XmlDoc.SelectSingleNode("ULM/DisableSyncDef");
             if (disable != null)
             {
-                var sycnDefNodes = disable.SelectNodes("LdapSyncDef");
-                foreach (XmlNode node in sycnDefNodes)
+                var syncDefNodes = disable.SelectNodes("LdapSyncDef");
+                foreach (XmlNode node in syncDefNodes)
                 {
                     try
                     {
@@ -277,11 +277,10 @@ namespace BravaTia.Server.VO.LDAP
         }
         protected override void InitBody()
         {
-            // Despite its name, this variable reads the ShouldSync node.
-            var shouldNotSync = _header.XmlDoc.SelectSingleNode("ULM/ShouldSync");
-            if (shouldNotSync != null)
+            var shouldSyncNode = _header.XmlDoc.SelectSingleNode("ULM/ShouldSync");
+            if (shouldSyncNode != null)
             {
-                var ldapEntNodes = shouldNotSync.SelectNodes("LdapEnt");
+                var ldapEntNodes = shouldSyncNode.SelectNodes("LdapEnt");
                 foreach (XmlNode node in ldapEntNodes)
                 {
                     try
@@ -296,10 +295,10 @@ namespace BravaTia.Server.VO.LDAP
 
 
             }
-            var shouldNotSync2 = _header.XmlDoc.SelectSingleNode("ULM/ShouldNotSync");
-            if (shouldNotSync2 != null)
+            var shouldNotSyncNode = _header.XmlDoc.SelectSingleNode("ULM/ShouldNotSync");
+            if (shouldNotSyncNode != null)
             {
-                var ldapEntNodes = shouldNotSync2.SelectNodes("LdapEnt");
+                var ldapEntNodes = shouldNotSyncNode.SelectNodes("LdapEnt");
                 foreach (XmlNode node in ldapEntNodes)
                 {
                     try
@@ -330,10 +329,10 @@ namespace BravaTia.Server.VO.LDAP
         }
         protected override void InitBody()
         {
-            var shouldNotSync = _header.XmlDoc.SelectSingleNode("ULM/ShouldSync");
-            if (shouldNotSync != null)
+            var shouldSyncNode = _header.XmlDoc.SelectSingleNode("ULM/ShouldSync");
+            if (shouldSyncNode != null)
             {
-                var ldapEntNodes = shouldNotSync.SelectNodes("LdapSyncEnt");
+                var ldapEntNodes = shouldSyncNode.SelectNodes("LdapSyncEnt");
                 foreach (XmlNode node in ldapEntNodes)
                 {
                     try
@@ -350,10 +349,10 @@ namespace BravaTia.Server.VO.LDAP
 
 
             }
-            var shouldNotSync2 = _header.XmlDoc.SelectSingleNode("ULM/ShouldNotSync");
-            if (shouldNotSync2 != null)
+            var shouldNotSyncNode = _header.XmlDoc.SelectSingleNode("ULM/ShouldNotSync");
+            if (shouldNotSyncNode != null)
             {
-                var ldapEntNodes = shouldNotSync2.SelectNodes("LdapSyncEnt");
+                var ldapEntNodes = shouldNotSyncNode.SelectNodes("LdapSyncEnt");
                 foreach (XmlNode node in ldapEntNodes)
                 {
                     try

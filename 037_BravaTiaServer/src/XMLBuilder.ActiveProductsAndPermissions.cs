@@ -649,38 +649,38 @@ namespace BravaTia.Server
 			// an id appears again after another id, it gets a second element. The -1 start forces
 			// an element for the first row.
 			int currentId = -1;
-			XmlElement laperpermission = null;
+			XmlElement entityElement = null;
 			foreach (var perpermission in lstPermissions)
 			{
 				var currentPermId = perpermission.Entity_ID;
 				if (currentId != currentPermId)
 				{
-					laperpermission = doc.CreateElement(nbTag);
-					laperpermission.SetAttribute(idTag.Trim(), perpermission.Entity_ID.ToString());
+					entityElement = doc.CreateElement(nbTag);
+					entityElement.SetAttribute(idTag.Trim(), perpermission.Entity_ID.ToString());
 					// A null Name becomes an empty attribute so clients always find the attribute.
 					if (isIp) // send IP
 					{
 						if (perpermission.Name != null)
 						{
-							laperpermission.SetAttribute("ip", perpermission.Name);
+							entityElement.SetAttribute("ip", perpermission.Name);
 						}
 						else
 						{
-							laperpermission.SetAttribute("ip", "");
+							entityElement.SetAttribute("ip", "");
 						}
 					}
 					else // send host NAME
 					{
 						if (perpermission.Name != null)
 						{
-							laperpermission.SetAttribute("name", perpermission.Name);
+							entityElement.SetAttribute("name", perpermission.Name);
 						}
 						else
 						{
-							laperpermission.SetAttribute("name", "");
+							entityElement.SetAttribute("name", "");
 						}
 					}
-					perfeature_permissions.AppendChild(laperpermission);
+					perfeature_permissions.AppendChild(entityElement);
 				}
 
 				// Permission names are matched after trimming and lowercasing. One entity can
@@ -689,23 +689,23 @@ namespace BravaTia.Server
 				string perName = perpermission.PermissionName.Trim().ToLower();
 				if (perName == "exclude")
 				{
-					laperpermission.SetAttribute("excluded", "true");
+					entityElement.SetAttribute("excluded", "true");
 				}
 				if (perName == "include")
 				{
-					laperpermission.SetAttribute("included", "true");
+					entityElement.SetAttribute("included", "true");
 				}
 				if (perName == "reserve")
 				{
-					laperpermission.SetAttribute("reserved", Convert.ToString(perpermission.Val));
+					entityElement.SetAttribute("reserved", Convert.ToString(perpermission.Val));
 				}
 				if(perName == "exclude_borrow")
 				{
-					laperpermission.SetAttribute("borrow_excluded", "true");
+					entityElement.SetAttribute("borrow_excluded", "true");
 				}
 				if (perName == "include_borrow")
 				{
-					laperpermission.SetAttribute("borrow_included", "true");
+					entityElement.SetAttribute("borrow_included", "true");
 				}
 				// For per-user messages, max is written only when Val is present. For other entity
 				// types it is always written, and a null Val becomes an empty string.
@@ -715,12 +715,12 @@ namespace BravaTia.Server
 					{
 						if (perpermission.Val != null)
 						{
-							laperpermission.SetAttribute("max", Convert.ToString(perpermission.Val));
+							entityElement.SetAttribute("max", Convert.ToString(perpermission.Val));
 						}
 					}
 					else
 					{
-						laperpermission.SetAttribute("max", Convert.ToString(perpermission.Val));
+						entityElement.SetAttribute("max", Convert.ToString(perpermission.Val));
 					}
 				}
 

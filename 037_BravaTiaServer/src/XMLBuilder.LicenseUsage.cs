@@ -243,9 +243,9 @@ namespace BravaTia.Server
             }
 
             IList<DateLevel> mergedLevels = lists[0];
-            for (int tsind = 1; tsind < lists.Count; tsind++)
+            for (int listIndex = 1; listIndex < lists.Count; listIndex++)
             {
-                IList<DateLevel> totals = lists[tsind];
+                IList<DateLevel> totals = lists[listIndex];
                 if (mergedLevels.Count == 0)
                 {
                     totals.ToList().ForEach(t => mergedLevels.Add(t));

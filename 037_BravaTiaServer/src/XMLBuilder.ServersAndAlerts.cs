@@ -246,14 +246,14 @@ namespace BravaTia.Server
                             host.VendorStatusMessage = host.VendorStatusMessage.Replace("\r\n", "</br>");
                         }
 
-                        string portTooltp = strDate;
+                        string portTooltip = strDate;
                         // With server-side sampling the tooltip is just the port status. Otherwise
                         // it holds the send time, prefixed with an error description whenever the
                         // port is not "UP".
                         if (row.ServerSideSampling == '1')
-                            portTooltp = host.PortStatus;
+                            portTooltip = host.PortStatus;
                         else
-                            portTooltp = string.Format("{0} Recent send time: {1}", (host.PortStatus != "UP") ? string.Format("Error description: {0},{1}</br>", host.PortStatus, host.VendorStatusMessage ?? "") : "", strDate);
+                            portTooltip = string.Format("{0} Recent send time: {1}", (host.PortStatus != "UP") ? string.Format("Error description: {0},{1}</br>", host.PortStatus, host.VendorStatusMessage ?? "") : "", strDate);
 
                         XmlElement hostNode = doc.CreateElement("HOST");
                         hostNode.SetAttribute("hostid", host.HostID.ToString());
@@ -268,7 +268,7 @@ namespace BravaTia.Server
                         hostNode.SetAttribute("broker_version", host.BrokerVersion);
                         hostNode.SetAttribute("broker_installation_path", host.BrokerInstallPath);
                         hostNode.SetAttribute("java_version", host.JavaVersion);
-                        hostNode.SetAttribute("log_tooltip", portTooltp);
+                        hostNode.SetAttribute("log_tooltip", portTooltip);
                         var buttonsEnabled = host.EnableAdministration && row.PermissionToAdministerServer;
                         // This attribute has three states. It is empty when host administration is
                         // off, "False" when administration is on but the user lacks permission,
@@ -518,19 +518,19 @@ namespace BravaTia.Server
             return doc.OuterXml;
         }
 
-        public static string BuildAlertResponseMessage(bool repsonse, List<SystemWarning> warnings)
+        public static string BuildAlertResponseMessage(bool response, List<SystemWarning> warnings)
         {
             XmlDocument doc = new XmlDocument();
             XmlElement root = doc.CreateElement("ULM");
             XmlElement message = doc.CreateElement("MESSAGE");
             message.SetAttribute("type", MessageTypes.GetAlertResponse.ToString());
             // The boolean result is the MESSAGE text.
-            message.InnerText = repsonse.ToString();
+            message.InnerText = response.ToString();
             root.AppendChild(message);
             doc.AppendChild(root);
             // The WARNINGS block is written only for a true response. In that case warnings must
             // not be null.
-            if (repsonse)
+            if (response)
             {
                 XmlElement w = doc.CreateElement("WARNINGS");
                 root.AppendChild(w);

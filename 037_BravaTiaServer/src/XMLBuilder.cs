@@ -228,17 +228,17 @@ namespace BravaTia.Server
 
             // The default project is optional. Without it, the PROJECTS element carries only the
             // fading time. A null project list adds no PROJECT items.
-            var params0 = context.Ulm.AddMessage(MessageTypes.RequestProjectsArray)
+            var projectsItem = context.Ulm.AddMessage(MessageTypes.RequestProjectsArray)
                 .AddItem("PROJECTS").SetAttribute("fadingtime", fadingTime);
             if (defaultProject != null)
             {
-                params0.SetAttribute("defaultprojectid", defaultProject.ID);
-                params0.SetAttribute("defaultprojectname", defaultProject.ProjectName);
+                projectsItem.SetAttribute("defaultprojectid", defaultProject.ID);
+                projectsItem.SetAttribute("defaultprojectname", defaultProject.ProjectName);
             }
 
             foreach (var item in projects.OrEmpty())
             {
-                params0.AddItem("PROJECT")
+                projectsItem.AddItem("PROJECT")
                     .SetAttribute("name", item.ProjectName)
                     .SetAttribute("id", item.ID);
             }

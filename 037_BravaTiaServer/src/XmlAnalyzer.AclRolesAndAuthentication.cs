@@ -158,12 +158,12 @@ namespace BravaTia.Server
 
             if (_typeOfMessage == MessageTypes.UIAuthenticationRequest)
             {
-                XmlNode twoPhaseAutheticationNode = _xmlDoc.SelectSingleNode("/ULM/TwoPhaseAuthentication");
-                if (twoPhaseAutheticationNode != null)
+                XmlNode twoPhaseAuthenticationNode = _xmlDoc.SelectSingleNode("/ULM/TwoPhaseAuthentication");
+                if (twoPhaseAuthenticationNode != null)
                 {
                     // bool.TryParse ignores case, so "True" and "FALSE" both parse. Any other text
                     // leaves result false, which is the same outcome as a missing node.
-                    bool.TryParse(twoPhaseAutheticationNode.InnerText.Trim(), out result);
+                    bool.TryParse(twoPhaseAuthenticationNode.InnerText.Trim(), out result);
                 }
             }
 
@@ -179,10 +179,10 @@ namespace BravaTia.Server
 
             if (_typeOfMessage == MessageTypes.UIAuthenticationRequest)
             {
-                XmlNode webAutheticationNode = _xmlDoc.SelectSingleNode("/ULM/WebAuthentication");
-                if (webAutheticationNode != null)
+                XmlNode webAuthenticationNode = _xmlDoc.SelectSingleNode("/ULM/WebAuthentication");
+                if (webAuthenticationNode != null)
                 {
-                    bool.TryParse(webAutheticationNode.InnerText.Trim(), out result);
+                    bool.TryParse(webAuthenticationNode.InnerText.Trim(), out result);
                 }
             }
 
@@ -570,10 +570,10 @@ namespace BravaTia.Server
 
             if (_typeOfMessage == MessageTypes.UIDuplicateRoleMessage)
             {
-                XmlNode roleIDNodeNode = _xmlDoc.SelectSingleNode("/ULM/ROLEID");
-                if (roleIDNodeNode != null)
+                XmlNode roleIDNode = _xmlDoc.SelectSingleNode("/ULM/ROLEID");
+                if (roleIDNode != null)
                 {
-                    result = ServerTools.ConvertToInt(roleIDNodeNode.InnerXml.Trim());
+                    result = ServerTools.ConvertToInt(roleIDNode.InnerXml.Trim());
                 }
             }
 

@@ -367,12 +367,12 @@ namespace BravaTia.Server
             rc.StartTimeUTC = startTimeUTC;
             rc.EndTimeUTC = endTimeUTC;
             // процесс агрегации
-            XmlNode aggrigationNode = _xmlDoc.SelectSingleNode("/ULM/MESSAGE/AGGRIGATION");
-            if (aggrigationNode != null && !String.IsNullOrEmpty(aggrigationNode.InnerText))
+            XmlNode aggregationNode = _xmlDoc.SelectSingleNode("/ULM/MESSAGE/AGGRIGATION");
+            if (aggregationNode != null && !String.IsNullOrEmpty(aggregationNode.InnerText))
             {
                 // The aggregation list is split on commas without trimming. " a,b" keeps its
                 // leading space, and an empty segment between commas stays as an empty entry.
-                rc.Aggrigation = new LinkedList<string>(aggrigationNode.InnerText.Split(new char[] { ',' }));
+                rc.Aggrigation = new LinkedList<string>(aggregationNode.InnerText.Split(new char[] { ',' }));
             }
             // Groups is always a list, and it is empty when no GROUP nodes are present.
             rc.Groups = new List<ADUsersGroup>();
@@ -678,11 +678,11 @@ namespace BravaTia.Server
                 {
                     rc.IsActiveSession = userActiveNode.InnerText.Trim().Equals("1");
                 }
-                XmlNode userSeesionIDNode = _xmlDoc.SelectSingleNode("//ULM/PARAMETERS/PARAM[@name='usage_session_id']");
-                if (userSeesionIDNode != null && userSeesionIDNode.InnerText.Trim() != "")
+                XmlNode userSessionIDNode = _xmlDoc.SelectSingleNode("//ULM/PARAMETERS/PARAM[@name='usage_session_id']");
+                if (userSessionIDNode != null && userSessionIDNode.InnerText.Trim() != "")
                 {
                     // A non-numeric session id throws FormatException.
-                    rc.SessionID = int.Parse(userSeesionIDNode.InnerText.Trim());
+                    rc.SessionID = int.Parse(userSessionIDNode.InnerText.Trim());
                 }
             }
             return rc;
@@ -717,10 +717,10 @@ namespace BravaTia.Server
         internal List<Vendor> GetListOfVendorsToUpdate()
         {
             var resultList = new List<Vendor>();
-            var vendroNodeList = _xmlDoc.SelectNodes("//ULM/VENDOR");
-            if (vendroNodeList != null)
+            var vendorNodeList = _xmlDoc.SelectNodes("//ULM/VENDOR");
+            if (vendorNodeList != null)
             {
-                foreach (XmlNode node in vendroNodeList)
+                foreach (XmlNode node in vendorNodeList)
                 {
                     var vendorItem = new Vendor();
                     // A VENDOR node without a numeric id or a name attribute throws and aborts the

@@ -45,8 +45,8 @@ namespace BravaTia.Server.Services.Implementations
 
                 if (result.Response.Error == null)
                 {
-                    var requestProccessParams = CreateParamsArray(processFuncParams, result, request.BaseInfo.CustomerId);
-                    var settingResponse = d.DynamicInvoke(requestProccessParams);
+                    var requestProcessParams = CreateParamsArray(processFuncParams, result, request.BaseInfo.CustomerId);
+                    var settingResponse = d.DynamicInvoke(requestProcessParams);
                     // A handler may return a plain BaseResponse carrying only an error. In that
                     // case just the error is copied into a new TResponse.
                     if (settingResponse is TResponse)
@@ -180,8 +180,8 @@ namespace BravaTia.Server.Services.Implementations
 
                 if (result.Response.Error == null)
                 {
-                    var requestProccessParams = CreateParamsArray(processFuncParams, result, request.BaseInfo.CustomerId);
-                    var settingResponse = await d.Invoke(requestProccessParams);
+                    var requestProcessParams = CreateParamsArray(processFuncParams, result, request.BaseInfo.CustomerId);
+                    var settingResponse = await d.Invoke(requestProcessParams);
                     if (settingResponse is TResponse)
                     {
                         response = settingResponse;

@@ -402,11 +402,11 @@ namespace BravaTia.Server.Utils.ErrorReport
       jsonStr.Append(",");
 
       jsonStr.Append("\"Incidents\":[");
-      bool appendComma2 = false;
+      bool appendIncidentComma = false;
       // Incidents are written in the order they were added; an empty list gives "Incidents":[].
       foreach (Incident incident in _incidents)
       {
-        if (appendComma2)
+        if (appendIncidentComma)
         {
           jsonStr.Append(",");
         }
@@ -416,7 +416,7 @@ namespace BravaTia.Server.Utils.ErrorReport
         // by the exception's type name.
         ToJson(incident, jsonStr);
         jsonStr.Append("}");
-        appendComma2 = true;
+        appendIncidentComma = true;
       }
       jsonStr.Append("]");
       jsonStr.Append("}"); //Request

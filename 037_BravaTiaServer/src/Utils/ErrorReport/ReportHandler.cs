@@ -269,10 +269,10 @@ namespace BravaTia.Server.Utils.ErrorReport
             // and returns false.
             ConfigService configService = CustomerMapper.Map[_customerId].Config;
 
-            var sendEmailAlets = configService.GetBool("send_email_alerts", false);
+            var sendEmailAlerts = configService.GetBool("send_email_alerts", false);
             var sendReports = configService.GetBool("send_usability_report", false);
             // Mail is sent only when both settings are on, and both default to off.
-            if (sendEmailAlets && sendReports)
+            if (sendEmailAlerts && sendReports)
             {
                 _lmlogger.Info("Sending BravaTia Error Report available by e-mail to system administrator");
                 var settings = configService.GetEmailSettings();

@@ -44,7 +44,7 @@ namespace BravaTia.Server
        
 		GetLicenseServersRequest GetLicenseServersRequest();
         
-		List<VO.SelectedStatisticsRequest> GetFeatureUsagetatisticsRequestDetails();
+		List<VO.SelectedStatisticsRequest> GetFeatureUsageStatisticsRequestDetails();
 
 		VO.DenialsRequest GetDenialsRequest();
 

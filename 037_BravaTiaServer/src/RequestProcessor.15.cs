@@ -332,7 +332,7 @@ namespace BravaTia.Server
                 list = dataCleanupRepository.GetAll().ToList();
             }
 
-            return XMLBuilder.BuildCleanupMonitringResponse(list, analyzer.ReqHeader);
+            return XMLBuilder.BuildCleanupMonitoringResponse(list, analyzer.ReqHeader);
         }
 
         #endregion

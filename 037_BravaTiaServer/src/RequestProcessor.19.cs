@@ -324,7 +324,7 @@ namespace BravaTia.Server
             try
             {
                 OptionFileDetails detailes = new OptionFileDetails();
-                detailes = analyzer.GetUpdateOptFileDetailes();
+                detailes = analyzer.GetUpdateOptFileDetails();
                 int optFileId = detailes.OptFileID;
                 // -1 is the marker for an option file that has not been stored yet.
                 if (optFileId != -1)

@@ -36,7 +36,7 @@ namespace BravaTia.Server
 
             try
             {
-                var requests = analyzer.GetFeatureUsagetatisticsRequestDetails();
+                var requests = analyzer.GetFeatureUsageStatisticsRequestDetails();
 
                 List<SelectedStatisticsResponse> responces = new List<SelectedStatisticsResponse>();
 

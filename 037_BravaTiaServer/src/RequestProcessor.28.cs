@@ -291,7 +291,7 @@ namespace BravaTia.Server
         public static string ProcessGetLicenseReleaseMethodsRequest(XmlAnalyzer analyzer, LoginSession loginSession, bool useACL)
         {
             //1. parse request into object
-            LicenseReleaseMethodsRequest request = analyzer.GetlicenseReleaseMethodsRequest();
+            LicenseReleaseMethodsRequest request = analyzer.GetLicenseReleaseMethodsRequest();
 
             //2. build response from the object
             return XMLBuilder.BuildLicenseReleaseMethodsResponse(analyzer.CustomerName, request);
@@ -505,12 +505,12 @@ namespace BravaTia.Server
                 var uptimeSessions = CalcDowntimeSessions(lmUptimeRepository.GetUptimeSessions(downRequest), downRequest);
                 if (downRequest.ChartRequest)
                 {
-                    resonseString = XMLBuilder.BuildDowntimeChartReponse(uptimeSessions, downRequest, analyzer.ReqHeader);
+                    resonseString = XMLBuilder.BuildDowntimeChartResponse(uptimeSessions, downRequest, analyzer.ReqHeader);
 
                 }
                 else
                 {
-                    resonseString = XMLBuilder.BuildDowntimeSessionReponse(uptimeSessions, downRequest, analyzer.ReqHeader);
+                    resonseString = XMLBuilder.BuildDowntimeSessionResponse(uptimeSessions, downRequest, analyzer.ReqHeader);
                     resonseString = Transform(resonseString, MessageTypes.M_getLMAvailabilityResponse, analyzer, null);
                 }
             }

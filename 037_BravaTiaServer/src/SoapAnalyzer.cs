@@ -574,7 +574,7 @@ namespace BravaTia.Server
             }
         }
 
-        public List<SelectedStatisticsRequest> GetFeatureUsagetatisticsRequestDetails()
+        public List<SelectedStatisticsRequest> GetFeatureUsageStatisticsRequestDetails()
         {
             return ConvertRequestByType<FeatureUsageStatusRequest>().Features;
         }

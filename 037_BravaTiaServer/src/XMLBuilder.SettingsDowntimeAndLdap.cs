@@ -192,7 +192,7 @@ namespace BravaTia.Server
 		}
 
 
-		internal static string BuildDowntimeChartReponse(Dictionary<LMHost, List<LmUptime>> downSessions, BravaTia.Server.VO.HostDownTimeRequest hostAvailabilityReq, RequestHeader display)
+		internal static string BuildDowntimeChartResponse(Dictionary<LMHost, List<LmUptime>> downSessions, BravaTia.Server.VO.HostDownTimeRequest hostAvailabilityReq, RequestHeader display)
 		{
 			XmlDocument doc = new XmlDocument();
 			XmlElement rootEl = doc.CreateElement("ULM");
@@ -270,7 +270,7 @@ namespace BravaTia.Server
 			return doc.OuterXml;
 		}
 
-		internal static string BuildDowntimeSessionReponse(System.Collections.Generic.Dictionary<LMHost, System.Collections.Generic.List<LmUptime>> downSessions, BravaTia.Server.VO.HostDownTimeRequest hostAvailabilityReq, RequestHeader display)
+		internal static string BuildDowntimeSessionResponse(System.Collections.Generic.Dictionary<LMHost, System.Collections.Generic.List<LmUptime>> downSessions, BravaTia.Server.VO.HostDownTimeRequest hostAvailabilityReq, RequestHeader display)
 		{
 			XmlDocument doc = new XmlDocument();
 			XmlElement rootEl = doc.CreateElement("ULM");
@@ -478,7 +478,7 @@ namespace BravaTia.Server
 			return doc.OuterXml;
 		}
 
-		internal static string BuildCleanupMonitringResponse(List<DataCleanup> dataCleanupList, RequestHeader display)
+		internal static string BuildCleanupMonitoringResponse(List<DataCleanup> dataCleanupList, RequestHeader display)
 		{
 			#region Message Blocks
 

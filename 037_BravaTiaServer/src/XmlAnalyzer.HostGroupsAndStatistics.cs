@@ -496,7 +496,7 @@ namespace BravaTia.Server
         /// return the selected statistics request parameters
         /// </summary>
         /// <returns></returns>
-        public List<SelectedStatisticsRequest> GetFeatureUsagetatisticsRequestDetails()
+        public List<SelectedStatisticsRequest> GetFeatureUsageStatisticsRequestDetails()
         {
             List<SelectedStatisticsRequest> lstSelectedStatsisticsRequest = new List<SelectedStatisticsRequest>();
 

@@ -528,7 +528,7 @@ namespace BravaTia.Server
             }
             return rc;
         }
-        public LicenseReleaseMethodsRequest GetlicenseReleaseMethodsRequest()
+        public LicenseReleaseMethodsRequest GetLicenseReleaseMethodsRequest()
         {
             LicenseReleaseMethodsRequest rc = null;
             if (_typeOfMessage == AppModulesEnum.ReleaseMethodsNotificationRequest)

@@ -99,7 +99,7 @@ namespace BravaTia.Server
         ///  Populates OptionFileDetails for a UI Request
         /// </summary>
         /// <returns>Populated OptionFileDetails</returns>
-        internal OptionFileDetails GetUpdateOptFileDetailes()
+        internal OptionFileDetails GetUpdateOptFileDetails()
         {
             OptionFileDetails ui_data = new OptionFileDetails();
             // For any other message type, the returned object keeps all of its default values.

@@ -1,5 +1,5 @@
 <?xml version="1.0" encoding="utf-8"?>
-<!-- The licence hosts' availability (XMLBuilder.BuildDowntimeSessionReponse: /ULM/STATUSES/STATUS) as CSV, for
+<!-- The licence hosts' availability (XMLBuilder.BuildDowntimeSessionResponse: /ULM/STATUSES/STATUS) as CSV, for
      RequestProcessor.Transform (GET_HOSTS_AVAILABLE_REQUEST with format="csv"): a header line, then one line per
      status period; every field quoted, quotes inside doubled. -->
 <xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform">

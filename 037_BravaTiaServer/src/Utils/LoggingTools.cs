@@ -132,8 +132,7 @@ namespace BravaTia.Server.Utils
 
             if (level != null)
             {
-                LoggingLevel configLogLevel = (LoggingLevel)Enum.Parse(typeof(LoggingLevel), level, true);
-                return configLogLevel;
+                return (LoggingLevel)Enum.Parse(typeof(LoggingLevel), level, true);
             }
 
             return LoggingLevel.Error;

@@ -75,18 +75,18 @@ namespace BravaTia.Server
 					// The LM start time is preferred unless it is unset (the default or SQL minimum) or the
 					// first-execution marker; in that case the record's own start time is used.
 					// When both are missing, the start attributes are empty and duration stays "".
-					var startTimeTemp = (!CurrentlyConsumedLicense.IsUnset(license.LmStartTimeUTC) && license.LmStartTimeUTC != BravaTia.Shared.Public.Tools.FIRST_EXECUTION_TIME)
+					var startTime = (!CurrentlyConsumedLicense.IsUnset(license.LmStartTimeUTC) && license.LmStartTimeUTC != BravaTia.Shared.Public.Tools.FIRST_EXECUTION_TIME)
 						? license.LmStartTimeUTC
 						: license.StartTimeUTC;
 
-					if (!CurrentlyConsumedLicense.IsUnset(startTimeTemp))
+					if (!CurrentlyConsumedLicense.IsUnset(startTime))
 					{
-						product.SetAttribute("start_time_in_seconds", ConvertDate(startTimeTemp, display, false));
-						product.SetAttribute("start_time", ConvertDateTimeFromUTCToSystemTimeZone(startTimeTemp, display));
+						product.SetAttribute("start_time_in_seconds", ConvertDate(startTime, display, false));
+						product.SetAttribute("start_time", ConvertDateTimeFromUTCToSystemTimeZone(startTime, display));
 
-						// Duration is measured against UtcNow, so startTimeTemp must be UTC. A
+						// Duration is measured against UtcNow, so startTime must be UTC. A
 						// start time in the future gives a negative duration.
-						TimeSpan ts = DateTime.UtcNow.Subtract(startTimeTemp);
+						TimeSpan ts = DateTime.UtcNow.Subtract(startTime);
 						duration = ConvertDouble(ts.TotalSeconds, display);
 					}
 					else
@@ -592,9 +592,9 @@ namespace BravaTia.Server
 				foreach (var perpermission in lstPermissions)
 				{
 					perfeature_permission = doc.CreateElement("PERFEATURE_PERMISSION");
-					var strTempPermName = perpermission.PERMISSION_NAME;
-					strTempPermName = strTempPermName.Trim();
-					perfeature_permission.SetAttribute("permission_name", strTempPermName);
+					var permissionName = perpermission.PERMISSION_NAME;
+					permissionName = permissionName.Trim();
+					perfeature_permission.SetAttribute("permission_name", permissionName);
 					perfeature_permission.SetAttribute("value", perpermission.VAL.ToString());
 					perfeature_permission.SetAttribute("units", perpermission.UNITS);
 					perfeature_permission.SetAttribute("help", "help string");

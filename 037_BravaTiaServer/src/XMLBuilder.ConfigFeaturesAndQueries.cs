@@ -31,17 +31,17 @@ namespace BravaTia.Server
             string custName)
         {
             XmlDocument xmldoc = new XmlDocument();
-            XmlElement rootRoot = xmldoc.CreateElement("ULM");
-            xmldoc.AppendChild(rootRoot);
+            XmlElement root = xmldoc.CreateElement("ULM");
+            xmldoc.AppendChild(root);
 
             XmlElement msgElement = xmldoc.CreateElement("MESSAGE");
             msgElement.SetAttribute("type", MessageTypes.GetConfigMessages.ToString());
-            rootRoot.AppendChild(msgElement);
+            root.AppendChild(msgElement);
 
             if (!exportRequest)
             {
                 XmlElement licensingElement = xmldoc.CreateElement("LICENSING");
-                rootRoot.AppendChild(licensingElement);
+                root.AppendChild(licensingElement);
 
                 licensingElement.SetAttribute("Read_License_File", BravaTiaLicensingManager.Instance(custName).IsReadLicenseFileLicensed.ToString().ToLower());
                 licensingElement.SetAttribute("FLEXlm_Option_File_Management", BravaTiaLicensingManager.Instance(custName).IsOptionFileLicensed.ToString().ToLower());
@@ -54,7 +54,7 @@ namespace BravaTia.Server
 
             }
 
-            CreateServersNode(xmldoc, rootRoot, licenseServerResp, exportRequest, licenseServerChangeRequests);
+            CreateServersNode(xmldoc, root, licenseServerResp, exportRequest, licenseServerChangeRequests);
 
             if (configResp != null)
             {
@@ -69,7 +69,7 @@ namespace BravaTia.Server
                         itemElement.SetAttribute("type", config.ConfigType);
                         itemElement.SetAttribute("value", config.ConfigVal);
                         itemElement.SetAttribute("category", ((int)config.ConfigCategory).ToString());
-                        rootRoot.AppendChild(itemElement);
+                        root.AppendChild(itemElement);
                     }
                 }
             }
@@ -81,7 +81,7 @@ namespace BravaTia.Server
                     XmlElement itemElement = xmldoc.CreateElement("DONOTSAVECONFIG");
                     itemElement.SetAttribute("id", conf.ID.ToString());
                     itemElement.SetAttribute("dirPath", conf.DirPath);
-                    rootRoot.AppendChild(itemElement);
+                    root.AppendChild(itemElement);
                 }
             }
 
@@ -92,7 +92,7 @@ namespace BravaTia.Server
                     XmlElement itemElement = xmldoc.CreateElement("UNREPORTEDCONFIG");
                     itemElement.SetAttribute("id", conf.ID.ToString());
                     itemElement.SetAttribute("name", conf.Name);
-                    rootRoot.AppendChild(itemElement);
+                    root.AppendChild(itemElement);
                 }
             }
 
@@ -155,7 +155,7 @@ namespace BravaTia.Server
                             }
                         }
                     }
-                    rootRoot.AppendChild(itemElement);
+                    root.AppendChild(itemElement);
                 }
             }
 
@@ -192,7 +192,7 @@ namespace BravaTia.Server
                             itemElementProc.SetAttribute("feature_name", procRecord.FeatureName);
                         }
                     }
-                    rootRoot.AppendChild(itemElement);
+                    root.AppendChild(itemElement);
                     /*End of Monitored Process Feature Tags*/
                     /*Monitored Process Unreleased Tags*/
                     if (conf.ProcUnreleased != null)
@@ -205,7 +205,7 @@ namespace BravaTia.Server
                             itemElementProc.SetAttribute("product_name", procRecord.ProductName);
                         }
                     }
-                    rootRoot.AppendChild(itemElement);
+                    root.AppendChild(itemElement);
                     /*End of Monitored Process unrelaesed Tags*/
                 }
             }
@@ -216,18 +216,18 @@ namespace BravaTia.Server
         public static string BuildFeatureMessage(IList<FeatureDescription> featuresList, long total, bool isExport)
         {
             XmlDocument xmldoc = new XmlDocument();
-            XmlElement rootRoot = xmldoc.CreateElement("ULM");
-            xmldoc.AppendChild(rootRoot);
+            XmlElement root = xmldoc.CreateElement("ULM");
+            xmldoc.AppendChild(root);
 
             XmlElement msgElement = xmldoc.CreateElement("MESSAGE");
             msgElement.SetAttribute("type", MessageTypes.GetFeatureDescriptionList.ToString());
-            rootRoot.AppendChild(msgElement);
+            root.AppendChild(msgElement);
 
             if (!isExport)
             {
                 XmlElement totalElement = xmldoc.CreateElement("TOTAL");
                 totalElement.InnerText = Convert.ToString(total, CultureInfo.InvariantCulture);
-                rootRoot.AppendChild(totalElement);
+                root.AppendChild(totalElement);
             }
 
             foreach (FeatureDescription f in featuresList)
@@ -246,7 +246,7 @@ namespace BravaTia.Server
                     xmlFeature.SetAttribute("feature_version", f.FeatureVersion);
                 }
                 xmlFeature.SetAttribute("is_fixed", (f.IsFixed == '1') ? "1" : "0");
-                rootRoot.AppendChild(xmlFeature);
+                root.AppendChild(xmlFeature);
             }
 
             return xmldoc.OuterXml;
@@ -255,19 +255,19 @@ namespace BravaTia.Server
         public static string BuildAddFeatureMessage(FeatureDescription feature)
         {
             XmlDocument xmldoc = new XmlDocument();
-            XmlElement rootRoot = xmldoc.CreateElement("ULM");
-            xmldoc.AppendChild(rootRoot);
+            XmlElement root = xmldoc.CreateElement("ULM");
+            xmldoc.AppendChild(root);
 
             XmlElement msgElement = xmldoc.CreateElement("MESSAGE");
             msgElement.SetAttribute("type", MessageTypes.AddFeatureDescription.ToString());
-            rootRoot.AppendChild(msgElement);
+            root.AppendChild(msgElement);
 
             XmlElement totalElement = xmldoc.CreateElement("ID");
             if (feature.ID != null)
             {
                 totalElement.InnerXml = feature.ID.ToString();
             }
-            rootRoot.AppendChild(totalElement);
+            root.AppendChild(totalElement);
 
             return xmldoc.OuterXml;
         }
@@ -275,12 +275,12 @@ namespace BravaTia.Server
         public static string BuildGetPackagesListMessage(IList<FeatureDescription> packageList)
         {
             XmlDocument xmldoc = new XmlDocument();
-            XmlElement rootRoot = xmldoc.CreateElement("ULM");
-            xmldoc.AppendChild(rootRoot);
+            XmlElement root = xmldoc.CreateElement("ULM");
+            xmldoc.AppendChild(root);
 
             XmlElement msgElement = xmldoc.CreateElement("MESSAGE");
             msgElement.SetAttribute("type", MessageTypes.GetPackagesList.ToString());
-            rootRoot.AppendChild(msgElement);
+            root.AppendChild(msgElement);
 
             foreach (FeatureDescription f in packageList)
             {
@@ -290,7 +290,7 @@ namespace BravaTia.Server
                 xmlFeature.SetAttribute("feature", f.FeatureVersion == null ? f.Feature : $"{f.Feature} - {f.FeatureVersion}");
                 xmlFeature.SetAttribute("description", f.Description);
                 xmlFeature.SetAttribute("vendor", f.Vendor);
-                rootRoot.AppendChild(xmlFeature);
+                root.AppendChild(xmlFeature);
             }
 
             return xmldoc.OuterXml;
@@ -299,12 +299,12 @@ namespace BravaTia.Server
         public static string BuildGetFeaturesPerPackageMessage(IList<FeatureDescription> packageFeatureList)
         {
             XmlDocument xmldoc = new XmlDocument();
-            XmlElement rootRoot = xmldoc.CreateElement("ULM");
-            xmldoc.AppendChild(rootRoot);
+            XmlElement root = xmldoc.CreateElement("ULM");
+            xmldoc.AppendChild(root);
 
             XmlElement msgElement = xmldoc.CreateElement("MESSAGE");
             msgElement.SetAttribute("type", MessageTypes.GetFeaturesByPackageId.ToString());
-            rootRoot.AppendChild(msgElement);
+            root.AppendChild(msgElement);
 
             foreach (FeatureDescription f in packageFeatureList)
             {
@@ -313,7 +313,7 @@ namespace BravaTia.Server
                 xmlFeature.SetAttribute("feature", f.Feature);
                 xmlFeature.SetAttribute("description", f.Description);
                 xmlFeature.SetAttribute("vendor", f.Vendor);
-                rootRoot.AppendChild(xmlFeature);
+                root.AppendChild(xmlFeature);
             }
 
             return xmldoc.OuterXml;
@@ -333,16 +333,16 @@ namespace BravaTia.Server
         public static string BuildQueryAddedMessage(UserSaveQuery query)
         {
             XmlDocument xmldoc = new XmlDocument();
-            XmlElement rootRoot = xmldoc.CreateElement("ULM");
-            xmldoc.AppendChild(rootRoot);
+            XmlElement root = xmldoc.CreateElement("ULM");
+            xmldoc.AppendChild(root);
 
             XmlElement msgElement = xmldoc.CreateElement("MESSAGE");
             msgElement.SetAttribute("type", MessageTypes.AddQueryName.ToString());
-            rootRoot.AppendChild(msgElement);
+            root.AppendChild(msgElement);
 
             XmlElement totalElement = xmldoc.CreateElement("ID");
             totalElement.InnerXml = query.ID.ToString();
-            rootRoot.AppendChild(totalElement);
+            root.AppendChild(totalElement);
 
             return xmldoc.OuterXml;
 
@@ -351,19 +351,19 @@ namespace BravaTia.Server
         public static string BuildGetQueryNamesMessage(IList<UserSaveQuery> queries)
         {
             XmlDocument xmldoc = new XmlDocument();
-            XmlElement rootRoot = xmldoc.CreateElement("ULM");
-            xmldoc.AppendChild(rootRoot);
+            XmlElement root = xmldoc.CreateElement("ULM");
+            xmldoc.AppendChild(root);
 
             XmlElement msgElement = xmldoc.CreateElement("MESSAGE");
             msgElement.SetAttribute("type", MessageTypes.GetQueryNames.ToString());
-            rootRoot.AppendChild(msgElement);
+            root.AppendChild(msgElement);
 
             foreach (UserSaveQuery f in queries)
             {
                 XmlElement xmlQuery = xmldoc.CreateElement("QUERY");
                 xmlQuery.SetAttribute("id", f.ID.ToString());
                 xmlQuery.SetAttribute("name", f.QueryName.Trim());
-                rootRoot.AppendChild(xmlQuery);
+                root.AppendChild(xmlQuery);
             }
 
             return xmldoc.OuterXml;
@@ -372,8 +372,8 @@ namespace BravaTia.Server
         public static string BuildDenialsChartMessage(IList<DenialsGroupBy> groupByList, IList<DenialsGroupByDate> groupByDateList, DenialChartRequest request, RequestHeader display)
         {
             XmlDocument xmldoc = new XmlDocument();
-            XmlElement rootRoot = xmldoc.CreateElement("ULM");
-            xmldoc.AppendChild(rootRoot);
+            XmlElement root = xmldoc.CreateElement("ULM");
+            xmldoc.AppendChild(root);
 
             XmlElement msgElement = xmldoc.CreateElement("MESSAGE");
             msgElement.SetAttribute("type", MessageTypes.GetDenialsChart.ToString());
@@ -385,10 +385,10 @@ namespace BravaTia.Server
             {
                 msgElement.SetAttribute("show_warning", "0");
             }
-            rootRoot.AppendChild(msgElement);
+            root.AppendChild(msgElement);
 
             XmlElement pointsElement = xmldoc.CreateElement("POINTS");
-            rootRoot.AppendChild(pointsElement);
+            root.AppendChild(pointsElement);
 
             string sName = string.Empty;
 
@@ -443,15 +443,15 @@ namespace BravaTia.Server
         public static string BuildUserDescriptionMessage(User user, RequestHeader display, string customerName)
         {
             XmlDocument xmldoc = new XmlDocument();
-            XmlElement rootRoot = xmldoc.CreateElement("ULM");
-            xmldoc.AppendChild(rootRoot);
+            XmlElement root = xmldoc.CreateElement("ULM");
+            xmldoc.AppendChild(root);
 
             XmlElement msgElement = xmldoc.CreateElement("MESSAGE");
             msgElement.SetAttribute("type", MessageTypes.GetUserDescription.ToString());
-            rootRoot.AppendChild(msgElement);
+            root.AppendChild(msgElement);
 
             XmlElement totalElement = xmldoc.CreateElement("PARAMETERS");
-            rootRoot.AppendChild(totalElement);
+            root.AppendChild(totalElement);
 
             XmlElement idElement = xmldoc.CreateElement("userid");
             if (user.ID != null)
@@ -538,7 +538,7 @@ namespace BravaTia.Server
             totalElement.AppendChild(enabledElement);
 
             XmlElement projectsElement = xmldoc.CreateElement("PROJECTS");
-            rootRoot.AppendChild(projectsElement);
+            root.AppendChild(projectsElement);
 
             if (user.Projects != null)
             {
@@ -579,7 +579,7 @@ namespace BravaTia.Server
 
 
             XmlElement groupsElement = xmldoc.CreateElement("GROUPS");
-            rootRoot.AppendChild(groupsElement);
+            root.AppendChild(groupsElement);
 
             if (user.Groups != null)
             {

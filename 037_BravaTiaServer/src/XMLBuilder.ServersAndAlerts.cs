@@ -32,19 +32,19 @@ namespace BravaTia.Server
             XmlElement workstations = doc.CreateElement("WORKSTATIONS");
             // Each entry must carry a Computer and a User, since both are dereferenced without
             // checks.
-            foreach (ActiveAgentUser napBoard in responses)
+            foreach (ActiveAgentUser agentUser in responses)
             {
-                Computer computer = napBoard.Computer;
-                UserHeader user = napBoard.User;
-                XmlElement nap = doc.CreateElement("WORKSTATION");
-                nap.SetAttribute("Hostname", computer.Hostname);
-                nap.SetAttribute("IP", computer.IP);
+                Computer computer = agentUser.Computer;
+                UserHeader user = agentUser.User;
+                XmlElement workstationElement = doc.CreateElement("WORKSTATION");
+                workstationElement.SetAttribute("Hostname", computer.Hostname);
+                workstationElement.SetAttribute("IP", computer.IP);
                 // The heartbeat is converted to UTC before conversion and rounded up to a whole
                 // number with Math.Ceiling.
-                nap.SetAttribute("LastHeartbit", Convert.ToString(Math.Ceiling(Shared.Tools.Date2Num(napBoard.LastHeartbit.ToUniversalTime(), true))));
-                nap.SetAttribute("UserName", user.UserName);
-                nap.SetAttribute("AgentVersion", napBoard.AgentVersion);
-                workstations.AppendChild(nap);
+                workstationElement.SetAttribute("LastHeartbit", Convert.ToString(Math.Ceiling(Shared.Tools.Date2Num(agentUser.LastHeartbit.ToUniversalTime(), true))));
+                workstationElement.SetAttribute("UserName", user.UserName);
+                workstationElement.SetAttribute("AgentVersion", agentUser.AgentVersion);
+                workstations.AppendChild(workstationElement);
             }
             root.AppendChild(workstations);
 
@@ -64,9 +64,9 @@ namespace BravaTia.Server
             root.AppendChild(workstations);
             foreach (Computer computer in responses)
             {
-                XmlElement nap = doc.CreateElement("WORKSTATION");
-                nap.SetAttribute("name", computer.Hostname);
-                workstations.AppendChild(nap);
+                XmlElement workstationElement = doc.CreateElement("WORKSTATION");
+                workstationElement.SetAttribute("name", computer.Hostname);
+                workstations.AppendChild(workstationElement);
             }
 
             return doc.OuterXml;

@@ -237,16 +237,16 @@ namespace BravaTia.Server
 
 					string startTime = ConvertDateTimeFromUTCToSystemTimeZone(up.DateFrom, display);
 
-					DateTime dtTemp = DateTime.UtcNow;
+					DateTime openEndUTC = DateTime.UtcNow;
 					// A session with no end is still open. It is drawn up to the current time, but
 					// never past the end of the requested window. Otherwise an open session would
 					// stretch beyond the range the console asked for.
 					if (!up.DateTo.HasValue)
 					{
-						dtTemp = new DateTime(Math.Min(DateTime.UtcNow.Ticks, hostAvailabilityReq.EndTime.Ticks));
+						openEndUTC = new DateTime(Math.Min(DateTime.UtcNow.Ticks, hostAvailabilityReq.EndTime.Ticks));
 					}
 
-					string endTime = !up.DateTo.HasValue ? ConvertDateTimeFromUTCToSystemTimeZone(dtTemp, display) : ConvertDateTimeFromUTCToSystemTimeZone(up.DateTo, display);
+					string endTime = !up.DateTo.HasValue ? ConvertDateTimeFromUTCToSystemTimeZone(openEndUTC, display) : ConvertDateTimeFromUTCToSystemTimeZone(up.DateTo, display);
 
 					XmlElement startPointEl = doc.CreateElement("POINT");
 					startPointEl.SetAttribute("x", startTime);

@@ -1181,8 +1181,8 @@ namespace BravaTia.Server
                         // Enum.Parse throws ArgumentException for an unknown name, so one bad
                         // PermissionType aborts the whole list. The parsing rules differ from the
                         // TryParse used elsewhere in this class.
-                        ACLPermissionType premissionType = (ACLPermissionType)System.Enum.Parse(typeof(ACLPermissionType), attributes[1].Value.Trim());
-                        tempResource.PermissionType = premissionType;
+                        ACLPermissionType permissionType = (ACLPermissionType)System.Enum.Parse(typeof(ACLPermissionType), attributes[1].Value.Trim());
+                        tempResource.PermissionType = permissionType;
 
                         result.Add(tempResource);
                     }

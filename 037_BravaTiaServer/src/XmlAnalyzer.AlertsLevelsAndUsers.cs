@@ -761,7 +761,7 @@ namespace BravaTia.Server
                     }
                 }
 
-                List<int> droppedGropsInd = new List<int>();
+                List<int> droppedGroupsInd = new List<int>();
                 // Indices are collected from the end of the list backwards, so the removal loop
                 // below calls RemoveAt with descending indices. Each removal then leaves the
                 // positions still waiting to be removed unchanged. For example, with Groups
@@ -776,10 +776,10 @@ namespace BravaTia.Server
                     // newUserGroups.
                     if (user.Groups[i].ID != GroupRepository.BravaTiaEveryoneGroup.ID && !newUserGroups.Contains((int)user.Groups[i].ID))
                     {
-                        droppedGropsInd.Add(i);
+                        droppedGroupsInd.Add(i);
                     }
                 }
-                foreach (int ind in droppedGropsInd)
+                foreach (int ind in droppedGroupsInd)
                 {
                     user.Groups.RemoveAt(ind);
                 };

@@ -16,9 +16,9 @@ namespace BravaTia.Server.Utils
         private XmlDocument _xmlDoc;
         private static readonly ILog _logger = log4net.LogManager.GetLogger(typeof(AgentManifestReader));
 
-        public AgentManifestReader(String manfiestPath)
+        public AgentManifestReader(String manifestPath)
         {
-            _xmlDoc = ReadRemoteXml(manfiestPath);
+            _xmlDoc = ReadRemoteXml(manifestPath);
         }
 
         private XmlDocument ReadRemoteXml(String xmlPath)

@@ -165,7 +165,7 @@ namespace ServerUi.Tests
             Assert.Equal("0", Server.Sql($"SELECT COUNT(*) FROM jalderen_option_includeall WHERE OPT_FILE_ID={optFile}").Trim());
         }
 
-        // The role screens' requests reach the readers that XmlAnalyzer.7 keeps under the UI*Message names (aliases of the
+        // The role screens' requests reach the readers that XmlAnalyzer.AclRolesAndAuthentication keeps under the UI*Message names (aliases of the
         // listener's names): duplicate a role with its rights, read its details, delete the copy.
         [Fact]
         public void DuplicateRole_CopiesTheRoleWithItsRights_DeleteRoleRemovesTheCopy()
@@ -265,7 +265,7 @@ namespace ServerUi.Tests
         }
 
         // Users, groups and projects screens: GET_GROUP_USERS, GET_GROUP_DATA, GET_USER_DETAILS, ENABLE_DISABLE_USERS and
-        // DISABLE/ENABLE_PROJECT reach the readers XmlAnalyzer.4/5 keep under the older names.
+        // DISABLE/ENABLE_PROJECT reach the readers XmlAnalyzer.AlertsLevelsAndUsers and .ProjectsGroupsAndConfig keep under the older names.
         [Fact]
         public void GroupUsersUserDetailsAndEnableSwitches_ReadTheRequest()
         {
@@ -300,7 +300,7 @@ namespace ServerUi.Tests
             Assert.Equal("1", Server.Sql($"SELECT IS_VALID FROM jalderen_projects WHERE ID={projectId}").Trim());
         }
 
-        // The option-file screens' FULL_POLICY_LIST and REMOVE_OPTION_FILE reach XmlAnalyzer.2's REQ_* readers: the file is found,
+        // The option-file screens' FULL_POLICY_LIST and REMOVE_OPTION_FILE reach XmlAnalyzer.PermissionsAndPolicies's REQ_* readers: the file is found,
         // then removed.
         [Fact]
         public void OptionFile_PolicyListFindsTheFile_RemoveOptionFileDeletesIt()

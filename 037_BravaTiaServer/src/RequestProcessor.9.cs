@@ -135,7 +135,7 @@ namespace BravaTia.Server
                 if (receivedMessage.Request is LogsUploadingKeepAliveRequest)
                 {
                     LogsUploadingKeepAliveRequest req = (LogsUploadingKeepAliveRequest)receivedMessage.Request;
-                    var uploaderKeepAlive = new LogsUploaderKeppAlive();
+                    var uploaderKeepAlive = new LogsUploaderKeepAlive();
                     uploaderKeepAlive.Init(req);
 
                     var lmHandler = CustomerMapper.Map[receivedMessage.CustomerName].LmsSupervisor.FetchLMHandlerByHostPort(uploaderKeepAlive.SendingHost, uploaderKeepAlive.SendingPort);

@@ -223,8 +223,8 @@ namespace BravaTia.Server.Logic.Broker
                     case LogsUploaderEnd logsUploaderEndMessage:
                         retMsg = ProcessLogsUploaderEndMessage(logsUploaderEndMessage);
                         break;
-                    case LogsUploaderKeppAlive logsUploaderKeppAliveMessage:
-                        retMsg = ProcessLogsUploaderKeepaliveMessage(logsUploaderKeppAliveMessage);
+                    case LogsUploaderKeepAlive logsUploaderKeepAliveMessage:
+                        retMsg = ProcessLogsUploaderKeepaliveMessage(logsUploaderKeepAliveMessage);
                         break;
                     default:
                         _lmLogger.ErrorFormat("PortHandler Can not handle this message {0}", message.GetType().Name);
@@ -912,7 +912,7 @@ namespace BravaTia.Server.Logic.Broker
             return string.Empty;
         }
 
-        private string ProcessLogsUploaderKeepaliveMessage(LogsUploaderKeppAlive logsUploaderKeppAliveMessage)
+        private string ProcessLogsUploaderKeepaliveMessage(LogsUploaderKeepAlive logsUploaderKeepAliveMessage)
         {
             _logsUploadingKeepAliveTime = DateTime.UtcNow;
             // This handles the keepalive message, although the log text names the start message.

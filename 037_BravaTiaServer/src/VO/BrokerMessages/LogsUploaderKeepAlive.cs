@@ -4,7 +4,7 @@ using BravaTia.Server.Services.DataContracts;
 
 namespace BravaTia.Server.VO.BrokerMessages
 {
-    public class LogsUploaderKeppAlive : BaseBrokerPortMessage, IBaseLogsUploaderMessage
+    public class LogsUploaderKeepAlive : BaseBrokerPortMessage, IBaseLogsUploaderMessage
     {
         /// <summary>
         /// Never assigned in this class, so it always holds DateTime.MinValue.

@@ -498,7 +498,7 @@ namespace BravaTia.Server
         /// <returns></returns>
         public List<SelectedStatisticsRequest> GetFeatureUsageStatisticsRequestDetails()
         {
-            List<SelectedStatisticsRequest> lstSelectedStatsisticsRequest = new List<SelectedStatisticsRequest>();
+            List<SelectedStatisticsRequest> lstSelectedStatisticsRequest = new List<SelectedStatisticsRequest>();
 
             if (_typeOfMessage == Shared.Enums.MessageTypes.GET_FEATURE_STATISTICS)
             {
@@ -536,12 +536,12 @@ namespace BravaTia.Server
                                 }
                             }
 
-                            lstSelectedStatsisticsRequest.Add(selectedStatisticsRequest);
+                            lstSelectedStatisticsRequest.Add(selectedStatisticsRequest);
                         }
                     }
                 }
             }
-            return lstSelectedStatsisticsRequest;
+            return lstSelectedStatisticsRequest;
         }
 
         /// <summary>
@@ -550,7 +550,7 @@ namespace BravaTia.Server
         /// <returns></returns>
         public List<SelectedStatisticsRequest> GetSelectedStatisticsRequestDetails()
         {
-            List<SelectedStatisticsRequest> lstSelectedStatsisticsRequest = new List<SelectedStatisticsRequest>();
+            List<SelectedStatisticsRequest> lstSelectedStatisticsRequest = new List<SelectedStatisticsRequest>();
 
             //Remove from checkout data
             if (_typeOfMessage == Shared.Enums.MessageTypes.REMOVE_FROM_CHECKOUT_DATA || _typeOfMessage == Shared.Enums.MessageTypes.DELETE_DEMO_RECORD)
@@ -626,10 +626,10 @@ namespace BravaTia.Server
                 }
 
                 //add selected Stats request 
-                lstSelectedStatsisticsRequest.Add(selectedStatisticsRequest);
+                lstSelectedStatisticsRequest.Add(selectedStatisticsRequest);
             }
 
-            return lstSelectedStatsisticsRequest;
+            return lstSelectedStatisticsRequest;
         }
 
 

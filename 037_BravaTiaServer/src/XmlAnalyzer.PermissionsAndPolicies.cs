@@ -485,8 +485,8 @@ namespace BravaTia.Server
                     // request.
                     string param_name = Convert.ToString(featurePerm.Attributes["permission_name"].Value);
                     string new_value = Convert.ToString(featurePerm.Attributes["value"].Value);
-                    PerFeaturePermission featurePerm2 = new PerFeaturePermission(param_name, new_value);
-                    retVal.PerFeaturePermissions.Add(featurePerm2);
+                    PerFeaturePermission perFeaturePermission = new PerFeaturePermission(param_name, new_value);
+                    retVal.PerFeaturePermissions.Add(perFeaturePermission);
                 }
 
                 // The container element is checked separately so an empty container yields an

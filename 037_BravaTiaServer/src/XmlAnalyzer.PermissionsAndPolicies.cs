@@ -264,7 +264,7 @@ namespace BravaTia.Server
                         {
                             return retVal;
                         }
-                        retVal.Feature = new OptionFileFeature { FeatureName = Convert.ToString(nameAttribute.Value) };
+                        retVal.Feature = new OptionFileFeature { FeatureName = nameAttribute.Value };
 
                         var keywordNameAttribute = nodeList[0].Attributes["keyword_name"];
                         var keywordValueAttribute = nodeList[0].Attributes["keyword_value"];
@@ -348,7 +348,7 @@ namespace BravaTia.Server
                         {
                             return retVal;
                         }
-                        retVal.Feature = new OptionFileFeature { FeatureName = Convert.ToString(nameAttribute.Value) };
+                        retVal.Feature = new OptionFileFeature { FeatureName = nameAttribute.Value };
 
                         var keywordNameAttribute = nodeList[0].Attributes["keyword_name"];
                         var keywordValueAttribute = nodeList[0].Attributes["keyword_value"];
@@ -417,7 +417,7 @@ namespace BravaTia.Server
                         {
                             return retVal;
                         }
-                        retVal.Feature = new OptionFileFeature { FeatureName = Convert.ToString(nameAttribute.Value) };
+                        retVal.Feature = new OptionFileFeature { FeatureName = nameAttribute.Value };
 
                         var keywordNameAttribute = nodeList[0].Attributes["keyword_name"];
                         var keywordValueAttribute = nodeList[0].Attributes["keyword_value"];
@@ -483,8 +483,8 @@ namespace BravaTia.Server
                     // A PERFEATURE_PERMISSION missing permission_name or value throws a
                     // NullReferenceException that is not caught here and escapes the whole
                     // request.
-                    string param_name = Convert.ToString(featurePerm.Attributes["permission_name"].Value);
-                    string new_value = Convert.ToString(featurePerm.Attributes["value"].Value);
+                    string param_name = featurePerm.Attributes["permission_name"].Value;
+                    string new_value = featurePerm.Attributes["value"].Value;
                     PerFeaturePermission perFeaturePermission = new PerFeaturePermission(param_name, new_value);
                     retVal.PerFeaturePermissions.Add(perFeaturePermission);
                 }
@@ -560,10 +560,10 @@ namespace BravaTia.Server
                     _logger.Error("Reserved value is not numeric", excInt);
                 }
             }
-            string newIncluded = Convert.ToString(xmlPerm.Attributes["included"].Value);
-            string newExcluded = Convert.ToString(xmlPerm.Attributes["excluded"].Value);
-            string newBorrowIncluded = Convert.ToString(xmlPerm.Attributes["borrow_included"].Value);
-            string newBorrowExcluded = Convert.ToString(xmlPerm.Attributes["borrow_excluded"].Value);
+            string newIncluded = xmlPerm.Attributes["included"].Value;
+            string newExcluded = xmlPerm.Attributes["excluded"].Value;
+            string newBorrowIncluded = xmlPerm.Attributes["borrow_included"].Value;
+            string newBorrowExcluded = xmlPerm.Attributes["borrow_excluded"].Value;
             // Same rule as reserved: blank or non-numeric max gives -1, while max="0" gives 0.
             int newMax = -1;
             if (xmlPerm.Attributes["max"].Value != null && xmlPerm.Attributes["max"].Value.Trim() != "")

@@ -360,9 +360,9 @@ namespace BravaTia.Server.Utils
                             {
                                 onlyServerError = false;
                                 //So we set only the server logging level to have the LM Handler
-                                ServerLoggerNeeded my;
-                                SetLMServerLoggingLevel(customerName, ls.ID, true, needServerMaxFillTimeUpdated, ls.MaxFullLogTime, delayedTaskSource, out my);
-                                switch (my)
+                                ServerLoggerNeeded serverLoggerNeeded;
+                                SetLMServerLoggingLevel(customerName, ls.ID, true, needServerMaxFillTimeUpdated, ls.MaxFullLogTime, delayedTaskSource, out serverLoggerNeeded);
+                                switch (serverLoggerNeeded)
                                 {
                                     case ServerLoggerNeeded.Broker:
                                         onlyBrokerError = false;

@@ -54,10 +54,10 @@ namespace BravaTia.Server.Utils.ErrorReport
           sr.BaseStream.Position = streamOriginalPosition;
 
           ms.Position = 0;
-          StreamReader sr2 = new StreamReader(ms);
+          StreamReader copyReader = new StreamReader(ms);
           // The copy is read as text using StreamReader's default encoding detection, not the
           // original reader's state.
-          retVal[ElementName] = sr2.ReadToEnd();
+          retVal[ElementName] = copyReader.ReadToEnd();
           return retVal;
         }
         return new Dictionary<string, object>();

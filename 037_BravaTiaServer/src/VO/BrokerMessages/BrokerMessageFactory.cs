@@ -203,10 +203,10 @@ namespace BravaTia.Server.VO.BrokerMessages
 
                 if (serverInfo.Attributes["read_lic_file"] != null)
                 {
-                    var tmpStr = serverInfo.Attributes["read_lic_file"]?.Value?.Trim();
+                    var readLicFileValue = serverInfo.Attributes["read_lic_file"]?.Value?.Trim();
                     // A missing value gives false; text other than true or false makes bool.Parse
                     // throw out of the header analysis.
-                    this.HasLicenseFile = tmpStr != null && bool.Parse(tmpStr);
+                    this.HasLicenseFile = readLicFileValue != null && bool.Parse(readLicFileValue);
                 }
                 string country = null;
                 string language = null;

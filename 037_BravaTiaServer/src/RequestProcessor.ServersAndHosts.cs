@@ -216,9 +216,9 @@ namespace BravaTia.Server
             }
             else
             {
-                var res1 = repository.GetClosuresPerPage(req);
+                var closures = repository.GetClosuresPerPage(req);
                 var totalCount = repository.GetTotalClosuresCount(req);
-                res = XMLBuilder.BuildClosedProcessesMessage(res1, totalCount, analyzer.ReqHeader, outputAsCSV, req.IsTokenFlex);
+                res = XMLBuilder.BuildClosedProcessesMessage(closures, totalCount, analyzer.ReqHeader, outputAsCSV, req.IsTokenFlex);
                 // The transform gets token_flex as lowercase "true" or "false", matching XSLT
                 // boolean literals.
                 res = Transform(res, MessageTypes.CLOSED_PROCESSES_RESPONSE, analyzer, new List<KeyValuePair<string, string>>() 

@@ -149,17 +149,17 @@ namespace BravaTia.Server.Listeners
                 {
                     using (ISession session = SessionProducer.Instance.OpenSession("none"))
                     {
-                        IList<object[]> ol = session.QueryOver<PersistedMessage>().Where(m => m.CustomerName == analyzer.CustomerName).Select(m => m.CustomerName, m => m.IsZipped, m => m.LMServer, m => m.MsgType, m => m.Port, m => m.MsgLmLocalTime).List<object[]>();
+                        IList<object[]> rows = session.QueryOver<PersistedMessage>().Where(m => m.CustomerName == analyzer.CustomerName).Select(m => m.CustomerName, m => m.IsZipped, m => m.LMServer, m => m.MsgType, m => m.Port, m => m.MsgLmLocalTime).List<object[]>();
                         string objMess = "<obj type=\"PersistedMessage\">";
-                        foreach (object[] oo in ol)
+                        foreach (object[] row in rows)
                         {
-                            string tmp = objMess + "<prop name=\"CustomerName\" val=\"" + HttpUtility.HtmlEncode(oo[0]) + "\" type=\"String\"/>" +
-                                "<prop name=\"IsZipped\" val=\"" + oo[1] + "\" type=\"Boolean\"/>" +
-                                "<prop name=\"LMServer\" val=\"" + HttpUtility.HtmlEncode(oo[2]) + "\" type=\"String\"/>" +
-                                "<prop name=\"MsgType\" val=\"" + oo[3] + "\" type=\"String\"/>" +
-                                "<prop name=\"Port\" val=\"" + oo[4] + "\" type=\"String\"/>" +
-                                "<prop name=\"ReqUTC\" val=\"" + ((DateTime)(oo[5])).ToString("dd-MMM-yyyy HH:mm:ss", CultureInfo.InvariantCulture) + "\" type=\"String\"/></obj>";
-                            responseToUser += tmp;
+                            string objXml = objMess + "<prop name=\"CustomerName\" val=\"" + HttpUtility.HtmlEncode(row[0]) + "\" type=\"String\"/>" +
+                                "<prop name=\"IsZipped\" val=\"" + row[1] + "\" type=\"Boolean\"/>" +
+                                "<prop name=\"LMServer\" val=\"" + HttpUtility.HtmlEncode(row[2]) + "\" type=\"String\"/>" +
+                                "<prop name=\"MsgType\" val=\"" + row[3] + "\" type=\"String\"/>" +
+                                "<prop name=\"Port\" val=\"" + row[4] + "\" type=\"String\"/>" +
+                                "<prop name=\"ReqUTC\" val=\"" + ((DateTime)(row[5])).ToString("dd-MMM-yyyy HH:mm:ss", CultureInfo.InvariantCulture) + "\" type=\"String\"/></obj>";
+                            responseToUser += objXml;
                         }
                     }
                     responseToUser += "</result>";

@@ -190,7 +190,7 @@ namespace BravaTia.Server.Logic
                 DateTime oldDate = DateTime.UtcNow.Subtract(recentDateOlderThan ?? ActiveUserPeriod);
                 HqlTable<ActiveAgentUser> table = Hql.Table<ActiveAgentUser>();
                 HqlDelete<ActiveAgentUser> delete = Hql.Delete(table, Hql.LessThan(table.Column((ActiveAgentUser item) => item.RecentCycleInfoDate), (DateTime?)oldDate));
-                int num = QueryExecutor.Execute((ISession session) => HqlExtensions.ExecuteUpdate(session, delete));
+                int deletedCount = QueryExecutor.Execute((ISession session) => HqlExtensions.ExecuteUpdate(session, delete));
                 // Keys are copied with ToList first because a Dictionary cannot be modified while
                 // it is being enumerated. Entries with a null RecentCycleInfoDate compare false
                 // and stay cached.
@@ -200,7 +200,7 @@ namespace BravaTia.Server.Logic
                 {
                     ActiveAgentUsersCache.Remove(item);
                 }
-                return num;
+                return deletedCount;
             }
             finally
             {
@@ -221,69 +221,69 @@ namespace BravaTia.Server.Logic
             }
             ComputerRepository computerRepository = new ComputerRepository(CustomerName);
             ICollection<Computer> all = computerRepository.GetAll(hostnames, true);
-            List<ActiveAgentUser> list = all.SelectMany((Computer item) => item.ActiveAgentUsers).ToList();
+            List<ActiveAgentUser> agentUsers = all.SelectMany((Computer item) => item.ActiveAgentUsers).ToList();
             // Example: with the one-hour interval, at 12:00 a heartbeat at 11:30 counts as still
             // reporting and one at 10:45 as stale.
             DateTime activeTime = DateTime.UtcNow - ReportingInterval;
-            List<ActiveAgentUser> list2 = list.Where((ActiveAgentUser item) => item.LastHeartbit < activeTime).ToList();
-            List<ActiveAgentUser> list3 = list.Where((ActiveAgentUser item) => item.LastHeartbit >= activeTime).ToList();
-            List<string> list4 = list3.Select((ActiveAgentUser item) => item.Computer.Hostname).Distinct().ToList();
-            int?[] array = (from item in list2
+            List<ActiveAgentUser> staleUsers = agentUsers.Where((ActiveAgentUser item) => item.LastHeartbit < activeTime).ToList();
+            List<ActiveAgentUser> reportingUsers = agentUsers.Where((ActiveAgentUser item) => item.LastHeartbit >= activeTime).ToList();
+            List<string> reportingHostnames = reportingUsers.Select((ActiveAgentUser item) => item.Computer.Hostname).Distinct().ToList();
+            int?[] staleUserIds = (from item in staleUsers
                             select item.ID).ToArray();
             // A computer is removed only if none of its records are recent: computers with any
             // recent record are excluded, so a computer with one stale and one recent user keeps
             // the computer but loses the stale record.
-            List<Computer> list5 = list2.Select((ActiveAgentUser item) => item.Computer)
-                                    .Except(list3.Select((ActiveAgentUser item) => item.Computer))
+            List<Computer> computersToDelete = staleUsers.Select((ActiveAgentUser item) => item.Computer)
+                                    .Except(reportingUsers.Select((ActiveAgentUser item) => item.Computer))
                                     .Concat(from item in all
                                             where item.ActiveAgentUsers.IsNullOrEmpty()
                                             select item).ToList();
-            int?[] array2 = (from item in list5
+            int?[] computerIdsToDelete = (from item in computersToDelete
                              select item.ID).Distinct().ToArray();
             // Nothing to delete at computer level; note the stale user records on still-reporting
             // computers are also left in place on this path.
-            if (array2.Length == 0)
+            if (computerIdsToDelete.Length == 0)
             {
-                return new DeleteComputersResult(Array.Empty<string>(), list4);
+                return new DeleteComputersResult(Array.Empty<string>(), reportingHostnames);
             }
             CacheLock.EnterWriteLock();
             try
             {
                 // Active-user rows are deleted before the computers, since they reference them.
-                if (array.Any())
+                if (staleUserIds.Any())
                 {
                     HqlTable<ActiveAgentUser> table = Hql.Table<ActiveAgentUser>();
-                    HqlDelete<ActiveAgentUser> delete = Hql.Delete(table, Hql.In(table.Column((ActiveAgentUser item) => item.ID), array));
+                    HqlDelete<ActiveAgentUser> delete = Hql.Delete(table, Hql.In(table.Column((ActiveAgentUser item) => item.ID), staleUserIds));
                     QueryExecutor.ExecuteUpdate(delete);
                 }
-                if (array2.Any())
+                if (computerIdsToDelete.Any())
                 {
                     ComputerRepository computerRepository2 = new ComputerRepository(CustomerName);
                     // Group membership is cleared for every requested hostname, including ones
                     // kept because an agent still reports.
                     computerRepository2.RemoveComputersFromGroups(hostnames);
                     HqlTable<Computer> table2 = Hql.Table<Computer>();
-                    HqlDelete<Computer> delete2 = Hql.Delete(table2, Hql.In(table2.Column((Computer item) => item.ID), array2));
+                    HqlDelete<Computer> delete2 = Hql.Delete(table2, Hql.In(table2.Column((Computer item) => item.ID), computerIdsToDelete));
                     QueryExecutor.ExecuteUpdate(delete2);
                 }
                 // Cache entries are removed only after both deletes succeed; a failing query
                 // leaves the cache untouched.
-                foreach (ActiveAgentUserKey item2 in (from item in list2
+                foreach (ActiveAgentUserKey userKey in (from item in staleUsers
                                                       select new ActiveAgentUserKey(item.User.ID.Value, item.Computer.ID.Value)).ToList())
                 {
-                    ActiveAgentUsersCache.Remove(item2);
+                    ActiveAgentUsersCache.Remove(userKey);
                 }
-                foreach (Computer item3 in list5)
+                foreach (Computer computer in computersToDelete)
                 {
-                    Computers.RemoveFromCache(item3.Hostname);
+                    Computers.RemoveFromCache(computer.Hostname);
                 }
             }
             finally
             {
                 CacheLock.ExitWriteLock();
             }
-            return new DeleteComputersResult((from item in list5
-                                              select item.Hostname).Distinct().ToList(), list4);
+            return new DeleteComputersResult((from item in computersToDelete
+                                              select item.Hostname).Distinct().ToList(), reportingHostnames);
         }
 
         /// <summary>
@@ -391,8 +391,8 @@ namespace BravaTia.Server.Logic
             {
                 throw new ArgumentNullException("action");
             }
-            ComputerRepository obj = new ComputerRepository(CustomerName);
-            action(obj);
+            ComputerRepository repository = new ComputerRepository(CustomerName);
+            action(repository);
         }
 
         private ActiveAgentUser GetActiveAgentUser(string userName, string computerName)

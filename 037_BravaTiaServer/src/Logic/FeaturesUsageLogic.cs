@@ -20,7 +20,7 @@ namespace BravaTia.Server.Logic
         /// </summary>
         internal List<DateLevel> GetFeatureUsageLevels(IList<LicenseSession> sessions, string custName)
         {
-            var temp = new List<LicenseSessionDate>();
+            var sessionDates = new List<LicenseSessionDate>();
 
             foreach (var ses in sessions)
             {
@@ -31,7 +31,7 @@ namespace BravaTia.Server.Logic
                     TypeOfSession = LicenseSessionType.Start
                 };
 
-                temp.Add(currLicSessionDate);
+                sessionDates.Add(currLicSessionDate);
 
                 currLicSessionDate = new LicenseSessionDate()
                 {
@@ -40,33 +40,33 @@ namespace BravaTia.Server.Logic
                     TypeOfSession = LicenseSessionType.End
                 };
 
-                temp.Add(currLicSessionDate);
+                sessionDates.Add(currLicSessionDate);
             }
 
             // Start and end events must be in time order for the running sum below. Entries with
             // equal times keep their insertion order.
-            temp = temp.OrderBy(f => f.TimeUTC).ToList();
-            FixSessions(ref temp, custName);
+            sessionDates = sessionDates.OrderBy(f => f.TimeUTC).ToList();
+            FixSessions(ref sessionDates, custName);
             var newList = new List<DateLevel>();
 
-            if (temp != null && temp.Count > 0)
+            if (sessionDates != null && sessionDates.Count > 0)
             {
                 // The first entry's count is taken as a positive level. Example: sessions
                 // 10:00–10:05 with 2 licenses and 10:02–10:07 with 1 give levels of 2, then 3,
                 // then 1, then 0.
-                newList.Add(new DateLevel() { DateUTC = temp[0].TimeUTC, Level = temp[0].NumOfLicenses });
+                newList.Add(new DateLevel() { DateUTC = sessionDates[0].TimeUTC, Level = sessionDates[0].NumOfLicenses });
 
-                for (int i = 1; i < temp.Count; i++)
+                for (int i = 1; i < sessionDates.Count; i++)
                 {
-                    if (newList[newList.Count - 1].DateUTC == temp[i].TimeUTC)
+                    if (newList[newList.Count - 1].DateUTC == sessionDates[i].TimeUTC)
                     {
                         // The enum's integer value is used as the sign, so Start and End must stay
                         // +1 and -1.
-                        newList[newList.Count - 1].Level += (int)temp[i].TypeOfSession * temp[i].NumOfLicenses;
+                        newList[newList.Count - 1].Level += (int)sessionDates[i].TypeOfSession * sessionDates[i].NumOfLicenses;
                     }
                     else
                     {
-                        newList.Add(new DateLevel() { DateUTC = temp[i].TimeUTC, Level = newList[newList.Count - 1].Level + ((int)temp[i].TypeOfSession * temp[i].NumOfLicenses) });
+                        newList.Add(new DateLevel() { DateUTC = sessionDates[i].TimeUTC, Level = newList[newList.Count - 1].Level + ((int)sessionDates[i].TypeOfSession * sessionDates[i].NumOfLicenses) });
                     }
                 }
             }

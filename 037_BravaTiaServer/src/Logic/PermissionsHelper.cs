@@ -275,8 +275,8 @@ namespace BravaTia.Server.Logic
                                     case "license_activity_column_ip":
                                     case "license_activity_column_host_ids":
                                     case "license_activity_column_email":
-                                        var r1 = ResourceManager.ResourcePermitted(colKey, userID, session);
-                                        columnsPermissionMapping.Add(colName, r1.ToString());
+                                        var permission = ResourceManager.ResourcePermitted(colKey, userID, session);
+                                        columnsPermissionMapping.Add(colName, permission.ToString());
                                         break;
                                     default:
                                         columnsPermissionMapping.Add(colName, ACLPermissionType.Allow.ToString());
@@ -354,8 +354,8 @@ namespace BravaTia.Server.Logic
                                     case "currently_consumed_licenses_column_handle":
                                     case "currently_consumed_licenses_column_total_licenses":
                                     case "currently_consumed_licenses_column_consumed_tokens":
-                                        var r1 = ResourceManager.ResourcePermitted(colKey, userID, session);
-                                        columnsPermissionMapping.Add(colName, r1.ToString());
+                                        var permission = ResourceManager.ResourcePermitted(colKey, userID, session);
+                                        columnsPermissionMapping.Add(colName, permission.ToString());
                                         break;
                                     default:
                                         columnsPermissionMapping.Add(colName, ACLPermissionType.Allow.ToString());

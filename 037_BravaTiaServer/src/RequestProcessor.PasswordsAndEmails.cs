@@ -406,9 +406,8 @@ namespace BravaTia.Server
             if (firstLetter != 'a' && firstLetter != 'A')
                 firstLetter = firstLetter % 2 == 0 ? 'a' : 'A';
 
-            int num = _random.Next(0, 26);
-            char let = (char)(firstLetter + num);
-            return let;
+            int offset = _random.Next(0, 26);
+            return (char)(firstLetter + offset);
         }
 
         #region Admin_Permissions

@@ -470,7 +470,7 @@ namespace BravaTia.Server
 
                 if (messageType == MessageTypes.BravaTia_InUse || messageType == MessageTypes.BravaTia_InUse_Hosts
                     || messageType == MessageTypes.UpdateLogicResponse || messageType == MessageTypes.Vendor_Daemons_Response
-                    || (int)messageType == 363)
+                    || messageType == MessageTypes.LicenseProcurement)
 		        {
 		            result = HttpUtility.HtmlDecode(result);
                 }

@@ -42,8 +42,8 @@ namespace BravaTia.Server
             try
             {
                 var request = analyzer.GetCheckVerificationCodeRequest();
-                UserAuthnticationObject user;
-                if (UserAuthentication.TryGetValue(request.AuthenticationID, out user) && user.VerficationCode == request.VerificationCode)
+                UserAuthenticationObject user;
+                if (UserAuthentication.TryGetValue(request.AuthenticationID, out user) && user.VerificationCode == request.VerificationCode)
                 {
                     UserRepository GRep = new UserRepository(analyzer.CustomerName);
                     var EditUser = GRep.GetById(user.UserID, true, true);
@@ -141,11 +141,11 @@ namespace BravaTia.Server
             try
             {
                 var request = analyzer.GetAddUserEmailRequest();
-                UserAuthnticationObject user;
+                UserAuthenticationObject user;
                 if (UserAuthentication.TryGetValue(request.AuthenticationID, out user))
                 {
                     string OldEmail = analyzer.GetAddUserEmailRequest().Email;
-                    user.AddEmail(request.Email, SendVerficationCode(analyzer, user.UserID, user.UserName, OldEmail));
+                    user.AddEmail(request.Email, SendVerificationCode(analyzer, user.UserID, user.UserName, OldEmail));
                     ret = true;
                     _logger.Debug("Email " + request.Email + " added to user with AuthenticationID: " + request.AuthenticationID);
                 }
@@ -374,7 +374,7 @@ namespace BravaTia.Server
 
         private static object BuildSetAdminResponseMessage(SoapAnalyzer analyzer, SetAdminRequest request, BravaTia.Server.DAL.Domain.User user)
         {
-            string VerificationCode = SendVerficationCode(analyzer, user.ID.Value, user.UserName, user.Email);
+            string VerificationCode = SendVerificationCode(analyzer, user.ID.Value, user.UserName, user.Email);
             string AuthentinticationID = CreateUserAuthenticationObject(user.ToUserHeader());
             UserAuthentication[AuthentinticationID].AddEmail(request.Email, VerificationCode);
             return ResponseBuilder.BuildSetAdminResponseMessage(AuthentinticationID);
@@ -549,7 +549,7 @@ namespace BravaTia.Server
                         PartialFiles[newFileId] = new FilePart()
                         {
                             Data = request.FileBinary,
-                            PartsRecived = 1
+                            PartsReceived = 1
                         };
                         res.FileId = newFileId;
                     }

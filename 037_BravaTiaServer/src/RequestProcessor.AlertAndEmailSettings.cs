@@ -280,7 +280,7 @@ namespace BravaTia.Server
         internal static EmailSMSSettingsResponse ProcessGetEmailSMSSettings(SoapAnalyzer analyzer, LoginSession loginSession, bool useACL)
         {
             var result = new EmailSMSSettingsResponse();
-            if (CheckPermissionAllowd("configuration_form_read", loginSession, useACL))
+            if (CheckPermissionAllowed("configuration_form_read", loginSession, useACL))
             {
                 result = SoapBuilder.BuildGetEmailSMSSettingsResponse(CustomerMapper.Map[analyzer.CustomerName].Config.GetConfigByCategory(ConfigurationCategory.SMTP_Configuration));
             }
@@ -296,7 +296,7 @@ namespace BravaTia.Server
         internal static BaseResponse ProcessUpdateEmailSMSSettings(SoapAnalyzer analyzer, LoginSession loginSession, bool useACL)
         {
             var result = new BaseResponse();
-            if (CheckPermissionAllowd("configuration_form_update", loginSession, useACL))
+            if (CheckPermissionAllowed("configuration_form_update", loginSession, useACL))
             {
                 List<SettingConfigResponse> configList = analyzer.GetUpdateEmailSMSSettingsRequest();
                 if (configList != null)
@@ -431,7 +431,7 @@ namespace BravaTia.Server
             }
 
             var result = new PortsSettingsResponse();
-            if (CheckPermissionAllowd("configuration_form_read", loginSession, useACL))
+            if (CheckPermissionAllowed("configuration_form_read", loginSession, useACL))
             {
                 ConfigService configService = CustomerMapper.Map[analyzer.CustomerName].Config;
                 string[] configurationNames = { "ui_listener_port", "ui_listener_secure", "agent_listener_port", "agent_listener_secure", "logging_listener_port", "logging_listener_secure", "api_service_port", "api_port_secured", "router_port_secured", "router_service_port" };
@@ -448,7 +448,7 @@ namespace BravaTia.Server
         internal static DenialsSettingsResponse ProcessGetDenialsSettings(SoapAnalyzer analyzer, LoginSession loginSession, bool useACL)
         {
             var result = new DenialsSettingsResponse();
-            if (CheckPermissionAllowd("control_panel_menu_administration", loginSession, useACL))
+            if (CheckPermissionAllowed("control_panel_menu_administration", loginSession, useACL))
             {
                 ConfigService configService = CustomerMapper.Map[analyzer.CustomerName].Config;
                 string[] configurationNames = { "track_true_denials_only", "denial_usage_tolerance_interval" };
@@ -465,7 +465,7 @@ namespace BravaTia.Server
         internal static BaseResponse ProcessUpdateDenialsSettings(SoapAnalyzer analyzer, LoginSession loginSession, bool useACL)
         {
             var result = new BaseResponse();
-            if (CheckPermissionAllowd("control_panel_menu_administration", loginSession, useACL))
+            if (CheckPermissionAllowed("control_panel_menu_administration", loginSession, useACL))
             {
                 List<SettingConfigResponse> configList = analyzer.AnalyzeUpdateDenialsSettingsRequest();
                 if (configList != null)

@@ -28,7 +28,7 @@ namespace BravaTia.Server
         internal static ExcludedDenialsResponse ProcessGetExcludedDenials(SoapAnalyzer analyzer, LoginSession loginSession, bool useACL)
         {
             ExcludedDenialsResponse response = new ExcludedDenialsResponse();
-            if (CheckPermissionAllowd("control_panel_menu_administration", loginSession, useACL))
+            if (CheckPermissionAllowed("control_panel_menu_administration", loginSession, useACL))
             {
                 ExcludeDenialRepository excludeDenialRepository = new ExcludeDenialRepository(analyzer.CustomerName);
                 // Only exclusions belonging to enabled servers are returned. A null result from
@@ -58,7 +58,7 @@ namespace BravaTia.Server
         internal static BaseResponse ProcessUpdateExcludedDenials(SoapAnalyzer analyzer, LoginSession loginSession, bool useACL)
         {
             BaseResponse response = new BaseResponse();
-            if (CheckPermissionAllowd("control_panel_menu_administration", loginSession, useACL))
+            if (CheckPermissionAllowed("control_panel_menu_administration", loginSession, useACL))
             {
                 ExcludeDenialRepository excludeDenialsRepository = new ExcludeDenialRepository(analyzer.CustomerName);
                 var excludedDenials = analyzer.AnalyzeUpdateExcludedDenialsRequest();

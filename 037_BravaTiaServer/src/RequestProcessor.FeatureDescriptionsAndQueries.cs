@@ -515,7 +515,7 @@ namespace BravaTia.Server
             var resp = "";
             try
             {
-                if (CheckPermissionAllowd("configuration_form_update", session, useACL))
+                if (CheckPermissionAllowed("configuration_form_update", session, useACL))
                 {
                     resp = XMLBuilder.BuildSuccessMessage();
                     var request = analyzer.DeserializeRequest<UpdateFeaturesDescriptionList>("//ULM/PARAMS");
@@ -563,7 +563,7 @@ namespace BravaTia.Server
             string resp = "";
             try
             {
-                if (CheckPermissionAllowd("remove_workstation", session, useACL))
+                if (CheckPermissionAllowed("remove_workstation", session, useACL))
                 {
                     List<String> workstationsHostnames = analyzer.GetWorkstationsList();
 
@@ -601,7 +601,7 @@ namespace BravaTia.Server
             return XMLBuilder.BuildSuccessMessageContext(null);
         }
 
-        public static string ProcessCLearEasyAdminAlerts(XmlAnalyzer analyzer)
+        public static string ProcessClearEasyAdminAlerts(XmlAnalyzer analyzer)
         {
             var resp = XMLBuilder.BuildSuccessMessage();
             List<int> idList = analyzer.GetAlertsIdList();

@@ -76,7 +76,7 @@ namespace BravaTia.Server
 
             try
             {
-                if (CheckPermissionAllowd("add_group_members", loginSession, useACL))
+                if (CheckPermissionAllowed("add_group_members", loginSession, useACL))
                 {
                     var groupId = analyzer.GetGroupID();
                     if (groupId == GroupRepository.BravaTiaEveryoneGroup.ID)
@@ -148,7 +148,7 @@ namespace BravaTia.Server
 
             try
             {
-                if (CheckPermissionAllowd("remove_group_members", session, useACL))
+                if (CheckPermissionAllowed("remove_group_members", session, useACL))
                 {
                     var groupId = analyzer.GetGroupID();
                     if (groupId == GroupRepository.BravaTiaEveryoneGroup.ID)
@@ -483,7 +483,7 @@ namespace BravaTia.Server
 
             try
             {
-                if (CheckPermissionAllowd("remove_project_members", session, useACL))
+                if (CheckPermissionAllowed("remove_project_members", session, useACL))
                 {
                     int projectId = analyzer.GetProjectID();
                     List<int> usersIDs = analyzer.GetUsersIDs();
@@ -543,7 +543,7 @@ namespace BravaTia.Server
 
             try
             {
-                if (CheckPermissionAllowd("add_project_members", session, useACL))
+                if (CheckPermissionAllowed("add_project_members", session, useACL))
                 {
                     int projectId = analyzer.GetProjectID();
                     List<int> usersIDs = analyzer.GetUsersIDs();
@@ -600,7 +600,7 @@ namespace BravaTia.Server
         /// <param name="aclSession">Askng user's session object.</param>
         /// <param name="resourceName">The resource's name</param>
         /// <returns>True if the resource is allowed. False if denied.</returns>
-        static private bool CheckPermissionAllowd(string resourceName, LoginSession aclSession, bool useACL)
+        static private bool CheckPermissionAllowed(string resourceName, LoginSession aclSession, bool useACL)
         {
             bool returnValue = false;
 
@@ -652,7 +652,7 @@ namespace BravaTia.Server
 
             try
             {
-                if (CheckPermissionAllowd("add_role", session, useACL))
+                if (CheckPermissionAllowed("add_role", session, useACL))
                 {
                     string roleName = analyzer.GetACLRoleName().ToLower();
                     if (roleRepository.GetByName(roleName) == null)
@@ -696,7 +696,7 @@ namespace BravaTia.Server
 
             try
             {
-                if (CheckPermissionAllowd("add_role_user", session, useACL))
+                if (CheckPermissionAllowed("add_role_user", session, useACL))
                 {
                     // We work only with administrative roles and manage users
                     var roleRepository = new RoleRepository(analyzer.CustomerName); 
@@ -776,7 +776,7 @@ namespace BravaTia.Server
 
             try
             {
-                if (CheckPermissionAllowd("add_role_user", session, useACL))
+                if (CheckPermissionAllowed("add_role_user", session, useACL))
                 {
                     // We work only with administrative roles and manage users only
                     var roleRepository = new RoleRepository(analyzer.CustomerName);
@@ -923,7 +923,7 @@ namespace BravaTia.Server
 
             try
             {
-                if (CheckPermissionAllowd("add_parent_role", session, useACL))
+                if (CheckPermissionAllowed("add_parent_role", session, useACL))
                 {
                     // We work only with administrative roles and parent child only
                     int childRoleId = analyzer.GetACLChildRole();

@@ -267,7 +267,7 @@ namespace BravaTia.Server
             string resp = XMLBuilder.BuildErrorMessage(
                     "Failed to execute the Cleanup process. Please go to the log for more details");
 
-            if (CheckPermissionAllowd("delete_history", loginSession, useACL))
+            if (CheckPermissionAllowed("delete_history", loginSession, useACL))
             {
                 var request = analyzer.GetCleanupDataRequest();
                 if (request == null)

@@ -95,7 +95,7 @@ namespace BravaTia.Server
         {
             string retXml = "";
 
-            if (CheckPermissionAllowd("configuration_form_update", session, useACL))
+            if (CheckPermissionAllowed("configuration_form_update", session, useACL))
             {
                 var request = analyzer.GetUpdateLicensesShowListRequest();
 
@@ -164,9 +164,9 @@ namespace BravaTia.Server
         public static string ProcessAlertSystemMessages2Request(XmlAnalyzer analyzer, List<int> serversIds, LoginSession session, bool _useACL)
         {
             DateTime startTimeUTC = DateTime.UtcNow.AddHours(-1);
-            bool isAllowdToViewMsgs = CheckPermissionAllowd("view_system_messages", session, _useACL);
+            bool isAllowedToViewMsgs = CheckPermissionAllowed("view_system_messages", session, _useACL);
             ConsoleAlertRepository repository = new ConsoleAlertRepository(analyzer.CustomerName);
-            return Transform(XMLBuilder.BuildAlertSystemMessages2Message(repository.GetByAttributes(startTimeUTC, null, serversIds, isAllowdToViewMsgs), analyzer.ReqHeader), MessageTypes.AlertSystemMessages2Response, analyzer);
+            return Transform(XMLBuilder.BuildAlertSystemMessages2Message(repository.GetByAttributes(startTimeUTC, null, serversIds, isAllowedToViewMsgs), analyzer.ReqHeader), MessageTypes.AlertSystemMessages2Response, analyzer);
 
         }
 
@@ -324,7 +324,7 @@ namespace BravaTia.Server
         {
             try
             {
-                if (CheckPermissionAllowd("add_user", session, useACL))
+                if (CheckPermissionAllowed("add_user", session, useACL))
                 {
                     var newUser = analyzer.GetAddUserRequest();
                     UserHeaderCache userDict = GetUserHeaderCache(analyzer);
@@ -353,7 +353,7 @@ namespace BravaTia.Server
         {
             try
             {
-                if (CheckPermissionAllowd("add_user", session, useACL))
+                if (CheckPermissionAllowed("add_user", session, useACL))
                 {
                     var newUser = analyzer.GetAddUserRequest();
                     var userRePassword = analyzer.GetUserRePassword();
@@ -489,7 +489,7 @@ namespace BravaTia.Server
                         var oldUserGroups = existingUser.Groups;
                         var oldUsername = existingUser.UserName;
 
-                        if (CheckPermissionAllowd("edit_user", loginSession, useACL))
+                        if (CheckPermissionAllowed("edit_user", loginSession, useACL))
                         {
                             analyzer.GetUpdateUserDetailsRequest(existingUser);
                             existingUser.CreationSource = existingUser.CreationSource; //keep the original CreationSource
@@ -563,7 +563,7 @@ namespace BravaTia.Server
 
             try
             {
-                if (CheckPermissionAllowd("add_group", session, useACL))
+                if (CheckPermissionAllowed("add_group", session, useACL))
                 {
                     var group = analyzer.GetAddGroupRequest();
                     group.CreationSource = EntityCreationSource.ManualEditing;
@@ -613,7 +613,7 @@ namespace BravaTia.Server
             try
             {
 
-                if (CheckPermissionAllowd("add_project", session, useACL))
+                if (CheckPermissionAllowed("add_project", session, useACL))
                 {
                     IList<int> parentGroupIds;
                     var prj = analyzer.GetAddProjectRequest(out parentGroupIds);

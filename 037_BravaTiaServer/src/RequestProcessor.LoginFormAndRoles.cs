@@ -286,7 +286,7 @@ namespace BravaTia.Server
 
             try
             {
-                if ( CheckPermissionAllowd( "remove_role_user", session, useACL ) )
+                if ( CheckPermissionAllowed( "remove_role_user", session, useACL ) )
                 {
                     int roleID = analyzer.GetDeleteUsersFromRoleID();
                     List<int> users = analyzer.GetDeleteUsersFromRoleUsersIDs();
@@ -458,7 +458,7 @@ namespace BravaTia.Server
             string xmlResponse = XMLBuilder.BuildSuccessMessage();
             try
             {
-                if ( CheckPermissionAllowd( "delete_role", session, useACL ) )
+                if ( CheckPermissionAllowed( "delete_role", session, useACL ) )
                 {
                     int roleID = analyzer.GetDeleteRoleID();
                     RoleRepository rep = new RoleRepository( analyzer.CustomerName );
@@ -539,7 +539,7 @@ namespace BravaTia.Server
             string xmlResponse = XMLBuilder.BuildSuccessMessage();
             try
             {
-                if ( CheckPermissionAllowd( "add_parent_role", session, useACL ) )
+                if ( CheckPermissionAllowed( "add_parent_role", session, useACL ) )
                 {
                     int roleID = analyzer.GetDeleteRoleParentsRoleID();
                     List<int> roleParentIDs = analyzer.GetDeleteRoleParentsIDs();
@@ -611,7 +611,7 @@ namespace BravaTia.Server
                 List<string> errors = new List<string>();
 
                 List<int> resourcesToDelete = null;
-                if ( CheckPermissionAllowd( "delete_role_resource", session, useACL ) )
+                if ( CheckPermissionAllowed( "delete_role_resource", session, useACL ) )
                 {
                     resourcesToDelete = analyzer.GetUpdateRoleResourcesDeleteList();
                 }
@@ -624,7 +624,7 @@ namespace BravaTia.Server
                 List<ResourceForUpdate> resourcesToUpdate = analyzer.GetUpdateRoleResourcesUpdateOrNewList( "update" );
 
                 List<ResourceForUpdate> resourcesToAdd = null;
-                if ( CheckPermissionAllowd( "add_role_resource", session, useACL ) )
+                if ( CheckPermissionAllowed( "add_role_resource", session, useACL ) )
                 {
                     resourcesToAdd = analyzer.GetUpdateRoleResourcesUpdateOrNewList( "new" );
                 }
@@ -753,7 +753,7 @@ namespace BravaTia.Server
             bool successDelete = true;
             try
             {
-                if ( CheckPermissionAllowd( "remove_role_group", session, useACL ) )
+                if ( CheckPermissionAllowed( "remove_role_group", session, useACL ) )
                 {
                     int roleID = analyzer.DeleteGroupsFromRoleID();
                     RoleRepository rep = new RoleRepository( analyzer.CustomerName );

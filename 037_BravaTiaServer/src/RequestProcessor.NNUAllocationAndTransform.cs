@@ -593,11 +593,11 @@ namespace BravaTia.Server
         /// lower-case names. A header with ID -1 is returned only when the guest account is
         /// enabled. Otherwise the user counts as not found.
         /// </summary>
-        private static UserHeader FindUser(string userNane, IAnalyzer analyzer, log4net.ILog logger)
+        private static UserHeader FindUser(string userName, IAnalyzer analyzer, log4net.ILog logger)
         {
             var userHeaderCache = GetUserHeaderCache(analyzer);
             var configService = GetConfigService(analyzer);
-            var username = userNane.ToLower();
+            var username = userName.ToLower();
             var header = userHeaderCache.Get(username);
             if (header != null && (header.ID != -1 || configService.GetEnableGuestAccount()))
             {

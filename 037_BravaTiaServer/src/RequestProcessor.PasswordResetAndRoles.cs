@@ -91,14 +91,14 @@ namespace BravaTia.Server
         private static string AddNextFilePart(Services.DataContracts.ImportUsersRequest request)
         {
             string fileContent;
-            if (PartialFiles[request.FileId].PartsRecived + 1 == request.FilePartNumber)
+            if (PartialFiles[request.FileId].PartsReceived + 1 == request.FilePartNumber)
             {
                 fileContent = PartialFiles[request.FileId].Data + request.FileBinary;
-                PartialFiles[request.FileId] = new FilePart { Data = fileContent, PartsRecived = request.FilePartNumber };
+                PartialFiles[request.FileId] = new FilePart { Data = fileContent, PartsReceived = request.FilePartNumber };
             }
             else
             {
-                throw new Exception($"Unexpected file part expecting part {PartialFiles[request.FileId].PartsRecived + 1}, part {request.FilePartNumber} received");
+                throw new Exception($"Unexpected file part expecting part {PartialFiles[request.FileId].PartsReceived + 1}, part {request.FilePartNumber} received");
             }
             return fileContent;
         }
@@ -255,7 +255,7 @@ namespace BravaTia.Server
                     else if (string.IsNullOrWhiteSpace(user.Email))
                     {
                         response = GenerateUserAuthenticationErrorResponse(analyzer, user, MessageErrorCodes.EMPTY_EMAIL);
-                        AddUserMmissingEmailAlert(user.UserName, analyzer.CustomerName);
+                        AddUserMissingEmailAlert(user.UserName, analyzer.CustomerName);
                         if (GetConfigService(analyzer).GetBool("email_security_alerts", false))
                         {
                             SendEmail(analyzer, string.Format(BravaTia.Server.Resources.SecurityEmailStrings.MissingEmailSubject, user.UserName), string.Format(BravaTia.Server.Resources.SecurityEmailStrings.MissingEmailBody, "Admin", user.UserName), null);

@@ -324,7 +324,7 @@ namespace BravaTia.Server
             return mailWorker;
         }
 
-        private static string SendVerficationCode(SoapAnalyzer analyzer, int userID, string userName, string email)
+        private static string SendVerificationCode(SoapAnalyzer analyzer, int userID, string userName, string email)
         {
             //temp password
             var tmpPassword = Membership.GeneratePassword(8, 0);

@@ -703,16 +703,16 @@ namespace BravaTia.Server
         {
             // The permission is checked before the request is parsed, so a refused user changes
             // nothing.
-            if (!CheckPermissionAllowd("configuration_form_update", session, useACL))
+            if (!CheckPermissionAllowed("configuration_form_update", session, useACL))
             {
                 _logger.Error($"User {session.SessionUser.UserName} does not have permissions to set working hours");
 
                 return XMLBuilder.BuildErrorMessage($"You do not have permissions to set working hours");
             }
 
-            Tuple<List<JALDERENWeekDay>, DayOfWeek?> upadteDetails = analyzer.GetUpdateWorkingHoursRequest();
-            List<JALDERENWeekDay> workingHours = upadteDetails.Item1;
-            DayOfWeek? firstDayOfWeek = upadteDetails.Item2;
+            Tuple<List<JALDERENWeekDay>, DayOfWeek?> updateDetails = analyzer.GetUpdateWorkingHoursRequest();
+            List<JALDERENWeekDay> workingHours = updateDetails.Item1;
+            DayOfWeek? firstDayOfWeek = updateDetails.Item2;
             if (workingHours == null)
             {
                 return XMLBuilder.BuildErrorMessage("Cannot parse working hours");

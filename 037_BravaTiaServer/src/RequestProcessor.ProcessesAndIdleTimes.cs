@@ -65,7 +65,7 @@ namespace BravaTia.Server
             string response = "";
             try
             {
-                if (CheckPermissionAllowd("configuration_form_update", loginSession, useACL))
+                if (CheckPermissionAllowed("configuration_form_update", loginSession, useACL))
                 {
                     int procId = analyzer.GetMonitoredProcessID();
                     if (procId != -1)
@@ -159,7 +159,7 @@ namespace BravaTia.Server
             string response = "";
             try
             {
-                if (!CheckPermissionAllowd("configuration_form_update", loginSession, useACL))
+                if (!CheckPermissionAllowed("configuration_form_update", loginSession, useACL))
                 {
                     _logger.Error($"User {loginSession.SessionUser.UserName} does not have permissions to add features to monitored processes");
                     return XMLBuilder.BuildErrorMessage("You do not have permissions to add features to monitored processes");
@@ -202,7 +202,7 @@ namespace BravaTia.Server
             string response = "";
             try
             {
-                if (!CheckPermissionAllowd("configuration_form_update", loginSession, useACL))
+                if (!CheckPermissionAllowed("configuration_form_update", loginSession, useACL))
                 {
                     _logger.Error($"User {loginSession.SessionUser.UserName} does not have permissions to add vendor features to monitored processes");
                     return XMLBuilder.BuildErrorMessage("You do not have permissions to add vendor features to monitored processes");
@@ -244,7 +244,7 @@ namespace BravaTia.Server
             string response = "";
             try
             {
-                if (!CheckPermissionAllowd("configuration_form_update", loginSession, useACL))
+                if (!CheckPermissionAllowed("configuration_form_update", loginSession, useACL))
                 {
                     _logger.Error($"User {loginSession.SessionUser.UserName} does not have permissions to remove features from monitored processes");
                     return XMLBuilder.BuildErrorMessage("You do not have permissions to remove features from monitored processes");
@@ -302,7 +302,7 @@ namespace BravaTia.Server
         /// </summary>
         /// <param name="analyzer">XmlAnalyzer</param>
         /// <returns>Response string</returns>
-        public static string ProcessGetDefaultProcessSettingssRequest(XmlAnalyzer analyzer)
+        public static string ProcessGetDefaultProcessSettingsRequest(XmlAnalyzer analyzer)
         {
             //1. parse request into object
             //None: no parameter needed
@@ -441,7 +441,7 @@ namespace BravaTia.Server
         internal static string ProcessGetProjectSettingConfiguration(XmlAnalyzer analyzer, LoginSession loginSession, bool useACL)
         {
             string response = "";
-            if (CheckPermissionAllowd("configuration_form_update", loginSession, useACL))
+            if (CheckPermissionAllowed("configuration_form_update", loginSession, useACL))
             {
                 response = XMLBuilder.BuildProjectSettingConfigurationMessage(GetConfigService(analyzer).GetConfigByCategory(ConfigurationCategory.Project));
 
@@ -464,7 +464,7 @@ namespace BravaTia.Server
         public static string ProcessUpdateProjectSettingConfiguration(XmlAnalyzer analyzer, LoginSession loginSession, bool useACL)
         {
             string response = "";
-            if (CheckPermissionAllowd("configuration_form_update", loginSession, useACL))
+            if (CheckPermissionAllowed("configuration_form_update", loginSession, useACL))
             {
                 List<SettingConfigResponse> resp = analyzer.GetListOfProjectConfigToUpdate();
                 if (resp != null)

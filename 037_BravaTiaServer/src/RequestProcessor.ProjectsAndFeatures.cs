@@ -79,15 +79,15 @@ namespace BravaTia.Server
             string respXml = XMLBuilder.BuildSuccessMessage();
             try
             {
-                if (CheckPermissionAllowd("delete_project", session, useACL))
+                if (CheckPermissionAllowed("delete_project", session, useACL))
                 {
                     List<int> projectIDs = analyzer.GetProjectsIDsToDeleteOrDisable();
                     ProjectRepository projRepository = new ProjectRepository(analyzer.CustomerName);
                     ICollection<int> projectsWithUsages = projRepository.ProjectsWithUsages(projectIDs);
                     if (projectsWithUsages.Any())
                     {
-                        var usageProjetcs = projRepository.GetByIds(projectsWithUsages);
-                        string projectNamesWithUsages = string.Join(", ", usageProjetcs.Select(item => item.ProjectName));
+                        var usageProjects = projRepository.GetByIds(projectsWithUsages);
+                        string projectNamesWithUsages = string.Join(", ", usageProjects.Select(item => item.ProjectName));
                         string errorMessage = projectsWithUsages.Count == 1 ? "Project " + projectNamesWithUsages  +" has usages" : "Projects " + projectNamesWithUsages + " have usages";
                         respXml = XMLBuilder.BuildErrorMessage("Failed to delete project" + (projectIDs.Count > 1 ? "s" : "") + ". Cause: " + errorMessage + ".");
                     }
@@ -190,7 +190,7 @@ namespace BravaTia.Server
             string logMsg;
             if (analyzer.TypeOfMessage == MessageTypes.EnableProjectRequest)
             {
-                if (!CheckPermissionAllowd("enable_project", session, useACL))
+                if (!CheckPermissionAllowed("enable_project", session, useACL))
                 {
                     logMsg = string.Format("User {0} does not have permissions to enable projects", session.SessionUser.UserName);
                     _logger.Debug(logMsg);
@@ -200,7 +200,7 @@ namespace BravaTia.Server
             }
             else if (analyzer.TypeOfMessage == MessageTypes.DisableProjectRequest)
             {
-                if (!CheckPermissionAllowd("disable_project", session, useACL))
+                if (!CheckPermissionAllowed("disable_project", session, useACL))
                 {
                     logMsg = string.Format("User {0} does not have permissions to disable projects", session.SessionUser.UserName);
                     _logger.Debug(logMsg);
@@ -237,7 +237,7 @@ namespace BravaTia.Server
         {
             if (analyzer == null) throw new ArgumentNullException("analyzer");
 
-            if (!CheckPermissionAllowd("edit_project", loginSession, useACL))
+            if (!CheckPermissionAllowed("edit_project", loginSession, useACL))
             {
                 _logger.ErrorFormatEx($"User {loginSession.SessionUser.UserName} does not have permissions to edit projects", null);
                 return XMLBuilder.BuildErrorMessage("You do not have permissions to edit projects");
@@ -376,7 +376,7 @@ namespace BravaTia.Server
             string respXml = XMLBuilder.BuildSuccessMessage();
             try
             {
-                if (CheckPermissionAllowd("delete_group", session, useACL))
+                if (CheckPermissionAllowed("delete_group", session, useACL))
                 {
 
                     int uniqueID = analyzer.GetDeleteGroup2ID();

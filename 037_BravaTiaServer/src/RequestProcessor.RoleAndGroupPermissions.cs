@@ -101,7 +101,7 @@ namespace BravaTia.Server
 
             try
             {
-                if (CheckPermissionAllowd("duplicate_role", session, useACL))
+                if (CheckPermissionAllowed("duplicate_role", session, useACL))
                 {
                     int roleId = analyzer.GetDuplicateRoleID();
                     RoleRepository roleRepository = new RoleRepository(analyzer.CustomerName);
@@ -251,7 +251,7 @@ namespace BravaTia.Server
 
             try
             {
-                if (CheckPermissionAllowd("add_role_group", session, useACL))
+                if (CheckPermissionAllowed("add_role_group", session, useACL))
                 {
                     int groupID = analyzer.GetGroupIDAddRolesToGroup();
                     List<int> rolesID = analyzer.GetRolesIDAddRolesToGroup();
@@ -325,7 +325,7 @@ namespace BravaTia.Server
 
             try
             {
-                if (CheckPermissionAllowd("add_role_group", session, useACL))
+                if (CheckPermissionAllowed("add_role_group", session, useACL))
                 {
                     int roleID = analyzer.GetRoleIDAddRoleToGroups();
                     List<int> groupsID = analyzer.GetGroupsIDAddRoleToGroups();

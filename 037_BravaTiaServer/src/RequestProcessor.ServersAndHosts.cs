@@ -292,7 +292,7 @@ namespace BravaTia.Server
                                         // description, so renaming a server changes which
                                         // permission applies to it.
                                         var serverResourceId = string.Format("admin_server_{0}", stat.ServerDescription);
-                                        stat.PermissionToAdministerServer = CheckPermissionAllowd(serverResourceId, loginSession, useACL);
+                                        stat.PermissionToAdministerServer = CheckPermissionAllowed(serverResourceId, loginSession, useACL);
                                     }
                                     else
                                     {
@@ -313,7 +313,7 @@ namespace BravaTia.Server
 
                             // Candidate servers are appended after the enrichment loop, so they
                             // never get permission or token flags set.
-                            if (CheckPermissionAllowd("license_servers_show_candidates", loginSession, useACL))
+                            if (CheckPermissionAllowed("license_servers_show_candidates", loginSession, useACL))
                             {
                                 //collecting pending servers info
                                 var candidateServersRiw = repo.GetCandidateServers();
@@ -342,7 +342,7 @@ namespace BravaTia.Server
         public static BaseResponse ProcessApproveLicenseServer(SoapAnalyzer analyzer, LoginSession loginSession, bool useACL)
         {
             BaseResponse resp = null;
-            if (CheckPermissionAllowd("license_servers_show_candidates", loginSession, useACL))
+            if (CheckPermissionAllowed("license_servers_show_candidates", loginSession, useACL))
             {
                 resp = new BaseResponse();
                 var request = analyzer.Request as ApproveLicenseServerRequest;
@@ -423,7 +423,7 @@ namespace BravaTia.Server
         public static BaseResponse ProcessIgnoreLicenseServer(SoapAnalyzer analyzer, LoginSession loginSession, bool useACL)
         {
             BaseResponse resp = null;
-            if (CheckPermissionAllowd("license_servers_show_candidates", loginSession, useACL))
+            if (CheckPermissionAllowed("license_servers_show_candidates", loginSession, useACL))
             {
                 resp = new BaseResponse();
                 var request = analyzer.Request as IgnoreLicenseServerRequest;

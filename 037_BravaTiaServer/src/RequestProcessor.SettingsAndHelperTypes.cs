@@ -549,7 +549,7 @@ namespace BravaTia.Server
 
         class FilePart
         {
-            public int PartsRecived;
+            public int PartsReceived;
             public String Data;
             /// <summary>
             /// The five-minute expiry is fixed when the part is created and does not move when more
@@ -569,17 +569,17 @@ namespace BravaTia.Server
             }
         }
 
-        private static ConcurrentDictionary<string, UserAuthnticationObject> UserAuthentication = new ConcurrentDictionary<string, UserAuthnticationObject>();
-        class UserAuthnticationObject
+        private static ConcurrentDictionary<string, UserAuthenticationObject> UserAuthentication = new ConcurrentDictionary<string, UserAuthenticationObject>();
+        class UserAuthenticationObject
         {
             internal readonly int UserID;
             internal readonly string UserName;
             internal string Email { get; private set; } = null;
-            internal string VerficationCode { get; private set; } = null;
+            internal string VerificationCode { get; private set; } = null;
             public string OriginalEmail { get; private set; } = null;
             private DateTime TimeToRemove;
 
-            internal UserAuthnticationObject(int userID, string userName, string originalEmail)
+            internal UserAuthenticationObject(int userID, string userName, string originalEmail)
             {
                 UserID = userID;
                 UserName = userName;
@@ -590,10 +590,10 @@ namespace BravaTia.Server
             }
 
 
-            internal void AddEmail(string email, string verficationCode)
+            internal void AddEmail(string email, string verificationCode)
             {
                 this.Email = email;
-                this.VerficationCode = verficationCode;
+                this.VerificationCode = verificationCode;
                 // Calling AddEmail again replaces the email and code and restarts the one-hour
                 // window from now.
                 TimeToRemove = DateTime.Now.AddHours(1);

@@ -30,7 +30,7 @@ namespace BravaTia.Server
 {
     public static partial class RequestProcessor
     {
-        public static object ProcessGetFeatureUsagetatistics(IAnalyzer analyzer, List<int> deniedServersIds)
+        public static object ProcessGetFeatureUsageStatistics(IAnalyzer analyzer, List<int> deniedServersIds)
         {
             object response = null;
 
@@ -553,7 +553,7 @@ namespace BravaTia.Server
 
             try
             {
-                if (CheckPermissionAllowd("configuration_form_update", loginSession, useACL))
+                if (CheckPermissionAllowed("configuration_form_update", loginSession, useACL))
                 {
                     var monitoredProcess = analyzer.GetMonitoredProcess();
                     
@@ -624,7 +624,7 @@ namespace BravaTia.Server
 
             try
             {
-                if (CheckPermissionAllowd("configuration_form_update", loginSession, useACL))
+                if (CheckPermissionAllowed("configuration_form_update", loginSession, useACL))
                 {
                     var monitoredProcess = analyzer.GetMonitoredProcess();
 

@@ -478,7 +478,7 @@ namespace BravaTia.Server
         internal static Services.DataContracts.GetUnmanagedVendorResponse GetUnmanagedVendor(SoapAnalyzer analyzer, DAL.ACL.Domain.LoginSession loginSession, bool useACL)
         {
             var response = new Services.DataContracts.GetUnmanagedVendorResponse();
-            if (CheckPermissionAllowd("control_panel_menu_administration", loginSession, useACL))
+            if (CheckPermissionAllowed("control_panel_menu_administration", loginSession, useACL))
             {
                 _logger.DebugFormat("Processing request: get unmanaged vendor list");
                 var licenseServerRepo = new LicenseServerRepository(analyzer.CustomerName);

@@ -25,7 +25,7 @@ namespace BravaTia.Server
 		internal static BaseResponse DeleteUnmanagedVendorAndFeatures(SoapAnalyzer analyzer, DAL.ACL.Domain.LoginSession loginSession, bool useACL)
 		{
 			var res = new BaseResponse();
-			if (!CheckPermissionAllowd("control_panel_menu_administration", loginSession, useACL))
+			if (!CheckPermissionAllowed("control_panel_menu_administration", loginSession, useACL))
 			{
 				_logger.Error("User does not have permissions to delete unmanaged vendor\\process");
 				res.Error = SoapBuilder.BuildErrorMessage(MessageErrorCodes.ACLCantViewFeaturesConfig, "You do not have permissions to edit Unmanaged configuration").Error;
@@ -125,7 +125,7 @@ namespace BravaTia.Server
 
 			try
 			{
-				if (CheckPermissionAllowd("control_panel_menu_administration", loginSession, useACL))
+				if (CheckPermissionAllowed("control_panel_menu_administration", loginSession, useACL))
 				{
 					var models = analyzer.GetAddUnlicensedVendorRequest();
 					string addOrEditVendorName = models.VendorName?.Trim();

@@ -33,7 +33,7 @@ namespace BravaTia.Server
             string sMsg = XMLBuilder.BuildSuccessMessage();
             try
             {
-                if (CheckPermissionAllowd("edit_role", session, useACL))
+                if (CheckPermissionAllowed("edit_role", session, useACL))
                 {
                     int roleID = analyzer.GetACLEditRoleID();
                     if (roleID != -1)
@@ -408,9 +408,9 @@ namespace BravaTia.Server
         {
             if (!request.TwoPhaseAuthentication &&
                 !string.IsNullOrWhiteSpace(request.AuthenticationID) &&
-                UserAuthentication.TryGetValue(request.AuthenticationID, out UserAuthnticationObject userAuthnticationObject))
+                UserAuthentication.TryGetValue(request.AuthenticationID, out UserAuthenticationObject userAuthenticationObject))
             {
-                request.UserName = userAuthnticationObject.UserName;
+                request.UserName = userAuthenticationObject.UserName;
             }
         }
 
@@ -504,7 +504,7 @@ namespace BravaTia.Server
             ConsoleAlertHelper.AddConsoleAlert(null, alert, null, AlertSeverity.Warning, AlertSource.SystemLogin, customerName);
         }
 
-        private static void AddUserMmissingEmailAlert(string userName, string customerName)
+        private static void AddUserMissingEmailAlert(string userName, string customerName)
         {
             string alert = userName + " failed to login, user profile is missing email. Please add an email to the user profile.";
             ConsoleAlertHelper.AddConsoleAlert(null, alert, null, AlertSeverity.Warning, AlertSource.SystemLogin, customerName);
@@ -595,7 +595,7 @@ namespace BravaTia.Server
         private static string CreateUserAuthenticationObject(UserHeader user)
         {
             string secretKey = Guid.NewGuid().ToString();
-            UserAuthentication[secretKey] = new UserAuthnticationObject(user.ID.Value, user.UserName, user.Email);
+            UserAuthentication[secretKey] = new UserAuthenticationObject(user.ID.Value, user.UserName, user.Email);
             return secretKey;
         }
 

@@ -245,11 +245,11 @@ namespace BravaTia.Server
         }
 
         //gets the all license sessions in use for the timeframe startTimeUTC to endTimeUTC during workdays or not
-        private static LicenseUsageChartResponse GetLicesnseUsagePerTimeRange(string serverName, string vendor,
+        private static LicenseUsageChartResponse GetLicenseUsagePerTimeRange(string serverName, string vendor,
             string featureName, TimeZoneInfo timezone, bool onlyWorkDays, IList<JALDERENWeekDay> workdays, DateTime startTimeUTC, 
             DateTime endTimeUTC, string version, string custName)
         {
-            return GetLicesnseUsagePerTimeRange(new List<FeatureVendorServer>()
+            return GetLicenseUsagePerTimeRange(new List<FeatureVendorServer>()
             { 
                 new FeatureVendorServer()
                 {
@@ -261,7 +261,7 @@ namespace BravaTia.Server
             }, timezone, onlyWorkDays, workdays, startTimeUTC, endTimeUTC, custName);
         }
 
-        private static LicenseUsageChartResponse GetLicesnseUsagePerTimeRange(List<FeatureVendorServer> featureList, 
+        private static LicenseUsageChartResponse GetLicenseUsagePerTimeRange(List<FeatureVendorServer> featureList, 
             TimeZoneInfo timezone, bool onlyWorkDays, IList<JALDERENWeekDay> workdays, DateTime startTimeUTC, DateTime endTimeUTC,
             string custName)
         {
@@ -373,7 +373,7 @@ namespace BravaTia.Server
         }
         
         //gets the licenses in use per minutes (used for the LicenseHistory report including the user details)
-        public static List<LicenseUsageResponse> GetLicesnseUsagePerMinutes(string serverName, string productName,
+        public static List<LicenseUsageResponse> GetLicenseUsagePerMinutes(string serverName, string productName,
             TimeZoneInfo timezone, bool onlyWorkDays, IList<JALDERENWeekDay> workdays, DateTime startTimeUTC, 
             DateTime endTimeUTC, string vendor, string version, string custName)
         {

@@ -191,7 +191,7 @@ namespace BravaTia.Server.Listeners
             {
                 BrokerMessageAnalyzer bma = new BrokerMessageAnalyzer(requestStr);
                 BaseBrokerMessage brokerMsg = null;
-                bool exceptionOccured = false;
+                bool exceptionOccurred = false;
                 try
                 {
                     brokerMsg = bma.AnalyzeHeader();
@@ -202,13 +202,13 @@ namespace BravaTia.Server.Listeners
                 }
                 catch (Exception e)
                 {
-                    exceptionOccured = true;
+                    exceptionOccurred = true;
                     string msg = $"Error parsing requestStr:{requestStr} ";
                     _logger.Error(msg, e);
                     res = XMLBuilder.BuildErrorMessage(msg);
                 }
 
-                if (!exceptionOccured)
+                if (!exceptionOccurred)
                 {
                     if (brokerMsg == null)
                     {

@@ -680,7 +680,7 @@ namespace BravaTia.Server.Listeners
                     responseString = RequestProcessor.ProcessDeleteWorkstations(analyzer, session, _useACL);
                     break;
                 case MessageTypes.CLEAR_EASYADMIN_ALERTS_REQUEST:
-                    responseString = RequestProcessor.ProcessCLearEasyAdminAlerts(analyzer);
+                    responseString = RequestProcessor.ProcessClearEasyAdminAlerts(analyzer);
                     break;
                 case MessageTypes.GET_USERS_FOR_PAGE_REQUEST:
                     responseString = RequestProcessor.ProcessGetUsersForPage(analyzer);
@@ -903,7 +903,7 @@ namespace BravaTia.Server.Listeners
                     break;
                 case MessageTypes.GET_FEATURE_USAGE_STATISTICS:
                     deniedServersIds = ServerTools.GetDenyServersList(session, _useACL, analyzer.CustomerName);
-                    responseString = RequestProcessor.ProcessGetFeatureUsagetatistics(analyzer, deniedServersIds);
+                    responseString = RequestProcessor.ProcessGetFeatureUsageStatistics(analyzer, deniedServersIds);
                     break;
                 case MessageTypes.GET_SELECTED_STATISTICS_REQUEST:
                     deniedServersIds = ServerTools.GetDenyServersList(session, _useACL, analyzer.CustomerName);
@@ -958,7 +958,7 @@ namespace BravaTia.Server.Listeners
                 // Both message types are served by the same handler.
                 case MessageTypes.GET_PROCESS_DEFAULT_SETTINGS_REQUEST:
                 case MessageTypes.GET_DEFAULT_PROCESS_SETTINGS_REQUEST:
-                    responseString = RequestProcessor.ProcessGetDefaultProcessSettingssRequest(analyzer);
+                    responseString = RequestProcessor.ProcessGetDefaultProcessSettingsRequest(analyzer);
                     break;
                 case MessageTypes.GET_USER_SETTINGS_REQUEST:
                     responseString = RequestProcessor.ProcessGetUserSettingsRequest(analyzer, session, _useACL);

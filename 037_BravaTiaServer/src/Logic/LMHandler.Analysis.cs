@@ -387,7 +387,7 @@ namespace BravaTia.Server.Logic
                     if (CustomerMapper.Map[_customerName].Config.Get("support_spacious_usernames").ToLower().Trim() == "true"
                         && _lmPlugin.Config.NeedProcessingForSupportOfSpacesInUserNames)
                     {
-                        lmOutput.OutputStream = HandleUsersWithSpaciousInName(lmOutput.OutputStream);
+                        lmOutput.OutputStream = HandleUsersWithSpacesInName(lmOutput.OutputStream);
                     }
                     result = _analyzerTemplate.Analyze(lmOutput, _configServer.HasLicenseFile == '1');
                     if (result != null)

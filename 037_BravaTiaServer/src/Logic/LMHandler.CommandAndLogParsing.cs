@@ -268,7 +268,7 @@ namespace BravaTia.Server.Logic
         /// Names containing spaces are rewritten with '&amp;' so that space-separated parsing keeps
         /// each name as one token.
         /// </summary>
-        private StreamReader HandleUsersWithSpaciousInName(StreamReader sr)
+        private StreamReader HandleUsersWithSpacesInName(StreamReader sr)
         {
             StreamReader output = null;
             try
@@ -556,7 +556,7 @@ namespace BravaTia.Server.Logic
 
                     }
 
-                    UsedLiceseIdComparer comparer = new UsedLiceseIdComparer();
+                    UsedLicenseIdComparer comparer = new UsedLicenseIdComparer();
 
                     // Any session open in the database but not matched as new, updated or
                     // missing-from-output in this measurement is treated as closed; changing which

@@ -107,7 +107,7 @@ namespace BravaTia.Server.Logic
 
         public ILicenseManagerHeader ProcessLicenseOutput(LicenseOutput lmOutput)
         {
-            lock (_proccessLicenseOutputLocker)
+            lock (_processLicenseOutputLocker)
             {
                 // Output produced in the SeltaNo environment is ignored unless server-side
                 // sampling is enabled. It returns an empty header without starting a request.

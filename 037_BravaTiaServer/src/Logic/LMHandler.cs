@@ -59,7 +59,7 @@ namespace BravaTia.Server.Logic
         private ILicenseManagerPlugin _lmPlugin = null;
         private string _customerName = null;
         private bool _usageHashDisabled = false;
-        private readonly object _proccessLicenseOutputLocker = new object();
+        private readonly object _processLicenseOutputLocker = new object();
         private CancellationTokenSource _logLevelCancellationTokenSource = null;
         private volatile PortHandler _masterPortHandler = null;
         private const string LOGS_ONLY_STATUS_DESCRIPTION_MSG = "LOGS ONLY";
@@ -371,14 +371,14 @@ namespace BravaTia.Server.Logic
         }
 
         //When hasLicenseFile status is modified, we first need to close all licenses, when not uses license files.
-        private void CloseAllLicenses(ISession session, char previosHasLicenseFileConfig, DateTime closeTimeUtc)
+        private void CloseAllLicenses(ISession session, char previousHasLicenseFileConfig, DateTime closeTimeUtc)
         {
             var laterHasLicenseFileConfig = _configServer.HasLicenseFile;
 
             // The previous HasLicenseFile value is put back for the duration of the close, because
             // licenses must be closed under the setting they were opened with. The new value is
             // restored right after.
-            _configServer.HasLicenseFile = previosHasLicenseFileConfig;
+            _configServer.HasLicenseFile = previousHasLicenseFileConfig;
             LicensesHandler.Create(this, _customerName).CloseAllLicenses(closeTimeUtc);
             _configServer.HasLicenseFile = laterHasLicenseFileConfig;
         }

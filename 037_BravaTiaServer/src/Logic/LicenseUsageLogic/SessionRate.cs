@@ -197,13 +197,13 @@ namespace BravaTia.Server.Logic.LicenseUsageLogic
 			}
 			var equalityComparer = comparer ?? EqualityComparer<TProperty>.Default;
 			TProperty prevProperty = default(TProperty);
-			bool firstProccessed = true;
+			bool firstProcessed = true;
 			foreach (var item in items.Select(selector))
 			{
-				if (firstProccessed)
+				if (firstProcessed)
 				{
 					prevProperty = item;
-					firstProccessed = false;
+					firstProcessed = false;
 				}
 				else if (!equalityComparer.Equals(prevProperty, item))
 				{

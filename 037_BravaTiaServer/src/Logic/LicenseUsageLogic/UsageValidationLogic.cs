@@ -52,7 +52,7 @@ namespace BravaTia.Server.Logic.LicenseUsageLogic
             _currentRequest = currentRequest;
         }
 
-        UsedLiceseIdComparer usedLiceseIdComparer = new UsedLiceseIdComparer();
+        UsedLicenseIdComparer usedLiceseIdComparer = new UsedLicenseIdComparer();
 
         /// <summary>
         /// Order matters: start times are trimmed first so every later check sees the trimmed

@@ -273,7 +273,7 @@ namespace BravaTia.Server.Services.Implementations
 
         public FeatureUsageStatusResponse GetFeatureUsageStatus(FeatureUsageStatusRequest request)
         {
-            return PerformRequest(request, MessageTypes.FEATURE_USAGE_GET_REQUEST, (a, s) => RequestProcessor.ProcessGetFeatureUsagetatistics(a, s), RequestProcessFuncParamType.DenyServersList);
+            return PerformRequest(request, MessageTypes.FEATURE_USAGE_GET_REQUEST, (a, s) => RequestProcessor.ProcessGetFeatureUsageStatistics(a, s), RequestProcessFuncParamType.DenyServersList);
         }
 
         public AlertsRulesResponse GetAlertsRules(BaseRequest request)

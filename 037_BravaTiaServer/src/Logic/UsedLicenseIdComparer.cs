@@ -8,7 +8,7 @@ namespace BravaTia.Server.Logic
     /// <summary>
     /// Compares LicensesInUseHS by ID
     /// </summary>
-    internal class UsedLiceseIdComparer : IEqualityComparer<LicenseInUseHS>
+    internal class UsedLicenseIdComparer : IEqualityComparer<LicenseInUseHS>
     {
         /// <summary>
         /// Only the ID is compared, so two instances with the same ID count as equal.

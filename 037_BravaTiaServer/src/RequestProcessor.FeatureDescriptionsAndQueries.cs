@@ -48,8 +48,7 @@ namespace BravaTia.Server
             }
 
             var response = XMLBuilder.BuildFeatureMessage(featuresFull, count, isCsv);
-            var xml = Transform(response, MessageTypes.FEATURE_MESSAGE, analyzer, null);
-            return xml;
+            return Transform(response, MessageTypes.FEATURE_MESSAGE, analyzer, null);
         }
 
         public static string ProcessAddFeatureDescription(XmlAnalyzer analyzer)
@@ -164,8 +163,7 @@ namespace BravaTia.Server
         {
             var featureDescriptionRepository = new FeatureDescriptionRepository(analyzer.CustomerName);
             string response = XMLBuilder.BuildGetPackagesListMessage(featureDescriptionRepository.GetPackagesList());
-            var xml = Transform(response, MessageTypes.GET_PACKAGES_LIST, analyzer, null);
-            return xml;
+            return Transform(response, MessageTypes.GET_PACKAGES_LIST, analyzer, null);
         }
 
         public static string ProcessGetFeaturesPerPackage(XmlAnalyzer analyzer)

@@ -400,8 +400,7 @@ namespace BravaTia.Server
 
         public static string ProcessGetWorkstationsPermissions(XmlAnalyzer analyzer)
         {
-            var result = XMLBuilder.BuildWorkstationsPermissionsMessage(analyzer.CustomerName);
-            return result;
+            return XMLBuilder.BuildWorkstationsPermissionsMessage(analyzer.CustomerName);
         }
 
         #endregion
@@ -573,8 +572,7 @@ namespace BravaTia.Server
             int file_control_session_id;
             projectsList = projectRepository.GetProjectsList(req, out file_control_session_id);
 
-            var response = ResponseBuilder.BuildProjectsListMessage(analyzer, projectsList, analyzer.ReqHeader, file_control_session_id);
-            return response;
+            return ResponseBuilder.BuildProjectsListMessage(analyzer, projectsList, analyzer.ReqHeader, file_control_session_id);
         }
 
         #endregion

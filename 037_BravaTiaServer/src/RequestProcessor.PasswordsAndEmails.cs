@@ -391,14 +391,12 @@ namespace BravaTia.Server
 
         private static char GetLowerCaseLetter()
         {
-            var res = GetLetter('a');
-            return res;
+            return GetLetter('a');
         }
 
         private static char GetUpperCaseLetter()
         {
-            var res = GetLetter('A');
-            return res;
+            return GetLetter('A');
         }
 
         private static char GetLetter(char firstLetter)

@@ -378,8 +378,7 @@ namespace BravaTia.Server
 
         public UserDetailsRequest GetUserDetailsRequest()
         {            
-            UserDetailsRequest res = ConvertRequestByType<UserDetailsRequest>();          
-            return res;
+            return ConvertRequestByType<UserDetailsRequest>();
         }
 
         public DateTime ConvertDateTimeFromUserTimeZoneToUTC(DateTime dt)

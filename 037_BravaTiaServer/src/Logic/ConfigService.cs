@@ -200,8 +200,7 @@ namespace BravaTia.Server.Logic
 
         public ICollection<Config> GetConfigByCategory(ConfigurationCategory category)
         {
-            var result = this.Items.Values.Where(item => item.ConfigCategory == category).ToList();
-            return result;
+            return this.Items.Values.Where(item => item.ConfigCategory == category).ToList();
         }
 
         public ICollection<Config> GetConfigByCategories(params ConfigurationCategory[] categories)
@@ -212,8 +211,7 @@ namespace BravaTia.Server.Logic
                 return Array.Empty<Config>();
             }
             var categoriesMap = categories.ToHashSet();
-            var result = this.Items.Values.Where(item => categoriesMap.Contains(item.ConfigCategory)).ToList();
-            return result;
+            return this.Items.Values.Where(item => categoriesMap.Contains(item.ConfigCategory)).ToList();
         }
 
         public string Get(string name)

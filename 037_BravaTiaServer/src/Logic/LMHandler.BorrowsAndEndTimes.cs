@@ -168,8 +168,7 @@ namespace BravaTia.Server.Logic
                 }
                 if (!_dbLicensesInUseDic.ContainsKey(key))
                 {
-                    IList<BravaTia.Server.DAL.Domain.LicenseInUseHS> emptyList = new List<BravaTia.Server.DAL.Domain.LicenseInUseHS>();
-                    return emptyList;
+                    return new List<BravaTia.Server.DAL.Domain.LicenseInUseHS>();
                 }
                 return _dbLicensesInUseDic[key];
             }

@@ -116,8 +116,7 @@ namespace BravaTia.Server.Listeners.Http
                     _logger.Info($"Received request {requestId} at {receivedDate}");
                 }
 
-                var request = new HttpServerRequest(requestId, context, receivedDate);
-                return request;
+                return new HttpServerRequest(requestId, context, receivedDate);
             }
             catch (Exception)
             {

@@ -426,8 +426,7 @@ namespace BravaTia.Server.Logic.LDAP
 
             // The async LDAP call is blocked on synchronously because the whole sync runs under a
             // lock on one thread.
-            var activeUsers = _ldapConnector.GetActiveUsers(dbSyncEntities, names, isPreview).GetAwaiter().GetResult();
-            return activeUsers;
+            return _ldapConnector.GetActiveUsers(dbSyncEntities, names, isPreview).GetAwaiter().GetResult();
         }
 
         private SyncStructureResult SyncAnEntity(int entityId)
@@ -437,8 +436,7 @@ namespace BravaTia.Server.Logic.LDAP
             {
                 LdapSyncEntityDto syncEntityDto = _bravaTiaConnector.GetLdapSyncEntity(entityId, LdapSyncDef);
                 SyncScanResult syncScanResult = _ldapConnector.GetLdapEntity(syncEntityDto);
-                SyncStructureResult result = UpdateLdapStructureInDb(syncScanResult);
-                return result;
+                return UpdateLdapStructureInDb(syncScanResult);
             }
             catch (Exception exception)
             {
@@ -638,16 +636,14 @@ namespace BravaTia.Server.Logic.LDAP
         private SyncScanResult LdapScan(bool isPreview, IList<LdapSyncEntityDto> dbSyncEntities)
         {
             SimpleSync ldapLogicSync = SyncLogicFactory.CreateLogic(LdapSyncDef, dbSyncEntities, isPreview);
-            var syncScanResult = _ldapConnector.GetLdapEntities(LdapSyncDef, ldapLogicSync);
-            return syncScanResult;
+            return _ldapConnector.GetLdapEntities(LdapSyncDef, ldapLogicSync);
         }
 
         private SyncScanResult SyncStructure()
         {
             IList<LdapSyncEntityDto> dbSyncEntities = _bravaTiaConnector.GetLdapSyncEntityDtos(LdapSyncDef);
             SimpleSync ldapLogicSync = SyncLogicFactory.CreateLogic(LdapSyncDef, dbSyncEntities, false);
-            var syncScanResult = _ldapConnector.GetLdapEntities(LdapSyncDef, ldapLogicSync);
-            return syncScanResult;
+            return _ldapConnector.GetLdapEntities(LdapSyncDef, ldapLogicSync);
         }
 
         private static SyncStructureResult CreateSyncStructure(IEnumerable<LdapEntity> newEntities,
@@ -831,8 +827,7 @@ namespace BravaTia.Server.Logic.LDAP
 
             IEnumerable<LdapSyncEntity> synceEntity = FillPropertiesFromDbEntities(dbSyncEntities, changedSyncEntities, dbEntities);
 
-            var changedSyncEntitiesFixed = synceEntity.ToList();
-            return changedSyncEntitiesFixed;
+            return synceEntity.ToList();
         }
 
         private List<LdapEntity> MakeChangedEntities(SyncScanResult scanResult,
@@ -861,8 +856,7 @@ namespace BravaTia.Server.Logic.LDAP
 
             var entity = FillPropertiesFromDbEntities(changedEntities, dbEntities);
       
-            var changedEntitiesFixed = entity.ToList();
-            return changedEntitiesFixed;
+            return entity.ToList();
         }
 
         /// <summary>

@@ -162,10 +162,10 @@ namespace BravaTia.Server
                                 l.RemoveLicenseEnabled = LMPluginsManager.Instance[analyzer.CustomerName].GetServerPlugin(l.LicenseServerId)
                                     .Config.SupportsLicenseRemoval;
 
-                            // The grace period before removal is allowed is ImportColumnsCount
-                            // minutes for the "MLM" vendor and 5 minutes for all others, measured
+                            // The grace period before removal is allowed is 15 minutes for the
+                            // "MLM" vendor and 5 minutes for all others, measured
                             // against the license manager's start time in UTC.
-                            var timePass = l.Vendor == "MLM" ? ImportColumnsCount : 5;
+                            var timePass = l.Vendor == "MLM" ? 15 : 5;
                             // Removal requires plugin support and excludes borrowed licenses and
                             // "reserved" users. It is also blocked until the grace period has
                             // passed, e.g. with a 5 minute grace period a session started at 10:00

@@ -825,9 +825,9 @@ namespace BravaTia.Server.Logic.LDAP
             var changedSyncEntities = ldapSyncEntities
                 .Except(newSyncEntities, _syncEntityKeyComparer).ToList();
 
-            IEnumerable<LdapSyncEntity> synceEntity = FillPropertiesFromDbEntities(dbSyncEntities, changedSyncEntities, dbEntities);
+            IEnumerable<LdapSyncEntity> syncEntities = FillPropertiesFromDbEntities(dbSyncEntities, changedSyncEntities, dbEntities);
 
-            return synceEntity.ToList();
+            return syncEntities.ToList();
         }
 
         private List<LdapEntity> MakeChangedEntities(SyncScanResult scanResult,

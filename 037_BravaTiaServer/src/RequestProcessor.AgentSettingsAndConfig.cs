@@ -318,10 +318,10 @@ namespace BravaTia.Server {
 
             if (userId != null)
             {
-                using (ISession session1 = SessionProducer.Instance.OpenSession(analyzer.CustomerName))
-                using (session1.BeginTransaction())
+                using (ISession session = SessionProducer.Instance.OpenSession(analyzer.CustomerName))
+                using (session.BeginTransaction())
                 {
-                    hasPermission = ResourceManager.ResourcePermitted("configuration_form_read", Convert.ToInt32(userId), session1);
+                    hasPermission = ResourceManager.ResourcePermitted("configuration_form_read", Convert.ToInt32(userId), session);
                 }
             }           
 

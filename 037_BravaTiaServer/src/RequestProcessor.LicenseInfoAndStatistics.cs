@@ -24,7 +24,7 @@ namespace BravaTia.Server
     {
         #region DenialMessageTypeList methods
 
-        internal static string ProcessDenialMessageTypeListRequest(XmlAnalyzer analyzer, bool _isLightVersion)
+        internal static string ProcessDenialMessageTypeListRequest(XmlAnalyzer analyzer, bool isLightVersion)
         {
             var xml = XMLBuilder.DenialMessageTypeList();
             return Transform(xml, MessageTypes.DenialMessageTypeList, analyzer);

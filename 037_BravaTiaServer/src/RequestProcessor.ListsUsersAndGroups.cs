@@ -161,10 +161,10 @@ namespace BravaTia.Server
             return XMLBuilder.BuildAlertSystemMessagesMessage(repository.GetByAttributes(req.StartTimeUTC, req.EndTimeUTC, serversIds, false));
         }
 
-        public static string ProcessAlertSystemMessages2Request(XmlAnalyzer analyzer, List<int> serversIds, LoginSession session, bool _useACL)
+        public static string ProcessAlertSystemMessages2Request(XmlAnalyzer analyzer, List<int> serversIds, LoginSession session, bool useACL)
         {
             DateTime startTimeUTC = DateTime.UtcNow.AddHours(-1);
-            bool isAllowedToViewMsgs = CheckPermissionAllowed("view_system_messages", session, _useACL);
+            bool isAllowedToViewMsgs = CheckPermissionAllowed("view_system_messages", session, useACL);
             ConsoleAlertRepository repository = new ConsoleAlertRepository(analyzer.CustomerName);
             return Transform(XMLBuilder.BuildAlertSystemMessages2Message(repository.GetByAttributes(startTimeUTC, null, serversIds, isAllowedToViewMsgs), analyzer.ReqHeader), MessageTypes.AlertSystemMessages2Response, analyzer);
 

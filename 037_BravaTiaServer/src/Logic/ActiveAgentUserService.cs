@@ -371,10 +371,10 @@ namespace BravaTia.Server.Logic
             }
             if (computer.IP != source.IP)
             {
-                ILog logger2 = Logger;
-                if (logger2 != null)
+                ILog logger = Logger;
+                if (logger != null)
                 {
-                    logger2.InfoFormatEx((FormattableString)$"Agent address is changed. From {computer.IP} to {source.IP}.");
+                    logger.InfoFormatEx((FormattableString)$"Agent address is changed. From {computer.IP} to {source.IP}.");
                 }
                 computer.IP = source.IP;
                 ComputerRepositoryAction(delegate (ComputerRepository repository)
@@ -623,9 +623,9 @@ namespace BravaTia.Server.Logic
 
             public override bool Equals(object other)
             {
-                if (other is ActiveAgentUserKey other2)
+                if (other is ActiveAgentUserKey otherKey)
                 {
-                    return Equals(other2);
+                    return Equals(otherKey);
                 }
                 return false;
             }

@@ -408,7 +408,7 @@ namespace BravaTia.Server.Logic
             // again.
             if (this._logLevelCancellationTokenSource != null)
             {
-                CancellationToken t2 = this._logLevelCancellationTokenSource.Token;
+                CancellationToken token = this._logLevelCancellationTokenSource.Token;
                 if (this._logLevelCancellationTokenSource.Token.CanBeCanceled)
                 {
                     this._logLevelCancellationTokenSource.Cancel();

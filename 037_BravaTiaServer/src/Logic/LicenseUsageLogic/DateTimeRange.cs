@@ -95,10 +95,10 @@ namespace BravaTia.Server.Logic.LicenseUsageLogic
         {
             formatProvider = formatProvider ?? CultureInfo.InvariantCulture;
 
-            var str1 = from?.ToString(formatProvider) ?? "Infinity";
-            var str2 = to?.ToString(formatProvider) ?? "Infinity";
+            var fromText = from?.ToString(formatProvider) ?? "Infinity";
+            var toText = to?.ToString(formatProvider) ?? "Infinity";
 
-            return str1 + " - " + str2;
+            return fromText + " - " + toText;
         }
 
         public override string ToString()

@@ -68,7 +68,7 @@ namespace BravaTia.Server.Logic.LicenseUsageLogic
             // missing setting means off.
             bool isUserPrivacyMode = settingUserPrivacyMode != null && settingUserPrivacyMode.Trim().ToLower() == "true";
 
-            // Assistance ticket #18020 - When using multipools, there's an BravaTia and multiple vendor-specific licenses
+            // When using multipools, there's an BravaTia and multiple vendor-specific licenses
             // The dashboard should show the allocation also for the BravaTia licenses and not only the vendor license
             if (AbstractLicenseFinder.CheckMultipoolValidity(potentialLicenses, _customerName))
             {

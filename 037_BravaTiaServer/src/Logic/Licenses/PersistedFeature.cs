@@ -24,7 +24,7 @@ namespace BravaTia.Server.Logic.Licenses
                 lic.DupGroupSource == Shared.Public.Enums.CheckoutPolicySource.Manual)
                 DupGroup = lic.DupGroup;
             else
-                // #54993: Enable the Feature from query always show 
+                // Enable the Feature from query always show 
                 DupGroup = Shared.Public.Enums.FLEXlmDupGroup.UPPER_CASE_NAME_AND_VENDOR;
 
             FeatureName = lic.Name;

@@ -482,7 +482,7 @@ namespace BravaTia.LicenseManager.Plugin.RLM
             var featUniqGroups = licenseFilesFeatures.GroupBy(license => license, licComparer);
             foreach (var fug in featUniqGroups)
             {
-                var featurePooleds = new List<RLMFeature>();
+                var pooledFeatures = new List<RLMFeature>();
                 var featInnerGroups = from license in fug.ToList()   // required ToList
                                       group license by license.SN into actInnerGroupping
                                       select actInnerGroupping;
@@ -504,11 +504,11 @@ namespace BravaTia.LicenseManager.Plugin.RLM
                     }
 
                     featurePooled.ComputeQuantity();
-                    featurePooleds.Add(featurePooled);
+                    pooledFeatures.Add(featurePooled);
                 }
 
                 // Check if features has this quantity == 0, it comes from procurements and actually SN of this feature == "0"
-                var ftrWithQuantityZeros = from feature in featurePooleds
+                var ftrWithQuantityZeros = from feature in pooledFeatures
                                            where feature.Procurements.First().SN.Equals("0")
                                            select feature;
                 // More than one SN "0" group per feature is refused; the whole pooling fails with
@@ -517,11 +517,11 @@ namespace BravaTia.LicenseManager.Plugin.RLM
                 {
                     throw new Exception();  // there are more features with SN == 0
                 }
-                if (ftrWithQuantityZeros.Count() == 1 && featurePooleds.Count > 2)
+                if (ftrWithQuantityZeros.Count() == 1 && pooledFeatures.Count > 2)
                 {
                     var ftrQuantityZero = ftrWithQuantityZeros.First();
-                    featurePooleds.Remove(ftrQuantityZero);
-                    var ftrQuantity = featurePooleds.First();
+                    pooledFeatures.Remove(ftrQuantityZero);
+                    var ftrQuantity = pooledFeatures.First();
                     // If either side is uncounted the merged feature stays uncounted at -99.
                     if (ftrQuantityZero.Quantity != -99 && ftrQuantity.Quantity != -99)
                     {
@@ -537,7 +537,7 @@ namespace BravaTia.LicenseManager.Plugin.RLM
                     }
                 }
 
-                featurePooledList.AddRange(featurePooleds);
+                featurePooledList.AddRange(pooledFeatures);
             }
 
             return featurePooledList;

@@ -275,10 +275,10 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm
                                 }
                                 else if (total != feat.Quantity && feat.ErrorType == FeatureErrorType.None)
                                 {
-                                    int qDiffernce = feat.Quantity - total;
+                                    int quantityDifference = feat.Quantity - total;
                                     FLEXlmExpirationAnalyzer flexlmExpirationAnalyzer = new FLEXlmExpirationAnalyzer(_paramsCache);
                                     PluginLogger.Instance().WarnFormat("Adding dummy expiration due to mismatch between output and -i section. feature {0}, quantity {1}, -i total {2} ", feat.Name, feat.Quantity, total);
-                                    flexlmExpirationAnalyzer.AddExpiration(Tools.PERMANENT_LICENSE_EXPIRATION_DATE, feat.Version, qDiffernce.ToString(), feat);
+                                    flexlmExpirationAnalyzer.AddExpiration(Tools.PERMANENT_LICENSE_EXPIRATION_DATE, feat.Version, quantityDifference.ToString(), feat);
                                 }
                             }
                         }

@@ -25,12 +25,12 @@ namespace BravaTia.LicenseManager.Plugin.AutodeskCloud
         {
             try
             {
-                var accuntsHost = GetAccountsServer();
+                var accountsHost = GetAccountsServer();
                 var licensesServer = GetLicesesServer();
                 var userPass = GetUserPassword();
                 var httpRequestExec = new HttpRequestExecAutodesk();
                 var authService = new AuthService(httpRequestExec);
-                var cookies = authService.Login(accuntsHost.Hostname, accuntsHost.Port.ToString(), licensesServer.Hostname, licensesServer.Port.ToString(), userPass.User, userPass.Password, userPass.IsSecureConnection);
+                var cookies = authService.Login(accountsHost.Hostname, accountsHost.Port.ToString(), licensesServer.Hostname, licensesServer.Port.ToString(), userPass.User, userPass.Password, userPass.IsSecureConnection);
 
                 var licenseService = new LicenseService(httpRequestExec);
                 var licensesTask = licenseService.GetLicenses(cookies, licensesServer.Hostname, licensesServer.Port.ToString(), userPass.IsSecureConnection);

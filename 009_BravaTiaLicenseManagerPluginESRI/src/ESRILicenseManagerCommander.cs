@@ -121,9 +121,9 @@ namespace BravaTia.LicenseManager.Plugin.ESRI
                         // returns -1.
                         SetStartUsageParam(usageParams, usage.NextStart);
 
-                        foreach (var entitlementUsgae in usage.UserEntitlements)
+                        foreach (var entitlementUsage in usage.UserEntitlements)
                         {
-                            string sessionResponse = GetSessionsResponse(entitlementUsgae.Username, license.Listing.ItemId, restAddress, basicParams);
+                            string sessionResponse = GetSessionsResponse(entitlementUsage.Username, license.Listing.ItemId, restAddress, basicParams);
                             var sessions = JSONHelper.Deserialise<ESRISessionResponse>(sessionResponse);
 
                             // Only non-empty session lists get the listing id and the user's
@@ -134,7 +134,7 @@ namespace BravaTia.LicenseManager.Plugin.ESRI
                                 // Listing item id is stored as ProvisionId, yet the analyzer
                                 // compares it to the provision item id.
                                 sessions.ProvisionId = license.Listing.ItemId;
-                                sessions.Entitlements = entitlementUsgae.Entitlements;
+                                sessions.Entitlements = entitlementUsage.Entitlements;
                                 sessionResponse = JSONHelper.Serialize(sessions);
                             }
 
@@ -147,11 +147,11 @@ namespace BravaTia.LicenseManager.Plugin.ESRI
 
                 var logsData = new List<LogData>();
 
-                var userEntitlments = String.Join(",", usagesList);
+                var userEntitlements = String.Join(",", usagesList);
                 var sessionsInfo = String.Join(",", sessionsList);
                 // Wrapping the joined fragments produces the root objects expected by
                 // ESRILicensesUsages and ESRIAllSessions. No pages give an empty array.
-                string totalJson = "{\"LicensesUsages\":[" + userEntitlments + "]}";
+                string totalJson = "{\"LicensesUsages\":[" + userEntitlements + "]}";
                 string sessionJson = "{\"Sessions\":[" + sessionsInfo + "]}";
                 string seperate = LicenseOutputResponse.ResponseSeperator;
 

@@ -633,7 +633,7 @@ namespace BravaTia.LicenseManager.Plugin.LMX
 
             int numOfLicenses;
 
-            int firstBraceninIx;
+            int firstBracketIndex;
 
             _timeZone = timeZone;
             if (string.IsNullOrEmpty(_logVendorName))
@@ -648,20 +648,20 @@ namespace BravaTia.LicenseManager.Plugin.LMX
                 var trimmedLine = logActionLine.Trim();
                 // The index is taken from the untrimmed line but used on the trimmed one; the two
                 // agree only when the line has no leading whitespace.
-                firstBraceninIx = logActionLine.IndexOf(']');
-                if (firstBraceninIx <0)
+                firstBracketIndex = logActionLine.IndexOf(']');
+                if (firstBracketIndex <0)
                 {
                     PluginLogger.Instance().ErrorFormat("Time parsing failed for line: [{0}], ignore", logActionLine);
                     continue;
                 }
                 // Needs at least two characters after ']' so that Substring(index + 2) below stays
                 // in range.
-                if (firstBraceninIx >= trimmedLine.Length - 2)
+                if (firstBracketIndex >= trimmedLine.Length - 2)
                 {
                     continue;
                 }
 
-                Match dateTimeMatch = _logActionTime.Match(trimmedLine.Substring(0, firstBraceninIx + 1));
+                Match dateTimeMatch = _logActionTime.Match(trimmedLine.Substring(0, firstBracketIndex + 1));
                 if (!dateTimeMatch.Success)
                 {
                     PluginLogger.Instance().ErrorFormat("Time parsing failed for line: [{0}], ignore", logActionLine);
@@ -669,7 +669,7 @@ namespace BravaTia.LicenseManager.Plugin.LMX
                 }
 
                 LogAction logAction = new LogAction();
-                var temp = trimmedLine.Substring(firstBraceninIx+2).TrimStart();
+                var temp = trimmedLine.Substring(firstBracketIndex+2).TrimStart();
 
                
 

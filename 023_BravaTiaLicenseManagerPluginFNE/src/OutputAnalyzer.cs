@@ -33,7 +33,7 @@ namespace BravaTia.LicenseManager.Plugin.FNE
         /// stored as the earliest SQL-storable value rather than failing the whole feature. A null
         /// input also lands here, because Trim throws inside the try.
         /// </summary>
-        private DateTime ParsenDate(string dateStr)
+        private DateTime ParseDate(string dateStr)
         {
             DateTime retval = SqlDateTime.MinValue.Value;
             var cultureinfo = CultureInfo.InvariantCulture;
@@ -102,7 +102,7 @@ namespace BravaTia.LicenseManager.Plugin.FNE
             // Pooling must follow feature creation and come before sessions and reservations. The
             // attach steps use SingleOrDefault on name and version, which throws if two features
             // still match.
-            CreateFeturesList(response, retval);
+            CreateFeaturesList(response, retval);
 
             //combine same feature
             PoolFeatures(retval);
@@ -173,7 +173,7 @@ namespace BravaTia.LicenseManager.Plugin.FNE
             }
         }
 
-        private void CreateFeturesList(LicenseOutputResponse response, ILicenseManagerAnalysis retval)
+        private void CreateFeaturesList(LicenseOutputResponse response, ILicenseManagerAnalysis retval)
         {
             List<Feature> FeaturesList = response.Features?.FeaturesList;
             if (FeaturesList != null && FeaturesList.Count > 0)
@@ -195,8 +195,8 @@ namespace BravaTia.LicenseManager.Plugin.FNE
 
                     newFeature.ExpirationDates = new List<IExpirationDate>() {
                         new FeatureExpirationDate(){
-                        ExpirationDate = ParsenDate(feature.Expiry),
-                        IssuingDate = ParsenDate(feature.Starts),
+                        ExpirationDate = ParseDate(feature.Expiry),
+                        IssuingDate = ParseDate(feature.Starts),
                         Quantity = newFeature.Quantity,
                         SN = feature.Id}};
                     // Every feature from this server is recorded as floating.
@@ -347,12 +347,12 @@ namespace BravaTia.LicenseManager.Plugin.FNE
                 session.LicenseUser = new User(outputDevice.HostID);
                 session.LicenseVersion = outputDeviceFeature.Version;
 
-                int numOFLicenseUSed;
+                int numOfLicensesUsed;
                 // When the count is not an integer, NumOfLicenses keeps its default and the
                 // session is still attached.
-                if (int.TryParse(outputDeviceFeature.Count, out numOFLicenseUSed))
+                if (int.TryParse(outputDeviceFeature.Count, out numOfLicensesUsed))
                 {
-                    session.NumOfLicenses = numOFLicenseUSed;
+                    session.NumOfLicenses = numOfLicensesUsed;
                 }
 
                 session.Password = outputDevice.RequestHostID;

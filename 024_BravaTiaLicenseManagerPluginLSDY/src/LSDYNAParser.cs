@@ -94,9 +94,9 @@ namespace BravaTia.LicenseManager.Plugin.LSDYNA
                             break;
 
                         case LineType.LicenseInfo:
-                            var licesnseInfo = LicenseInfo.Deserialize(line, ref _licenseInfoDateParser);
-                            LicenseInfos.Add(licesnseInfo);
-                            parent = licesnseInfo;
+                            var licenseInfo = LicenseInfo.Deserialize(line, ref _licenseInfoDateParser);
+                            LicenseInfos.Add(licenseInfo);
+                            parent = licenseInfo;
 
                             lineType = ReadAssumeLineType(stream, ref line, lineType);
                             break;
@@ -105,15 +105,15 @@ namespace BravaTia.LicenseManager.Plugin.LSDYNA
                             // Host rows belong to the most recent license row. parent still points
                             // to it even after an intervening Unknown line, so rows are attached
                             // to the last parsed license.
-                            var licesnseInfoHost = LicenseInfoHost.Deserialize(line, parent);
+                            var licenseInfoHost = LicenseInfoHost.Deserialize(line, parent);
 
                             if (parent != null)
                             {
-                                parent.Hosts.Add(licesnseInfoHost);
+                                parent.Hosts.Add(licenseInfoHost);
                             }
                             else
                             {
-                                PluginLogger.Instance().ErrorFormat("No parent found for {0}", licesnseInfoHost);
+                                PluginLogger.Instance().ErrorFormat("No parent found for {0}", licenseInfoHost);
                             }
                             lineType = ReadAssumeLineType(stream, ref line, lineType);
                             break;

@@ -205,10 +205,10 @@ namespace BravaTia.LicenseManager.Plugin.Altium
         /// Builds the merged JSON stream and converts the log entries into log data for the first
         /// host.
         /// </summary>
-        public LicenseOutput GetLicenseOutputData(DateTime licenseReuestStartTimeUtc, DateTime leaseReuestStartTimeUtc,  string licensesResponse, string allLeasesJson, string licenseLeasesLogResponse)
+        public LicenseOutput GetLicenseOutputData(DateTime licenseRequestStartTimeUtc, DateTime leaseRequestStartTimeUtc,  string licensesResponse, string allLeasesJson, string licenseLeasesLogResponse)
         {
             var customOutputResponse =
-                new JSON.AltiumMergedOutputData(licenseReuestStartTimeUtc, leaseReuestStartTimeUtc, licensesResponse, allLeasesJson, licenseLeasesLogResponse);
+                new JSON.AltiumMergedOutputData(licenseRequestStartTimeUtc, leaseRequestStartTimeUtc, licensesResponse, allLeasesJson, licenseLeasesLogResponse);
             LicenseOutput result = null;
             try
             {

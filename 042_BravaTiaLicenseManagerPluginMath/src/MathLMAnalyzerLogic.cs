@@ -268,14 +268,14 @@ namespace BravaTia.LicenseManager.Plugin.MathLM
                     else if (duration.Contains(":"))
                     {
                         var durationArr = duration.Split(new[] { ':' });
-                        var lenght2 = durationArr.Length;
-                        if (lenght2 == 3)
+                        var durationPartsCount = durationArr.Length;
+                        if (durationPartsCount == 3)
                         {
                             // Example: "01:02:03" gives minus 1 h 2 min 3 s; "02:03" gives minus 2
                             // min 3 s.
                             license.LmStartTime = statusDateUTC.AddHours(-int.Parse(durationArr[0])).AddMinutes(-int.Parse(durationArr[1])).AddSeconds(-int.Parse(durationArr[2]));
                         }
-                        else if (lenght2 == 2)
+                        else if (durationPartsCount == 2)
                         {
                             license.LmStartTime = statusDateUTC.AddMinutes(-int.Parse(durationArr[0])).AddSeconds(-int.Parse(durationArr[1]));
                         }

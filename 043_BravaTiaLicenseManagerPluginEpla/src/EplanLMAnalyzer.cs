@@ -55,7 +55,7 @@ namespace BravaTia.LicenseManager.Plugin.EplanLM
             // Skip the leading empty lines up to the first non-empty line.
             string firstLine;
             string line;
-            bool foundVaid = false;
+            bool foundValid = false;
             while ((firstLine = licenseOutput.OutputStream.ReadLine()) != null)
             {
                 if (firstLine.Trim() != "")
@@ -73,13 +73,13 @@ namespace BravaTia.LicenseManager.Plugin.EplanLM
 
                 // The usage marker is only looked for after the expiry line has been found.
                 // Without a "Valid until:" line the method returns false.
-                if(!foundVaid)
+                if(!foundValid)
                 {
                     var idx = line.IndexOf(EplanLMAnalyzerLogic._validStr);
                     if (idx > -1)
                     {
                         eplanLMLogic.FetchExpirationDate(line, idx);
-                        foundVaid = true;
+                        foundValid = true;
                     }
                 }
                 else if (line.Contains("State of used License"))

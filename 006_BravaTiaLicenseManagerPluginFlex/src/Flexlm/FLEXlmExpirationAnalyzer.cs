@@ -10,7 +10,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
 {
     public class FLEXlmExpirationAnalyzer
     {
-        public class EXPIRATION_HEDAERS
+        public class EXPIRATION_HEADERS
         {
             public const string TITLE_OF_FEATURE = "Feature";
             public const string TITLE_OF_VERSION = "Version";
@@ -87,15 +87,15 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
             int actOfExpLength = headers.Last().StartIndex + headers.Last().Length;
             if ((outputLine.Trim().Length > actOfExpLength))
             {
-                string strFeatureName = ReadFieldValue(headers, EXPIRATION_HEDAERS.TITLE_OF_FEATURE, outputLine);
-                string strFeatureVersion = ReadFieldValue(headers, EXPIRATION_HEDAERS.TITLE_OF_VERSION, outputLine);
-                string strTotalCount = ReadFieldValue(headers, EXPIRATION_HEDAERS.TITLE_OF_TOTAL, outputLine);
-                string strExpirationDate = ReadFieldValue(headers, EXPIRATION_HEDAERS.TITLE_OF_EXPIRATION, outputLine);
-                string strVendor = ReadFieldValue(headers, EXPIRATION_HEDAERS.TITLE_OF_VENDOR, outputLine);
+                string strFeatureName = ReadFieldValue(headers, EXPIRATION_HEADERS.TITLE_OF_FEATURE, outputLine);
+                string strFeatureVersion = ReadFieldValue(headers, EXPIRATION_HEADERS.TITLE_OF_VERSION, outputLine);
+                string strTotalCount = ReadFieldValue(headers, EXPIRATION_HEADERS.TITLE_OF_TOTAL, outputLine);
+                string strExpirationDate = ReadFieldValue(headers, EXPIRATION_HEADERS.TITLE_OF_EXPIRATION, outputLine);
+                string strVendor = ReadFieldValue(headers, EXPIRATION_HEADERS.TITLE_OF_VENDOR, outputLine);
                 // Uncounted licenses (2147483647 or 0) are stored as -99
                 if ((strTotalCount == "2147483647") || (strTotalCount == "0"))
                     strTotalCount = Convert.ToString(-99);
-                DateTime expDate = FLEXlmTools.CalculatenDate(strExpirationDate, PluginLogger.Instance());
+                DateTime expDate = FLEXlmTools.CalculateDate(strExpirationDate, PluginLogger.Instance());
 
                 // Make sure we are aligned to UTC
                 expDate = PluginTools.FixExpirationDate(expDate);
@@ -141,29 +141,29 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
             // IndexOf finds the first match, so a title word appearing earlier in the line would
             // misplace that column.
             int index = -1;
-            if ((index = outputLine.IndexOf(EXPIRATION_HEDAERS.TITLE_OF_FEATURE)) > -1)
+            if ((index = outputLine.IndexOf(EXPIRATION_HEADERS.TITLE_OF_FEATURE)) > -1)
             {
-                headers.Add(new HeaderItem() { Name = EXPIRATION_HEDAERS.TITLE_OF_FEATURE, StartIndex = index });
+                headers.Add(new HeaderItem() { Name = EXPIRATION_HEADERS.TITLE_OF_FEATURE, StartIndex = index });
             }
 
-            if ((index = outputLine.IndexOf(EXPIRATION_HEDAERS.TITLE_OF_VERSION)) > -1)
+            if ((index = outputLine.IndexOf(EXPIRATION_HEADERS.TITLE_OF_VERSION)) > -1)
             {
-                headers.Add(new HeaderItem() { Name = EXPIRATION_HEDAERS.TITLE_OF_VERSION, StartIndex = index});
+                headers.Add(new HeaderItem() { Name = EXPIRATION_HEADERS.TITLE_OF_VERSION, StartIndex = index});
             }
 
-            if ((index = outputLine.IndexOf(EXPIRATION_HEDAERS.TITLE_OF_TOTAL)) > -1)
+            if ((index = outputLine.IndexOf(EXPIRATION_HEADERS.TITLE_OF_TOTAL)) > -1)
             {
-                headers.Add(new HeaderItem() { Name = EXPIRATION_HEDAERS.TITLE_OF_TOTAL, StartIndex = index });
+                headers.Add(new HeaderItem() { Name = EXPIRATION_HEADERS.TITLE_OF_TOTAL, StartIndex = index });
             }
 
-            if ((index = outputLine.IndexOf(EXPIRATION_HEDAERS.TITLE_OF_EXPIRATION)) > -1)
+            if ((index = outputLine.IndexOf(EXPIRATION_HEADERS.TITLE_OF_EXPIRATION)) > -1)
             {
-                headers.Add(new HeaderItem() { Name = EXPIRATION_HEDAERS.TITLE_OF_EXPIRATION, StartIndex = index });
+                headers.Add(new HeaderItem() { Name = EXPIRATION_HEADERS.TITLE_OF_EXPIRATION, StartIndex = index });
             }
 
-            if ((index = outputLine.IndexOf(EXPIRATION_HEDAERS.TITLE_OF_VENDOR)) > -1)
+            if ((index = outputLine.IndexOf(EXPIRATION_HEADERS.TITLE_OF_VENDOR)) > -1)
             {
-                headers.Add(new HeaderItem() { Name = EXPIRATION_HEDAERS.TITLE_OF_VENDOR, StartIndex = index });
+                headers.Add(new HeaderItem() { Name = EXPIRATION_HEADERS.TITLE_OF_VENDOR, StartIndex = index });
             }
 
             HeaderStartIndexComparer comparer = new HeaderStartIndexComparer();

@@ -151,7 +151,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                             break;
                         case FlexLMLineType.NodeLockedInUse:
                             _licenseType = LicenseTypes.NodeLocked;
-                            hostId = AnalyzeHosIDForNodeLockedInUse(licenseLines[i]);
+                            hostId = AnalyzeHostIDForNodeLockedInUse(licenseLines[i]);
                             //added to LicenseInUse instead of current feature
                             break;
                         case FlexLMLineType.Reservation:
@@ -419,7 +419,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
             return (version, flexlmVendor);
         }
 
-        private string AnalyzeHosIDForNodeLockedInUse(string outputLine)
+        private string AnalyzeHostIDForNodeLockedInUse(string outputLine)
         {
             var hostID = (string) null;
 
@@ -607,7 +607,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                 endIndex = licInUseLine.IndexOfAny(new[] {'(', ','}, startIndex);
                 // This position is kept because a license count can only follow the date; -1 means
                 // nothing follows it and the count stays at 1.
-                int indexOfNumbeOfLicenses = endIndex;
+                int indexOfNumberOfLicenses = endIndex;
                 string startingDateStr;
                 if (endIndex == -1)
                 {
@@ -660,10 +660,10 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                 //Source string where the handle (used for borrowing) comes with no indication for multiple
                 //user host /dev/ttypc (v0.0) (server 814/3000), start Fri 7/21 14:21 (linger: 0)
                 var NumberOfLicenses = 1;
-                if(indexOfNumbeOfLicenses!=-1)
+                if(indexOfNumberOfLicenses!=-1)
                 {
                     string nLicensesIndicator = " licenses";
-                    var indexOfMultiple = licInUseLine.IndexOf(nLicensesIndicator, indexOfNumbeOfLicenses);
+                    var indexOfMultiple = licInUseLine.IndexOf(nLicensesIndicator, indexOfNumberOfLicenses);
                     if (indexOfMultiple != -1)
                     {
                         var subSString =licInUseLine.Substring(0, indexOfMultiple);

@@ -200,7 +200,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                     }
 
                     string dateIssuedString = licenseLine.Substring(startOffset, endOffset - (startOffset));
-                    result.IssuingDate = FLEXlmTools.CalculatenDate(dateIssuedString, PluginLogger.Instance());
+                    result.IssuingDate = FLEXlmTools.CalculateDate(dateIssuedString, PluginLogger.Instance());
                 }
 
                 startOffset = licenseLine.IndexOf("START=");
@@ -216,7 +216,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                     }
 
                     string dateIssuedString = licenseLine.Substring(startOffset, endOffset - (startOffset));
-                    result.StartDate = FLEXlmTools.CalculatenDate(dateIssuedString, PluginLogger.Instance());
+                    result.StartDate = FLEXlmTools.CalculateDate(dateIssuedString, PluginLogger.Instance());
                 }
 
                 result.SupersedingList = ComputeSupersedingList(licenseLine, result.PackageName);
@@ -414,7 +414,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                     }
 
                     string dateIssuedString = licenseLine.Substring(startOffset, endOffset - (startOffset));
-                    result.IssuingDate = FLEXlmTools.CalculatenDate(dateIssuedString, PluginLogger.Instance());
+                    result.IssuingDate = FLEXlmTools.CalculateDate(dateIssuedString, PluginLogger.Instance());
                 }
 
                 // Start Date
@@ -430,7 +430,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                     }
 
                     string dateIssuedString = licenseLine.Substring(startOffset, endOffset - (startOffset));
-                    result.StartDate = FLEXlmTools.CalculatenDate(dateIssuedString, PluginLogger.Instance());
+                    result.StartDate = FLEXlmTools.CalculateDate(dateIssuedString, PluginLogger.Instance());
                 }
 
                 // BORROW
@@ -963,7 +963,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
             ((result as FLEXlmUpgrade)).ToVersion = matches[4].Value;
 
             string expDate = matches[5].Value;
-            result.ExpirationDate = FLEXlmTools.CalculatenDate(expDate, PluginLogger.Instance());
+            result.ExpirationDate = FLEXlmTools.CalculateDate(expDate, PluginLogger.Instance());
 
             if (result.ExpirationDate != null)
                 result.ExpirationDate = BravaTia.LicenseManager.Plugin.Common.PluginTools.FixExpirationDate(result.ExpirationDate.Value);
@@ -987,7 +987,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
             result.Version = matches[3].Value;
 
             string expDate = matches[4].Value;
-            result.ExpirationDate = FLEXlmTools.CalculatenDate(expDate, PluginLogger.Instance());
+            result.ExpirationDate = FLEXlmTools.CalculateDate(expDate, PluginLogger.Instance());
 
             if (result.ExpirationDate != null)
                 result.ExpirationDate = BravaTia.LicenseManager.Plugin.Common.PluginTools.FixExpirationDate(result.ExpirationDate.Value);

@@ -254,10 +254,10 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
         public void HandleUpgradelines(List<ILicense> licenseList)
         {
             var upgrades = licenseList.Where(l => l.Policy == FLEXlmLicensePolicy.licpolicy_upgrade).ToList();
-            upgrades.ForEach(l => HandleUpgradeline(licenseList, l as FLEXlmUpgrade));
+            upgrades.ForEach(l => HandleUpgradeLine(licenseList, l as FLEXlmUpgrade));
         }
 
-        private void HandleUpgradeline(List<ILicense> licenseList, FLEXlmUpgrade upgrade)
+        private void HandleUpgradeLine(List<ILicense> licenseList, FLEXlmUpgrade upgrade)
         {
             var licenseFirstIndex = licenseList.IndexOf(upgrade);
             var upgradeFromVersion = Convert.ToDouble(upgrade.Version);

@@ -46,7 +46,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
             string line;
             FlexLMLineType type;
 
-            string recenFeatureVendor = null;
+            string recentFeatureVendor = null;
 
             // The initial vendor is taken from the header only when the licence manager answered;
             // for a down or infrastructure status it stays null until a vendor daemon line is
@@ -58,11 +58,11 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                 // from 11.9 the last listed vendor is used.
                 if (server.Header.Version < new Version(11, 9))
                 {
-                    if (server.Vendors != null && server.Vendors.Count == 1) recenFeatureVendor = server.Vendors[0].Name;
+                    if (server.Vendors != null && server.Vendors.Count == 1) recentFeatureVendor = server.Vendors[0].Name;
                 }
                 else
                 {
-                    if (server.Vendors != null && server.Vendors.Count > 0) recenFeatureVendor = server.Vendors.Last().Name;
+                    if (server.Vendors != null && server.Vendors.Count > 0) recentFeatureVendor = server.Vendors.Last().Name;
                 }
             }
 
@@ -89,7 +89,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
 
                         if (oneLicenseLines != null)
                         {
-                            var feature = AnalyzeOneLicenseLines(licenseOutput, timeZone, readingLicenseFile, recenFeatureVendor, oneLicenseLines, featureRequestYear);
+                            var feature = AnalyzeOneLicenseLines(licenseOutput, timeZone, readingLicenseFile, recentFeatureVendor, oneLicenseLines, featureRequestYear);
                             if (feature != null) allfeatures.AddRange(feature);
                         }
 
@@ -102,7 +102,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                         // Add the previous license before anlaysis of vendor daemon line
                         if (oneLicenseLines != null)
                         {
-                            var feature = AnalyzeOneLicenseLines(licenseOutput, timeZone, readingLicenseFile, recenFeatureVendor, oneLicenseLines, featureRequestYear);
+                            var feature = AnalyzeOneLicenseLines(licenseOutput, timeZone, readingLicenseFile, recentFeatureVendor, oneLicenseLines, featureRequestYear);
                             if (feature != null) allfeatures.AddRange(feature);
                         }
                         // ...., vendor daemon  starts on FLOAT, LX64.54: 11-21
@@ -113,7 +113,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                         // initial vendor lookup.
                         server.Vendors.Add(vendor);
 
-                        recenFeatureVendor = vendor.Name;
+                        recentFeatureVendor = vendor.Name;
 
                         oneLicenseLines = null;
                         break;
@@ -140,7 +140,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
             // analysed after the loop.
             if (oneLicenseLines != null)
             {
-                var feature = AnalyzeOneLicenseLines(licenseOutput, timeZone, readingLicenseFile, recenFeatureVendor, oneLicenseLines, featureRequestYear);
+                var feature = AnalyzeOneLicenseLines(licenseOutput, timeZone, readingLicenseFile, recentFeatureVendor, oneLicenseLines, featureRequestYear);
                 if (feature != null) allfeatures.AddRange(feature);
             }
 

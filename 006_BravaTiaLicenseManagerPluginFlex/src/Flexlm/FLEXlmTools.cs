@@ -46,7 +46,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
         /// Returns the parsed expiration date, or the permanent date when the string is a known
         /// permanent marker, cannot be parsed, or parsing throws.
         /// </summary>
-        public static DateTime CalculatenDate(string strDate, log4net.ILog logger)
+        public static DateTime CalculateDate(string strDate, log4net.ILog logger)
         {
             DateTime expirationDate = Tools.PERMANENT_LICENSE_EXPIRATION_DATE;
             try

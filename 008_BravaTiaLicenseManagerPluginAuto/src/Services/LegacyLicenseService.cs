@@ -26,13 +26,13 @@ namespace BravaTia.LicenseManager.Plugin.AutodeskCloud.Services
         /// Holds {0} server, {1} port and {2} "s" or empty, but GetContracts passes it unformatted
         /// and leaves the placeholder filling to the HTTP executor.
         /// </summary>
-        private const string LegacyContractsListlUrl = "http{2}://{0}:{1}/service/gce/legacy";
+        private const string LegacyContractsListUrl = "http{2}://{0}:{1}/service/gce/legacy";
 
         /// <summary>
         /// Holds the same three placeholders plus {3}, the contact reference number that GetUsers
         /// appends as the last path segment.
         /// </summary>
-        private const string LegacyUsersListlUrl = "http{2}://{0}:{1}/service/userManagement/userlist.json/{3}";
+        private const string LegacyUsersListUrl = "http{2}://{0}:{1}/service/userManagement/userlist.json/{3}";
 
         public LegacyLicenseService(IHttpRequestExecAutodesk httpClient)
         {
@@ -51,7 +51,7 @@ namespace BravaTia.LicenseManager.Plugin.AutodeskCloud.Services
             {
                 HttpWebResponse http;
 
-                response = JSONHelper.Deserialise<LegacyContractsResponse>(_httpClient.GetWebResponse(HttpRequestExecAutodesk.HttpMethod.GET, loginCookies, LegacyContractsListlUrl, server, port, isSecureConnection, out http));
+                response = JSONHelper.Deserialise<LegacyContractsResponse>(_httpClient.GetWebResponse(HttpRequestExecAutodesk.HttpMethod.GET, loginCookies, LegacyContractsListUrl, server, port, isSecureConnection, out http));
 
                 return response;
             }
@@ -69,7 +69,7 @@ namespace BravaTia.LicenseManager.Plugin.AutodeskCloud.Services
 
             try
             {
-                string url = string.Format(LegacyUsersListlUrl, server, port, isSecureConnection ? "s" : "", contactRefNo);
+                string url = string.Format(LegacyUsersListUrl, server, port, isSecureConnection ? "s" : "", contactRefNo);
 
                 HttpWebResponse http;
 

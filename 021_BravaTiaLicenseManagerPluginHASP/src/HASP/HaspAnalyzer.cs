@@ -109,21 +109,21 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP
                         // Lists every reported hostname so the configuration can be compared
                         // against what the server sees.
                         string currentDevices = string.Format("[{0}]", string.Join(",",deviceResponse.devices.Select(d => d.hostnam).ToList()));
-                        string statusMesssageFormat = string.Format("Hasp Device with hostname [{{0}}] is not found. Check BravaTia server configuration. available devices are:{{1}}",serverHost);
-                        string statusMesssage = string.Format(statusMesssageFormat,serverHost,currentDevices);
+                        string statusMessageFormat = string.Format("Hasp Device with hostname [{{0}}] is not found. Check BravaTia server configuration. available devices are:{{1}}",serverHost);
+                        string statusMessage = string.Format(statusMessageFormat,serverHost,currentDevices);
 
                         lma.Header.Status = LicenseManagerStatus.Error;
                         lma.Header.StatusDescription = new OutputState
                         {
                             Key = OutputStateKey.OK,
-                            Message = statusMesssage
+                            Message = statusMessage
                         };
-                        PluginLogger.Instance().Error(statusMesssage);
+                        PluginLogger.Instance().Error(statusMessage);
                     }
                 }
                 else
                 {
-                    string statusMesssageFormat = string.Format("Response from HASP Server [{0}] is empty or no keys attached. ", serverHost);
+                    string statusMessageFormat = string.Format("Response from HASP Server [{0}] is empty or no keys attached. ", serverHost);
                     lma.Header.Status = LicenseManagerStatus.Error;
                     PluginLogger.Instance().Info($"Response from HASP Server [{serverHost}] is null or no keys attached. ");
                 }

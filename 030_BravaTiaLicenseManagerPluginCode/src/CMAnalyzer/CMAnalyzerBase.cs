@@ -259,7 +259,7 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter.CMAnalyzer
 
 		private BorrowInfo ReadHistory(List<string> historyLines)
 		{
-			var signleBorrow = new BorrowInfo();
+			var singleBorrow = new BorrowInfo();
 			if (historyLines.Count() != 5)
 			{
 				PluginLogger.Instance().ErrorFormat("Was not able to read history lines correctly. Lines:\r\n{0}", string.Join(Environment.NewLine, historyLines));
@@ -279,7 +279,7 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter.CMAnalyzer
 			match = RegBorrowDate.Match(historyLines[0]);
 			if (match.Success)
 			{
-				signleBorrow.Start = new DateTime(Convert.ToInt32(match.Groups["year"].Value), Convert.ToInt32(match.Groups["month"].Value), Convert.ToInt32(match.Groups["day"].Value),
+				singleBorrow.Start = new DateTime(Convert.ToInt32(match.Groups["year"].Value), Convert.ToInt32(match.Groups["month"].Value), Convert.ToInt32(match.Groups["day"].Value),
 					Convert.ToInt32(match.Groups["hour"].Value), Convert.ToInt32(match.Groups["minute"].Value), Convert.ToInt32(match.Groups["second"].Value));
 			}
 			else
@@ -290,10 +290,10 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter.CMAnalyzer
 			match = LendLicense.Match(historyLines[1]);
 			if (match.Success)
 			{
-				signleBorrow.End = new DateTime(Convert.ToInt32(match.Groups["year"].Value), Convert.ToInt32(match.Groups["month"].Value), Convert.ToInt32(match.Groups["day"].Value),
+				singleBorrow.End = new DateTime(Convert.ToInt32(match.Groups["year"].Value), Convert.ToInt32(match.Groups["month"].Value), Convert.ToInt32(match.Groups["day"].Value),
 					Convert.ToInt32(match.Groups["hour"].Value), Convert.ToInt32(match.Groups["minute"].Value), Convert.ToInt32(match.Groups["second"].Value));
-				signleBorrow.NoOfBorrowed = Convert.ToInt32(match.Groups["no_of_borrowed"].Value);
-				signleBorrow.Workstation = match.Groups["borrow_host"].Value;
+				singleBorrow.NoOfBorrowed = Convert.ToInt32(match.Groups["no_of_borrowed"].Value);
+				singleBorrow.Workstation = match.Groups["borrow_host"].Value;
 			}
 			else
 			{
@@ -301,8 +301,8 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter.CMAnalyzer
 				return null;
 			}
 			
-			PluginLogger.Instance().InfoFormat("Borrowed license: {0}",signleBorrow);
-			return signleBorrow;
+			PluginLogger.Instance().InfoFormat("Borrowed license: {0}",singleBorrow);
+			return singleBorrow;
 		}
 
 		/// <summary>

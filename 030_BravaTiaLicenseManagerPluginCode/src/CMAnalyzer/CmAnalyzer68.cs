@@ -93,10 +93,10 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter.CMAnalyzer
                         string version = match.Groups[1].Value + "-" + match.Groups[2].Value;
                         // Features are unique by name, vendor and version. A repeated license
                         // updates the existing entry and does not add a new one.
-                        var fetaturesWithTheSameNameAndVendors = features.Where(
+                        var featuresWithTheSameNameAndVendors = features.Where(
                             x => x.Name == match.Groups[4].Value && x.Vendor == match.Groups[3].Value &&
                                  x.Version == version);
-                        if (!fetaturesWithTheSameNameAndVendors.Any())
+                        if (!featuresWithTheSameNameAndVendors.Any())
                         {
                             finalFeature = GetManagerFeature(lmAnalysis, match, version);
                             // The product text is expected on the line right after a new license
@@ -112,7 +112,7 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter.CMAnalyzer
 
                         else
                         {
-                            finalFeature = fetaturesWithTheSameNameAndVendors.First();
+                            finalFeature = featuresWithTheSameNameAndVendors.First();
                             foundDuplicate = true;
                         }
 

@@ -345,14 +345,14 @@ namespace BravaTia.LicenseManager.Plugin.LUM.LUM
                         }
                         else
                         {
-                            var endReseravationIndex = usersline.IndexOf("End Reservation:");
-                            if (endReseravationIndex > -1)
+                            var endReservationIndex = usersline.IndexOf("End Reservation:");
+                            if (endReservationIndex > -1)
                             {
                                 // A reservation end marks the license as borrowed. The linger time
                                 // is the seconds from the start time to the reservation end, so it
                                 // depends on "In-Use Since:" coming first in the block.
                                 licInUse.Borrowed = 1;
-                                var endTimeStr = usersline.Substring(endReseravationIndex + "End Reservation:".Length).Trim();
+                                var endTimeStr = usersline.Substring(endReservationIndex + "End Reservation:".Length).Trim();
                                 var reservationEndTimeUTC = _lumTools.ConvertTimeTo_UTC(endTimeStr, _timezone);
                                 licInUse.LingerTime = Convert.ToInt32(reservationEndTimeUTC.Subtract(licInUse.LmStartTime).TotalSeconds);
                             }

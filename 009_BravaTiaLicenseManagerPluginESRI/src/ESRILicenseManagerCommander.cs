@@ -56,7 +56,7 @@ namespace BravaTia.LicenseManager.Plugin.ESRI
                 string removeLicenseResponse = HttpRequestExec.GetWebResponse(PluginLogger.Instance(), restAddress + "content/listings/" + additionalKey + "/terminateUserSession", terminateParams);
 
 
-                var removeLicense = JSONHelper.Deserialise<ESRIReomoveLicenseResponse>(removeLicenseResponse);
+                var removeLicense = JSONHelper.Deserialise<ESRIRemoveLicenseResponse>(removeLicenseResponse);
                 return new LicenseRemovalResponse(removeLicense.Success, removeLicenseResponse);
             }
             catch (Exception ex)

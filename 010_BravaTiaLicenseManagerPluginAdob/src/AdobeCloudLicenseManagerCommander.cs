@@ -26,7 +26,7 @@ namespace BravaTia.LicenseManager.Plugin.AdobeCloud
                 var config = (AdobeCloudLicenseManagerConfig)_config;
                 var host = _config.BaseServer.LMHosts[0];
                 var userPass = UserPassword.Decrypt(host.LoginPassword);
-                var httpRequestExec = new HttpRequestExecAdobeAdobe();
+                var httpRequestExec = new HttpRequestExecAdobe();
                 var token = new TokenService(httpRequestExec).Login(config.ImsHost, userPass.IsSecureConnection, config.ApiKey, userPass.User, userPass.Password);
 
                 var licenseService = new LicenseService(httpRequestExec, host.Hostname, userPass.IsSecureConnection, host.Port.ToString(), token, config.ApiKey);

@@ -125,7 +125,7 @@ namespace BravaTia.LicenseManager.Plugin.LSDYNA
                     // Usages are matched to running programs to get a start time; a usage with no
                     // match is logged and dropped, so a feature can report fewer active licenses
                     // than its hosts.
-                    string runningProgramKey = parser.CreateRunnigProgramKey(licenseInfoHost);
+                    string runningProgramKey = parser.CreateRunningProgramKey(licenseInfoHost);
                     if (!String.IsNullOrWhiteSpace(runningProgramKey))
                     {
                         LSDYNAParser.RunningProgram theProgram;

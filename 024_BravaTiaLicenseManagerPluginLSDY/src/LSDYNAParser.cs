@@ -85,7 +85,7 @@ namespace BravaTia.LicenseManager.Plugin.LSDYNA
                             var runningProgram = RunningProgram.Deserialize(line, ref _runningProgramDateParser, yearOfExecutionLicenseManagerLocalTime);
                             // Two jobs with the same program, user and first 20 host characters
                             // share a key; the first one is kept and parsing goes on.
-                            var runningProgramKey = CreateRunnigProgramKey(runningProgram);
+                            var runningProgramKey = CreateRunningProgramKey(runningProgram);
                             if (!RunningPrograms.ContainsKey(runningProgramKey))
                                 RunningPrograms.Add(runningProgramKey, runningProgram);
                             else
@@ -352,7 +352,7 @@ namespace BravaTia.LicenseManager.Plugin.LSDYNA
             act.ActionTimeUtc = TimeZoneInfo.ConvertTimeToUtc(actionTime, confTimeZoneInfo);
         }
 
-        public String CreateRunnigProgramKey(IRunnigProgramKey source)
+        public String CreateRunningProgramKey(IRunningProgramKey source)
         {
             // Host is cut to at most 20 characters; "prog_user_" plus 20 host characters is the
             // key, so hosts sharing a 20-character prefix collide.
@@ -372,14 +372,14 @@ namespace BravaTia.LicenseManager.Plugin.LSDYNA
             End = -1
         }
 
-        public interface IRunnigProgramKey
+        public interface IRunningProgramKey
         {
             String User { get; }
             String Host { get; }
             String Program { get; }
         }
 
-        public class RunningProgram : IRunnigProgramKey
+        public class RunningProgram : IRunningProgramKey
         {
             public String User { get; set; }
             public String Host { get; set; }
@@ -542,7 +542,7 @@ namespace BravaTia.LicenseManager.Plugin.LSDYNA
             }
         }
 
-        public class LicenseInfoHost : IRunnigProgramKey
+        public class LicenseInfoHost : IRunningProgramKey
         {
             /// <summary>
             /// Program is read from the parent license, so it reflects the parent's Program value

@@ -22,7 +22,7 @@ namespace BravaTia.LicenseManager.Plugin.ESRI.Entities
     /// Response of the terminateUserSession call; a missing flag deserializes as false.
     /// </summary>
     [DataContract]
-    public class ESRIReomoveLicenseResponse
+    public class ESRIRemoveLicenseResponse
     {
         [DataMember(Name = "success")]
         public bool Success { get; set; }

@@ -150,8 +150,8 @@ namespace BravaTia.LicenseManager.Plugin.AdobeCloud.Services
                 // "/u1/products/p1/licenseGroups/g1".
                 updateMethodParams.Add("path", $"/{userId}/products/{licenseId}/licenseGroups/{licenseGroupId}");
 
-                _httpClient.GetWebResponse(HttpRequestExecAdobeAdobe.HttpMethod.PATCH, _cookieContainer, BuildUrlFromTemplate(UpdateLicenseUrl),
-                    out HttpWebResponse response, updateMethodParams, _authHeaders, contentType: HttpRequestExecAdobeAdobe.ContentType.JSON);
+                _httpClient.GetWebResponse(HttpRequestExecAdobe.HttpMethod.PATCH, _cookieContainer, BuildUrlFromTemplate(UpdateLicenseUrl),
+                    out HttpWebResponse response, updateMethodParams, _authHeaders, contentType: HttpRequestExecAdobe.ContentType.JSON);
 
                 // Only 200, 202 and 204 count as success. Any other status returns a failed result
                 // instead of throwing.
@@ -229,7 +229,7 @@ namespace BravaTia.LicenseManager.Plugin.AdobeCloud.Services
                 do
                 {
                     string url = BuildUrlFromTemplate(template, page: page, additionalParams: additionalParams);
-                    string response = _httpClient.GetWebResponse(HttpRequestExecAdobeAdobe.HttpMethod.GET, _cookieContainer, url,
+                    string response = _httpClient.GetWebResponse(HttpRequestExecAdobe.HttpMethod.GET, _cookieContainer, url,
                         out HttpWebResponse httpWebResponse, headers: _authHeaders);
                     // This logs the full response body of every page.
                     _logger.Info($"LicenseService.Get{typeof(T).Name}s for user: {_token.Email}; \n data: {response}");

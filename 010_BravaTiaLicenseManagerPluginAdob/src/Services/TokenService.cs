@@ -37,7 +37,7 @@ namespace BravaTia.LicenseManager.Plugin.AdobeCloud.Services
                 { "password", password },
                 { "scope", "AdobeID,openid,read_organizations,additional_info.roles" }
             };
-            string response = _httpClient.GetWebResponse(HttpRequestExecAdobeAdobe.HttpMethod.POST, new CookieContainer(),
+            string response = _httpClient.GetWebResponse(HttpRequestExecAdobe.HttpMethod.POST, new CookieContainer(),
                 string.Format(TokenUrl, requireHttps ? "s" : "", imsHost), out HttpWebResponse http, bodyParams);
             if (http.StatusCode != HttpStatusCode.OK)
             {

@@ -14,10 +14,10 @@ namespace BravaTia.LicenseManager.Plugin.AdobeCloud.Utils
         /// <param name="method">Http Method to be used</param>
         /// <param name="url">url to send</param>
         /// <returns>the response string</returns>
-        string GetWebResponse(HttpRequestExecAdobeAdobe.HttpMethod method, CookieContainer cookies, string url, out HttpWebResponse httpWebResponse,
+        string GetWebResponse(HttpRequestExecAdobe.HttpMethod method, CookieContainer cookies, string url, out HttpWebResponse httpWebResponse,
             System.Collections.Generic.Dictionary<string, string> bodyParams = null,
             System.Collections.Generic.Dictionary<string, string> headers = null,
             bool allowRedirect = true, string referer = null,
-            HttpRequestExecAdobeAdobe.ContentType contentType = HttpRequestExecAdobeAdobe.ContentType.Form);
+            HttpRequestExecAdobe.ContentType contentType = HttpRequestExecAdobe.ContentType.Form);
     }
 }

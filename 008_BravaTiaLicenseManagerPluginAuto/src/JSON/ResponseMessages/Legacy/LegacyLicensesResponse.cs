@@ -6,7 +6,7 @@ namespace BravaTia.LicenseManager.Plugin.AutodeskCloud.JSON.ResponseMessages.Leg
     /// Search metadata for the legacy entitlement search, with the results and aggregations left
     /// untyped.
     /// </summary>
-    public class LegacyLicensesResponce
+    public class LegacyLicensesResponse
     {
         public SearchMetadata searchMetadata { get; set; }
         public bool isDataComplete { get; set; }

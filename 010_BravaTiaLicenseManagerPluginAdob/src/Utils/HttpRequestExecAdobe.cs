@@ -12,7 +12,7 @@ namespace BravaTia.LicenseManager.Plugin.AdobeCloud.Utils
     /// Sends one request with the given cookies and headers. An error status does not throw: its
     /// response and body come back like any other, for the caller to judge.
     /// </summary>
-    public class HttpRequestExecAdobeAdobe : IHttpRequestExecAdobe
+    public class HttpRequestExecAdobe : IHttpRequestExecAdobe
     {
         public enum HttpMethod
         {

@@ -274,24 +274,24 @@ namespace BravaTia.LicenseManager.Plugin.RLM
                         // gives Vendor and UserHost with 2.
                         license.DupGroup = FLEXlmDupGroup.None;
                         license.DupQuantity = int.MaxValue;
-                        var iup = _share_str.Length;
-                        if (values[i].IndexOf('U', iup) > -1 || values[i].IndexOf('u', iup) > -1) 
+                        var shareFlagsStart = _share_str.Length;
+                        if (values[i].IndexOf('U', shareFlagsStart) > -1 || values[i].IndexOf('u', shareFlagsStart) > -1) 
                         { 
                             license.DupGroup |= FLEXlmDupGroup.Vendor; 
                         }
-                        if (values[i].IndexOf('H', iup) > -1 || values[i].IndexOf('h', iup) > -1) 
+                        if (values[i].IndexOf('H', shareFlagsStart) > -1 || values[i].IndexOf('h', shareFlagsStart) > -1) 
                         {
                             license.DupGroup |= FLEXlmDupGroup.UserHost; 
                         }
-                        if (values[i].IndexOf('I', iup) > -1 || values[i].IndexOf('i', iup) > -1) 
+                        if (values[i].IndexOf('I', shareFlagsStart) > -1 || values[i].IndexOf('i', shareFlagsStart) > -1) 
                         {
                             license.DupGroup |= FLEXlmDupGroup.None; 
                         }
 
-                        var idxqIup = values[i].IndexOf(':', iup);
-                        if (idxqIup > -1)
+                        var quantityIndex = values[i].IndexOf(':', shareFlagsStart);
+                        if (quantityIndex > -1)
                         {
-                            license.DupQuantity = int.Parse(values[i].Substring(idxqIup + 1));
+                            license.DupQuantity = int.Parse(values[i].Substring(quantityIndex + 1));
                         }
                     }
                     else if (values[i].StartsWith(_start_str, StringComparison.OrdinalIgnoreCase))

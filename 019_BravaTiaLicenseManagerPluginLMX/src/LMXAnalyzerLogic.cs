@@ -669,26 +669,26 @@ namespace BravaTia.LicenseManager.Plugin.LMX
                 }
 
                 LogAction logAction = new LogAction();
-                var temp = trimmedLine.Substring(firstBracketIndex+2).TrimStart();
+                var actionText = trimmedLine.Substring(firstBracketIndex+2).TrimStart();
 
                
 
                 // CHECKIN is tested before CHECKOUT, and the two prefixes do not overlap.
-                if (temp.StartsWith(_logTemplateActionIN))
+                if (actionText.StartsWith(_logTemplateActionIN))
                 {
                     logAction.ActionType = LogAction.IN;
                     logAction.Value = OutInValue.In;
-                    temp = temp.Substring(_logTemplateActionIN.Length);
+                    actionText = actionText.Substring(_logTemplateActionIN.Length);
                 }
-                else if (temp.StartsWith(_logTemplateActionOUT))
+                else if (actionText.StartsWith(_logTemplateActionOUT))
                 {
                     logAction.ActionType = LogAction.OUT;
                     logAction.Value = OutInValue.Out;
-                    temp = temp.Substring(_logTemplateActionOUT.Length);
+                    actionText = actionText.Substring(_logTemplateActionOUT.Length);
                 }
-                else if (temp.StartsWith(_logTemplateVendor))
+                else if (actionText.StartsWith(_logTemplateVendor))
                 {
-                    _logVendorName = temp.Substring(_logTemplateVendor.Length).Trim(chars);
+                    _logVendorName = actionText.Substring(_logTemplateVendor.Length).Trim(chars);
                     PluginLogger.Instance().InfoFormat("The vendor received from the Logs: {0}", _logVendorName);
                     continue;
                 }
@@ -697,7 +697,7 @@ namespace BravaTia.LicenseManager.Plugin.LMX
                     continue;
                 }
 
-                Match actionMatch = _logAction.Match(temp.Trim());
+                Match actionMatch = _logAction.Match(actionText.Trim());
 
                 if (!actionMatch.Success)
                 {

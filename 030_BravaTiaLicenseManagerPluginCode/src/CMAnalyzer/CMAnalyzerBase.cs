@@ -508,7 +508,7 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter.CMAnalyzer
 
 		protected void AnalyzeXFile(StreamReader sr, ILicenseManagerAnalysis retVal, out Dictionary<string, string> vendorsMapping)
 		{
-            string temp = sr.ReadLine();
+            string line = sr.ReadLine();
             string Vendor = null, FeatureName = null;
             int quantity = -1;
             DateTime? expDate = null;
@@ -516,73 +516,73 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter.CMAnalyzer
             vendorsMapping = new Dictionary<string, string>();
             // Reads until an empty line, end of stream, or the "Result: n CmContainer" summary
             // line closes the section.
-            while (!string.IsNullOrEmpty(temp) && !XFileSectionEnd.Match(temp).Success)
+            while (!string.IsNullOrEmpty(line) && !XFileSectionEnd.Match(line).Success)
             {
-            	temp = temp.Trim();
+            	line = line.Trim();
             	ILicenseManagerFeature feat = null;
-            	if (temp.StartsWith(VendorFcParameter))//"* FC=10"
+            	if (line.StartsWith(VendorFcParameter))//"* FC=10"
                 {
-                	Vendor = temp.Substring(VendorFcParameter.Length);
+                	Vendor = line.Substring(VendorFcParameter.Length);
                 	if (vendorsMapping.ContainsKey(Vendor) == false)
                 	{
                 		// A vendor maps to its own FirmCode until a Name line replaces it.
                 		vendorsMapping.Add(Vendor, Vendor);
                 	}
                 }
-                else if (temp.StartsWith(FeatureNamePcParameter))//"* PC=700 2050-02-22 00:00:00 speedcontroller 0 0: 0"
+                else if (line.StartsWith(FeatureNamePcParameter))//"* PC=700 2050-02-22 00:00:00 speedcontroller 0 0: 0"
                 {
                 	// Assumes the PC line contains a '('; without one IndexOf returns -1 and
                 	// Substring throws.
-                	var indexOfFirstParan = temp.IndexOf('(');
-                	FeatureName = temp.Substring(FeatureNamePcParameter.Length, indexOfFirstParan - FeatureNamePcParameter.Length).TrimEnd();
+                	var indexOfFirstParan = line.IndexOf('(');
+                	FeatureName = line.Substring(FeatureNamePcParameter.Length, indexOfFirstParan - FeatureNamePcParameter.Length).TrimEnd();
                 }
-                else if (temp.StartsWith(SerialParameter))//"- CmContainer with Serial Number 479084"
+                else if (line.StartsWith(SerialParameter))//"- CmContainer with Serial Number 479084"
                 {
-                	Serial = temp.Substring(SerialParameter.Length);
+                	Serial = line.Substring(SerialParameter.Length);
                 	Serial = Serial.TrimStart();
                 	var indexOfFirstSpace = Serial.IndexOf(' ');
                 	// Keeps only the serial number up to the first space; a serial with no
                 	// trailing text makes IndexOf return -1 and Substring throw.
                 	Serial = Serial.Substring(0, indexOfFirstSpace);
                 }
-                else if (VendorName.Match(temp).Success)//"Name: Ptc"
+                else if (VendorName.Match(line).Success)//"Name: Ptc"
                 {
-                	var vendorName = VendorName.Match(temp).Groups[2].Value;
+                	var vendorName = VendorName.Match(line).Groups[2].Value;
                 	// The Name line applies to the most recent FC line seen.
                 	vendorsMapping[Vendor] = vendorName;
                 }
-                else if (REG_EXPIRATION_DATE.Match(temp).Success)//"Expiration Date: 2029-01-07 00:00:00 (UTC)"
+                else if (REG_EXPIRATION_DATE.Match(line).Success)//"Expiration Date: 2029-01-07 00:00:00 (UTC)"
                 {
-                	var m = REG_EXPIRATION_DATE.Match(temp);
+                	var m = REG_EXPIRATION_DATE.Match(line);
                 	expDate = new DateTime(Convert.ToInt32(m.Groups["year"].Value), Convert.ToInt32(m.Groups["month"].Value), Convert.ToInt32(m.Groups["day"].Value),
                 	                                  Convert.ToInt32(m.Groups["hour"].Value), Convert.ToInt32(m.Groups["minute"].Value), Convert.ToInt32(m.Groups["second"].Value));
                 }
-                else if (REG_QUANTITY.Match(temp).Success)//"License Quantity:    5, Network Mode: Available"
+                else if (REG_QUANTITY.Match(line).Success)//"License Quantity:    5, Network Mode: Available"
                 {
-                	quantity = Convert.ToInt32(REG_QUANTITY.Match(temp).Groups["quantity"].Value);
+                	quantity = Convert.ToInt32(REG_QUANTITY.Match(line).Groups["quantity"].Value);
                 }
                 // This check stands apart from the else-if chain above so a product text line is
                 // handled even if it also matched an earlier pattern.
-                if (temp.StartsWith(ProductParameter1) == true || temp.StartsWith(ProductParameter2) == true)//"Contains: Product Item Text 'Ptc Creo Designpoint Insight Professional_Ptc_2014 01'"
+                if (line.StartsWith(ProductParameter1) == true || line.StartsWith(ProductParameter2) == true)//"Contains: Product Item Text 'Ptc Creo Designpoint Insight Professional_Ptc_2014 01'"
                 {
                 	feat = retVal.Features.FirstOrDefault(x => x.Name == FeatureName && x.Vendor == Vendor && x.Version == Serial);
                 	if (feat != null)
                 	{
-                		var split = temp.Split('\'');
+                		var split = line.Split('\'');
                 		// With fewer than three parts the quoted product text is on a following
                 		// line such as "Value:    'text'"; the leading prefix and the closing
                 		// quote are cut off.
                 		if (split.Length < 3)
                 		{
-                			temp = sr.ReadLine();
+                			line = sr.ReadLine();
                 			// Blank lines are skipped to reach the value line; a stream that ends
                 			// here returns null and the loop never stops.
-                			while (string.IsNullOrEmpty(temp))
+                			while (string.IsNullOrEmpty(line))
                             {
-                                temp = sr.ReadLine();
+                                line = sr.ReadLine();
                             }
-            				temp = temp.Trim();
-            				feat.ProductName = temp.Substring(ProductValue.Length, temp.Length - ProductValue.Length - 1);
+            				line = line.Trim();
+            				feat.ProductName = line.Substring(ProductValue.Length, line.Length - ProductValue.Length - 1);
                 		}
                 		else
                 		{
@@ -609,7 +609,7 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter.CMAnalyzer
                 		expDate = null;
                 	}
                 }
-                temp = sr.ReadLine();
+                line = sr.ReadLine();
             }
 		}
 		

@@ -47,9 +47,9 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP.JSON.ResponseMessages
 
                 inputString = inputString.Trim();
 
-                string tmp = string.Format("{0}{1}{2}", "[", inputString, "]");
+                string jsonArray = string.Format("{0}{1}{2}", "[", inputString, "]");
 
-                this.devices = serializer.Deserialize<List<Device>>(tmp);
+                this.devices = serializer.Deserialize<List<Device>>(jsonArray);
             }
         }
     }

@@ -51,9 +51,9 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP.JSON.ResponseMessages
 
                 inputString = inputString.Trim();
 
-                string tmp = string.Format("{0}{1}{2}", "[", inputString, "]");
+                string jsonArray = string.Format("{0}{1}{2}", "[", inputString, "]");
 
-                this.features = serializer.Deserialize<List<Feature>>(tmp);
+                this.features = serializer.Deserialize<List<Feature>>(jsonArray);
             }
         }
     }

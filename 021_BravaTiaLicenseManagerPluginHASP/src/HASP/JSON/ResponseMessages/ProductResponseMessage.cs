@@ -63,9 +63,9 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP.JSON.ResponseMessages
 
                 inputString = inputString.Trim();
 
-                string tmp = string.Format("{0}{1}{2}", "[", inputString, "]");
+                string jsonArray = string.Format("{0}{1}{2}", "[", inputString, "]");
 
-                this.products = serializer.Deserialize<List<Product>>(tmp);
+                this.products = serializer.Deserialize<List<Product>>(jsonArray);
             }
         }
     }

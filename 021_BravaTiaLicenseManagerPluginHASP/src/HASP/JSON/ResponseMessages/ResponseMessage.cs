@@ -41,17 +41,17 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP.JSON.ResponseMessages
         /// </summary>
         public string RemoveDataWrapper(string inputString)
         {
-            string temp = inputString.Trim();
+            string data = inputString.Trim();
             Regex regex = new Regex("^({.*:\\[)(?<mydata>.*)(\\]}$)", RegexOptions.Singleline);
             Match match = null;
 
-            match = regex.Match(temp);
+            match = regex.Match(data);
             if (match.Success)
             {
-                temp = match.Groups["mydata"].Value;
+                data = match.Groups["mydata"].Value;
             }
 
-            return temp;   
+            return data;   
         }
     }
 }

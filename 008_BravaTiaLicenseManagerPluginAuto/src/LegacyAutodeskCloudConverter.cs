@@ -118,8 +118,7 @@ namespace BravaTia.LicenseManager.Plugin.AutodeskCloud
                 double date = Convert.ToDouble(dateToParseString);
                 DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 dt = dt.AddSeconds(date / 1000);
-                var res= DateTime.SpecifyKind(dt, DateTimeKind.Utc);
-                return res;
+                return DateTime.SpecifyKind(dt, DateTimeKind.Utc);
             }
             catch (Exception e)
             {

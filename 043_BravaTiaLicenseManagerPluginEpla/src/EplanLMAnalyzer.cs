@@ -99,8 +99,7 @@ namespace BravaTia.LicenseManager.Plugin.EplanLM
 
         protected override ILicenseManagerAnalysis AnalyzeOutput(LicenseOutput licenseOutput, bool readingLicenseFile)
         {
-            var retval = eplanLMLogic.Analyze(licenseOutput.OutputStream, _config.Timezone);
-            return retval;
+            return eplanLMLogic.Analyze(licenseOutput.OutputStream, _config.Timezone);
         }
 
         /// <summary>

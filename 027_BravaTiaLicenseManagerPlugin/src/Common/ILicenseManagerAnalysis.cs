@@ -16,7 +16,7 @@ namespace BravaTia.LicenseManager.Plugin.Common
         IList<ILicenseManagerNode> LicenseServerNodes { get; set; }
         IList<IVendorDetails> Vendors { get; set; }
         bool IgnoreAnalysis { get; set; }
-        bool IsDeafult { get; set; }
+        bool IsDefault { get; set; }
         /// <summary>
         /// Converts stored expiration dates to UTC using the config's time zone, so call it once
         /// per analysis.

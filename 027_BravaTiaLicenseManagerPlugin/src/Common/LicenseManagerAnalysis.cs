@@ -23,7 +23,7 @@ namespace BravaTia.LicenseManager.Plugin.Common
 
         //type of analysis
         public bool IgnoreAnalysis { get; set; }
-        public bool IsDeafult { get; set; }
+        public bool IsDefault { get; set; }
 
         /// <summary>
         /// Builds a placeholder analysis carrying only the command output as status text, flagged
@@ -34,7 +34,7 @@ namespace BravaTia.LicenseManager.Plugin.Common
             return new LicenseManagerAnalysis
             {
                 Header = {StatusDescription =  output.Result},
-                IsDeafult = true
+                IsDefault = true
             };
         }
 

@@ -210,7 +210,7 @@ namespace BravaTia.Server.Logic
 
         private bool AnalysisValidForLicenseProcessing(ILicenseManagerAnalysis serverAnalysis)
         {
-            return !serverAnalysis.IsDeafult && serverAnalysis.Header.Status != LicenseManagerStatus.Malformed;
+            return !serverAnalysis.IsDefault && serverAnalysis.Header.Status != LicenseManagerStatus.Malformed;
         }
 
         public ILicenseManagerHeader AnalyzeStatus(LicenseOutput lmOutput)

@@ -309,7 +309,7 @@ namespace BravaTia.Server.Logic
                                 Name = "LogsOnly"
                             } 
                         },
-                        IsDeafult = false,
+                        IsDefault = false,
                         Vendors = new List<IVendorDetails>()
                     };
 

@@ -199,10 +199,10 @@ namespace BravaTia.LicenseManager.Plugin.Execute
 
         private StreamReader ExecuteCommand(LicenseManagerCommand cmdInfo)
         {
-            var time1 = DateTime.Now;
+            var startTime = DateTime.Now;
             // Timing covers only process start and reader creation, not reading the output.
             var retVal = cmdInfo.Execute(PluginLogger.Instance(), _interactiveExecutionControl);
-            var runningTime = DateTime.Now.Subtract(time1);
+            var runningTime = DateTime.Now.Subtract(startTime);
             PluginLogger.Instance().Info("Execution time: " + runningTime.ToString());
             return retVal;
         }

@@ -42,7 +42,7 @@ namespace BravaTia.LicenseManager.Plugin.LUM.LUM
                         PluginLogger.Instance()
                             .InfoFormat("Can't parse date: {0}. Trying to locate another culture info",
                                 time);
-                        var t1 = DateTime.Now;
+                        var searchStart = DateTime.Now;
                         // Scans every installed culture in turn and stops at the first that
                         // parses, which can be slow; the elapsed time is logged below.
                         foreach (var cultureInfo in CultureInfo.GetCultures(CultureTypes.InstalledWin32Cultures))
@@ -62,7 +62,7 @@ namespace BravaTia.LicenseManager.Plugin.LUM.LUM
                             }
                         }
 
-                        var diff = DateTime.Now.Subtract(t1);
+                        var diff = DateTime.Now.Subtract(searchStart);
                         PluginLogger.Instance().DebugFormat("Total CultureInfo check time: {0}", diff);
 
                         if (!couldParse)

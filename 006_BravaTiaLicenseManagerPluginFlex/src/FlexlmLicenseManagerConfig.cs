@@ -15,7 +15,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm
         /// Vendors listed here are refused when a new session is inserted in completion; it is
         /// empty, so every vendor is supported.
         /// </summary>
-        private IList<string> _vendorsNotSupportInsertNewSessiosInCompletion = new List<string>();
+        private IList<string> _vendorsNotSupportInsertNewSessionsInCompletion = new List<string>();
 
         private IList<string> _vendorsNotSupportRemoveLicense = new List<string>() { "ARCGIS" };
 
@@ -124,7 +124,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm
 
         public override bool SupportInsertNewSessionInCompletion(string vendor)
         {
-            return !_vendorsNotSupportInsertNewSessiosInCompletion.Contains(vendor);
+            return !_vendorsNotSupportInsertNewSessionsInCompletion.Contains(vendor);
         }
 
         public override bool SupportIsMasterAnalyzing

@@ -26,7 +26,7 @@ namespace BravaTia.LicenseManager.Plugin.AutodeskCloud
             try
             {
                 var accountsHost = GetAccountsServer();
-                var licensesServer = GetLicesesServer();
+                var licensesServer = GetLicensesServer();
                 var userPass = GetUserPassword();
                 var httpRequestExec = new HttpRequestExecAutodesk();
                 var authService = new AuthService(httpRequestExec);
@@ -76,7 +76,7 @@ namespace BravaTia.LicenseManager.Plugin.AutodeskCloud
                     Port = _config.BaseServer.LMHosts[0].Port
                 };
         }
-        private LMHostBase GetLicesesServer()
+        private LMHostBase GetLicensesServer()
         {
             return _config.BaseServer.LMHosts[0];
         }

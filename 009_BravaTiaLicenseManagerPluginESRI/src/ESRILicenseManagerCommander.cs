@@ -153,11 +153,11 @@ namespace BravaTia.LicenseManager.Plugin.ESRI
                 // ESRILicensesUsages and ESRIAllSessions. No pages give an empty array.
                 string totalJson = "{\"LicensesUsages\":[" + userEntitlements + "]}";
                 string sessionJson = "{\"Sessions\":[" + sessionsInfo + "]}";
-                string seperate = LicenseOutputResponse.ResponseSeperator;
+                string separator = LicenseOutputResponse.ResponseSeperator;
 
                 // Order must match LicenseOutputResponse.Deserialize: purchases, then usages, then
                 // sessions.
-                var result = String.Format("{1}{0}{2}{0}{3}", seperate, licenseResponse, totalJson, sessionJson);
+                var result = String.Format("{1}{0}{2}{0}{3}", separator, licenseResponse, totalJson, sessionJson);
                 StreamReader stream = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(result)));
 
                 var header = "******************************* Esri OUTPUT *******************************";

@@ -273,7 +273,7 @@ namespace BravaTia.LicenseManager.Plugin.LMX
         /// VIRTUAL, TERMINALSERVER, SINGLE and unknown words are dropped, and null or empty input
         /// gives None.
         /// </summary>
-        private FLEXlmDupGroup AnalyzeDupGruop(string shareValue)
+        private FLEXlmDupGroup AnalyzeDupGroup(string shareValue)
         {
             FLEXlmDupGroup groups = FLEXlmDupGroup.None;
 

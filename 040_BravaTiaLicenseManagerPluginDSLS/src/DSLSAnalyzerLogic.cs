@@ -529,7 +529,7 @@ namespace BravaTia.LicenseManager.Plugin.DSLS
                    internalIdTag = "internal Id:",
                    inuseTag = "inuse:",
                    licenseTypeTag = "type:",
-                   targeTidTag = "targetId: (.*) licenseId:",
+                   targetIdTag = "targetId: (.*) licenseId:",
                    tokensTag = "tokens:",
                    customerIdTag = "customerId:";
 
@@ -677,7 +677,7 @@ namespace BravaTia.LicenseManager.Plugin.DSLS
                     bool isBorrowed = false;
 
                     // target id part exist - that mean that the usage is borrowed
-                    m = new Regex(targeTidTag).Match(usersConfigCollection[loopCount]);
+                    m = new Regex(targetIdTag).Match(usersConfigCollection[loopCount]);
                     if (m.Success)
                     {
                         isBorrowed = true;

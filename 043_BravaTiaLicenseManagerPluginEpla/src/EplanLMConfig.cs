@@ -77,14 +77,14 @@ namespace BravaTia.LicenseManager.Plugin.EplanLM
             }
             else
             {
-                FileInfo licenseMonitorFlieInfo = new FileInfo(fileFullName);
+                FileInfo licenseMonitorFileInfo = new FileInfo(fileFullName);
 
                 //add arguments to launch the tool
                 //ElmMonitor.exe /Servername:host.example /Createreport
                 string args = fileFullName + " /Createreport  /Servername:" + _baseServer.LMHosts[0].Hostname;
 
 
-                retval = new LicenseManagerCommandInfo() { FilePath = licenseMonitorFlieInfo.DirectoryName, Arguments = args, FileName = licenseMonitorFlieInfo.Name };
+                retval = new LicenseManagerCommandInfo() { FilePath = licenseMonitorFileInfo.DirectoryName, Arguments = args, FileName = licenseMonitorFileInfo.Name };
             }
 
             return retval;

@@ -155,7 +155,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                             //added to LicenseInUse instead of current feature
                             break;
                         case FlexLMLineType.Reservation:
-                            IReserverdLicenese reservation = AnalyzeResevationLine(licenseLines[i]);
+                            IReserverdLicenese reservation = AnalyzeReservationLine(licenseLines[i]);
                             if (null != reservation)
                             {
                                 reservation.LicenseType = _licenseType;
@@ -188,7 +188,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
             return result;
         }
 
-        protected IReserverdLicenese AnalyzeResevationLine(string outputLine)
+        protected IReserverdLicenese AnalyzeReservationLine(string outputLine)
         {
             IReserverdLicenese reservation = null;
             try

@@ -52,12 +52,12 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP
                 // Kept in a field because HandleBorrow reads ExecutionTime from it as the start
                 // time of detached licences.
                 _licenseOutput = licenseOutput;
-                StreamReader outputStreamMock = licenseOutput.OutputStream;
+                StreamReader outputStream = licenseOutput.OutputStream;
 
                 StatusResponseMessage statusResponseMessage = new JSON.ResponseMessages.StatusResponseMessage();
-                statusResponseMessage.Deserialize(outputStreamMock);
+                statusResponseMessage.Deserialize(outputStream);
 
-                DeviceResponseMessage deviceResponse = statusResponseMessage.DeviceResposne;
+                DeviceResponseMessage deviceResponse = statusResponseMessage.DeviceResponse;
                 ProductResponseMessage productResponse = statusResponseMessage.ProductResponse;
                 FeatureResponseMessage featureResponse = statusResponseMessage.FeatureResponse;
                 SessionResponseMessage sessionResponse = statusResponseMessage.SessionResponse;

@@ -533,8 +533,8 @@ namespace BravaTia.LicenseManager.Plugin.CodeMeter.CMAnalyzer
                 {
                 	// Assumes the PC line contains a '('; without one IndexOf returns -1 and
                 	// Substring throws.
-                	var indexOfFirstParan = line.IndexOf('(');
-                	FeatureName = line.Substring(FeatureNamePcParameter.Length, indexOfFirstParan - FeatureNamePcParameter.Length).TrimEnd();
+                	var indexOfFirstParen = line.IndexOf('(');
+                	FeatureName = line.Substring(FeatureNamePcParameter.Length, indexOfFirstParen - FeatureNamePcParameter.Length).TrimEnd();
                 }
                 else if (line.StartsWith(SerialParameter))//"- CmContainer with Serial Number 479084"
                 {

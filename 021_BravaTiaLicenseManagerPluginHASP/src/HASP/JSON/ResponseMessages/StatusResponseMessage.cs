@@ -15,7 +15,7 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP.JSON.ResponseMessages
         static internal readonly string SectionSeparator = "@@-----@@-----@@-----@@-----@@-----@@";
         public static string ResponseSeperator = Environment.NewLine + SectionSeparator + Environment.NewLine;
 
-        public DeviceResponseMessage DeviceResposne = new DeviceResponseMessage();
+        public DeviceResponseMessage DeviceResponse = new DeviceResponseMessage();
         public ProductResponseMessage ProductResponse = new ProductResponseMessage();
         public FeatureResponseMessage FeatureResponse = new FeatureResponseMessage();
         public SessionResponseMessage SessionResponse = new SessionResponseMessage();
@@ -31,7 +31,7 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP.JSON.ResponseMessages
               // section parser trims them away.
               string[] responses = allResponses.Split(new string [] { StatusResponseMessage.SectionSeparator }, StringSplitOptions.RemoveEmptyEntries );
 
-              DeviceResposne.Deserialize(responses[0]);
+              DeviceResponse.Deserialize(responses[0]);
               ProductResponse.Deserialize(responses[1]);
               FeatureResponse.Deserialize(responses[2]);
               SessionResponse.Deserialize(responses[3]);

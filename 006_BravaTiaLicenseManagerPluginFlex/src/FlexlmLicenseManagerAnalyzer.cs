@@ -186,7 +186,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm
                             // CurrentlyReservedLicenses is read without a null check; a null here
                             // throws and is caught below, which ends the fix for all remaining
                             // features.
-                            List<IReserverdLicenese> uniqueReservedLicenses = feat.CurrentlyReservedLicenses.Distinct().ToList();
+                            List<IReservedLicense> uniqueReservedLicenses = feat.CurrentlyReservedLicenses.Distinct().ToList();
 
                             if (uniqueActiveLicenses.Count < feat.ActiveLicenses.Count ||
                                 uniqueReservedLicenses.Count < feat.CurrentlyReservedLicenses.Count)

@@ -295,7 +295,7 @@ namespace BravaTia.LicenseManager.Plugin.FNE
                             // The reservation's name is the device host id, and that name becomes
                             // the workstation name and part of the user name in the later usage
                             // row.
-                            ReserverdLicenese reservation = new ReserverdLicenese() { Name = outputDevice.HostID, LicenseType = Shared.Public.Enums.LicenseTypes.Floating, LicenseVersion = outputDeviceFeature.Version, Type = Shared.Public.Enums.LicenseRestrictionType.ANY, Quantity = numOfNonActiveReservations };
+                            ReservedLicense reservation = new ReservedLicense() { Name = outputDevice.HostID, LicenseType = Shared.Public.Enums.LicenseTypes.Floating, LicenseVersion = outputDeviceFeature.Version, Type = Shared.Public.Enums.LicenseRestrictionType.ANY, Quantity = numOfNonActiveReservations };
                             PluginLogger.Instance().InfoFormat("New reservation: [{0}]. Locating feature with name: {1}, version: {2}",
                                                              reservation, outputDeviceFeature.Name, outputDeviceFeature.Version);
 
@@ -321,7 +321,7 @@ namespace BravaTia.LicenseManager.Plugin.FNE
             }
         }
 
-        private void AttachReservationToFeature(DeviceFeature outputDeviceFeature, ReserverdLicenese reservation, ILicenseManagerAnalysis retval)
+        private void AttachReservationToFeature(DeviceFeature outputDeviceFeature, ReservedLicense reservation, ILicenseManagerAnalysis retval)
         {
             // Matches on exact, case-sensitive name and version. If more than one feature matches,
             // SingleOrDefault throws, which relies on pooling having already run.

@@ -155,7 +155,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                             //added to LicenseInUse instead of current feature
                             break;
                         case FlexLMLineType.Reservation:
-                            IReserverdLicenese reservation = AnalyzeReservationLine(licenseLines[i]);
+                            IReservedLicense reservation = AnalyzeReservationLine(licenseLines[i]);
                             if (null != reservation)
                             {
                                 reservation.LicenseType = _licenseType;
@@ -188,9 +188,9 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
             return result;
         }
 
-        protected IReserverdLicenese AnalyzeReservationLine(string outputLine)
+        protected IReservedLicense AnalyzeReservationLine(string outputLine)
         {
-            IReserverdLicenese reservation = null;
+            IReservedLicense reservation = null;
             try
             {
                 // Any exception while parsing, such as a non-numeric port, is logged and gives a
@@ -220,7 +220,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                     var host = matchRes.Groups["host"].Value;
                     var port = Convert.ToInt32(matchRes.Groups["port"].Value);
 
-                    reservation = new ReserverdLicenese
+                    reservation = new ReservedLicense
                     {
                         Quantity = quantityValue,
                         Name = name,
@@ -342,7 +342,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
         /// This should be an emptied list everytime we have a license line
         /// </summary>
         protected virtual void HandleReservedLicenseResult(List<ILicenseManagerFeature> result,
-            IReserverdLicenese reservation,
+            IReservedLicense reservation,
             ILicenseManagerFeature currentFeature)
         {
             currentFeature.CurrentlyReservedLicenses.Add(reservation);

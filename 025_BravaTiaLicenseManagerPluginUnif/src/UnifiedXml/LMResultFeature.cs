@@ -101,7 +101,7 @@ namespace BravaTia.LicenseManager.Plugin.UnifiedXml.UnifiedXml
         IList<ILicenseInUse> ILicenseManagerFeature.ActiveLicenses { get; set; }
 
         [XmlIgnore]
-        IList<IReserverdLicenese> ILicenseManagerFeature.CurrentlyReservedLicenses { get; set; }
+        IList<IReservedLicense> ILicenseManagerFeature.CurrentlyReservedLicenses { get; set; }
 
         [XmlAttribute("additional_key")]
         public string AdditionalKey { get; set; }

@@ -11,7 +11,7 @@ namespace BravaTia.LicenseManager.Plugin.Common
     public interface ILicenseManagerFeature
     {
         IList<ILicenseInUse> ActiveLicenses { get; set; }
-        IList<IReserverdLicenese> CurrentlyReservedLicenses { get; set; }
+        IList<IReservedLicense> CurrentlyReservedLicenses { get; set; }
         string AdditionalKey { get; set; }
         string ErrorMessage { get; set; }
         IList<IExpirationDate> ExpirationDates { get; set; }

@@ -36,7 +36,7 @@ namespace BravaTia.LicenseManager.Plugin.Common
         public LicenseManagerFeature()
         {
             this.ActiveLicenses = new List<ILicenseInUse>();
-            this.CurrentlyReservedLicenses = new List<IReserverdLicenese>();
+            this.CurrentlyReservedLicenses = new List<IReservedLicense>();
             FeatureKind = FeatureKind.Feature;
             DupGroup = FLEXlmDupGroup.NotDefined;
         }
@@ -49,7 +49,7 @@ namespace BravaTia.LicenseManager.Plugin.Common
         public LicenseManagerFeature(LicenseManagerFeature feat)
         {
             this.ActiveLicenses = new List<ILicenseInUse>();
-            this.CurrentlyReservedLicenses = new List<IReserverdLicenese>();
+            this.CurrentlyReservedLicenses = new List<IReservedLicense>();
             FeatureKind = FeatureKind.Feature;
             DupGroup = FLEXlmDupGroup.NotDefined;
             _featureName = feat.Name;
@@ -90,7 +90,7 @@ namespace BravaTia.LicenseManager.Plugin.Common
             }
         }
 
-        public IList<IReserverdLicenese> CurrentlyReservedLicenses { get; set; }
+        public IList<IReservedLicense> CurrentlyReservedLicenses { get; set; }
 
         public string AdditionalKey
         {
@@ -282,7 +282,7 @@ namespace BravaTia.LicenseManager.Plugin.Common
                 this.NumberOfLicensesInUse += otherFeatureInGroup.NumberOfLicensesInUse;
                 this.MergeError(otherFeatureInGroup);
 
-                (this.CurrentlyReservedLicenses as List<IReserverdLicenese>).AddRange(otherFeatureInGroup.CurrentlyReservedLicenses);
+                (this.CurrentlyReservedLicenses as List<IReservedLicense>).AddRange(otherFeatureInGroup.CurrentlyReservedLicenses);
 
                 this.MergeExpirationDates(otherFeatureInGroup);
 

@@ -8,7 +8,7 @@ namespace BravaTia.LicenseManager.Plugin.Common
     /// A reservation of licenses on one server and port. Equality and hashing use all eight
     /// properties.
     /// </summary>
-    public class ReserverdLicenese : IReserverdLicenese, IEquatable<IReserverdLicenese>
+    public class ReservedLicense : IReservedLicense, IEquatable<IReservedLicense>
     {
         public int Quantity { get; set; }
         public LicenseRestrictionType Type { get; set; }
@@ -19,7 +19,7 @@ namespace BravaTia.LicenseManager.Plugin.Common
         public string LicenseVersion { get; set; }
         public string HostID { get; set; }
 
-        public bool Equals(IReserverdLicenese other)
+        public bool Equals(IReservedLicense other)
         {
             if (other == null)
                 return false;

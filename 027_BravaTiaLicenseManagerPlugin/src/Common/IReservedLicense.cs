@@ -6,7 +6,7 @@ namespace BravaTia.LicenseManager.Plugin.Common
     /// <summary>
     /// A reservation of licenses for a named user, host or group. Equality is by value.
     /// </summary>
-    public interface IReserverdLicenese : IEquatable<IReserverdLicenese>
+    public interface IReservedLicense : IEquatable<IReservedLicense>
     {
         int Quantity { get; set; }
         LicenseRestrictionType Type { get; set; }

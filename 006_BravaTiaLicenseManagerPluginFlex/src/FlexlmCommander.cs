@@ -68,12 +68,12 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm
                         // configured host is still used, so the feature query runs regardless.
                         port_host_with_status_up = licenseServer.LMHosts[0];
                     }
-                    LicenseManagerCommandInfo lmCommand1 = (LicenseManagerCommandInfo)_config.FeaturesCommandLines.Commands[0];
-                    lmCommand1.Arguments = lmCommand1.Arguments.Replace("-1@<host>", string.Format("{0}@{1}", port_host_with_status_up.Port, port_host_with_status_up.Hostname));
-                    output = lmCommand1.Execute(PluginLogger.Instance(), _interactiveExecutionControl);
+                    LicenseManagerCommandInfo featuresCommand = (LicenseManagerCommandInfo)_config.FeaturesCommandLines.Commands[0];
+                    featuresCommand.Arguments = featuresCommand.Arguments.Replace("-1@<host>", string.Format("{0}@{1}", port_host_with_status_up.Port, port_host_with_status_up.Hostname));
+                    output = featuresCommand.Execute(PluginLogger.Instance(), _interactiveExecutionControl);
                     // Restored for the same reason as the status command: the features command is
                     // reused on every call.
-                    lmCommand1.Arguments = lmCommand1.Arguments.Replace(string.Format("{0}@{1}", port_host_with_status_up.Port, port_host_with_status_up.Hostname), "-1@<host>");
+                    featuresCommand.Arguments = featuresCommand.Arguments.Replace(string.Format("{0}@{1}", port_host_with_status_up.Port, port_host_with_status_up.Hostname), "-1@<host>");
                     result = new LicenseOutput();
                     result.OutputStream = output;
                     

@@ -65,10 +65,10 @@ namespace BravaTia.LicenseManager.Plugin.AutodeskCloud
                     var parentPackageEntNumber = contractItems.FirstOrDefault(x => x.parentEntitlementNumber != null)?.parentEntitlementNumber;
                     if (parentPackageEntNumber != null)
                     {
-                        var code1 = allContractAssets.First(x => x.assetNumber == parentPackageEntNumber).assetProduct.productLine.code;
+                        var parentProductLineCode = allContractAssets.First(x => x.assetNumber == parentPackageEntNumber).assetProduct.productLine.code;
                         // Recursion keeps going up the chain of parent entitlements, and ends at
                         // an asset with no parent or at a package.
-                        licFeature.ParentPackage = ConvertLicense(contract, code1, 0, allContractAssets);
+                        licFeature.ParentPackage = ConvertLicense(contract, parentProductLineCode, 0, allContractAssets);
                     }
                 }
 

@@ -151,11 +151,11 @@ namespace BravaTia.LicenseManager.Plugin.DSLS
                                 usage.Borrowed = user.borrowed.Equals("false") ? 0 : 1;
                                 if (usage.Borrowed == 1)
                                 {
-                                    DateTime timestamp2 = new DateTime(long.Parse(user.linger_time), DateTimeKind.Utc);
+                                    DateTime lingerUntil = new DateTime(long.Parse(user.linger_time), DateTimeKind.Utc);
                                     // LingerTime is the number of seconds from the start time to
                                     // the hold-until time, so it is negative if hold-until comes
                                     // first.
-                                    usage.LingerTime = Convert.ToInt32(timestamp2.Subtract(usage.LmStartTime).TotalSeconds);
+                                    usage.LingerTime = Convert.ToInt32(lingerUntil.Subtract(usage.LmStartTime).TotalSeconds);
                                 }
                                 olmfeature.ActiveLicenses.Add(usage);
                             }

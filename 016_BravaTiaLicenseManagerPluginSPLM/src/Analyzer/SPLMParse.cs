@@ -195,11 +195,11 @@ namespace BravaTia.LicenseManager.Plugin.SPLM.Analyzer
                 PluginLogger.Instance().DebugFormat("Parsing feature line: {0}", lineOutput);
                 var checkOut = 0;
                 var daily = 0;
-                var match2 = REG_FEATURES.Match(lineOutput);
-                if (match2.Success)
+                var featureMatch = REG_FEATURES.Match(lineOutput);
+                if (featureMatch.Success)
                 {
                     //Parse the feature name
-                    var featureName = match2.Groups[1].Value.Trim();
+                    var featureName = featureMatch.Groups[1].Value.Trim();
                     PluginLogger.Instance().DebugFormat("Parsing quantity for feature name {0}", featureName);
                     //look in list of features for this feature
                     var license = iList.Where(l => l.Name == featureName || (featureName.Length > 3 && featureName.StartsWith(l.Name))).SingleOrDefault();

@@ -104,12 +104,12 @@ namespace BravaTia.LicenseManager.Plugin.RLM
                                 Match m = Regex.Match(output, @"\bat\b\s*\d\d/\d\d\s*\d\d:\d\d");
                                 if (m.Success)
                                 {
-                                    DateTime tempDate = (ConvertTimeToUTC(m.Value.Replace("at ", "").Trim()));
+                                    DateTime startTime = (ConvertTimeToUTC(m.Value.Replace("at ", "").Trim()));
                                     // ParseExact fills in the current year; a date past the
                                     // execution time is moved back one year, so "12/31 23:00" read
                                     // on 2 Jan lands in the previous year.
-                                    FixYear(ref tempDate, licenseOutput.ExecutionTime);
-                                    licenseInUse.LmStartTime = tempDate;
+                                    FixYear(ref startTime, licenseOutput.ExecutionTime);
+                                    licenseInUse.LmStartTime = startTime;
                                 }
                                 else
                                 {

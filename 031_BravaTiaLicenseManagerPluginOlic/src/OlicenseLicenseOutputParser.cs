@@ -148,8 +148,8 @@ namespace BravaTia.LicenseManager.Plugin.Olicense
 					// nothing, so loops only advance past separators.
 					while (!reader.EndOfStream)
 					{
-						IEnumerable<OlicenseLicense> tmpLicenses = ParseLicenses(reader);
-						licenses.AddRange(tmpLicenses);
+						IEnumerable<OlicenseLicense> applicationLicenses = ParseLicenses(reader);
+						licenses.AddRange(applicationLicenses);
 					}
 
 					Logger.Debug("Parsed {0} licenses from {1}", licenses.Count, header.ServerName);

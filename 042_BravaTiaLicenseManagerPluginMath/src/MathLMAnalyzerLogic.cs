@@ -317,16 +317,16 @@ namespace BravaTia.LicenseManager.Plugin.MathLM
         {
             // Four tokens mean a one-word name; five tokens mean a two-word name joined with a
             // single space. Any other count is skipped silently.
-            var tempArr = line.Split(new[] { '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            if (tempArr.Length == 4)
+            var tokens = line.Split(new[] { '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (tokens.Length == 4)
             {
                 try
                 {
                     ILicenseManagerFeature feature = new LicenseManagerFeature();
-                    feature.Name = tempArr[0];
-                    feature.AdditionalKey = tempArr[1];
-                    feature.NumberOfLicensesInUse = int.Parse(tempArr[2]);
-                    feature.Quantity = int.Parse(tempArr[3]);
+                    feature.Name = tokens[0];
+                    feature.AdditionalKey = tokens[1];
+                    feature.NumberOfLicensesInUse = int.Parse(tokens[2]);
+                    feature.Quantity = int.Parse(tokens[3]);
                     // Every feature takes the single vendor added in AnalyzeHeader.
                     feature.Vendor = retval.Vendors[0].Name;
                     feature.ExpirationDates = new List<IExpirationDate>();
@@ -339,16 +339,16 @@ namespace BravaTia.LicenseManager.Plugin.MathLM
                     PluginLogger.Instance().Error(exr);
                 }
             }
-            else if (tempArr.Length == 5)
+            else if (tokens.Length == 5)
             {
                 try
                 {
                     ILicenseManagerFeature feature = new LicenseManagerFeature();
-                    feature.Name = $"{tempArr[0]} {tempArr[1]}";
-                    feature.AdditionalKey = tempArr[2];
-                    feature.NumberOfLicensesInUse = int.Parse(tempArr[3]);
+                    feature.Name = $"{tokens[0]} {tokens[1]}";
+                    feature.AdditionalKey = tokens[2];
+                    feature.NumberOfLicensesInUse = int.Parse(tokens[3]);
                     feature.Vendor = retval.Vendors[0].Name;
-                    feature.Quantity = int.Parse(tempArr[4]);
+                    feature.Quantity = int.Parse(tokens[4]);
                     feature.ExpirationDates = new List<IExpirationDate>();
                     feature.ExpirationDates.Add(new FeatureExpirationDate { ExpirationDate = null, Quantity = feature.Quantity });
                     retval.Features.Add(feature);

@@ -172,10 +172,10 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP
             if ((sessionResponse != null && sessionResponse.sessions != null) || haspBorrowed != null)
             {
                 bool featureFound = false;
-                List<ILicenseInUse> tempAl = new List<ILicenseInUse>();
+                List<ILicenseInUse> licensesInUse = new List<ILicenseInUse>();
                 if (haspBorrowed != null)
                 {
-                    tempAl.Add(haspBorrowed);
+                    licensesInUse.Add(haspBorrowed);
                     borrowCnt = haspBorrowed.NumOfLicenses;
                 }
                 if (sessionResponse != null && sessionResponse.sessions != null)
@@ -186,19 +186,19 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP
                     {
                         PluginLogger.Instance().Info($"Found session id:[{session.sid}] for feature id [{feature.fid}], Hasp key [{feature.haspid}]");
                         featureFound = true;
-                        var ilum = new LicenseUsage();
-                        ilum.GroupByValue = session.pid;
-                        ilum.LicenseType = licenseType;
-                        ilum.LicenseVersion = version;
+                        var sessionUsage = new LicenseUsage();
+                        sessionUsage.GroupByValue = session.pid;
+                        sessionUsage.LicenseType = licenseType;
+                        sessionUsage.LicenseVersion = version;
                         // sid is read as hexadecimal, so "1a" gives 26. A non-hex sid throws and
                         // ends the whole analysis. Handle is also the identity used by
                         // HaspSessionComparer when pools merge.
-                        ilum.Handle = Convert.ToInt32(session.sid, 16);
-                        ilum.Password = ""; //remove password for GDPR compliance
-                        ilum.LicenseUser = new User(session.usr);
-                        ilum.WorkstationName = session.mch;
+                        sessionUsage.Handle = Convert.ToInt32(session.sid, 16);
+                        sessionUsage.Password = ""; //remove password for GDPR compliance
+                        sessionUsage.LicenseUser = new User(session.usr);
+                        sessionUsage.WorkstationName = session.mch;
                         // Every session counts as one licence before grouping.
-                        ilum.NumOfLicenses = 1;
+                        sessionUsage.NumOfLicenses = 1;
                         try
                         {
                             DateTime now = DateTime.UtcNow;
@@ -207,13 +207,13 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP
                             // Treat date adjustment
                             if (DateTime.TryParseExact(session.lt, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out licstartTimeDateTimeAdjusted))
                             {
-                                ilum.LmStartTime = licstartTimeDateTimeAdjusted;
+                                sessionUsage.LmStartTime = licstartTimeDateTimeAdjusted;
                                 // A parse without a year yields the current year.
-                                now = ilum.LmStartTime;
+                                now = sessionUsage.LmStartTime;
                             }
                             else
                             {
-                                PluginLogger.Instance().WarnFormat("Problem with date format: {0}. Full line: {1}", session.lt, ilum);
+                                PluginLogger.Instance().WarnFormat("Problem with date format: {0}. Full line: {1}", session.lt, sessionUsage);
 
                                 //Sentinel HASP2 keys will adjust this case, and don't print the year at all.
                                 PluginLogger.Instance().Info($"Checking if there was a year before");
@@ -224,18 +224,18 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP
                                 // set.
                                 string prevYear = Convert.ToString((DateTime.Now.Year - 1));
                                 now = DateTime.ParseExact(string.Format("{0} {1}", session.lt, prevYear), DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None);
-                                ilum.LmStartTime = now;
+                                sessionUsage.LmStartTime = now;
                             }
 
                             // Now, let's treat timezone and add it to output
-                            ilum.LmStartTime = TimeZoneInfo.ConvertTimeToUtc(ilum.LmStartTime, timeZone);
+                            sessionUsage.LmStartTime = TimeZoneInfo.ConvertTimeToUtc(sessionUsage.LmStartTime, timeZone);
                         }
                         catch (Exception ex)
                         {
                             PluginLogger.Instance().Error(ex);
                         }
 
-                        tempAl.Add(ilum);
+                        licensesInUse.Add(sessionUsage);
                     }
                 }
 
@@ -244,27 +244,27 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP
                 {
                     case "login":
                         // Login counting: one licence per user, whatever the machine or process.
-                        groupByResult = tempAl.GroupBy(lic => lic.LicenseUser);
+                        groupByResult = licensesInUse.GroupBy(lic => lic.LicenseUser);
                         break;
 
                     case "station":
-                        groupByResult = tempAl.GroupBy(l => new { l.WorkstationName });
+                        groupByResult = licensesInUse.GroupBy(l => new { l.WorkstationName });
                         // If there are fewer distinct workstations than the server's in-use count
                         // (logc), one station holds several licences. Regrouping by workstation
                         // and process keeps those separate. logc must be an integer, or int.Parse
                         // throws.
                         if (groupByResult.Count() < int.Parse(feature.logc))
                         {// handle process grouped by station
-                            groupByResult = tempAl.GroupBy(l => new { l.WorkstationName, l.GroupByValue });
+                            groupByResult = licensesInUse.GroupBy(l => new { l.WorkstationName, l.GroupByValue });
                         }
                         break;
 
                     case "process":
                         // Process counting: one licence per session handle.
-                        groupByResult = tempAl.GroupBy(l => new { l.Handle });
+                        groupByResult = licensesInUse.GroupBy(l => new { l.Handle });
                         break;
                     default:
-                        groupByResult = tempAl.GroupBy(l => (object)l);
+                        groupByResult = licensesInUse.GroupBy(l => (object)l);
                         break;
                 }
 

@@ -323,8 +323,8 @@ namespace BravaTia.LicenseManager.Plugin.LUM.LUM
                             // After the spaces are collapsed, the line is split on colons. Items 2
                             // to 4 hold the time, which assumes the date text before it has no
                             // colon.
-                            var tmp = usersline.Split(':');
-                            var startTimeStr = tmp[2] + ":" + tmp[3] + ":" + tmp[4];
+                            var parts = usersline.Split(':');
+                            var startTimeStr = parts[2] + ":" + parts[3] + ":" + parts[4];
                             licInUse.LmStartTime = _lumTools.ConvertTimeTo_UTC(startTimeStr, _timezone);
                         }
                         else if (usersline.Contains(@"Node:"))

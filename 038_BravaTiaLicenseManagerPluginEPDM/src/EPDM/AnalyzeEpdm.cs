@@ -146,9 +146,9 @@ namespace BravaTia.LicenseManager.Plugin.EPDM.EPDM
 
             try
             {
-                DateTime tempDate = DateTime.ParseExact(date, formats, dateFormatInfo, System.Globalization.DateTimeStyles.None);
-                PluginLogger.Instance().DebugFormat("Parsing date string {0} to {1} completed  : . converting date to UTC time...", date, tempDate);
-                retVal = TimeZoneInfo.ConvertTimeToUtc(tempDate, _timeZone);
+                DateTime parsedDate = DateTime.ParseExact(date, formats, dateFormatInfo, System.Globalization.DateTimeStyles.None);
+                PluginLogger.Instance().DebugFormat("Parsing date string {0} to {1} completed  : . converting date to UTC time...", date, parsedDate);
+                retVal = TimeZoneInfo.ConvertTimeToUtc(parsedDate, _timeZone);
             }
             catch (Exception ex)
             {

@@ -153,7 +153,7 @@ namespace BravaTia.LicenseManager.Plugin.ESRI
                 // ESRILicensesUsages and ESRIAllSessions. No pages give an empty array.
                 string totalJson = "{\"LicensesUsages\":[" + userEntitlements + "]}";
                 string sessionJson = "{\"Sessions\":[" + sessionsInfo + "]}";
-                string separator = LicenseOutputResponse.ResponseSeperator;
+                string separator = LicenseOutputResponse.ResponseSeparator;
 
                 // Order must match LicenseOutputResponse.Deserialize: purchases, then usages, then
                 // sessions.

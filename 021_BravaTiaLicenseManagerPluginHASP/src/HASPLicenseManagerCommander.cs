@@ -24,7 +24,7 @@ namespace BravaTia.LicenseManager.Plugin.HASP
 
         /// <summary>
         /// Fetches the device, product, feature and session pages from the first configured host,
-        /// in that order. It joins them into one in-memory stream separated by ResponseSeperator,
+        /// in that order. It joins them into one in-memory stream separated by ResponseSeparator,
         /// so the analyzer can split the stream back into the four parts by position.
         /// </summary>
         protected override LicenseOutput ExecuteLicenseCommand()
@@ -83,7 +83,7 @@ namespace BravaTia.LicenseManager.Plugin.HASP
 
             // The format indexes start at 1 because index 0 is the separator. Example: with
             // separator S the text is device S product S features S sessions.
-            text = string.Format("{1}{0}{2}{0}{3}{0}{4}", StatusResponseMessage.ResponseSeperator, deviceContent, productContent, featuresContent, sessionsContent);
+            text = string.Format("{1}{0}{2}{0}{3}{0}{4}", StatusResponseMessage.ResponseSeparator, deviceContent, productContent, featuresContent, sessionsContent);
 
             // The combined text is re-encoded as UTF-8 and exposed as a new reader. The caller
             // owns this reader and must dispose of it.

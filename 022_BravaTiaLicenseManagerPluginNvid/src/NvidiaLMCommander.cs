@@ -78,7 +78,7 @@ namespace BravaTia.LicenseManager.Plugin.Nvidia
                 }
                 else
                 {
-                    currentUsage += FeatureUsageResponse.FeatureUsageResponseSeperator + htmlUsageResponse;
+                    currentUsage += FeatureUsageResponse.FeatureUsageResponseSeparator + htmlUsageResponse;
                 }
                 currentUsagePage++;
             }
@@ -148,13 +148,13 @@ namespace BravaTia.LicenseManager.Plugin.Nvidia
                 // A device page with no usage rows is left out.
                 if (!htmlCurrentClientUsageResponse.Contains(_emptyHTMLList))
                 {
-                    currentClientUsage += ClientUsageResponse.ClientUsageResponseSeperator + htmlCurrentClientUsageResponse;
+                    currentClientUsage += ClientUsageResponse.ClientUsageResponseSeparator + htmlCurrentClientUsageResponse;
                 }
             }
 
-            // The feature part and the client part are joined by ResponseReader.ResponseSeperator,
+            // The feature part and the client part are joined by ResponseReader.ResponseSeparator,
             // so the reader can split them again.
-            string totalResponse = currentUsage + ResponseReader.ResponseSeperator + currentClientUsage;
+            string totalResponse = currentUsage + ResponseReader.ResponseSeparator + currentClientUsage;
 
             // The text is re-encoded as UTF-8 into a memory stream, so the analyzer reads it like
             // any other command output.

@@ -284,7 +284,7 @@ namespace BravaTia.LicenseManager.Plugin.FNE
             // The three bodies are always joined in the order diagnostics, features, devices,
             // separated by the response separator, so parsing upstream can rely on position; any
             // body may be empty.
-            string fneData = fneLicenseStr + XML.LicenseOutputResponse.ResponseSeperator + fneFeatureStr + XML.LicenseOutputResponse.ResponseSeperator + fneDevicesStr;
+            string fneData = fneLicenseStr + XML.LicenseOutputResponse.ResponseSeparator + fneFeatureStr + XML.LicenseOutputResponse.ResponseSeparator + fneDevicesStr;
             // The joined text is re-encoded as UTF-8 into memory so upstream code can read it as a
             // single stream, as with process output.
             StreamReader fneStreamReader = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(fneData)));

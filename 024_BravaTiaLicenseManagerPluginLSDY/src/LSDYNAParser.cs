@@ -26,7 +26,7 @@ namespace BravaTia.LicenseManager.Plugin.LSDYNA
         private const string _InPmdDeadLogType = "presumed_dead";
         private const string _DenyLogType = "queued";
 
-        private const string HeaderSeperator = "----------------";
+        private const string HeaderSeparator = "----------------";
 
         public LicenseManagerStatus Status { get; private set; } = LicenseManagerStatus.Offline;
 
@@ -154,13 +154,13 @@ namespace BravaTia.LicenseManager.Plugin.LSDYNA
                 // The header line is followed by up to 4 lines until the dashed separator. If it
                 // is not found within 4 lines, the state stays Unknown and the last line read is
                 // not examined again.
-                line = FastForward(reader, HeaderSeperator, 4);
+                line = FastForward(reader, HeaderSeparator, 4);
 
                 if (line == null)
                 {
                     currentLineType = LineType.End;
                 }
-                else if(line.TrimStart().StartsWith(HeaderSeperator))
+                else if(line.TrimStart().StartsWith(HeaderSeparator))
                 {
                     // The row after the separator is read here and parsed on the next loop pass as
                     // the section's first row.
@@ -170,13 +170,13 @@ namespace BravaTia.LicenseManager.Plugin.LSDYNA
             }
             else if (line.Contains("LICENSE INFORMATION") || line.Contains("PROGRAM          EXPIRATION CPUS  USED   FREE    MAX | QUEUE"))
             {
-                line = FastForward(reader, HeaderSeperator, 4);
+                line = FastForward(reader, HeaderSeparator, 4);
 
                 if (line == null)
                 {
                     currentLineType = LineType.End;
                 }
-                else if (line.TrimStart().StartsWith(HeaderSeperator))
+                else if (line.TrimStart().StartsWith(HeaderSeparator))
                 {
                     line = reader.ReadLine();
                     currentLineType = LineType.LicenseInfo;

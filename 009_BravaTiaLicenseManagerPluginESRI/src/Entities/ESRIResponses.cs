@@ -139,11 +139,11 @@ namespace BravaTia.LicenseManager.Plugin.ESRI.Entities
     }
 
     /// <summary>
-    /// The commander's output: purchases, usages and sessions JSON joined by ResponseSeperator.
+    /// The commander's output: purchases, usages and sessions JSON joined by ResponseSeparator.
     /// </summary>
     public class LicenseOutputResponse
     {
-        public const string ResponseSeperator = "\r\n#ESRI#\r\n";
+        public const string ResponseSeparator = "\r\n#ESRI#\r\n";
 
         public ESRILicensesResponse LicensesResposne { get; private set; }
         public ESRILicensesUsages UsageResponse { get; private set; }
@@ -151,7 +151,7 @@ namespace BravaTia.LicenseManager.Plugin.ESRI.Entities
 
         public void Deserialize(StreamReader stream)
         {
-            var parts = stream.ReadToEnd().Split(new[] { ResponseSeperator }, StringSplitOptions.None);
+            var parts = stream.ReadToEnd().Split(new[] { ResponseSeparator }, StringSplitOptions.None);
             LicensesResposne = JSONHelper.Deserialise<ESRILicensesResponse>(parts[0]);
             UsageResponse = JSONHelper.Deserialise<ESRILicensesUsages>(parts[1]);
             SessionsResponse = JSONHelper.Deserialise<ESRIAllSessions>(parts[2]);

@@ -20,7 +20,7 @@ namespace BravaTia.LicenseManager.Plugin.Nvidia.HTMLResponse
         /// Wrapped in newlines on both sides, so a split on the full string leaves the HTML of each
         /// device intact.
         /// </summary>
-        public static string ClientUsageResponseSeperator = Environment.NewLine + SectionSeparator + Environment.NewLine;
+        public static string ClientUsageResponseSeparator = Environment.NewLine + SectionSeparator + Environment.NewLine;
 
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace BravaTia.LicenseManager.Plugin.Nvidia.HTMLResponse
 
         public void ParseClients(string clientsOutput, List<ILicenseManagerFeature> features)
         {
-            string[] separators = new string[] { ClientUsageResponseSeperator };
+            string[] separators = new string[] { ClientUsageResponseSeparator };
             var clients = clientsOutput.Split(separators, StringSplitOptions.RemoveEmptyEntries);
 
             if (clients == null || clients.Length == 0)

@@ -12,13 +12,13 @@ namespace BravaTia.LicenseManager.Plugin.Nvidia.HTMLResponse
 
     /// <summary>
     /// Parses the feature-usage part of the saved output. It is made of one or more HTML pages
-    /// joined by FeatureUsageResponseSeperator, and each page contributes one feature per table
+    /// joined by FeatureUsageResponseSeparator, and each page contributes one feature per table
     /// row.
     /// </summary>
     public class FeatureUsageResponse
     {
         internal static readonly string SectionSeparator = "************************* FEATURE USAGE PAGE *************************";
-        public static string FeatureUsageResponseSeperator = Environment.NewLine + SectionSeparator + Environment.NewLine;
+        public static string FeatureUsageResponseSeparator = Environment.NewLine + SectionSeparator + Environment.NewLine;
 
         public List<ILicenseManagerFeature> ParseFeatures(string featuresOutput)
         {
@@ -27,7 +27,7 @@ namespace BravaTia.LicenseManager.Plugin.Nvidia.HTMLResponse
             // The split needs the separator together with its surrounding newlines, so a bare
             // separator line without them stays inside a page. RemoveEmptyEntries drops the empty
             // piece that a leading or trailing separator would leave behind.
-            string[] featuresOutputArray = featuresOutput.Split(new string[] { FeatureUsageResponseSeperator }, StringSplitOptions.RemoveEmptyEntries);
+            string[] featuresOutputArray = featuresOutput.Split(new string[] { FeatureUsageResponseSeparator }, StringSplitOptions.RemoveEmptyEntries);
 
             if (featuresOutputArray == null || featuresOutputArray.Length == 0)
             {

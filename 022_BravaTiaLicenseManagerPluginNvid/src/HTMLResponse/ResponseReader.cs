@@ -12,7 +12,7 @@ namespace BravaTia.LicenseManager.Plugin.Nvidia.HTMLResponse
     public class ResponseReader
     {
         internal static readonly string SectionSeparator = "@@-----@@-----@@-----@@-----@@-----@@";
-        public static string ResponseSeperator = Environment.NewLine + SectionSeparator + Environment.NewLine;
+        public static string ResponseSeparator = Environment.NewLine + SectionSeparator + Environment.NewLine;
 
         public List<ILicenseManagerFeature> ParseResponse(StreamReader outputStream)
         {

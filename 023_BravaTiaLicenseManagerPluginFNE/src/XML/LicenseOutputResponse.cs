@@ -6,7 +6,7 @@ namespace BravaTia.LicenseManager.Plugin.FNE.XML
     public class LicenseOutputResponse
     {
         internal static readonly string SectionSeparator = "@@-----@@-----@@-----@@-----@@-----@@";
-        public static string ResponseSeperator = SectionSeparator + Environment.NewLine;
+        public static string ResponseSeparator = SectionSeparator + Environment.NewLine;
 
         public Diagnostics Diagnostics { get; private set; }
         public Features Features { get; private set; }
@@ -20,7 +20,7 @@ namespace BravaTia.LicenseManager.Plugin.FNE.XML
         /// </summary>
         public void Deserialize(StreamReader sr)
         {
-            var sections = sr.ReadToEnd().Split(new string[] { ResponseSeperator }, StringSplitOptions.RemoveEmptyEntries);
+            var sections = sr.ReadToEnd().Split(new string[] { ResponseSeparator }, StringSplitOptions.RemoveEmptyEntries);
 
             this.Diagnostics = new Diagnostics();
             this.Diagnostics.Parse(sections[0]);

@@ -809,9 +809,9 @@ CROSSGROUPDENY#<LICENSE>#<user>@<host>#<date and time>#:NOT AVAILABLE IN THIS PR
             // The last colon splits the time from the message, so a message that itself contains
             // ':' cuts the time string wrongly. With no colon at all, LastIndexOf returns -1 and
             // Substring throws.
-            int seperator = lastPart.LastIndexOf(':');
-            string timeStr = lastPart.Substring(0, seperator);
-            string error = lastPart.Substring(seperator + 1, lastPart.Length - seperator - 1);
+            int separatorIndex = lastPart.LastIndexOf(':');
+            string timeStr = lastPart.Substring(0, separatorIndex);
+            string error = lastPart.Substring(separatorIndex + 1, lastPart.Length - separatorIndex - 1);
 
             action.ActionTimeStr = timeStr.Trim();
             action.Value = OutInValue.DENIED;

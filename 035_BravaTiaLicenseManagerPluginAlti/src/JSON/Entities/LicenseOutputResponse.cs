@@ -15,7 +15,7 @@ namespace BravaTia.LicenseManager.Plugin.Altium.JSON.Entities
         /// Separator with newlines on both sides. Deserialize splits on the bare marker and then
         /// trims the newlines.
         /// </summary>
-        public static string ResponseSeperator = $"{Environment.NewLine}{SectionSeparator}{Environment.NewLine}";
+        public static string ResponseSeparator = $"{Environment.NewLine}{SectionSeparator}{Environment.NewLine}";
         public AltiumLicensesResponse LicensesResposne = new AltiumLicensesResponse();
         public ListOfLeases ActiveLicenseLeases = new ListOfLeases();
         public AltiumLicenseLeasesLogResponse LicenseLeasesLog;

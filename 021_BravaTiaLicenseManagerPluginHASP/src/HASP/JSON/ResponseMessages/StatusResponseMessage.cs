@@ -13,7 +13,7 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP.JSON.ResponseMessages
         /// Marks the boundary between the four concatenated server responses.
         /// </summary>
         static internal readonly string SectionSeparator = "@@-----@@-----@@-----@@-----@@-----@@";
-        public static string ResponseSeperator = Environment.NewLine + SectionSeparator + Environment.NewLine;
+        public static string ResponseSeparator = Environment.NewLine + SectionSeparator + Environment.NewLine;
 
         public DeviceResponseMessage DeviceResponse = new DeviceResponseMessage();
         public ProductResponseMessage ProductResponse = new ProductResponseMessage();

@@ -100,9 +100,9 @@ namespace BravaTia.LicenseManager.Plugin.RLM
             // Package links are cleared here and must be set again by whoever does the grouping.
             ParentPackageFeature = null;
 
-            RLMProcurement procurment = new RLMProcurement();
-            procurment.SetFromLicense(lic);
-            Procurements.Add(procurment);
+            RLMProcurement procurement = new RLMProcurement();
+            procurement.SetFromLicense(lic);
+            Procurements.Add(procurement);
 
             DupQuantity = lic.DupQuantity;
             UserName = lic.UserName;

@@ -28,8 +28,8 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm
         private readonly IParamsCache _paramsCache = new ParamsCache();
 
         private FlexlmLogActionsAnalyzer _flexlmLogActionsAnalyzer;
-        private RationalLogActionsAnalyzer _rationalLogActionAnalizer;
-        private MSCLogActionAnalyzer _mscLogActionAnalizer;
+        private RationalLogActionsAnalyzer _rationalLogActionAnalyzer;
+        private MSCLogActionAnalyzer _mscLogActionAnalyzer;
 
         protected override void InitInternal(ILicenseManagerConfig licenseManagerConfig, AdditionalParams additionalParams)
         {
@@ -674,9 +674,9 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm
         private FlexlmLogActionsAnalyzer FlexlmLogActionsAnalyzer => _flexlmLogActionsAnalyzer ?? (_flexlmLogActionsAnalyzer = new FlexlmLogActionsAnalyzer(PluginLogger.Instance()));
 
         private RationalLogActionsAnalyzer RationalLogActionsAnalyzer =>
-            _rationalLogActionAnalizer ?? (_rationalLogActionAnalizer = new RationalLogActionsAnalyzer(_paramsCache, PluginLogger.Instance()));
+            _rationalLogActionAnalyzer ?? (_rationalLogActionAnalyzer = new RationalLogActionsAnalyzer(_paramsCache, PluginLogger.Instance()));
         private MSCLogActionAnalyzer MSCLogActionsAnalyzer =>
-            _mscLogActionAnalizer ?? (_mscLogActionAnalizer = new MSCLogActionAnalyzer(_paramsCache, PluginLogger.Instance()));
+            _mscLogActionAnalyzer ?? (_mscLogActionAnalyzer = new MSCLogActionAnalyzer(_paramsCache, PluginLogger.Instance()));
 
         private FlexlmLogActionsAnalyzer GetAnalyzer(string line)
         {

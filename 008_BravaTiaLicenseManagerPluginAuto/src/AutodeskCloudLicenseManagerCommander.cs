@@ -51,7 +51,7 @@ namespace BravaTia.LicenseManager.Plugin.AutodeskCloud
 
                 // Each response may be null; null-conditional access hands null collections on
                 // instead of throwing.
-                var licOut = LicenseService.GetLicenseOtputData(licensesTask?.entitlementPools,sessionsTask, subscriptionsTask?.subscriptions, contractsTask?.listOfContract?.value?.contract, legacyUsersTask?.userlist);
+                var licOut = LicenseService.GetLicenseOutputData(licensesTask?.entitlementPools,sessionsTask, subscriptionsTask?.subscriptions, contractsTask?.listOfContract?.value?.contract, legacyUsersTask?.userlist);
                 SetOutputHost(ref licOut, licensesServer);
                 return licOut;
 

@@ -48,7 +48,7 @@ namespace BravaTia.LicenseManager.Plugin.ESRI
 
                 // The three parts must be read together because features come from purchases while
                 // usage comes from either the usage or the sessions part.
-                _licensesResponse = response.LicensesResposne;
+                _licensesResponse = response.LicensesResponse;
                 _usageResponse = response.UsageResponse;
                 _sessionsResponse = response.SessionsResponse;
 

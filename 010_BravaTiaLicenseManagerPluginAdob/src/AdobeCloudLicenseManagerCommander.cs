@@ -30,7 +30,7 @@ namespace BravaTia.LicenseManager.Plugin.AdobeCloud
                 var token = new TokenService(httpRequestExec).Login(config.ImsHost, userPass.IsSecureConnection, config.ApiKey, userPass.User, userPass.Password);
 
                 var licenseService = new LicenseService(httpRequestExec, host.Hostname, userPass.IsSecureConnection, host.Port.ToString(), token, config.ApiKey);
-                var licOut = LicenseService.GetLicenseOtputData(licenseService.GetContracts(), licenseService.GetProducts(), licenseService.GetUsers());
+                var licOut = LicenseService.GetLicenseOutputData(licenseService.GetContracts(), licenseService.GetProducts(), licenseService.GetUsers());
                 SetOutputHost(ref licOut, host);
                 return licOut;
             }

@@ -32,22 +32,22 @@ namespace BravaTia.LicenseManager.Plugin.LSDYNA
             }
 
             FileInfo qrun = new FileInfo(qrun_path);
-            LicenseManagerCommand outperCommand = new LicenseManagerCommandInfo()
+            LicenseManagerCommand outputCommand = new LicenseManagerCommandInfo()
             {
                 FilePath = qrun.DirectoryName,
                 Arguments = hostArgs,
                 FileName = qrun.Name
             };
-            _outputCommands.Commands.Add(outperCommand);
+            _outputCommands.Commands.Add(outputCommand);
             // The second listing is the same tool with "-R", and its output follows the first in
             // the combined stream.
-            outperCommand = new LicenseManagerCommandInfo()
+            outputCommand = new LicenseManagerCommandInfo()
             {
                 FilePath = qrun.DirectoryName,
                 Arguments = hostArgs + " -R",
                 FileName = qrun.Name
             };
-            _outputCommands.Commands.Add(outperCommand);
+            _outputCommands.Commands.Add(outputCommand);
 
             // Stop process
             string qkill_path = _config[LicenseServerTypeLSDYNA.QKillPathKey];

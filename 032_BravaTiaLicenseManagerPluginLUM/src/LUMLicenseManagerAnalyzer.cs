@@ -57,11 +57,11 @@ namespace BravaTia.LicenseManager.Plugin.LUM
                 //if it is triad
                 if (_config.BaseServer.IsTriad == '1')
                 {
-                    retVal = AnlayzeClusterStatus(statusOutput.OutputStream, lmNode, hostSynonyms);
+                    retVal = AnalyzeClusterStatus(statusOutput.OutputStream, lmNode, hostSynonyms);
                 }
                 else
                 {
-                    retVal = AnlayzeSingleServerStatus(statusOutput.OutputStream, lmNode, hostSynonyms);
+                    retVal = AnalyzeSingleServerStatus(statusOutput.OutputStream, lmNode, hostSynonyms);
                 }
             }
             else
@@ -75,7 +75,7 @@ namespace BravaTia.LicenseManager.Plugin.LUM
         /// A server counts as UP if the first "Server Name" line matches one of the host synonyms;
         /// otherwise it stays DOWN.
         /// </summary>
-        private LicenseManagerStatus AnlayzeSingleServerStatus(StreamReader statusStream, LicenseManagerNode lmNode, List<string> hostSynonyms)
+        private LicenseManagerStatus AnalyzeSingleServerStatus(StreamReader statusStream, LicenseManagerNode lmNode, List<string> hostSynonyms)
         {
             LicenseManagerStatus lmStatus = LicenseManagerStatus.DOWN;
             try
@@ -125,7 +125,7 @@ namespace BravaTia.LicenseManager.Plugin.LUM
         /// Maps this node to UP when its cluster status is Serving or Reserve, WARN when listed
         /// with another status, and DOWN when not listed or the listing is empty.
         /// </summary>
-        private LicenseManagerStatus AnlayzeClusterStatus(StreamReader statusStream, LicenseManagerNode lmNode, List<string> hostSynonyms)
+        private LicenseManagerStatus AnalyzeClusterStatus(StreamReader statusStream, LicenseManagerNode lmNode, List<string> hostSynonyms)
         {
             LicenseManagerStatus lmStatus = LicenseManagerStatus.DOWN;
 

@@ -115,7 +115,7 @@ namespace BravaTia.LicenseManager.Plugin.AutodeskCloud.Services
         /// Serialises all five lists into one JSON document and returns it as a UTF-8 reader for
         /// the host, marked Success with an empty message.
         /// </summary>
-        public static LicenseOutput GetLicenseOtputData(List<EntitlementPool> licenses,
+        public static LicenseOutput GetLicenseOutputData(List<EntitlementPool> licenses,
             List<User> sessions, List<Subscription> subscriptions, List<LegacyContract> legacyContracts, List<LegacyUser> legacyUsers)
         {
             var data = new MergedOutputData

@@ -145,14 +145,14 @@ namespace BravaTia.LicenseManager.Plugin.ESRI.Entities
     {
         public const string ResponseSeparator = "\r\n#ESRI#\r\n";
 
-        public ESRILicensesResponse LicensesResposne { get; private set; }
+        public ESRILicensesResponse LicensesResponse { get; private set; }
         public ESRILicensesUsages UsageResponse { get; private set; }
         public ESRIAllSessions SessionsResponse { get; private set; }
 
         public void Deserialize(StreamReader stream)
         {
             var parts = stream.ReadToEnd().Split(new[] { ResponseSeparator }, StringSplitOptions.None);
-            LicensesResposne = JSONHelper.Deserialise<ESRILicensesResponse>(parts[0]);
+            LicensesResponse = JSONHelper.Deserialise<ESRILicensesResponse>(parts[0]);
             UsageResponse = JSONHelper.Deserialise<ESRILicensesUsages>(parts[1]);
             SessionsResponse = JSONHelper.Deserialise<ESRIAllSessions>(parts[2]);
         }

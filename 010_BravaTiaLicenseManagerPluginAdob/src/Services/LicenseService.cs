@@ -106,7 +106,7 @@ namespace BravaTia.LicenseManager.Plugin.AdobeCloud.Services
         /// AdobeCloudAnalyzer.Analyze reads that stream back into MergedOutputData, so the two
         /// shapes must match.
         /// </summary>
-        public static LicenseOutput GetLicenseOtputData(List<ContractJSON> contractsRawData, List<ProductJSON> productsRawData,
+        public static LicenseOutput GetLicenseOutputData(List<ContractJSON> contractsRawData, List<ProductJSON> productsRawData,
             List<UserJSON> usersRawData)
         {
             MergedOutputData mergedOutput = new MergedOutputData()

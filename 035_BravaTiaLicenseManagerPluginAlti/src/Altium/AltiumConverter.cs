@@ -14,9 +14,9 @@ namespace BravaTia.LicenseManager.Plugin.Altium.Altium
     {
         private const string PERMANENT_EXPIRATION = "Never";
         public const string VENDOR = "Altium";
-        private const string AltiumInLogActinName = "OUT";
-        private const string AltiumOutInLogActinName = "IN";
-        private const string AltiumDenialLogActinName = "Rejected";
+        private const string AltiumInLogActionName = "OUT";
+        private const string AltiumOutLogActionName = "IN";
+        private const string AltiumDenialLogActionName = "Rejected";
         /// <summary>
         /// Converts from License to ILicenseManagerFeature
         /// </summary>
@@ -224,15 +224,15 @@ namespace BravaTia.LicenseManager.Plugin.Altium.Altium
             // following the constant names above.
             switch (actionName)
             {
-                case AltiumInLogActinName:
+                case AltiumInLogActionName:
                     {
                         return LogAction.IN;
                     }
-                case AltiumOutInLogActinName:
+                case AltiumOutLogActionName:
                     {
                         return LogAction.OUT;
                     }
-                case AltiumDenialLogActinName:
+                case AltiumDenialLogActionName:
                     {
                         return LogAction.DENIED;
                     }

@@ -487,8 +487,8 @@ namespace BravaTia.LicenseManager.Plugin.BetaLM.BetaLM
 
 
                         }
-                        TimeSpan totalCulturInfoAnalysis = DateTime.Now.Subtract(startTime);
-                        PluginLogger.Instance().Debug(string.Format("Total CultureInfo check time: {0}", totalCulturInfoAnalysis.ToString()));
+                        TimeSpan totalCultureInfoAnalysis = DateTime.Now.Subtract(startTime);
+                        PluginLogger.Instance().Debug(string.Format("Total CultureInfo check time: {0}", totalCultureInfoAnalysis.ToString()));
                         if (!dateAnalysed)
                         {
                             PluginLogger.Instance().Error(string.Format("Can't convert String: {0} to DateTime", time));
@@ -544,8 +544,8 @@ namespace BravaTia.LicenseManager.Plugin.BetaLM.BetaLM
                     }
                 }
 
-                TimeSpan totalCulturInfoAnalysis = DateTime.Now.Subtract(startTime);
-                PluginLogger.Instance().Debug(string.Format("Total CultureInfo check time: {0}", totalCulturInfoAnalysis.ToString()));
+                TimeSpan totalCultureInfoAnalysis = DateTime.Now.Subtract(startTime);
+                PluginLogger.Instance().Debug(string.Format("Total CultureInfo check time: {0}", totalCultureInfoAnalysis.ToString()));
                 PluginLogger.Instance().Error(string.Format("Can't convert String: {0} to DateTime", time));
 
             }

@@ -16,7 +16,7 @@ namespace BravaTia.LicenseManager.Plugin.Altium.JSON.Entities
         /// trims the newlines.
         /// </summary>
         public static string ResponseSeparator = $"{Environment.NewLine}{SectionSeparator}{Environment.NewLine}";
-        public AltiumLicensesResponse LicensesResposne = new AltiumLicensesResponse();
+        public AltiumLicensesResponse LicensesResponse = new AltiumLicensesResponse();
         public ListOfLeases ActiveLicenseLeases = new ListOfLeases();
         public AltiumLicenseLeasesLogResponse LicenseLeasesLog;
 
@@ -27,7 +27,7 @@ namespace BravaTia.LicenseManager.Plugin.Altium.JSON.Entities
             var availabilityData = sr.ReadToEnd().Split(new string[]{SectionSeparator}, StringSplitOptions.RemoveEmptyEntries);
             PluginLogger.Instance().DebugFormat("Response from Altium splitted to {0} parts", availabilityData.Length);
             PluginLogger.Instance().DebugFormat("Altium going to serialize this license string: {0}", availabilityData[0]);
-            LicensesResposne = JSONHelper.Deserialise<AltiumLicensesResponse>(availabilityData[0]);
+            LicensesResponse = JSONHelper.Deserialise<AltiumLicensesResponse>(availabilityData[0]);
             PluginLogger.Instance().Debug("Altium serialized license string");
             PluginLogger.Instance().DebugFormat("Altium going to serialize this license leases string: {0}", availabilityData[1]);
             ActiveLicenseLeases = JSONHelper.Deserialise<ListOfLeases>(availabilityData[1]);

@@ -183,13 +183,13 @@ namespace BravaTia.LicenseManager.Plugin.RLM
                     if (!output.Contains("count:") && !output.Contains("obsolete:") && output != "" && !output.Contains("UNCOUNTED"))
                     {
                         feature = new RLMFeatureInOutput();
-                        string[] outarr = output.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                        feature.Name = outarr[0].Trim();
+                        string[] fields = output.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        feature.Name = fields[0].Trim();
                         // The vendor is the first word of the "license pool status" header line.
                         feature.Vendor = outputline[0].Trim();
                         try
                         {
-                            feature.Version = NormalizeVersionNumber(outarr[1]);
+                            feature.Version = NormalizeVersionNumber(fields[1]);
                         }
                         catch (Exception)
                         {
@@ -198,21 +198,21 @@ namespace BravaTia.LicenseManager.Plugin.RLM
 
                         // "name version hostid: id" marks a node-locked pool and keeps the host
                         // id.
-                        if (outarr.Length > 2 && outarr[2].Equals("hostid:"))
+                        if (fields.Length > 2 && fields[2].Equals("hostid:"))
                         {
                             // this is an hostlocked license
                             feature.LicenseType = LicenseTypes.Node;
-                            feature.HostId = outarr[3];
+                            feature.HostId = fields[3];
                         }
                     }
                     else if (output.Contains("UNCOUNTED"))
                     {
-                        string[] outarr= output.Trim().Split(',');
+                        string[] fields= output.Trim().Split(',');
                         
                         // -99 marks an uncounted pool; it is also copied into the expiration
                         // entry's quantity.
                         feature.Quantity = -99;
-                        string[] temp2 = outarr[1].Trim().Split(':');
+                        string[] temp2 = fields[1].Trim().Split(':');
                         feature.LicenseType = LicenseTypes.Node;
                         feature.NumberOfLicensesInUse = GetLicenseInUse(temp2[1]);
                         // Uncounted pools are given the permanent expiration date and have no
@@ -222,11 +222,11 @@ namespace BravaTia.LicenseManager.Plugin.RLM
                     }
                     else if (output.Contains("count:"))
                     {
-                        string[] outarr = output.Trim().Split(',');
+                        string[] fields = output.Trim().Split(',');
                         /// count: 1, # reservations: 0, inuse: 1, exp: permanent(no expiration date)
-                        string[] countline = outarr[0].Split(' ');
-                        string[] inuseline = outarr[2].Trim().Split(':');
-                        string[] reservedline = outarr[1].Trim().Split(':');
+                        string[] countline = fields[0].Split(' ');
+                        string[] inuseline = fields[2].Trim().Split(':');
+                        string[] reservedline = fields[1].Trim().Split(':');
                         // From "count: 1, # reservations: 0, inuse: 1, exp: permanent", the count
                         // is the second word of the first part.
                         feature.Quantity = GetQuantity(countline[1]);
@@ -243,14 +243,14 @@ namespace BravaTia.LicenseManager.Plugin.RLM
 
                             // Without a fourth part the pool still gets one expiration entry, with
                             // a null date.
-                            if (outarr.Length < 4)
+                            if (fields.Length < 4)
                             {
                                 //No expiration date exists
                                 expirationDate = null;
                             }
                             else
                             {
-                                string[] tempUnsplit = outarr[3].Trim().Split(':');
+                                string[] tempUnsplit = fields[3].Trim().Split(':');
                                 expirationDate = ParseExpirationDate(tempUnsplit[1]);
 
                                 if (expirationDate != null)

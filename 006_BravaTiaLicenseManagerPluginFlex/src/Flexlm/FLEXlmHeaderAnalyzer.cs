@@ -102,7 +102,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                             status = LicenseManagerStatus.Down;
                             break;
                         case FlexLMLineType.LicenseFiles:
-                        case FlexLMLineType.LicnesedProduct:
+                        case FlexLMLineType.LicensedProduct:
                         case FlexLMLineType.VersionInUse:
                         case FlexLMLineType.LicenseInUse:
                         case FlexLMLineType.NodeLockedInUse:

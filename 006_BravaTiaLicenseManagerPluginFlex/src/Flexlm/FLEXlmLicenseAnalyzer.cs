@@ -74,7 +74,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                         case FlexLMLineType.HeaderEnd:
                         case FlexLMLineType.LMgrdStopped:
                             break;
-                        case FlexLMLineType.LicnesedProduct:
+                        case FlexLMLineType.LicensedProduct:
                             {
                                 //If switch to new license, save version etc. for the current license
                                 recentVersion = null;
@@ -369,7 +369,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
             }
             else if (outputLine.StartsWith("Users of"))
             {
-                type = FlexLMLineType.LicnesedProduct;
+                type = FlexLMLineType.LicensedProduct;
             }
             // indexOf(", vendor:")
             else if (outputLine.IndexOf(", vendor:") > -1)
@@ -723,21 +723,21 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                 }
                 else
                 {
-                    ILicenseInUse toRetunr = new LicenseUsage();
-                    toRetunr.Borrowed = borrowed ? 1 : 0;
+                    ILicenseInUse toReturn = new LicenseUsage();
+                    toReturn.Borrowed = borrowed ? 1 : 0;
                     // Handle and port are converted only here, so a non-numeric value throws into
                     // the catch below and the whole line yields null.
-                    toRetunr.Handle = Convert.ToInt32(handle);
-                    toRetunr.LingerTime = lingerTime;
-                    toRetunr.NumOfLicenses = NumberOfLicenses;
-                    toRetunr.Password = passWd;
-                    toRetunr.LmStartTime = startingDate;
-                    toRetunr.LicenseUser = new User(user);
-                    toRetunr.VendorString = vendorString;
-                    toRetunr.WorkstationName = computerName;
-                    toRetunr.ServerName = licenseServerName;
-                    toRetunr.ServerPort = Convert.ToInt32(port);
-                    return toRetunr;
+                    toReturn.Handle = Convert.ToInt32(handle);
+                    toReturn.LingerTime = lingerTime;
+                    toReturn.NumOfLicenses = NumberOfLicenses;
+                    toReturn.Password = passWd;
+                    toReturn.LmStartTime = startingDate;
+                    toReturn.LicenseUser = new User(user);
+                    toReturn.VendorString = vendorString;
+                    toReturn.WorkstationName = computerName;
+                    toReturn.ServerName = licenseServerName;
+                    toReturn.ServerPort = Convert.ToInt32(port);
+                    return toReturn;
                 }
             }
             catch (Exception ex)

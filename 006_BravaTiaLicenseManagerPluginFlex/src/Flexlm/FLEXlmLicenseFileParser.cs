@@ -129,7 +129,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
 
                 if (startOffset != -1)
                 {
-                    List<string> packageCompents = new List<string>();
+                    List<string> packageComponents = new List<string>();
                     startOffset += "COMPONENTS=".Length;
 
                     // A quoted list runs to the next quote and may hold many components separated
@@ -144,7 +144,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                         string[] splitedComponents = licenseLine.Substring(startOffset + 1, endOffset - (startOffset + 1))
                             .Split(new char[] { ' ', '\n', '\t', '\r', '\f', '\v' }, StringSplitOptions.RemoveEmptyEntries);
 
-                        packageCompents.AddRange(splitedComponents);
+                        packageComponents.AddRange(splitedComponents);
                     }
                     else
                     {
@@ -155,14 +155,14 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                             endOffset = licenseLine.Length;
                         }
 
-                        packageCompents.Add(licenseLine.Substring(startOffset, endOffset - (startOffset)));
+                        packageComponents.Add(licenseLine.Substring(startOffset, endOffset - (startOffset)));
                     }
 
-                    if (packageCompents != null && packageCompents.Count > 0)
+                    if (packageComponents != null && packageComponents.Count > 0)
                     {
                         result.PackageComponents = new List<ILicensePackageComponent>();
 
-                        foreach (String component in packageCompents)
+                        foreach (String component in packageComponents)
                         {
                             // A component is name[:version[:count]], and the count defaults to 1.
                             // For example "A:2.0:3" gives name A, version 2.0, quantity 3. A

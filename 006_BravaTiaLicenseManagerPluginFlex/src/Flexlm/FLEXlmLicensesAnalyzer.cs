@@ -85,7 +85,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
                 {
                     // A "Users of" line starts a new feature block, so the block collected so far
                     // is analysed first, with the vendor that was current while it was read.
-                    case FlexLMLineType.LicnesedProduct:
+                    case FlexLMLineType.LicensedProduct:
 
                         if (oneLicenseLines != null)
                         {
@@ -252,7 +252,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
             else if (outputLine.StartsWith("Users of features served by"))
                 lineType = FlexLMLineType.Other;
             else if (outputLine.StartsWith("Users of"))
-                lineType = FlexLMLineType.LicnesedProduct;
+                lineType = FlexLMLineType.LicensedProduct;
             else if (outputLine.IndexOf(", vendor:") > -1)
                 lineType = FlexLMLineType.VersionInUse;
             else if (outputLine.IndexOf("nodelocked license, locked to") > -1 ||

@@ -1,8 +1,7 @@
 namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
 {
     /// <summary>
-    /// Kinds of lines recognized in license server status output. "Licnesed" is spelled as the
-    /// value is named.
+    /// Kinds of lines recognized in license server status output.
     /// </summary>
     public enum FlexLMLineType
     {
@@ -12,7 +11,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm.Flexlm
         VendorDaemonUp,
         VendorDaemonDown,
         VendorError,
-        LicnesedProduct,
+        LicensedProduct,
         VersionInUse,
         LicenseInUse,
         NodeLockedInUse,

@@ -132,31 +132,31 @@ namespace BravaTia.LicenseManager.Plugin.SPLM.Analyzer
             PluginLogger.Instance().DebugFormat(string.Format("Trying to parse date {0}:", date));
             // SqlDateTime.MinValue is the fallback, which keeps a failed parse storable in a SQL
             // datetime column instead of giving DateTime.MinValue.
-            DateTime formatedDate = (DateTime)SqlDateTime.MinValue;
+            DateTime formattedDate = (DateTime)SqlDateTime.MinValue;
             try
             {
-                formatedDate = DateTime.ParseExact(date, formats, CultureInfo.InvariantCulture, DateTimeStyles.None);
+                formattedDate = DateTime.ParseExact(date, formats, CultureInfo.InvariantCulture, DateTimeStyles.None);
                 // The parsed time has Kind Unspecified, so it is read as local time in the given
                 // zone. An invalid local time, such as one inside a DST gap, throws and falls back
                 // to MinValue.
-                formatedDate = TimeZoneInfo.ConvertTimeToUtc(formatedDate, time);
+                formattedDate = TimeZoneInfo.ConvertTimeToUtc(formattedDate, time);
             }
             catch (Exception e)
             {
                 PluginLogger.Instance().Error(string.Format("Try parse current usage start time failed. date time:{0}  This usage will be ignored.", date), e);
             }
 
-            PluginLogger.Instance().DebugFormat(string.Format("Date {0} has been formatted to {1}", date, formatedDate.ToString()));
-            return formatedDate;
+            PluginLogger.Instance().DebugFormat(string.Format("Date {0} has been formatted to {1}", date, formattedDate.ToString()));
+            return formattedDate;
         }
 
         private static DateTime StringToDate(string date)
         {
             PluginLogger.Instance().DebugFormat(string.Format("Trying to parse date {0}:", date));
-            DateTime formatedDate = (DateTime)SqlDateTime.MinValue;
+            DateTime formattedDate = (DateTime)SqlDateTime.MinValue;
             try
             {
-                formatedDate = DateTime.ParseExact(date, formats, CultureInfo.InvariantCulture, DateTimeStyles.None);
+                formattedDate = DateTime.ParseExact(date, formats, CultureInfo.InvariantCulture, DateTimeStyles.None);
 
             }
             catch (Exception e)
@@ -164,8 +164,8 @@ namespace BravaTia.LicenseManager.Plugin.SPLM.Analyzer
                 PluginLogger.Instance().Error(string.Format("Try parse time failed. date time:{0}", date), e);
             }
 
-            PluginLogger.Instance().DebugFormat(string.Format("Date {0} has been formatted to {1}", date, formatedDate.ToString()));
-            return formatedDate;
+            PluginLogger.Instance().DebugFormat(string.Format("Date {0} has been formatted to {1}", date, formattedDate.ToString()));
+            return formattedDate;
         }
 
         internal static void Features(StreamReader sr, string lineOutput, IList<ILicenseManagerFeature> iList)

@@ -140,9 +140,9 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP
         /// Matches when the key's hostname equals the host, or is the first label of it. For
         /// example, key "srv" matches "srv.corp.local" and "SRV", but not "srv2.corp.local".
         /// </summary>
-        private bool VerifyDeviceHostname(string deviceHostnam, string serverHost)
+        private bool VerifyDeviceHostname(string deviceHostname, string serverHost)
         {
-            if (deviceHostnam == null)
+            if (deviceHostname == null)
             {
                 PluginLogger.Instance().Error("device.hostnam is null");
                 return false;
@@ -154,10 +154,10 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP
                 PluginLogger.Instance().DebugFormat("jalderen_test file. Server name will be: [{0}]", serverHost);
             }
 
-            PluginLogger.Instance().DebugFormat("Checking device: [{0}]", deviceHostnam);
-            bool currentDeviceFound = serverHost.StartsWith(deviceHostnam + ".", StringComparison.OrdinalIgnoreCase) ||
-                                      deviceHostnam.Equals(serverHost, StringComparison.OrdinalIgnoreCase);
-            PluginLogger.Instance().DebugFormat("device.hostnam: [{0}]          serverHost: [{1}]       validation result): [{2}]", deviceHostnam, serverHost, currentDeviceFound);
+            PluginLogger.Instance().DebugFormat("Checking device: [{0}]", deviceHostname);
+            bool currentDeviceFound = serverHost.StartsWith(deviceHostname + ".", StringComparison.OrdinalIgnoreCase) ||
+                                      deviceHostname.Equals(serverHost, StringComparison.OrdinalIgnoreCase);
+            PluginLogger.Instance().DebugFormat("device.hostnam: [{0}]          serverHost: [{1}]       validation result): [{2}]", deviceHostname, serverHost, currentDeviceFound);
             return currentDeviceFound;
         }
         /// <summary>

@@ -295,8 +295,7 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm
         {
             // Expirations without a date count as valid; a dated one stays valid through the whole
             // request day because it is compared with the date part only.
-            var validProcs = feature.ExpirationDates.Where(e => !e.ExpirationDate.HasValue || e.ExpirationDate.Value >= requestTime.Date);
-            return validProcs;
+            return feature.ExpirationDates.Where(e => !e.ExpirationDate.HasValue || e.ExpirationDate.Value >= requestTime.Date);
         }
 
         protected override bool PreAnalyzeGetUsagePosition(LicenseOutput licenseOutput, ref ILicenseManagerHeader header, ref long usageBytePosition)
@@ -372,9 +371,8 @@ namespace BravaTia.LicenseManager.Plugin.Flexlm
 
         public override IList<ILogAction> AnalyzeDenials(DateTime queryDateTime, TimeZoneInfo licSrvTimezone, string denialsData)
         {
-            IList<ILogAction> resultDenialsLogActions = null;
             //ATM we are not supporting denials for flexlm servers
-            return resultDenialsLogActions;
+            return null;
         }
 
 

@@ -37,9 +37,7 @@ namespace BravaTia.LicenseManager.Plugin.SPLM
             var SplmAnalyzer = new Analyzer.Analyzer();
             // The configured time zone is passed so that dates in the report are read in the
             // server's time zone.
-            ILicenseManagerAnalysis result = SplmAnalyzer.Analyze(licenseOutput.OutputStream, licenseOutput.ExecutionTime, _config.Timezone);
-
-            return result;
+            return SplmAnalyzer.Analyze(licenseOutput.OutputStream, licenseOutput.ExecutionTime, _config.Timezone);
         }
 
         protected override LicenseManagerStatus AnalyzeStatus(StatusCommandOutput statusOutput)

@@ -36,9 +36,7 @@ namespace BravaTia.LicenseManager.Plugin.EplanLM
         {
             //String example  : "State of used License Tue. 07.08.18 11:56:04"
             var nowPartOfLine = line.Substring(line.IndexOf(' ')).Trim();
-            var retval = GetDateFromStr(nowPartOfLine);
-
-            return retval;
+            return GetDateFromStr(nowPartOfLine);
         }
 
         /// <summary>

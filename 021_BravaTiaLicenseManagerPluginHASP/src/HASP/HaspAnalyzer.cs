@@ -551,9 +551,7 @@ namespace BravaTia.LicenseManager.Plugin.HASP.HASP
             int month = DateTime.Parse(string.Format("{0} 1, 2000", monthText)).Month;
             int hour = time.Length == 0 ? 0 : Convert.ToInt32(time[0]);
             int minute = time.Length > 1 ? Convert.ToInt32(time[1]) : 0;
-            DateTime expirationDate = new DateTime(year, month, day, hour, minute, 0);
-
-            return expirationDate;
+            return new DateTime(year, month, day, hour, minute, 0);
         }
     }
 

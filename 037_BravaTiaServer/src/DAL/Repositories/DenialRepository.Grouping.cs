@@ -86,7 +86,7 @@ namespace BravaTia.Server.DAL.Repositories
         private List<GroupableDenial> FilterDenialsToShow(ISession session, List<GroupableDenial> denials)
         {
             //select all the features that show in statistics.
-            var featuresToShow = session.Query<License>().Where(l => l.DateToUTC == null  && l.ParentServer.Enabled != 50 && l.ShowInStatistics == 84);
+            var featuresToShow = session.Query<License>().Where(l => l.DateToUTC == null  && l.ParentServer.Enabled != (int)SwitchState.DELETED && l.ShowInStatistics == 84);
             var vendorsQuery = featuresToShow.Select(ll => new FeatureVendorServerID
             {
                 Name = ll.Name,
@@ -104,7 +104,7 @@ namespace BravaTia.Server.DAL.Repositories
         public static IQueryable<Denial> GetDenialsBasicQuery(ISession session, List<int> deniedServers)
         {
             // select all the denials of enabled servers, limited to the server list when one is given.
-            var denialsQuery = session.Query<Denial>().Where(d =>d.LicenseServer.Enabled != 50 && (deniedServers != null  && deniedServers.Count > 0 ? deniedServers.Contains(d.LicenseServer.ID): true ));
+            var denialsQuery = session.Query<Denial>().Where(d =>d.LicenseServer.Enabled != (int)SwitchState.DELETED && (deniedServers != null  && deniedServers.Count > 0 ? deniedServers.Contains(d.LicenseServer.ID): true ));
 
             // The identity Select hands back the same query shape, so callers can keep composing
             // onto it before it runs.
@@ -113,7 +113,7 @@ namespace BravaTia.Server.DAL.Repositories
 
         public static IQueryable<Denial> GetDenialsOfFeaturesInStatisticsQuery(ISession session, IQueryable<Denial> denialsQuery)
         {
-            var featuresToShow = session.Query<License>().Where(l => l.DateToUTC == null && l.ParentServer.Enabled != 50 && l.ShowInStatistics == 84);
+            var featuresToShow = session.Query<License>().Where(l => l.DateToUTC == null && l.ParentServer.Enabled != (int)SwitchState.DELETED && l.ShowInStatistics == 84);
             // The cross join with the License query plus the where clause acts as an inner join,
             // so a denial that matches more than one current License row with the same server,
             // name and vendor comes back once per match.

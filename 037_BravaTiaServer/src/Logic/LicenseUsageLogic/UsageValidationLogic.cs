@@ -52,7 +52,7 @@ namespace BravaTia.Server.Logic.LicenseUsageLogic
             _currentRequest = currentRequest;
         }
 
-        UsedLicenseIdComparer usedLiceseIdComparer = new UsedLicenseIdComparer();
+        UsedLicenseIdComparer usedLicenseIdComparer = new UsedLicenseIdComparer();
 
         /// <summary>
         /// Order matters: start times are trimmed first so every later check sees the trimmed

@@ -25,17 +25,17 @@ namespace SeltaNo.Shared.Mail
         private readonly MailParameters _parameters;
         private readonly MailMessage _message;
         /// <summary>
-        /// Shared by every message the process builds, and left null when the embedded logo
-        /// resource is absent.
+        /// Built for this builder's own message (a message disposes its linked resources), and
+        /// left null when the embedded logo resource is absent.
         /// </summary>
-        private static readonly LinkedResource LogoLinkedResource;
+        private readonly LinkedResource LogoLinkedResource;
         protected readonly ILog _logger;
 
         #endregion
 
-        #region Static Constructor
+        #region Logo Constructor
 
-        static SmtpMessageBuilder()
+        private SmtpMessageBuilder()
         {
             // GetManifestResourceStream returns null rather than throwing when the name does not
             // match.
@@ -51,7 +51,7 @@ namespace SeltaNo.Shared.Mail
 
         #region Constructors
 
-        public SmtpMessageBuilder(MailParameters parameters, ILog logger)
+        public SmtpMessageBuilder(MailParameters parameters, ILog logger) : this()
         {
             _parameters = parameters;
             _logger = logger;

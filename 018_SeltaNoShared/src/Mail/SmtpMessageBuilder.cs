@@ -132,11 +132,10 @@ namespace SeltaNo.Shared.Mail
                 return;
             }
 
-            // If the logo resource is missing, the message leaves with an empty body rather than
-            // unlogged text. Set explicitly: Mono's SmtpClient, unlike .NET's, fails on a null Body.
+            // If the logo resource is missing, the message text leaves without the logo.
             if (LogoLinkedResource == null)
             {
-                _message.Body = string.Empty;
+                _message.Body = _parameters.Msg;
                 return;
             }
 

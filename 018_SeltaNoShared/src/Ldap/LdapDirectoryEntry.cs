@@ -156,10 +156,10 @@ namespace SeltaNo.Shared.Ldap
         {
             var authenticationTypes = _domain.LdapOverSSL
                 ? AuthenticationTypes.Secure | AuthenticationTypes.SecureSocketsLayer
-                : AuthenticationTypes.None;
+                : AuthenticationTypes.Secure;
 
             // Non-OpenLDAP servers always get explicit authentication types. When SSL is off this
-            // is AuthenticationTypes.None.
+            // is AuthenticationTypes.Secure.
             if (_domain.ServerType != LDAPServers.OpenLDAP)
             {
                 return new DirectoryEntry(path, _domain.User, _domain.Password, authenticationTypes);

@@ -5,6 +5,7 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Reflection;
+using System.Security.Principal;
 
 namespace BravaTia.Shared.IpcLib
 {
@@ -55,7 +56,7 @@ namespace BravaTia.Shared.IpcLib
             Hashtable props = new Hashtable();
             props["portName"] = "localhost:9090";
             props["name"] = string.Empty;
-            props["authorizedGroup"] = "Everyone";
+            props["authorizedGroup"] = WindowsIdentity.GetCurrent().Name;
 
             
             BinaryServerFormatterSinkProvider binServerProvider = new BinaryServerFormatterSinkProvider();

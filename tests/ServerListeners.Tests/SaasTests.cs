@@ -207,6 +207,28 @@ namespace ServerListeners.Tests
         }
 
         [Fact]
+        public void SaasListener_ServerObjectFilteredOnAWindowsPath_ReturnsThatRow()
+        {
+            int port = TestPorts.FreePort();
+            File.WriteAllText(_saas.StateFile, File.ReadAllText(_saas.StateFile).Replace("\"saasport\": " + _saas.SaasPort, "\"saasport\": " + port));
+            Handshake();
+            _saas.CustomerSql("INSERT INTO jalderen_config_do_not_save (DIR_PATH) VALUES (@a), (@b)", ("@a", @"C:\Windows\Temp"), ("@b", @"D:\Scratch"));
+            var listener = new SaasListener();
+            OnOwnThread(listener.Start);
+            listener.InitPort(port);
+            try
+            {
+                var reply = Post(port, $"<ULM><customerid>{SaasManagerStandIn.Customer}</customerid><MESSAGE type=\"GET_SERVER_OBJECT\"/>" +
+                    @"<PARAMS domainclass=""ConfigDontSave"" filter=""DirPath = 'C:\Windows\Temp'"" sort=""ID desc""/></ULM>");
+                Assert.Equal(new[] { @"C:\Windows\Temp" }, reply.SelectNodes("/ULM/result/obj/prop[@name='DirPath']/@val").Cast<XmlAttribute>().Select(a => a.Value));
+            }
+            finally
+            {
+                OnOwnThread(listener.Stop);
+            }
+        }
+
+        [Fact]
         public void SubscriptionLicenseChanged_ForASaasCustomer_LicenceFetchedAndRefused_UnknownCustomerStoppedAtTheGate()
         {
             Handshake();

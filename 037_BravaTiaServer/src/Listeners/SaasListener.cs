@@ -15,6 +15,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Schedulers;
 using System.Web;
@@ -33,6 +34,8 @@ namespace BravaTia.Server.Listeners
         bool _exportType = true; // export the type of the property in the object
         private const string C_DOMAIN_NS = "BravaTia.Server.DAL.Domain";
         private const string C_DOMAIN_ACL_NS = "BravaTia.Server.DAL.ACL.Domain";
+        private const string C_HQL_TOKEN = @"'((?:[^']|'')*)'|[A-Za-z_][\w.]*"; // a quoted value or a bare word
+        private static readonly string[] C_HQL_WORDS = { "and", "or", "not", "like", "in", "is", "null", "between", "asc", "desc" };
 
         public override void Start()
         {
@@ -171,9 +174,20 @@ namespace BravaTia.Server.Listeners
 
                         var filterNode = prms.Attributes["filter"];
                         var sortnode = prms.Attributes["sort"];
-                        string filter = (filterNode!= null && !string.IsNullOrEmpty(filterNode.Value)) ? " where " +  filterNode.Value : "";
-                        string sort = (sortnode != null && !string.IsNullOrEmpty(sortnode.Value)) ? " order by " + sortnode.Value : "";
-                        IList ol = session.CreateQuery("from " + domainClass+ filter+sort).List();
+                        // Quoted values go in as parameters; a bare word must be an HQL word or a property of the class (not a password).
+                        var values = new List<string>();
+                        MatchEvaluator bind = m =>
+                        {
+                            if (m.Groups[1].Success) { values.Add(m.Groups[1].Value.Replace("''", "'")); return ":p" + (values.Count - 1); }
+                            if (!C_HQL_WORDS.Contains(m.Value.ToLower()) && (type.GetProperty(m.Value.Split('.')[0]) == null || m.Value.Split('.').Intersect(new[] { "Password", "LoginPassword" }).Any()))
+                                throw new ArgumentException("'" + m.Value + "' is no property of " + domainClass);
+                            return m.Value;
+                        };
+                        string filter = (filterNode!= null && !string.IsNullOrEmpty(filterNode.Value)) ? " where " +  Regex.Replace(filterNode.Value, C_HQL_TOKEN, bind) : "";
+                        string sort = (sortnode != null && !string.IsNullOrEmpty(sortnode.Value)) ? " order by " + Regex.Replace(sortnode.Value, C_HQL_TOKEN, bind) : "";
+                        IQuery query = session.CreateQuery("from " + domainClass+ filter+sort);
+                        for (int i = 0; i < values.Count; i++) query.SetString("p" + i, values[i]);
+                        IList ol = query.List();
                         responseToUser += GetChildrenAsStr("", domainNs + "." + domainClass, ol);
                     }
                     responseToUser += "</result>";

@@ -406,7 +406,7 @@ namespace BravaTia.Server.Listeners
                 {
                     response.ResponseString = "<ULM><MESSAGE type=\"Success\" /></ULM>";
                 }
-                else if (message.StartsWith("<ULM><MESSAGE type=\"reloadsaascustomers\"/>"))
+                else if (CustomerMapper.SaasMode && message.StartsWith("<ULM><MESSAGE type=\"reloadsaascustomers\"/>")) // only the SaaS manager sends it
                 {
                     CustomerMapper.ReloadCustomersList(message);
                     CustomerMapper.CustomerReloadInProcessList.Clear();

@@ -308,14 +308,15 @@ namespace ServerListeners.Tests
                     CustomerName = "none", RouterId = handshake.RouterId,
                     ActivityLogs = new List<RouterActivityLog>
                     {
-                        new RouterActivityLog { LogType = BravaTia.Shared.Public.Enums.RouterActivityLogType.UserDetails, UserName = host + "-user", WorkStation = host + "-ws", UserIP = "10.1.1.1", TimeStamp = DateTime.UtcNow },
+                        new RouterActivityLog { LogType = BravaTia.Shared.Public.Enums.RouterActivityLogType.UserDetails, UserName = host + "-user", WorkStation = host + "-ws", UserIP = "10.1.1.1", DestinationHost = "10.0.0.2", DestinationPort = "27001", TimeStamp = DateTime.UtcNow },
                         new RouterActivityLog { LogType = BravaTia.Shared.Public.Enums.RouterActivityLogType.General, UserName = host + "-other", WorkStation = host + "-ws2", UserIP = "10.1.1.2", TimeStamp = DateTime.UtcNow },
                     }
                 });
 
-                // Status and activity log: the applied time, the user-details log and its user and computer are stored.
+                // Status and activity log: the applied time, the user-details log (with its target host and port) and its user and computer are stored.
                 Assert.NotNull(Db.Scalar("SELECT INST_LAST_APPLIED_UTC FROM jalderen_router_status WHERE ROUTER_ID=@r", ("@r", routerId)) as DateTime?);
                 Assert.Equal(1L, Convert.ToInt64(Db.Scalar("SELECT COUNT(*) FROM jalderen_router_activity_logs WHERE ROUTER_ID=@r", ("@r", routerId))));
+                Assert.Equal("10.0.0.2:27001", Db.Scalar("SELECT CONCAT(TARGET_IP, ':', TARGET_PORT) FROM jalderen_router_activity_logs WHERE ROUTER_ID=@r", ("@r", routerId)));
                 Assert.Equal(1L, Convert.ToInt64(Db.Scalar("SELECT COUNT(*) FROM jalderen_computers WHERE HOSTNAME=@h", ("@h", host + "-ws"))));
                 Assert.Equal(1L, Convert.ToInt64(Db.Scalar("SELECT COUNT(*) FROM jalderen_users WHERE USER_NAME=@u", ("@u", host + "-user"))));
                 Assert.Equal(0L, Convert.ToInt64(Db.Scalar("SELECT COUNT(*) FROM jalderen_users WHERE USER_NAME=@u", ("@u", host + "-other"))));

@@ -45,8 +45,7 @@ namespace BravaTia.Server.DAL.Domain.Router
             // The boolean deny flag is stored as the char '1' or '0'.
             IsDeny = activity.Deny ? '1' : '0';
             LogType = activity.LogType;
-            // TargetIP is filled from DestinationPort, the same value as TargetPort.
-            TargetIP = activity.DestinationPort;
+            TargetIP = activity.DestinationHost;
             TargetPort = activity.DestinationPort;
             UserIP = activity.UserIP;
             UserName = activity.UserName;

@@ -235,6 +235,13 @@ namespace ServerDal.Tests
         }
 
         [Fact]
+        public void UpdateFeaturesPerPackage_WithoutASession_IsLoggedNotThrown()
+        {
+            // A customer whose database gives no session (no factory): the failure is logged, as the method's catch does.
+            Assert.Null(Record.Exception(() => new FeatureDescriptionRepository(Unique("nodb")).UpdateFeaturesPerPackage(1, null, new List<int> { 2 })));
+        }
+
+        [Fact]
         public void GroupUsersAndHostsCount_OnMariaDb_ReturnTheCounts()
         {
             AddUser(Unique("erin"));

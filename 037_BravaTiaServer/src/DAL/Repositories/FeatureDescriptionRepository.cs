@@ -368,7 +368,7 @@ namespace BravaTia.Server.DAL.Repositories
             }
             finally
             {
-                if (session.IsOpen)
+                if (session != null && session.IsOpen)
                 {
                     session.Close();
                     session.Dispose();

@@ -188,6 +188,20 @@ namespace ServerUi.Tests
             Assert.Equal("", Server.Sql($"SELECT ID FROM jalderen_computers WHERE HOSTNAME='{name}'").Trim());
         }
 
+        // The hosts page sorted by a workstation-status column it does not list, or by an unknown key, still lists its hosts.
+        [Theory]
+        [InlineData("last_heartbit")]
+        [InlineData("nosuchkey")]
+        public void Hosts_SortedByAnAgentColumnOrAnUnknownKey_AreListed(string sort)
+        {
+            string name = Unique("host");
+            AddHost(name, "10.0.0.6");
+
+            var list = Xml(RequestProcessor.ProcessGetHostsPerPage(Request("GET_HOSTS_PER_PAGE_REQUEST",
+                $"<PAGING start_record=\"0\" page_size=\"50\" search=\"{name}\" sort=\"{sort}\" dir=\"asc\"/>")));
+            Assert.Equal(name, ((XmlElement)list.SelectSingleNode("/ULM/HOSTS/HOST"))?.GetAttribute("hostname"));
+        }
+
         [Fact]
         public void AddHost_TwiceIsRefused()
         {

@@ -361,9 +361,9 @@ namespace BravaTia.Server.DAL.Repositories
                     bool first = true;
                     foreach (string sort in request.Paging.Sort)
                     {
-                        // AnalyzeSortGetHostsPerPage returns column names using cu and aau
-                        // aliases, which this query never joins. An unknown key returns "", which
-                        // leaves an empty entry in the order by list.
+                        // AnalyzeSortGetHostsPerPage returns columns of c only: the agent and
+                        // user keys, which this page does not list, and an unknown key sort by
+                        // hostname.
                         string column = this.AnalyzeSortGetHostsPerPage(sort.Trim());
                         if (first)
                         {
@@ -469,25 +469,28 @@ namespace BravaTia.Server.DAL.Repositories
                     sortByColumn = "c.Hostname";
                     break;
                 case "lastuser":
-                    sortByColumn = "cu.UserName";
+                    sortByColumn = "c.Hostname";
                     break;
                 case "firstname":
-                    sortByColumn = "cu.FirstName";
+                    sortByColumn = "c.Hostname";
                     break;
                 case "lastname":
-                    sortByColumn = "cu.LastName";
+                    sortByColumn = "c.Hostname";
                     break;
                 case "last_heartbit":
-                    sortByColumn = "aau.LastHeartbit";
+                    sortByColumn = "c.Hostname";
                     break;
                 case "agent_version":
-                    sortByColumn = "aau.AgentVersion";
+                    sortByColumn = "c.Hostname";
                     break;
                 case "user_idle_time":
-                    sortByColumn = "aau.UserIdleTime";
+                    sortByColumn = "c.Hostname";
                     break;
                 case "online":
-                    sortByColumn = "aau.LastHeartbit";
+                    sortByColumn = "c.Hostname";
+                    break;
+                default:
+                    sortByColumn = "c.Hostname";
                     break;
             }
             return sortByColumn;

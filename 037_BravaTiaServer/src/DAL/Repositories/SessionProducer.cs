@@ -326,9 +326,9 @@ namespace BravaTia.Server.DAL.Repositories
                 configuration.SetProperty("query.default_cast_length", FirebirdQueryDefaultCastLength);
             }
 
-            // These keys also go into the process-wide NHibernate environment. Dictionary.Add
-            // throws once a key is already there, so a second factory built in the same process
-            // fails here and is caught by the retry loop.
+            // Environment.Properties hands out a new copy of NHibernate's global properties on
+            // every call, so these Adds never meet a key added for an earlier factory and never
+            // throw; the factory takes its timeout from the configuration above.
             NHibernate.Cfg.Environment.Properties.Add("command_timeout", timeout);
 
             if (dbType == "Firebird")

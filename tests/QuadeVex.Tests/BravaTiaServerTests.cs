@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using QuadeVex.BravaTia.Server;
 using Xunit;
 using static QuadeVex.Tests.ServiceRun;
 
@@ -107,6 +110,34 @@ namespace QuadeVex.Tests
                 run.WaitFor(() => { try { reply = Post(uiPort, "<ULM><MESSAGE type=\"NO_SUCH_REQUEST\"/></ULM>"); return true; } catch (System.Net.WebException) { return false; } }, "the UI listener");
                 Assert.Contains("Server Error", reply);
             }
+        }
+
+        /// <summary>
+        /// A UI request that needs fresh data raises the cycler's refresh flag and waits for its signal; here the cycler
+        /// ticks at each of the request's log lines (answering a raised flag at once), so the signal may come right after
+        /// the flag is raised.
+        /// </summary>
+        [Theory]
+        [InlineData("ProcessLicenseInfoRequest")]
+        [InlineData("ProcessActiveProductsRequest")]
+        public void RefreshRequestIsReleasedWhenTheCyclerAnswersItsFlagAtOnce(string request)
+        {
+            FieldInfo flag = typeof(BravaTia_Services).GetField("refreshRequested", BindingFlags.Static | BindingFlags.NonPublic);
+            var syncEvent = (ManualResetEvent)typeof(BravaTia_Services).GetField("syncEvent", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            log4net.Config.BasicConfigurator.Configure(log4net.LogManager.GetRepository(typeof(BravaTia_Services).Assembly),
+                new CyclerTick(() => { if ((bool)flag.GetValue(null)) { syncEvent.Set(); flag.SetValue(null, false); } }));
+            Thread thread = new Thread(() => { try { typeof(RequestProcessor).GetMethod(request).Invoke(null, new object[] { null }); } catch (TargetInvocationException) { } }) { IsBackground = true };
+            thread.Start();
+            bool released = thread.Join(10000);
+            syncEvent.Set();
+            Assert.True(released, request + " still waits for the refresh signal");
+        }
+
+        private sealed class CyclerTick : log4net.Appender.AppenderSkeleton
+        {
+            private readonly Action _tick;
+            public CyclerTick(Action tick) { _tick = tick; }
+            protected override void Append(log4net.Core.LoggingEvent e) { if (e.LoggerName == typeof(RequestProcessor).FullName) _tick(); }
         }
 
         internal static string Lmutil(ServiceRun run, string arguments)

@@ -30,12 +30,12 @@ namespace QuadeVex.BravaTia.Server
         {    
             string strRetVal = "";
 
+            _logger.Debug("Resetting event synchronizer");
+            BravaTia_Services.syncEvent.Reset();
             lock (BravaTia_Services.lockerObject)
             {
                 BravaTia_Services.refreshRequested = true;
             }
-            _logger.Debug("Resetting event synchronizer");
-            BravaTia_Services.syncEvent.Reset();
             _logger.Debug("Waiting for synchronizer to be set");
             BravaTia_Services.syncEvent.WaitOne();
             _logger.Debug("After synchronizer is set - continue http request");
@@ -192,12 +192,12 @@ namespace QuadeVex.BravaTia.Server
         {
             string strRetVal = "";            
 
+            _logger.Debug("Resetting event synchronizer");
+            BravaTia_Services.syncEvent.Reset();
             lock (BravaTia_Services.lockerObject)
             {
                 BravaTia_Services.refreshRequested = true;
             }
-            _logger.Debug("Resetting event synchronizer");
-            BravaTia_Services.syncEvent.Reset();
             _logger.Debug("Waiting for synchronizer to be set");
             BravaTia_Services.syncEvent.WaitOne();
 

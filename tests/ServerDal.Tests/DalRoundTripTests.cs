@@ -357,6 +357,28 @@ namespace ServerDal.Tests
             Assert.Single(repo.GetUnmanagedByVendors(new List<string> { vendor }, initFeatures: true));
         }
 
+        /// <summary>
+        /// The nightly TokenFlex job recomputes a day vendor by vendor, clearing the day's usage of the vendor first; the
+        /// other vendors' usage of that day, computed just before, stays.
+        /// </summary>
+        [Fact]
+        public void TokenFlexUsage_OfADayClearedForOneVendor_KeepsTheOtherVendorsUsage()
+        {
+            string first = Unique("tflex-"), second = Unique("tflex-");
+            foreach (string vendor in new[] { first, second })
+                Sql($"INSERT INTO tflx_families (FAMILY_NAME, VENDOR, TOKEN_RATE) VALUES ('CAD', '{vendor}', 1);" +
+                    $"INSERT INTO tflx_usage (FAMILY, USAGE_DATE, TOKENS_WEIGHT) SELECT ID, '2026-03-04', 1 FROM tflx_families WHERE VENDOR='{vendor}'");
+            using (var session = SessionProducer.Instance.OpenSession(Customer))
+            using (var tx = session.BeginTransaction())
+            {
+                Assert.Equal(1, new BravaTia.Server.DAL.Repositories.TokenFlex.TFlexUsageRepository(Customer).DeleteTokenUsage(new DateTime(2026, 3, 4), second, session).Result);
+                tx.Commit();
+            }
+            string usage = "SELECT COUNT(*) FROM tflx_usage u JOIN tflx_families f ON f.ID=u.FAMILY WHERE f.VENDOR=";
+            Assert.Equal("1", Sql(usage + $"'{first}'"));
+            Assert.Equal("0", Sql(usage + $"'{second}'"));
+        }
+
         [Fact]
         public void UserSettings_OfAUserNameWithAnUnderscore_AreThatUsers()
         {

@@ -385,7 +385,7 @@ namespace BravaTia.Server.Logic.TokenFlex
                     // running the nightly job twice for a date does not duplicate usage.
                     if (await tflexUsageRepository.UsageExistsForDate(dateOfStatistics, session)) //lets delete older stats for same day
                     {
-                        var rowsDeleted = await tflexUsageRepository.DeleteTokenUsage(dateOfStatistics, session);
+                        var rowsDeleted = await tflexUsageRepository.DeleteTokenUsage(dateOfStatistics, vendor.Vendor, session);
                         Logger.InfoFormat("Tokens usage already exists for: {0}. Deleted {1} usage records", dateOfStatistics, rowsDeleted);
                     }
 

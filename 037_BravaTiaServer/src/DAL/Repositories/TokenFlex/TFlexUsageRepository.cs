@@ -60,14 +60,17 @@ namespace BravaTia.Server.DAL.Repositories.TokenFlex
             return usagesCount > 0;
         }
 
-        public async Task<int> DeleteTokenUsage(DateTime referenceDate, ISession session)
+        public async Task<int> DeleteTokenUsage(DateTime referenceDate, string vendor, ISession session)
         {
             var table = Hql.Table<TFlexUsage>();
+            var family = Hql.Table<TFlexFamily>();
+            var vendorFamilies = Hql.Select(family, new[] { family.Column<int?>(f => f.ID) }, where: Hql.Equal(family.Column<string>(f => f.Vendor), vendor));
 
-            // Removes every usage row for that calendar day, whatever its server. The call returns
-            // the number of rows deleted.
+            // Removes every usage row of the vendor's families for that calendar day, whatever its
+            // server; other vendors' rows of the day stay. The call returns the number of rows deleted.
             var usageDeleteHql = Hql
-                .Delete<TFlexUsage>(table, Hql.Equal(table.Column<DateTime>(u => u.UsageDate), referenceDate.Date));
+                .Delete<TFlexUsage>(table, Hql.And(Hql.Equal(table.Column<DateTime>(u => u.UsageDate), referenceDate.Date),
+                    Hql.In(table.Column<int?>(u => u.Family.ID), vendorFamilies)));
 
             return await session.ExecuteUpdateAsync(usageDeleteHql);
         }

@@ -245,6 +245,25 @@ namespace ServerListeners.Tests
             Assert.Equal("1", Scalar("SELECT ENABLED FROM jalderen_alerts_rules WHERE ID=@id", servers.ID));
         }
 
+        /// <summary>
+        /// A rule on a feature of one key (as HASP and other licence managers tell features apart) keeps the key when the
+        /// rule is stored and read back, as the alerts handler reads it.
+        /// </summary>
+        [Fact]
+        public void RuleOnAFeatureWithAnAdditionalKey_KeepsTheKeyWhenStoredAndReadBack()
+        {
+            var rule = new AlertRule { Name = Unique("keyed"), Enabled = '0', Severity = AlertSeverity.Alert, Frequency = "* * * * *", CustomFrequency = '0', LastUpdateTime = DateTime.UtcNow, Destinations = new List<AlertRuleDestination>() };
+            var condition = new AlertRuleCondition { Type = AlertRuleConditionType.FeatureUsageByPercentage, Order = 1, Rule = rule, AlertRuleConditionParameters = new AlertRuleConditionParameters
+                { Features = new List<FeatureVendorServer> { new FeatureVendorServer { Feature = "SENTINEL", Vendor = "HASP", Version = "AllVersions", AdditionalKey = "987654321" } } } };
+            condition.SerializeParametersString();
+            rule.Conditions = new List<AlertRuleCondition> { condition };
+            int id = new AlertRuleRepository(Cust).Add(rule);
+
+            var back = new AlertRuleRepository(Cust).GetRuleConditions(id).Single();
+            back.DeserializeParametersString();
+            Assert.Equal("987654321", back.AlertRuleConditionParameters.Features.Single().AdditionalKey);
+        }
+
         // ---- helpers ----
 
         static string Unique(string what) => "alerts-" + what + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);

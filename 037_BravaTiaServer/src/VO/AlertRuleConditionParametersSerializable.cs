@@ -185,7 +185,8 @@ namespace BravaTia.Server.VO
                         Server = feature.Server, 
                         Vendor = feature.Vendor, 
                         Version = feature.Version,
-                        LicenseType = feature.LicenseType.ToString()
+                        LicenseType = feature.LicenseType.ToString(),
+                        AdditionalKey = feature.AdditionalKey
                     });
                 }
             }

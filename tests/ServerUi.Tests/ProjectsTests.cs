@@ -114,6 +114,19 @@ namespace ServerUi.Tests
             Assert.DoesNotContain(general, afterThem);
         }
 
+        // The admin API's projects list (SoapBuilder): a project stands under its own name and comes through no group.
+        [Fact]
+        public void ProjectsList_ThroughTheAdminApi_ShowsTheProjectsName()
+        {
+            string name = Server.Sql($"SELECT NAME FROM jalderen_projects WHERE ID={AddProject()}").Trim();
+
+            var reply = (BravaTia.Server.Services.DataContracts.ProjectsListResponse)RequestProcessor.ProcessProjectsListRequest(new SoapAnalyzer(
+                new BravaTia.Server.VO.ProjectsListRequest { ProjectName = name, ShowDisabled = true, MessageType = MessageTypes.PROJECTS_LIST_REQUEST }, null));
+            var project = Assert.Single(reply.Projects);
+            Assert.Equal(name, project.Name);
+            Assert.Null(project.AssociatedGroupName);
+        }
+
         private string AddProject()
         {
             string name = Unique("proj");

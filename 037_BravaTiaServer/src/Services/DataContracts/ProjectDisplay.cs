@@ -32,7 +32,7 @@ namespace BravaTia.Server.Services.DataContracts
         public string AssociatedGroupName { get; set; }
 
         /// <summary>
-        /// Name and DeletionEnabled are not set here and stay null and false.
+        /// AssociatedGroupName and DeletionEnabled are not set here and stay null and false.
         /// </summary>
         public static ProjectDisplay CopyFrom(Project project, RequestHeader display)
         {
@@ -40,8 +40,7 @@ namespace BravaTia.Server.Services.DataContracts
             
             // project.ID must have a value; .Value throws on null.
             newProject.Id = project.ID.Value;
-            // ProjectName goes into AssociatedGroupName, not Name.
-            newProject.AssociatedGroupName = project.ProjectName;
+            newProject.Name = project.ProjectName;
             // IsValid is a char flag, and only '1' means enabled.
             newProject.Enabled = project.IsValid == '1';
 

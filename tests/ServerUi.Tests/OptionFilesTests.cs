@@ -154,5 +154,18 @@ namespace ServerUi.Tests
             Assert.DoesNotContain("trent", ExcludedUsers(id));
             Assert.NotEqual("0", Server.Sql($"SELECT COUNT(*) FROM jalderen_easyadmin_alerts WHERE MESSAGE_TYPE={(int)BravaTia.Server.Enums.ConsoleAlertMessageType.OptionsFileUpdatedIllegally}").Trim());
         }
+
+        // Automatic write-back at a time of day: a time that can't be read is refused, and the corrected time then arms it.
+        [Fact]
+        public void AutoUpdate_AfterAnUnreadableTime_TheCorrectedTimeIsTakenAndCanBeSwitchedOff()
+        {
+            string id = ReadOptionsFile("vendau", "EXCLUDEALL USER mallory\n");
+            MessageTypes Update(char enabled, string time) => TypeOf(RequestProcessor.ProcessUpdateOptFileDetails(Request("UPDATE_OPTION_FILES_DETAILS_REQUEST",
+                $"<OPTFILE OptFileId=\"{id}\" enableAutoUpdate=\"{enabled}\" updateTime=\"{time}\" override_on_license_server=\"1\"/>"), null));
+
+            Assert.Equal(MessageTypes.ErrorMessage, Update('1', "noon"));
+            Assert.Equal(MessageTypes.Success, Update('1', "02:30"));
+            Assert.Equal(MessageTypes.Success, Update('0', ""));
+        }
     }
 }

@@ -629,8 +629,8 @@ namespace BravaTia.Server.Logic
                 foreach (BravaTia.Server.VO.OptionFileDetails optionFileDetail in optionFiles)
                 {
                     OptionFileMonitor optFileMonitor = new OptionFileMonitor(optionFileDetail.OptFileID, customerName);
-                    _optFileMgr.AddOptionFileMonitor(optFileMonitor);
                     optFileMonitor.StartTimer(optionFileDetail.UpdateTime);
+                    _optFileMgr.AddOptionFileMonitor(optFileMonitor);
                 }
             }
         }

@@ -83,8 +83,8 @@ namespace BravaTia.Server.Logic
                 if (oldOptionFile.EnableAutoUpdate == '1')
                 {
                     OptionFileMonitor optionFileMonitor = new OptionFileMonitor(oldOptionFile.ID, _customerName);
-                    AddOptionFileMonitor(optionFileMonitor);
                     optionFileMonitor.StartTimer(oldOptionFile.UpdateTime);
+                    AddOptionFileMonitor(optionFileMonitor);
                 }
             }
         }

@@ -466,29 +466,13 @@ namespace BravaTia.Server.DAL.Repositories
                     break;
                 case "hostname":
                 case "name":
-                    sortByColumn = "c.Hostname";
-                    break;
                 case "lastuser":
-                    sortByColumn = "c.Hostname";
-                    break;
                 case "firstname":
-                    sortByColumn = "c.Hostname";
-                    break;
                 case "lastname":
-                    sortByColumn = "c.Hostname";
-                    break;
                 case "last_heartbit":
-                    sortByColumn = "c.Hostname";
-                    break;
                 case "agent_version":
-                    sortByColumn = "c.Hostname";
-                    break;
                 case "user_idle_time":
-                    sortByColumn = "c.Hostname";
-                    break;
                 case "online":
-                    sortByColumn = "c.Hostname";
-                    break;
                 default:
                     sortByColumn = "c.Hostname";
                     break;

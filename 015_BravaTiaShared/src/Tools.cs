@@ -581,17 +581,16 @@ namespace BravaTia.Shared
                 managementObjectSearcher = new ManagementObjectSearcher("Select * From Win32_Process Where Name = '" + escapedProcessName + "'");
                 var results = managementObjectSearcher.Get();
                 var counter = 0;
-                var processOwner = "";
                 var processSessionId = "";
 
                 foreach (ManagementObject mgmt in results)
                 {
+                    var processOwner = "";
                     processSessionId = Convert.ToString(mgmt["SessionId"]);
                     string[] ownerInfo = new[] { string.Empty };
 
                     // GetOwner fills ownerInfo[0] with the user name and returns 0 on success. On
-                    // failure processOwner keeps the value from the previous process in the loop,
-                    // so that process's owner is compared instead.
+                    // failure processOwner stays empty, so that process is not counted.
                     if (Convert.ToInt32(mgmt.InvokeMethod("GetOwner", ownerInfo)) == 0)
                     {
                         processOwner = ownerInfo[0];

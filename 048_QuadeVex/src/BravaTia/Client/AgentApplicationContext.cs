@@ -132,9 +132,9 @@ namespace QuadeVex.BravaTia.Client
                 string ownerQuery = "Select * From Win32_Process Where Name = '" + exeName.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
                 ManagementObjectSearcher processSearcher = new ManagementObjectSearcher(ownerQuery);
                 ManagementObjectCollection processes = processSearcher.Get();
-                string processOwner = "";
                 foreach (ManagementObject process in processes)
                 {
+                    string processOwner = "";
                     string[] OwnerInfo = { String.Empty };
                     // GetOwner returns 0 on success and fills the first element with the owning
                     // user name.

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Xml;
 using BravaTia.LicenseManager.MitaRex.Enums;
 using BravaTia.Server;
+using BravaTia.Server.Logic;
 using BravaTia.Server.Logic.Licensing;
 using BravaTia.Shared.Enums;
 using Xunit;
@@ -113,6 +114,31 @@ namespace ServerUi.Tests
             Assert.Equal(MessageTypes.MSG_NO_PERMISSION, TypeOf(read));
             Assert.Equal(MessageTypes.MSG_NO_PERMISSION, TypeOf(update));
             Assert.Equal(before, Server.Sql("SELECT CONFIG_VAL FROM jalderen_config WHERE CONFIG_NAME='fetch_file_url'").Trim());
+        }
+
+        // The admin API's default time zone (UpdateDefaultTimeZoneSettings): a new zone under an unchanged use-default
+        // flag is stored, and answered as a change.
+        [Fact]
+        public void DefaultTimeZone_NewZoneUnderTheSameFlag_IsStored()
+        {
+            var config = CustomerMapper.Map[Customer].Config;
+            string flag = config.Get(ConfigService.UseDefaultTimeZone), zone = config.Get(ConfigService.DefaultTimeZone);
+            config.SetValue(ConfigService.UseDefaultTimeZone, true);
+            config.SetValue(ConfigService.DefaultTimeZone, "Europe/Berlin");
+            try
+            {
+                var reply = (BravaTia.Server.Services.DataContracts.ResultResponse)RequestProcessor.UpdateDefaultTimeZoneSettings(new SoapAnalyzer(
+                    new BravaTia.Server.Services.DataContracts.UpdateDefaultTimeZoneSettingRequest
+                    { UseDefaultTimeZoneSetting = true, DefaultTimeZoneSetting = "Europe/Paris", MessageType = MessageTypes.UPDATE_DEFAULT_TIME_ZONE_SETTINGS_REQUEST }, null));
+
+                Assert.True(reply.Status);
+                Assert.Equal("Europe/Paris", Server.Sql("SELECT CONFIG_VAL FROM jalderen_config WHERE CONFIG_NAME='default_timezone'").Trim());
+            }
+            finally
+            {
+                config.SetValue(ConfigService.UseDefaultTimeZone, flag);
+                config.SetValue(ConfigService.DefaultTimeZone, zone);
+            }
         }
 
         [Fact]

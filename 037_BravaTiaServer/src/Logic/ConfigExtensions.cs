@@ -67,11 +67,10 @@ namespace BravaTia.Server.Logic
         {
             if (config == null)
                 throw new ArgumentNullException(nameof(config));
-            // The second value is written only if the first write returns true; SetValue also
-            // returns false when the value is unchanged, so an unchanged flag leaves the time zone
-            // unwritten.
+            // Both values are written (| does not short-circuit). SetValue returns false when a
+            // value is unchanged, so the result is true when either value changed.
             return config.SetValue(ConfigService.UseDefaultTimeZone, useDefaultTimeZoneSetting)
-                && config.SetValue(ConfigService.DefaultTimeZone, defaultTimeZoneSetting);
+                | config.SetValue(ConfigService.DefaultTimeZone, defaultTimeZoneSetting);
         }
 
         public static ICollection<string> GetTrustedDomains(this ConfigService config)

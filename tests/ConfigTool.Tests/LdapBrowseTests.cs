@@ -1,6 +1,7 @@
 extern alias tool;
 
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -12,6 +13,7 @@ using BravaTia.Shared.Enums;
 using BravaTia.Shared.VO.LDAP;
 using Xunit;
 using LdapBrowser = tool::BravaTia.Server.Controls.LDAP.LdapBrowser;
+using LdapConfigControl = tool::BravaTia.Server.Controls.LDAP.LdapConfigControl;
 using LdapSyncControl = tool::BravaTia.Server.Controls.LDAP.LdapSyncControl;
 
 namespace ConfigTool.Tests
@@ -84,6 +86,27 @@ namespace ConfigTool.Tests
 
             Assert.False(ok);
             Assert.Null(tree);
+        }
+
+        // The page's unsaved-changes flag (LdapConfigControl.Changed, which decides whether Save sends the domains): a
+        // sync definition whose only edit is its start hour, or its default-group setting, counts as changed.
+        [Fact]
+        public void Sync_edited_only_in_start_hour_or_default_group_is_a_change()
+        {
+            foreach (Action<LdapSyncDefinition> edit in new Action<LdapSyncDefinition>[] { s => s.StartFrom = "07", s => s.SetDefaultGroup = true })
+            {
+                using (var page = new LdapConfigControl())
+                {
+                    var domain = Domain("secret");
+                    domain.SyncDefinitions.Add(new LdapSyncDefinition { Name = "people", StartNodePath = "LDAP://127.0.0.1:3890/ou=People,dc=example,dc=test" });
+                    typeof(LdapConfigControl).GetMethod("LoadData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(page, new object[] { new List<LdapDomain> { domain } });
+                    Assert.False(page.Changed);
+
+                    var working = (IList<LdapDomain>)typeof(LdapConfigControl).GetField("_workingConfigLdapDomainList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
+                    edit(working[0].SyncDefinitions[0]);
+                    Assert.True(page.Changed);
+                }
+            }
         }
     }
 }

@@ -30,6 +30,8 @@ namespace BravaTia.Shared.VO.LDAP
               (a.UserSyncDepth != b.UserSyncDepth) ||
               (a.StartNodeBecomesGroup != b.StartNodeBecomesGroup) ||
               (a.ObjectTypesToSync != b.ObjectTypesToSync) ||
+              (a.SetDefaultGroup != b.SetDefaultGroup) ||
+              (a.StartFrom != b.StartFrom) ||
               (a.ByInterval != b.ByInterval)
                 )
                 return false;

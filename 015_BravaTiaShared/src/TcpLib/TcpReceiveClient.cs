@@ -6,5 +6,5 @@ namespace BravaTia.Shared.TcpLib
     /// <summary>
     /// Delivers received data as a String, so any decoding from bytes happens before handlers run.
     /// </summary>
-    public delegate void OnDataReceivedEventHandler(object sender, String message);
+    public delegate void OnMessageReceivedEventHandler(object sender, String message);
 }
